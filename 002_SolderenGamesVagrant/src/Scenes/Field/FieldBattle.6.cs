@@ -1,0 +1,599 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using Solderen.Games.Vagrant.Installation;
+using Solderen.Games.Vagrant.Runtime;
+
+namespace Solderen.Games.Vagrant.Scenes.Field;
+
+public sealed partial class FieldBattle
+{
+    private void StepSphere(FieldPlayer player)
+    {
+        // The Cross button leaves the sphere, dropping any aimed shot.
+        if (_pressed("ps_cross"))
+        {
+            _aimed = null;
+            CloseSphere();
+            return;
+        }
+        // With a shot already aimed, left and right move between the targets
+        // and up and down between the parts. Circle picks it.
+        if (_aimed != null)
+        {
+            if (_targets.Count > 1 && _pressed("ps_right")) { _target = (_target + 1) % _targets.Count; _part = 0; ShowTarget(); }
+            if (_targets.Count > 1 && _pressed("ps_left")) { _target = (_target + _targets.Count - 1) % _targets.Count; _part = 0; ShowTarget(); }
+            int n = _targets[_target].Parts.Count;
+            if (n > 1 && _pressed("ps_down")) { _part = (_part + 1) % n; ShowTarget(); }
+            if (n > 1 && _pressed("ps_up")) { _part = (_part + n - 1) % n; ShowTarget(); }
+            if (!_pressed("ps_circle")) return;
+            // The callback and target are taken before CloseSphere clears the state, so the
+            // callback runs with the sphere already shut.
+            var aim = _aimed;
+            var chosen = _targets[_target];
+            _aimed = null;
+            CloseSphere();
+            // The part index is clamped because up and down may have left it past a shorter part
+            // list.
+            aim(chosen.Combatant, chosen.Parts[Math.Min(_part, chosen.Parts.Count - 1)]);
+            return;
+        }
+        // One target at a time: left and right move through the targets,
+        // up and down through the current target's parts.
+        int before = _target * FlinchFront + _part;
+        if (_pressed("ps_right")) { _target = (_target + 1) % _targets.Count; _part = 0; }
+        if (_pressed("ps_left")) { _target = (_target + _targets.Count - 1) % _targets.Count; _part = 0; }
+        int parts = _targets[_target].Parts.Count;
+        if (_pressed("ps_down")) _part = (_part + 1) % parts;
+        if (_pressed("ps_up")) _part = (_part + parts - 1) % parts;
+        if (_target * FlinchFront + _part != before) ShowTarget();
+        if (_pressed("ps_circle"))
+        {
+            var chosen = _targets[_target];
+            var who = chosen.Combatant;
+            int limb = chosen.Parts[_part];
+            CloseSphere();
+            // The sphere chose the target; the blow goes out at once.
+            _acted = new Acted(Ashley, 1, who);
+            _links = 0;
+            _exchanges = 1;
+            _blow = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), has: true);
+            Strike(Ashley, who, limb);
+        }
+    }
+    /// <summary>
+    /// The index of a limb's name in the battle text's part list: the limb's
+    /// own part where it carries one, otherwise the by-limb default.
+    /// -1 when there is no name at all.
+    /// </summary>
+    public static int PartNameIndex(Combatant who, int limb)
+    {
+        if (limb < 0 || limb >= who.Limbs.Count) return -1;
+        int flinch = who.Limbs[limb].Part;
+        // A limb's own Part is stored one-based, with 0 meaning none, so it is shifted to a
+        // zero-based index. Only a limb without one falls back to the default table.
+        return flinch > 0 ? flinch - 1 : limb < PartNames.Length ? PartNames[limb] : -1;
+    }
+    private string PartName(Combatant who, int limb)
+    {
+        var names = _view.Content.Data("battle_text")["parts"].AsGodotArray();
+        int index = PartNameIndex(who, limb);
+        // The unsigned cast makes -1 huge, so a missing name and an index past the list both fall
+        // back to the figure's name.
+        return (uint)index >= names.Count ? who.Name : names[index].AsGodotDictionary()["text"].AsString();
+    }
+    private void ShowTarget()
+    {
+        if (!_view.Content.Has("battle_text")) return;
+        var text = _view.Content.Data("battle_text");
+        var (who, parts) = _targets[_target];
+        int limb = parts[_part];
+        if (_aimed != null)
+        {
+            // The shot's own caption, with the item chance or the spell's
+            // reading in it, and the whole target named.
+            bool area = _aimAction != 0 && _view.Content.Field.TargetKind(_view.Content.Field.Action(_aimAction).TargetKind).Item3;
+            string third;
+            if (_aimSpell == null)
+                third = SystemBox.Fill(text.GetValueOrDefault("item_chance", new Godot.Collections.Dictionary()).AsGodotDictionary(), null, new[] { 0, 100 });
+            else
+            {
+                var (low, high) = SpellReadout(_aimAction, who, limb);
+                third = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { low, high });
+            }
+            int kind = 0;
+            if (_aimSpell != null)
+                foreach (var v in _aimSpell["effects"].AsGodotArray()) { kind = Math.Max(0, v.AsGodotDictionary()["affinity"].AsInt32() - 1); break; }
+            _view.SystemBox.Open(4, fast: true);
+            _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[] { who.Name, third,
+                Loop(text, "kinds", 1), "", _aimSpell != null ? Loop(text, "affinities", kind) : "",
+                _aimSpell != null ? Loop(text, "classes", who.Class & 7) : "" }).Trim(' ');
+            string label = text.GetValueOrDefault("whole_target", "#TARGET").AsString().TrimStart('#');
+            _hud?.Targets([label], 0, null, -1);
+            // An area shot aims at the whole figure: -1 for aim and -2 for highlight. A
+            // single-target shot aims at the limb.
+            _hud?.AimedAt(Aim(who, area ? limb : -1), Project);
+            Highlight(who, area ? limb : -2);
+            _flash = 0;
+            return;
+        }
+        // A crate: its name and the minister's own kind, damage and element,
+        // the crates listed by the side of the minister they stand on.
+        if (who.Cube)
+        {
+            _view.SystemBox.Open(4, fast: true);
+            _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
+            {
+                who.Name, "",
+                Loop(text, "kinds", 1), Loop(text, "damage", Ashley.DamageType - 1), Loop(text, "affinities", Ashley.Affinity), ""
+            }).Trim(' ');
+            string label = text.GetValueOrDefault("whole_target", "#TARGET").AsString().TrimStart('#');
+            bool crateLeft = LeftOf(who);
+            var same = new List<string>();
+            var across = new List<string>();
+            int at = 0;
+            foreach (var (crate, _) in _targets)
+            {
+                if (!crate.Cube) continue;
+                if (LeftOf(crate) != crateLeft) across.Add(label);
+                else
+                {
+                    if (crate == who) at = same.Count;
+                    same.Add(label);
+                }
+            }
+            // The crate list goes on the side away from the minister's own. Crates across the line
+            // fill the other side, or leave it empty. Only the list holding the aimed crate gets a
+            // selected index.
+            _hud?.Targets(crateLeft ? across.Count > 0 ? across : null : same, crateLeft ? -1 : at,
+                crateLeft ? same : across.Count > 0 ? across : null, crateLeft ? at : -1);
+            _hud?.AimedAt(Aim(who, -1), Project);
+            Highlight(who, -2);
+            _flash = 0;
+            return;
+        }
+        // The caption is the battle text's target line with the readings
+        // laid into its holes: the part, the damage and chance, the kind,
+        // the damage type, the element and the class.
+        var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), has: false).Targets[0];
+        string damage = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { def.Hp, def.Chance });
+        _view.SystemBox.Open(4, fast: true);
+        _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
+        {
+            PartName(who, limb), damage, Loop(text, "kinds", 1), Loop(text, "damage", Ashley.DamageType - 1),
+            Loop(text, "affinities", Ashley.Affinity), Loop(text, "classes", who.Class & 7)
+        }).Trim(' ');
+        // The target's part names on its side of the line, and on the other
+        // side those of the first target standing there.
+        bool left = LeftOf(who);
+        List<string>? others = null;
+        foreach (var (c, otherParts) in _targets)
+            if (c != who && LeftOf(c) != left) { others = otherParts.ConvertAll(l => PartName(c, l)); break; }
+        var self = parts.ConvertAll(limb => PartName(who, limb));
+        _hud?.Targets(left ? others : self, left ? -1 : _part,
+            left ? self : others, left ? _part : -1);
+        _hud?.AimedAt(Aim(who, limb), Project);
+        Highlight(who, limb);
+    }
+    // The crate with the given actor id, once the objects are placed.
+    private Combatant? Crate(string id) { PlaceObjects(); return _objects.Find(o => o.Actor.Id == id); }
+    /// <summary>
+    /// True where the combatant shows left of the minister on screen; false
+    /// without a live camera.
+    /// </summary>
+    private bool LeftOf(Combatant c)
+    {
+        var camera = _view.Field?.Camera;
+        if (camera == null || !camera.IsInsideTree()) return false;
+        var at = c.Cube ? EventActor.RetailSpace * Aim(c, -1) : c.Actor.Node.GlobalPosition;
+        return camera.UnprojectPosition(at).X < camera.UnprojectPosition(Ashley.Actor.Node.GlobalPosition).X;
+    }
+    private void Highlight(Combatant? who, int limb)
+    {
+        // A crate is lit on its own, and any lit figure goes dark.
+        if (who != null && who.Cube)
+        {
+            if (_highlighted != null) SetHighlight(_highlighted, null);
+            _highlighted = null;
+            _view.LightCrate(who.Actor.Id, 1f);
+            return;
+        }
+        _view.LightCrate(null);
+        if (_highlighted != null && _highlighted != who?.Actor) SetHighlight(_highlighted, null);
+        // The flash is set to its 24 frames only when nothing was lit before, so moving between
+        // figures does not replay it.
+        if (who != null && _highlighted == null) _flash = 24;
+        _highlighted = who?.Actor;
+        if (who == null) return;
+        var binds = _view.Content.Character(who.Actor.Character).GetValueOrDefault("bone_limbs", new Godot.Collections.Array()).AsGodotArray();
+        // The shader's part is one-based, matching the bone bindings, so limb -2 becomes -1 and
+        // lights the whole figure.
+        SetHighlight(who.Actor, (binds, limb + 1));
+    }
+
+    private static void SetHighlight(EventActor actor, (Godot.Collections.Array Binds, int Part)? lit)
+    {
+        // An additive shell draws over the material, only where its limb's
+        // bones are.
+        _highlightShader ??= new Shader
+        {
+            Code = "shader_type spatial; render_mode unshaded, blend_add, depth_draw_never, depth_test_disabled, cull_back; "
+                 + "uniform int bind_limb[64]; uniform int part; uniform float pulse; uniform float flash; "
+                 + "varying float lit; void vertex() { lit = part < 0 || bind_limb[min(int(BONE_INDICES.x), 63)] == part ? 1.0 : 0.0; } "
+                 + "void fragment() { ALBEDO = vec3(0.15, 0.55, 0.6) * pulse * lit * (1.0 - flash) + vec3(0.95, 0.05, 0.05) * flash; ALPHA = 1.0; }",
+        };
+        foreach (MeshInstance3D mesh in actor.Node.FindChildren("*", "MeshInstance3D", true, false).Cast<MeshInstance3D>())
+        {
+            if (mesh.Mesh == null) continue;
+            for (int s = 0; s < mesh.Mesh.GetSurfaceCount(); s++)
+            {
+                if (mesh.Mesh.SurfaceGetMaterial(s) is not BaseMaterial3D m) continue;
+                if (lit is not { } match) { m.NextPass = null; continue; }
+                // Each bind takes the limb of the nearest ancestor bone named
+                // b<n> that carries one.
+                var binds = match.Binds;
+                var bind = new int[64];
+                var skeleton = mesh.GetNodeOrNull<Skeleton3D>(mesh.Skeleton);
+                var skin = mesh.Skin;
+                if (skin != null)
+                    for (int slot = 0; slot < skin.GetBindCount() && slot < 64; slot++)
+                    {
+                        string joint = skin.GetBindName(slot).ToString();
+                        // An empty bind name falls back to the name of the bound bone in the
+                        // skeleton, where one is given.
+                        if (joint.Length == 0 && skeleton != null && skin.GetBindBone(slot) is int j and >= 0 && j < skeleton.GetBoneCount())
+                            joint = skeleton.GetBoneName(j);
+                        for (int bone = skeleton?.FindBone(joint) ?? -1; bone >= 0 && skeleton != null; bone = skeleton.GetBoneParent(bone))
+                        {
+                            string name = skeleton.GetBoneName(bone);
+                            // Only bones named b followed by a number that maps to a nonzero limb
+                            // count. The climb stops at the first such ancestor, and unmatched
+                            // slots stay 0, which means unlit.
+                            if (name.StartsWith('b') && int.TryParse(name[1..], out int i) && i < binds.Count && binds[i].AsInt32() != 0)
+                            { bind[slot] = binds[i].AsInt32(); break; }
+                        }
+                    }
+                // An existing shell is reused, so repeated highlighting never stacks passes.
+                var shell = m.NextPass as ShaderMaterial ?? new ShaderMaterial { Shader = _highlightShader };
+                shell.SetShaderParameter("bind_limb", bind);
+                shell.SetShaderParameter("part", match.Part);
+                // A new highlight starts fully flashed. The pulse then fades it.
+                shell.SetShaderParameter("flash", 1f);
+                m.NextPass = shell;
+            }
+        }
+    }
+    /// <summary>The glow steps in a sine, and the flinch flares over it.</summary>
+    private void PulseHighlight()
+    {
+        // Sixteen ticks make one full pulse, ranging from 0.2 to 1.0.
+        float pulse = 0.6f + 0.4f * Mathf.Sin(_tick * Mathf.Tau / 16f);
+        if (_phase == Phase.Sphere && _target < _targets.Count
+            && _targets[_target].Combatant is { } aimed && aimed.Cube)
+            _view.LightCrate(aimed.Actor.Id, pulse);
+        if (_highlighted == null) return;
+        if (_flash > 0) _flash--;
+        // The flash fades linearly from 24 frames: 12 gives 0.5.
+        float hit = _flash / 24f;
+        if (Ashley != null) _view.Glow(Ashley.Actor, hit, FieldView.AshleyGlow);
+        foreach (var mesh in _highlighted.Node.FindChildren("*", "MeshInstance3D", true, false).Cast<MeshInstance3D>())
+        {
+            var mesh2 = mesh.Mesh;
+            if (mesh2 == null) continue;
+            for (int s = 0; s < mesh2.GetSurfaceCount(); s++)
+                if (mesh2.SurfaceGetMaterial(s) is BaseMaterial3D
+                    && mesh2.SurfaceGetMaterial(s).NextPass is ShaderMaterial shell)
+                {
+                    shell.SetShaderParameter("pulse", pulse);
+                    shell.SetShaderParameter("flash", hit);
+                }
+        }
+    }
+    /// <summary>
+    /// Covers the battle interface for an overlay: a window hides only the
+    /// figure and, unless it keeps it, the banner; any other cover hides it all.
+    /// </summary>
+    public void CoverHud(bool covered, bool window = false, bool banner = false)
+    {
+        if (_hud == null) return;
+        // A window hides only the figure and the banner. Any other cover hides the whole
+        // interface.
+        _hud.Covered = covered && !window;
+        _hud.FigureHidden = covered && window;
+        _hud.BannerHidden = covered && window && !banner;
+    }
+    /// <summary>Closes the sphere where it is open.</summary>
+    public void EndSphere()
+    {
+        if (_phase == Phase.Sphere) CloseSphere();
+    }
+    private void CloseSphere()
+    {
+        SetFrozen(false);
+        _view.DimRoom(false);
+        ShowRange(false);
+        _view.SystemBox.Text = "";
+        _hud?.Targets(null, 0);
+        _hud?.AimedAt(null);
+        Highlight(null, 0);
+        if (Ashley != null) _view.Glow(Ashley.Actor, 0f, FieldView.AshleyGlow);
+        _phase = Phase.Free;
+    }
+    // The attack sphere about the minister, grown in over its first frames.
+    private void ShowRange(bool shown, Godot.Vector3? radii = null)
+    {
+        if (!shown || Ashley == null)
+        {
+            if (_range != null) _range.Visible = false;
+            return;
+        }
+        if (_range == null)
+        {
+            _range = new MeshInstance3D
+            {
+                Name = "AttackSphere", CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
+                MaterialOverride = new StandardMaterial3D
+                {
+                    ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = Color.Color8(48, 152, 56), RenderPriority = 100,
+                },
+            };
+            Ashley.Actor.Node.GetParent().AddChild(_range);
+        }
+        // The grow count restarts only when the sphere was hidden, so resizing an open sphere does
+        // not replay the growth.
+        if (!_range.Visible) _rangeGrow = Paralysis;
+        _rangeRadii = radii ?? Ashley.Range;
+        BuildRange();
+    }
+    private void StepRange()
+    {
+        if (_range == null || !_range.Visible || _rangeGrow == 0) return;
+        _rangeGrow--;
+        BuildRange();
+    }
+    /// <summary>
+    /// Each grow step turns the cosine by 64/4096 of a turn, so the radii start at
+    /// cos(Paralysis*64/4096 turns) of full size and reach full size when the count hits zero. With
+    /// 16 steps left that is cos(90°), so the sphere starts as a point.
+    /// </summary>
+    private void BuildRange()
+    {
+        if (_range == null || Ashley == null) return;
+        var mesh = new ImmediateMesh();
+        // The ellipsoid grows in as the count runs down, turned by the
+        // minister's facing.
+        var r = _rangeRadii * Mathf.Cos(_rangeGrow * 64 * Mathf.Tau / 4096f);
+        // Facing is in 4096ths of a turn: 1024 is a quarter turn and 4096 a full one.
+        float turn = Ashley.Actor.Facing * Mathf.Tau / 4096f;
+        var basis = new Godot.Basis(Vector3.Up, turn);
+        // The centre is raised 90 units, because negative Y points up here as the balloon crowns
+        // show.
+        var centre = Ashley.Actor.Position + new Vector3(0f, -90f, 0f);
+        Vector3 Point(float longitude, float latitude)
+        {
+            var local = new Vector3(r.X * Mathf.Cos(latitude) * Mathf.Cos(longitude),
+                                    r.Y * Mathf.Sin(latitude),
+                                    r.Z * Mathf.Cos(latitude) * Mathf.Sin(longitude));
+            return EventActor.RetailSpace * (centre + basis * local);
+        }
+        mesh.SurfaceBegin(Mesh.PrimitiveType.Lines);
+        for (int m = 0; m < 4; m++)   // four meridians, each a full circle
+            for (int v = 0; v < 32; v++)
+            {
+                float longitude = m * Mathf.Pi / 4f;
+                mesh.SurfaceAddVertex(Point(longitude, v * Mathf.Tau / 32f));
+                mesh.SurfaceAddVertex(Point(longitude, (v + 1) * Mathf.Tau / 32f));
+            }
+        for (int parallel = -2; parallel <= 2; parallel++)
+            for (int m = 0; m < 32; m++)
+            {
+                float latitude = parallel * Mathf.Pi / 6f;
+                mesh.SurfaceAddVertex(Point(m * Mathf.Tau / 32f, latitude));
+                mesh.SurfaceAddVertex(Point((m + 1) * Mathf.Tau / 32f, latitude));
+            }
+        mesh.SurfaceEnd();
+        _range.Mesh = mesh;
+        _range.Visible = true;
+    }
+    // The clocks freeze while a choice is on, and the parties stop.
+    private void SetFrozen(bool frozen)
+    {
+        foreach (var actor in _view.Actors.Values)
+            if (actor.Player != null) actor.Player.SpeedScale = frozen ? 0f : 1f;
+    }
+    /// <summary>
+    /// The caption's names for one list: "kinds", "damage", "affinities" or
+    /// "classes" in the battle text, without their braces.
+    /// </summary>
+    private static string Loop(Godot.Collections.Dictionary text, string list, int index)
+    {
+        var entries = text[list].AsGodotArray();
+        // The double modulo wraps negative indices: with 4 entries, -1 gives 3. An empty list
+        // gives "".
+        return entries.Count == 0 ? "" : Strip(entries[((index % entries.Count) + entries.Count) % entries.Count]);
+    }
+    private static string Strip(Godot.Variant entry)
+        => System.Text.RegularExpressions.Regex.Replace(entry.AsGodotDictionary()["text"].AsString(), @"[{}]", "");
+
+    // The event records of one of a character's clips, empty where it has none.
+    private Godot.Collections.Array Events(Combatant c, string clip)
+    {
+        var sounds = _view.Content.Character(c.Actor.Character).GetValueOrDefault("events", new Godot.Collections.Dictionary()).AsGodotDictionary();
+        return sounds.GetValueOrDefault(clip, new Godot.Collections.Array()).AsGodotArray();
+    }
+
+    private void Strike(Combatant attacker, Combatant target, int limb)
+    {
+        if (attacker == Ashley && target.Hostile) _view.Attacked();   // a strike ends a peace
+        _attacker = attacker;
+        _victim = target;
+        _victimLimb = limb;
+        _struck = false;
+        _attempted = false;
+        if (_chain == 0) _lastButton = -1;
+        attacker.Actor.Facing = attacker.Actor.FacingToward(target.Actor.Position);
+        // The swing goes low, level or high with the aimed limb's pitch.
+        var aim = Aim(target, limb) - (attacker.Actor.Position + new Vector3(0f, -150f, 0f));
+        // Pitch is in 4096ths of a turn, with Y negated so that a target above the swing's origin
+        // gives a positive pitch. Below -228 swings low and 172 or more swings high; the band
+        // between is level.
+        float pitch = Mathf.Atan2(-aim.Y, new Vector2(aim.X, aim.Z).Length()) * 4096f / Mathf.Tau;
+        int motion = pitch < -228f ? AttackLow : pitch >= 172f ? AttackHigh : Attack;
+        // A clip without that motion falls back to the level one.
+        string? clip = Play(attacker, motion, 6, prop: true);
+        if (clip == null) { motion = Attack; clip = Play(attacker, Attack, 6, prop: true); }
+        // The clip length in seconds at 30 frames a second, at least 2 frames so that half of it
+        // leaves a landing frame before the end.
+        _frames = Math.Max(2, (int)Math.Ceiling((attacker.Actor.Player?.CurrentAnimationLength ?? 1) * 30));
+        _landAt = _frames / 2;
+        _cues.Clear();
+        foreach (var entry in Events(attacker, $"{clip}_{motion}"))
+        {
+            var record = entry.AsGodotArray();
+            int frame = record[0].AsInt32();
+            int sound = record[1].AsInt32();
+            // The land cue's frame is counted back from the end of the clip. For example, with 40
+            // frames and a cue at 10, the blow lands when 10 frames remain. The clamp keeps the
+            // landing within the countdown even where the record's frame is past the clip.
+            if (sound == 2) _landAt = Math.Clamp(_frames - frame, 0, _frames - 1);
+            if (sound is 4 or 5 && record.Count > 2)
+            {
+                int id = record[2].AsInt32();
+                // A swing cue takes the sound of the drawn weapon's category,
+                // the first one's when nothing is drawn.
+                if (id == 88)
+                {
+                    var swings = _view.Content.SwingSounds;
+                    // A sheathed weapon swings with category 0's sound, and a category past the
+                    // table plays nothing.
+                    int category = attacker.Drawn ? attacker.Category : 0;
+                    id = category < swings.Length ? swings[category] : 0;
+                }
+                if (id > 0) _cues.Add((_frames - frame, $"effect_{id}_p128"));
+            }
+        }
+        _phase = Phase.Striking;
+    }
+    private void StepStrike()
+    {
+        if (_attacker == null || _victim == null) { _phase = Phase.Free; return; }
+        _frames--;
+        // The blow's own cues, each at its frame behind the end.
+        for (int i = _cues.Count - 1; i >= 0; i--)
+            if (_frames <= _cues[i].Frame)
+            {
+                _view.PlayActorSound(_attacker.Actor, _cues[i].Id);
+                _cues.RemoveAt(i);
+            }
+        if (!_struck && _frames <= _landAt)
+        {
+            _struck = true;
+            Land(_attacker, _victim);
+            // Landing can change the phase, for instance through what the outcome applies.
+            // Carrying on would then finish a strike that is no longer running.
+            if (_phase != Phase.Striking) return;
+        }
+        if (StepAbilities()) return;
+        if (_frames > 0) return;
+        _chain = 0;
+        _lastButton = -1;
+        if (_attacker == Ashley) AshleyActed?.Invoke();
+        Play(_attacker, 1, 6);
+        _attacker = _victim = null;
+        _phase = Phase.Free;
+    }
+    /// <summary>Where the blow lands: the effect plays and the outcome applies.</summary>
+    private void Land(Combatant attacker, Combatant target)
+    {
+        var resolution = _blow;
+        _blow = null;
+        if (resolution == null || resolution.Targets.Count == 0) return;
+        var outcome = resolution.Targets[0];
+        target = outcome.Who;
+        target.Engaged = true;
+        if (outcome.Void)
+        {
+            _view.PlayResident(39, attacker.Actor, target.Actor, -1, 0);
+            return;
+        }
+        if (target.Cube)
+        {
+            _view.PlayResident(1, attacker.Actor, target.Actor, -1, 0);
+            // Any blow but a miss breaks the crate.
+            if (outcome.Kind != 4) { target.Hp = 0; _view.BreakCrate(target.Actor.Id); }
+            return;
+        }
+        int limb = outcome.Limb;
+        var record = resolution.Record.Effects[0];
+        _blowAction = resolution.Record.Id;
+        _blowAffinity = record.Affinity != 0 ? record.Affinity - 1 : attacker.Affinity;
+        _landed = false;
+        int bone = limb >= 0 && limb < target.Limbs.Count ? target.Limbs[limb].Bone : -1;
+        if (outcome.Kind == 4)
+        {
+            Number(target, "Miss");
+            _view.PlayResident(39, attacker.Actor, target.Actor, bone, 0);
+            return;
+        }
+        _view.PlayResident(1, attacker.Actor, target.Actor, bone, 0);
+        int mode = outcome.HpMode;
+        // Only HP modes 1 and 3 count as damage dealt.
+        _lastDamage = mode is 1 or 3 ? outcome.Hp : 0;
+        _lastStruck = target;
+        _landed = true;
+        var offset = attacker.Actor.Position - target.Actor.Position;
+        offset.Y = 0;
+        float radians = target.Actor.Facing * Mathf.Tau / 4096f;
+        var behind = new Vector3(-Mathf.Sin(radians), 0f, -Mathf.Cos(radians));
+        // Behind means the attacker lies in the half-plane opposite the target's facing. Side-on
+        // counts as behind.
+        bool fromBehind = behind.Dot(offset) >= 0f;
+        var self = resolution.Self;
+        // The attacker's own part of the outcome applies before the target's.
+        if (self != null && !self.Nothing) Apply(self, -1, true, true);
+        Apply(outcome, attacker == Ashley ? resolution.Record.Id : -1, landed: true, fromBehind);
+        if (target.Hp == 0) return;
+        // A blow to the minister halts him and staggers him.
+        if (target == Ashley) { _player?.Halt(); _stagger = Paralysis; }
+        // This only lengthens the target's timer, to at least 30, and never shortens it.
+        target.Timer = Math.Max(target.Timer, 30);
+    }
+    /// <summary>
+    /// The balloon's height above a figure's origin, from its character record.
+    /// </summary>
+    private int Crown(Combatant c)
+        => _view.Content.Character(c.Actor.Character).GetValueOrDefault("crown", 0).AsInt32();
+    private void StepBalloons()
+    {
+        if (_hud == null) return;
+        var balloons = new List<(Vector3 At, int Shown, int Side)>();
+        var camera = _view.Field?.Camera;
+        if (Ashley == null || camera == null || !camera.IsInsideTree())
+        {
+            _hud.Balloons(balloons, Project);
+            return;
+        }
+        float ashleyX = camera.UnprojectPosition(EventActor.RetailSpace * (Ashley.Actor.Position - new Vector3(0, Crown(Ashley), 0))).X;
+        foreach (var c in Combatants.Values)
+        {
+            if (c.Dead || c == Ashley || c.Mind == null || c.Index is < 1 or > Paralysis) continue;
+            int mind = c.Mind.Shown;
+            // With bit 0x80 set, the low three bits give balloons 1 to 4, and any other value
+            // shows balloon 5. Without the flag, the raw value is used and must fall in 1 to 7.
+            int shown = (mind & 0x80) != 0
+                ? (mind & 7) is >= 1 and <= 4 ? mind & 7 : 5
+                : mind;
+            if (shown is < 1 or > 7) continue;
+            var at = c.Actor.Position - new Vector3(0, Crown(c), 0);
+            float x = camera.UnprojectPosition(EventActor.RetailSpace * at).X;
+            // The balloon keeps its side until the body has clearly crossed
+            // the minister, counted in the screen's original pixels.
+            float pixels = (x - ashleyX) / Math.Max(1f, _view.GetViewport().GetVisibleRect().Size.Y / 224f);
+            if (pixels > 32f) c.BalloonSide = 0;
+            if (pixels < -32f) c.BalloonSide = 1;
+            balloons.Add((at, shown, c.BalloonSide));
+        }
+        _hud.Balloons(balloons, Project);
+    }
+}

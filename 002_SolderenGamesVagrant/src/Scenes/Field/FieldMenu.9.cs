@@ -1,0 +1,7 @@
+using Godot;
+
+namespace Solderen.Games.Vagrant.Scenes.Field;
+
+public sealed partial class FieldMenu : PanelContainer
+{
+}

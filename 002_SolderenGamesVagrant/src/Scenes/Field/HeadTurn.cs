@@ -1,0 +1,22 @@
+using Godot;
+
+namespace Solderen.Games.Vagrant.Scenes.Field;
+
+// Turns one bone about world +Y by Yaw (4096 units to the full turn), after
+// the pose has been built.
+public partial class HeadTurn : SkeletonModifier3D
+{
+  public int Bone = -1;
+  public float Yaw;
+
+  public override void _ProcessModificationWithDelta(double delta)
+  {
+    // The skeleton can be null when the modifier isn't under a Skeleton3D.
+    var skeleton = GetSkeleton();
+    // An unset or out-of-range bone is skipped. Zero yaw is also skipped, since it would leave the
+    // pose unchanged.
+    if (skeleton == null || Bone < 0 || Bone >= skeleton.GetBoneCount() || Yaw == 0) return;
+    // Composed onto the bone's current pose rotation.
+    skeleton.SetBonePoseRotation(Bone, skeleton.GetBonePoseRotation(Bone) * new Quaternion(Vector3.Up, Yaw * 6.2831855f / 4096));
+  }
+}

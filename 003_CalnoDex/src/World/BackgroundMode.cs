@@ -1,0 +1,11 @@
+using Godot;
+using System.Runtime.Versioning;
+using CalnoDex.Assets;
+
+namespace CalnoDex.World
+{
+    /// <summary>
+    /// Panorama is zero and the default mode.
+    /// </summary>
+    public enum BackgroundMode : byte { Panorama, Gradient, Plane }
+}

@@ -1,0 +1,14 @@
+using System.Numerics;
+using System.Text.Json;
+using CalnoDex.Diagnostics;
+
+namespace CalnoDex.World
+{
+    /// <summary>
+    /// Byte-backed channel index; its order fixes the numeric values.
+    /// </summary>
+    public enum CameraChannel : byte
+    {
+        Heading, TargetHeading, Pitch, Distance, TargetDistance, TargetHeight, EyeHeight
+    }
+}

@@ -1,0 +1,13 @@
+using Godot;
+using System.Runtime.Versioning;
+using Solderen.Data;
+using CalnoDex.Assets;
+using CalnoDex.Flow;
+
+namespace CalnoDex.World
+{
+    /// <summary>
+    /// Int-backed, unlike most enums here.
+    /// </summary>
+    public enum CurvedProfileKind { Arc, Curve, Outline }
+}

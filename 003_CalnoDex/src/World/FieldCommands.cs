@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using Godot;
+
+namespace CalnoDex.World;
+
+/// <summary>
+/// Moves a character to Destination; Relative and Heading are carried as given, Heading null
+/// meaning no heading is supplied. FramesPerUnit and FramesPerTurn give durations in frames per
+/// distance unit and per turn.
+/// </summary>
+public sealed record ActorWalkTo(
+    string Actor,
+    Vector3 Destination,
+    bool Relative,
+    float? Heading,
+    float FramesPerUnit,
+    float FramesPerTurn) : FieldCommand;
+
+/// <summary>
+/// Play a character's animation clip by name.
+/// </summary>
+public sealed record ActorClip(
+    string Actor,
+    string Clip,
+    bool Queue,
+    bool? Loop,
+    float BlendSeconds,
+    float StartSeconds) : FieldCommand;
+
+/// <summary>
+/// Points is an array, so the record's equality compares it by reference, not by content.
+/// </summary>
+public sealed record ActorRouteTo(
+    string Actor,
+    Vector3[] Points,
+    float Speed) : FieldCommand;
+
+/// <summary>
+/// Angles or Scale left null leaves that part out of the command.
+/// </summary>
+public sealed record ActorReshape(
+    string Actor,
+    Vector3? Angles,
+    bool Relative,
+    float FramesPerTurn,
+    Vector3? Scale,
+    float Frames) : FieldCommand;
+
+public sealed record ActorSway(
+    string Actor,
+    int Period) : FieldCommand;
+
+public sealed record ActorRimCommand(
+    string Actor,
+    Vector3 Offset,
+    float Push,
+    Color? Tint) : FieldCommand;
+
+public sealed record ActorWait(
+    string Actor,
+    ActorActivity Activity) : FieldCommand;

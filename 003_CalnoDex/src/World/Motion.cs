@@ -1,0 +1,31 @@
+using Godot;
+using System.Collections.Frozen;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using Solderen.Data;
+using CalnoDex.Assets;
+using CalnoDex.Diagnostics;
+using CalnoDex.Flow;
+
+namespace CalnoDex.World
+{
+    /// <summary>
+    /// SemiImplicit is zero and therefore the default integration.
+    /// </summary>
+    public enum MotionIntegration : byte { SemiImplicit, Explicit }
+
+    /// <summary>
+    /// Byte-backed; the order fixes the numeric value each measure maps to.
+    /// </summary>
+    public enum MotionMeasure : byte
+    {
+        PositionX,
+        PositionY,
+        PositionZ,
+        VelocityX,
+        VelocityY,
+        VelocityZ,
+        GroundClearance,
+        TurnPending
+    }
+}

@@ -1,0 +1,11 @@
+using Godot;
+using CalnoDex.Assets;
+using CalnoDex.Flow;
+
+namespace CalnoDex.World
+{
+    /// <summary>
+    /// Takes only the receipt, with no ending reason.
+    /// </summary>
+    public delegate void ScreenDistortionCompletion(in PresentationReceipt receipt);
+}
