@@ -2,7 +2,6 @@ using Godot;
 using System;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using Solderen.Data;
 
 namespace CalnoDex.Flow
 {

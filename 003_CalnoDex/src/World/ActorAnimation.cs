@@ -2,7 +2,6 @@ using Godot;
 using System;
 using System.Collections.Frozen;
 using System.Text.Json;
-using CalnoDex.Diagnostics;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World

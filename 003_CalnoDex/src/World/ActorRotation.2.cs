@@ -1,7 +1,6 @@
 using Godot;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using CalnoDex.Diagnostics;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World

@@ -1,6 +1,5 @@
 using Godot;
 using System.Runtime.Versioning;
-using CalnoDex.Assets;
 
 namespace CalnoDex.World
 {

@@ -1,5 +1,5 @@
 using CalnoDex.World;
-using Solderen.Domain.World;
+using CalnoDex.Data;
 
 namespace CalnoDex.World
 {

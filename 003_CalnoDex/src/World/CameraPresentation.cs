@@ -4,7 +4,6 @@ using System.Collections.Frozen;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using CalnoDex.Diagnostics;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World

@@ -1,7 +1,6 @@
 using Godot;
 using System.Collections.Frozen;
 using System.Text.Json;
-using CalnoDex.Diagnostics;
 
 namespace CalnoDex.World
 {

@@ -1,7 +1,5 @@
 using Godot;
 using System.Runtime.Versioning;
-using Solderen.Data;
-using CalnoDex.Assets;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World

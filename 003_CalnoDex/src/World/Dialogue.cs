@@ -1,7 +1,5 @@
 using Godot;
 using System.Text.Json;
-using Solderen.Data;
-using CalnoDex.Assets;
 using CalnoDex.Controls;
 using CalnoDex.Flow;
 

@@ -1,6 +1,5 @@
 using Godot;
 using CalnoDex.Data;
-using CalnoDex.Services;
 
 namespace CalnoDex.World;
 

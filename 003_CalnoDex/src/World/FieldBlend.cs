@@ -5,8 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using Solderen.Data;
-using CalnoDex.Assets;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World

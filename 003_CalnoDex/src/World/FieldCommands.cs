@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Godot;
+using CalnoDex.Data;
 
 namespace CalnoDex.World;
 

@@ -3,9 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Godot;
-using CalnoDex.Field;
-using CalnoDex.Foundation;
-using CalnoDex.Foundation.Rendering;
 
 namespace CalnoDex.World;
 

@@ -1,4 +1,5 @@
 using Godot;
+using CalnoDex.Data;
 
 namespace CalnoDex.World;
 

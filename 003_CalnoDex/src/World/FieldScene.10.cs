@@ -2,10 +2,8 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CalnoDex.Content;
 using CalnoDex.Flow;
-using CalnoDex.Runtime;
-using CalnoDex.Schema;
+using CalnoDex.Data;
 using Array = Godot.Collections.Array;
 using StringMap =
 	Godot.Collections.Dictionary<Godot.StringName, Godot.Variant>;
@@ -105,7 +103,7 @@ public partial class FieldScene
 			case ActorClip clip:
 			{
 				string actor = clip.Actor;
-				if (!Rigs.TryGetValue(actor, out RigActor rig))
+				if (!Rigs.TryGetValue(actor, out RigInstance rig))
 					return Error.DoesNotExist;
 				if (!rig.Player.HasAnimation(clip.Clip))
 					return Error.DoesNotExist;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CalnoDex.Display;
-using CalnoDex.Xsm;
 
 namespace CalnoDex.World;
 

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using CalnoDex.Content;
-using CalnoDex.Core;
-using CalnoDex.Diagnostics;
 using CalnoDex.Display;
 using CalnoDex.Flow;
-using CalnoDex.Rendering;
 
 namespace CalnoDex.World;
 

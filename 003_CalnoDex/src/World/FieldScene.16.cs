@@ -1,15 +1,8 @@
 using System;
 using System.Text.Json;
 using Godot;
-using CalnoDex.Actions;
-using CalnoDex.Core;
-using CalnoDex.Field;
-using CalnoDex.Render;
 using CalnoDex.Audio;
-using CalnoDex.Battle;
 using CalnoDex.Data;
-using CalnoDex.Exe;
-using CalnoDex.Video;
 using CalnoDex.Ui;
 
 namespace CalnoDex.World;

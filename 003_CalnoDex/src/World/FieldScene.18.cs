@@ -5,10 +5,8 @@ using System.Text.Json;
 using Godot;
 using Vector3I = Godot.Vector3I;
 
-using CalnoDex.Assets;
 using CalnoDex.Audio;
 using CalnoDex.Display;
-using CalnoDex.Field;
 
 namespace CalnoDex.World;
 

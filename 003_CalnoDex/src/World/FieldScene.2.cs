@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using CalnoDex.Animation;
 
 namespace CalnoDex.World;
 

@@ -3,15 +3,9 @@ using System;
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Collections.Generic;
-using System.Numerics;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using CalnoDex.Flow;
-using CalnoDex.MoviePlayer;
-using CalnoDex.Resource;
-using CalnoDex.Terminal;
-using CalnoDex.Tools;
 
 namespace CalnoDex.World
 {

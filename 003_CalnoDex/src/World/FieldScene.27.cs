@@ -44,29 +44,6 @@ public partial class FieldScene : Node3D
 		public readonly List<ShaderMaterial> Materials = [];
 	}
 
-	private readonly partial struct CompletedDialogue : IEquatable<CompletedDialogue>
-	{
-		/// <summary>
-		/// Returns false for null or for any other boxed type.
-		/// </summary>
-		public override bool Equals(object obj) =>
-			obj is CompletedDialogue other && Equals(other);
-
-		/// <summary>
-		/// The default comparers allow a null field without throwing and use each field type's own
-		/// equality.
-		/// </summary>
-		public bool Equals(CompletedDialogue other) =>
-			EqualityComparer<DialogueWait>.Default.Equals(Wait, other.Wait)
-			&& EqualityComparer<DialogueAnswer>.Default.Equals(Answer, other.Answer);
-
-		public void Deconstruct(out DialogueWait Wait, out DialogueAnswer Answer)
-		{
-			Wait = this.Wait;
-			Answer = this.Answer;
-		}
-	}
-
 	/// <summary>
 	/// Record equality compares these arrays by reference, so two instances with equal contents in
 	/// separate arrays are not equal. Lights and Order stay null when not passed.

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using CalnoDex.Audio;
-using CalnoDex.Input;
-using CalnoDex.Mods;
 
 namespace CalnoDex.World;
 

@@ -2,10 +2,7 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CalnoDex.Assets;
 using CalnoDex.Flow;
-using CalnoDex.Model;
-using CalnoDex.Runtime;
 
 namespace CalnoDex.World;
 

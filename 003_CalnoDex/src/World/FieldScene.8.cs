@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using CalnoDex.Assets;
 using CalnoDex.Display;
 namespace CalnoDex.World;
 

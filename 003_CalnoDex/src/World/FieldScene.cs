@@ -8,7 +8,6 @@ namespace CalnoDex.World;
 /// The runtime object of the engine's field rendering.
 public partial class FieldScene : Node3D
 {
-    public delegate void PresentationFailedEventHandler(string reason);
 
     public event PresentationFailedEventHandler PresentationFailed;
     public event InteractionRequestedEventHandler InteractionRequested;
@@ -27,7 +26,6 @@ public partial class FieldScene : Node3D
     public Node3D Geometry;
     public Aabb Bounds;
     public bool HasBounds;
-    public delegate void AnimationMarkerEventHandler(int actorIndex, string value);
 
     private int _animationWaitCapacity;
     private long _animationWaitOrder;

@@ -4,9 +4,6 @@ using System.Collections.Frozen;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using Solderen.Data;
-using CalnoDex.Assets;
-using CalnoDex.Diagnostics;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World

@@ -5,9 +5,6 @@ using Godot;
 
 namespace CalnoDex.World;
 
-/// <summary>The shape of a curved profile.</summary>
-public enum CurvedProfileKind { OpenDisk, ClosedHemisphere, Annulus, ClosedBand }
-
 /// <summary>
 /// Vertices and Edges are arrays, so record equality compares them by reference, not by contents.
 /// </summary>

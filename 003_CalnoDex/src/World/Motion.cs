@@ -2,9 +2,6 @@ using Godot;
 using System.Collections.Frozen;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using Solderen.Data;
-using CalnoDex.Assets;
-using CalnoDex.Diagnostics;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World

@@ -1,8 +1,6 @@
 using Godot;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Solderen.Data;
-using CalnoDex.Diagnostics;
 
 namespace CalnoDex.World
 {

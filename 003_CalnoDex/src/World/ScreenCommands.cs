@@ -1,6 +1,5 @@
 using Godot;
-using CalnoDex.Foundation;
-using CalnoDex.Foundation.Rendering;
+using CalnoDex.Data;
 
 namespace CalnoDex.World;
 

@@ -1,5 +1,6 @@
 using Godot;
 using CalnoDex.World;
+using CalnoDex.Data;
 
 namespace CalnoDex.World
 {

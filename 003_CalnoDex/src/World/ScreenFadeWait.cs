@@ -1,4 +1,5 @@
 using CalnoDex.World;
+using CalnoDex.Data;
 
 namespace CalnoDex.World
 {

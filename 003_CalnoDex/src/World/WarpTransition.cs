@@ -1,5 +1,4 @@
 using Godot;
-using CalnoDex.Assets;
 using CalnoDex.Flow;
 
 
