@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 
@@ -425,7 +426,7 @@ public sealed class FlowProgram<TWorld, TPresentation>
                     // Meters are refused on completions and must be non-negative.
                     if (completesWithResult || meter.GetInt32() < 0)
                         throw new ArgumentException("An event has an invalid instruction meter.", nameof(authored));
-                    instructions.Add(new(FlowOperation.MeterWait, meter.GetInt32()));
+                    instructions.Add(new(FlowOperation.Meter, meter.GetInt32()));
                 }
                 bool hasDestination = transition.TryGetProperty("to", out var destination);
                 bool hasEnding = transition.TryGetProperty("end", out var ending);
@@ -455,7 +456,7 @@ public sealed class FlowProgram<TWorld, TPresentation>
             {
                 if (!waitSignal.HasValue)
                     throw new ArgumentException("A conditional event node needs its bound state-change signal.", nameof(authored));
-                instructions.Add(new(FlowOperation.WaitSignal, waitSignal.Value));
+                instructions.Add(new(FlowOperation.Signal, waitSignal.Value));
                 placeholders.Add((instructions.Count, node.Name)); // a held durational wait retries its condition each step
                 instructions.Add(new(FlowOperation.Jump, 0));
             }
@@ -573,18 +574,19 @@ public sealed class FlowProgram<TWorld, TPresentation>
                 composite[index++] = new FlowPresentationBinding<TWorld, TPresentation>(projection, awaits);
             }
         }
-        // A list holding just one delay becomes a direct WaitDelay instruction instead of a
+        // A list holding just one delay becomes a direct Delay instruction instead of a
         // one-element batch.
         return composite.Length == 1 && composite[0].Delay is { } delayOnly
             ? new FlowInstruction<TWorld, TPresentation>(
-                FlowOperation.WaitDelay, delayOnly, composite[0].PauseWithOwner)
+                FlowOperation.Delay, delayOnly, composite[0].PauseWithOwner)
             : new FlowInstruction<TWorld, TPresentation>(
                 new FlowPresentationBatch<TWorld, TPresentation>(composite));
     }
 
     public ReadOnlySpan<FlowInterrupt<TWorld>> Interrupts => _interrupts;
+    public ReadOnlySpan<FlowInstruction<TWorld, TPresentation>> Instructions => _instructions;
 
-    private FlowProgram(
+    public FlowProgram(
         ReadOnlySpan<FlowInstruction<TWorld, TPresentation>> instructions,
         int signalCount,
         FlowLifecycle<TWorld>? lifecycle = null,
@@ -597,9 +599,14 @@ public sealed class FlowProgram<TWorld, TPresentation>
         if (signalCount < 0 || stateSignal is < 0) throw new ArgumentOutOfRangeException(null);
         // Every instruction destination must lie inside the program; a value at or past Length is
         // rejected.
+        // The pending presentations of a cursor are sized by the widest batch, the end batch included.
+        var highWater = endPresentations?.HighWater ?? 0;
         foreach (var instruction in instructions)
+        {
             if (instruction.Destination is < -1 or >= 0 && instruction.Destination >= instructions.Length)
                 throw new ArgumentOutOfRangeException(nameof(instructions));
+            highWater = Math.Max(highWater, instruction.Operation == FlowOperation.Present ? 1 : instruction.Presentations?.HighWater ?? 0);
+        }
         foreach (var interrupt in interrupts)
             if (interrupt.Destination is < 0 or >= 0 && interrupt.Destination >= instructions.Length)
                 throw new ArgumentOutOfRangeException(nameof(interrupts));
@@ -612,9 +619,7 @@ public sealed class FlowProgram<TWorld, TPresentation>
         StateSignal = stateSignal;
         StartAction = startAction;
         EndPresentations = endPresentations;
-        // Only the end batch contributes to this count; it is 0 when there are no retirement
-        // commands.
-        MaximumPresentationCount = endPresentations?.HighWater ?? 0;
+        MaximumPresentationCount = highWater;
         Budget = budget;
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 
 namespace CalnoDex.Flow;
 
@@ -116,7 +117,7 @@ public sealed partial class FlowRuntime<TWorld, TPresentation> : IFlowControl<TW
         var cursor = _cursors[slot];
         // Ended flows and flows already suspended are refused, so a second Suspend returns false
         // and leaves the frozen delay untouched.
-        if (cursor.Suspended || cursor.Status is FlowStatus.Stopped or FlowStatus.Completed or FlowStatus.Cancelled or FlowStatus.Faulted) return false;
+        if (cursor.Suspended || cursor.Status is FlowStatus.Idle or FlowStatus.Complete or FlowStatus.Cancelled or FlowStatus.Faulted or FlowStatus.BudgetExceeded) return false;
         cursor.Suspended = true;
         if (cursor.OwnerDelayDeadline >= 0)
         {
@@ -175,7 +176,7 @@ public sealed partial class FlowRuntime<TWorld, TPresentation> : IFlowControl<TW
         var lifecycle = cursor.Program.Lifecycle;
         // Cheap state checks come before Eligible so that a live or busy flow never calls into
         // world code.
-        if (cursor.Retiring || cursor.Issuing || cursor.LifecycleBusy || cursor.Status is not (FlowStatus.Stopped or FlowStatus.Completed or FlowStatus.Cancelled))
+        if (cursor.Retiring || cursor.Issuing || cursor.LifecycleBusy || cursor.Status is not (FlowStatus.Idle or FlowStatus.Complete or FlowStatus.Cancelled))
             return false;
         _bindingDepth++;
         try
@@ -239,7 +240,7 @@ public sealed partial class FlowRuntime<TWorld, TPresentation> : IFlowControl<TW
         // flow.
         cursor.Completing = true;
         try { apply(World, result); }
-        catch { try { if (cursor.Status is not (FlowStatus.Completed or FlowStatus.Cancelled or FlowStatus.Faulted)) Finish(receipt.Slot, FlowEndReason.Faulted); } finally { cursor.Status = FlowStatus.Faulted; } throw; }
+        catch { try { if (cursor.Status is not (FlowStatus.Complete or FlowStatus.Cancelled or FlowStatus.Faulted)) Finish(receipt.Slot, FlowEndReason.Faulted); } finally { cursor.Status = FlowStatus.Faulted; } throw; }
         finally { cursor.Completing = false; _bindingDepth--; }
         return Complete(receipt);
     }
@@ -249,7 +250,7 @@ public sealed partial class FlowRuntime<TWorld, TPresentation> : IFlowControl<TW
         // A default reason has a null Name and is treated as a plain cancellation.
         reason = reason.Name is null ? FlowEndReason.Cancelled : reason;
         var cursor = _cursors[slot];
-        if (cursor.Status is FlowStatus.Stopped or FlowStatus.Completed or FlowStatus.Cancelled or FlowStatus.Faulted) return false;
+        if (cursor.Status is FlowStatus.Idle or FlowStatus.Complete or FlowStatus.Cancelled or FlowStatus.Faulted or FlowStatus.BudgetExceeded) return false;
         // A retirement re-entering a running retirement is refused whole: nothing moves and nothing comes.
         if (cursor.Retiring) return false;
         _bindingDepth++;
@@ -483,6 +484,8 @@ public sealed partial class FlowRuntime<TWorld, TPresentation> : IFlowControl<TW
         public int PreviousWaiter;
         public int NextWaiter;
         public int Meter;
+        /// <summary>Return addresses of the calls in progress, innermost on top.</summary>
+        public readonly Stack<int> Calls = new();
 
         public Cursor(FlowProgram<TWorld, TPresentation> program)
         {

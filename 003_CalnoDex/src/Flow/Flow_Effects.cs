@@ -42,6 +42,12 @@ public sealed class FlowPresentationBatch<TWorld, TPresentation>
 {
     private readonly FlowPresentationBinding<TWorld, TPresentation>[] _commands;
     public int Count => _commands.Length;
+    public FlowPresentationBinding<TWorld, TPresentation> this[int index] => _commands[index];
+    /// <summary>
+    /// One past the last awaited presentation, so the receipt command indices of the batch stay
+    /// below it; 0 when the batch awaits no presentation.
+    /// </summary>
+    public int HighWater { get; }
 
     public FlowPresentationBatch(ReadOnlySpan<FlowPresentationBinding<TWorld, TPresentation>> commands)
     {
@@ -57,6 +63,8 @@ public sealed class FlowPresentationBatch<TWorld, TPresentation>
                     "A batch entry needs exactly one typed presentation or delay binding.", nameof(commands));
         // Copying the span makes the batch independent of the caller's buffer after construction.
         _commands = commands.ToArray();
+        for (var index = 0; index < _commands.Length; index++)
+            if (_commands[index].Value is not null && _commands[index].Await) HighWater = index + 1;
     }
 }
 
@@ -76,6 +84,8 @@ public readonly struct FlowInstruction<TWorld, TPresentation>
     public Func<TWorld, TPresentation>? Presentation { get; }
     public FlowPresentationBatch<TWorld, TPresentation>? Presentations { get; }
     public bool PauseWithOwner { get; }
+    /// <summary>The instruction a jump, branch or call moves to; -1 for every other operation.</summary>
+    public int Destination => Operation is FlowOperation.Jump or FlowOperation.Branch or FlowOperation.Call ? Operand : -1;
 
     public FlowInstruction(Action<TWorld> effect)
     {
@@ -133,7 +143,7 @@ public readonly struct FlowInstruction<TWorld, TPresentation>
         // Only operand-only operations are accepted; effect, branch, presentation and delay need
         // their own typed constructors.
         if (operation is not (FlowOperation.Jump or FlowOperation.Yield or FlowOperation.End
-            or FlowOperation.Call or FlowOperation.Return))
+            or FlowOperation.Call or FlowOperation.Return or FlowOperation.Signal or FlowOperation.Meter))
             throw new ArgumentException("This operation requires a typed binding.", nameof(operation));
         if (operand < 0)
             throw new ArgumentOutOfRangeException(nameof(operand));

@@ -36,6 +36,9 @@ public sealed record FlowLifecycle<TWorld> where TWorld : class
     public Action<TWorld, FlowEndReason>? End { get; init; }
     /// <summary>First matching world condition wins.</summary>
     public ReadOnlyMemory<FlowEndCondition<TWorld>> EndWhen { get; init; }
+
+    /// <summary>The owner starts the script, and may start it again, through Start or a start action.</summary>
+    public static FlowLifecycle<TWorld> Manual { get; } = new() { Repeatable = true };
 }
 
 /// <summary>
