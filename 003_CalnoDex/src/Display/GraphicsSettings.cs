@@ -42,7 +42,7 @@ public partial class GraphicsSettings : GridContainer
             _settings.SmoothField = value == 1;
             _settings.ApplyGraphics();
         };
-        var renderScale = GetNode<Range>("RenderScale");
+        var renderScale = GetNode<Godot.Range>("RenderScale");
         renderScale.ValueChanged += value =>
         {
             _settings.RenderScale = (float)value / 100.0f;
@@ -161,7 +161,7 @@ public partial class GraphicsSettings : GridContainer
         GetNode<OptionButton>("TextureFilter").Select(_settings.SmoothField ? 1 : 0);
         GetNode<CheckButton>("UISmoothing").SetPressedNoSignal(_settings.SmoothUi);
         RefreshAssetScaling();
-        GetNode<Range>("RenderScale").SetValueNoSignal(_settings.RenderScale * 100.0);
+        GetNode<Godot.Range>("RenderScale").SetValueNoSignal(_settings.RenderScale * 100.0);
         // Asks the settings to re-enumerate modes before the list is rebuilt from them.
         _settings.RefreshResolutions();
         RefreshResolutions();

@@ -223,7 +223,7 @@ public partial class ScreenPolygonCanvas : Control
             else
             {
                 RenderingServer.CanvasItemAddPrimitive(item,
-                    [corners[0] * scale, corners[1] * scale, corners[2] * scale],
+                    new[] { corners[0] * scale, corners[1] * scale, corners[2] * scale },
                     polygon.Colors, polygon.Uv!, texture);
             }
         }

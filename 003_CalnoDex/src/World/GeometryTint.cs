@@ -229,6 +229,47 @@ public sealed partial class GeometryTint
         return new Color(Channel(red) / 255f, Channel(green) / 255f, Channel(blue) / 255f, color.A);
     }
 
+    /// <summary>
+    /// Rewrites RGBA8 pixels on a scale of levels steps a channel: each channel is blended from its
+    /// baseline plus offset toward its own value by keep out of MaximumWeight. Channels are clamped
+    /// to the scale, or, with packed borrow, added as bit fields of one word so that a channel that
+    /// falls below zero borrows from the next one up. Alpha is copied.
+    /// </summary>
+    private static void Retarget(ReadOnlySpan<byte> source, Span<byte> target, int keep, int levels, bool packedBorrow,
+        GeometryTintBase baseline, int red, int green, int blue)
+    {
+        var offset = new GeometryTintOffset(baseline, red, green, blue, levels, levels - 1);
+        int width = System.Numerics.BitOperations.Log2((uint)levels), mask = levels - 1;
+        for (int i = 0; i + 3 < source.Length && i + 3 < target.Length; i += 4)
+        {
+            int r = source[i] * levels / 256, g = source[i + 1] * levels / 256, b = source[i + 2] * levels / 256;
+            int tr, tg, tb;
+            if (packedBorrow)
+            {
+                int packed = Shade(0) + (Shade(1) << width) + (Shade(2) << 2 * width);
+                tr = packed & mask; tg = packed >> width & mask; tb = packed >> 2 * width & mask;
+            }
+            else { tr = offset.Apply(r, g, b, 0, keep); tg = offset.Apply(r, g, b, 1, keep); tb = offset.Apply(r, g, b, 2, keep); }
+            target[i] = (byte)(tr * 255 / mask); target[i + 1] = (byte)(tg * 255 / mask); target[i + 2] = (byte)(tb * 255 / mask);
+            target[i + 3] = source[i + 3];
+
+            // Apply clamps below at zero, so the borrow works on the unclamped blend.
+            int Shade(int channel)
+            {
+                int value = channel switch { 0 => r, 1 => g, _ => b }, add = channel switch { 0 => red, 1 => green, _ => blue };
+                int start = baseline switch
+                {
+                    GeometryTintBase.Own => value + add,
+                    GeometryTintBase.Half => (value >> 1) + add,
+                    GeometryTintBase.Quarter => (value >> 2) + add,
+                    GeometryTintBase.Mean => (r + g + b) / 3 + add,
+                    _ => 0
+                };
+                return start + (value - start) * keep / MaximumWeight;
+            }
+        }
+    }
+
     private static void Retarget(TexturePalette palette, int keep, int levels, bool packedBorrow,
         GeometryTintOffset? offset)
     {
