@@ -535,7 +535,7 @@ public GeometryTint GeometryTint { get; private set; }
 					"source", _presentationSnaps.Contains(model.Key), true);
 		foreach (var model in _modelViews)
 			if (model.Actor != PlayerId || !ControlEnabled || EventControlledInput)
-				_presentation.CapturePresentationPose(model.Anchor, seconds, tick,
+				_presentation.CapturePresentationPose(model.Node, seconds, tick,
 					"source", _presentationSnaps.Contains(model.Actor), true);
 		// Only live effects are captured, and each particle's reset request is consumed once.
 		foreach (var effect in ParticleEffects)

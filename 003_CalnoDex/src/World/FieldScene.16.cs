@@ -62,19 +62,19 @@ public partial class FieldScene
             {
                 // Entries are looked up by the source mesh, so each rounding reuses the source's
                 // material and roll.
-                var light = _lightNormalSurfaces.Find(entry => entry.Model == source && entry.Surface == surface);
+                var light = _lightNormalSurfaces.Find(entry => entry.Mesh == source && entry.Surface == surface);
                 if (light.Material != null)
-                    RegisterLightNormals(rounded, surface, light.Material, light.Roll);
+                    RegisterLightNormals(rounded, surface, light.Material, light.Set);
             }
         foreach (var record in _modelViews)
-            if (record.Orientable)
-                if (record.View is MeshInstance3D instance && (instance.Mesh == source || previous.Mesh != null && instance.Mesh == previous.Mesh))
+            if (record.Model)
+                if (record.Node is MeshInstance3D instance && (instance.Mesh == source || previous.Mesh != null && instance.Mesh == previous.Mesh))
                     instance.Mesh = rounded;
         _roundedModels[model] = (rounded, key);
         // Only the previous mesh's entries go. The ones just registered are keyed by the new mesh
         // and stay.
         if (previous.Mesh != null)
-            _lightNormalSurfaces.RemoveAll(entry => entry.Model == previous.Mesh);
+            _lightNormalSurfaces.RemoveAll(entry => entry.Mesh == previous.Mesh);
         // Disposed only after every view and the record have moved off it.
         previous.Mesh?.Dispose();
         return Error.Ok;
@@ -88,7 +88,7 @@ public partial class FieldScene
             return Error.DoesNotExist;
         if (_presentation == null)
             return Error.Unavailable;
-        var view = _modelViews.Find(record => record.Actor == actor && record.Orientable).View;
+        var view = _modelViews.Find(record => record.Actor == actor && record.Model).View;
         if (view == null)
             return Error.DoesNotExist;
         // Keeps the identity from the first call. Reading view.Transform again would take an
@@ -592,7 +592,7 @@ public partial class FieldScene
                     _presentation.CapturePresentationPose(rig, delta, frame, "physics", _presentationSnaps.Contains(PlayerId), true);
                 foreach (var record in _modelViews)
                     if (record.Actor == PlayerId)
-                        _presentation.CapturePresentationPose(record.View, delta, frame, "physics", _presentationSnaps.Contains(PlayerId), true);
+                        _presentation.CapturePresentationPose(record.Node, delta, frame, "physics", _presentationSnaps.Contains(PlayerId), true);
             }
             // The player's snap request lasts one tick, even when control is off.
             if (!EventControlledInput)

@@ -270,7 +270,7 @@ public partial class FieldScene : Node3D
             return Error.DoesNotExist;
         ActorCollisionSurfaces.EnsureCapacity(Actors.Count);
         foreach (var view in _modelViews)
-            if (view.Actor == actorId && view.Casts && view.Drawing is MeshInstance3D { Mesh: not null } drawing &&
+            if (view.Actor == actorId && view.Model && view.Node is MeshInstance3D { Mesh: not null } drawing &&
                 !_projectedFaces.ContainsKey(SourceMeshOf(drawing.Mesh)))
                 _projectedFaces.Add(SourceMeshOf(drawing.Mesh), SourceMeshOf(drawing.Mesh).GetFaces());
         return Error.Ok;
@@ -321,7 +321,7 @@ public partial class FieldScene : Node3D
         height = float.NegativeInfinity;
         foreach (var view in _modelViews)
         {
-            if (view.Actor != actorId || !view.Casts || view.Drawing is not MeshInstance3D { Mesh: not null } drawing)
+            if (view.Actor != actorId || !view.Model || view.Node is not MeshInstance3D { Mesh: not null } drawing)
                 continue;
             var source = SourceMeshOf(drawing.Mesh);
             if (!_projectedFaces.TryGetValue(source, out var verts))

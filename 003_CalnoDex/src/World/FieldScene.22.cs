@@ -134,7 +134,7 @@ namespace CalnoDex.World
                 shader.SetShaderParameter(SpriteSecondTintParameter, tint.Second.Drawing);
             }
             // Only a fresh material needs the current frame's picture bound here.
-            if (blendChanged) RenderingServer.MaterialSetParam(shader.GetRid(), SpritePictureParameter, spriteNode.SpriteFrames.GetFrameTexture(CharacterClips[actorId][state.Clip].Picture, spriteNode.Frame).GetRid());
+            if (blendChanged) RenderingServer.MaterialSetParam(shader.GetRid(), SpritePictureParameter, spriteNode.SpriteFrames.GetFrameTexture(CharacterClips[actorId][state.Clip].Name, spriteNode.Frame).GetRid());
             // Scale is recomputed on every call, not only when a scale field is set. Deltas are
             // added after the absolute or copied scale has been chosen.
             var scaleSource = copiedScale is ActorAppearance sourceScale ? sourceScale.Scale : state.Scale;

@@ -42,12 +42,12 @@ namespace CalnoDex.World
 		readonly Dictionary<string, ActorWalk> _walks = [];
 		readonly Dictionary<string, ActorRoute> _routes = [];
 		readonly Dictionary<string, ActorShape> _shapes = [];
-		readonly List<ValueTuple<PresentationReceipt, string, ActorActivity, Action<PresentationReceipt>>> _activityWaits = [];
+		readonly List<(PresentationReceipt Receipt, string Actor, ActorActivity Activity, Action<PresentationReceipt> Done)> _activityWaits = [];
 		/// <summary>
 		/// Clips are cached per full tuple of two strings, an int and two floats. A change in any
 		/// one of these makes a separate entry.
 		/// </summary>
-		readonly Dictionary<ValueTuple<string, string, int, float, float>, RigAnimation> _commandClips = [];
+		readonly Dictionary<(string Actor, string Clip, int Loop, float BlendSeconds, float StartSeconds), RigAnimation> _commandClips = [];
 		readonly Dictionary<Animation, bool> _authoredLoops = [];
 		/// <summary>
 		/// There are four curve slots, all holding their default value until assigned.
@@ -84,18 +84,18 @@ namespace CalnoDex.World
 		/// <summary>
 		/// Completions are queued and handed out in first-in, first-out order.
 		/// </summary>
-		readonly Queue<ValueTuple<PresentationReceipt, ActorConditionCompletion, ActorConditionResult>> _actorConditionCompletions = [];
+		readonly Queue<(PresentationReceipt Receipt, ActorConditionCompletion Completion, ActorConditionResult Result)> _actorConditionCompletions = [];
 		readonly HashSet<MeshInstance3D> _affineViews = [];
 		readonly Dictionary<string, List<AnimationWait>> _animationWaits = [];
-		readonly Dictionary<PresentationReceipt, ValueTuple<string, int>> _animationWaitAddresses = [];
+		readonly Dictionary<PresentationReceipt, (string ActorId, int Ordinal)> _animationWaitAddresses = [];
 		/// <summary>
 		/// PriorityQueue hands out the lowest long priority first. Entries with equal priority come
 		/// out in no fixed order.
 		/// </summary>
-		readonly PriorityQueue<ValueTuple<AnimationWait, ActorAnimationEnd>, long> _animationCompletions = new();
-		readonly List<ValueTuple<PresentationReceipt, int, Action<PresentationReceipt>>> _cameraStillWaits = [];
-		readonly List<ValueTuple<PresentationReceipt, Action<PresentationReceipt>>> _fadeWaits = [];
-		readonly List<ValueTuple<PresentationReceipt, Action<PresentationReceipt>>> _pictureWaits = [];
+		readonly PriorityQueue<(AnimationWait Wait, ActorAnimationEnd Ending), long> _animationCompletions = new();
+		readonly List<(PresentationReceipt Receipt, int Mask, Action<PresentationReceipt> Done)> _cameraStillWaits = [];
+		readonly List<(PresentationReceipt Receipt, Action<PresentationReceipt> Done)> _fadeWaits = [];
+		readonly List<(PresentationReceipt Receipt, Action<PresentationReceipt> Done)> _pictureWaits = [];
 		readonly Dictionary<string, ActorDeformationState> _actorDeformations = [];
 		readonly HashSet<StandardMaterial3D> _depthCueMaterials = [];
 		readonly Dictionary<ValueTuple<MeshInstance3D, int>, DepthCueBinding> _depthCueBindings = [];
@@ -108,7 +108,7 @@ namespace CalnoDex.World
 		readonly Dictionary<string, DialogueChoice> _dialogueChoiceStates = [];
 		readonly Dictionary<string, DialogueShapeView> _dialogueShapes = [];
 		readonly Dictionary<string, List<DialogueWait>> _dialogueWaits = [];
-		readonly Dictionary<PresentationReceipt, ValueTuple<string, int>> _dialogueWaitAddresses = [];
+		readonly Dictionary<PresentationReceipt, (string Actor, int Index)> _dialogueWaitAddresses = [];
 		/// <summary>
 		/// Completed dialogues leave in ascending priority order. Ties are not kept in insertion
 		/// order.
@@ -123,7 +123,7 @@ namespace CalnoDex.World
 		int _distortionWaitHead = -1;
 		int _distortionWaitTail = -1;
 		readonly Dictionary<PresentationReceipt, int> _distortionWaitAddresses = [];
-		readonly Queue<ValueTuple<PresentationReceipt, ScreenDistortionCompletion>> _distortionCompletions = [];
+		readonly Queue<(PresentationReceipt Receipt, ScreenDistortionCompletion Completed)> _distortionCompletions = [];
 		/// <summary>
 		/// There are five band colors, all starting at zero.
 		/// </summary>
@@ -138,11 +138,11 @@ namespace CalnoDex.World
 		float _additiveHighlightGain = 1;
 		readonly Dictionary<string, OmniLight3D> _pointLights = [];
 		readonly Dictionary<string, DistanceLightColor> _distanceLightColors = [];
-		readonly List<ValueTuple<string, Node3D, Basis, bool>> _modelViews = [];
+		readonly List<(string Actor, Node3D Node, Basis Basis, bool Model)> _modelViews = [];
 		readonly HashSet<string> _presentationSnaps = [];
-		readonly Dictionary<string, ValueTuple<MeshInstance3D, ImmediateMesh>> _lineSets = [];
+		readonly Dictionary<string, (MeshInstance3D Node, ImmediateMesh Mesh)> _lineSets = [];
 		readonly List<ModelFragments> _modelFragments = [];
-		readonly Dictionary<int, ValueTuple<ArrayMesh, string>> _roundedModels = [];
+		readonly Dictionary<int, (ArrayMesh Mesh, string Key)> _roundedModels = [];
 		/// <summary>
 		/// The scale starts at 1.
 		/// </summary>
@@ -207,7 +207,7 @@ namespace CalnoDex.World
 		RigWait[] _rigWaits = [];
 		int[] _freeRigWaits = [];
 		readonly Dictionary<PresentationReceipt, int> _rigWaitAddresses = [];
-		readonly Queue<ValueTuple<PresentationReceipt, RigCompletion, RigAnimationEnd>> _rigCompletions = [];
+		readonly Queue<(PresentationReceipt Receipt, RigCompletion Completed, RigAnimationEnd Ending)> _rigCompletions = [];
 		readonly Dictionary<string, Rim> _rims = [];
 		readonly Dictionary<PresentationReceipt, string> _rotationWaits = [];
 		/// <summary>
@@ -239,7 +239,7 @@ namespace CalnoDex.World
 		readonly Dictionary<CanvasItemMaterial.BlendModeEnum, CanvasItemMaterial> _screenBlendMaterials = [];
 		readonly Dictionary<string, MeshInstance3D> _actorShadows = [];
 		readonly Dictionary<string, string> _spriteDepthSources = [];
-		readonly Dictionary<string, ValueTuple<int, float>> _spriteClips = [];
+		readonly Dictionary<string, (int Option, float Height)> _spriteClips = [];
 		/// <summary>
 		/// Positive infinity compares unequal to every finite yaw. The starting value therefore
 		/// never matches a real camera angle.
@@ -248,11 +248,11 @@ namespace CalnoDex.World
 		public readonly Dictionary<string, CharacterDefinition> CharacterDefinitions = [];
 		public readonly Dictionary<string, CharacterDrawing> CurrentCharacterFrames = [];
 		public readonly Dictionary<string, Shader> SpriteShaders = [];
-		readonly Dictionary<ValueTuple<string, string>, ShaderMaterial> _spriteMaterials = [];
+		readonly Dictionary<(string Actor, string Blend), ShaderMaterial> _spriteMaterials = [];
 		public readonly Dictionary<string, SpriteTint> SpriteTints = [];
 		public readonly Dictionary<string, SpritePresentationState> SpriteStates = [];
 		public readonly Dictionary<string, RigInstance> Rigs = [];
-		readonly Dictionary<ValueTuple<string, string>, RigInstance> _rigBanks = [];
+		readonly Dictionary<(string Actor, string Bank), RigInstance> _rigBanks = [];
 		public readonly Dictionary<string, RigSequence> RigSequences = [];
 		/// <summary>
 		/// This starts as an empty string.
@@ -329,10 +329,10 @@ namespace CalnoDex.World
 		/// <summary>
 		/// Each track stores positions, rotations and floats alongside a double, an int and a flag.
 		/// </summary>
-		readonly Dictionary<string, ValueTuple<Vector3[], Quaternion[], float[], double, int, bool>> TransformTracks = [];
+		readonly Dictionary<string, (Vector3[] Positions, Quaternion[] Rotations, float[] Scales, double Period, int LoopFrom, bool HideOnEnd)> TransformTracks = [];
 		readonly Dictionary<string, ActorTransformPlayback> ActorTransformTracks = [];
 		readonly Dictionary<string, ActorTransformPlayback> _actorTransformStates = [];
-		readonly Dictionary<string, ValueTuple<double, Vector2, double, double, double, double, Transform3D, ValueTuple<Node3D>>> ModelScreenScales = [];
+		readonly Dictionary<string, (double BaseHeight, Vector2 Resolution, double ViewDepthStep, double VerticalStep, double MagnificationStep, double ScaleStep, Transform3D Identity, Node3D View)> ModelScreenScales = [];
 		public readonly Dictionary<string, float> ActorInteractionAngles = [];
 		readonly HashSet<string> _stoppedVisualActors = [];
 		public readonly HashSet<string> ActorCollisionSurfaces = [];
@@ -377,8 +377,8 @@ namespace CalnoDex.World
 		/// At the default 60 Hz, 8 ticks last about 133 ms.
 		/// </summary>
 		public int DialogueTransitionTicks = 8;
-		public readonly Dictionary<string, ValueTuple<string, double, bool>> AnimationStates = [];
-		readonly Dictionary<string, Dictionary<string, ValueTuple<int[], float[], AnimationCue[], int, StringName, bool, int>>> CharacterClips = [];
+		public readonly Dictionary<string, (string Clip, double Tick, bool Done)> AnimationStates = [];
+		readonly Dictionary<string, Dictionary<string, (int[] Ticks, float[] Heights, AnimationCue[] Cues, int Aim, StringName Name, bool Hold, int Start)>> CharacterClips = [];
 		readonly Dictionary<string, double> CharacterRates = [];
 		readonly Dictionary<string, float> CharacterDrawingScales = [];
 		readonly Dictionary<string, AnimatedSprite3D> CharacterSprites = [];
@@ -445,10 +445,10 @@ namespace CalnoDex.World
 		/// </summary>
 		int _manualOrbitTicks = 8;
 		readonly Dictionary<PresentationReceipt, ActorTravelState> _travelWaits = [];
-		readonly Dictionary<string, ValueTuple<MeshInstance3D, ImmediateMesh>> _triangleSets = [];
+		readonly Dictionary<string, (MeshInstance3D Node, ImmediateMesh Mesh)> _triangleSets = [];
 		readonly Dictionary<(Texture2D source, FieldBlend blend), ShaderMaterial> _triangleMaterials = [];
 		readonly Dictionary<string, VertexLight> _setLights = [];
-		readonly List<ValueTuple<ArrayMesh, int, StandardMaterial3D, string>> _lightNormalSurfaces = [];
+		readonly List<(ArrayMesh Mesh, int Surface, StandardMaterial3D Material, string Set)> _lightNormalSurfaces = [];
 		readonly Dictionary<StandardMaterial3D, ShaderMaterial> _vertexLitMaterials = [];
 		/// <summary>
 		/// The starting capacity is 6. The dictionary grows past that when more track waits are

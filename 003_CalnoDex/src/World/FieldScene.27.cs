@@ -40,7 +40,7 @@ public partial class FieldScene : Node3D
 
 	private sealed class Rim
 	{
-		public readonly List<(MeshInstance3D Model, MeshInstance3D Rim)> Copies = [];
+		public readonly List<(MeshInstance3D Source, MeshInstance3D Copy)> Copies = [];
 		public readonly List<ShaderMaterial> Materials = [];
 	}
 

@@ -380,7 +380,7 @@ public partial class FieldScene
     {
         if (mesh == null || !GodotObject.IsInstanceValid(mesh)) return Error.InvalidParameter;
         foreach (var view in _modelViews)
-            if (view.Actor == actor && view.Live && view.Node is ModelInstance model)
+            if (view.Actor == actor && view.Model && view.Node is ModelInstance model)
             {
                 // Once the appearance is prepared, the mesh can no longer be swapped here.
                 if (model.AppearancePrepared) return Error.Busy;
@@ -395,7 +395,7 @@ public partial class FieldScene
         model = null;
         if (!Actors.TryGetValue(actor, out var instance)) return Error.DoesNotExist;
         foreach (var view in _modelViews)
-            if (view.Actor == actor && view.Live && view.Node is ModelInstance existing)
+            if (view.Actor == actor && view.Model && view.Node is ModelInstance existing)
             {
                 model = existing;
                 break;

@@ -14,7 +14,7 @@ if(!Actors.TryGetValue(id,out var holder)||model<0||model>=ModelMeshes.Count)ret
 PrepareActorPresentation(id);_presentation?.RestorePresentationPoses();_presentationDirty=true;
 // Walks backwards so RemoveAt does not shift unvisited entries; views this scene does not own are
 // left in place.
-for(int index=_modelViews.Count-1;index>=0;index--){var view=_modelViews[index];if(view.Actor==id&&view.Owned){view.Node.GetParent().RemoveChild(view.Node);view.Node.QueueFree();_modelViews.RemoveAt(index);}}
+for(int index=_modelViews.Count-1;index>=0;index--){var view=_modelViews[index];if(view.Actor==id&&view.Model){view.Node.GetParent().RemoveChild(view.Node);view.Node.QueueFree();_modelViews.RemoveAt(index);}}
 var mesh=new ModelInstance{Name="Model",Mesh=_roundedModels.TryGetValue(model,out var rule)?rule.Mesh:ModelMeshes[model]};holder.AddChild(mesh);
 // The entry is a value tuple, so the modified copy has to be written back or the new transform and
 // mesh are lost.

@@ -196,7 +196,7 @@ public partial class FieldScene : Node3D
                 if (ModelScreenScales.TryGetValue(actorId, out var scale))
                 {
                     // The screen-scale basis follows the new model basis and keeps its origin.
-                    scale.World = new Transform3D(view.Basis, scale.World.Origin);
+                    scale.Identity = new Transform3D(view.Basis, scale.Identity.Origin);
                     ModelScreenScales[actorId] = scale;
                 }
             }
@@ -207,11 +207,11 @@ public partial class FieldScene : Node3D
         rotation = default; if (!Actors.TryGetValue(actorId, out Node3D actor)) return false;
         _presentation?.RestorePresentationPoses();
         foreach (var view in _modelViews)
-            if (view.Id == actorId && view.Visible)
+            if (view.Actor == actorId && view.Model)
             {
                 // The model's offset from its rest pose is applied on top of the actor basis. The
                 // result is orthonormalized so scale does not distort the YXZ Euler angles.
-                Basis basis = actor.Basis * view.Rest.Inverse() * view.View.Basis;
+                Basis basis = actor.Basis * view.Basis.Inverse() * view.Node.Basis;
                 basis = basis.Orthonormalized();
                 rotation = basis.GetEuler(EulerOrder.Yxz); return true;
             }
@@ -226,9 +226,9 @@ public partial class FieldScene : Node3D
         if (!Actors.TryGetValue(actorId, out Node3D actor)) return false;
         _presentation?.RestorePresentationPoses();
         foreach (var view in _modelViews)
-            if (view.Id == actorId && view.Visible)
+            if (view.Actor == actorId && view.Model)
             {
-                transform = view.View.GlobalTransform;
+                transform = view.Node.GlobalTransform;
                 return true;
             }
         transform = actor.GlobalTransform;

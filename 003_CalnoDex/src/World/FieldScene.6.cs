@@ -150,7 +150,7 @@ public partial class FieldScene
 		waits.Add(wait);
 		// If the animation has already finished, this wait and any others for the actor complete
 		// at once.
-		if (AnimationStates.GetValueOrDefault(actorId).Finished)
+		if (AnimationStates.GetValueOrDefault(actorId).Done)
 		{
 			FinishActorAnimation(actorId, ActorAnimationEnd.Finished);
 			NotifyAnimationCompletions();
@@ -184,7 +184,7 @@ public partial class FieldScene
 		waits.Clear();
 		// A finished animation drops the forced animation and the facing is recomputed, unless the
 		// character holds completion for that animation.
-		if (ending == ActorAnimationEnd.Finished && AnimationStates.TryGetValue(actorId, out var stopped) && !CharacterDefinitions[actorId].HoldCompletion.GetValueOrDefault(stopped.Animation))
+		if (ending == ActorAnimationEnd.Finished && AnimationStates.TryGetValue(actorId, out var stopped) && !CharacterDefinitions[actorId].HoldCompletion.GetValueOrDefault(stopped.Clip))
 		{
 			ActorForcedAnimations.Remove(actorId);
 			UpdateCharacterDirection(actorId, false, null);

@@ -134,7 +134,7 @@ public partial class FieldScene : Node3D
                 // Ticks must be ascending. The frame resumed is the first whose tick reaches Time
                 // + 1: ticks [0, 4, 4, 8] at time 3 search 4 and land on frame 1; at time 5 the
                 // miss gives frame 3.
-                var i = Array.BinarySearch(ticks, (int)state.Time + 1);
+                var i = Array.BinarySearch(ticks, (int)state.Tick + 1);
                 if (i < 0) { i = ~i; }
                 else
                 {
@@ -417,7 +417,7 @@ public partial class FieldScene : Node3D
         $"activity [{string.Join(", ", _activityWaits.ConvertAll(
             w => $"{w.Actor}:{w.Activity}={Activity(w.Actor)}"))}] "
         + $"camera [{string.Join(", ", _cameraStillWaits.ConvertAll(
-            w => $"{w.Still:x}/{CameraStill:x}"))}] fade {_fadeWaits.Count} "
+            w => $"{w.Mask:x}/{CameraStill:x}"))}] fade {_fadeWaits.Count} "
         + $"pictures {_pictureWaits.Count}";
 
     /// The actor's unfinished jobs as activity flags.

@@ -360,7 +360,7 @@ namespace CalnoDex.World
             {
                 appearance = new(false, false, body.Scale, body.Rotation);
                 foreach (var view in _modelViews)
-                    if (view.Actor == actor && view.Model && view.Drawing is ModelInstance model)
+                    if (view.Actor == actor && view.Model && view.Node is ModelInstance model)
                     {
                         appearance = new(model.Mirrored, model.Mirrored,
                             model.AppearancePrepared ? model.DrawingScale : model.Scale, model.Angles);

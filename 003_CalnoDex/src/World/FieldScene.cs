@@ -302,7 +302,7 @@ public partial class FieldScene : Node3D
     public WorldEnvironment FieldEnvironment;
     public float CameraRoll;
     public Vector3 CameraShakeTargetOffset;
-    internal (int, float, CameraShakeEnvelope, Vector3, Vector3, int, int) CameraWave;
+    internal (int Cycles, float Amplitude, CameraShakeEnvelope Envelope, Vector3 EyeAxes, Vector3 TargetAxes, int Elapsed, int Duration) CameraWave;
 
     public CameraFitting CameraFit;
     private Vector3 CameraFitEyeGoal;
