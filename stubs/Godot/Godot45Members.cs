@@ -1,5 +1,5 @@
 // Stand-in for members that Godot 4.5+ adds and GodotSharp 4.4.1 lacks, as C# 14 extension members:
-// HDR output on DisplayServer and Window, Label.AutowrapTrimFlags, Basis.ScaledLocal and the
+// HDR output on DisplayServer and Window, SpriteFrames loop modes, Label.AutowrapTrimFlags, Basis.ScaledLocal and the
 // BoneAttachment3D external-skeleton properties. The device members answer as a display without HDR
 // output does; the math and property members compute with what 4.4.1 has.
 namespace Godot;
@@ -29,6 +29,13 @@ public static class Godot45Members
     {
         /// <summary>4.4.1 always trims the spaces at the edges of wrapped lines and has no setting for it.</summary>
         public TextServer.LineBreakFlag AutowrapTrimFlags { get => TextServer.LineBreakFlag.TrimEdgeSpaces; set { } }
+    }
+
+    extension(SpriteFrames frames)
+    {
+        /// <summary>4.4.1 knows a looping or a one-shot animation: any loop mode but None loops.</summary>
+        public void SetAnimationLoopMode(StringName animation, Animation.LoopModeEnum mode) => frames.SetAnimationLoop(animation, mode != Animation.LoopModeEnum.None);
+        public Animation.LoopModeEnum GetAnimationLoopMode(StringName animation) => frames.GetAnimationLoop(animation) ? Animation.LoopModeEnum.Linear : Animation.LoopModeEnum.None;
     }
 
     extension(Basis basis)

@@ -17,6 +17,9 @@ namespace CalnoDex.World
     /// </summary>
     public enum CameraPart : byte { Eye, Target, Scale, Orbit, Pitch, Focal, Projection, Roll }
 
+    /// <summary>The position tracks read as the camera's yaw: the eye's and the target's.</summary>
+    public enum CameraAxis : byte { Yaw = CameraPart.Eye, YawTarget = CameraPart.Target }
+
     public enum CameraShakeEnvelope : byte { Steady, Fall, Swell, Rise }
 
     public enum CameraShakePattern : byte { Random, Alternate }

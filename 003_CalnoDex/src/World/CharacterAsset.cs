@@ -297,7 +297,7 @@ public sealed class CharacterAsset : IDisposable
 			frames.AddAnimation(name);
 			frames.SetAnimationSpeed(name, hz);
 			// When loops does not mention an animation, only names beginning with "walk" loop.
-			frames.SetAnimationLoop(name, loops.TryGetValue(source, out object looped) ? Flag(looped) : source.StartsWith("walk", StringComparison.Ordinal));
+			frames.SetAnimationLoopMode(name, (loops.TryGetValue(source, out object looped) ? Flag(looped) : source.StartsWith("walk", StringComparison.Ordinal)) ? Animation.LoopModeEnum.Linear : Animation.LoopModeEnum.None);
 			IReadOnlyList<object> rawSamples = List(pair.Value);
 			CharacterSample[] samples = new CharacterSample[rawSamples.Count];
 			int[] starts = new int[rawSamples.Count];
@@ -486,7 +486,7 @@ public sealed class CharacterAsset : IDisposable
 					// Speed, loop mode and frames are read through the part's own animation name,
 					// since the part's Frames stay keyed by the original Id.
 					result.Frames.SetAnimationSpeed(value.Id, part.Frames.GetAnimationSpeed(name));
-					result.Frames.SetAnimationLoop(value.Id, part.Frames.GetAnimationLoop(name));
+					result.Frames.SetAnimationLoopMode(value.Id, part.Frames.GetAnimationLoopMode(name));
 					for (int number = 0; number < part.Frames.GetFrameCount(name); number++)
 						result.Frames.AddFrame(value.Id, part.Frames.GetFrameTexture(name, number),
 								part.Frames.GetFrameDuration(name, number));

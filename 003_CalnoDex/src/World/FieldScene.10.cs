@@ -305,7 +305,7 @@ public partial class FieldScene
 			{
 				ScreenEcho screen = Echo();
 				CameraEase ease = ScriptCurve(echo.Ease);
-				int frames = Ticks(echo.Frames, ticksPerFrame);
+				int ticks = Ticks(echo.Frames, ticksPerFrame);
 				// The order matters: Reset clears first, a preset is applied before Enabled, and
 				// the timed ease applies only without a preset.
 				if (echo.Reset)
@@ -313,8 +313,8 @@ public partial class FieldScene
 				if (echo.Preset)
 				{
 					screen.Enable(true, false);
-					screen.Ease(tint: echo.Tint, offset: echo.Offset,
-						ease: ease);
+					screen.Ease(scale: null, tint: echo.Tint, offset: echo.Offset,
+						ease: ease, ticks: 0);
 				}
 				if (echo.Enabled is bool enable)
 					screen.Enable(enable, true,
@@ -323,13 +323,13 @@ public partial class FieldScene
 					screen.Blend(blend);
 				if (!echo.Preset)
 					screen.Ease(scale: echo.Scale, tint: echo.Tint,
-						offset: echo.Offset, ease: ease, frames: frames);
+						offset: echo.Offset, ease: ease, ticks: ticks);
 				if (echo.Trail is bool trail)
 					screen.Source(trail);
 				if (echo.Depth is float depth)
 					screen.Depth(depth);
 				if (echo.Turn is float turn)
-					screen.Turn(turn, ease, frames);
+					screen.Turn(turn, ease, ticks);
 				return Error.Ok;
 			}
 			case ScreenWarp warp:
@@ -407,7 +407,7 @@ public partial class FieldScene
 			return SetActorPosition(actor, destination);
 		PrepareActorTravel(actor);
 		return TravelActor(actor, new ActorTravelOptions(destination,
-			Animate: true, Ticks: ticks));
+			Ticks: ticks));
 	}
 
 	private void AdvanceCommands()

@@ -394,7 +394,7 @@ public GeometryTint GeometryTint { get; private set; }
 		CameraFrame.Reset();
 		CameraScriptMode = true; // fitting supersedes follow as pose authority
 		// Replaces every camera track with defaults, cancelling scripted motion in progress.
-		for (byte part = 0; part < CameraTracks.Length; part++) ReplaceCameraTrack((CameraPart)part, default, default);
+		for (byte part = 0; part < CameraTracks.Length; part++) ReplaceCameraTrack((CameraPart)part, default, default, null);
 		return Error.Ok;
 	}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text.Json;
 using Godot;
 using CalnoDex.Audio;
@@ -88,7 +89,7 @@ public partial class FieldScene
             return Error.DoesNotExist;
         if (_presentation == null)
             return Error.Unavailable;
-        var view = _modelViews.Find(record => record.Actor == actor && record.Model).View;
+        var view = _modelViews.Find(record => record.Actor == actor && record.Model).Node;
         if (view == null)
             return Error.DoesNotExist;
         // Keeps the identity from the first call. Reading view.Transform again would take an

@@ -407,7 +407,7 @@ namespace CalnoDex.World
             if (binding is null)
             {
                 if (!IsDisplayable(source) && !IsLitStandard(source)) return;
-                binding = new OrderBinding { Source = source, Ordered = new ShaderMaterial(), Mesh = view.Mesh };
+                binding = new OrderBinding { Source = source, Ordered = new ShaderMaterial(), Override = source, Mesh = view.Mesh };
                 _orderBindings[key] = binding;
                 view.MaterialOverride = binding.Ordered;
             }

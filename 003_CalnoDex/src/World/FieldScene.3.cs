@@ -407,7 +407,7 @@ public partial class FieldScene
             model = new ModelInstance { Name = "Model" };
             instance.AddChild(model);
             _modelViews.Add((actor, model, model.Basis, true));
-            _presentation?.PreparePresentationPose(model, restoreDuringFrame: true);
+            _presentation?.PreparePresentationPose(model, true);
         }
         // Depth-cue and ordering state are released only before the first preparation, so repeated
         // calls leave the prepared appearance alone.

@@ -392,7 +392,7 @@ public partial class FieldScene : Node3D
         // travel job is ended as interrupted.
         _presentationSnaps.Add(actorId); actor.ResetPhysicsInterpolation();
         if (ActorJobs.TryGetValue(actorId, out var job))
-            FinishActorTravel(job, ActorTravelEnd.Interrupted, snap: true);
+            FinishActorTravel(job, ActorTravelEnd.Interrupted, true);
         return Error.Ok;
     }
     public Error SetActorPosition(string actorId, Vector3 anchor, float radius, float epsilon)
@@ -414,7 +414,7 @@ public partial class FieldScene : Node3D
         if (layer < 0 || layer >= WalkmeshLayers.Length) return Error.InvalidData;
         _presentation?.RestorePresentationPoses();
         _presentationDirty = true;
-        var surface = SurfacePosition(actor.Position, surface: WalkmeshLayers[layer]);
+        var surface = SurfacePosition(actor.Position, layer: WalkmeshLayers[layer]);
         if (surface.Ok) actor.Position = surface.Position;
         return Error.Ok;
     }
@@ -425,7 +425,7 @@ public partial class FieldScene : Node3D
         if ((uint)layer >= WalkmeshLayers.Length) return Error.InvalidParameter;
         _presentation?.RestorePresentationPoses();
         WalkSurface resolved = WalkmeshLayers[layer];
-        SurfaceHit surface = SurfacePosition(actor.Position, surface: resolved);
+        SurfaceHit surface = SurfacePosition(actor.Position, layer: resolved);
         // Only the player must land on the new layer. Other actors switch even without a surface.
         if (actorId == PlayerId && !surface.Ok && requireSurface) return Error.InvalidData;
         ActorWalkmeshes[actorId] = layer;
@@ -507,12 +507,12 @@ public partial class FieldScene : Node3D
         // once.
         if (!_filteredCharacterAssets.TryGetValue(key, out CharacterAsset filtered))
         {
-            filtered = existing.Compose(prefix: prefix);
+            filtered = existing.Compose(excludeAnimations: prefix);
             _filteredCharacterAssets.Add(key, filtered);
             CharacterAssets.Add(filtered);
         }
         ReleaseActorAnimation(actorId);
-        return SetCharacter(actorId, filtered, clearAnimation: true);
+        return SetCharacter(actorId, filtered);
     }
     public Error SetActorBody(string actorId, Basis body)
     {

@@ -422,13 +422,13 @@ public partial class FieldScene
 	public Error OrbitCameraFromInput(int direction)
 	{
 		if (direction != -1 && direction != 1) return Error.InvalidParameter;
-		if (!CameraOrbitControlEnabled || CameraTracks[(int)CameraPart.Azimuth].Active) return Error.Busy;
+		if (!CameraOrbitControlEnabled || CameraTracks[(int)CameraPart.Orbit].Active) return Error.Busy;
 		// This finds the octant, 0 to 7, of the heading after the step. For example, heading 0
 		// with step π/4 gives 1. The 1e-6 stops an exact multiple from rounding down an octant.
 		int next = (int)Math.Floor(Mathf.PosMod(OrbitHeading + direction * _manualOrbitStep, Mathf.Tau) / (Math.PI / 4) + 1e-6) & 7;
 		// Each set bit of the stop mask blocks the orbit from ending in that octant.
 		if ((CameraOrbitStopMask & (1 << next)) != 0) return Error.Unavailable;
-		return SetCameraScalar(CameraPart.Azimuth, direction * _manualOrbitStep, _manualOrbitTicks, true);
+		return SetCameraScalar(CameraPart.Orbit, direction * _manualOrbitStep, _manualOrbitTicks, true);
 	}
 	public CameraResponse EyeResponse { get; private set; }
 	public CameraResponse TargetResponse { get; private set; }

@@ -68,7 +68,7 @@ public partial class FieldScene : Node3D {
             : TargetResponse.Enabled ? _cameraTargetGoal : CameraTarget;
         // These path kinds copy the opposite point once, when the track starts.
         if (path.Kind is CameraPathKind.Orbit or CameraPathKind.Parabola or CameraPathKind.Scroll or CameraPathKind.Bend)
-            path.Other = eye ? CameraTarget : CameraEye;
+            path = path with { Other = eye ? CameraTarget : CameraEye };
         var transition = new CameraTrack(snapshot, end, PresentationTick, ticks, ease, path, followsStaged);
         var writer = ReplaceCameraTrack(component, transition, receipt, completed);
         if (writer == Error.Ok) CameraFit = null;

@@ -182,7 +182,7 @@ public partial class FieldScene : Node3D
     {
       if (DisplayServer.GetName() == "headless")
         return Error.Ok;
-      var drawings = new List<(string Id, Node3D Placement, AnimatedSprite3D Sprite, Vector3 Position, bool PlacementVisible, bool SpriteVisible, Material? Material, (string Blend, SpriteColor Color) Rest)>();
+      var drawings = new List<(string Id, Node3D Placement, AnimatedSprite3D Sprite, Vector3 Position, bool PlacementVisible, bool SpriteVisible, Material? Material, (string Blend, SpriteColor Color) Style)>();
       foreach (string actor in actorIds)
       {
         if (!Actors.TryGetValue(actor, out Node3D? placement) || !CharacterSprites.TryGetValue(actor, out AnimatedSprite3D? sprite))
@@ -225,7 +225,7 @@ public partial class FieldScene : Node3D
           if (GodotObject.IsInstanceValid(restored.Placement) && GodotObject.IsInstanceValid(restored.Sprite))
           {
             if (GodotObject.IsInstanceValid(this) && Actors.ContainsKey(restored.Id))
-              ApplySpriteStyle(restored.Id, new SpriteStyle { Blend = restored.Rest.Blend, Color = restored.Rest.Color });
+              ApplySpriteStyle(restored.Id, new SpriteStyle { Blend = restored.Style.Blend, Color = restored.Style.Color });
             restored.Placement.Position = restored.Position;
             restored.Placement.Visible = restored.PlacementVisible;
             restored.Sprite.Visible = restored.SpriteVisible;

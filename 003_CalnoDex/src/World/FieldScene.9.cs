@@ -10,7 +10,7 @@ public partial class FieldScene : Node3D
     /// Sets an actor's compass direction, selecting the nearest prepared clip and
     /// mirrored bank. A clip change keeps its timeline time and advances once so the
     /// player's redraw becomes a timed clip; a static frame change is an immediate redraw.
-    public void UpdateCharacterDirection(string id, bool walking, float? requestedHeading = null, string? locomotion = null)
+    public void UpdateCharacterDirection(string id, bool walking = false, float? requestedHeading = null, string? locomotion = null, bool updatePose = true)
     {
         // Runs before any early return, so even an unknown id restores the poses.
         _presentation?.RestorePresentationPoses();
@@ -27,7 +27,8 @@ public partial class FieldScene : Node3D
         if (Rigs.TryGetValue(id, out var turningRig) && !turningRig.AnimationOwnsHeading
             && !ActorTurnRates.ContainsKey(id))
         { turningRig.Rotation = turningRig.Rotation with { Y = heading }; }
-        if (!CharacterSprites.TryGetValue(id, out var sprite)) { return; }
+        // Without a pose update only the heading and the rig follow; the sprite keeps its clip.
+        if (!updatePose || !CharacterSprites.TryGetValue(id, out var sprite)) { return; }
         // Under a turn rate the sprite keeps its presented heading instead of snapping to the
         // target.
         if (ActorTurnRates.ContainsKey(id))

@@ -296,6 +296,70 @@ public partial struct CameraTrack {
 		return done;
 	}
 
+	/// <summary>
+	/// The point at a progress along the path. Line eases straight from start to end. Radius swings
+	/// around the live other point and Orbit around the one copied at the start (the way Direction
+	/// gives, 0 the short way), easing heading, horizontal distance and height apart. Turn swings
+	/// around the other point by Turn radians, scaling its distance to DistanceScale and raising it
+	/// by EndHeight; ActorFromStart does the same around the actor and ActorReverse turns back.
+	/// Follow and Actor ease to the other point or the actor, plus Offset. Parabola arcs through
+	/// the copied other point, Bend swings around it, and Scroll slides along as the other point
+	/// moves away from it.
+	/// </summary>
+	private readonly Vector3 Place(float progress, Vector3 point, Vector3 other, Vector3 actor) {
+		float t = _ease.Apply(progress);
+		switch (Path.Kind) {
+			case CameraPathKind.Radius:
+				return Around(other, t, 0);
+			case CameraPathKind.Orbit:
+				return Around(Path.Other, t, Path.Direction);
+			case CameraPathKind.Turn:
+				return Swing(other, t, Path.Turn);
+			case CameraPathKind.ActorFromStart:
+				return Swing(actor, t, Path.Turn);
+			case CameraPathKind.ActorReverse:
+				return Swing(actor, t, -Path.Turn);
+			case CameraPathKind.Follow:
+				return _start.Lerp(other + Path.Offset, t);
+			case CameraPathKind.Actor:
+				return _start.Lerp(actor + Path.Offset, t);
+			case CameraPathKind.Parabola:
+				return _start * ((1.0f - t) * (1.0f - t)) + Path.Other * (2.0f * t * (1.0f - t)) + _end * (t * t);
+			case CameraPathKind.Bend: {
+				Vector3 from = _start - Path.Other, to = _end - Path.Other;
+				if (from.IsZeroApprox() || to.IsZeroApprox())
+					return _start.Lerp(_end, t);
+				return Path.Other + from.Normalized().Slerp(to.Normalized(), t) * Mathf.Lerp(from.Length(), to.Length(), t);
+			}
+			case CameraPathKind.Scroll:
+				return _start.Lerp(_end, t) + other - Path.Other;
+			default:
+				return _start.Lerp(_end, t);
+		}
+	}
+
+	private readonly Vector3 Around(Vector3 pivot, float t, int direction) {
+		Vector3 from = _start - pivot, to = _end - pivot;
+		float heading = Mathf.Atan2(from.X, from.Z);
+		float turn = Mathf.Wrap(Mathf.Atan2(to.X, to.Z) - heading, -Mathf.Pi, Mathf.Pi);
+		if (direction > 0 && turn < 0.0f)
+			turn += Mathf.Tau;
+		else if (direction < 0 && turn > 0.0f)
+			turn -= Mathf.Tau;
+		float distance = Mathf.Lerp(new Vector2(from.X, from.Z).Length(), new Vector2(to.X, to.Z).Length(), Path.Distance.Apply(t));
+		return Cylinder(pivot, heading + turn * Path.Heading.Apply(t), distance, Mathf.Lerp(from.Y, to.Y, Path.Height.Apply(t)));
+	}
+
+	private readonly Vector3 Swing(Vector3 pivot, float t, float turn) {
+		Vector3 from = _start - pivot;
+		float distance = new Vector2(from.X, from.Z).Length() * Mathf.Lerp(1.0f, Path.DistanceScale, Path.Distance.Apply(t));
+		return Cylinder(pivot, Mathf.Atan2(from.X, from.Z) + turn * Path.Heading.Apply(t), distance, from.Y + Path.EndHeight * Path.Height.Apply(t));
+	}
+
+	// The heading is measured by Atan2(x, z), so zero faces +Z.
+	private static Vector3 Cylinder(Vector3 pivot, float heading, float distance, float height) =>
+		pivot + new Vector3(Mathf.Sin(heading) * distance, height, Mathf.Cos(heading) * distance);
+
 	/// <summary>Advances a position track along its path; true once it arrives.</summary>
 	public bool Advance(ref Vector3 point, int tick, Vector3 other, Vector3 actor) {
 		if (!Active)
