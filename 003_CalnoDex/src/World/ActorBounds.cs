@@ -3,7 +3,7 @@ using System;
 
 namespace CalnoDex.World
 {
-    public enum ActorBoundsShape : byte { Capsule, Box }
+    public enum ActorBoundsShape : byte { Capsule, Box, Cylinder }
 
     /// <summary>
     /// Bit flags; Xyz is the union of all three axes.

@@ -2,7 +2,7 @@ using Godot;
 
 namespace CalnoDex.World
 {
-    public enum RigWaitMode : byte { Clip, Blend }
+    public enum RigWaitMode : byte { Clip, Blend, Sequence }
 
     /// <summary>
     /// Same shape as the other completion delegates: receipt by in-reference plus an ending reason.

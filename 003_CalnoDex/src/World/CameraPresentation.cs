@@ -8,7 +8,7 @@ using CalnoDex.Flow;
 
 namespace CalnoDex.World
 {
-    public enum CameraCurve : byte { Linear, Approach }
+    public enum CameraCurve : byte { Linear, Approach, Smoothstep }
 
     public enum CameraEaseShape : byte { Linear, Out, InOut, In }
 

@@ -387,7 +387,7 @@ public partial class FieldScene
 		if (direction < 0 || (direction == 0 && delta > Mathf.Pi))
 			delta -= Mathf.Tau;
 		return TurnActor(actor, heading,
-			FrameTicks(Math.Abs(delta) / Mathf.Tau * framesPerTurn,
+			Ticks(Math.Abs(delta) / Mathf.Tau * framesPerTurn,
 				ticksPerFrame), Math.Sign(delta));
 	}
 
@@ -400,7 +400,7 @@ public partial class FieldScene
 	{
 		if (!Actors.TryGetValue(actor, out Node3D node))
 			return Error.DoesNotExist;
-		int ticks = FrameTicks(
+		int ticks = Ticks(
 			node.Position.DistanceTo(destination) * framesPerUnit,
 			ticksPerFrame);
 		if (ticks <= 0)
@@ -409,6 +409,13 @@ public partial class FieldScene
 		return TravelActor(actor, new ActorTravelOptions(destination,
 			Ticks: ticks));
 	}
+
+	/// <summary>
+	/// A relative destination is an offset from where the actor stands when the command runs; an
+	/// absolute one is used as given. The frame rate only times the move that follows.
+	/// </summary>
+	private Vector3 Destination(string actor, Vector3 destination, bool relative, float ticksPerFrame) =>
+		relative && Actors.TryGetValue(actor, out Node3D node) ? node.Position + destination : destination;
 
 	private void AdvanceCommands()
 	{

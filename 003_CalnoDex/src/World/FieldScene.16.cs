@@ -149,9 +149,11 @@ public partial class FieldScene
             var semiImplicit = state.Integration == MotionIntegration.SemiImplicit;
             if (semiImplicit)
                 velocity += acceleration / (float)PresentationHz;
+            // Velocity Verlet moves by the mean of this frame's and the next frame's velocity.
+            var stepVelocity = state.Integration == MotionIntegration.VelocityVerlet ? velocity + acceleration / (2f * (float)PresentationHz) : velocity;
             // Local velocity is relative to the actor's heading plus its offset and is turned into
             // world space every frame, so it follows later heading changes.
-            var movement = state.Local ? velocity.Rotated(Vector3.Up, ActorHeadings.GetValueOrDefault(id, 0f) + state.HeadingOffset) : velocity;
+            var movement = state.Local ? stepVelocity.Rotated(Vector3.Up, ActorHeadings.GetValueOrDefault(id, 0f) + state.HeadingOffset) : stepVelocity;
             Actors[id].Position += movement / (float)PresentationHz;
             var landed = false;
             // Only actors with ground physics collide, always against their own walkmesh layer,

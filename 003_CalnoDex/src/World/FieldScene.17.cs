@@ -126,8 +126,8 @@ namespace CalnoDex.World
                 var relative = subject.Position + ActorInteractionOffsets.GetValueOrDefault(actor)
                     - Actors[PlayerId].Position;
                 float horizontalDistance = new Vector2(relative.X, relative.Z).Length();
-                // Box bounds with a margin set use a per-axis test. Otherwise a radius is used,
-                // and with no bounds the default reach is 0.35 + 0.85 = 1.2.
+                // Box bounds with a margin set use a per-axis test. Otherwise (a cylinder) a radius is
+                // used, and with no bounds the default reach is 0.35 + 0.85 = 1.2.
                 bool within = ActorBounds.GetValueOrDefault(actor) is ActorBoundsState presence &&
                                 presence.Shape == ActorBoundsShape.Box &&
                                 InteractionBoxMargin is float margin

@@ -460,8 +460,8 @@ public partial class FieldScene : Node3D
 		var state = rig.Sequence;
 		while (true) {
 			// Each pass takes whichever held receipt was issued first; -1 means none. A Blend mode
-			// ignores the clip receipt, a Clip mode ignores the blend receipt, and null considers
-			// both.
+			// ignores the clip receipt, a Clip mode ignores the blend receipt, and null or a whole
+			// Sequence considers both.
 			var clip = mode == RigWaitMode.Blend ? -1 : state.ClipWait;
 			var blend = mode == RigWaitMode.Clip ? -1 : state.BlendWait;
 			// A stopped pose can hold both receipts. Completion order is the issue sequence.
@@ -475,6 +475,46 @@ public partial class FieldScene : Node3D
 			CancelRigWait(wait.Receipt);
 			_rigCompletions.Enqueue((wait.Receipt, wait.Completed, ending));
 		}
+	}
+
+	/// <summary>
+	/// Holds a receipt in the actor's rig until its clips (Clip or Sequence) or its blend (Blend)
+	/// end; FinishRigWaits then queues the completion. Waits are linked in issue order per list.
+	/// </summary>
+	private Error WaitForRig(string actorId, RigWaitMode mode, in PresentationReceipt receipt, RigCompletion completed)
+	{
+		if (!Rigs.TryGetValue(actorId, out var rig)) return Error.DoesNotExist;
+		if (_freeRigWaitCount == 0) return Error.OutOfMemory;
+		var slot = _freeRigWaits[--_freeRigWaitCount];
+		var state = rig.Sequence;
+		var blend = mode == RigWaitMode.Blend;
+		var tail = blend ? state.BlendWaitTail : state.ClipWaitTail;
+		_rigWaits[slot] = new RigWait { Rig = rig, Mode = mode, Receipt = receipt, Completed = completed,
+			Previous = tail, Next = -1, Sequence = ++_nextRigWaitSequence };
+		if (tail >= 0) _rigWaits[tail].Next = slot;
+		else if (blend) state.BlendWait = slot;
+		else state.ClipWait = slot;
+		if (blend) state.BlendWaitTail = slot;
+		else state.ClipWaitTail = slot;
+		_rigWaitAddresses.Add(receipt, slot);
+		return Error.Ok;
+	}
+
+	/// <summary>Unlinks a held rig receipt and returns its slot; an unknown receipt is ignored.</summary>
+	private void CancelRigWait(in PresentationReceipt receipt)
+	{
+		if (!_rigWaitAddresses.Remove(receipt, out var slot)) return;
+		var wait = _rigWaits[slot];
+		var state = wait.Rig.Sequence;
+		var blend = wait.Mode == RigWaitMode.Blend;
+		if (wait.Previous >= 0) _rigWaits[wait.Previous].Next = wait.Next;
+		else if (blend) state.BlendWait = wait.Next;
+		else state.ClipWait = wait.Next;
+		if (wait.Next >= 0) _rigWaits[wait.Next].Previous = wait.Previous;
+		else if (blend) state.BlendWaitTail = wait.Previous;
+		else state.ClipWaitTail = wait.Previous;
+		_rigWaits[slot] = default;
+		_freeRigWaits[_freeRigWaitCount++] = slot;
 	}
 
 	/// <summary>Runs recorded obligations outside an AnimationPlayer notification when possible.</summary>

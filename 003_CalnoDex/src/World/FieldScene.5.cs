@@ -238,7 +238,7 @@ public partial class FieldScene : Node3D
     {
         if (!Actors.TryGetValue(actorId, out Node3D actor))
             return Error.DoesNotExist;
-        if (aim.Kind < ActorAimKind.Position || aim.Kind > ActorAimKind.MotionDestination
+        if (aim.Kind < ActorAimKind.Point || aim.Kind > ActorAimKind.MotionDestination
             || !aim.Position.IsFinite() || motion.Ticks < 0
             || motion.Rate is { } rate && (!double.IsFinite(rate) || rate < 0)
             || !double.IsFinite(motion.DistanceRate) || !double.IsFinite(motion.DistanceGrowth)

@@ -437,6 +437,6 @@ public partial class FieldScene : Node3D
     /// Partial frames round up, with 0.0001 of slack for float noise: 2.3 frames at 1.5 ticks is 3
     /// × 1.5 = 4.5, which Math.Round's default to-even rounding makes 4.
     /// </summary>
-    private static int FrameTicks(float frames, float ticksPerFrame)
+    private static int Ticks(float frames, float ticksPerFrame)
         => (int)Math.Round(Math.Ceiling(frames - 0.0001) * ticksPerFrame);
 }

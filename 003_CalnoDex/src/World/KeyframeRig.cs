@@ -9,5 +9,5 @@ namespace CalnoDex.World
     /// <summary>
     /// Linear is zero and the default node curve.
     /// </summary>
-    public enum RigNodeCurve : byte { Linear, Approach, Accelerate }
+    public enum RigNodeCurve : byte { Linear, Approach, Accelerate, Decelerate }
 }

@@ -9,7 +9,7 @@ namespace CalnoDex.World
     /// <summary>
     /// SemiImplicit is zero and therefore the default integration.
     /// </summary>
-    public enum MotionIntegration : byte { SemiImplicit, Explicit }
+    public enum MotionIntegration : byte { SemiImplicit, Explicit, VelocityVerlet }
 
     /// <summary>
     /// Byte-backed; the order fixes the numeric value each measure maps to.

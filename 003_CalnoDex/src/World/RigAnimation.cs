@@ -141,6 +141,7 @@ public sealed class RigAnimation
 			"linear" => RigNodeCurve.Linear,
 			"approach" => RigNodeCurve.Approach,
 			"accelerate" => RigNodeCurve.Accelerate,
+			"decelerate" => RigNodeCurve.Decelerate,
 			_ => throw new ArgumentException("Invalid rig node track curve.")
 		};
 		var start = ReadTriple(track.GetProperty("start"));

@@ -107,6 +107,7 @@ sealed class RigNodeTrack
 		switch (Curve)
 		{
 			case RigNodeCurve.Linear:
+			case RigNodeCurve.Decelerate:
 				if (state.Step == Steps)
 				{
 					if (!Continue)
@@ -121,8 +122,11 @@ sealed class RigNodeTrack
 				}
 				state.Step++;
 				// Computed from Start each step rather than accumulated, so truncation error never
-				// builds up; e.g. Start 0, End 10, Steps 4 gives 2.5, 5, 7.5, 10.
-				state.Value = Start + Truncate((End - Start) * state.Step / Steps);
+				// builds up; e.g. Start 0, End 10, Steps 4 gives 2.5, 5, 7.5, 10. Decelerate covers
+				// 1 - (1 - step / Steps)² of the way instead: 4.375, 7.5, 9.375, 10.
+				state.Value = Start + Truncate(Curve == RigNodeCurve.Decelerate
+					? (End - Start) * (state.Step * (2f * Steps - state.Step) / ((float)Steps * Steps))
+					: (End - Start) * state.Step / Steps);
 				return state;
 			case RigNodeCurve.Approach:
 				// Each step covers a Steps-th of the remaining gap, so the value slows as it nears

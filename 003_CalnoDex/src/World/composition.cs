@@ -129,11 +129,11 @@ public struct CameraChannelTrack {
 			return;
 		}
 
-		// Non-approach curves ignore _curve's shape and lerp linearly over the duration. They
-		// finish when t reaches 1.
+		// Linear lerps over the duration and Smoothstep eases in and out over it. They finish
+		// when t reaches 1.
 		float t = Math.Min(1.0f, (now - _startTick) / (float)_duration);
 
-		current = Mathf.Lerp(_start, _end, t);
+		current = Mathf.Lerp(_start, _end, _curve == CameraCurve.Smoothstep ? Mathf.SmoothStep(0.0f, 1.0f, t) : t);
 		Active = t < 1.0f;
 	}
 }
