@@ -92,6 +92,84 @@ public partial class FieldScene : Node3D
         }
         UpdateCharacterDirection(actorId, state.Walking); return Error.Ok;
     }
+    /// <summary>
+    /// Steps an actor (the player by default) along a world direction for delta seconds at its
+    /// speed, on its walkmesh layer under its movement class; a step off the walkmesh leaves it in
+    /// place. For the player, pending control input takes the place of the direction, a jump starts
+    /// the character's jump, an active jump lifts the player off the surface until it lands, and the
+    /// clip turns to walking or idle.
+    /// </summary>
+    private void MoveActor(Vector3 direction, double delta, string actorId = null, bool jump = false)
+    {
+        actorId ??= PlayerId;
+        if (!Actors.TryGetValue(actorId, out var actor)) return;
+        var isPlayer = actorId == PlayerId;
+        var speed = ActorSpeeds.GetValueOrDefault(actorId, DefaultActorSpeed);
+        string locomotion = null;
+        if (isPlayer && _controlPending)
+        {
+            direction = new Vector3(_controlAxis.X, 0f, _controlAxis.Y);
+            jump |= _controlJump;
+            speed *= _controlSpeed;
+            locomotion = _controlAnimation;
+            _controlPending = _controlJump = false;
+        }
+        direction = new Vector3(direction.X, 0f, direction.Z).LimitLength();
+        ActorPhysics.TryGetValue(actorId, out var physics);
+        if (jump && physics is not null && !physics.Jump.Active
+            && CharacterDefinitions.TryGetValue(actorId, out var character) && character.Jump is { } leap)
+        {
+            physics.Jump = new ActorJumpState
+            {
+                Active = true, Animation = leap.Animation, Hz = leap.Hz, Origin = actor.Position.Y,
+                TakeoffTicks = leap.TakeoffTicks, VelocityPerTick = leap.VelocityPerTick, GravityPerTick = leap.GravityPerTick
+            };
+            if (leap.Animation != "") ActorForcedAnimations[actorId] = leap.Animation;
+        }
+        var walking = !direction.IsZeroApprox();
+        var airborne = physics is not null && physics.Jump.Active;
+        if (!walking && !airborne)
+        {
+            if (isPlayer) UpdateCharacterDirection(actorId, false, null, locomotion);
+            return;
+        }
+        _presentation?.RestorePresentationPoses(); _presentationDirty = true;
+        var position = walking ? actor.Position + direction * (float)(speed * delta) : actor.Position;
+        float? ground = null;
+        if (physics?.Walkmesh != false && WalkmeshLayers.Length > 0)
+        {
+            var layer = isPlayer ? WalkLayer ?? WalkmeshLayers[ActorWalkmeshes.GetValueOrDefault(actorId)]
+                : WalkmeshLayers[ActorWalkmeshes.GetValueOrDefault(actorId)];
+            ActorSteering.TryGetValue(actorId, out var steering);
+            var hit = layer.Project(position, isPlayer ? PlayerTriangle : steering?.Triangle ?? -1, new SurfaceConstraints(
+                physics?.MovementClass ?? (isPlayer ? MovementClasses.Player : MovementClasses.Actor)));
+            if (!hit.Ok) position = actor.Position;
+            else
+            {
+                position = physics?.Elevation == false ? new Vector3(hit.Position.X, actor.Position.Y, hit.Position.Z) : hit.Position;
+                ground = hit.Position.Y;
+                if (isPlayer) PlayerTriangle = hit.Triangle;
+                else if (steering is not null) steering.Triangle = hit.Triangle;
+            }
+        }
+        if (walking) ActorHeadings[actorId] = Mathf.Atan2(direction.X, direction.Z);
+        if (airborne)
+        {
+            var height = physics.Jump.Advance(delta, PresentationHz);
+            // After takeoff the jump ends where its arc comes down to the surface (or its origin
+            // without one).
+            if (physics.Jump.Elapsed > physics.Jump.TakeoffTicks && height <= (ground ?? physics.Jump.Origin))
+            {
+                position.Y = ground ?? (float)physics.Jump.Origin;
+                if (ActorForcedAnimations.GetValueOrDefault(actorId, "") == physics.Jump.Animation)
+                    ActorForcedAnimations.Remove(actorId);
+                physics.Jump = default;
+            }
+            else position.Y = height;
+        }
+        actor.Position = position;
+        if (isPlayer) UpdateCharacterDirection(actorId, walking, null, locomotion);
+    }
     public Error SetActorCollisionLayers(string actorId, CollisionLayerRules rules)
     {
         if (rules == null) return Error.InvalidParameter;
