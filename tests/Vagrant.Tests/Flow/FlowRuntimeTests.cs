@@ -132,6 +132,44 @@ public class FlowRuntimeTests
     }
 
     [Fact]
+    public void Lifecycle_AutoStartsWhenEligible_PausesItsDelay_AndEndsOnItsCondition()
+    {
+        var ended = new List<FlowEndReason>();
+        var lifecycle = new FlowLifecycle<World>
+        {
+            AutoStart = true,
+            Eligible = w => w.Flags.Contains("go"),
+            Paused = w => w.Flags.Contains("pause"),
+            EndWhen = new[] { new FlowEndCondition<World>(w => w.Flags.Contains("stop"), new FlowEndReason("stopped")) },
+            End = (w, reason) => ended.Add(reason),
+        };
+        var (runtime, world, _) = Run(new FlowProgram<World, Cue>([Log("tick"), new(FlowOperation.Delay, w => 1), new(FlowOperation.Jump, 0)], 0, lifecycle));
+
+        runtime.Drain();
+        Assert.Equal(FlowStatus.Idle, runtime.Status(0));
+        world.Flags.Add("go");
+        runtime.Invalidate(0);
+        runtime.Drain();
+        Assert.Equal(FlowStatus.Delayed, runtime.Status(0));
+        world.Flags.Add("pause");
+        runtime.Invalidate(0);
+        runtime.Drain();
+        runtime.AdvanceTick();
+        runtime.AdvanceTick();
+        Assert.True(runtime.IsSuspended(0));
+        world.Flags.Remove("pause");
+        runtime.Invalidate(0);
+        runtime.Drain();
+        runtime.AdvanceTick();
+        Assert.Equal(["tick", "tick"], world.Log);
+        world.Flags.Add("stop");
+        runtime.Invalidate(0);
+        runtime.Drain();
+        Assert.Equal(FlowStatus.Cancelled, runtime.Status(0));
+        Assert.Equal([new FlowEndReason("stopped")], ended);
+    }
+
+    [Fact]
     public void FailingFlows_FaultAndRethrow_AndCancelRetiresPendingPresentations()
     {
         var ended = new List<FlowEndReason>();
