@@ -12,7 +12,7 @@ namespace Solderen.Games.Vagrant.Field;
 public sealed record DialogueOpen(
     int Box,
     DialogueBoxLayout Layout,
-    DialogueText Text,
+    DialogueMessage Text,
     bool Centered,
     int TallestPageLines,
     int FitWidth, // recommended width for the current page

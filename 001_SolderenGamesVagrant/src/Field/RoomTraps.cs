@@ -90,7 +90,7 @@ public sealed class RoomTraps
             _triangles.Add(new PortableTriangle(textureId, PortableFieldBlend.Normal, b, d, c,
                 Uv(0, 1), Uv(0, 0), Uv(1, 0), colour, colour, colour, pull));
         }
-        field.DrawTriangles(key, CollectionsMarshal.AsSpan(_triangles), layerMask, craneZ: 0f);
+        field.DrawTriangles(key, CollectionsMarshal.AsSpan(_triangles), layerMask, boost: 0f);
     }
 
     public IReadOnlyList<RoomTrap> All => _traps;

@@ -410,7 +410,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         lightedActors.AddRange(Actors.Keys);
         foreach (var crate in _crates.All)
             lightedActors.Add(crate.Id);
-        _field.SetFieldLight(dim ? new Color(135, 140, 191, 255) : new Color(255, 255, 255, 255), lightedActors);
+        _field.SetFieldLight(dim ? new Rgba32(135, 140, 191, 255) : new Rgba32(255, 255, 255, 255), lightedActors);
         if (!dim)
         {
             // Undimming reapplies every stored tile palette, which the lighting change would
