@@ -288,7 +288,7 @@ public sealed class InventoryConversion(byte[] title)
             values[slot.ToString()] = new JsonObject
             {
                 ["action"] = number,
-                ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                 ["visual"] = executable[record + 1],
                 ["effects"] = effects,
                 ["grimoire"] = slot >= 386,
@@ -310,7 +310,7 @@ public sealed class InventoryConversion(byte[] title)
             if (effects.Count == 0) continue;
             values[number.ToString()] = new JsonObject
             {
-                ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                 ["cost"] = executable[record + 3],
                 ["visual"] = executable[record + 1],
                 ["effects"] = effects,
@@ -330,7 +330,7 @@ public sealed class InventoryConversion(byte[] title)
             if (effects.Count == 0) continue;
             values[index.ToString()] = new JsonObject
             {
-                ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                 ["kind"] = (executable[record + 2] >> 1) & 7,
                 ["visual"] = executable[record + 1],
                 ["effects"] = effects,
@@ -452,7 +452,7 @@ public sealed class InventoryConversion(byte[] title)
                 if (effects.Count == 0) continue;
                 actions[number.ToString()] = new JsonObject
                 {
-                    ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                    ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                     ["cost"] = executable[record + 3],
                     ["visual"] = executable[record + 1],
                     ["range"] = new JsonArray(executable[record + 4], executable[record + 5], executable[record + 6]),
@@ -479,7 +479,7 @@ public sealed class InventoryConversion(byte[] title)
         var values = new JsonArray();
         // Names are fixed 24-byte records. A trailing partial record is ignored, and at most 512
         // names are read.
-        for (int i = 0; i < 512 && (i + 1) * 24 <= names.Length; i++) values.Add(DialogueConversion.Decode(names, i * 24).name);
+        for (int i = 0; i < 512 && (i + 1) * 24 <= names.Length; i++) values.Add(DialogueConversion.Decode(names, i * 24).Text);
         return values;
     }
 
@@ -577,7 +577,7 @@ public sealed class InventoryConversion(byte[] title)
             // hold it. Labels that decode to "/" are left out, so fewer than three pages can
             // result.
             Array.Copy(menu, start, name, 0, cursor - start); name[^1] = 0xE7;
-            string text = DialogueConversion.Decode(name, 0).text;
+            string text = DialogueConversion.Decode(name, 0).Text;
             if (text != "/") pages.Add(text);
         }
         return new()
