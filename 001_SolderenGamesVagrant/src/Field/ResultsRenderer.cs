@@ -1,3 +1,4 @@
+using System;
 using System.Numerics;
 using CalnoDex.Display;
 using CalnoDex.PS1;

@@ -8,7 +8,7 @@ namespace CalnoDex.PS1;
 /// block), then the CLUT block if any and the image block. Each block is its byte length, its
 /// VRAM x, y, width (in 16-bit words) and height, then its data.
 /// </summary>
-public readonly record struct Ps1Tim(int Depth, bool HasClut, ushort ClutX, ushort ClutY, ushort ClutWidth, ushort ClutHeight, int ClutDataOffset,
+public readonly record struct Ps1Tim(bool HasClut, ushort ClutX, ushort ClutY, ushort ClutWidth, ushort ClutHeight, int ClutDataOffset,
 	ushort VramX, ushort VramY, ushort VramWidth, ushort Height, int PixelDataOffset)
 {
 	public static Ps1Tim Parse(byte[] data, int at)
@@ -30,7 +30,7 @@ public readonly record struct Ps1Tim(int Depth, bool HasClut, ushort ClutX, usho
 			block += BitConverter.ToInt32(data, block);
 		}
 		if (block < at || block + 12 > data.Length) throw new InvalidDataException("A TIM's image block is truncated.");
-		return new(flags & 7, hasClut, clutX, clutY, clutWidth, clutHeight, clutData,
+		return new(hasClut, clutX, clutY, clutWidth, clutHeight, clutData,
 			BitConverter.ToUInt16(data, block + 4), BitConverter.ToUInt16(data, block + 6),
 			BitConverter.ToUInt16(data, block + 8), BitConverter.ToUInt16(data, block + 10), block + 12);
 	}
