@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using CalnoDex.Install;
-using CalnoDex.PS1;
 
 namespace Solderen.Games.Vagrant.Installation
 {

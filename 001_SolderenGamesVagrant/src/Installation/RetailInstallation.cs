@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CalnoDex.PS1;
+using CalnoDex.Install;
 
 namespace Solderen.Games.Vagrant.Installation;
 

@@ -4,12 +4,11 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Solderen;
 
 namespace CalnoDex.Install
 {
     /// <summary>
     /// Byte-backed; Picture is zero and the default format.
     /// </summary>
-    public enum ContentFormat : byte { Picture, Video, Audio, Replacements }
+    public enum ContentFormat : byte { Picture, Video, Audio, Replacements, Disc }
 }
