@@ -90,7 +90,12 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     private (ScreenFadeMode Mode, float Alpha, float Step, bool Paused) _carriedFade =
         (ScreenFadeMode.FadeToBlack, 1f, -4f / 255f, false);
 
-    public readonly VibrationDriver Vibration = new();
+    public readonly VibrationDriver Vibration = new((small, large) =>
+    {
+        foreach (var pad in Input.GetConnectedJoypads())
+            if (small == 0 && large == 0) Input.StopJoyVibration(pad);
+            else Input.StartJoyVibration(pad, small, large, 0f);
+    });
     private readonly Dictionary<string, string> _sounds = [];
     private float _musicLevel = 1f;
     private bool _skyVisible = true;
