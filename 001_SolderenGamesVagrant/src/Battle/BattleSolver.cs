@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CalnoDex.MES;
 using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Battle;

@@ -2,17 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using CalnoDex.Core;
-using CalnoDex.Core.Entities;
-using CalnoDex.Core.Enums;
-using CalnoDex.Core.Events;
-using CalnoDex.Core.Event.Interpreter;
-using CalnoDex.Core.Formats;
-using CalnoDex.Core.Manager;
-using CalnoDex.Core.Rendering;
-using CalnoDex.PS1;
-using CalnoDex.PS1.Enums;
-using CalnoDex.PS1.Formats.Vagrant;
 namespace Solderen.Games.Vagrant.Field {
 /// <summary>
 /// Speed is Single here but Int32 in ActorLook, so the two commands cannot share a speed value

@@ -3,17 +3,6 @@ using System;
 using System.Numerics;
 using System.Collections.Generic;
 using System.Text;
-using CalnoDex.Core;
-using CalnoDex.Core.Entities;
-using CalnoDex.Core.Enums;
-using CalnoDex.Core.Events;
-using CalnoDex.Core.Event.Interpreter;
-using CalnoDex.Core.Formats;
-using CalnoDex.Core.Manager;
-using CalnoDex.Core.Rendering;
-using CalnoDex.PS1;
-using CalnoDex.PS1.Enums;
-using CalnoDex.PS1.Formats.Vagrant;
 namespace Solderen.Games.Vagrant.Field {
 /// <summary>
 /// Color is a plain Vector3, so unlike ActorLook's Point it can never be absent.

@@ -1,6 +1,6 @@
 namespace Solderen.Games.Vagrant.Field;
 
-using Engine.World;
+using CalnoDex.World;
 
 public readonly record struct CameraGuidePace( CameraPart Part, int? EyeFrames, int? TargetFrames, bool Both, int Fallback )
 {

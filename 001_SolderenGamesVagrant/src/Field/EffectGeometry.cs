@@ -1,5 +1,4 @@
 using System.Numerics;
-using Solderen.Games.FinalFantasyX.Field;
 
 namespace Solderen.Games.Vagrant.Field;
 

@@ -853,7 +853,7 @@ public sealed class EffectParticle
     }
 }
 
-public abstract record EventActorCommand : CalnoDex.World.FieldCommand;
+public abstract record EventActorCommand : CalnoDex.Data.FieldCommand;
 
 public sealed record ActorSpawn(string Actor, int Character, int TileX, int TileZ, bool Virtual = false) : EventActorCommand;
 

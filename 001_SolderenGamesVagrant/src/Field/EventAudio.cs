@@ -4,7 +4,7 @@ namespace Solderen.Games.Vagrant.Field;
 /// Records compare by value, so commands with equal fields count as equal, and every MusicHalt or
 /// MusicSnapshot equals any other of its type.
 /// </summary>
-public abstract record EventAudioCommand : Engine.World.FieldCommand;
+public abstract record EventAudioCommand : CalnoDex.Data.FieldCommand;
 
 public sealed record MusicStart(string Asset, int Volume, int? FadeInFrames) : EventAudioCommand;
 

@@ -1,4 +1,3 @@
-using CalnoDex.Core;
 using CalnoDex.World;
 
 namespace Solderen.Games.Vagrant.Field;

@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
-using CalnoDex.Core;
 using CalnoDex.World;
-using Solderen.PS1.Input;
 
 namespace Solderen.Games.Vagrant.Field;
 

@@ -1,6 +1,6 @@
 namespace Solderen.Games.Vagrant.Field;
 
-using Engine.World;
+using CalnoDex.Data;
 
 /// <summary>
 /// Abstract, so only derived dialogue command types can be instantiated.

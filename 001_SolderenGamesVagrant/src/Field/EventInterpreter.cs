@@ -2,7 +2,7 @@ using System.Numerics;
 using System.Text.Json;
 using CalnoDex.Flow;
 using CalnoDex.World;
-using FlowCommand = CalnoDex.World.FieldCommand;
+using FlowCommand = CalnoDex.Data.FieldCommand;
 
 namespace Solderen.Games.Vagrant.Field;
 

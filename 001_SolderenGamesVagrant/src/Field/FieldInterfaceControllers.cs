@@ -424,35 +424,6 @@ namespace Solderen.Games.Vagrant.Field
     }
 
     /// <summary>
-    /// Result of one status screen step.
-    /// </summary>
-    public enum StatusScreenAction
-    {
-        /// <summary>
-        /// Stay is 0, the default. CloseMenu 1 and LeavePage 2 are separate results and are not
-        /// interchangeable.
-        /// </summary>
-        Stay,
-        CloseMenu,
-        LeavePage
-    }
-
-    /// <summary>
-    /// Sound selected by the status screen.
-    /// </summary>
-    public enum StatusScreenSound
-    {
-        /// <summary>
-        /// The same members and values as MenuSound, from None 0 to Invalid 4.
-        /// </summary>
-        None,
-        Change,
-        Select,
-        Leave,
-        Invalid
-    }
-
-    /// <summary>
     /// Outcome of weapon naming.
     /// </summary>
     public enum WeaponNamingOutcome

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 using CalnoDex.Display;
 using CalnoDex.Imaging;
 using Solderen.Games.Vagrant.Battle;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Field;
@@ -1462,7 +1462,7 @@ public sealed class FieldMenuController
         if (result.Sound == StatusScreenSound.Change) _host.MenuSound(MenuChange);
         else if (result.Sound == StatusScreenSound.Select) _host.MenuSound(MenuSelect);
         else if (result.Sound == StatusScreenSound.Leave) _host.MenuSound(MenuLeave);
-        else if (result.Sound == StatusScreenSound.Invalid) _host.MenuSound(MenuInvalid);
+        else if (result.Sound == StatusScreenSound.Deny) _host.MenuSound(MenuInvalid);
         if (result.NewSlot is { } slot) _slot = slot;
         if (result.NewStatPage is { } page) _statPage = page;
         // On a slot reset, the chosen limb follows the slot and is clamped into the limb list. An
@@ -1483,12 +1483,12 @@ public sealed class FieldMenuController
             // The chosen limb is clamped to the new fighter's limb count.
             _status.Chosen = Math.Min(_status.Chosen, Math.Max(0, FieldMenuPages.StatusLimbs(Content, next).Count - 1));
         }
-        if (result.Action == StatusScreenAction.CloseMenu)
+        if (result.Action == StatusScreenAction.ToWorld)
         {
             Show(false);
             return false;
         }
-        else if (result.Action == StatusScreenAction.LeavePage)
+        else if (result.Action == StatusScreenAction.Back)
         {
             _page = -1;
             _host.ShowAshleyModel(false);

@@ -6,7 +6,7 @@ using System.Numerics;
 using System.Text.Json.Nodes;
 using CalnoDex.Display;
 using CalnoDex.Imaging;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 
 /// <summary>
 /// One entry in the Gadget Bag. It holds the gadget's name, how many are

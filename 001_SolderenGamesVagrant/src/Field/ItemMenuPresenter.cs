@@ -4,7 +4,7 @@ using System.Numerics;
 using CalnoDex.Display;
 using CalnoDex.Imaging;
 using Solderen.Games.Vagrant.Battle;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 using static System.MathF;
 
 namespace Solderen.Games.Vagrant.Field;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Numerics;
 using CalnoDex.Display;
 using CalnoDex.Imaging;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 
 namespace Solderen.Games.Vagrant.Field;
 

@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 using CalnoDex.Display;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 
 namespace Solderen.Games.Vagrant.Field;
 

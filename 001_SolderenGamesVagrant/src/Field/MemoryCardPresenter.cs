@@ -1,7 +1,7 @@
 using System.Numerics;
 using CalnoDex.Display;
 using CalnoDex.Imaging;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 
 namespace Solderen.Games.Vagrant.Field;
 

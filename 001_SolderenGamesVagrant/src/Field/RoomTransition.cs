@@ -1,6 +1,6 @@
 namespace Solderen.Games.Vagrant.Field;
 
-using Engine.World;
+using CalnoDex.Data;
 
 /// <summary>
 /// As a record, transitions with equal fields compare equal.

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using CalnoDex.Display;
 using CalnoDex.Imaging;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 
 namespace Solderen.Games.Vagrant.Field;
 

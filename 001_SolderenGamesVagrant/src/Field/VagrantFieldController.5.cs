@@ -9,7 +9,6 @@ using CalnoDex.Host;
 using CalnoDex.Imaging;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Battle;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
 using Solderen.Games.Vagrant.Runtime;
 using Solderen.Games.Vagrant.Audio;
 

@@ -14,7 +14,7 @@ using CalnoDex.PS1;
 using Solderen.Games.Vagrant.Battle;
 using Solderen.Games.Vagrant.Ending;
 using Solderen.Games.Vagrant.Installation;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 using Solderen.Games.Vagrant.Audio;
 using Solderen.Games.Vagrant.Runtime;
 namespace Solderen.Games.Vagrant.Field;

@@ -6,7 +6,7 @@ using CalnoDex.Host;
 using CalnoDex.Imaging;
 using Solderen.Games.Vagrant.Audio;
 using Solderen.Games.Vagrant.Field;
-using Solderen.Games.Vagrant.Installation.DialogueConversion;
+using static Solderen.Games.Vagrant.Installation.DialogueConversion;
 using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Title;
