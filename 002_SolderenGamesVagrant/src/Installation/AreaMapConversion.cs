@@ -120,7 +120,7 @@ public static class AreaMapConversion
 			// Each pixel byte picks a 16-bit palette entry from the 512-byte table at the start of
 			// the file.
 			var entry = BitConverter.ToUInt16(file, file[512 + pixel] * 2);
-			atlas.SetPixel(pixel % 320, pixel / 320, TitleConversion.ToColor(entry));
+			atlas.SetPixel(pixel % 320, pixel / 320, TitleConversion.ToColor(entry, false));
 		}
 		return atlas;
 	}

@@ -1,3 +1,7 @@
+using System.Linq;
+using System;
+using System.IO;
+using System.Collections.Generic;
 using System.Buffers;
 using System.Buffers.Binary;
 using System.IO.Compression;
