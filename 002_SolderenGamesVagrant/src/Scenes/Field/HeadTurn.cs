@@ -9,7 +9,7 @@ public partial class HeadTurn : SkeletonModifier3D
   public int Bone = -1;
   public float Yaw;
 
-  public override void _ProcessModificationWithDelta(double delta)
+  public override void _ProcessModification()
   {
     // The skeleton can be null when the modifier isn't under a Skeleton3D.
     var skeleton = GetSkeleton();
