@@ -5,8 +5,6 @@ using Godot.Collections;
 using Solderen.Games.Vagrant.Runtime;
 using Solderen.Games.Vagrant.Installation;
 using Array = System.Array;
-using EventActor = Solderen.Games.Vagrant.Field.EventActor;
-using EventFlags = Solderen.Games.Vagrant.Field.EventFlags;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

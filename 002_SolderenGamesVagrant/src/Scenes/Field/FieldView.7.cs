@@ -98,7 +98,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (step >= 24)
             {
                 actor.Visible = false;
-                actor.Flags &= ~Flag.Placed;
+                actor.Flags &= ~EventFlags.Placed;
                 actor.Apply();
             }
         }
