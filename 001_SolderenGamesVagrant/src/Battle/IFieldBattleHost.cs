@@ -80,7 +80,7 @@ namespace Solderen.Games.Vagrant.Battle
         /// <summary>
         /// Active texture range.
         /// </summary>
-        (int First, int Last) Tiles { get; }
+        (int Columns, int Rows) Tiles { get; }
 
         /// <summary>
         /// Whether room traps are cleared.
@@ -125,12 +125,12 @@ namespace Solderen.Games.Vagrant.Battle
         /// <summary>
         /// World-space breakable crate objects.
         /// </summary>
-        IEnumerable<(string Id, int X, int Z, int Size, float Height, bool LockOn)> CrateObjects { get; }
+        IEnumerable<(string Id, int X, int Z, int Size, float Bottom, bool Bottomless)> CrateObjects { get; }
 
         /// <summary>
         /// Crate bounds.
         /// </summary>
-        IEnumerable<(string Id, int X, int Z, float Height)> Crates { get; }
+        IEnumerable<(string Id, int X, int Z, float Bottom)> Crates { get; }
 
         /// <summary>
         /// Platform points.
@@ -145,7 +145,7 @@ namespace Solderen.Games.Vagrant.Battle
         /// <summary>
         /// Reads one platform state.
         /// </summary>
-        (Vector3 Position, Vector3 Rotation, int Dyad, bool Pressed)? PlatformState(int index);
+        (Vector3 Position, Vector3 Velocity, int FloorZone, bool Changed)? PlatformState(int index);
 
         /// <summary>
         /// Finds a platform under a position.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Numerics;
+using CalnoDex.Data;
 using CalnoDex.World;
 
 namespace Solderen.Games.Vagrant.Field;

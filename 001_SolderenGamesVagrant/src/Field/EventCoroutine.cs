@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using CalnoDex.Data;
 using CalnoDex.World;
 
 namespace Solderen.Games.Vagrant.Field;

@@ -1,3 +1,4 @@
+using CalnoDex.Data;
 using CalnoDex.World;
 
 namespace Solderen.Games.Vagrant.Field;

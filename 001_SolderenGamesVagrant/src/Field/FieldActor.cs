@@ -1,6 +1,7 @@
 using System.Numerics;
 using CalnoDex.Flow;
 using CalnoDex.PS1;
+using CalnoDex.Data;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Battle;
 using Solderen.Games.Vagrant.Installation;

@@ -212,7 +212,7 @@ public sealed class FieldEventPresenter(IFieldEventHost host)
                     var units = (int)(distance.Distance / measure.Unit);
                     host.SetFlag(measure.Flag, measure.Bearing ? Math.Min(255, units) : units);
                     if (measure.Bearing)
-                        host.SetFlag(measure.Flag + 1, (int)(((distance.Angle % 4096 + 4096) % 4096) / 16));
+                        host.SetFlag(measure.Flag + 1, (int)(((distance.Turn % 4096 + 4096) % 4096) / 16));
                 }
                 host.Complete(receipt);
                 return true;

@@ -238,13 +238,13 @@ namespace Solderen.Games.Vagrant.Field
         /// <summary>
         /// Reads an actor's grid cell.
         /// </summary>
-        (int X, int Z)? ActorTile(string actor);
+        (int TileX, int TileZ)? ActorTile(string actor);
 
         /// <summary>
-        /// Measures the planar distance and the vertical gap between two
-        /// actors. Null when either actor is absent.
+        /// Measures the distance between two actors and the first one's turn
+        /// toward the second. Null when either actor is absent.
         /// </summary>
-        (float Distance, float Height)? MeasureActors(string actor, string target);
+        (float Distance, float Turn)? MeasureActors(string actor, string target);
 
         /// <summary>
         /// Actor weapon model swap.
@@ -666,7 +666,7 @@ namespace Solderen.Games.Vagrant.Field
         /// <summary>
         /// Ashley's tile.
         /// </summary>
-        (int X, int Z) AshleyTile { get; }
+        (int TileX, int TileZ) AshleyTile { get; }
 
         /// <summary>
         /// Whether Ashley stands still.
