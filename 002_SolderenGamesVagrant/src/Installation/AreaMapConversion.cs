@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
 using Godot;
+using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Installation;
 
@@ -120,7 +121,7 @@ public static class AreaMapConversion
 			// Each pixel byte picks a 16-bit palette entry from the 512-byte table at the start of
 			// the file.
 			var entry = BitConverter.ToUInt16(file, file[512 + pixel] * 2);
-			atlas.SetPixel(pixel % 320, pixel / 320, TitleConversion.ToColor(entry, false));
+			atlas.SetPixel(pixel % 320, pixel / 320, TitleConversion.ToColor(entry, false).ToGodot());
 		}
 		return atlas;
 	}

@@ -4,6 +4,7 @@ using Solderen.Games.Vagrant.Runtime;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Collections.Generic;
+using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Installation;
 
@@ -73,7 +74,7 @@ public static partial class EffectConversion
 	}
 	private static void Put(byte[] data,int at,ushort colour)
 	{
-		Color color=TitleConversion.ToColor(colour,false);
+		Color color=TitleConversion.ToColor(colour,false).ToGodot();
 		data[at]=(byte)color.R8;data[at+1]=(byte)color.G8;data[at+2]=(byte)color.B8;
 		// Colour 0 is fully transparent; otherwise bit 15 gives alpha 255 and its absence gives
 		// 254, so the flag survives in the image.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
 using Godot;
+using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Installation;
 
@@ -543,7 +544,7 @@ public sealed class InventoryConversion(byte[] title)
             // Each index picks one of 256 little-endian 16-bit colours from the file's first 512
             // bytes. That is why a file under 512 bytes is rejected before any lookup.
             ushort color = BitConverter.ToUInt16(file, indices[i] * 2);
-            image.SetPixel(i % 192, i / 192, TitleConversion.ToColor(color, false));
+            image.SetPixel(i % 192, i / 192, TitleConversion.ToColor(color, false).ToGodot());
         }
         return image;
     }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json.Nodes;
+using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Installation;
 
@@ -87,7 +88,7 @@ public static class ManualConversion
                                 if (entry >= bands * Table)
                                     continue;
                                 image.SetPixel(column * pixels + column2, row * Table + pixel,
-                                    TitleConversion.ToColor(BitConverter.ToUInt16(pictures, palette + entry * 2), true));
+                                    TitleConversion.ToColor(BitConverter.ToUInt16(pictures, palette + entry * 2), true).ToGodot());
                             }
                         }
                     }

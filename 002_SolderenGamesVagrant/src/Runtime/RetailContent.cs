@@ -13,6 +13,7 @@ using CalnoDex.Display;
 using CalnoDex.Ui;
 using Solderen.Games.Vagrant.Installation;
 using System.Runtime.CompilerServices;
+using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Runtime;
 
@@ -167,7 +168,7 @@ public partial class RetailContent : Godot.Node {
             // whatever its alpha bit is.
             var fill = layer.GetValueOrDefault("fill", 0).AsInt32();
             result[index] = (ScreenTexture(layer["image"].AsString()),
-                fill == 0 ? null : TitleConversion.ToColor((ushort)fill, false) with { A = 1f });
+                fill == 0 ? null : TitleConversion.ToColor((ushort)fill, false).ToGodot() with { A = 1f });
         }
         return result;
     }

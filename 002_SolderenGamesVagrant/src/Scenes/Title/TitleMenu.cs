@@ -2,6 +2,7 @@ using System;
 using Godot;
 using Solderen.Games.Vagrant.Installation;
 using Solderen.Games.Vagrant.Runtime;
+using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Scenes.Title;
 
@@ -169,7 +170,7 @@ public partial class TitleMenu : Node2D
                 var colour = word.Palette[index4];
                 // Index 0 or a zero palette entry yields a transparent pixel.
                 image.SetPixel(x, y, index4 != 0 && colour != 0
-                    ? TitleConversion.ToColor(colour, false) : new Color(0, 0, 0, 0));
+                    ? TitleConversion.ToColor(colour, false).ToGodot() : new Color(0, 0, 0, 0));
             }
         if (word.Texture is null) word.Texture = ImageTexture.CreateFromImage(image);
         else word.Texture.Update(image);
