@@ -1271,7 +1271,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
     }
     private void Awaken(Combatant c, uint ai, JsonObject stats)
         => _enemies.AwakenFromJson(c, ai, stats,
-            _host.Content.Character($"character_{c.Actor.Character:X2}")?.record);
+            _host.Content.Character($"character_{c.Actor.Character:X2}")?.Definition);
 
     public int Bearing(Combatant c) => _enemies.Bearing(c);
     public void Restore(Combatant c, int standing) => _enemies.Restore(c, standing);

@@ -218,6 +218,6 @@ namespace Solderen.Games.Vagrant.Field
             return (false, moveSound);
         }
 
-        private static readonly string[] SlotButtons = { "ps_circle", "ps_triangle", "ps_square" };
+        internal static readonly string[] SlotButtons = { "ps_circle", "ps_triangle", "ps_square" };
     }
 }
