@@ -95,7 +95,7 @@ public class BattleFighter
 
 	public bool WeighsLightly;
 
-	public (int A, int B)? SlowingLimbs;
+	public (int Left, int Right)? SlowingLimbs;
 
 	public uint Status;
 	public uint Immunity;

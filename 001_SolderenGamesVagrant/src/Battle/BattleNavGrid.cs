@@ -341,13 +341,13 @@ public sealed class BattleNavGrid
             _cells[z * Scale + x] |= TrappedBit;
     }
     public bool IsMarked((int X, int Z) tile, int mark) => (Cell(tile) & mark) != 0;
-    public void Reserve((int X, int Z) tile, bool taken)
+    public void Reserve((int X, int Z) tile, bool on)
     {
         if (_cells is null || (uint)tile.X >= Scale || (uint)tile.Z >= Scale)
             return;
         int index = tile.Z * Scale + tile.X;
         // TileFree and WalkFree refuse reserved tiles.
-        _cells[index] = (ushort)(taken ? _cells[index] | Reserved : _cells[index] & ~Reserved);
+        _cells[index] = (ushort)(on ? _cells[index] | Reserved : _cells[index] & ~Reserved);
     }
 
     // Whether the tile is inside the room's edges.
@@ -406,7 +406,7 @@ public sealed class BattleNavGrid
             return _found[d];
         var (dx, dz) = Directions[d];
         int x = (int)p.X + mind.ReachBonus * dx, z = (int)p.Z + mind.ReachBonus * dz;
-        int turn = Toward((x >> 7) - mind.Tile.X, (z >> 7) - mind.Tile.Z);
+        int turn = Toward((x >> 7) - mind.Tile.CellX, (z >> 7) - mind.Tile.CellZ);
         // If the probe stayed on the mind's tile, went past a neighbour, or crosses a wall, the
         // fighter's own height stands in for the floor.
         int floor = turn < 0 || Walled(mind.Tile, turn) ? (int)p.Y : FloorOf((x >> 7, z >> 7));
@@ -460,7 +460,7 @@ public sealed class BattleNavGrid
                 // A diagonal may land on a straight neighbour, so the route becomes the real step
                 // from the tile, and that route is the bit memoised.
                 if ((d & 1) != 0)
-                    route = Toward(toward.Item1 - mind.Tile.X, toward.Item2 - mind.Tile.Z) & 7;
+                    route = Toward(toward.Item1 - mind.Tile.CellX, toward.Item2 - mind.Tile.CellZ) & 7;
                 closed = Walls is null ? Walled(mind.Tile, route) : toward == mind.Memory || (WallsOf(mind.Tile) >> route & 1) != 0;
                 if (!closed)
                 {

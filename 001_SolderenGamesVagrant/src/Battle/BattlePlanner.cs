@@ -1285,12 +1285,12 @@ public sealed class BattlePlanner
             case 2:
                 if (!Ready(c, e)) goto case 1;
                 var (w, offset, mark) = Measure(c, e);
-                Vector3 spot = new(m.Spot.X * 128 + 64, host.FloorOf(m.Spot), m.Spot.Z * 128 + 64);
+                Vector3 spot = new(m.Spot.CellX * 128 + 64, host.FloorOf(m.Spot), m.Spot.CellZ * 128 + 64);
                 // With a fixed near range, a spot already inside reach minus the closing bonus is
                 // skipped, and the fighter chases directly.
                 if ((mark & 2) != 0 && _field.Root(Distance(spot, m.Height, host.OriginOf(t), t.Mind!.Height))
                     < _field.Root(w) - offset) goto case 1;
-                Vector3 goal = new(m.Goal.X * 128 + 64, host.FloorOf(m.Goal), m.Goal.Z * 128 + 64);
+                Vector3 goal = new(m.Goal.CellX * 128 + 64, host.FloorOf(m.Goal), m.Goal.CellZ * 128 + 64);
                 // Within 256 units (65535 < 256²) of the goal, the fighter idles around the spot
                 // facing its target.
                 if (Distance(host.PositionOf(c), 0, goal, 0) <= 65535)

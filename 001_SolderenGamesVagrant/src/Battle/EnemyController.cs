@@ -796,7 +796,7 @@ namespace Solderen.Games.Vagrant.Battle
                 sector = (sector + 2 * i) & 7;
                 // Masking to 0 to 255 turns a -1 neighbour into 255, which the width and depth
                 // test then rejects.
-                int nx = m.Tile.X + Directions[sector].dx & 255, nz = m.Tile.Z + Directions[sector].dz & 255;
+                int nx = m.Tile.CellX + Directions[sector].dx & 255, nz = m.Tile.CellZ + Directions[sector].dz & 255;
                 if (nx >= _nav.Width || nz >= _nav.Depth) { continue; }
                 int floor = _nav.FloorOf((nx, nz));
                 if (floor > best) { best = floor; bestDir = sector; }
@@ -1032,7 +1032,7 @@ namespace Solderen.Games.Vagrant.Battle
             var tile = m.Goal;
             if (tile == m.Tile) { Face(c); return; }
             // GoalPoint is the goal tile's centre in world units, so tile 3 gives 448.
-            m.GoalPoint = (m.Goal.X * 128 + 64, m.Goal.Z * 128 + 64);
+            m.GoalPoint = (m.Goal.CellX * 128 + 64, m.Goal.CellZ * 128 + 64);
             Head(c, Centre(m.Goal, c.Body.Position.Y));
         }
 
@@ -1071,7 +1071,7 @@ namespace Solderen.Games.Vagrant.Battle
             var m = c.Mind!;
             // The wall bytes are stored row by row (Z × Width + X). The unsigned compare also
             // rejects a negative index.
-            int self = m.Tile.Z * _nav.Width + m.Tile.X;
+            int self = m.Tile.CellZ * _nav.Width + m.Tile.CellX;
             bool window = _nav.Walls != null && (uint)self < (uint)_nav.Walls.Length;
             byte saved = window ? _nav.Walls![self] : (byte)0;
             if (window)
@@ -1080,7 +1080,7 @@ namespace Solderen.Games.Vagrant.Battle
                 int feet = (int)c.Body.Position.Y;
                 for (int k = 0; k < 8; k++)
                 {
-                    int x = m.Tile.X + Directions[k].dx, z = m.Tile.Z + Directions[k].dz;
+                    int x = m.Tile.CellX + Directions[k].dx, z = m.Tile.CellZ + Directions[k].dz;
                     // Wall bit k belongs to direction k of Directions and is lifted only toward a
                     // neighbour whose floor is above the feet. For example, a saved 0b101 with
                     // only direction 2 above the feet steers with 0b001.
@@ -1157,7 +1157,7 @@ namespace Solderen.Games.Vagrant.Battle
             if (exclude == null) { Face(c); return; }
             int near = exclude.Value.x;
             int px = (int)c.Body.Position.X, py = (int)c.Body.Position.Y, pz = (int)c.Body.Position.Z;
-            int tx = m.Goal.X * 128 + 64, tz = m.Goal.Z * 128 + 64;
+            int tx = m.Goal.CellX * 128 + 64, tz = m.Goal.CellZ * 128 + 64;
             int facing = Angle(px - tx, pz - tz) & 0xFFF;
             if (m.Descends && EnemyMind.Apart(m.Tile, m.Goal) < 2 && (_nav.Cell(m.Goal) & 0x40) != 0
                 && At(m.ChaseTarget) is { } target)
@@ -1174,7 +1174,7 @@ namespace Solderen.Games.Vagrant.Battle
                 // instead.
                 if (Math.Abs(level - py) < near)
                 {
-                    int qx = m.Tile.X * 128 + 64, qz = m.Tile.Z * 128 + 64;
+                    int qx = m.Tile.CellX * 128 + 64, qz = m.Tile.CellZ * 128 + 64;
                     // The sine table is scaled by 4096, as the shift by 12 shows. A pace of 32
                     // along cosine 4096 moves exactly 32 units.
                     int bearing = 3072 - (Angle(px - qx, pz - qz) & 4095) & 4095;
@@ -1424,7 +1424,7 @@ namespace Solderen.Games.Vagrant.Battle
             }
             else if (enemy.Mover is { Busy: true } pose)
             {
-                pose.Step(null);  // the walked mover's shared step runs instead
+                pose.Step(null, true);  // the walked mover's shared step runs instead
                 // When the mover finishes, the leap tile's reservation is released and the stand
                 // pose plays.
                 if (!pose.Busy) { _nav.Reserve(mind.LeapTile, on: false); _host.PlayPose(enemy, 1, 6, false); }
@@ -1461,7 +1461,7 @@ namespace Solderen.Games.Vagrant.Battle
 
             // Walking ends when the actor has stopped.
             if (!settling && _host.WalkingContains(enemy) && enemy.Mover is { Busy: false } && !mind.Airborne
-                && mind.Command is EnemyBodyCommand.None or EnemyBodyCommand.Stand or EnemyBodyCommand.Turn)
+                && mind.Command is EnemyBodyCommand.Stand or EnemyBodyCommand.Turn)
             {
                 _host.WalkingRemove(enemy);
                 enemy.Mover?.Halt();
@@ -1666,7 +1666,7 @@ namespace Solderen.Games.Vagrant.Battle
                         if (m.TurnFrames < turnFrames) { m.TurnFrames = turnFrames; }
                     }
                 }
-                mover.Step(heading & 0xFFF);
+                mover.Step(heading & 0xFFF, true);
                 // The clip restarts only when the walk starts or run turns on or off. A run falls
                 // back to the walk clip 13 when clip 19 is missing.
                 if (!_host.WalkingContains(enemy) || enemy.Runs != plan.Run)
@@ -1997,7 +1997,7 @@ namespace Solderen.Games.Vagrant.Battle
                     walk.Command = EnemyBodyCommand.Stand;
                     walk.BodyTurn = false;
                     bool arrived;
-                    if (enemy.Gait == Gait.Ground || enemy == _host.Ashley)
+                    if (enemy.Gait == Gait.Walk || enemy == _host.Ashley)
                     {
                         long dlx = (short)(x - pointX), dlz = (short)(z - pointZ);
                         // 1024 is 32 squared, so a ground walker arrives within 32 units. Fliers
