@@ -10,5 +10,5 @@ namespace CalnoDex.Install
     /// <summary>
     /// Byte-backed; Picture is zero and the default format.
     /// </summary>
-    public enum ContentFormat : byte { Picture, Video, Audio, Replacements }
+    public enum ContentFormat : byte { Picture, Video, Audio, Replacements, Disc }
 }
