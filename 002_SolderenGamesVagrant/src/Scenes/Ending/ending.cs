@@ -191,7 +191,7 @@ public partial class Ending : Solderen.Games.Vagrant.Scenes.Field.RetailScreen
             // before the scene changes.
             Field.FieldView.PendingClearSave = ClearSave?.Invoke();
             Finished = true;
-            if (!KeepScene) GetNode<Engine.SceneManager>("/root/SceneManager")
+            if (!KeepScene) GetNode<CalnoDex.SceneManager>("/root/SceneManager")
                 .ChangeScene("res://scenes/title/title.tscn", 0.4);
         }
     }

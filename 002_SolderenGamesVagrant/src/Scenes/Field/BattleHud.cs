@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Solderen.Games.Vagrant;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.Games.Vagrant.Screens;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using CalnoDex;
 using CalnoDex.Audio;
-using CalnoDex.Graphics;
 using Solderen.Games.Vagrant.Installation;
 using Solderen.Games.Vagrant.Runtime;
 

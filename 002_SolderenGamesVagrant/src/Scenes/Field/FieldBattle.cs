@@ -3,11 +3,6 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 using System;
 using System.Collections.Generic;
 using Godot;
-using Solderen.Assets;
-using Solderen.Assets.Godot;
-using Solderen.Collections.Generic;
-using Solderen.Diagnostics;
-using Solderen.Games.Vagrant.Tools;
 
 /// <summary>
 /// Battle over the free field.

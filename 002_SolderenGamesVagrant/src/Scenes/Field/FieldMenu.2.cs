@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Solderen.Json;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -2,13 +2,8 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Solderen.Components;
-using Solderen.Games.About;
-using Solderen.Games.Vagrant.Objects;
 using Solderen.Games.Vagrant.Scenes;
-using Solderen.Games.Vagrant.Scenes.Battle;
 using Solderen.Games.Vagrant.Scenes.Field;
-using static Solderen.Games.Vagrant.Vagrant;
 using Array = Godot.Collections.Array;
 using Dictionary = Godot.Collections.Dictionary;
 

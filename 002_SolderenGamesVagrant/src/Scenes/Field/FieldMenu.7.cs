@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using CalnoDex.Combat;
-using CalnoDex.Field;
 using Label = Godot.Label;
 using CalnoDex;
 using GodotArray = Godot.Collections.Array;

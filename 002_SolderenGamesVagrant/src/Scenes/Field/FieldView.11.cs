@@ -5,7 +5,6 @@ using Godot;
 using CalnoDex;
 using CalnoDex.Flow;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.CalnoDex;
 using static Godot.Mathf;
 using static System.Math;
 using Array = Godot.Collections.Array;

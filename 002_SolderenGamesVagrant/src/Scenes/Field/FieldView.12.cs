@@ -1,7 +1,6 @@
 using System;
 using Godot;
 using CalnoDex;
-using CalnoDex.Assets;
 using CalnoDex.Flow;
 using Solderen.Games.Vagrant.Runtime;
 

@@ -2,15 +2,10 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using CalnoDex;
-using CalnoDex.Animation;
 using CalnoDex.Audio;
 using CalnoDex.Flow;
-using CalnoDex.Kernel;
-using CalnoDex.Menu;
 using CalnoDex.World;
 using Solderen.Games.Vagrant;
-using Solderen.Games.Vagrant.Content;
-using Solderen.Games.Vagrant.Menus;
 using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;

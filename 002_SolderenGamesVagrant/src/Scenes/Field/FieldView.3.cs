@@ -6,16 +6,12 @@ using System.Diagnostics;
 using System.IO;
 using Godot;
 using Dictionary = Godot.Collections.Dictionary;
-using FlowPresentation = CalnoDex.Flow.IFlowPresentation<Solderen.Games.Vagrant.Scenes.Event.EventCommand>;
+using FlowPresentation = CalnoDex.Flow.IFlowPresentation<Solderen.Games.Vagrant.Scenes.Field.EventCommand>;
 using CalnoDex;
-using CalnoDex.Archives;
 using CalnoDex.Display;
 using CalnoDex.Flow;
 using CalnoDex.World;
-using Vagrant.Assets;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.Games.Vagrant.Scenes.Event;
-using EventCommand = Solderen.Games.Vagrant.Scenes.Event.EventCommand;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -2,16 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Godot;
-using Solderen.Games.Vagrant.Actors;
-using Solderen.Games.Vagrant.Dialogue;
-using Solderen.Games.Vagrant.Events;
-using static Solderen.Games.Vagrant.Messages.MessageText;
-using Solderen.Games.Vagrant.Messages;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.Games.Vagrant.Scripting;
 using CalnoDex;
 using CalnoDex.Flow;
-using CalnoDex.Scripting;
 using CalnoDex.World;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;

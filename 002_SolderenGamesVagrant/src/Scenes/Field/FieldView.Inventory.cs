@@ -2,12 +2,9 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Godot;
 using Godot.Collections;
-using Solderen.Audio.Midi;
 using CalnoDex;
 using CalnoDex.Flow;
-using CalnoDex.Godot;
 using Solderen.Games.Vagrant;
-using static Solderen.Games.Vagrant.Ui;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Godot;
 using Godot.Collections;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.Games.Vagrant.Data;
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
 /// <summary>The Check menu's Gadget list: the entries with their icons and counts, the seven

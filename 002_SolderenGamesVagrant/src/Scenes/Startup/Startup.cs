@@ -35,7 +35,7 @@ public partial class Startup : Control
             if (!ClassDB.ClassExists("NativePs1AudioSandbox")) throw new InvalidOperationException("The compiled engine audio runtime is missing.");
             // If the engine type lived in this assembly, the engine was compiled into the player
             // rather than referenced as its own binary.
-            if (typeof(Engine.World.FieldScene).Assembly == typeof(Startup).Assembly)
+            if (typeof(CalnoDex.World.FieldScene).Assembly == typeof(Startup).Assembly)
                 throw new InvalidOperationException("The engine must be a separately compiled binary dependency.");
             // The shipped player must not retain any test namespaces.
             foreach (var type in typeof(Startup).Assembly.GetTypes())
