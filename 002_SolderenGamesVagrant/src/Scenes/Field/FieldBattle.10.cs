@@ -2,6 +2,14 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using FinalFormBlock = Solderen.Games.Vagrant.Battle.FinalFormBoss;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Order = Solderen.Games.Vagrant.Battle.EnemyOrder;
+using Behaviour = Solderen.Games.Vagrant.Battle.EnemyBehaviour;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -1,6 +1,11 @@
 using System;
 using System.Linq;
 using Godot;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using Order = Solderen.Games.Vagrant.Battle.EnemyOrder;
+using Body = Solderen.Games.Vagrant.Battle.EnemyBodyCommand;
+using Gait = Solderen.Games.Vagrant.Battle.Gait;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

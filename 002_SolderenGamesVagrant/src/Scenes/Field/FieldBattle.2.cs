@@ -6,6 +6,10 @@ using CalnoDex;
 using CalnoDex.Audio;
 using Solderen.Games.Vagrant.Installation;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

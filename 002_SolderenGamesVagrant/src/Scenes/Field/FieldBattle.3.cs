@@ -4,6 +4,12 @@ using System.Linq;
 using System.Collections.Generic;
 using Solderen.Games.Vagrant.Runtime;
 using Solderen.Games.Vagrant.Installation;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
+using Shape = Solderen.Games.Vagrant.Battle.BattleShape;
+using Gear = Solderen.Games.Vagrant.Battle.BattleGear;
+using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
 
 namespace Solderen.Games.Vagrant.Scenes.Field
 {

@@ -5,6 +5,12 @@ using Godot.Collections;
 using Solderen.Games.Vagrant.Runtime;
 using Solderen.Games.Vagrant.Installation;
 using Array = System.Array;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Standing = Solderen.Games.Vagrant.Battle.FighterStanding;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Shape = Solderen.Games.Vagrant.Battle.BattleShape;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -2,6 +2,15 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Standing = Solderen.Games.Vagrant.Battle.FighterStanding;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

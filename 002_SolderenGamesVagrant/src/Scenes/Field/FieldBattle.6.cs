@@ -4,6 +4,10 @@ using System.Linq;
 using Godot;
 using Solderen.Games.Vagrant.Installation;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

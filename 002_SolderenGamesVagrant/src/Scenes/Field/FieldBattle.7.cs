@@ -2,6 +2,12 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using BitOperations = System.Numerics.BitOperations;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using FinalFormBlock = Solderen.Games.Vagrant.Battle.FinalFormBoss;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Behaviour = Solderen.Games.Vagrant.Battle.EnemyBehaviour;
+using Gait = Solderen.Games.Vagrant.Battle.Gait;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 public sealed partial class FieldBattle

@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Order = Solderen.Games.Vagrant.Battle.EnemyOrder;
+using Behaviour = Solderen.Games.Vagrant.Battle.EnemyBehaviour;
+using Body = Solderen.Games.Vagrant.Battle.EnemyBodyCommand;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -3,6 +3,16 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 using System;
 using System.Collections.Generic;
 using Godot;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using FinalFormBlock = Solderen.Games.Vagrant.Battle.FinalFormBoss;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Gear = Solderen.Games.Vagrant.Battle.BattleGear;
+using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
+using Gait = Solderen.Games.Vagrant.Battle.Gait;
 
 /// <summary>
 /// Battle over the free field.
@@ -37,7 +47,7 @@ public sealed partial class FieldBattle
     int _looked;
     Mind _testing;
     public event Action<Combatant> Defeated;
-    public event Action<FieldBattle.Combatant, int> Felled;
+    public event Action<Combatant, int> Felled;
     public event Action AshleyActed;
     int _blowAction = 1;
     Func<string, bool> _pressed = _ => false;

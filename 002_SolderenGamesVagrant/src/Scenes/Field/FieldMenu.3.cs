@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -22,7 +23,7 @@ public sealed partial class FieldMenu : PanelContainer
         // The type labels follow the open stat page: page 0 is classes, page 1 affinities, and any
         // other page types.
         string[] types = Strings(_statPage switch { 0 => "classes", 1 => "affinities", _ => "types" }, labels);
-        FieldBattle.Combatant ashley = _view.Battle?.Ashley;
+        Combatant ashley = _view.Battle?.Ashley;
         // With no battle or no Ashley every base stat is 0, so the worn and wielded totals show
         // only equipment bonuses.
         int strength = ashley?.Strength ?? 0, intelligence = ashley?.Intelligence ?? 0, agility = ashley?.Agility ?? 0;

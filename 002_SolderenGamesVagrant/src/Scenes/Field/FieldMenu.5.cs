@@ -1,6 +1,8 @@
 using Godot;
 using Godot.Collections;
 using System.Collections.Generic;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -456,7 +458,7 @@ public sealed partial class FieldMenu : PanelContainer
                         // Targeting Ashley alone hands control to the battle. The item is used
                         // only in its callback. A false result means the item could not be aimed
                         // and is refused.
-                        if (battle?.Ashley is { } singer && battle.AimAt(new List<System.ValueTuple<FieldBattle.Combatant, List<int>>> { new(singer, new List<int> { -1 }) }, null, (singer, damage) =>
+                        if (battle?.Ashley is { } singer && battle.AimAt(new List<System.ValueTuple<Combatant, List<int>>> { new(singer, new List<int> { -1 }) }, null, (singer, damage) =>
                         {
                             _learned = "";
                             Use(id);
@@ -638,7 +640,7 @@ public sealed partial class FieldMenu : PanelContainer
         var risk = ashley.Risk;
         var status = ashley.Status;
         var result = _view.Battle?.UseAction(definition.TryGetValue("action", out var action) ? action.AsInt32() : 0);
-        if (result != null && result.Kind != FieldBattle.Outcome.Miss)
+        if (result != null && result.Kind != Outcome.Miss)
         {
             if (result.HpMode == 2)
                 changed.Add($"HP +{ashley.Hp - hp}");
@@ -694,9 +696,9 @@ public sealed partial class FieldMenu : PanelContainer
         return "";
     }
 
-    private System.Collections.Generic.List<FieldBattle.Combatant> StatusFighters()
+    private System.Collections.Generic.List<Combatant> StatusFighters()
     {
-        var fighters = new System.Collections.Generic.List<FieldBattle.Combatant>();
+        var fighters = new System.Collections.Generic.List<Combatant>();
         var ashley = _view.Battle?.Ashley;
         if (ashley != null)
             fighters.Add(ashley);
@@ -711,9 +713,9 @@ public sealed partial class FieldMenu : PanelContainer
     /// <summary>
     /// A chosen fighter who has since dropped out of the list falls back to Ashley.
     /// </summary>
-    private FieldBattle.Combatant StatusWho => _statusWho is { } who && StatusFighters().Contains(who) ? who : _view.Battle?.Ashley;
+    private Combatant StatusWho => _statusWho is { } who && StatusFighters().Contains(who) ? who : _view.Battle?.Ashley;
 
-    private System.Collections.Generic.List<int> StatusIcons(FieldBattle.Combatant who)
+    private System.Collections.Generic.List<int> StatusIcons(Combatant who)
     {
         // A sorted set removes duplicate slots and orders icons by slot, whatever order the flags
         // are checked in.

@@ -6,6 +6,7 @@ using Solderen.Games.Vagrant.Scenes;
 using Solderen.Games.Vagrant.Scenes.Field;
 using Array = Godot.Collections.Array;
 using Dictionary = Godot.Collections.Dictionary;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 
 namespace Solderen.Games.Vagrant.Scenes.Field
 {
@@ -219,7 +220,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 
 		/// <summary>The shown limbs, as <see cref="ItemMenu.StatusLimb"/>s - every limb
 		/// with hit points, under the localized limb names.</summary>
-		private List<ItemMenu.StatusLimb> StatusLimbs(FieldBattle.Combatant who)
+		private List<ItemMenu.StatusLimb> StatusLimbs(Combatant who)
 		{
 			var parts = _view.Content.Data("status_menu")["limb_names"].AsGodotArray();
 			var rows = new List<ItemMenu.StatusLimb>();
@@ -316,7 +317,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 
 		/// <summary>Limb record to shown row, limbs with no hit points do not count;
 		/// -1 for a record the combatant does not have.</summary>
-		private static int ShownLimb(FieldBattle.Combatant who, int record)
+		private static int ShownLimb(Combatant who, int record)
 		{
 			int shown = 0;
 			for (int i = 0; i < who.Limbs.Count; i++)
@@ -331,7 +332,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 		}
 
 		/// <summary>Shown row to limb record.</summary>
-		private static int IndexOfLimb(FieldBattle.Combatant who, int shown)
+		private static int IndexOfLimb(Combatant who, int shown)
 		{
 			int at = 0;
 			for (int i = 0; i < who.Limbs.Count; i++)

@@ -4,6 +4,7 @@ using System.Linq;
 using Godot;
 using Solderen.Games.Vagrant.Scenes.Field;
 using Dictionary = Godot.Collections.Dictionary;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -61,7 +62,7 @@ public sealed partial class FieldMenu : PanelContainer
     // STATUS: the band's close-up at page 0, the icon picked for it, the
     // defence panel's first row, and the entry whose slot the EQUIPMENT dialog fits.
     private int _statusChosen = -1, _statusIcon, _defenceRow, _statusEquip;
-    private FieldBattle.Combatant _statusWho;
+    private Combatant _statusWho;
     // OPTION's manual, held for the whole page.
     private FontVariation _manualFont;
 
@@ -556,7 +557,7 @@ public sealed partial class FieldMenu : PanelContainer
 
     private bool SpellCastable(int spell)
     {
-        FieldBattle.Combatant me = _view.Battle?.Ashley;
+        Combatant me = _view.Battle?.Ashley;
         // The Chest constant (11) is passed to Has here, so this is a Has(11) check on the caster.
         // Without a battle or a caster, no spell is castable.
         return me != null && me.Mp >= SpellCost(spell) && !me.Has(Chest);
@@ -653,7 +654,7 @@ public sealed partial class FieldMenu : PanelContainer
     /// and HP is above its cost.</summary>
     private bool ArtUsable(int art)
     {
-        FieldBattle.Combatant me = _view.Battle?.Ashley;
+        Combatant me = _view.Battle?.Ashley;
         // An art's class is (art-184)/4+1, and it must match the weapon's category.
         if (me == null || !_view.Battle.Drawn || (art - 184) / 4 + 1 != me.Category)
             return false;

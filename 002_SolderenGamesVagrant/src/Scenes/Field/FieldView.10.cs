@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using CalnoDex;
 using CalnoDex.World;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -201,7 +202,7 @@ public partial class FieldView : Node3D, IScenePresentation
         if (Battle?.Busy != true && Battle?.GameOver != true)
         {
             Vector2 pad = Input.GetVector("ps_left", "ps_right", "ps_up", "ps_down");
-            FieldBattle.Combatant? hero = Battle?.Ashley;
+            Combatant? hero = Battle?.Ashley;
             // Any of status bits 16 or 32768 halves the pace, and this check comes before the
             // Has(10) boost of 1.25. So with both present the pace is 0.5.
             _control.Pace = hero is null ? 1f
@@ -302,7 +303,7 @@ public partial class FieldView : Node3D, IScenePresentation
     {
         EquippedWeapon = weapon;
         Unarmed = false;
-        FieldBattle.Combatant? hero = Battle?.Ashley;
+        Combatant? hero = Battle?.Ashley;
         if (hero is null)
         {
             return;
@@ -351,7 +352,7 @@ public partial class FieldView : Node3D, IScenePresentation
     {
         EquippedWeapon = null;
         Unarmed = true;
-        FieldBattle.Combatant? hero = Battle?.Ashley;
+        Combatant? hero = Battle?.Ashley;
         if (hero is null)
         {
             return;
@@ -403,7 +404,7 @@ public partial class FieldView : Node3D, IScenePresentation
         }
 
         EquippedArmour[placed] = record;
-        FieldBattle.Combatant? hero = Battle?.Ashley;
+        Combatant? hero = Battle?.Ashley;
         if (hero is not null)
         {
             FieldBattle.EquipArmour(hero, placed, record);

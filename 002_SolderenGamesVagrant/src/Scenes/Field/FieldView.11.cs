@@ -9,6 +9,7 @@ using static Godot.Mathf;
 using static System.Math;
 using Array = Godot.Collections.Array;
 using Dictionary = Godot.Collections.Dictionary;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -443,7 +444,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         if (action is 77 or 96 or >= 224 and <= 227 or >= 232 and <= 235)
             HealCount = Math.Min(1000, HealCount + 1);
     }
-    private void RecordKill(FieldBattle.Combatant enemy, int action)
+    private void RecordKill(Combatant enemy, int action)
     {
         int enemyClass = enemy.Class & 7;
         // Only classes 0 to 5 are tallied, though every class counts towards the streak.

@@ -3,6 +3,8 @@ using Godot;
 using CalnoDex;
 using CalnoDex.Flow;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -221,7 +223,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// height.</summary>
     private void FallInPit()
     {
-        FieldBattle.Combatant ashley = Battle?.Ashley;
+        Combatant ashley = Battle?.Ashley;
         if (ashley is null || Player is null) return;
         // Damage is capped at the current hit points, so at most 20 and never more than Ashley
         // has.
@@ -409,7 +411,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             }
             case 0x08: return interaction is { } spot && spot.X == B(0) && spot.Z == B(1);
             case 0x09: return _control is not null && _control.Moving == false && Battle?.Busy != true;
-            case 0x10: return Battle is not null && Battle.Combatants.TryGetValue(Reference(U16(0)), out FieldBattle.Combatant unit) && unit.Marked;
+            case 0x10: return Battle is not null && Battle.Combatants.TryGetValue(Reference(U16(0)), out Combatant unit) && unit.Marked;
             default: return false;
         }
     }

@@ -7,6 +7,12 @@ using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant;
 using Solderen.Games.Vagrant.Runtime;
+using Crate = Solderen.Games.Vagrant.Field.RoomCrate;
+using GroupScript = Solderen.Games.Vagrant.Field.RoomGroupScript;
+using Swing = Solderen.Games.Vagrant.Field.RoomSwing;
+using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

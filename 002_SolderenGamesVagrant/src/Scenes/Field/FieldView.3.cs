@@ -12,6 +12,9 @@ using CalnoDex.Display;
 using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -336,7 +339,7 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
                 Dictionary setup = _content.Data("player");
                 // "weapon" and "armour" name the disc's own files, so
                 // a different player is a different two records.
-                FieldBattle.Combatant teammate = Battle.Enlist(ashley,
+                Combatant teammate = Battle.Enlist(ashley,
                     setup, false, false, false, LimbBones(0),
                     LimbParts(0), 2);
                 // An unarmed player has an empty weapon asset. Otherwise the equipped blade is

@@ -7,6 +7,7 @@ using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 

@@ -6,6 +6,7 @@ using Solderen.Games.Vagrant.Runtime;
 using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 /// <summary>The presented field: retail rooms, actors, and every blocking command this scene draws.</summary>

@@ -7,6 +7,8 @@ using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -394,7 +396,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         _content.Character(character).GetValueOrDefault("limb_parts", new Godot.Collections.Array()).AsGodotArray();
     private Godot.Collections.Array LimbBones(int character) =>
         _content.Character(character).GetValueOrDefault("limb_bones", new Godot.Collections.Array()).AsGodotArray();
-    private void Arm(FieldBattle.Combatant combatant, string asset, bool shield = false)
+    private void Arm(Combatant combatant, string asset, bool shield = false)
     {
         var old = shield ? combatant.ShieldModel : combatant.Weapon;
         // The old model's BoneAttachment3D parent is freed together with the model.

@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using Godot;
 using CalnoDex;
 using CalnoDex.Flow;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Swing = Solderen.Games.Vagrant.Field.RoomSwing;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
 public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<EventCommand>
 {
-    void DropLoot(FieldBattle.Combatant felled)
+    void DropLoot(Combatant felled)
     {
         // Each roll passes with probability rate/255 when the rate is between 0 and 255. A missing
         // rate reads as 0 and never drops.
@@ -75,7 +78,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     void FadeTheDead()
     {
         if (Battle is null) return;
-        foreach (FieldBattle.Combatant combatant in Battle.Combatants.Values)
+        foreach (Combatant combatant in Battle.Combatants.Values)
         {
             EventActor actor = combatant.Actor;
             if (!combatant.Dead || combatant.Marked || combatant == Battle.Ashley || !actor.Visible) continue;

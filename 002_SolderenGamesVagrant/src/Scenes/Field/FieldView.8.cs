@@ -5,6 +5,8 @@ using CalnoDex.Flow;
 using Solderen.Games.Vagrant.Runtime;
 
 using Godot;
+using Crate = Solderen.Games.Vagrant.Field.RoomCrate;
+using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
 
 public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<EventCommand>
 {

@@ -5,6 +5,7 @@ using Godot.Collections;
 using CalnoDex;
 using CalnoDex.Flow;
 using Solderen.Games.Vagrant;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -357,7 +358,7 @@ public partial class FieldView
             Equip(holder);
             return;
         }
-        FieldBattle.Combatant ashley = Battle?.Ashley;
+        Combatant ashley = Battle?.Ashley;
         if (ashley != null)
             FieldBattle.EquipArmour(ashley, -3, EquippedArmour[-3]);
     }

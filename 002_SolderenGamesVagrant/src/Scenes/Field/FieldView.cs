@@ -10,6 +10,7 @@ using Solderen.Games.Vagrant.Runtime;
 using Array = Godot.Collections.Array;
 using Dictionary = Godot.Collections.Dictionary;
 using File = System.IO.File;
+using Crate = Solderen.Games.Vagrant.Field.RoomCrate;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
