@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Godot;
 using CalnoDex.Flow;
 using CalnoDex.World;
+using CalnoDex.Data;
 using Solderen.Games.Vagrant.Installation;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;

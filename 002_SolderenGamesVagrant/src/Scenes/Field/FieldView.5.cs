@@ -6,6 +6,7 @@ using Solderen.Games.Vagrant.Runtime;
 using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
+using CalnoDex.Data;
 using Palette = Solderen.Games.Vagrant.Field.PaletteState;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
@@ -15,7 +16,7 @@ public partial class FieldView:Node3D,IScenePresentation,IFlowPresentation<Event
  /// Builds one engine field command from a scripted event's type and argument dictionary; an
  /// unknown type throws ArgumentException.
  /// </summary>
- static CalnoDex.World.FieldCommand EngineCommand(string type,Godot.Collections.Dictionary args,string actor,Node3D anchor){
+ static CalnoDex.Data.FieldCommand EngineCommand(string type,Godot.Collections.Dictionary args,string actor,Node3D anchor){
    // Vector arguments are stored as arrays of three numbers; extra entries are ignored and fewer
    // throw.
    Vector3 V3(Variant value){Godot.Collections.Array f=value.AsGodotArray();return new Vector3(f[0].AsSingle(),f[1].AsSingle(),f[2].AsSingle());}

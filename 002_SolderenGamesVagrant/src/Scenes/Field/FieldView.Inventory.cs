@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Godot;
 using Godot.Collections;
+using Array = Godot.Collections.Array;
 using CalnoDex;
 using CalnoDex.Flow;
 using Solderen.Games.Vagrant;

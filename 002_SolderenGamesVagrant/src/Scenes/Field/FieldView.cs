@@ -140,10 +140,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     bool _jumpPressed;
     Dictionary<(int, int), List<(int, Vector3)>> _floorLight;
 
-    public Dictionary EquippedWeapon;
     public bool Unarmed;
 
-    ResultsScreen _results;
     ColorRect _dim;
     public const float ShortcutDim = 0.5f;
     const float ResultsDim = 0.65f;
