@@ -13,6 +13,7 @@ using Swing = Solderen.Games.Vagrant.Field.RoomSwing;
 using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
 using Palette = Solderen.Games.Vagrant.Field.PaletteState;
 using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
+using EnemyState = Solderen.Games.Vagrant.Field.FieldSession.RememberedEnemy;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -151,7 +152,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// A list rather than a dictionary, so the same zone and map pair can appear more than once.
     /// </summary>
-    private readonly List<(int Zone, int Map, Dictionary<int, EnemyState> Layout)> _enemyMemory = [];
+    private readonly List<(int Zone, int Map, Dictionary<int, EnemyState> Enemies)> _enemyMemory = [];
 
     private readonly Dictionary<string, int> _roomActorIndex = [];
 

@@ -667,7 +667,7 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
             Strip = style / 10,
             Colour = new Color(red / 128f, green / 128f, blue / 128f),
             Blend = (style % 10) == 7
-                ? FieldBlend.Add : FieldBlend.Alpha,
+                ? FieldBlend.Add : FieldBlend.Mix,
         });
     }
 

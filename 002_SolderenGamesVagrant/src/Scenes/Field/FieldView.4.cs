@@ -67,7 +67,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             Vector3 nearX = Corner(128, 0), origin = Corner(0, 0);
             triangles.Add(new FieldTriangle(
                 _trapPanelTexture,
-                FieldBlend.Subtractive,
+                FieldBlend.Subtract,
                 farCorner,
                 nearZ,
                 nearX,
@@ -76,7 +76,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 TrapPanelPull));
             triangles.Add(new FieldTriangle(
                 _trapPanelTexture,
-                FieldBlend.Subtractive,
+                FieldBlend.Subtract,
                 nearZ,
                 origin,
                 nearX,

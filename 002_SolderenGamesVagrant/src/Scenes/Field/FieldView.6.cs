@@ -9,6 +9,7 @@ using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
 using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 using Palette = Solderen.Games.Vagrant.Field.PaletteState;
+using EnemyState = Solderen.Games.Vagrant.Field.FieldSession.RememberedEnemy;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -281,7 +282,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (enemies.Count >= 8 && !enemies.ContainsKey(slot)) continue;
             var limbs = new int[combatant.Limbs.Count];
             for (int i = 0; i < limbs.Length; i++) limbs[i] = combatant.Limbs[i].Hp;
-            enemies[slot] = new EnemyState(combatant.Hp, combatant.Mp, limbs, combatant.Actor.Position,
+            enemies[slot] = new EnemyState(combatant.Hp, combatant.Mp, limbs, combatant.Actor.Position.ToNumerics(),
                                            combatant.Actor.Facing, combatant.Dead, Battle.Bearing(combatant));
         }
     }
@@ -376,7 +377,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                         {
                             combatant.Limbs[limb].Hp = knownEnemy.Limbs[limb];
                         }
-                        actor.Position = knownEnemy.Position;
+                        actor.Position = knownEnemy.Position.ToGodot();
                         actor.Facing = knownEnemy.Facing;
                     }
                     // A standing of -1 marks an enemy with no remembered bearing.
