@@ -580,7 +580,7 @@ public sealed partial class FieldBattle
         {
             // The swoop waits at its last step until the player is idle and no enemy cast or
             // release is pending.
-            if (_player is { Busy: true } || _phase != Phase.Playing || _enemyCast.HasValue || _enemyRelease.HasValue)
+            if (_player is { Busy: true } || _phase != Phase.Free || _enemyCast.HasValue || _enemyRelease.HasValue)
             {
                 Face(c);
                 return false;

@@ -551,7 +551,7 @@ public sealed partial class FieldBattle
     {
         // Aiming starts only from the closed phase, with Ashley present and at least one
         // candidate.
-        if (candidates.Count == 0 || Ashley == null || _phase != Phase.Closed) return false;
+        if (candidates.Count == 0 || Ashley == null || _phase != Phase.Free) return false;
         _targets.Clear();
         _targets.AddRange(candidates);
         _aimed = confirm; _aimSpell = spell; _aimAction = spellAction;

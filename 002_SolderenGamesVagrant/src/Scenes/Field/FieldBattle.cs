@@ -139,7 +139,7 @@ public sealed partial class FieldBattle
     public bool Paused { get { return _phase == Phase.Sphere; } }
     /// <summary>The sphere's current target, so the host can draw the menu beside them.</summary>
     public Combatant SphereTarget { get { return Paused && _target < _targets.Count ? _targets[_target].Item1 : null; } }
-    public bool Busy { get { return _phase != Phase.Idle || _stagger > 0; } }
+    public bool Busy { get { return _phase != Phase.Free || _stagger > 0; } }
     int[][] _routes;
     Acted _acted;
 
