@@ -10,6 +10,7 @@ using Solderen.Games.Vagrant.Runtime;
 using Array = Godot.Collections.Array;
 using Dictionary = Godot.Collections.Dictionary;
 using File = System.IO.File;
+using Crate = Solderen.Games.Vagrant.Field.RoomCrate;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -139,10 +140,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     bool _jumpPressed;
     Dictionary<(int, int), List<(int, Vector3)>> _floorLight;
 
-    public Dictionary EquippedWeapon;
     public bool Unarmed;
 
-    ResultsScreen _results;
     ColorRect _dim;
     public const float ShortcutDim = 0.5f;
     const float ResultsDim = 0.65f;
