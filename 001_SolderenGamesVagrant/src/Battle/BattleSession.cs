@@ -190,8 +190,7 @@ public sealed class BattleSession
             }
             return;
         }
-        // Kind 4 is a miss.
-        if (t.Kind == 4)
+        if (t.Kind == BattleOutcome.Miss)
         {
             number(c, "Miss");
             return;
@@ -375,7 +374,7 @@ public sealed class BattleSession
         {
             playResident(1, attacker, target, -1);
             // Any blow but a miss breaks the crate.
-            if (outcome.Kind != 4)
+            if (outcome.Kind != BattleOutcome.Miss)
             {
                 target.Hp = 0;
                 breakCrate(target);
@@ -388,7 +387,7 @@ public sealed class BattleSession
         resolver.BlowAffinity = effect.Affinity != 0 ? effect.Affinity - 1 : attacker.Affinity;
         resolver.Landed = false;
         int bone = limb >= 0 && limb < target.Limbs.Count ? target.Limbs[limb].Bone : -1;
-        if (outcome.Kind == 4)
+        if (outcome.Kind == BattleOutcome.Miss)
         {
             number(target, "Miss");
             playResident(39, attacker, target, bone);
@@ -492,7 +491,7 @@ public sealed class BattleSession
             // Only a chain's damage is kept for the links that reckon from it.
             if (chain && entry.HpMode is 1 or 3 && entry.Hp > 0) resolver.LastDamage = entry.Hp;
             // A miss is resolved but never applied.
-            if (entry.Kind != 4) apply(entry, chain ? id : -1, false);
+            if (entry.Kind != BattleOutcome.Miss) apply(entry, chain ? id : -1, false);
         }
         return visual;
     }
