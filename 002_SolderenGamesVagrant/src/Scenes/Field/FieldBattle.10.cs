@@ -2,6 +2,14 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using FinalFormBlock = Solderen.Games.Vagrant.Battle.FinalFormBoss;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Order = Solderen.Games.Vagrant.Battle.EnemyOrder;
+using Behaviour = Solderen.Games.Vagrant.Battle.EnemyBehaviour;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -572,7 +580,7 @@ public sealed partial class FieldBattle
         {
             // The swoop waits at its last step until the player is idle and no enemy cast or
             // release is pending.
-            if (_player is { Busy: true } || _phase != Phase.Playing || _enemyCast.HasValue || _enemyRelease.HasValue)
+            if (_player is { Busy: true } || _phase != Phase.Free || _enemyCast.HasValue || _enemyRelease.HasValue)
             {
                 Face(c);
                 return false;

@@ -7,6 +7,9 @@ using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
+using EnemyState = Solderen.Games.Vagrant.Field.FieldSession.RememberedEnemy;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -279,7 +282,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (enemies.Count >= 8 && !enemies.ContainsKey(slot)) continue;
             var limbs = new int[combatant.Limbs.Count];
             for (int i = 0; i < limbs.Length; i++) limbs[i] = combatant.Limbs[i].Hp;
-            enemies[slot] = new EnemyState(combatant.Hp, combatant.Mp, limbs, combatant.Actor.Position,
+            enemies[slot] = new EnemyState(combatant.Hp, combatant.Mp, limbs, combatant.Actor.Position.ToNumerics(),
                                            combatant.Actor.Facing, combatant.Dead, Battle.Bearing(combatant));
         }
     }
@@ -374,7 +377,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                         {
                             combatant.Limbs[limb].Hp = knownEnemy.Limbs[limb];
                         }
-                        actor.Position = knownEnemy.Position;
+                        actor.Position = knownEnemy.Position.ToGodot();
                         actor.Facing = knownEnemy.Facing;
                     }
                     // A standing of -1 marks an enemy with no remembered bearing.
@@ -394,7 +397,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         _content.Character(character).GetValueOrDefault("limb_parts", new Godot.Collections.Array()).AsGodotArray();
     private Godot.Collections.Array LimbBones(int character) =>
         _content.Character(character).GetValueOrDefault("limb_bones", new Godot.Collections.Array()).AsGodotArray();
-    private void Arm(FieldBattle.Combatant combatant, string asset, bool shield = false)
+    private void Arm(Combatant combatant, string asset, bool shield = false)
     {
         var old = shield ? combatant.ShieldModel : combatant.Weapon;
         // The old model's BoneAttachment3D parent is freed together with the model.
