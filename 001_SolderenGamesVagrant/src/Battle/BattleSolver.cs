@@ -46,8 +46,8 @@ public sealed class BattleOutcome
     /// </summary>
     public int Chance = 255;
     public int Kind = (int)BattleEvents.MED;
-    /// <summary>The kind of a roll that achieved nothing.</summary>
-    public const int Miss = (int)BattleEvents.SKIP;
+    /// <summary>The kind of a roll that achieved nothing, as DescribeConsumableOutcome tests it.</summary>
+    public const int Miss = 4;
 
     /// <summary>Whether the roll achieved nothing at all.</summary>
     public bool Nothing =>
