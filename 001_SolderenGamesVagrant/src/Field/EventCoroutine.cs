@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
-using CalnoDex.Core;
+using CalnoDex.Data;
 using CalnoDex.World;
-using Solderen.PS1.Input;
 
 namespace Solderen.Games.Vagrant.Field;
 
@@ -12,7 +11,7 @@ namespace Solderen.Games.Vagrant.Field;
 public sealed record DialogueOpen(
     int Box,
     DialogueBoxLayout Layout,
-    DialogueText Text,
+    DialogueMessage Text,
     bool Centered,
     int TallestPageLines,
     int FitWidth, // recommended width for the current page
