@@ -15,7 +15,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 /// has is decided by whoever holds the relationship; <see cref="LoadSet"/> is the door a load
 /// appears through.
 /// </summary>
-public sealed class EventActor
+public sealed partial class EventActor
 {
     public const int Routing = 1;
 
