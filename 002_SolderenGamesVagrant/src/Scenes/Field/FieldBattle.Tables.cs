@@ -16,5 +16,5 @@ public sealed partial class FieldBattle
     static int[] PartNames => BattleFighter.DefaultPartNames;
 
     /// <summary>The buttons of the three chain and defense ability slots.</summary>
-    static string[] SlotButtons => MagicMenuState.SlotButtons;
+    static string[] SlotButtons => AbilitiesMenuState.SlotButtons;
 }

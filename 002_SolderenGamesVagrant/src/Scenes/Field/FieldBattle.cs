@@ -3,6 +3,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 using System;
 using System.Collections.Generic;
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
 using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;

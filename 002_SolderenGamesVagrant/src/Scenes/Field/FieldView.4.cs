@@ -323,7 +323,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             WeaponGlow = static (actor, posture) => actor.WeaponGlow(posture),
             HoldPlatforms = mask => Field.RuntimePlatformsHeld = (mask & 0x7ff) == 0x7ff,
             ActorSound = static (actor, mask) => actor.PostureSounds(mask),
-            Rumble = values => Rumble(values[0], values[1], values[2], values[3])
+            Rumble = envelope => Vibration.Start(envelope, 1)
         };
         effect.Scene = Field;
         Field.Geometry.AddChild(effect);

@@ -390,8 +390,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         _rain = new EventRain();
         _hud = new CanvasLayer { Layer = 7, Name = "Hud" };
         AddChild(_hud);
-        Screen = new Control { Name = nameof(Screen), MouseFilter = MouseFilterEnum.Ignore };
-        Screen.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        Screen = new Control { Name = nameof(Screen), MouseFilter = Control.MouseFilterEnum.Ignore };
+        Screen.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         _hud.AddChild(Screen);
 
         _minimap = new Minimap { Name = nameof(Minimap) };
@@ -406,8 +406,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         catch (Exception exception) when (exception is IOException or InvalidDataException) { }
         SystemBox.Configure(_content.Has("system_font") ? _content.BitmapFont("system_font") : null, hudLabels);
         Screen.AddChild(SystemBox);
-        _dim = new ColorRect { Name = "Dim", Color = new Color(0, 0, 0, 0), MouseFilter = MouseFilterEnum.Ignore };
-        _dim.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _dim = new ColorRect { Name = "Dim", Color = new Color(0, 0, 0, 0), MouseFilter = Control.MouseFilterEnum.Ignore };
+        _dim.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         // Added after SystemBox, so the dim covers the system box. The menu is added to the HUD
         // layer after Screen and therefore draws above the dim.
         Screen.AddChild(_dim);

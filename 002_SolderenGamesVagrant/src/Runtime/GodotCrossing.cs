@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Godot;
+
+namespace Solderen.Games.Vagrant.Runtime;
+
+/// <summary>
+/// Where the Godot player hands values to the engine-free classes it shares with the hosted game
+/// (System.Numerics vectors, System.Text.Json nodes) and takes them back.
+/// </summary>
+public static class GodotCrossing
+{
+    public static System.Numerics.Vector3 ToNumerics(this Godot.Vector3 v) => new(v.X, v.Y, v.Z);
+
+    public static Godot.Vector3 ToGodot(this System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
+
+    public static JsonObject ToJson(this Godot.Collections.Dictionary record)
+    {
+        var json = new JsonObject();
+        foreach (var (key, value) in record) json[key.AsString()] = value.ToJson();
+        return json;
+    }
+
+    /// <summary>
+    /// Godot's JSON reads every number as a float; whole ones cross as integers, as the content
+    /// files wrote them, so readers asking for an int get one.
+    /// </summary>
+    public static JsonNode ToJson(this Variant value) => value.VariantType switch
+    {
+        Variant.Type.Nil => null,
+        Variant.Type.Bool => JsonValue.Create(value.AsBool()),
+        Variant.Type.Int => JsonValue.Create(value.AsInt64()),
+        Variant.Type.Float => value.AsDouble() is var number && number == Math.Truncate(number) && Math.Abs(number) < 1e15
+            ? JsonValue.Create((long)number) : JsonValue.Create(value.AsDouble()),
+        Variant.Type.Dictionary => value.AsGodotDictionary().ToJson(),
+        Variant.Type.Array or Variant.Type.PackedByteArray or Variant.Type.PackedInt32Array or Variant.Type.PackedInt64Array
+            or Variant.Type.PackedFloat32Array or Variant.Type.PackedFloat64Array or Variant.Type.PackedStringArray
+            => new JsonArray(value.AsGodotArray().Select(entry => entry.ToJson()).ToArray()),
+        _ => JsonValue.Create(value.AsString()),
+    };
+
+    extension(Solderen.Games.Vagrant.Battle.BattleGear)
+    {
+        /// <summary>Gear from a Godot record, read as 001's FromJson reads it.</summary>
+        public static Solderen.Games.Vagrant.Battle.BattleGear From(Godot.Collections.Dictionary record)
+            => Solderen.Games.Vagrant.Battle.BattleGear.FromJson(record?.ToJson());
+    }
+}
