@@ -10,8 +10,8 @@ namespace Solderen.Games.Vagrant.Field
         /// <summary>
         /// Both lists are readonly fields, so they are filled and cleared in place, never replaced.
         /// </summary>
-        public readonly List<(Vector3 Position, int Yaw)> Waypoints = new();
-        public readonly List<(Vector3 Position, int Yaw)> Legs = new();
+        public readonly List<(Vector3 Pose, int Frames)> Waypoints = new();
+        public readonly List<(Vector3 Pose, int Frames)> Legs = new();
         public int Dip = 7;
         public int Last;
         public int Target;

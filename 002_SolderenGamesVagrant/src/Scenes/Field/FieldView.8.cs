@@ -28,19 +28,19 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 Leg = platform.GetValueOrDefault("leg", 0).AsInt32(),
                 DoorStop = platform.GetValueOrDefault("door_stop", 0).AsInt32(),
                 Attributes = platform.GetValueOrDefault("attributes", 0).AsInt64(),
-                Position = platform.ContainsKey("start") ? Retail(platform["start"].AsGodotArray()) : Vector3.Zero,
+                Position = platform.ContainsKey("start") ? Retail(platform["start"].AsGodotArray()).ToNumerics() : System.Numerics.Vector3.Zero,
             };
             var points = platform.GetValueOrDefault("waypoints", new Godot.Collections.Array()).AsGodotArray();
             foreach (var point in points)
             {
                 var row = point.AsGodotArray();
-                controller.Waypoints.Add((Retail(row), row[3].AsInt32()));
+                controller.Waypoints.Add((Retail(row).ToNumerics(), row[3].AsInt32()));
             }
             var legs = platform.GetValueOrDefault("legs", new Godot.Collections.Array()).AsGodotArray();
             foreach (var leg in legs)
             {
                 var row = leg.AsGodotArray();
-                controller.Legs.Add((Retail(row), row[3].AsInt32()));
+                controller.Legs.Add((Retail(row).ToNumerics(), row[3].AsInt32()));
             }
             // Last is -1 when there are no waypoints, which is why every lookup checks the
             // waypoint count before clamping Target.
@@ -70,7 +70,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (dock >= 0 && dock < controller.Waypoints.Count)
             {
                 controller.Off = false;
-                controller.Position = controller.Waypoints[dock].Point;
+                controller.Position = controller.Waypoints[dock].Pose;
                 controller.Forward = dock < controller.Last;
                 controller.Target = dock + (controller.Forward ? 1 : -1);
                 controller.Leg = dock;
@@ -86,9 +86,9 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         if (index < 0 || index >= _platforms.Count) return null;
         var platform = _platforms[index];
         var target = platform.Waypoints.Count == 0
-            ? platform.Position
-            : platform.Waypoints[Math.Clamp(platform.Target, 0, platform.Last)].Point;
-        return (platform.Position + new Vector3(0, PlatformDip[platform.Dip], 0), target,
+            ? platform.Position.ToGodot()
+            : platform.Waypoints[Math.Clamp(platform.Target, 0, platform.Last)].Pose.ToGodot();
+        return (platform.Position.ToGodot() + new Vector3(0, PlatformDip[platform.Dip], 0), target,
             platform.Dwelling ? platform.Elapsed : -1, platform.Off);
     }
 
@@ -181,7 +181,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 platform.Position += step;
                 if (++platform.Elapsed >= frames)
                 {
-                    platform.Position = platform.Waypoints[Math.Clamp(platform.Target, 0, platform.Last)].Point;
+                    platform.Position = platform.Waypoints[Math.Clamp(platform.Target, 0, platform.Last)].Pose;
                     platform.Elapsed = 0;
                     platform.Dwelling = true;
                     // A door stop latches the deck's flag until it pulls away.
@@ -190,7 +190,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             }
             else
             {
-                if (++platform.Elapsed >= platform.Waypoints[Math.Clamp(platform.Target, 0, platform.Last)].Pause)
+                if (++platform.Elapsed >= platform.Waypoints[Math.Clamp(platform.Target, 0, platform.Last)].Frames)
                 {
                     var dock = platform.Target;
                     platform.Elapsed = 0;
@@ -206,10 +206,10 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             }
             // Riders are moved by the same delta as the deck, including the snap onto the
             // waypoint, so they stay in place relative to it.
-            if (riding && hero is not null) hero.Position += platform.Position - previous;
-            foreach (var passenger in carried) passenger.Position += platform.Position - previous;
+            if (riding && hero is not null) hero.Position += (platform.Position - previous).ToGodot();
+            foreach (var passenger in carried) passenger.Position += (platform.Position - previous).ToGodot();
             Field?.SetActorPosition(platform.Group.ToString(),
-                EventActor.RetailSpace * (platform.Position + new Vector3(0, PlatformDip[platform.Dip], 0)));
+                EventActor.RetailSpace * (platform.Position.ToGodot() + new Vector3(0, PlatformDip[platform.Dip], 0)));
         }
     }
 
@@ -237,7 +237,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             // per half turn.
             var (tx, ty, tz, times) = steps[crate.Repel];
             crate.Bottom += tx;
-            crate.Twist += new Vector3(ty, tz, times) * MathF.PI / 2048f;
+            crate.Twist += (new Vector3(ty, tz, times) * MathF.PI / 2048f).ToNumerics();
             ShowCrate(crate);
             // The flip converts between the level's Y-down, Z-inverted axes and Godot's, so the
             // rotation is applied in level space.
@@ -248,7 +248,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (++crate.Repel == steps.Length)
             {
                 crate.Repel = -1;
-                crate.Twist = Vector3.Zero;
+                crate.Twist = System.Numerics.Vector3.Zero;
                 crate.Node.Basis = Basis.Identity;
             }
         }
@@ -415,7 +415,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 if (held.Kind == stacked.Kind)
                 {
                     held.Repel = 0;
-                    held.Twist = Vector3.Zero;
+                    held.Twist = System.Numerics.Vector3.Zero;
                 }
                 PlaySound(held.Kind == stacked.Kind ? "effect_48_p128" : "effect_49_p128", 127, PlacedPan(held.Node.GlobalPosition));
             }
