@@ -40,6 +40,12 @@ public static class GodotCrossing
         _ => JsonValue.Create(value.AsString()),
     };
 
+    public static Godot.Collections.Dictionary ToGodot(this JsonObject record)
+        => Json.ParseString(record.ToJsonString()).AsGodotDictionary();
+
+    public static Godot.Collections.Array ToGodot(this JsonArray list)
+        => Json.ParseString(list.ToJsonString()).AsGodotArray();
+
     extension(Solderen.Games.Vagrant.Battle.BattleGear)
     {
         /// <summary>Gear from a Godot record, read as 001's FromJson reads it.</summary>

@@ -166,7 +166,7 @@ public sealed partial class EventActor
 
     // Projects a point in view space to the screen the way the console's geometry unit does,
     // and back to the view-space point that screen spot stands for at the nearest depth.
-    public static (Vector2, Vector3) GteProjection(Vector3 local, float projection, float least, float nearest)
+    public static (Vector2 Screen, Vector3) GteProjection(Vector3 local, float projection, float least, float nearest)
     {
         // Depth is the distance in front of the camera, so view-space Z is negated; a point behind
         // the camera has negative depth before the clamps below.
@@ -403,7 +403,7 @@ public sealed partial class EventActor
     public int SwayCount => Scene is not null && Scene.TryGetActorShape(Id, out var shape) ? shape.SwayCount : 0;
 
     // Play an action on the body.
-    public bool Animate(string clip, int blendFrames, int skipFrames = 0, bool once = false)
+    public bool Animate(string clip, int blendFrames = 0, int skipFrames = 0, bool once = false)
     {
         if (Player is null || Scene is null || !HasClip(clip)) return false;
         var receipt = default(PresentationReceipt);

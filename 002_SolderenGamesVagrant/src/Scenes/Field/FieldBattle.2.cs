@@ -226,7 +226,7 @@ public sealed partial class FieldBattle {
         var radians = attacker.Actor.Facing * MathF.Tau / 4096;
         var local = new Basis(Vector3.Right, attacker.Tilt * 16 * MathF.Tau / 4096)
             * (new Basis(Vector3.Up, -radians) * offset);
-        var extent = attacker.Range;
+        var extent = attacker.AttackRange;
         // The point is inside the ellipsoid whose half-axes are the attacker's Range; points
         // exactly on the surface do not count. A zero axis divides by zero in floats.
         return local.X * local.X / (extent.X * extent.X)

@@ -347,7 +347,7 @@ public sealed partial class FieldBattle
         // The grow count restarts only when the sphere was hidden, so resizing an open sphere does
         // not replay the growth.
         if (!_range.Visible) _rangeGrow = Paralysis;
-        _rangeRadii = radii ?? Ashley.Range;
+        _rangeRadii = radii ?? Ashley.AttackRange.ToGodot();
         BuildRange();
     }
     private void StepRange()

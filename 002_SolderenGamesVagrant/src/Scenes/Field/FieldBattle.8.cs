@@ -417,7 +417,7 @@ public sealed partial class FieldBattle
     {
         var record = _view.Content.Field.Action(action);
         int reach = record.Range[0] == 0xFF
-            ? (int)c.Range.Z * Math.Abs(Cos((c.Tilt >> 3) * 0x80)) >> 12      // MeasureRange's tilt branch: Reach, unbonused
+            ? (int)c.AttackRange.Z * Math.Abs(Cos((c.Tilt >> 3) * 0x80)) >> 12      // MeasureRange's tilt branch: Reach, unbonused
             : RangeReach(record.Range);
         // A reach of up to 32 is squared as it is. Beyond 32 the first 32 are dropped: 40 gives
         // (40-32)^2 = 64, which is less than 32^2.

@@ -158,9 +158,9 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
 
     private readonly List<Godot.Collections.Dictionary> _dropped = [];
 
-    private readonly Dictionary<EventActor, (int Ticks, Vector3 Origin)> _fading = [];
+    private readonly Dictionary<EventActor, (int Step, Vector3 Colour)> _fading = [];
 
-    private readonly Dictionary<EventActor, (int Ticks, int Frames, bool Raise, Vector3 Rise)> _materialising = [];
+    private readonly Dictionary<EventActor, (int Stage, int Tick, bool Light, Vector3 Rest)> _materialising = [];
 
     private readonly List<GroupScript> _groupScripts = [];
 

@@ -26,7 +26,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 float t = ++palette.Elapsed / (float)palette.Frames;
                 palette.Scale = Mathf.Lerp(palette.From.Scale, palette.To.Scale, t);
                 palette.Grey = Mathf.Lerp(palette.From.Grey, palette.To.Grey, t);
-                palette.Offset = palette.From.Offset.Lerp(palette.To.Offset, t);
+                palette.Offset = System.Numerics.Vector3.Lerp(palette.From.Offset, palette.To.Offset, t);
             }
             // Every palette is shown every tick, even after it finishes, so newly spawned actors
             // pick up the current tint.
@@ -39,7 +39,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         if (Field == null) return;
         if (target == "sky")
         {
-            var dome = new ColourTransform(palette.Scale, palette.Grey, palette.Offset);
+            var dome = new ColourTransform(palette.Scale, palette.Grey, palette.Offset.ToGodot(), Vector3.Zero, false);
             Field.SetDomeTransform(ref dome);
             return;
         }
@@ -51,7 +51,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (target == "room" ? int.TryParse(id, out _) : id == target) targets.Add(id);
         }
         Field.SetColourTransform(
-            targets, new ColourTransform(palette.Scale, palette.Grey, palette.Offset, palette.Floor, palette.Add));
+            targets, new ColourTransform(palette.Scale, palette.Grey, palette.Offset.ToGodot(), palette.Floor.ToGodot(), palette.Add));
     }
 
     public void PlayActorSound(EventActor speaker, string sound)
@@ -364,8 +364,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                                                   entry.GetValueOrDefault("marked", false).AsBool(),
                                                   standsAlone, LimbBones(actor.Character), LimbParts(actor.Character),
                                                   entry["stance"].AsInt32());
-                    combatant.Drops = entry["stats"].AsGodotDictionary().GetValueOrDefault("drops", new Godot.Collections.Dictionary()).AsGodotDictionary();
-                    combatant.DropItems = entry.GetValueOrDefault("items", new Godot.Collections.Array()).AsGodotArray();
+                    combatant.Drops = entry["stats"].AsGodotDictionary().GetValueOrDefault("drops", new Godot.Collections.Dictionary()).AsGodotDictionary().ToJson();
+                    combatant.DropItems = entry.GetValueOrDefault("items", new Godot.Collections.Array()).ToJson() as System.Text.Json.Nodes.JsonArray;
                     _roomActorIndex[id] = index;
                     if (knownEnemy != null)
                     {

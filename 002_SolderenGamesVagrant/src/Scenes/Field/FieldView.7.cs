@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 using CalnoDex;
 using CalnoDex.Flow;
 using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
@@ -19,17 +20,17 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         if (felled.Drops is null) return;
         Godot.Collections.Dictionary loot = new();
         Godot.Collections.Array armour = new(), items;
-        if (felled.Drops.GetValueOrDefault("weapon").AsGodotDictionary() is {Count: > 0} w && Rolls(w)) loot["weapon"] = new Godot.Collections.Dictionary{
+        if (felled.Drops.ToGodot().GetValueOrDefault("weapon").AsGodotDictionary() is {Count: > 0} w && Rolls(w)) loot["weapon"] = new Godot.Collections.Dictionary{
             ["blade"] = w["blade"].AsGodotDictionary().Duplicate(true),
             ["grip"] = w["grip"].AsGodotDictionary().Duplicate(true), ["name"] = w["name"]};
-        if (felled.Drops.GetValueOrDefault("shield").AsGodotDictionary() is {Count: > 0} h && Rolls(h)) loot["shield"] = h["record"].AsGodotDictionary().Duplicate(true);
-        if (felled.Drops.GetValueOrDefault("accessory").AsGodotDictionary() is {Count: > 0} a1 && Rolls(a1)) armour.Add(a1["record"].AsGodotDictionary().Duplicate(true));
+        if (felled.Drops.ToGodot().GetValueOrDefault("shield").AsGodotDictionary() is {Count: > 0} h && Rolls(h)) loot["shield"] = h["record"].AsGodotDictionary().Duplicate(true);
+        if (felled.Drops.ToGodot().GetValueOrDefault("accessory").AsGodotDictionary() is {Count: > 0} a1 && Rolls(a1)) armour.Add(a1["record"].AsGodotDictionary().Duplicate(true));
         // At most two armour pieces drop, and the accessory counts toward the two. Every entry is
         // still rolled, even after the limit is reached.
-        foreach (var entry in felled.Drops.GetValueOrDefault("armour", new Godot.Collections.Array()).AsGodotArray())
+        foreach (var entry in felled.Drops.ToGodot().GetValueOrDefault("armour", new Godot.Collections.Array()).AsGodotArray())
             if (entry.AsGodotDictionary() is var piece && Rolls(piece) && armour.Count < 2) armour.Add(piece["record"].AsGodotDictionary().Duplicate(true));
         items = new();
-        foreach (var drop in felled.DropItems ?? new Godot.Collections.Array())
+        foreach (var drop in felled.DropItems?.ToGodot() ?? new Godot.Collections.Array())
             if (drop.AsGodotDictionary() is var rolled && (int) rolled["id"] != 0 && (int) rolled["count"] > 0
                 && ((int) rolled["rate"] > 255 || Rolls(rolled))) items.Add(new Godot.Collections.Dictionary{
                     ["id"] = rolled["id"], ["count"] = rolled["count"]});
@@ -136,7 +137,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             switch (stage)
             {
                 case 9:
-                    layer.Floor = Vector3.One;
+                    layer.Floor = System.Numerics.Vector3.One;
                     actor.Tinted = true;
                     Light(actor, new Vector3(255, 255, 255));
                     stage = 10; tick = 0;
@@ -147,7 +148,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                     // rest, and the stage ends only when both are done. Example: rest 128 is
                     // reached after 16 ticks.
                     float flood = Step(31 - tick * 2);
-                    layer.Floor = new Vector3(flood, flood, flood);
+                    layer.Floor = new System.Numerics.Vector3(flood, flood, flood);
                     Vector3 light = new(Math.Max(rest.X, 255 - tick * 8),
                         Math.Max(rest.Y, 255 - tick * 8), Math.Max(rest.Z, 255 - tick * 8));
                     Light(actor, light);
@@ -155,13 +156,13 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                     break;
                 case 6:
                     tick++;
-                    layer.Offset = new Vector3(Step(tick), Step(tick * 2), Step(tick * 2));
+                    layer.Offset = new System.Numerics.Vector3(Step(tick), Step(tick * 2), Step(tick * 2));
                     if (tick >= 15) { stage = 7; tick = 0; }
                     break;
                 case 7:
                     tick++;
                     layer.Add = true;
-                    layer.Offset = new Vector3(Step(15) - tick * 4f / 31f, Step(30) - tick * 4f / 31f, Step(30) - tick * 4f / 31f);
+                    layer.Offset = new System.Numerics.Vector3(Step(15) - tick * 4f / 31f, Step(30) - tick * 4f / 31f, Step(30) - tick * 4f / 31f);
                     // 61/4 rounds to 16 ticks, by which time the additive offset has decayed from
                     // its peak.
                     if (tick * 4 >= 61) stage = 8;
@@ -172,7 +173,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (stage is 8 or 11)
             {
                 if (stage == 8) actor.Visible = false;
-                layer.Floor = layer.Offset = Vector3.Zero;
+                layer.Floor = layer.Offset = System.Numerics.Vector3.Zero;
                 layer.Add = false;
                 ShowPalette(actor.Id, layer);
                 _palettes.Remove(actor.Id);
@@ -311,7 +312,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                         group.Rotation = new(Arg(6) & 0xFFF, Arg(8) & 0xFFF, Arg(10) & 0xFFF); break;
                     case EventOp.Animate: Present(new PresentationReceipt(0, 0, 0, -1), "room.animation", new Godot.Collections.Dictionary {
                         ["index"] = Arg(0), ["start"] = true}); break;
-                    case EventOp.Play: PlaySound($"room{Zone:d3}{Map:d2}_{Arg(1)}_p128"); break;
+                    case EventOp.Play: PlaySound($"room{Zone:d3}{Map:d2}_{Arg(1)}_p128", 127); break;
                     case EventOp.Quit: StopSound($"room{Zone:d3}{Map:d2}_{Arg(1)}"); break;
                     // Jump sets Pc directly and skips the increment.
                     case EventOp.Jump: group.Pc = Arg(0); continue;
@@ -326,7 +327,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             {
                 turn = Mathf.Tau / 4096;
                 // Group positions are in 1/16 units.
-                Field.SetActorPosition(name, EventActor.RetailSpace * ((Vector3) group.Position / 16f));
+                Field.SetActorPosition(name, EventActor.RetailSpace * (new Vector3(group.Position.X, group.Position.Y, group.Position.Z) / 16f));
                 Field.RotateActor(name, Vector3.Axis.X, group.Rotation.X * turn);
                 Field.RotateActor(name, Vector3.Axis.Y, -group.Rotation.Y * turn);
                 Field.RotateActor(name, Vector3.Axis.Z, -group.Rotation.Z * turn);
