@@ -1,14 +1,11 @@
 namespace Solderen.Games.Vagrant.Battle;
 
 /// <summary>
-/// How a battle outcome is reported over its target. DIRECT is 0: a chance never set (255) is shown
-/// as DIRECT. An outcome starts as MED and <see cref="BattleOutcome.Showing"/> settles it.
+/// How a roll is reported on its target (BattleOutcome.Kind), and the chance shown for a roll that
+/// was never made. DIRECT is 0, so a chance never set reads 0; SKIP is 4, the miss the resolver
+/// and the field test for.
 /// </summary>
 public enum BattleEvents
 {
-    DIRECT = 0,
-    GUARD = 1,
-    HALF = 2,
-    SKIP = 3,
-    MED = 4,
+    DIRECT, GUARD, HALF, MED, SKIP
 }

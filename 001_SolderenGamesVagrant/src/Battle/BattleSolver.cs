@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CalnoDex.MES;
 using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Battle;
@@ -47,6 +46,8 @@ public sealed class BattleOutcome
     /// </summary>
     public int Chance = 255;
     public int Kind = (int)BattleEvents.MED;
+    /// <summary>The kind of a roll that achieved nothing, as DescribeConsumableOutcome tests it.</summary>
+    public const int Miss = 4;
 
     /// <summary>Whether the roll achieved nothing at all.</summary>
     public bool Nothing =>

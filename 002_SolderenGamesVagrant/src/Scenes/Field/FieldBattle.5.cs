@@ -2,6 +2,15 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Standing = Solderen.Games.Vagrant.Battle.FighterStanding;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -542,7 +551,7 @@ public sealed partial class FieldBattle
     {
         // Aiming starts only from the closed phase, with Ashley present and at least one
         // candidate.
-        if (candidates.Count == 0 || Ashley == null || _phase != Phase.Closed) return false;
+        if (candidates.Count == 0 || Ashley == null || _phase != Phase.Free) return false;
         _targets.Clear();
         _targets.AddRange(candidates);
         _aimed = confirm; _aimSpell = spell; _aimAction = spellAction;

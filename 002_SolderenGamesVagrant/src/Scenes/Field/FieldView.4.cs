@@ -7,6 +7,7 @@ using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -66,7 +67,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             Vector3 nearX = Corner(128, 0), origin = Corner(0, 0);
             triangles.Add(new FieldTriangle(
                 _trapPanelTexture,
-                FieldBlend.Subtractive,
+                FieldBlend.Subtract,
                 farCorner,
                 nearZ,
                 nearX,
@@ -75,7 +76,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 TrapPanelPull));
             triangles.Add(new FieldTriangle(
                 _trapPanelTexture,
-                FieldBlend.Subtractive,
+                FieldBlend.Subtract,
                 nearZ,
                 origin,
                 nearX,
