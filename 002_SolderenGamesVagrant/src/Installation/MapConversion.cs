@@ -1538,7 +1538,7 @@ public sealed class MapConversion
         // to the next row.
         int index = depth == 0 ? vram[(ty + row) * 1024 + Math.Min(1023, tx + column / 4)] >> (column & 3) * 4 & 15 : vram[(ty + row) * 1024 + Math.Min(1023, tx + (column / 2))] >> (column & 1) * 8 & 255;
         ushort pixel = vram[vy * 1024 + Math.Min(1023, vx + index)];
-        CharacterConversion.Put(raw, (row * 256 + column) * 4, pixel, mask, 1);
+        TitleConversion.WriteTexel(raw, (row * 256 + column) * 4, pixel, mask, 1);
       }
     }
     return Image.CreateFromData(256, 256, false, Image.Format.Rgba8, raw);
