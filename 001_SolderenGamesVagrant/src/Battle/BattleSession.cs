@@ -700,9 +700,10 @@ public sealed class BattleSession
             string caption = Fill(Entry("target"), [who.Name, third, Loop(text, "kinds", 1), "",
                 spellColour is { } colour ? Loop(text, "affinities", colour) : "",
                 spellColour != null ? Loop(text, "classes", who.Class & 7) : ""]).Trim(' ');
-            // An area shot aims at the whole figure (-1, lit as -2); a single shot at the limb.
-            bool area = aimAction != 0 && content.TargetKind(content.Action(aimAction).TargetKind).Item3;
-            return new(caption, [whole], 0, null, -1, area ? -1 : limb, area ? -2 : limb, true);
+            // A shot that takes limbs aims at the chosen limb; any other aims at the whole figure
+            // (-1, lit as -2).
+            bool limbwise = aimAction != 0 && content.TargetKind(content.Action(aimAction).TargetKind).Item3;
+            return new(caption, [whole], 0, null, -1, limbwise ? limb : -1, limbwise ? limb : -2, true);
         }
         if (who.Cube)
         {
