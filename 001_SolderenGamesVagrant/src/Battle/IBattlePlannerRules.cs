@@ -9,7 +9,7 @@ public interface IBattlePlannerRules : IBattleRules
 {
     int[] NearRange(int id);
     bool Unheeded(int id);
-    (int, int)[] PlanPasses();
+    (int Horizon, int Turns)[] PlanPasses();
     int Relation(int faction, bool toPlayer);
     int Sin(int angle);
     int Cos(int angle);
@@ -21,5 +21,5 @@ public interface IBattlePlannerRules : IBattleRules
     /// FinalFormBoss masks the result to 4096 steps per turn.
     /// </summary>
     int Angle(int dx, int dz);
-    (int, int, int) Normalise(int dx, int dy, int dz);
+    (int X, int Y, int Z) Normalise(int dx, int dy, int dz);
 }
