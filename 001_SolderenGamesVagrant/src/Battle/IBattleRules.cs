@@ -8,7 +8,7 @@ namespace Solderen.Games.Vagrant.Battle;
 public interface IBattleRules
 {
     ActionRecord Action(int id);
-    (int, uint, uint, int, uint, int) Status(int bit);
+    (int AILevel, uint AllFlags, uint AnyFlags, int Baseline, uint Delays, int Pulse) Status(int bit);
     uint StatusGroup(int timer);
     int PhantomShare(int category);
     int CrippledBit(int limb);

@@ -584,10 +584,10 @@ public sealed class FieldContent : IBattlePlannerRules, IBattleRules {
     return result;
   }
 
-  public (int AILevel, uint AllFlags, uint AnyFlags, int Duration, uint Delays, int Group) Status(int bit) {
-    // Records are 16 bytes long, so bit 2 reads from StatusRules + 32. Delays are at +0, group at
-    // +4, duration at +6, and the all and any flags at +8 and +12. The weight comes from a signed
-    // byte in _battle instead.
+  public (int AILevel, uint AllFlags, uint AnyFlags, int Baseline, uint Delays, int Pulse) Status(int bit) {
+    // Records are 16 bytes long, so bit 2 reads from StatusRules + 32. Delays are at +0, the pulse
+    // at +4, the baseline duration at +6, and the all and any flags at +8 and +12. The weight comes
+    // from a signed byte in _battle instead.
     var record = StatusRules + bit * 16;
     return ((sbyte)_battle[StatusWeights + bit], BitConverter.ToUInt32(_executable, record + 8), BitConverter.ToUInt32(_executable, record + 12),
       BitConverter.ToUInt16(_executable, record + 6), BitConverter.ToUInt32(_executable, record), BitConverter.ToUInt16(_executable, record + 4));
