@@ -399,10 +399,10 @@ public sealed class BattleSession
         struck(target);
         resolver.Landed = true;
         // The blow comes from the front when the attacker stands in the half-plane the target
-        // faces (4096ths of a turn); side-on counts as behind.
+        // faces, side-on included. Facing is in 4096ths of a turn: 0 looks along -Z, 1024 along -X.
         Vector3 offset = position(attacker) - position(target);
         float radians = facing(target) * MathF.Tau / 4096f;
-        bool front = MathF.Sin(radians) * offset.X + MathF.Cos(radians) * offset.Z > 0f;
+        bool front = -MathF.Sin(radians) * offset.X - MathF.Cos(radians) * offset.Z >= 0f;
         if (blow.Self is { Nothing: false } self) apply(self, -1, true);
         apply(outcome, ReferenceEquals(attacker, ashley) ? blow.Record.Id : -1, front);
         if (target.Hp == 0) return;

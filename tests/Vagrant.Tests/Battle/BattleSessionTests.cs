@@ -44,9 +44,9 @@ public class BattleSessionTests
     private static void Strike(BattleFighter c, int damage, bool flinch, bool front) => c.Hp = Math.Max(0, c.Hp - damage);
 
     private static void Land(BattleResolution blow, BattleResolver resolver, BattleFighter attacker, BattleFighter ashley,
-        List<string> shown, List<int> effects, Action<BattleFighter> struck = null, List<bool> fronts = null)
+        List<string> shown, List<int> effects, Action<BattleFighter> struck = null, List<bool> fronts = null, float facing = 0f)
         => BattleSession.LandBlow(blow, resolver, attacker, ashley,
-            c => ReferenceEquals(c, attacker) ? new Vector3(0, 0, 200) : Vector3.Zero, _ => 0f,
+            c => ReferenceEquals(c, attacker) ? new Vector3(0, 0, -200) : Vector3.Zero, _ => facing,
             (id, a, t, bone) => effects.Add(id), c => shown.Add("broken"), (c, text) => shown.Add(text),
             (o, action, front) =>
             {
@@ -124,12 +124,13 @@ public class BattleSessionTests
         Assert.Equal(0, crate.Hp);
         Assert.Equal("broken", shown[^1]);
 
-        // The attacker stands where the target faces: a blow from the front. A blow on Ashley
-        // staggers her.
+        // Facing 0 looks along -Z, where the attacker stands: a blow from the front; turned about
+        // (2048), from behind. A blow on Ashley staggers her.
         var fronts = new List<bool>();
         Land(Hand(ashley, 0), resolver, enemy, ashley, shown, effects, fronts: fronts);
-        Assert.Equal([true], fronts);
-        Assert.Equal(193, ashley.Hp);
+        Land(Hand(ashley, 0), resolver, enemy, ashley, shown, effects, fronts: fronts, facing: 2048f);
+        Assert.Equal([true, false], fronts);
+        Assert.Equal(186, ashley.Hp);
         Assert.Equal("stagger", shown[^1]);
     }
 
