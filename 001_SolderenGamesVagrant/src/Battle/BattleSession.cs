@@ -399,10 +399,10 @@ public sealed class BattleSession
         struck(target);
         resolver.Landed = true;
         // The blow comes from the front when the attacker stands in the half-plane the target
-        // faces (4096ths of a turn); side-on counts as behind.
+        // faces, side-on included. Facing is in 4096ths of a turn: 0 looks along -Z, 1024 along -X.
         Vector3 offset = position(attacker) - position(target);
         float radians = facing(target) * MathF.Tau / 4096f;
-        bool front = MathF.Sin(radians) * offset.X + MathF.Cos(radians) * offset.Z > 0f;
+        bool front = -MathF.Sin(radians) * offset.X - MathF.Cos(radians) * offset.Z >= 0f;
         if (blow.Self is { Nothing: false } self) apply(self, -1, true);
         apply(outcome, ReferenceEquals(attacker, ashley) ? blow.Record.Id : -1, front);
         if (target.Hp == 0) return;
@@ -700,9 +700,10 @@ public sealed class BattleSession
             string caption = Fill(Entry("target"), [who.Name, third, Loop(text, "kinds", 1), "",
                 spellColour is { } colour ? Loop(text, "affinities", colour) : "",
                 spellColour != null ? Loop(text, "classes", who.Class & 7) : ""]).Trim(' ');
-            // An area shot aims at the whole figure (-1, lit as -2); a single shot at the limb.
-            bool area = aimAction != 0 && content.TargetKind(content.Action(aimAction).TargetKind).Item3;
-            return new(caption, [whole], 0, null, -1, area ? -1 : limb, area ? -2 : limb, true);
+            // A shot that takes limbs aims at the chosen limb; any other aims at the whole figure
+            // (-1, lit as -2).
+            bool limbwise = aimAction != 0 && content.TargetKind(content.Action(aimAction).TargetKind).Item3;
+            return new(caption, [whole], 0, null, -1, limbwise ? limb : -1, limbwise ? limb : -2, true);
         }
         if (who.Cube)
         {
