@@ -79,6 +79,33 @@ public static class SaveCardStore
         ReadFile(CardFilePath(savesRoot, card, slot));
 
     /// <summary>
+    /// A card slot as the memory-card screens list it: its generation, summary and save, or null
+    /// when the slot is unreadable or empty. <paramref name="text"/> gives the location names.
+    /// </summary>
+    public static (int Target, MemoryCardSlotSummary Summary, JsonObject Save)? ReadSlot(string savesRoot,
+        int card, int slot, Func<int, string> text)
+    {
+        // An unreadable or empty slot returns null, which the card UI treats as having no
+        // save.
+        JsonObject? raw = ReadCard(savesRoot, card, slot);
+        if (raw is null)
+        {
+            return null;
+        }
+        // A missing location defaults to 0, which selects text entry 41.
+        int location = raw["location"]?.GetValue<int>() ?? 0;
+        var summary = new MemoryCardSlotSummary(location, text(location + 41),
+            raw["map_percent"]?.GetValue<int>() ?? 0,
+            raw["save_count"]?.GetValue<int>() ?? 0,
+            raw["clear_count"]?.GetValue<int>() ?? 0,
+            raw["frames"]?.GetValue<long>() ?? 0L,
+            raw["hp"]?.GetValue<int>() ?? 0, raw["max_hp"]?.GetValue<int>() ?? 0,
+            raw["mp"]?.GetValue<int>() ?? 0, raw["max_mp"]?.GetValue<int>() ?? 0);
+        // The generation defaults to 0 when absent.
+        return (raw["generation"]?.GetValue<int>() ?? 0, summary, raw);
+    }
+
+    /// <summary>
     /// Scans all 10 slot files and returns the one with the highest
     /// "generation" counter. Falls back to game.json (the legacy single-file
     /// save) if no slot file is found. Returns null if nothing exists.

@@ -313,7 +313,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         var (x, z, dir) = Front(ashley);
         // facing hub (LOCK.md §2.2): the nearest looking-at character, then the player (+4 for A)
         if (FieldSession.FindInteractableActor(ashley, pos, ashley.Facing, Actors.Values,
-                a => a.Flags, a => a.MapPosition, VarSlot) is { } actor)
+                a => a.Flags, a => a.MapPosition, ashley.FacingToward) is { } actor)
         {
             if (_conditions.Evaluate(Zone, Map, 4, this, speakers: (ashley.Id, actor.Id)) is { } c) StartEvent(c);
             // The search stops if the actor's event took control or queued a chain. Otherwise the

@@ -158,6 +158,133 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     public int BattleClock { get; set; }
     public int Mending { get; set; }
 
+    /// <summary>Sets up the field for a host: its overlays and stage, the session, inventory,
+    /// menus and event interpreter, then opens the saved room or the given one.</summary>
+    public VagrantFieldController(IGameHost host, FieldContent content, int zone, int map, JsonObject? save,
+        Action<Func<ResultsPresenter, long>, int, int, Func<JsonObject>, Action<int>>? onEnding,
+        Action? onReturnToTitle)
+    {
+        _host = host;
+        _content = content;
+        _onEnding = onEnding;
+        _onReturnToTitle = onReturnToTitle;
+        // A configured override takes precedence over the per-user saves folder.
+        string savesRoot = VagrantApp.SavesRootOverride ?? Path.Combine(host.UserDataRoot, "saves");
+        Actors = new(); _hiddenGroups = new(); _effects = new(); _manualAtlases = new(); _dropped = new();
+        _fading = new(); _materialising = new(); _roomActorIndex = new(); _textureFrames = new();
+        _sounds = new(); _heldAmbience = new();
+        Gameplay = new GameplayCamera();
+        Record = new PlayRecord();
+        Inventory = new FieldInventory();
+        _session = new FieldSession();
+        _collision = new RoomCollision();
+        _mechanics = new RoomMechanics();
+        _crates = new RoomCrates();
+        _conditions = new RoomConditions();
+        _palettes = new PaletteTransforms();
+        _rain = new WeatherState();
+        _traps = new RoomTraps();
+        _trails = new WeaponTrails();
+        // A negative HP tops the player up to full in the first room.
+        _playerHp = -1;
+        _events = new EventInterpreter(this);
+        _eventPresenter = new FieldEventPresenter(this);
+        _stage = host.CreateStageMount("VagrantField", false);
+        _field = _stage.Field;
+        _stage.SetVisible(true);
+        // Order sets stacking over the stage: the HUD, balloons and system box under the menus,
+        // and the memory-card overlays at 20 and 21 above all of them.
+        _minimapOverlay = host.CreateScreenOverlay("FieldMinimap", 7);
+        _hudOverlay = host.CreateScreenOverlay("FieldHud", 8);
+        _battleHudOverlay = host.CreateScreenOverlay("BattleHud", 9);
+        _dialogueOverlay = host.CreateScreenOverlay("FieldDialogue", 10);
+        _systemOverlay = host.CreateScreenOverlay("FieldSystemBox", 11);
+        _menuOverlay = host.CreateScreenOverlay("FieldMenu", 12);
+        _itemOverlay = host.CreateScreenOverlay("ItemMenu", 13);
+        _mapOverlay = host.CreateScreenOverlay("MapScreen", 14);
+        _cardOverlay = host.CreateScreenOverlay("FieldCards", 20, OverlayBlend.Opaque);
+        _cardBannerOverlay = host.CreateScreenOverlay("FieldCardsGlow", 21, OverlayBlend.Additive);
+        _previewStage = host.CreateModelPreviewStage("ItemPreview", 13);
+        _balloonLayer = new OverlayLayer { VirtualWidth = 320f, VirtualHeight = VisibleLines, PixelAspect = PixelAspect };
+        _dimLayer = new OverlayLayer { VirtualWidth = 320f, VirtualHeight = VisibleLines, PixelAspect = PixelAspect, Order = 1 };
+        foreach (var (overlay, id, asset) in new[]
+        {
+            (_minimapOverlay, "cursor", "hud_cursor"), (_systemOverlay, "labels", "hud_labels"),
+            (_menuOverlay, "labels", "hud_labels"), (_menuOverlay, "cursor", "hud_cursor"),
+            (_itemOverlay, "backdrop", "item_menu_backdrop"), (_itemOverlay, "menu_page", "hud_page_848"),
+            (_itemOverlay, "chosen_icons", "hud_page_976"), (_itemOverlay, "icons", "hud_page_992"),
+            (_itemOverlay, "button", "hud_page_944"), (_itemOverlay, "elements", "hud_page_1008"),
+            (_itemOverlay, "labels", "hud_labels"), (_itemOverlay, "cursor", "hud_cursor"),
+            (_mapOverlay, "backdrop", "map_backdrop"), (_mapOverlay, "buttons", "hud_page_944"),
+            (_mapOverlay, "cursor", "hud_cursor"), (_mapOverlay, "icons", "hud_page_848"),
+            (_mapOverlay, "ashley_icon", "hud_page_976"), (_cardOverlay, "pictures", "memory_card_pictures"),
+            (_cardOverlay, "digits", "hud_digits"), (_cardOverlay, "words", "hud_page_848"),
+            (_cardOverlay, "labels", "hud_labels"), (_cardOverlay, "cursor", "hud_cursor"),
+        })
+            BindOverlayAtlas(overlay, id, asset);
+        bool itemDigits = BindOverlayAtlas(_itemOverlay, "digits", "hud_digits");
+        bool cardBackdrop = BindOverlayAtlas(_cardOverlay, "backdrop", "item_menu_backdrop");
+        // Each font sheet is built only when its data and its image both exist; the overlays'
+        // own text stands in otherwise.
+        JsonObject? systemFontData = content.Data("system_font");
+        FontSheet? systemFont = null;
+        if (systemFontData is not null && content.Image("system_font_image") is { } systemFontImage)
+        {
+            foreach (var overlay in new[] { _systemOverlay, _menuOverlay, _itemOverlay, _mapOverlay, _cardOverlay })
+                overlay.RegisterAtlas("system_font", systemFontImage);
+            systemFont = new FontSheet(systemFontData);
+        }
+        JsonObject? dialogueFontData = content.Data("dialogue_font");
+        if (dialogueFontData is not null && BindOverlayAtlas(_dialogueOverlay, "dialogue_font", "dialogue_font_image"))
+            _dialogueFont = new FontSheet(dialogueFontData);
+        var lettering = content.Data("hud")?["font"];
+        _lettering = new HudLetteringLayout(ReadIntArray(lettering?["widths"] as JsonArray),
+            ReadIntArray(lettering?["columns"] as JsonArray), ReadIntArray(lettering?["kerning"] as JsonArray));
+        // Output is created at 44100 Hz.
+        _driver = new VagrantSoundDriver(host.CreatePs1AudioSandbox, host.CreatePcmAudioOutput(44100, 0.15f));
+        try
+        {
+            _driver.Boot(content.Read("SLUS_010.40"), content.Read("SOUND/WAVE0000.DAT"),
+                content.Read("SOUND/WAVE0005.DAT"), content.Read("SOUND/WAVE0200.DAT"),
+                content.Read("SE/EFFECT00.DAT"));
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException)
+        {
+            // A partial install already warned at detection time; the field still runs silent.
+        }
+        _vibration = new VibrationDriver(VibrateJoypad);
+        _systemBox = new SystemBoxPresenter(_systemOverlay, VisibleLines, PixelAspect, fontSheet: systemFont);
+        _minimap = new MinimapPresenter(_minimapOverlay, _hudOverlay, VisibleLines, PixelAspect);
+        _menu = new FieldMenuController(this, _menuOverlay,
+            new MapCanvasController(_mapOverlay, VisibleLines, PixelAspect, HudOverlay),
+            _lettering, VisibleLines, PixelAspect, systemFont);
+        _menuItems = new ItemMenuController(_itemOverlay, _previewStage, _lettering, itemDigits,
+            text => systemFont?.Measure(text) ?? text.Length * 6f, systemFont);
+        _menuCards = new MemoryCardController<JsonObject>(_cardOverlay, _cardBannerOverlay,
+            content.Data("memory_card")?["strings"] as JsonArray, cardBackdrop,
+            (card, slot, text) => SaveCardStore.ReadSlot(savesRoot, card, slot, text),
+            (card, slot, location, _) => SaveGame(savesRoot, card, slot, location), systemFont)
+        { Sound = MenuSound };
+        if (save is not null) Resume(save);
+        else
+        {
+            // The HUD starts hidden only at zone 1, map 0.
+            HudShown = zone != 1 || map != 0;
+            LoadRoom(zone, map);
+        }
+    }
+
+    /// <summary>Moves the dialogue choice cursor; a confirm button hands the chosen row to the
+    /// event and returns every option box to full tone.</summary>
+    private void StepChoice()
+    {
+        if (_session.StepChoice(_host.IsActionJustPressed, ShowChoice) is not { } choice) return;
+        foreach (int id in choice.Bits)
+            if (_balloons.TryGetValue(id, out var box)) box.Shade = 1f;
+        RedrawBalloons();
+        _events.CompleteDialogueChoice(choice.Id, choice.Selected);
+    }
+
     private bool BindOverlayAtlas(IScreenOverlay overlay, string id, string asset)
     {
         // Any failure while loading or registering reports false instead of throwing.
@@ -435,14 +562,14 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _field.CameraScriptMode = true;
 
         _collision.LoadFromJson(RoomDocument);
-        _mechanics.LoadSwingsFromJson(RoomDocument["swings"] as JsonArray, RoomDocument["chests"] as JsonArray, RandomBelow);
-        _mechanics.LoadGroupScriptsFromJson(RoomDocument["group_scripts"] as JsonArray, GroupScriptOrigin);
+        _mechanics.LoadSwingsFromJson(RoomDocument["swings"] as JsonArray, RoomDocument["chests"] as JsonArray, Flag);
+        _mechanics.LoadGroupScriptsFromJson(RoomDocument["group_scripts"] as JsonArray, SourcePosition);
         _mechanics.LoadPlatformsFromJson(RoomDocument["platforms"] as JsonArray, _arrival.Platform);
         // Platforms that start off have their groups hidden.
         foreach (var pf in _mechanics.Platforms)
             if (pf.Off) _hiddenGroups.Add(pf.Group);
-        _crates.LoadFromJson(RoomDocument["crates"] as JsonArray, AdvanceActorAnimation,
-            CrateRider, CrateTag, CollisionFloorAt, PickUpCrate);
+        _crates.LoadFromJson(RoomDocument["crates"] as JsonArray, HasActor,
+            ReadFlag, SetActorVisibility, GetTileFloor, SyncCrate);
         _conditions.LoadFromJson(RoomDocument["conditions"] as JsonArray);
         _rain.LoadRoomFromJson(RoomDocument["weather"] as JsonObject);
         FieldSession.LoadRoomMetadata(RoomDocument, Gameplay, _events);
@@ -471,6 +598,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         };
         Battle.Defeated += slot => _events.PlayerDefeated(slot.Index);
         Battle.AshleyActed += () => Battle.ResumeActor();
+        // A fallen enemy is recorded as a kill, and every defeat rolls its drop.
+        Battle.Felled += OnEnemyDefeated;
+        Battle.Defeated += OnEnemyDefeated;
         Spawn("slot:0", 0, _arrival.Marker, _arrival.Mode);
 
         if (Player != null)

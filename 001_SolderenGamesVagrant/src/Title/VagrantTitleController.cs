@@ -166,27 +166,7 @@ public sealed class VagrantTitleController : ITitleHost, IDisposable
             ? new FontSheet(systemFont) : null;
         JsonArray? cardStrings = content.Data("memory_card")?["strings"] as JsonArray;
         _cards = new MemoryCardController<JsonObject>(_cardsOverlay, _cardsGlowOverlay,
-            cardStrings, cardBackdrop, (card, slot, text) =>
-            {
-                // An unreadable or empty slot returns null, which the card UI treats as having no
-                // save.
-                JsonObject? raw = SaveCardStore.ReadCard(_savesRoot, card, slot);
-                if (raw is null)
-                {
-                    return null;
-                }
-                // A missing location defaults to 0, which selects text entry 41.
-                int location = raw["location"]?.GetValue<int>() ?? 0;
-                var summary = new MemoryCardSlotSummary(location, text(location + 41),
-                    raw["map_percent"]?.GetValue<int>() ?? 0,
-                    raw["save_count"]?.GetValue<int>() ?? 0,
-                    raw["clear_count"]?.GetValue<int>() ?? 0,
-                    raw["frames"]?.GetValue<long>() ?? 0L,
-                    raw["hp"]?.GetValue<int>() ?? 0, raw["max_hp"]?.GetValue<int>() ?? 0,
-                    raw["mp"]?.GetValue<int>() ?? 0, raw["max_mp"]?.GetValue<int>() ?? 0);
-                // The generation defaults to 0 when absent.
-                return (raw["generation"]?.GetValue<int>() ?? 0, summary, raw);
-            },
+            cardStrings, cardBackdrop, (card, slot, text) => SaveCardStore.ReadSlot(_savesRoot, card, slot, text),
             (card, slot, location, saveData) =>
             {
                 // A write counts as done only when there is data to save and the store reports a
