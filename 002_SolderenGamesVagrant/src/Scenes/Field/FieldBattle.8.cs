@@ -3,6 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Order = Solderen.Games.Vagrant.Battle.EnemyOrder;
+using Behaviour = Solderen.Games.Vagrant.Battle.EnemyBehaviour;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -431,7 +438,7 @@ public sealed partial class FieldBattle
     {
         var m = c.Mind!;
         if (e.Weight == 0 || _planClock < e.Horizon || !Ready(c, e) || e.Target.Dead || e.Target.Index >= 16) return false;
-        if (_phase != Phase.Field || _enemyCast != null || _enemyRelease != null || Ashley.Mover?.Busy == true) return false;
+        if (_phase != Phase.Free || _enemyCast != null || _enemyRelease != null || Ashley.Mover?.Busy == true) return false;
         var (reach, window, kind) = Measure(c, e);
         uint d2 = m.Distances[e.Target.Index];
         uint word = m.Relations[e.Target.Index];

@@ -2,16 +2,18 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using CalnoDex;
-using CalnoDex.Animation;
 using CalnoDex.Audio;
 using CalnoDex.Flow;
-using CalnoDex.Kernel;
-using CalnoDex.Menu;
 using CalnoDex.World;
 using Solderen.Games.Vagrant;
-using Solderen.Games.Vagrant.Content;
-using Solderen.Games.Vagrant.Menus;
 using Solderen.Games.Vagrant.Runtime;
+using Crate = Solderen.Games.Vagrant.Field.RoomCrate;
+using GroupScript = Solderen.Games.Vagrant.Field.RoomGroupScript;
+using Swing = Solderen.Games.Vagrant.Field.RoomSwing;
+using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
+using EnemyState = Solderen.Games.Vagrant.Field.FieldSession.RememberedEnemy;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -90,7 +92,12 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     private (ScreenFadeMode Mode, float Alpha, float Step, bool Paused) _carriedFade =
         (ScreenFadeMode.FadeToBlack, 1f, -4f / 255f, false);
 
-    public readonly VibrationDriver Vibration = new();
+    public readonly VibrationDriver Vibration = new((small, large) =>
+    {
+        foreach (var pad in Input.GetConnectedJoypads())
+            if (small == 0 && large == 0) Input.StopJoyVibration(pad);
+            else Input.StartJoyVibration(pad, small, large, 0f);
+    });
     private readonly Dictionary<string, string> _sounds = [];
     private float _musicLevel = 1f;
     private bool _skyVisible = true;
@@ -145,7 +152,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// A list rather than a dictionary, so the same zone and map pair can appear more than once.
     /// </summary>
-    private readonly List<(int Zone, int Map, Dictionary<int, EnemyState> Layout)> _enemyMemory = [];
+    private readonly List<(int Zone, int Map, Dictionary<int, EnemyState> Enemies)> _enemyMemory = [];
 
     private readonly Dictionary<string, int> _roomActorIndex = [];
 

@@ -2,17 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Godot;
-using Solderen.Games.Vagrant.Actors;
-using Solderen.Games.Vagrant.Dialogue;
-using Solderen.Games.Vagrant.Events;
-using static Solderen.Games.Vagrant.Messages.MessageText;
-using Solderen.Games.Vagrant.Messages;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.Games.Vagrant.Scripting;
 using CalnoDex;
 using CalnoDex.Flow;
-using CalnoDex.Scripting;
 using CalnoDex.World;
+using CalnoDex.Data;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 /// <summary>The presented field: retail rooms, actors, and every blocking command this scene draws.</summary>
@@ -21,7 +16,7 @@ public partial class FieldView:Node3D,IScenePresentation,IFlowPresentation<Event
  /// Builds one engine field command from a scripted event's type and argument dictionary; an
  /// unknown type throws ArgumentException.
  /// </summary>
- static CalnoDex.World.FieldCommand EngineCommand(string type,Godot.Collections.Dictionary args,string actor,Node3D anchor){
+ static CalnoDex.Data.FieldCommand EngineCommand(string type,Godot.Collections.Dictionary args,string actor,Node3D anchor){
    // Vector arguments are stored as arrays of three numbers; extra entries are ignored and fewer
    // throw.
    Vector3 V3(Variant value){Godot.Collections.Array f=value.AsGodotArray();return new Vector3(f[0].AsSingle(),f[1].AsSingle(),f[2].AsSingle());}
