@@ -85,6 +85,8 @@ public sealed class StandInGameHost : IGameHost, IInstallHost
         return stage;
     }
 
+    public IModelPreviewStage CreateModelPreviewStage(string name, int order) => new StandInModelPreviewStage();
+
     public Vector2 ViewportSize { get; set; } = new(1280, 960);
 
     public void SetStageLayout(bool video, bool stage, bool notice, bool videoFront, bool stageFront, bool overlaysFront) =>

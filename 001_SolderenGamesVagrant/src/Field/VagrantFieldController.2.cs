@@ -1,6 +1,5 @@
 namespace Solderen.Games.Vagrant.Field;
 
-using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.Imaging;
 using CalnoDex.Models;

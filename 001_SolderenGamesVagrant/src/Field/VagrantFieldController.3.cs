@@ -1,13 +1,11 @@
 using System.Numerics;
 using System.Text.Json.Nodes;
-using Solderen.Games.Vagrant.Assets;
 using Solderen.Games.Vagrant.Audio;
 using Solderen.Games.Vagrant.Battle;
 using Solderen.Games.Vagrant.Runtime;
 using CalnoDex.Flow;
 using CalnoDex.Host;
 using CalnoDex.World;
-using Solderen.PS1.World;
 
 namespace Solderen.Games.Vagrant.Field;
 

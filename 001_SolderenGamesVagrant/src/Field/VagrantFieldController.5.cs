@@ -353,10 +353,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     /// </summary>
     long IFieldHost.TileAttributes(int x, int z, int level) => level < 2 ? _collision.TileAttributes(x, z) : level - 2 < _mechanics.Platforms.Count ? _mechanics.Platforms[level - 2].Attributes : 0;
 
-    void IFieldHost.StepOnTrap((int Row, int Col) tile)
+    void IFieldHost.StepOnTrap((int X, int Z) tile)
     {
         // A null step means the tile does nothing.
-        if (_traps.StepOn(tile.Row, tile.Col, TrapsCleared, Battle?.Ashley is not null) is not { } step)
+        if (_traps.StepOn(tile.X, tile.Z, TrapsCleared, Battle?.Ashley is not null) is not { } step)
             return;
         if (step.IsSavePoint)
         {
@@ -370,7 +370,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         Battle?.Trap(step.TrapActionId, action["visual"]?.GetValue<int>() ?? 0, RoomDocument?["trap_level"]?.GetValue<int>() ?? 0);
     }
 
-    void IFieldHost.EnterDoor((int Col, int Row) tile, int level)
+    void IFieldHost.EnterDoor((int X, int Z) tile, int level)
     {
         // Door lookup depends on the event flags. With no match nothing changes.
         if (FieldSession.FindDoor(RoomDocument, tile, level, _events.Flags) is not { } door)

@@ -1,24 +1,17 @@
-using CalnoDex.Input;
 using CalnoDex.Audio;
-using CalnoDex.Card;
 using Solderen.Games.Vagrant.Installation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Text.Json.Nodes;
-using CalnoDex.Collision;
-using CalnoDex.Core;
 using CalnoDex.Flow;
 using CalnoDex.Host;
 using CalnoDex.Imaging;
-using CalnoDex.Portable;
-using CalnoDex.Retail;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
 using CalnoDex.Display;
 using Solderen.Games.Vagrant.Audio;
-using Solderen.Games.Vagrant.Model;
 using Solderen.Games.Vagrant.Battle;
 
 namespace Solderen.Games.Vagrant.Field;

@@ -30,6 +30,8 @@ public interface IGameHost
     IPs1ScreenHost CreatePs1Screen(string name, int order);
     /// <summary>A new 3D stage holding one field presentation.</summary>
     PortableStageMount CreateStageMount(string name, bool visible);
+    /// <summary>A new stage that shows a copy of a field actor behind the item menus, drawn at <paramref name="order"/>.</summary>
+    IModelPreviewStage CreateModelPreviewStage(string name, int order);
     /// <summary>The window's size in pixels.</summary>
     Vector2 ViewportSize { get; }
     /// <summary>Arranges the host's own planes (video, 3D stage, notice) under the overlays.</summary>
