@@ -244,7 +244,7 @@ public sealed class ResultsRenderer
     {
         var sprite = Sprite(index);
         // Texture coordinates wrap to 8 bits.
-        var right_u = (sprite.U + sprite.Width) & 0xFF, lower = (sprite.V + sprite.Height) & 0xFF;
+        int right_u = (sprite.U + sprite.Width) & 0xFF, lower = (sprite.V + sprite.Height) & 0xFF;
         var corners = new Ps1Corner[]
         {
             new(x, y, sprite.U, sprite.V, left.R, left.G, left.B),
@@ -304,7 +304,7 @@ public sealed class ResultsRenderer
     private void Flat(int index, int x, int y, int row, int rows, int page, int clut, int shade)
     {
         var sprite = Sprite(index);
-        var right = (sprite.U + sprite.Width) & 0xFF, top = (sprite.V + row) & 0xFF, lower = (sprite.V + row + rows) & 0xFF;
+        int right = (sprite.U + sprite.Width) & 0xFF, top = (sprite.V + row) & 0xFF, lower = (sprite.V + row + rows) & 0xFF;
         var corners = new Ps1Corner[] { new(x, y, sprite.U, top, shade, shade, shade), new(x + sprite.Width, y, right, top, shade, shade, shade), new(x, y + rows, sprite.U, lower, shade, shade, shade), new(x + sprite.Width, y + rows, right, lower, shade, shade, shade) };
         _canvas.Order(0, () => _canvas.Polygon(corners, page, clut, false, true));
     }
