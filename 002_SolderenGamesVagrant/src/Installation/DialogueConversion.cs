@@ -16,11 +16,11 @@ namespace Solderen.Games.Vagrant.Installation;
 public sealed partial class DialogueConversion
 {
     /// <summary>Ends a string; the equip labels append it to a copied label before decoding.</summary>
-    public const byte End = 0xE7;
+    private const byte End = 0xE7;
     /// <summary>A control that takes the next byte as its operand.</summary>
-    public const byte Operand = 0xFB;
+    private const byte Operand = 0xFB;
     /// <summary>Stands for a byte whose character the program does not fix.</summary>
-    public const char Unfixed = '\uFFFD';
+    private const char Unfixed = '\uFFFD';
 
     private readonly byte[] _system, _battle;
 
