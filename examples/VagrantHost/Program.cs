@@ -10,13 +10,23 @@ string userData = Value("user-data", Path.Combine(Environment.GetFolderPath(Envi
 string installRoot = Value("install-root", Path.Combine(userData, "vagrant-story"));
 string? disc = Value("install-disc", "") is { Length: > 0 } d ? d : null;
 int frames = int.TryParse(Value("frames", "600"), out var n) ? n : 600;
-var script = InputScript.Parse(args.Where(a => a.StartsWith("--press=", StringComparison.Ordinal)).Select(a => a[8..]),
-    Value("script", "") is { Length: > 0 } file ? File.ReadAllLines(file) : []);
+InputScript script;
+try
+{
+    script = InputScript.Parse(args.Where(a => a.StartsWith("--press=", StringComparison.Ordinal)).Select(a => a[8..]),
+        Value("script", "") is { Length: > 0 } file ? File.ReadAllLines(file) : []);
+}
+catch (Exception failure) when (failure is FormatException or IOException)
+{
+    Console.Error.WriteLine(failure.Message);
+    return 2;
+}
 
+var host = new StandInGameHost(userData, args, script) { Echo = true };
 using var app = new VagrantApp();
 if (disc != null)
 {
-    string failure = app.InstallFromDisc(installRoot, disc, new StandInInstallHost(), Console.WriteLine);
+    string failure = app.InstallFromDisc(installRoot, disc, host, Console.WriteLine);
     if (failure.Length == 0) return 0;
     Console.Error.WriteLine(failure);
     return 1;
@@ -28,8 +38,12 @@ if (!app.IsInstalled(installRoot, null, out var notInstalled))
     return 1;
 }
 
-var host = new StandInGameHost(userData, args, script) { Echo = true };
-app.Start(host, installRoot, null);
+try { app.Start(host, installRoot, null); }
+catch (Exception failure) when (failure is IOException or InvalidDataException)
+{
+    Console.Error.WriteLine(failure.Message);
+    return 1;
+}
 for (int frame = 0; frame < frames && host.QuitCode == null; frame++)
 {
     foreach (var action in host.BeginFrame(frame)) app.HandleInputAction(action);
