@@ -38,6 +38,7 @@ public sealed class StandInGameHost : IGameHost, IInstallHost
     public List<StandInScreenOverlay> Overlays { get; } = new();
     public List<StandInPs1Screen> Ps1Screens { get; } = new();
     public List<StandInStageMount> Stages { get; } = new();
+    public List<StandInModelPreviewStage> PreviewStages { get; } = new();
     public List<StandInAudioSandbox> AudioSandboxes { get; } = new();
     public List<StandInPcmOutput> PcmOutputs { get; } = new();
 
@@ -85,7 +86,12 @@ public sealed class StandInGameHost : IGameHost, IInstallHost
         return stage;
     }
 
-    public IModelPreviewStage CreateModelPreviewStage(string name, int order) => new StandInModelPreviewStage();
+    public IModelPreviewStage CreateModelPreviewStage(string name, int order)
+    {
+        var stage = new StandInModelPreviewStage();
+        PreviewStages.Add(stage);
+        return stage;
+    }
 
     public Vector2 ViewportSize { get; set; } = new(1280, 960);
 
