@@ -95,7 +95,7 @@ public sealed class VagrantEndingController : IDisposable
         _stopMusic();
         Results = new(_screenHost, _overlay, VisibleLines, PixelAspect) { Sound = _sound };
         Results.Configure(_content.Read("SMALL/END.DIS"),
-            _content.Data("ending")?["results"] as JsonObject);
+            _content.Data("ending")?["results"] as JsonObject, null);
         var score = _score?.Invoke(Results) ?? 0;
         // The rank picks which ENDSCR screen file is shown.
         var rank = Results.Rank(score, _titles);

@@ -11,6 +11,8 @@ namespace Solderen.Games.Vagrant.Field;
 /// </summary>
 public sealed class ResultsPresenter
 {
+    /// <summary>One results step: two NTSC frames, half the ending's rate.</summary>
+    public const double FrameTime = 0.03336666666666666;
     private readonly ResultsRenderer _renderer;
     private readonly IPs1ScreenHost? _screen;
     private readonly IScreenOverlay? _overlay;
