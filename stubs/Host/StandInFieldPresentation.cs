@@ -84,6 +84,7 @@ public sealed class StandInFieldPresentation : IPortableFieldPresentation
     public void AdvancePresentation()
     {
         Frames++;
+        ScreenFadeLevel = Math.Clamp(ScreenFadeLevel + _fadeRate, 0f, 1f);
         foreach (var actor in Actors.Values)
             if (actor.Animation.Length > 0) actor.AnimationPosition += actor.AnimationSpeed / 60.0;
         var finished = _playing.ToList();
@@ -116,7 +117,7 @@ public sealed class StandInFieldPresentation : IPortableFieldPresentation
     public void SetActorVisible(string id, bool visible) => Get(id).Visible = visible;
     public bool TryGetActorShape(string id, ref Vector3 angles, ref Vector3 scale, ref int sway) => false;
     public void ApplyActorBody(string id) { }
-    public int ActorActivity(string id) => 0;
+    public ActorActivity ActorActivity(string id) => CalnoDex.World.ActorActivity.None;
     public bool AttachActorToBone(string id, string parentId, string bone, Matrix4x4 local)
     {
         if (!HasActor(id) || !HasActor(parentId)) return false;
@@ -208,7 +209,9 @@ public sealed class StandInFieldPresentation : IPortableFieldPresentation
     public void ClearFloatingTexts() => FloatingTexts.Clear();
 
     // Screen.
-    public float ScreenFadeLevel => 0f;
+    private float _fadeRate;
+    public void SetScreenFade(ScreenFadeMode mode, float level, float ratePerTick) => (ScreenFadeLevel, _fadeRate) = (level, ratePerTick);
+    public float ScreenFadeLevel { get; private set; }
     public void LoadScreenPictures(IReadOnlyList<(RasterImage Picture, Rgba32? Fill)> pictures)
     {
         ScreenPictures.Clear();

@@ -54,8 +54,8 @@ public interface IPortableFieldPresentation
     bool TryGetActorShape(string id, ref Vector3 angles, ref Vector3 scale, ref int sway);
     /// <summary>Pushes the actor's body state (shape, tint, light) to its model.</summary>
     void ApplyActorBody(string id);
-    /// <summary>What the actor is busy with, as activity bits.</summary>
-    int ActorActivity(string id);
+    /// <summary>What the actor is busy with.</summary>
+    ActorActivity ActorActivity(string id);
     bool AttachActorToBone(string id, string parentId, string bone, Matrix4x4 local);
     void DetachActorFromBone(string id);
     Matrix4x4? ActorBoneGlobalTransform(string id, string bone);
@@ -128,6 +128,8 @@ public interface IPortableFieldPresentation
     void ClearFloatingTexts();
 
     // ----- screen -----
+    /// <summary>Fades the screen from <paramref name="level"/> by <paramref name="ratePerTick"/> each frame.</summary>
+    void SetScreenFade(ScreenFadeMode mode, float level, float ratePerTick);
     /// <summary>0 open to 1 fully faded.</summary>
     float ScreenFadeLevel { get; }
     /// <summary>Full-screen pictures, each with a fill colour drawn under it.</summary>
