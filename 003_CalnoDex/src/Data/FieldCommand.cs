@@ -1,4 +1,5 @@
 using Godot;
+using CalnoDex.World;
 
 namespace CalnoDex.Data;
 
@@ -20,13 +21,13 @@ public abstract record FieldCommand
 }
 
 /// <summary>Places an actor at a position.</summary>
-public sealed record ActorPlace(string Actor, Vector3 Position) : FieldCommand;
+public sealed record ActorPlace(string Actor, Vector3 Position) : ActorCommand(Actor);
 
 /// <summary>Turns an actor instantly to a heading.</summary>
-public sealed record ActorFace(string Actor, float Heading) : FieldCommand;
+public sealed record ActorFace(string Actor, float Heading) : ActorCommand(Actor);
 
 /// <summary>Turns an actor toward a heading over time.</summary>
-public sealed record ActorTurn(string Actor, float Heading, int Direction, float? Frames, float FramesPerTurn) : FieldCommand;
+public sealed record ActorTurn(string Actor, float Heading, int Direction, float? Frames, float FramesPerTurn) : ActorCommand(Actor);
 
 /// <summary>Moves an actor to a destination, optionally relative to its position.</summary>
-public sealed record ActorGlide(string Actor, Vector3 Destination, bool Relative, float FramesPerUnit) : FieldCommand;
+public sealed record ActorGlide(string Actor, Vector3 Destination, bool Relative, float FramesPerUnit) : ActorCommand(Actor);

@@ -15,7 +15,7 @@ public sealed record ActorWalkTo(
     bool Relative,
     float? Heading,
     float FramesPerUnit,
-    float FramesPerTurn) : FieldCommand;
+    float FramesPerTurn) : ActorCommand(Actor);
 
 /// <summary>
 /// Play a character's animation clip by name.
@@ -26,7 +26,7 @@ public sealed record ActorClip(
     bool Queue,
     bool? Loop,
     float BlendSeconds,
-    float StartSeconds) : FieldCommand;
+    float StartSeconds) : ActorCommand(Actor);
 
 /// <summary>
 /// Points is an array, so the record's equality compares it by reference, not by content.
@@ -34,7 +34,7 @@ public sealed record ActorClip(
 public sealed record ActorRouteTo(
     string Actor,
     Vector3[] Points,
-    float Speed) : FieldCommand;
+    float Speed) : ActorCommand(Actor);
 
 /// <summary>
 /// Angles or Scale left null leaves that part out of the command.
@@ -45,18 +45,18 @@ public sealed record ActorReshape(
     bool Relative,
     float FramesPerTurn,
     Vector3? Scale,
-    float Frames) : FieldCommand;
+    float Frames) : ActorCommand(Actor);
 
 public sealed record ActorSway(
     string Actor,
-    int Period) : FieldCommand;
+    int Period) : ActorCommand(Actor);
 
 public sealed record ActorRimCommand(
     string Actor,
     Vector3 Offset,
     float Push,
-    Color? Tint) : FieldCommand;
+    Color? Tint) : ActorCommand(Actor);
 
 public sealed record ActorWait(
     string Actor,
-    ActorActivity Activity) : FieldCommand;
+    ActorActivity Activity) : ActorCommand(Actor);
