@@ -38,6 +38,7 @@ public sealed class StandInGameHost : IGameHost, IInstallHost
     public List<StandInScreenOverlay> Overlays { get; } = new();
     public List<StandInPs1Screen> Ps1Screens { get; } = new();
     public List<StandInStageMount> Stages { get; } = new();
+    public List<StandInModelPreviewStage> PreviewStages { get; } = new();
     public List<StandInAudioSandbox> AudioSandboxes { get; } = new();
     public List<StandInPcmOutput> PcmOutputs { get; } = new();
 
@@ -82,6 +83,13 @@ public sealed class StandInGameHost : IGameHost, IInstallHost
     {
         var stage = new StandInStageMount(name, visible);
         Stages.Add(stage);
+        return stage;
+    }
+
+    public IModelPreviewStage CreateModelPreviewStage(string name, int order)
+    {
+        var stage = new StandInModelPreviewStage();
+        PreviewStages.Add(stage);
         return stage;
     }
 
