@@ -1,34 +1,36 @@
+using System.Linq;
 using System.Numerics;
 using CalnoDex.Display;
 using CalnoDex.Imaging;
+using Solderen.Games.Vagrant.Field;
 using Xunit;
 
 namespace CalnoDex.Tests;
 
 public class OverlayLayerTests
 {
-    // A presenter clears the layer each frame and pins each section; every item keeps the pin it was drawn under.
+    // The system box fills its layer as a screen: a stretched dark band under centred lines, rebuilt from empty each time.
     [Fact]
-    public void ItemsKeepThePinInForceAndClearStartsOver()
+    public void SystemBoxFillsTheLayerUnderItsPinsAndClearsIt()
     {
-        var layer = new OverlayLayer { VirtualWidth = 320, VirtualHeight = 224, PixelAspect = 224f / 240f };
-        layer.Pin(OverlayPin.World);
-        layer.Rect(0, 0, 320, 224, new Rgba32(0, 0, 0));
-        layer.Pin(OverlayPin.WorldPlate);
-        layer.Sprite("labels", 64, 145, 33, 7, 10, 181, 33, 7);
+        var box = new SystemBoxState();
+        box.Open(2, 0);
+        box.Text = "Saved.\nContinue?";
+        var layer = new OverlayLayer { VirtualWidth = 320, VirtualHeight = 240 };
 
-        Assert.Collection(layer.Items,
-            item => Assert.Equal(OverlayPin.World, Assert.IsType<OverlayRect>(item).Pin),
-            item =>
-            {
-                var sprite = Assert.IsType<OverlaySprite>(item);
-                Assert.Equal((OverlayPin.WorldPlate, Vector4.One), (sprite.Pin, sprite.Tint));
-            });
+        box.Compose(layer, "labels", "system");
 
-        layer.Clear();
-        layer.Text("system", "SAVE", 10, 20, 12, new Rgba32(255, 255, 255));
+        var bands = layer.Items.OfType<OverlayRect>().ToArray();
+        Assert.All(bands, band => Assert.Equal(OverlayPin.Stretch, band.Pin));
+        Assert.Equal(new byte[] { 191, 128, 64, 255 }, bands.Select(band => band.Colour.Alpha));
+        var lines = layer.Items.OfType<OverlayText>().ToArray();
+        Assert.Equal(["Saved.", "Continue?"], lines.Select(line => line.Text));
+        Assert.All(lines, line => Assert.Equal((OverlayPin.Center, OverlayTextAlign.Centre, 160f), (line.Pin, line.Align, line.X)));
 
-        Assert.Equal(OverlayPin.Screen, Assert.Single(layer.Items).Pin);
+        box.Text = "";
+        box.Compose(layer, "labels", "system");
+
+        Assert.Empty(layer.Items);
     }
 
     // Callers reuse one colour array for many lines; the layer keeps its own copy, one colour a point.
