@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
 using Godot;
-using CalnoDex.Imaging;
+using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Installation;
 

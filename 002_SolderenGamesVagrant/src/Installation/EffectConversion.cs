@@ -4,7 +4,6 @@ using Solderen.Games.Vagrant.Runtime;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Collections.Generic;
-using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Installation;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
 using Godot;
-using CalnoDex.Imaging;
+using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Installation;
 

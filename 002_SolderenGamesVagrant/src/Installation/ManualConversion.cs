@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json.Nodes;
-using CalnoDex.Imaging;
+using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Installation;
 

@@ -46,6 +46,25 @@ public static class GodotCrossing
     public static Godot.Collections.Array ToGodot(this JsonArray list)
         => Json.ParseString(list.ToJsonString()).AsGodotArray();
 
+    public static Godot.Color ToGodot(this CalnoDex.Imaging.Rgba32 colour) => Godot.Color.Color8(colour.Red, colour.Green, colour.Blue, colour.Alpha);
+
+    /// <summary>An RGBA8 Godot image as a raster image of the same bytes.</summary>
+    public static CalnoDex.Imaging.RasterImage ToRaster(this Godot.Image image) =>
+        new(image.GetWidth(), image.GetHeight(), CalnoDex.Imaging.RasterFormat.Rgba32, image.GetData());
+
+    /// <summary>
+    /// Runs an export that adds Godot images to a dictionary, and adds them to
+    /// <paramref name="images"/> as raster images.
+    /// </summary>
+    public static T Into<T>(this System.Collections.Generic.IDictionary<string, CalnoDex.Imaging.RasterImage> images,
+        Func<System.Collections.Generic.IDictionary<string, Godot.Image>, T> export)
+    {
+        var added = new System.Collections.Generic.Dictionary<string, Godot.Image>(StringComparer.Ordinal);
+        var result = export(added);
+        foreach (var (name, image) in added) images[name] = image.ToRaster();
+        return result;
+    }
+
     extension(Solderen.Games.Vagrant.Battle.BattleGear)
     {
         /// <summary>Gear from a Godot record, read as 001's FromJson reads it.</summary>

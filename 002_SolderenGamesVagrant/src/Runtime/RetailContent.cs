@@ -13,7 +13,6 @@ using CalnoDex.Display;
 using CalnoDex.Ui;
 using Solderen.Games.Vagrant.Installation;
 using System.Runtime.CompilerServices;
-using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Runtime;
 

@@ -2,7 +2,6 @@ using System;
 using Godot;
 using Solderen.Games.Vagrant.Installation;
 using Solderen.Games.Vagrant.Runtime;
-using CalnoDex.Imaging;
 
 namespace Solderen.Games.Vagrant.Scenes.Title;
 
