@@ -142,7 +142,7 @@ public sealed class PaletteTransforms
     /// <param name="frames">The counted frames.</param>
     /// <param name="baseLight">The base light colour to fade towards.</param>
     /// <returns>The new mode and frames, whether the step ended quiet, whether it ended in mode 8, the page flag, and the colour to apply, if any.</returns>
-    public static (int, int, bool, bool, bool, Vector3? Colour) StepMaterialise(PaletteState palette, int mode, int frames, Vector3 baseLight)
+    public static (int Step, int Delay, bool Settled, bool Restores, bool StageIsFresh, Vector3? Next) StepMaterialise(PaletteState palette, int mode, int frames, Vector3 baseLight)
     {
         var page_ = false;
         var colour_ = null as Vector3?;

@@ -334,17 +334,17 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 // A lock matches on its own tile or its second tile.
                 if ((tx != x || tz != z) && (second.X != x || second.Z != z)) continue;
                 if (!FieldSession.TryUnlock(lk["lock"]?.GetValue<int>() ?? 0, lk["key"]?.GetValue<int>() ?? 0, true,
-                    Inventory, k => Inventory.KeyCount(k), (k, n) => Inventory.AddKey(k, n),
-                    k => _content.Name(_content.Data("general")?["keys"], k),
-                    (i, names) => _content.ChoiceBox(91, i, names), out var text))
+                    Inventory, Flag, (f, value) => _events.Flags[f] = value,
+                    k => FieldInventory.ItemName(_content, k),
+                    (i, names) => FieldSession.RetailMessage(_content, i, names), out var text))
                 {
                     // A failed unlock shows its text for 90 frames, plays sound 4 and ends the
                     // search.
-                    if (text.Length > 0) { _systemBox.Open(4, 0, closeable: true); _systemBox.Text = text; _messageFrames = 90; }
+                    if (text.Length > 0) { _systemBox.Open(4, 0, centred: true); _systemBox.Text = text; _messageFrames = 90; }
                     MenuSound(4);
                     return;
                 }
-                if (text.Length > 0) { _systemBox.Open(4, 0, closeable: true); _systemBox.Text = text; _messageFrames = 90; }
+                if (text.Length > 0) { _systemBox.Open(4, 0, centred: true); _systemBox.Text = text; _messageFrames = 90; }
                 // Writing back into the room document makes later searches skip this lock.
                 lk["lock"] = 0; lk["opened"] = true;
                 if (lk["animation"]?.GetValue<int>() is { } animation and >= 0) _mechanics.TriggerAnimation(animation, true);
@@ -374,18 +374,18 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 if ((chest["lock"]?.GetValue<int>() ?? 0) != 0)
                 {
                     if (!FieldSession.TryUnlock(chest["lock"]?.GetValue<int>() ?? 0, chest["key"]?.GetValue<int>() ?? 0, false,
-                        Inventory, k => Inventory.KeyCount(k), (k, n) => Inventory.AddKey(k, n),
-                        k => _content.Name(_content.Data("general")?["keys"], k),
-                        (i, names) => _content.ChoiceBox(91, i, names), out var text))
-                    { if (text.Length > 0) { _systemBox.Open(4, 0, closeable: true); _systemBox.Text = text; _messageFrames = 90; } return; }
+                        Inventory, Flag, (f, value) => _events.Flags[f] = value,
+                        k => FieldInventory.ItemName(_content, k),
+                        (i, names) => FieldSession.RetailMessage(_content, i, names), out var text))
+                    { if (text.Length > 0) { _systemBox.Open(4, 0, centred: true); _systemBox.Text = text; _messageFrames = 90; } return; }
                 }
                 // The lock is cleared after a successful unlock, so reopening needs no key.
                 chest["lock"] = 0;
                 // An empty chest only sets its flag and opens its lid, with no menu.
                 if (FieldInventory.ChestContents(chest).Count == 0) // empties flag here, open next interaction (loc 44D804)
                 { _events.Flags[960 + index] = 1; if (chest["lid"]?.GetValue<int>() is { } lid and >= 0) _mechanics.OpenLid(lid, false); return; }
-                if (chest["lid"]?.GetValue<int>() is { } afterLid and >= 0) { _mechanics.OpenLid(afterLid, false); _afterLid = (afterLid, () => _menu.OpenField(false, chest)); }
-                else _menu.OpenField(false, chest);
+                if (chest["lid"]?.GetValue<int>() is { } afterLid and >= 0) { _mechanics.OpenLid(afterLid, false); _afterLid = (afterLid, () => { _menuChest = chest; _menu.OpenChest(); }); }
+                else { _menuChest = chest; _menu.OpenChest(); }
                 return;
             }
     }

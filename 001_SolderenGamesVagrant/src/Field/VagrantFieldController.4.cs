@@ -190,7 +190,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 			p => FloorAt(p),
 			p => _collision.FloorHeight(p, _mechanics.PlatformTop, _crates.CrateTop),
 			rolls is null ? null : (orient, dir) => orient < 0 || orient >= rolls.Count || (rolls[orient] as JsonArray) is not { } row || dir >= row.Count ? orient : (int?)row[dir] ?? orient);
-		if (interaction.Action is CrateInteractionAction.None)
+		if (interaction.Action is CrateAction.None)
 			return false; // dispatch tests further interactions in the same facing tile
 		if (interaction.Crate is { } crate)
 		{

@@ -100,7 +100,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     private readonly List<FieldEffect> _effects;
     private readonly HashSet<string> _manualAtlases;
     private readonly List<JsonObject> _dropped;
-    private readonly Dictionary<FieldActor, (int, Vector3)> _fading;
+    private readonly Dictionary<FieldActor, (int Stage, Vector3 Tint)> _fading;
     private readonly Dictionary<FieldActor, (int, int, bool, Vector3)> _materialising;
     private readonly Dictionary<string, int> _roomActorIndex;
     private (int, Action)? _afterLid;
@@ -120,7 +120,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     private float _musicLevel;
     private bool _disposed;
     private (int[][], Vector3)? _lightMap;
-    private Dictionary<(int, int), List<(int, Vector3)>>? _floorLight;
+    private Dictionary<(int, int), List<(int Y, Vector3 Colour)>>? _floorLight;
     private int _playerHp;
     private int _playerMp;
     private bool _playerDrawn;
