@@ -168,8 +168,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         if (y < 4f) y = Project320(speaker.MapPosition).Y + 8f;
         // A 4px margin on each side. Width must be at most 312 and height at most VisibleLines -
         // 8, or Math.Clamp throws on min > max.
-        geometry.X = (int)Math.Clamp(x, 4f, 320f - left - 4f);
-        geometry.Y = (int)Math.Clamp(y, 4f, VisibleLines - height - 4f);
+        geometry = geometry with { X = (int)Math.Clamp(x, 4f, 320f - left - 4f),
+            Y = (int)Math.Clamp(y, 4f, VisibleLines - height - 4f) };
         return geometry;
     }
 
@@ -392,20 +392,20 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         Battle.Strike(ashley, Math.Min(20, ashley.Hp), true, true);
         if (ashley.Dead) return;
         // Arrival on a platform lands on its top plus its dip offset.
-        if (_arrival.Level >= 2 && _arrival.Level - 2 < _mechanics.Platforms.Count)
+        if (_arrival.Platform >= 2 && _arrival.Platform - 2 < _mechanics.Platforms.Count)
         {
-            var platform = _mechanics.Platforms[_arrival.Level - 2];
+            var platform = _mechanics.Platforms[_arrival.Platform - 2];
             player.MapPosition = platform.Position + new Vector3(0, platform.Top + RoomMechanics.PlatformDip[platform.Dip], 0);
         }
         else
         {
             // Tile centre at 128 units per tile: tile 3 gives 448. Height falls back to 0 with no
             // floor.
-            var pos = new Vector3(_arrival.X * 128 + 64, 0,
-                _arrival.Z * 128 + 64);
+            var pos = new Vector3(_arrival.Marker * 128 + 64, 0,
+                _arrival.Mode * 128 + 64);
             pos.Y = FloorAt(pos) ?? 0; player.MapPosition = pos;
         }
-        player.Facing = _arrival.Yaw;
+        player.Facing = _arrival.Facing;
     }
 
     FieldContent IFieldMenuHost.Content => _content;
@@ -439,7 +439,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     void IFieldMenuHost.OpenSettings()
     {
         var options = FieldSession.BuildOptionsMenuToggles(_content, () => Options, value => Options = value)
-            ?.ConvertAll(t => new PortableToggleOption(t.Label, t.Yes, t.No, t.Description, t.YesDescription, t.NoDescription, t.Value, t.Set));
+            ?.ConvertAll(t => new PortableToggleOption(t.Label, t.On, t.Off, t.State, t.OnName, t.OffName, t.Checked, t.Set));
         _host.OpenSettings(options!);
     }
 
@@ -522,14 +522,14 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             {
                 var point = new Vector3(col, 0f, row);
                 point.Y = FloorAt(point) ?? 0;
-                if (SpawnEffect(visual, ashley, position: point) is { } shown)
+                if (SpawnEffect(visual, ashley, null, point: point) is { } shown)
                     Battle.HideHudFor(shown);
             }
         }, () => [.. _mechanics.Platforms.Select(p => p.Position + new Vector3(0, p.Top, 0))],
         (visual, point) =>
         {
             // Both interfaces stay hidden while the effect is shown.
-            if (SpawnEffect(visual, ashley, position: point) is { } shown)
+            if (SpawnEffect(visual, ashley, null, point: point) is { } shown)
                 Battle.HideHudFor(shown);
         },
         cost => Unseal(ashley, cost), onCast);

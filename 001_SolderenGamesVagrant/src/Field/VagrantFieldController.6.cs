@@ -492,8 +492,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         return id switch
         {
             23 or 25 or 40 or 41 or >= 44 and <= 53
-                => SpawnEffect(0, target ?? caster, caster, residAim: id, bone: bone, mode: mode),
-            _ => SpawnEffect(0, caster, target ?? caster, residAim: id, bone: bone, mode: mode),
+                => SpawnEffect(0, target ?? caster, caster, resident: id, bone: bone, mode: mode),
+            _ => SpawnEffect(0, caster, target ?? caster, resident: id, bone: bone, mode: mode),
         };
     }
 

@@ -24,13 +24,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // swallowed, and the crate stays broken.
         try
         {
-            var sound = _content.Sound("effect_50_p128");
-            if (sound != null)
-            {
-                // A sound with a set is played through that set; otherwise its resident entry is
-                // played.
-                if (sound.Value.Set != null) _driver.PlaySound(sound.Value.Name, sound.Value.Set, sound.Value.Real); else _driver.PlayResident(sound.Value.Real);
-            }
+            ((IFieldEventHost)this).PlaySound("effect_50_p128", 127, -1);
         }
         catch { }
     }
@@ -41,7 +35,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     /// <summary>
     /// Returns null when the field has no actor with that id.
     /// </summary>
-    FieldActor IFieldBattleHost<FieldActor>.CreateCrateActor(string id) => !_field.HasActor(id) ? null : new FieldActor(id, sex: -1) { Presentation = _field };
+    FieldActor IFieldBattleHost<FieldActor>.CreateCrateActor(string id) => !_field.HasActor(id) ? null : new FieldActor(id, character: -1) { Presentation = _field };
     void IFieldBattleHost<FieldActor>.OnBattleClear() { }
 
     // ----- IFieldEventHost -----
@@ -121,7 +115,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             if (picture == null) continue;
             // A fill of 0 means no fill colour; any other value is read as a 16-bit colour.
             var fill = node["fill"]?.GetValue<int>() ?? 0;
-            pictures.Add((picture, fill != 0 ? TitleConversion.ToColor((ushort)fill) : null));
+            pictures.Add((picture, fill != 0 ? TitleConversion.ToColor((ushort)fill, false) : null));
         }
         _field.LoadScreenPictures(pictures);
     }
@@ -145,7 +139,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 if (_resultsScreen != null) _resultsScreen.Visible = visible;
                 if (!visible) _resultsOverlay?.ClearLayer("results_prompt");
             })
-            { Sound = MenuSound, StopSound = _ => _driver.StopSounds() };
+            { Sound = MenuSound, StopSound = group => _driver.StopSounds(group) };
             _results.Configure(_content.Read("SMALL/RANK.DIS"), data, _lettering);
         }
         // Runs before the tally so whatever it adds to the record counts in the score.
@@ -223,7 +217,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // closure and BuildClearedSave run later, when the ending calls them, and read the record
         // as it is then.
         Record.RecordClear(PlayFrames, MapPercent(), _events.Flags, Inventory.Arts, Inventory.Abilities);
-        _driver.Stop(); _driver.StopSounds();
+        _driver.Stop(); _driver.StopAllSounds();
         _onEnding(screen => screen.Reckon(Record.EnemyKills, Record.WeaponAttacks, Record.MaxChain,
                 Record.Clears, Record.TimeTrials.Count, Record.Clears > 0 ? Record.BestClearMinutes : PlayFrames / 3600,
                 Record.StreakScore, Record.OtherScore), MapPercent(), Record.TitleCount,
@@ -291,7 +285,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         if (_eventEffect is { Armed: true } earlier && _effects.Remove(earlier)) earlier.Dispose();
         // An unresolved actor falls back to the player, which serves as both source and anchor.
         var source = ResolveActor(actor) ?? Player;
-        _eventEffect = SpawnEffect(effect, source, source, anchored: true);
+        _eventEffect = SpawnEffect(effect, source, source, fromOrigin: true);
     }
 
     /// Starts one part of the current event effect.
@@ -452,7 +446,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // forearm by the reach actor-block field 0x940 names — one bone, not the
         // chain from the shoulder.
         var geometry = _content.Character($"character_{actor.Character:X2}");
-        var lengths = geometry?.Document["bone_lengths"] as System.Text.Json.Nodes.JsonArray;
+        var lengths = geometry?.Definition["bone_lengths"] as System.Text.Json.Nodes.JsonArray;
         // A part whose high nibble is 0x40 uses the actor's weapon reach, e.g. part 0x42; any
         // other part reads its bone length, and a part past the table gives a zero reach.
         float reach = (part & 0xF0) == 0x40 ? actor.WeaponReach : lengths is { } && part < lengths.Count ? lengths[part]?.GetValue<float>() ?? 0f : 0f;
@@ -563,7 +557,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             {
                 // The interpolation writes 0x46 in decimal, so an actor with no combatant plays
                 // "base_70".
-                actor.Animate($"{combatant?.Set ?? "base"}_{0x46}", 6, loop: true);
+                actor.Animate($"{combatant?.Set ?? "base"}_{0x46}", 6);
             }
             if (combatant != null) combatant.Dead = true;
         }
@@ -648,7 +642,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     {
         var target = ResolveActor(actor); if (target == null) return;
         // Only actors with a combatant are restored.
-        if (Battle?.Combatants.TryGetValue(target.Id, out var combatant) ?? false) Battle.Restore(combatant);
+        if (Battle?.Combatants.TryGetValue(target.Id, out var combatant) ?? false) Battle.Restore(combatant, -1);
     }
 
     void IFieldEventHost.SetActorsDefeated(string selector, bool defeated)
