@@ -189,7 +189,7 @@ public sealed partial class FieldBattle
         // Ashley never takes a token here; every other caster gives up its token when its action
         // ends.
         if (acted != null && !ReferenceEquals(acted.Caster, Ashley))
-            ReleaseToken(acted.Caster);
+            ReleaseToken((Combatant)acted.Caster);
     }
 
     private void React(Acted acted)

@@ -411,7 +411,7 @@ public sealed partial class FieldBattle {
 
         int Vary(int h) {
             if (live) h += Bell(Silence) - 5;
-            h += Gems(r, caster) - Guards(r, effect, subject);
+            h += Gems(r, caster) - Guards(r, effect, (Combatant)subject);
             // Results are clamped to 0..254, since 255 means no roll.
             return h < 0 ? 0 : h == 255 ? 254 : h;
         }
@@ -422,18 +422,18 @@ public sealed partial class FieldBattle {
             case 0: return unchecked((int)0x8007E974);
             // The second effect follows the first: 100 if it hit, otherwise no roll.
             case 1: return _hitRolled ? 100 : 255;
-            case 2: return 100 + Gems(r, caster) - Guards(r, effect, subject);
+            case 2: return 100 + Gems(r, caster) - Guards(r, effect, (Combatant)subject);
             case 3: // attacker agility versus target agility limb + 100
-                return Vary((caster != null ? Scaled(Agility(caster), caster) : 0)
-                    - Scaled(Agility(subject) + limbAgility, subject) + 100);
+                return Vary((caster != null ? Scaled(Agility((Combatant)caster), (Combatant)caster) : 0)
+                    - Scaled(Agility((Combatant)subject) + limbAgility, (Combatant)subject) + 100);
             case 4: // attacker intelligence versus target's limb by its hp
-                var mental = Scaled(Intelligence(subject) + limbAgility, subject);
+                var mental = Scaled(Intelligence((Combatant)subject) + limbAgility, (Combatant)subject);
                 // Mental defence scales with remaining hp; a MaxHp of 0 gives 0.
                 mental = subject.MaxHp != 0 ? mental * subject.Hp / subject.MaxHp : 0;
-                return Vary((caster != null ? Scaled(Intelligence(caster), caster) : 0) - mental);
+                return Vary((caster != null ? Scaled(Intelligence((Combatant)caster), (Combatant)caster) : 0) - mental);
             case 5:
-                return Vary((caster != null ? Scaled(Agility(caster), caster) : 0)
-                    - Scaled(Agility(subject) + limbAgility, subject) + 130
+                return Vary((caster != null ? Scaled(Agility((Combatant)caster), (Combatant)caster) : 0)
+                    - Scaled(Agility((Combatant)subject) + limbAgility, (Combatant)subject) + 130
                     - r.Record.Cost);
             // Risk 0 gives 150*100/256 = 58.
             case 6: return (((caster?.Risk ?? 0) + 150) * 100 / 0x100) is var v and not 255 ? v : 254;
@@ -592,7 +592,7 @@ public sealed partial class FieldBattle {
                 var split = Split(r.Record, t, wear);
                 if (!subject.Object) t.Clear |= subject.Status & 0x8000;
                 if (!live) break;
-                Wear(r.Record, r.Caster, subject, wear, split);
+                Wear(r.Record, (Combatant)r.Caster, (Combatant)subject, wear, split);
                 break;
             case 59: // reduce mp
                 var mp = Amount(r, effect, index, t, live);

@@ -61,9 +61,9 @@ namespace Solderen.Games.Vagrant.Scenes.Field
                 9 or 19=>record.CostKind==(int)ActionCost.Magic&&_landed?_lastDamage*factor/10:0,
                 10 or 20=>record.CostKind!=(int)ActionCost.Magic&&_landed?_lastDamage*factor/10:0,
                 11=>caster is not null?(caster.MaxMp-caster.Mp)*factor/10+linkBonus:0,
-                12=>Trapped(effect,target,t.Limb,live,true),
+                12=>Trapped(effect,(Combatant)target,t.Limb,live,true),
                 13=>Mending(r,effect,t,index,live),
-                14=>Trapped(effect,target,t.Limb,live,false),
+                14=>Trapped(effect,(Combatant)target,t.Limb,live,false),
                 15=>Math.Max(0,factor*5+(live?Bell(Silence)-5:0)),
                 16=>target.MaxHp-target.Hp,
                 17=>target.MaxMp-target.Mp,
@@ -137,7 +137,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
             // piece guard. The sum is divided down by risk. At risk 100 the divisor is 150, so a
             // guard of 300 reads as 200.
             int defence=(((short)(t.EffectiveStrength+t.Accessory.Strength)-20)*defOn+shS*shOut+armour.Strength*defPi)/(t.Risk/2+100);
-            int dealt=GemScale(r.Record,(short)(total-defence),caster,t);
+            int dealt=GemScale(r.Record,(short)(total-defence),(Combatant)caster,(Combatant)t);
             if(dealt<0)dealt=0;
             if(live)dealt+=1+Random(5);
             // Arts lose half when status bit 1 is set on the caster. This halving happens before
@@ -159,8 +159,8 @@ namespace Solderen.Games.Vagrant.Scenes.Field
                     int ch=limb.Affinities[i]+armour.Affinities[i]+(t.Drawn?t.Shield.Affinities[i]:0);
                     if(ch>affBest){affBest=ch;span=i;}
                 }
-                WeaponDrift(r.Record,caster,victimClass+1,span+1);
-                GuardDrift(r.Record,t,klass+1,affinity+1,target.Limb);
+                WeaponDrift(r.Record,(Combatant)caster,victimClass+1,span+1);
+                GuardDrift(r.Record,(Combatant)t,klass+1,affinity+1,target.Limb);
             }
             return(short)dealt;
         }
@@ -265,11 +265,11 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 
             // affinity>=0 is passed as the affine flag, so a caster affinity of 0 still counts
             // here, unlike in mending.
-            int dealt=GemScale(r.Record,(short)(total-MindDefence(t,target.Limb,(int)type,(int)affinity,affinity>=0)),caster,t);
+            int dealt=GemScale(r.Record,(short)(total-MindDefence((Combatant)t,target.Limb,(int)type,(int)affinity,affinity>=0)),(Combatant)caster,(Combatant)t);
             if(dealt<0)dealt=0;
             if(live)dealt+=1+Random(5);
             if(live&&index==0&&affinity!=0&&!target.Void)
-                GuardDrift(r.Record,t,0,affinity+1,target.Limb);
+                GuardDrift(r.Record,(Combatant)t,0,affinity+1,target.Limb);
             return(short)dealt;
         }
 
@@ -298,13 +298,13 @@ namespace Solderen.Games.Vagrant.Scenes.Field
             int total=intel*(sideOut/4+100)/100;
             total=total*((int)effect.Factor*10+100)/100;
 
-            int dealt=GemScale(r.Record,total-MindDefence(t,target.Limb,type,affinity,affine),caster,t);
+            int dealt=GemScale(r.Record,total-MindDefence((Combatant)t,target.Limb,type,affinity,affine),(Combatant)caster,(Combatant)t);
             if(dealt<0)dealt=0;
             // The live roll is centred on five, so a bell that reads five adds nothing, and the
             // result is never negative.
             if(live)dealt=Math.Max(0,dealt+Bell(Silence)-5);
             if(live&&index==0&&affine&&!target.Void)
-                GuardDrift(r.Record,t,0,affinity+1,target.Limb);
+                GuardDrift(r.Record,(Combatant)t,0,affinity+1,target.Limb);
             return(short)dealt;
         }
 
@@ -427,14 +427,14 @@ namespace Solderen.Games.Vagrant.Scenes.Field
             }
             if(t.Kind==4)
             {
-                if(!c.Cube)Number(c,"Miss",null);
+                if(!c.Cube)Number((Combatant)c,"Miss",null);
                 return;
             }
             switch(t.HpMode)
             {
                 case 2:
                     // The shown heal is capped at what is actually missing.
-                    if(!c.Cube)Number(c,"+"+Math.Min(t.Hp,c.MaxHp-c.Hp),null);
+                    if(!c.Cube)Number((Combatant)c,"+"+Math.Min(t.Hp,c.MaxHp-c.Hp),null);
                     c.Hp=Math.Min(c.MaxHp,c.Hp+t.Hp);
                     for(int i=0;i<6&&i<c.Limbs.Count;i++)
                         c.Limbs[i].Hp=Math.Clamp(c.Limbs[i].Hp+t.LimbHp[i],0,c.Limbs[i].MaxHp);
@@ -450,7 +450,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
                     // FelledBy is recorded only when this blow takes a living body to zero or
                     // below.
                     if(c.Hp>0&&c.Hp<=t.Hp)c.FelledBy=action;
-                    Strike(c,t.Hp,flinch,front);
+                    Strike((Combatant)c,t.Hp,flinch,front);
                     break;
             }
             switch(t.MpMode){case 1:c.Mp=Math.Max(0,c.Mp-t.Mp);break;case 2:c.Mp=Math.Min(c.MaxMp,c.Mp+t.Mp);break;}

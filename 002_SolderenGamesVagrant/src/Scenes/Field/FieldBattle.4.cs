@@ -56,8 +56,8 @@ public sealed partial class FieldBattle
     void LineOfFire(Resolution r, Outcome entry)
     {
         if (entry.Void || r.Caster is not { } caster) return;
-        var from = Middle(caster);
-        var to = entry.Limb >= 0 ? Aim(entry.Who, entry.Limb) : Middle(entry.Who);
+        var from = Middle((Combatant)caster);
+        var to = entry.Limb >= 0 ? Aim((Combatant)entry.Who, entry.Limb) : Middle((Combatant)entry.Who);
         // The path is split into 32 equal steps floored to whole units, so after 32 steps the
         // probe can stop a little short of the aim point, and a target closer than 32 units on an
         // axis gives a zero step on that axis.

@@ -67,14 +67,14 @@ public sealed partial class FieldBattle
             // self-healing counts too.
             var struck = r.Self == null ? r.Targets : new List<Outcome>(r.Targets) { r.Self };
             foreach (Outcome o in struck)
-                if (!o.Void && after.TryGetValue(o.Who, out Standing b))
+                if (!o.Void && after.TryGetValue((Combatant)o.Who, out Standing b))
                 {
                     b.Hp = Moved(b.Hp, b.MaxHp, o.Hp, o.HpMode);
                     b.Mp = Moved(b.Mp, b.MaxMp, o.Mp, o.MpMode);
                     b.BladeDp = Moved(b.BladeDp, b.BladeMaxDp, o.BladeDp, o.BladeDpMode);
                     b.ShieldDp = Moved(b.ShieldDp, b.ShieldMaxDp, o.Wear, o.WearMode);
                     b.Statuses = (b.Statuses | o.Set) & ~o.Clear;
-                    after[o.Who] = b;
+                    after[(Combatant)o.Who] = b;
                 }
             // The weight comes only from the nominated target's own non-void outcome. With no such
             // outcome the chance is 0, so the weight is 0 and the plan is never proposed.
@@ -332,7 +332,7 @@ public sealed partial class FieldBattle
         bool changed = false;
         foreach (PlanEntry entry in enemy.Plans)
             if (entry.Weight != 0 && entry.Horizon <= _planClock)
-                if (!Allowed(enemy, entry.Action, entry.Target) || !Usable(enemy, entry.Slot, entry.Action)) entry.Weight = 0;
+                if (!Allowed(enemy, entry.Action, (Combatant)entry.Target) || !Usable(enemy, entry.Slot, entry.Action)) entry.Weight = 0;
         if (enemy.Plans.Count > 0 && enemy.Plans[0].Weight == 0)
         {
             changed = true;

@@ -380,10 +380,10 @@ public sealed partial class FieldBattle
         c.Actor.Facing = c.Actor.FacingToward(e.Target.Actor.Position);
         _links = 0;
         _exchanges = 1;
-        var resolution = Resolve(e.Action, c, Targets(action, c, e.Target, e.Limb), perform: true);
-        if (EnemySpell(c, e.Action, e.Target, resolution)) return;  // A cast and its release: the pose contract, not a punch.
+        var resolution = Resolve(e.Action, c, Targets(action, c, (Combatant)e.Target, e.Limb), perform: true);
+        if (EnemySpell(c, e.Action, (Combatant)e.Target, resolution)) return;  // A cast and its release: the pose contract, not a punch.
         _blow = resolution;
-        Strike(c, e.Target, resolution.Targets.Count > 0 ? resolution.Targets[0].Limb : e.Limb);
+        Strike(c, (Combatant)e.Target, resolution.Targets.Count > 0 ? resolution.Targets[0].Limb : e.Limb);
     }
 
     /// <summary>The reservation's measure: the squared reach, the too-near window, and the class bits.</summary>
@@ -400,12 +400,12 @@ public sealed partial class FieldBattle
             int near = RangeReach(_view.Content.Field.NearRange(e.Action));
             if (near < limit) window = near;
         }
-        bool harms = Harms(action, e.Action, e.Target, false);
+        bool harms = Harms(action, e.Action, (Combatant)e.Target, false);
         int kind = ((action.Flags & 0x2080) != 0 ? 2 : 0)
             | ((action.Flags & 0x1000) != 0 ? 4 : 0)
             | ((1 << action.TargetKind & 0x154) != 0 ? 8 : 0)
             | (harms ? 16 : 0)
-            | (Harms(action, e.Action, e.Target, true) ? 32 : 0);
+            | (Harms(action, e.Action, (Combatant)e.Target, true) ? 32 : 0);
         // 576 squared is the threshold reach. Class bit 1 is what makes Choose send a fighter to a
         // spot.
         if (harms && reach > 576 * 576 && (action.Flags & 0x2000) == 0) kind |= 1; // A long reach wants a spot.
@@ -443,7 +443,7 @@ public sealed partial class FieldBattle
         uint d2 = m.Distances[e.Target.Index];
         uint word = m.Relations[e.Target.Index];
         // A crate can only be targeted within 320 units, while unconverted and unguarded.
-        if (e.Target.Cube && (d2 > 320 * 320 || m.Converted || !Unguarded(c, e.Target))) return false;
+        if (e.Target.Cube && (d2 > 320 * 320 || m.Converted || !Unguarded(c, (Combatant)e.Target))) return false;
         if (d2 > reach) return false;
         if (window > 0 && (kind & 2) != 0 && d2 < (uint)(window * window)) return false;  // Too near for the action.
         if ((word >> 31 & 1) == 0) return false;                                            // Not perceived.
@@ -545,7 +545,7 @@ public sealed partial class FieldBattle
         m.Memory = m.Tile;
         m.MemoryTarget = c.Plans[0].Target.Index;
         m.MemoryTimer = 900;
-        m.MemoryTargetTile = TileOf(c.Plans[0].Target);
+        m.MemoryTargetTile = TileOf((Combatant)c.Plans[0].Target);
     }
 
     private void Choose(Combatant c)

@@ -31,7 +31,7 @@ public sealed partial class FieldBattle
                 // In phase 0 the keep-distance stop is the reach, capped at 256. Other phases
                 // always use 256.
                 var keep = m.Phase == 0 ? Math.Min(256, Reach(c, entry)) : 256;
-                return Chase(c, entry.Target, keep, false) || HoldRange(c, entry.Target);
+                return Chase(c, (Combatant)entry.Target, keep, false) || HoldRange(c, (Combatant)entry.Target);
             case Behaviour.FollowsAlly:
                 if (Pursue(c, fighters)) return true;
                 var ally = FirstWith(c, 2, fighters);
@@ -196,10 +196,10 @@ public sealed partial class FieldBattle
                 var first = c.Plans[0].Target;
                 int hunting;
                 bool backsOff;
-                if (Relation(c, first) == 3) { hunting = 640; backsOff = true; }
+                if (Relation(c, (Combatant)first) == 3) { hunting = 640; backsOff = true; }
                 else if (c.Plans.Count < 2) return false;
                 else { hunting = Reach(c, c.Plans[1]); backsOff = false; }
-                return Chase(c, first, hunting, backsOff) || HoldRange(c, first) || Nearest(c, fighters);
+                return Chase(c, (Combatant)first, hunting, backsOff) || HoldRange(c, (Combatant)first) || Nearest(c, fighters);
             case 2:
                 ReleaseToken(c);
                 return Relation(c, Ashley) == 3 && (Chase(c, Ashley, 640, backsOff: true) || HoldRange(c, Ashley)) || Nearest(c, fighters);
@@ -255,7 +255,7 @@ public sealed partial class FieldBattle
                 int stop41;
                 bool backsOff41;
                 var engages = true;
-                if (Relation(c, target) == 2) { stop41 = reach41; backsOff41 = false; }
+                if (Relation(c, (Combatant)target) == 2) { stop41 = reach41; backsOff41 = false; }
                 else if (MayEngage(c, e)) { stop41 = reach41; backsOff41 = true; }
                 else { stop41 = Root(Math.Max(windowX41 * windowX41, 409600L)); backsOff41 = true; engages = false; }
                 if (engages)
@@ -264,7 +264,7 @@ public sealed partial class FieldBattle
                     if (m.Distances[target.Index] < windowX41 * windowX41 && (m.Relations[target.Index] & 1u) != 0)
                         AcquireToken(c);
                 }
-                return Chase(c, target, stop41, backsOff41) || HoldRange(c, target);
+                return Chase(c, (Combatant)target, stop41, backsOff41) || HoldRange(c, (Combatant)target);
             case 7:
                 ReleaseToken(c);
                 return Relation(c, Ashley) == 3 && (Chase(c, Ashley, 640, backsOff: true) || HoldRange(c, Ashley));
@@ -282,7 +282,7 @@ public sealed partial class FieldBattle
         _engagers++;
         if (m.Distances[e.Target.Index] < windowX * windowX && (m.Relations[e.Target.Index] & 1u) != 0)
             AcquireToken(c);
-        return Chase(c, e.Target, reach, backsOff: true) || HoldRange(c, e.Target);
+        return Chase(c, (Combatant)e.Target, reach, backsOff: true) || HoldRange(c, (Combatant)e.Target);
     }
 
     private static void SetMode(Combatant c, int mode)
