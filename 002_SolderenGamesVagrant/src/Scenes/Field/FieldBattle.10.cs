@@ -178,7 +178,7 @@ public sealed partial class FieldBattle
     {
         Acted acted = _acted;
         _acted = null;
-        Combatant caster = acted?.Caster;
+        Combatant caster = (Combatant)acted?.Caster;
         if (caster?.Mind is { } mind && mind.Executing is { } entry && !ReferenceEquals(caster, Ashley))
         {
             mind.UnstickFace = entry.Target.Index;
@@ -220,7 +220,7 @@ public sealed partial class FieldBattle
         if (_view.Content.Field.Unheeded(acted.Action))
             return;
         Mind mind = s.Mind;
-        Combatant caster = acted.Caster;
+        Combatant caster = (Combatant)acted.Caster;
         ActionRecord action = _view.Content.Field.Action(acted.Action);
         if (mind.Dormant == 1)
             mind.Dormant = 2;
@@ -814,7 +814,7 @@ public sealed partial class FieldBattle
         // position.
         if (k.Index == 0 || !k.BodyBusy || k.Mind == null)
             return k.Actor.Position;
-        return k.Mind.Bound;
+        return k.Mind.Bound.ToGodot();
     }
 
     private void Afresh(Mind m)

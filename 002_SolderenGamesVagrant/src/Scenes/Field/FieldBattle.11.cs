@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
 using Order = Solderen.Games.Vagrant.Battle.EnemyOrder;

@@ -411,7 +411,7 @@ public sealed partial class FieldBattle {
 
         int Vary(int h) {
             if (live) h += Bell(Silence) - 5;
-            h += Gems(r, caster) - Guards(r, effect, (Combatant)subject);
+            h += Gems(r, (Combatant)caster) - Guards(r, effect, (Combatant)subject);
             // Results are clamped to 0..254, since 255 means no roll.
             return h < 0 ? 0 : h == 255 ? 254 : h;
         }
@@ -422,7 +422,7 @@ public sealed partial class FieldBattle {
             case 0: return unchecked((int)0x8007E974);
             // The second effect follows the first: 100 if it hit, otherwise no roll.
             case 1: return _hitRolled ? 100 : 255;
-            case 2: return 100 + Gems(r, caster) - Guards(r, effect, (Combatant)subject);
+            case 2: return 100 + Gems(r, (Combatant)caster) - Guards(r, effect, (Combatant)subject);
             case 3: // attacker agility versus target agility limb + 100
                 return Vary((caster != null ? Scaled(Agility((Combatant)caster), (Combatant)caster) : 0)
                     - Scaled(Agility((Combatant)subject) + limbAgility, (Combatant)subject) + 100);

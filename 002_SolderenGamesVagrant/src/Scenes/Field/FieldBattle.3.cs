@@ -496,12 +496,12 @@ namespace Solderen.Games.Vagrant.Scenes.Field
                 {
                     // A body counted whole is tested at its middle and tagged with the limb it
                     // last took a hit on.
-                    if(shape.Holds(Middle(c)))found.Add((c,c.Struck));
+                    if(shape.Holds(Middle(c).ToNumerics()))found.Add((c,c.Struck));
                     continue;
                 }
                 // Limbs with no max life are never targets.
                 for(int i=0;i<c.Limbs.Count;i++)
-                    if(c.Limbs[i].MaxHp>0&&shape.Holds(Aim(c,i)))found.Add((c,i));
+                    if(c.Limbs[i].MaxHp>0&&shape.Holds(Aim(c,i).ToNumerics()))found.Add((c,i));
             }
             return found;
         }
@@ -521,14 +521,14 @@ namespace Solderen.Games.Vagrant.Scenes.Field
             switch(record.TargetKind)
             {
                 case 2:case 4:case 6:case 8:
-                    var area=Shape.Of(record.Area,0,point);
-                    return candidates.FindAll(c=>area.Holds(aim(c.Item1,c.Item2)));
+                    var area=Shape.Of(record.Area,0,point.ToNumerics());
+                    return candidates.FindAll(c=>area.Holds(aim(c.Item1,c.Item2).ToNumerics()));
                 case 11:case 12:
                     var away=point-Middle(caster);
                     // The line's rise angle is turned into 4096ths of a turn, divided by 16, and
                     // then offset by FlinchFront.
                     int aimedTilt=(int)(Mathf.Atan2(away.Y,new Vector2(away.X,away.Z).Length())*4096f/Mathf.Tau/16)+FlinchFront;
-                    return Scan(record,caster,new Shape(record.Range[3]&7,record.Range[0],record.Range[1],record.Range[2],aimedTilt,caster.Actor.FacingToward(point),Middle(caster)));
+                    return Scan(record,caster,new Shape(record.Range[3]&7,record.Range[0],record.Range[1],record.Range[2],aimedTilt,caster.Actor.FacingToward(point),Middle(caster).ToNumerics()));
                 default:return Request(record,target,limb);
             }
         }
@@ -549,7 +549,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
             }
             // Range 255 in the first slot means the caster's weapon range is used in place of the
             // action's.
-            var shape=Shape.Of(record.Range[0]==255?caster.WeaponRange:record.Range,caster.Actor.Facing,Middle(caster));
+            var shape=Shape.Of(record.Range[0]==255?caster.WeaponRange:record.Range,caster.Actor.Facing,Middle(caster).ToNumerics());
             return Area(record,caster,target,limb,Scan(record,caster,shape));
         }
     }

@@ -31,9 +31,9 @@ public sealed partial class FieldBattle
             // Cone volumes for kinds 11 and 12 are built from the caster's middle, its facing
             // toward the target and the elevation, so a limb counts only if it lies inside that
             // cone; every other kind uses the area record centred on the target.
-            shape = new(record.Range[3] & 7, record.Range[0], record.Range[1], record.Range[2], delta, caster.Actor.FacingToward(at), from);
+            shape = new(record.Range[3] & 7, record.Range[0], record.Range[1], record.Range[2], delta, caster.Actor.FacingToward(at), from.ToNumerics());
         }
-        else shape = Shape.Of(record.Area, 0, at);
+        else shape = Shape.Of(record.Area, 0, at.ToNumerics());
         var found = new List<(Combatant, int)>();
         switch (record.TargetKind)
         {
@@ -47,7 +47,7 @@ public sealed partial class FieldBattle
                 // Limbs with MaxHp 0 are treated as absent and never picked, even when they lie
                 // inside the volume; an empty list means nothing was caught.
                 for (var slot = 0; slot < target.Limbs.Count; slot++)
-                    if (target.Limbs[slot].MaxHp > 0 && shape.Holds(Aim(target, slot))) found.Add((target, slot));
+                    if (target.Limbs[slot].MaxHp > 0 && shape.Holds(Aim(target, slot).ToNumerics())) found.Add((target, slot));
                 break;
         }
         return found;
@@ -227,7 +227,7 @@ public sealed partial class FieldBattle
         if (Ashley.Has(Paralysis)) return "Ashley is paralysed.";
         var action = _view.Content.Field.Action(id);
         // A range byte of 255 means the weapon's own range is used instead of the spell's.
-        var shape = Shape.Of(action.Range[0] == 255 ? Ashley.WeaponRange : action.Range, Ashley.Actor.Facing, Middle(Ashley));
+        var shape = Shape.Of(action.Range[0] == 255 ? Ashley.WeaponRange : action.Range, Ashley.Actor.Facing, Middle(Ashley).ToNumerics());
         var found = Scan(action, Ashley, shape);
         if (found.Count == 0) return _view.RetailMessage(0);
         var grouped = new List<(Combatant, List<int>)>();

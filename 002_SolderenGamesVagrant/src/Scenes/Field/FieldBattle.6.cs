@@ -514,7 +514,7 @@ public sealed partial class FieldBattle
         _blow = null;
         if (resolution == null || resolution.Targets.Count == 0) return;
         var outcome = resolution.Targets[0];
-        target = outcome.Who;
+        target = (Combatant)outcome.Who;
         target.Engaged = true;
         if (outcome.Void)
         {

@@ -118,7 +118,7 @@ public sealed partial class FieldBattle
         var at = self.Actor.Position;
         var to = other.Origin;
         // A fighter without a mind is treated as standing at height -64.
-        uint d2 = Distance(at, m.Height, to, o?.Height ?? -64);
+        uint d2 = Distance(at, m.Height, to.ToGodot(), o?.Height ?? -64);
         m.Distances[index] = d2;
         uint word = m.Relations[index];
         var tile = TileOf(other);
@@ -133,12 +133,12 @@ public sealed partial class FieldBattle
             // body. So each bit is refreshed every second perception.
             m.Sightings = m.Sightings + 1 & 0xFF;
             if ((m.Sightings & 1) != 0)
-                word = Clear(to, o?.Head ?? 0x80, at, m.Head) ? word | (1u << 30) : word & ~(1u << 30); // Head to head.
+                word = Clear(to.ToGodot(), o?.Head ?? 0x80, at, m.Head) ? word | (1u << 30) : word & ~(1u << 30); // Head to head.
             else
-                word = Clear(to, o != null ? Math.Abs(o.Height) : 0x40, at, Math.Abs(m.Height)) ? word | 4 : word & ~4u; // The full body.
+                word = Clear(to.ToGodot(), o != null ? Math.Abs(o.Height) : 0x40, at, Math.Abs(m.Height)) ? word | 4 : word & ~4u; // The full body.
             if ((word & 4) != 0) word |= 1u << 30;       // A body sighting also credits the head.
         }
-        word = Cone(self, to, d2) >= m.ConeCosine ? word | 8 : word & ~8u; // The facing cone.
+        word = Cone(self, to.ToGodot(), d2) >= m.ConeCosine ? word | 8 : word & ~8u; // The facing cone.
         // A fighter always sees itself and hears itself, and never has a lost sighting of itself.
         if (other == self) word = (word | 0x21) & ~2u;
         else

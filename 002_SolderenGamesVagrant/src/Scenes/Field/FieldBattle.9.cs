@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Solderen.Games.Vagrant.Runtime;
 using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
 using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
@@ -232,7 +233,7 @@ public sealed partial class FieldBattle
                 spot.Y = FloorOf(m.Spot);
                 // Gives up the held spot when range is required (flag 2) and the spot sits closer
                 // to the target than reach minus slack, comparing roots of squared distances.
-                if ((flags & 2) != 0 && Root(Distance(spot, m.Height, target.Origin, target.Mind.Height)) < Root(reach) - slack) goto case 1;
+                if ((flags & 2) != 0 && Root(Distance(spot, m.Height, target.Origin.ToGodot(), target.Mind.Height)) < Root(reach) - slack) goto case 1;
                 var goal = Centre(m.Goal, 0f);
                 goal.Y = FloorOf(m.Goal);
                 // 65535 is about 256², so the fighter counts as arrived within roughly 256 units
@@ -435,7 +436,7 @@ public sealed partial class FieldBattle
                 if (m.KeepsFacing)
                 {
                     m.Run = true;
-                    m.FacePoint = pos;
+                    m.FacePoint = pos.ToNumerics();
                 }
                 else
                 {
@@ -569,7 +570,7 @@ public sealed partial class FieldBattle
         }
         if (m.FacePoint is { } point)
         {
-            m.TurnTo = Toward(c, point);
+            m.TurnTo = Toward(c, point.ToGodot());
             m.BodyTurn = true;
             m.Order = Order.Turn;
             m.Command = Body.Turn;
@@ -673,7 +674,7 @@ public sealed partial class FieldBattle
         var point = Centre(m.Threat, c.Actor.Position.Y);
         m.Goal = m.Threat;
         m.Run = run;
-        m.FacePoint = point;
+        m.FacePoint = point.ToNumerics();
         m.GoalPoint = (m.Threat.Item1 * 128 + 64, m.Threat.Item2 * 128 + 64);
         // Adding 2048 (half a turn) heads straight away from the threat point.
         m.Heading = Toward(c, point) + 2048;

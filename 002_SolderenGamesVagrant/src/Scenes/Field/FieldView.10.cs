@@ -1,4 +1,5 @@
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 using System;
 using System.Collections.Generic;
 using CalnoDex;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 using Array = Godot.Collections.Array;
 using Dictionary = Godot.Collections.Dictionary;
 

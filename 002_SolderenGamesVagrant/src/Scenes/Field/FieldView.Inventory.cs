@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 using Godot.Collections;
 using Array = Godot.Collections.Array;
 using CalnoDex;
