@@ -153,7 +153,7 @@ public sealed partial class FieldBattle {
         // afterwards.
         foreach (var other in Combatants.Values)
             other.Plans.RemoveAll(plan => plan.Target == removed);
-        _targets.RemoveAll(target => target.Target == removed);
+        _targets.RemoveAll(target => target.Combatant == removed);
         // The selection is clamped into the shortened list, and to 0 when the list is empty.
         _target = Math.Clamp(_target, 0, Math.Max(0, _targets.Count - 1));
         removed.Weapon = removed.ShieldModel = null;

@@ -85,11 +85,11 @@ public sealed partial class FieldBattle
                 // Crates sit on a 128-unit grid, and their centre is the middle of the cell; e.g.
                 // cell (2, 3) gives X 320 and Z 448, with the box reaching 128 units down from
                 // Height.
-                var centre = new Vector3(crate.CellX * 128 + 64.0f, crate.Height, crate.CellZ * 128 + 64.0f);
+                var centre = new Vector3(crate.X * 128 + 64.0f, crate.Bottom, crate.Z * 128 + 64.0f);
                 if (System.Math.Abs(centre.X - point.X) < 63 && System.Math.Abs(centre.Y - 64 - point.Y) < 64
                     && System.Math.Abs(centre.Z - point.Z) < 63 && (centre.X - from.X) * step.X + (centre.Z - from.Z) * step.Z >= 0)
                 {
-                    var onto = Crate(crate.Stem);
+                    var onto = Crate(crate.Id);
                     // A crate with a combatant behind it takes the hit with no limb; otherwise the
                     // shot is spent on the crate and the entry is voided.
                     if (onto != null) { entry.Who = onto; entry.Limb = -1; }
@@ -496,7 +496,7 @@ public sealed partial class FieldBattle
         return affordable;
     }
 
-    static (int Class, bool Limbwise) Targeting(ActionRecord record)
+    static (int Kind, bool Limbwise) Targeting(ActionRecord record)
     {
         var flag = 1 << record.TargetKind;
         // Each target kind is tested as a bit of a mask: class 1, 2 or 3 (0 otherwise), plus

@@ -100,7 +100,7 @@ public sealed partial class FieldBattle
         if (enemy.Plans.Count >= Poison || entry.Weight == 0) return;
         // The (target, action) pair is recorded so later proposals skip it for every opponent
         // until it is released.
-        _planned.Add((entry.Target!, entry.Action));
+        _planned.Add(((Combatant)entry.Target!, entry.Action));
         enemy.Plans.Add(entry.Copy());
     }
     void KeepLastResort(PlanEntry entry)
@@ -275,7 +275,7 @@ public sealed partial class FieldBattle
             chosen[i] = enemy.Plans.GetRange(0, kept[i]);
             // Claims on plans that were not kept are released so other opponents can take them.
             for (int unused = kept[i]; unused < enemy.Plans.Count; unused++)
-                _planned.Remove((enemy.Plans[unused].Target!, enemy.Plans[unused].Action));
+                _planned.Remove(((Combatant)enemy.Plans[unused].Target!, enemy.Plans[unused].Action));
             enemy.Plans.Clear();
         }
         foreach (List<PlanEntry> span in chosen)

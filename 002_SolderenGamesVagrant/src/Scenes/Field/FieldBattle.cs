@@ -40,7 +40,7 @@ public sealed partial class FieldBattle
     byte[] _walls;
     int _width, _depth, _ceiling;
     int _claimed;
-    readonly List<(Combatant, List<int>)> _targets = new List<(Combatant, List<int>)>();
+    readonly List<(Combatant Combatant, List<int> Parts)> _targets = new List<(Combatant, List<int>)>();
     (int, int, int, int) _bounds;
     Godot.Collections.Dictionary _spell;
     Combatant _spellTarget;
@@ -102,14 +102,14 @@ public sealed partial class FieldBattle
     System.Action _itemApply;
     System.Action _onSettled;
     int _artNumber = -1;
-    readonly HashSet<(Combatant, int)> _planned = new HashSet<(Combatant, int)>();
+    readonly HashSet<(Combatant Target, int Action)> _planned = new HashSet<(Combatant, int)>();
     int _planClock;
     int _lastResortSlots;
     readonly List<PlanEntry> _lastResorts = new List<PlanEntry>();
     int _hostileCount = -1;
     int _issued;
     bool _wasActing;
-    readonly List<(int, string)> _cues = new List<(int, string)>();
+    readonly List<(int Frame, string Id)> _cues = new List<(int, string)>();
     readonly List<Combatant> _holders = new List<Combatant>();
     readonly List<Combatant> _objects = new List<Combatant>();
     readonly Combatant[] _breakables = new Combatant[4];

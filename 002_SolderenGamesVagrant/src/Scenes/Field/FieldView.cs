@@ -138,7 +138,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     int _columns;
     int _rows;
     bool _jumpPressed;
-    Dictionary<(int, int), List<(int, Vector3)>> _floorLight;
+    Dictionary<(int, int), List<(int level, Vector3 rgb)>> _floorLight;
 
     public bool Unarmed;
 
