@@ -47,14 +47,14 @@ public sealed partial class SettingsDialog : AcceptDialog
         _characters = new OptionButton { Name = "Characters" };
         _characters.AddItem("Original"); _characters.AddItem("Enhanced");
         // Item 1 is "Enhanced", so this test follows the order in which the items are added.
-        _characters.ItemSelected += v => CharacterQuality.Choose(v == 1, announce: true);
+        _characters.ItemSelected += v => CharacterQuality.Choose(v == 1, save: true);
         options.AddChild(_characters);
         options.AddChild(new Label { Text = "Enhanced scales the characters' textures up with a pixel-art scaler and draws them smooth, rounds their heads and shades them softly: faces, hair and armour read as lines rather than blocks. Original shows them as on the PlayStation. A render scale above 100% sharpens their outlines further.",
             AutowrapMode = TextServer.AutowrapMode.WordSmart });
         options.AddChild(new Label { Text = "Lighting" });
         _lighting = new OptionButton { Name = "Lighting" };
         _lighting.AddItem("Original"); _lighting.AddItem("Enhanced");
-        _lighting.ItemSelected += v => FieldLighting.Choose(v == 1, announce: true);
+        _lighting.ItemSelected += v => FieldLighting.Choose(v == 1, save: true);
         options.AddChild(_lighting);
         options.AddChild(new Label { Text = "Enhanced makes bright things bloom (torches, burning windows, spells), draws fire and magic brighter (brighter still on an HDR display) and lets them light the characters near them when characters are Enhanced. Original lights the fields as on the PlayStation.",
             AutowrapMode = TextServer.AutowrapMode.WordSmart });

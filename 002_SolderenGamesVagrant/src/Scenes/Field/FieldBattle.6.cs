@@ -203,7 +203,7 @@ public sealed partial class FieldBattle
             _view.LightCrate(who.Actor.Id, 1f);
             return;
         }
-        _view.LightCrate(null);
+        _view.LightCrate(null, 0f);
         if (_highlighted != null && _highlighted != who?.Actor) SetHighlight(_highlighted, null);
         // The flash is set to its 24 frames only when nothing was lit before, so moving between
         // figures does not replay it.

@@ -353,7 +353,7 @@ public sealed partial class FieldMenu : PanelContainer
                 _setup = index == 1 ? Reclaim : index == 0 ? Chest : 13; _setupCursor = 0;
                 break;
             case 11:
-                _blade = _view.Parts()[index]; _setup = Container; _setupCursor = 0; break;
+                _blade = _view.Parts(null)[index]; _setup = Container; _setupCursor = 0; break;
             case 12:
                 _grip = _view.Parts(null, false, true)[index];
                 int gemSlots = _grip["record"].AsGodotDictionary()

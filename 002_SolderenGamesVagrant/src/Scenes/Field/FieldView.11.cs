@@ -310,7 +310,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         // shown as three digits: music_035 becomes music_135.
         _musicSlots["2"] = $"music_{(track is >= 45 and <= 49 || track is >= 31 and <= 39
             ? track + 100 : 128):d3}";
-        PlayMusic(_musicSlots["2"]);
+        PlayMusic(_musicSlots["2"], _musicLevel);
         _results.Open((int)score, MapPercent(), TitleCount,
             ashley.Strength, ashley.Intelligence, ashley.Agility);
         GD.Print($"FIELD: CONGRATULATIONS: score {score}, map {MapPercent()}%");

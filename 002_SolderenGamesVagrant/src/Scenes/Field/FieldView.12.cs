@@ -326,7 +326,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         int arriveZone = destinationZone == 0 ? Zone : destinationZone;
         LoadRoom(arriveZone, destinationMap, false);
         EnteredMarker = marker;
-        FadeScreen(false, 8);
+        FadeScreen(false, 8, false);
     }
 
     /// <summary>Plays the first event whose condition types include <paramref name="type"/>

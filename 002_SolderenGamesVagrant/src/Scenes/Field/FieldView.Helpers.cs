@@ -65,4 +65,8 @@ public partial class FieldView
                 && (!_cutaway || (mask & (1 << direction)) != 0));
         }
     }
+
+    /// <summary>A sprite drawn in the canvas's own units, for screens that set their scale by a draw transform.</summary>
+    public static void Sprite(CanvasItem canvas, Texture2D texture, Rect2 source, Vector2 at)
+        => Sprite(canvas, texture, source, at, Vector2.One);
 }

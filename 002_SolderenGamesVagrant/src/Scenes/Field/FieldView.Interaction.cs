@@ -105,7 +105,7 @@ public partial class FieldView
         // kept and the walk-in step is skipped.
         _door = new() { ["zone"] = room[0], ["map"] = room[1], ["destination"] = target["tile"], ["facing"] = caster.Actor.Facing, ["half"] = false, ["walk_in"] = false };
         Controlled = false;
-        FadeScreen(true, 8);
+        FadeScreen(true, 8, false);
         return true;
     }
     void LoadInventory()
@@ -344,7 +344,7 @@ public partial class FieldView
             if (record["lock"].AsInt32() != 0 && !Unlock(record, false, out var barrier)) { Message(barrier); return; }
             record["lock"] = 0;
             // An empty chest is marked opened straight away and no menu is shown.
-            if (ChestContents(record).Count == 0) { SetFlag(960 + index, 1); OpenLid(record); return; }
+            if (ChestContents(record).Count == 0) { SetFlag(960 + index, 1); OpenLid(record, false); return; }
             AfterLid(record, () => { FreezeActors(true); _menu.OpenChest(record); });
             return;
         }

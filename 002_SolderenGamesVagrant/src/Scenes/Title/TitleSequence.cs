@@ -194,7 +194,7 @@ public partial class TitleSequence : Control
         AddChild(cardsLayer);
         _cards = new() { Name = "MemoryCard" };
         cardsLayer.AddChild(_cards);
-        _cards.Configure(_content);
+        _cards.Configure(_content, null);
         _cards.Sound = Sound;
         MonoSound = _audio.Mono;
         _visits++;
