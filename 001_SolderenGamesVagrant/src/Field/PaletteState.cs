@@ -12,7 +12,7 @@ public sealed class PaletteState
 	public float Grey, Scale = 1f;
 	public Vector3 Offset, Floor;
 	public bool Add;
-	public (float Grey, float Scale, Vector3 Offset) From, To;
+	public (float Scale, float Grey, Vector3 Offset) From, To;
 	public int Frames, Elapsed;
 
 	/// <summary>

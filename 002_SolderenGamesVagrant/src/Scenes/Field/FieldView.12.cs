@@ -239,7 +239,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         if (_arrival.Level >= 2 && _arrival.Level - 2 < _platforms.Count)
         {
             Platform platform = _platforms[_arrival.Level - 2];
-            Player.Position = platform.Position + new Vector3(0,
+            Player.Position = platform.Position.ToGodot() + new Vector3(0,
                 platform.Top + PlatformDip[platform.Dip], 0);
         }
         else

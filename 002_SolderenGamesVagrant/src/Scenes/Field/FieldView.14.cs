@@ -89,7 +89,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// Alpha starts at 1 and the step is negative, so at 4/255 per step a full fade out takes about
     /// 64 steps (255 / 4 = 63.75).
     /// </summary>
-    private (ScreenFadeMode Mode, float Alpha, float Step, bool Paused) _carriedFade =
+    private (ScreenFadeMode Mode, float Level, float Rate, bool Blanked) _carriedFade =
         (ScreenFadeMode.FadeToBlack, 1f, -4f / 255f, false);
 
     public readonly VibrationDriver Vibration = new((small, large) =>
@@ -129,7 +129,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// Frame starts at 0; the other three values are read as they stand.
     /// </summary>
-    private (int A, int B, float Distance, int Frame) _arrival = (4, 2, 2048f, 0);
+    private (int X, int Z, float Facing, int Level) _arrival = (4, 2, 2048f, 0);
     private readonly List<FieldEffect> _effects = [];
 
     private readonly List<Trail> _trails = [];
@@ -160,7 +160,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
 
     private readonly Dictionary<EventActor, (int Step, Vector3 Colour)> _fading = [];
 
-    private readonly Dictionary<EventActor, (int Stage, int Tick, bool Light, Vector3 Rest)> _materialising = [];
+    private readonly Dictionary<EventActor, (int Stage, int Tick, bool Light, Vector3 Resting)> _materialising = [];
 
     private readonly List<GroupScript> _groupScripts = [];
 

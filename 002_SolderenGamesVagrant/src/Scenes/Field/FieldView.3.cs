@@ -286,13 +286,13 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
             {
                 // A platform arrival takes the platform's own height
                 // (GameObj::Open, RetailProgram 0x0048f940).
-                if (_arrival.Platform >= 2 && _arrival.Platform - 2 < _platforms.Count)
+                if (_arrival.Level >= 2 && _arrival.Level - 2 < _platforms.Count)
                 {
-                    Platform arrived = _platforms[_arrival.Platform - 2];
-                    player.Position = arrived.Position
+                    Platform arrived = _platforms[_arrival.Level - 2];
+                    player.Position = arrived.Position.ToGodot()
                         + new Vector3(0, arrived.Top, 0);
                     Field.SetActorPosition(arrived.Group.ToString(),
-                        EventActor.RetailSpace * arrived.Position, false);
+                        EventActor.RetailSpace * arrived.Position.ToGodot(), false);
                 }
                 if (_arrivalHalf)
                 {

@@ -131,7 +131,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 continue;
             }
             if (!_palettes.TryGetValue(actor.Id, out Palette layer)) _palettes[actor.Id] = layer = new Palette();
-            Vector3 rest = palette.Light ? palette.Rest
+            Vector3 rest = palette.Light ? palette.Resting
                 : actor.Parent is not null ? actor.Parent.Light : FloorLight(actor);
             var (stage, tick) = (palette.Stage, palette.Tick);
             switch (stage)
@@ -181,7 +181,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 Light(actor, rest);
                 _materialising.Remove(actor);
             }
-            else _materialising[actor] = (stage, tick, palette.Light, palette.Rest);
+            else _materialising[actor] = (stage, tick, palette.Light, palette.Resting);
         }
     }
     static void Tint(EventActor actor, Vector3 color)
