@@ -34,6 +34,9 @@ public sealed class Ps1GpuCanvas
 	/// <summary>RGBA bytes holding 5-bit channels, 320x224 per level, stacked as level * 224 + row.</summary>
 	public byte[] Pixels { get; private set; } = [];
 
+	/// <summary>The 1024x512 VRAM, row by row.</summary>
+	public ushort[] Vram => _vram;
+
 	/// <summary>Copies a rectangle of 16-bit words into VRAM; coordinates wrap at 1024x512.</summary>
 	public void LoadImage(int x, int y, int width, int height, byte[] data, int at)
 	{
@@ -45,9 +48,19 @@ public sealed class Ps1GpuCanvas
 	/// <summary>Uploads a TIM's CLUT, when it has one, and its image to the places its header names.</summary>
 	public void LoadTim(byte[] data, int at)
 	{
-		var tim = Ps1Tim.Parse(data, at);
-		if (tim.HasClut) LoadImage(tim.ClutX, tim.ClutY, tim.ClutWidth, tim.ClutHeight, data, tim.ClutDataOffset);
-		LoadImage(tim.VramX, tim.VramY, tim.VramWidth, tim.Height, data, tim.PixelDataOffset);
+		int flags = BitConverter.ToInt32(data, at + 4);
+		int block = at + 8;
+		// Flag bit 3 marks a TIM with a CLUT block, which comes before the image.
+		if ((flags & 8) != 0)
+		{
+			LoadImage(BitConverter.ToUInt16(data, block + 4), BitConverter.ToUInt16(data, block + 6),
+				BitConverter.ToUInt16(data, block + 8), BitConverter.ToUInt16(data, block + 10), data, block + 12);
+			// The block begins with its own byte length, so adding it skips the CLUT block and
+			// reaches the image block.
+			block += BitConverter.ToInt32(data, block);
+		}
+		LoadImage(BitConverter.ToUInt16(data, block + 4), BitConverter.ToUInt16(data, block + 6),
+			BitConverter.ToUInt16(data, block + 8), BitConverter.ToUInt16(data, block + 10), data, block + 12);
 	}
 
 	/// <summary>
@@ -172,10 +185,13 @@ public sealed class Ps1GpuCanvas
 
 		int left = Math.Min(a.X, Math.Min(b.X, c.X)), right = Math.Max(a.X, Math.Max(b.X, c.X));
 		int top = Math.Min(a.Y, Math.Min(b.Y, c.Y)), bottom = Math.Max(a.Y, Math.Max(b.Y, c.Y));
-		// The GPU drops a triangle spanning more than 1023x511.
+		// The GPU drops a triangle spanning more than 1023x511, checked on the unclipped corners
+		// before anything else.
 		if (right - left > 1023 || bottom - top > 511) return;
 		long determinant = (long)(b.X - a.X) * (c.Y - a.Y) - (long)(c.X - a.X) * (b.Y - a.Y);
 		if (determinant == 0) return;
+		// Swapping b and c makes the winding positive, so all three edge weights are positive
+		// inside the triangle and the barycentric divisions need no sign handling.
 		if (determinant < 0)
 		{
 			(c, b) = (b, c);
@@ -200,7 +216,8 @@ public sealed class Ps1GpuCanvas
 				}
 				ushort color = Texel((int)((a.U * aa + b.U * bb + c.U * cc) / determinant),
 					(int)((a.V * aa + b.V * bb + c.V * cc) / determinant), clut);
-				// Transparency is decided on the raw texel, before modulation.
+				// Transparency is decided on the raw texel, before modulation; a transparent texel is
+				// never drawn, even semi-transparent.
 				if (color == 0) continue;
 				if (dithered)
 					Plot(x, y, Cut(((color & 31) * r >> 4) + noise), Cut((((color >> 5) & 31) * g >> 4) + noise),

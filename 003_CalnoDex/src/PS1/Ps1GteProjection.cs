@@ -12,13 +12,21 @@ public static class Ps1GteProjection
 	/// </summary>
 	public static (Vector2, Vector3) Project(Vector3 local, float projection, float least, float nearest)
 	{
-		// Depth is the distance in front of the camera, so view-space Z is negated.
+		// Depth is the distance in front of the camera, so view-space Z is negated; a point behind
+		// the camera has negative depth before the clamps below.
 		float depth = -local.Z;
+		// Dividing by a depth below the floor would blow the screen point up, so the projection
+		// uses at least the least depth.
 		float clamped = Math.Max(depth, least);
-		// Horizontal gets a 9/8 stretch; the screen clamps are not symmetric about zero.
+		// Horizontal gets a 9/8 stretch before clamping; the clamp bounds are not symmetric about
+		// zero, so a far-left point can reach -1184 but a far-right one only 863.
 		var screen = new Vector2(Math.Clamp(projection * local.X * 9f / 8f / clamped, -1184f, 863f),
 			Math.Clamp(projection * -local.Y / clamped, -1136f, 911f));
+		// The back-projection uses its own floor, so the returned view point can sit at a
+		// different depth from the one the screen point was computed with.
 		float near = Math.Max(depth, nearest);
+		// This inverts the 9/8 stretch and the Y flip, so for a point already past both floors and
+		// inside the screen clamps the result is the input point again.
 		return (screen, new Vector3(screen.X * 8f / 9f / projection * near, -screen.Y / projection * near, -near));
 	}
 

@@ -131,7 +131,7 @@ public partial class Ending : Solderen.Games.Vagrant.Scenes.Field.RetailScreen
 
     private void Step()
     {
-        BeginFrame(clear: 0x800, interlaced: true, hold: 32, paired: false);
+        BeginFrame(0x800, true, 32, false);
         Advance();
         for (int i = 0; i < _tasks.Length; i++)
         {
