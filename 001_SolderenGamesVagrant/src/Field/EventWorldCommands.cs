@@ -1,4 +1,4 @@
-using CalnoDex.Core;
+using CalnoDex.Data;
 using CalnoDex.World;
 
 namespace Solderen.Games.Vagrant.Field;

@@ -410,7 +410,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         lightedActors.AddRange(Actors.Keys);
         foreach (var crate in _crates.All)
             lightedActors.Add(crate.Id);
-        _field.SetFieldLight(dim ? new Color(135, 140, 191, 255) : new Color(255, 255, 255, 255), lightedActors);
+        _field.SetFieldLight(dim ? new Rgba32(135, 140, 191, 255) : new Rgba32(255, 255, 255, 255), lightedActors);
         if (!dim)
         {
             // Undimming reapplies every stored tile palette, which the lighting change would
@@ -492,8 +492,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         return id switch
         {
             23 or 25 or 40 or 41 or >= 44 and <= 53
-                => SpawnEffect(0, target ?? caster, caster, residAim: id, bone: bone, mode: mode),
-            _ => SpawnEffect(0, caster, target ?? caster, residAim: id, bone: bone, mode: mode),
+                => SpawnEffect(0, target ?? caster, caster, resident: id, bone: bone, mode: mode),
+            _ => SpawnEffect(0, caster, target ?? caster, resident: id, bone: bone, mode: mode),
         };
     }
 

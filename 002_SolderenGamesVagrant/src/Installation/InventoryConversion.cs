@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Installation;
 
@@ -288,7 +289,7 @@ public sealed class InventoryConversion(byte[] title)
             values[slot.ToString()] = new JsonObject
             {
                 ["action"] = number,
-                ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                 ["visual"] = executable[record + 1],
                 ["effects"] = effects,
                 ["grimoire"] = slot >= 386,
@@ -310,7 +311,7 @@ public sealed class InventoryConversion(byte[] title)
             if (effects.Count == 0) continue;
             values[number.ToString()] = new JsonObject
             {
-                ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                 ["cost"] = executable[record + 3],
                 ["visual"] = executable[record + 1],
                 ["effects"] = effects,
@@ -330,7 +331,7 @@ public sealed class InventoryConversion(byte[] title)
             if (effects.Count == 0) continue;
             values[index.ToString()] = new JsonObject
             {
-                ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                 ["kind"] = (executable[record + 2] >> 1) & 7,
                 ["visual"] = executable[record + 1],
                 ["effects"] = effects,
@@ -452,7 +453,7 @@ public sealed class InventoryConversion(byte[] title)
                 if (effects.Count == 0) continue;
                 actions[number.ToString()] = new JsonObject
                 {
-                    ["name"] = DialogueConversion.Decode(executable, record + 28).name,
+                    ["name"] = DialogueConversion.Decode(executable, record + 28).Text,
                     ["cost"] = executable[record + 3],
                     ["visual"] = executable[record + 1],
                     ["range"] = new JsonArray(executable[record + 4], executable[record + 5], executable[record + 6]),
@@ -479,7 +480,7 @@ public sealed class InventoryConversion(byte[] title)
         var values = new JsonArray();
         // Names are fixed 24-byte records. A trailing partial record is ignored, and at most 512
         // names are read.
-        for (int i = 0; i < 512 && (i + 1) * 24 <= names.Length; i++) values.Add(DialogueConversion.Decode(names, i * 24).name);
+        for (int i = 0; i < 512 && (i + 1) * 24 <= names.Length; i++) values.Add(DialogueConversion.Decode(names, i * 24).Text);
         return values;
     }
 
@@ -543,7 +544,7 @@ public sealed class InventoryConversion(byte[] title)
             // Each index picks one of 256 little-endian 16-bit colours from the file's first 512
             // bytes. That is why a file under 512 bytes is rejected before any lookup.
             ushort color = BitConverter.ToUInt16(file, indices[i] * 2);
-            image.SetPixel(i % 192, i / 192, TitleConversion.ToColor(color, false));
+            image.SetPixel(i % 192, i / 192, TitleConversion.ToColor(color, false).ToGodot());
         }
         return image;
     }
@@ -577,7 +578,7 @@ public sealed class InventoryConversion(byte[] title)
             // hold it. Labels that decode to "/" are left out, so fewer than three pages can
             // result.
             Array.Copy(menu, start, name, 0, cursor - start); name[^1] = 0xE7;
-            string text = DialogueConversion.Decode(name, 0).text;
+            string text = DialogueConversion.Decode(name, 0).Text;
             if (text != "/") pages.Add(text);
         }
         return new()

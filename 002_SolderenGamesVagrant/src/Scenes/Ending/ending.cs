@@ -131,7 +131,7 @@ public partial class Ending : Solderen.Games.Vagrant.Scenes.Field.RetailScreen
 
     private void Step()
     {
-        BeginFrame(clear: 0x800, interlaced: true, hold: 32, paired: false);
+        BeginFrame(0x800, true, 32, false);
         Advance();
         for (int i = 0; i < _tasks.Length; i++)
         {
@@ -191,7 +191,7 @@ public partial class Ending : Solderen.Games.Vagrant.Scenes.Field.RetailScreen
             // before the scene changes.
             Field.FieldView.PendingClearSave = ClearSave?.Invoke();
             Finished = true;
-            if (!KeepScene) GetNode<Engine.SceneManager>("/root/SceneManager")
+            if (!KeepScene) GetNode<CalnoDex.SceneManager>("/root/SceneManager")
                 .ChangeScene("res://scenes/title/title.tscn", 0.4);
         }
     }

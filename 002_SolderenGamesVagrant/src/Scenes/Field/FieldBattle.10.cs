@@ -2,6 +2,14 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using FinalFormBlock = Solderen.Games.Vagrant.Battle.FinalFormBoss;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Order = Solderen.Games.Vagrant.Battle.EnemyOrder;
+using Behaviour = Solderen.Games.Vagrant.Battle.EnemyBehaviour;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -170,7 +178,7 @@ public sealed partial class FieldBattle
     {
         Acted acted = _acted;
         _acted = null;
-        Combatant caster = acted?.Caster;
+        Combatant caster = (Combatant)acted?.Caster;
         if (caster?.Mind is { } mind && mind.Executing is { } entry && !ReferenceEquals(caster, Ashley))
         {
             mind.UnstickFace = entry.Target.Index;
@@ -181,7 +189,7 @@ public sealed partial class FieldBattle
         // Ashley never takes a token here; every other caster gives up its token when its action
         // ends.
         if (acted != null && !ReferenceEquals(acted.Caster, Ashley))
-            ReleaseToken(acted.Caster);
+            ReleaseToken((Combatant)acted.Caster);
     }
 
     private void React(Acted acted)
@@ -212,7 +220,7 @@ public sealed partial class FieldBattle
         if (_view.Content.Field.Unheeded(acted.Action))
             return;
         Mind mind = s.Mind;
-        Combatant caster = acted.Caster;
+        Combatant caster = (Combatant)acted.Caster;
         ActionRecord action = _view.Content.Field.Action(acted.Action);
         if (mind.Dormant == 1)
             mind.Dormant = 2;
@@ -572,7 +580,7 @@ public sealed partial class FieldBattle
         {
             // The swoop waits at its last step until the player is idle and no enemy cast or
             // release is pending.
-            if (_player is { Busy: true } || _phase != Phase.Playing || _enemyCast.HasValue || _enemyRelease.HasValue)
+            if (_player is { Busy: true } || _phase != Phase.Free || _enemyCast.HasValue || _enemyRelease.HasValue)
             {
                 Face(c);
                 return false;
@@ -806,7 +814,7 @@ public sealed partial class FieldBattle
         // position.
         if (k.Index == 0 || !k.BodyBusy || k.Mind == null)
             return k.Actor.Position;
-        return k.Mind.Bound;
+        return k.Mind.Bound.ToGodot();
     }
 
     private void Afresh(Mind m)

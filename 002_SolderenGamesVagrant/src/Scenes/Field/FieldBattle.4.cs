@@ -5,8 +5,12 @@ using Godot.Collections;
 using Solderen.Games.Vagrant.Runtime;
 using Solderen.Games.Vagrant.Installation;
 using Array = System.Array;
-using EventActor = Solderen.Games.Vagrant.Field.EventActor;
-using EventFlags = Solderen.Games.Vagrant.Field.EventFlags;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Standing = Solderen.Games.Vagrant.Battle.FighterStanding;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Shape = Solderen.Games.Vagrant.Battle.BattleShape;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -27,9 +31,9 @@ public sealed partial class FieldBattle
             // Cone volumes for kinds 11 and 12 are built from the caster's middle, its facing
             // toward the target and the elevation, so a limb counts only if it lies inside that
             // cone; every other kind uses the area record centred on the target.
-            shape = new(record.Range[3] & 7, record.Range[0], record.Range[1], record.Range[2], delta, caster.Actor.FacingToward(at), from);
+            shape = new(record.Range[3] & 7, record.Range[0], record.Range[1], record.Range[2], delta, caster.Actor.FacingToward(at), from.ToNumerics());
         }
-        else shape = Shape.Of(record.Area, 0, at);
+        else shape = Shape.Of(record.Area, 0, at.ToNumerics());
         var found = new List<(Combatant, int)>();
         switch (record.TargetKind)
         {
@@ -43,7 +47,7 @@ public sealed partial class FieldBattle
                 // Limbs with MaxHp 0 are treated as absent and never picked, even when they lie
                 // inside the volume; an empty list means nothing was caught.
                 for (var slot = 0; slot < target.Limbs.Count; slot++)
-                    if (target.Limbs[slot].MaxHp > 0 && shape.Holds(Aim(target, slot))) found.Add((target, slot));
+                    if (target.Limbs[slot].MaxHp > 0 && shape.Holds(Aim(target, slot).ToNumerics())) found.Add((target, slot));
                 break;
         }
         return found;
@@ -52,8 +56,8 @@ public sealed partial class FieldBattle
     void LineOfFire(Resolution r, Outcome entry)
     {
         if (entry.Void || r.Caster is not { } caster) return;
-        var from = Middle(caster);
-        var to = entry.Limb >= 0 ? Aim(entry.Who, entry.Limb) : Middle(entry.Who);
+        var from = Middle((Combatant)caster);
+        var to = entry.Limb >= 0 ? Aim((Combatant)entry.Who, entry.Limb) : Middle((Combatant)entry.Who);
         // The path is split into 32 equal steps floored to whole units, so after 32 steps the
         // probe can stop a little short of the aim point, and a target closer than 32 units on an
         // axis gives a zero step on that axis.
@@ -81,11 +85,11 @@ public sealed partial class FieldBattle
                 // Crates sit on a 128-unit grid, and their centre is the middle of the cell; e.g.
                 // cell (2, 3) gives X 320 and Z 448, with the box reaching 128 units down from
                 // Height.
-                var centre = new Vector3(crate.CellX * 128 + 64.0f, crate.Height, crate.CellZ * 128 + 64.0f);
+                var centre = new Vector3(crate.X * 128 + 64.0f, crate.Bottom, crate.Z * 128 + 64.0f);
                 if (System.Math.Abs(centre.X - point.X) < 63 && System.Math.Abs(centre.Y - 64 - point.Y) < 64
                     && System.Math.Abs(centre.Z - point.Z) < 63 && (centre.X - from.X) * step.X + (centre.Z - from.Z) * step.Z >= 0)
                 {
-                    var onto = Crate(crate.Stem);
+                    var onto = Crate(crate.Id);
                     // A crate with a combatant behind it takes the hit with no limb; otherwise the
                     // shot is spent on the crate and the entry is voided.
                     if (onto != null) { entry.Who = onto; entry.Limb = -1; }
@@ -223,7 +227,7 @@ public sealed partial class FieldBattle
         if (Ashley.Has(Paralysis)) return "Ashley is paralysed.";
         var action = _view.Content.Field.Action(id);
         // A range byte of 255 means the weapon's own range is used instead of the spell's.
-        var shape = Shape.Of(action.Range[0] == 255 ? Ashley.WeaponRange : action.Range, Ashley.Actor.Facing, Middle(Ashley));
+        var shape = Shape.Of(action.Range[0] == 255 ? Ashley.WeaponRange : action.Range, Ashley.Actor.Facing, Middle(Ashley).ToNumerics());
         var found = Scan(action, Ashley, shape);
         if (found.Count == 0) return _view.RetailMessage(0);
         var grouped = new List<(Combatant, List<int>)>();
@@ -492,7 +496,7 @@ public sealed partial class FieldBattle
         return affordable;
     }
 
-    static (int Class, bool Limbwise) Targeting(ActionRecord record)
+    static (int Kind, bool Limbwise) Targeting(ActionRecord record)
     {
         var flag = 1 << record.TargetKind;
         // Each target kind is tested as a bit of a mask: class 1, 2 or 3 (0 otherwise), plus

@@ -3,11 +3,17 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 using System;
 using System.Collections.Generic;
 using Godot;
-using Solderen.Assets;
-using Solderen.Assets.Godot;
-using Solderen.Collections.Generic;
-using Solderen.Diagnostics;
-using Solderen.Games.Vagrant.Tools;
+using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
+using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
+using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
+using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
+using FinalFormBlock = Solderen.Games.Vagrant.Battle.FinalFormBoss;
+using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using Gear = Solderen.Games.Vagrant.Battle.BattleGear;
+using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
+using Gait = Solderen.Games.Vagrant.Battle.Gait;
 
 /// <summary>
 /// Battle over the free field.
@@ -34,7 +40,7 @@ public sealed partial class FieldBattle
     byte[] _walls;
     int _width, _depth, _ceiling;
     int _claimed;
-    readonly List<(Combatant, List<int>)> _targets = new List<(Combatant, List<int>)>();
+    readonly List<(Combatant Combatant, List<int> Parts)> _targets = new List<(Combatant, List<int>)>();
     (int, int, int, int) _bounds;
     Godot.Collections.Dictionary _spell;
     Combatant _spellTarget;
@@ -42,7 +48,7 @@ public sealed partial class FieldBattle
     int _looked;
     Mind _testing;
     public event Action<Combatant> Defeated;
-    public event Action<FieldBattle.Combatant, int> Felled;
+    public event Action<Combatant, int> Felled;
     public event Action AshleyActed;
     int _blowAction = 1;
     Func<string, bool> _pressed = _ => false;
@@ -96,14 +102,14 @@ public sealed partial class FieldBattle
     System.Action _itemApply;
     System.Action _onSettled;
     int _artNumber = -1;
-    readonly HashSet<(Combatant, int)> _planned = new HashSet<(Combatant, int)>();
+    readonly HashSet<(Combatant Target, int Action)> _planned = new HashSet<(Combatant, int)>();
     int _planClock;
     int _lastResortSlots;
     readonly List<PlanEntry> _lastResorts = new List<PlanEntry>();
     int _hostileCount = -1;
     int _issued;
     bool _wasActing;
-    readonly List<(int, string)> _cues = new List<(int, string)>();
+    readonly List<(int Frame, string Id)> _cues = new List<(int, string)>();
     readonly List<Combatant> _holders = new List<Combatant>();
     readonly List<Combatant> _objects = new List<Combatant>();
     readonly Combatant[] _breakables = new Combatant[4];
@@ -134,7 +140,7 @@ public sealed partial class FieldBattle
     public bool Paused { get { return _phase == Phase.Sphere; } }
     /// <summary>The sphere's current target, so the host can draw the menu beside them.</summary>
     public Combatant SphereTarget { get { return Paused && _target < _targets.Count ? _targets[_target].Item1 : null; } }
-    public bool Busy { get { return _phase != Phase.Idle || _stagger > 0; } }
+    public bool Busy { get { return _phase != Phase.Free || _stagger > 0; } }
     int[][] _routes;
     Acted _acted;
 

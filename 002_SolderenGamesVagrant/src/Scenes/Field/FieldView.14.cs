@@ -2,16 +2,18 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using CalnoDex;
-using CalnoDex.Animation;
 using CalnoDex.Audio;
 using CalnoDex.Flow;
-using CalnoDex.Kernel;
-using CalnoDex.Menu;
 using CalnoDex.World;
 using Solderen.Games.Vagrant;
-using Solderen.Games.Vagrant.Content;
-using Solderen.Games.Vagrant.Menus;
 using Solderen.Games.Vagrant.Runtime;
+using Crate = Solderen.Games.Vagrant.Field.RoomCrate;
+using GroupScript = Solderen.Games.Vagrant.Field.RoomGroupScript;
+using Swing = Solderen.Games.Vagrant.Field.RoomSwing;
+using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
+using EnemyState = Solderen.Games.Vagrant.Field.FieldSession.RememberedEnemy;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -87,10 +89,15 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// Alpha starts at 1 and the step is negative, so at 4/255 per step a full fade out takes about
     /// 64 steps (255 / 4 = 63.75).
     /// </summary>
-    private (ScreenFadeMode Mode, float Alpha, float Step, bool Paused) _carriedFade =
+    private (ScreenFadeMode Mode, float Level, float Rate, bool Blanked) _carriedFade =
         (ScreenFadeMode.FadeToBlack, 1f, -4f / 255f, false);
 
-    public readonly VibrationDriver Vibration = new();
+    public readonly VibrationDriver Vibration = new((small, large) =>
+    {
+        foreach (var pad in Input.GetConnectedJoypads())
+            if (small == 0 && large == 0) Input.StopJoyVibration(pad);
+            else Input.StartJoyVibration(pad, small, large, 0f);
+    });
     private readonly Dictionary<string, string> _sounds = [];
     private float _musicLevel = 1f;
     private bool _skyVisible = true;
@@ -122,7 +129,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// Frame starts at 0; the other three values are read as they stand.
     /// </summary>
-    private (int A, int B, float Distance, int Frame) _arrival = (4, 2, 2048f, 0);
+    private (int X, int Z, float Facing, int Level) _arrival = (4, 2, 2048f, 0);
     private readonly List<FieldEffect> _effects = [];
 
     private readonly List<Trail> _trails = [];
@@ -145,15 +152,15 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// A list rather than a dictionary, so the same zone and map pair can appear more than once.
     /// </summary>
-    private readonly List<(int Zone, int Map, Dictionary<int, EnemyState> Layout)> _enemyMemory = [];
+    private readonly List<(int Zone, int Map, Dictionary<int, EnemyState> Enemies)> _enemyMemory = [];
 
     private readonly Dictionary<string, int> _roomActorIndex = [];
 
     private readonly List<Godot.Collections.Dictionary> _dropped = [];
 
-    private readonly Dictionary<EventActor, (int Ticks, Vector3 Origin)> _fading = [];
+    private readonly Dictionary<EventActor, (int Step, Vector3 Colour)> _fading = [];
 
-    private readonly Dictionary<EventActor, (int Ticks, int Frames, bool Raise, Vector3 Rise)> _materialising = [];
+    private readonly Dictionary<EventActor, (int Stage, int Tick, bool Light, Vector3 Resting)> _materialising = [];
 
     private readonly List<GroupScript> _groupScripts = [];
 

@@ -6,16 +6,15 @@ using System.Diagnostics;
 using System.IO;
 using Godot;
 using Dictionary = Godot.Collections.Dictionary;
-using FlowPresentation = CalnoDex.Flow.IFlowPresentation<Solderen.Games.Vagrant.Scenes.Event.EventCommand>;
+using FlowPresentation = CalnoDex.Flow.IFlowPresentation<Solderen.Games.Vagrant.Scenes.Field.EventCommand>;
 using CalnoDex;
-using CalnoDex.Archives;
 using CalnoDex.Display;
 using CalnoDex.Flow;
 using CalnoDex.World;
-using Vagrant.Assets;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.Games.Vagrant.Scenes.Event;
-using EventCommand = Solderen.Games.Vagrant.Scenes.Event.EventCommand;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -287,13 +286,13 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
             {
                 // A platform arrival takes the platform's own height
                 // (GameObj::Open, RetailProgram 0x0048f940).
-                if (_arrival.Platform >= 2 && _arrival.Platform - 2 < _platforms.Count)
+                if (_arrival.Level >= 2 && _arrival.Level - 2 < _platforms.Count)
                 {
-                    Platform arrived = _platforms[_arrival.Platform - 2];
-                    player.Position = arrived.Position
+                    Platform arrived = _platforms[_arrival.Level - 2];
+                    player.Position = arrived.Position.ToGodot()
                         + new Vector3(0, arrived.Top, 0);
                     Field.SetActorPosition(arrived.Group.ToString(),
-                        EventActor.RetailSpace * arrived.Position, false);
+                        EventActor.RetailSpace * arrived.Position.ToGodot(), false);
                 }
                 if (_arrivalHalf)
                 {
@@ -340,7 +339,7 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
                 Dictionary setup = _content.Data("player");
                 // "weapon" and "armour" name the disc's own files, so
                 // a different player is a different two records.
-                FieldBattle.Combatant teammate = Battle.Enlist(ashley,
+                Combatant teammate = Battle.Enlist(ashley,
                     setup, false, false, false, LimbBones(0),
                     LimbParts(0), 2);
                 // An unarmed player has an empty weapon asset. Otherwise the equipped blade is
@@ -668,7 +667,7 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
             Strip = style / 10,
             Colour = new Color(red / 128f, green / 128f, blue / 128f),
             Blend = (style % 10) == 7
-                ? FieldBlend.Add : FieldBlend.Alpha,
+                ? FieldBlend.Add : FieldBlend.Mix,
         });
     }
 

@@ -7,6 +7,7 @@ using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using TrapPanel = Solderen.Games.Vagrant.Field.RoomTrap;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -66,7 +67,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             Vector3 nearX = Corner(128, 0), origin = Corner(0, 0);
             triangles.Add(new FieldTriangle(
                 _trapPanelTexture,
-                FieldBlend.Subtractive,
+                FieldBlend.Subtract,
                 farCorner,
                 nearZ,
                 nearX,
@@ -75,7 +76,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 TrapPanelPull));
             triangles.Add(new FieldTriangle(
                 _trapPanelTexture,
-                FieldBlend.Subtractive,
+                FieldBlend.Subtract,
                 nearZ,
                 origin,
                 nearX,
@@ -322,7 +323,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             WeaponGlow = static (actor, posture) => actor.WeaponGlow(posture),
             HoldPlatforms = mask => Field.RuntimePlatformsHeld = (mask & 0x7ff) == 0x7ff,
             ActorSound = static (actor, mask) => actor.PostureSounds(mask),
-            Rumble = values => Rumble(values[0], values[1], values[2], values[3])
+            Rumble = envelope => Vibration.Start(envelope, 1)
         };
         effect.Scene = Field;
         Field.Geometry.AddChild(effect);

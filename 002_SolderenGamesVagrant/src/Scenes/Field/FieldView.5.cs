@@ -2,17 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Godot;
-using Solderen.Games.Vagrant.Actors;
-using Solderen.Games.Vagrant.Dialogue;
-using Solderen.Games.Vagrant.Events;
-using static Solderen.Games.Vagrant.Messages.MessageText;
-using Solderen.Games.Vagrant.Messages;
 using Solderen.Games.Vagrant.Runtime;
-using Solderen.Games.Vagrant.Scripting;
 using CalnoDex;
 using CalnoDex.Flow;
-using CalnoDex.Scripting;
 using CalnoDex.World;
+using CalnoDex.Data;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 /// <summary>The presented field: retail rooms, actors, and every blocking command this scene draws.</summary>
@@ -21,7 +16,7 @@ public partial class FieldView:Node3D,IScenePresentation,IFlowPresentation<Event
  /// Builds one engine field command from a scripted event's type and argument dictionary; an
  /// unknown type throws ArgumentException.
  /// </summary>
- static CalnoDex.World.FieldCommand EngineCommand(string type,Godot.Collections.Dictionary args,string actor,Node3D anchor){
+ static CalnoDex.Data.FieldCommand EngineCommand(string type,Godot.Collections.Dictionary args,string actor,Node3D anchor){
    // Vector arguments are stored as arrays of three numbers; extra entries are ignored and fewer
    // throw.
    Vector3 V3(Variant value){Godot.Collections.Array f=value.AsGodotArray();return new Vector3(f[0].AsSingle(),f[1].AsSingle(),f[2].AsSingle());}
@@ -121,11 +116,11 @@ public partial class FieldView:Node3D,IScenePresentation,IFlowPresentation<Event
  /// Only one crate is lit at a time: the previous one gets back its stored palette, or a default
  /// one, before the new one is tinted; a null id just clears the light.
  /// </summary>
- public void LightCrate(string id,float pulse){if(_litCrate!=null&&_litCrate!=id)ShowPalette(_litCrate,_palettes.GetValueOrDefault(_litCrate)??new Palette());_litCrate=id;if(id==null)return;_crateLight.Offset=new Vector3(0,.17f,.13f)*pulse;ShowPalette(id,_crateLight);}
+ public void LightCrate(string id,float pulse){if(_litCrate!=null&&_litCrate!=id)ShowPalette(_litCrate,_palettes.GetValueOrDefault(_litCrate)??new Palette());_litCrate=id;if(id==null)return;_crateLight.Offset=(new Vector3(0,.17f,.13f)*pulse).ToNumerics();ShowPalette(id,_crateLight);}
  /// <summary>
  /// Fade maps to frames as 0 to 0, 1 to 2, 2–3 to 4, 4–7 to 8, and from 8 up to 16 per step of 8,
  /// so 20 gives 32. Brightness is a 2:3:1 weighted average of the offset. Op 11 keeps the current
  /// values with no fade, and a zero frame count applies the target immediately.
  /// </summary>
- void TransformPalette(string target,int op,Vector3 delta,int fade){fade&=255;int frames=fade==0?0:fade>=8?16*(fade>>3):fade>=4?8:fade>=2?4:2;if(!_palettes.TryGetValue(target,out Palette palette))_palettes[target]=palette=new Palette();float scale=palette.Scale,grey=palette.Grey;Vector3 offset=palette.Offset;float bright=(2*offset.X+3*offset.Y+offset.Z)/6;var to=op switch{1=>(scale/2,grey/2,offset/2+delta),2=>(0,scale+grey,new Vector3(bright,bright,bright)+delta),3=>(0,(scale+grey)/2,new Vector3(bright,bright,bright)/2+delta),4 or 9=>(1,0,delta),5=>(.5f,0,delta),6=>(0,1,delta),7=>(0,.5f,delta),8 or 15=>(1,0,Vector3.Zero),12=>(-scale,-grey,Vector3.One-offset+delta),13=>(.75f,0,delta),_=>(scale,grey,offset+delta)};if(op==11)to=(scale,grey,offset);palette.From=(scale,grey,offset);palette.To=to;palette.Frames=op==11?0:frames;palette.Elapsed=0;if(palette.Frames==0)(palette.Scale,palette.Grey,palette.Offset)=to;ShowPalette(target,palette);}
+ void TransformPalette(string target,int op,Vector3 delta,int fade){fade&=255;int frames=fade==0?0:fade>=8?16*(fade>>3):fade>=4?8:fade>=2?4:2;if(!_palettes.TryGetValue(target,out Palette palette))_palettes[target]=palette=new Palette();float scale=palette.Scale,grey=palette.Grey;Vector3 offset=palette.Offset.ToGodot();float bright=(2*offset.X+3*offset.Y+offset.Z)/6;var to=op switch{1=>(scale/2,grey/2,offset/2+delta),2=>(0,scale+grey,new Vector3(bright,bright,bright)+delta),3=>(0,(scale+grey)/2,new Vector3(bright,bright,bright)/2+delta),4 or 9=>(1,0,delta),5=>(.5f,0,delta),6=>(0,1,delta),7=>(0,.5f,delta),8 or 15=>(1,0,Vector3.Zero),12=>(-scale,-grey,Vector3.One-offset+delta),13=>(.75f,0,delta),_=>(scale,grey,offset+delta)};if(op==11)to=(scale,grey,offset);palette.From=(scale,grey,offset.ToNumerics());palette.To=(to.Item1,to.Item2,to.Item3.ToNumerics());palette.Frames=op==11?0:frames;palette.Elapsed=0;if(palette.Frames==0)(palette.Scale,palette.Grey,palette.Offset)=palette.To;ShowPalette(target,palette);}
 }

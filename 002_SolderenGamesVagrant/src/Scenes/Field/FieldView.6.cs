@@ -7,6 +7,9 @@ using CalnoDex;
 using CalnoDex.Flow;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
+using Palette = Solderen.Games.Vagrant.Field.PaletteState;
+using EnemyState = Solderen.Games.Vagrant.Field.FieldSession.RememberedEnemy;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -23,7 +26,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 float t = ++palette.Elapsed / (float)palette.Frames;
                 palette.Scale = Mathf.Lerp(palette.From.Scale, palette.To.Scale, t);
                 palette.Grey = Mathf.Lerp(palette.From.Grey, palette.To.Grey, t);
-                palette.Offset = palette.From.Offset.Lerp(palette.To.Offset, t);
+                palette.Offset = System.Numerics.Vector3.Lerp(palette.From.Offset, palette.To.Offset, t);
             }
             // Every palette is shown every tick, even after it finishes, so newly spawned actors
             // pick up the current tint.
@@ -36,7 +39,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         if (Field == null) return;
         if (target == "sky")
         {
-            var dome = new ColourTransform(palette.Scale, palette.Grey, palette.Offset);
+            var dome = new ColourTransform(palette.Scale, palette.Grey, palette.Offset.ToGodot(), Vector3.Zero, false);
             Field.SetDomeTransform(ref dome);
             return;
         }
@@ -48,7 +51,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (target == "room" ? int.TryParse(id, out _) : id == target) targets.Add(id);
         }
         Field.SetColourTransform(
-            targets, new ColourTransform(palette.Scale, palette.Grey, palette.Offset, palette.Floor, palette.Add));
+            targets, new ColourTransform(palette.Scale, palette.Grey, palette.Offset.ToGodot(), palette.Floor.ToGodot(), palette.Add));
     }
 
     public void PlayActorSound(EventActor speaker, string sound)
@@ -279,7 +282,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             if (enemies.Count >= 8 && !enemies.ContainsKey(slot)) continue;
             var limbs = new int[combatant.Limbs.Count];
             for (int i = 0; i < limbs.Length; i++) limbs[i] = combatant.Limbs[i].Hp;
-            enemies[slot] = new EnemyState(combatant.Hp, combatant.Mp, limbs, combatant.Actor.Position,
+            enemies[slot] = new EnemyState(combatant.Hp, combatant.Mp, limbs, combatant.Actor.Position.ToNumerics(),
                                            combatant.Actor.Facing, combatant.Dead, Battle.Bearing(combatant));
         }
     }
@@ -361,8 +364,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                                                   entry.GetValueOrDefault("marked", false).AsBool(),
                                                   standsAlone, LimbBones(actor.Character), LimbParts(actor.Character),
                                                   entry["stance"].AsInt32());
-                    combatant.Drops = entry["stats"].AsGodotDictionary().GetValueOrDefault("drops", new Godot.Collections.Dictionary()).AsGodotDictionary();
-                    combatant.DropItems = entry.GetValueOrDefault("items", new Godot.Collections.Array()).AsGodotArray();
+                    combatant.Drops = entry["stats"].AsGodotDictionary().GetValueOrDefault("drops", new Godot.Collections.Dictionary()).AsGodotDictionary().ToJson();
+                    combatant.DropItems = entry.GetValueOrDefault("items", new Godot.Collections.Array()).ToJson() as System.Text.Json.Nodes.JsonArray;
                     _roomActorIndex[id] = index;
                     if (knownEnemy != null)
                     {
@@ -374,7 +377,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                         {
                             combatant.Limbs[limb].Hp = knownEnemy.Limbs[limb];
                         }
-                        actor.Position = knownEnemy.Position;
+                        actor.Position = knownEnemy.Position.ToGodot();
                         actor.Facing = knownEnemy.Facing;
                     }
                     // A standing of -1 marks an enemy with no remembered bearing.
@@ -394,7 +397,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         _content.Character(character).GetValueOrDefault("limb_parts", new Godot.Collections.Array()).AsGodotArray();
     private Godot.Collections.Array LimbBones(int character) =>
         _content.Character(character).GetValueOrDefault("limb_bones", new Godot.Collections.Array()).AsGodotArray();
-    private void Arm(FieldBattle.Combatant combatant, string asset, bool shield = false)
+    private void Arm(Combatant combatant, string asset, bool shield = false)
     {
         var old = shield ? combatant.ShieldModel : combatant.Weapon;
         // The old model's BoneAttachment3D parent is freed together with the model.

@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Godot;
+using Solderen.Games.Vagrant.Runtime;
 using Godot.Collections;
-using Solderen.Audio.Midi;
+using Array = Godot.Collections.Array;
 using CalnoDex;
 using CalnoDex.Flow;
-using CalnoDex.Godot;
 using Solderen.Games.Vagrant;
-using static Solderen.Games.Vagrant.Ui;
+using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -360,7 +360,7 @@ public partial class FieldView
             Equip(holder);
             return;
         }
-        FieldBattle.Combatant ashley = Battle?.Ashley;
+        Combatant ashley = Battle?.Ashley;
         if (ashley != null)
             FieldBattle.EquipArmour(ashley, -3, EquippedArmour[-3]);
     }
