@@ -597,10 +597,10 @@ public sealed class FlowProgram<TWorld, TPresentation>
         FlowInstructionBudget? budget = null)
     {
         if (signalCount < 0 || stateSignal is < 0) throw new ArgumentOutOfRangeException(null);
-        // Every instruction destination must lie inside the program; a value at or past Length is
-        // rejected.
         // The pending presentations of a cursor are sized by the widest batch, the end batch included.
         var highWater = endPresentations?.HighWater ?? 0;
+        // Every instruction destination must lie inside the program; a value at or past Length is
+        // rejected.
         foreach (var instruction in instructions)
         {
             if (instruction.Destination is < -1 or >= 0 && instruction.Destination >= instructions.Length)
