@@ -74,7 +74,7 @@ public partial class FieldView : Node3D, IScenePresentation
         {
             Gameplay.Step(Player.Position, 0, false);
             Field.SnapCamera(CameraPart.Target, Gameplay.LookAt * EventActor.RetailSpace);
-            Field.SnapCamera(CameraPart.Position, Gameplay.Eye * EventActor.RetailSpace);
+            Field.SnapCamera(CameraPart.Eye, Gameplay.Eye * EventActor.RetailSpace);
         }
 
         // Without control, presses are dropped every frame, so nothing queues up for later.

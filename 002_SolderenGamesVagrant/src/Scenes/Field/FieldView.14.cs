@@ -71,7 +71,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// Keyed by string; each entry pairs a flow array with a name array.
     /// </summary>
-    private readonly Dictionary<string, (FlowProgram<EventWorld, EventCommand>[] Flows, string[] Names)> _programs = [];
+    private readonly Dictionary<string, (FlowProgram<EventWorld, EventCommand>[] Programs, string[] Names)> _programs = [];
     private string[] _flows = [];
     private string _mainEvent = "";
     private (long Word, int Script)[] _sections = [];
@@ -90,7 +90,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// 64 steps (255 / 4 = 63.75).
     /// </summary>
     private (ScreenFadeMode Mode, float Level, float Rate, bool Blanked) _carriedFade =
-        (ScreenFadeMode.FadeToBlack, 1f, -4f / 255f, false);
+        (ScreenFadeMode.Subtract, 1f, -4f / 255f, false);
 
     public readonly VibrationDriver Vibration = new((small, large) =>
     {

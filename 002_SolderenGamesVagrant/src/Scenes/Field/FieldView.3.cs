@@ -498,8 +498,8 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
     /// </summary>
     private bool Active(int slot) =>
         _events is not null && slot >= 0 && slot < _flows.Length
-        && _events.Status(slot) is not (FlowStatus.Idle or FlowStatus.Closed
-            or FlowStatus.Faulted or FlowStatus.NodeLimit);
+        && _events.Status(slot) is not (FlowStatus.Idle or FlowStatus.Complete or FlowStatus.Cancelled
+            or FlowStatus.Faulted or FlowStatus.BudgetExceeded);
 
     private void Drive(Action step)
     {

@@ -217,8 +217,8 @@ public partial class FieldView {
 
   public void PlaceCamera() {
     var offset = new Vector3(Mathf.Sin(Heading) * Mathf.Cos(Pitch), Mathf.Sin(Pitch), Mathf.Cos(Heading) * Mathf.Cos(Pitch)) * Distance;
-    Field.SnapCamera(CameraPart.Position, _focus + offset);
-    Field.SnapCamera(CameraPart.Focus, _focus);
+    Field.SnapCamera(CameraPart.Eye, _focus + offset);
+    Field.SnapCamera(CameraPart.Target, _focus);
   }
 
   public override void _PhysicsProcess(double delta) {

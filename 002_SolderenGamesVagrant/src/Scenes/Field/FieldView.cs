@@ -85,7 +85,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         Field.StopCameraPoints();
         Field.SetCameraAnchor("");
         var receipt = default(PresentationReceipt);
-        Field.SetCameraScalar(CameraPart.Fov, 0, 0, false, ref receipt, null, default);
+        Field.SetCameraScalar(CameraPart.Focal, 0, 0, false, ref receipt, null, default);
         Field.ShakeCameraWave(0, 0, Vector3.Zero, Vector3.Zero, CameraShakeEnvelope.HorizontalTilt, 0);
     }
 
@@ -181,7 +181,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// lowers it.
     /// </summary>
     void FadeScreen(bool fadeOut, float speed, bool white) =>
-        Field.SetScreenFade(white ? ScreenFadeMode.White : ScreenFadeMode.Black, Field.ScreenFadeLevel, (fadeOut ? 1 : -1) * speed / 255f / EventTicks(1));
+        Field.SetScreenFade(white ? ScreenFadeMode.Add : ScreenFadeMode.Subtract, Field.ScreenFadeLevel, (fadeOut ? 1 : -1) * speed / 255f / EventTicks(1));
 
     ImageTexture _frameOverlay;
     bool _gameplayInEvent;
