@@ -222,7 +222,7 @@ public sealed partial class EventActor
     {
         // While the body is moving, its live shape position is read instead of the last value set,
         // so the reading follows the walk frame by frame.
-        get => Activity.HasFlag(ActorActivity.Moving) && Scene is not null && Scene.TryGetActorShape(Id,
+        get => Activity.HasFlag(ActorActivity.Walking) && Scene is not null && Scene.TryGetActorShape(Id,
             out var shape) ? shape.Position : _position;
         set
         {
@@ -288,12 +288,12 @@ public sealed partial class EventActor
 
     // Why a step asked to wait cannot run, as the flags a wait shares.
     public int Waiting => ((Activity & ActorActivity.Turning) != 0 ? 1 : 0)
-                          | ((Activity & ActorActivity.WhilePoseMoves) != 0 ? 32 : 0)
-                          | ((Activity & (ActorActivity.Moving | ActorActivity.Gliding)) != 0 ? 8 : 0)
-                          | ((Activity & (ActorActivity.Heading | ActorActivity.Sway)) != 0
+                          | ((Activity & ActorActivity.Scaling) != 0 ? 32 : 0)
+                          | ((Activity & (ActorActivity.Walking | ActorActivity.Travelling)) != 0 ? 8 : 0)
+                          | ((Activity & (ActorActivity.Turning | ActorActivity.Arriving)) != 0
                               ? Turning
                               : 0)
-                          | ((Activity & ActorActivity.Posture) != 0 ? Animating : 0);
+                          | ((Activity & ActorActivity.Animating) != 0 ? Animating : 0);
 
     // The facing that points from the actor toward the spot.
     public float FacingToward(Vector3 point)
@@ -419,7 +419,7 @@ public sealed partial class EventActor
     {
         if (Player is null) return 0;
         // Idle reports the clip's full length, so a finished clip reads as its last frame.
-        bool idle = Player.CurrentAnimation.IsEmpty;
+        bool idle = string.IsNullOrEmpty(Player.CurrentAnimation);
         double frames = (idle
             ? (Player.HasAnimation(clip) ? Player.GetAnimation(clip).Length : 0.0)
             : Player.CurrentAnimationPosition) * 30.0;
