@@ -21,7 +21,7 @@ public sealed partial class FieldMenu : PanelContainer
         {
             var row = WeaponRow(candidate);
             // The held-weapon badge is only shown while storing.
-            row.Badge = _storing && _view.Holds(candidate) ? 2 : 0;
+            row = row with { Badge = _storing && _view.Holds(candidate) ? 2 : 0 };
             return row;
         }
         var piece = entry["record"].AsGodotDictionary();
@@ -161,11 +161,11 @@ public sealed partial class FieldMenu : PanelContainer
         if (_boxStage is -2 or 3)
         {
             if (_boxStage == -2) { _items.SetHeader(BoxString(0), CardString(ManualLines)); return; }
-            _items.SetHeader(BoxString(0), CheckString(4), [new(CheckString(1)), new(CheckString(2))], _cursor); return;
+            _items.SetHeader(BoxString(0), CheckString(4), [new(CheckString(1), -1, -1, ""), new(CheckString(2), -1, -1, "")], _cursor); return;
         }
         if (_boxStage == 0)
         {
-            var top = new List<ItemMenu.Row> { new(BoxString(Reclaim), description: BoxString(13)), new(BoxString(14), description: BoxString(15)), new(BoxView().Ok, description: BoxString(1)) };
+            var top = new List<ItemMenu.Row> { new(BoxString(Reclaim), -1, -1, BoxString(13)), new(BoxString(14), -1, -1, BoxString(15)), new(BoxView().Ok, -1, -1, BoxString(1)) };
             _items.SetContainerTop(BoxString(0), top, _cursor, BoxView()); return;
         }
         int[] counts = BoxCounts(_storing), limits = _storing ? GadgetBag.Limits : BoxView().BoxLimits;
@@ -271,8 +271,8 @@ public sealed partial class FieldMenu : PanelContainer
         var strings = _view.Content.Has("item_menu") ? _view.Content.Data("item_menu")["strings"].AsGodotArray() : new Godot.Collections.Array();
         if (_category == 7)
         {
-            rows.Add(new(SystemBox.Entry(strings, 8), description: SystemBox.Entry(strings, 9)));
-            rows.Add(new(SystemBox.Entry(strings, 10), description: SystemBox.Entry(strings, 11)));
+            rows.Add(new(SystemBox.Entry(strings, 8), -1, -1, SystemBox.Entry(strings, 9)));
+            rows.Add(new(SystemBox.Entry(strings, 10), -1, -1, SystemBox.Entry(strings, 11)));
             return rows;
         }
         if (_category == 6)
@@ -281,7 +281,7 @@ public sealed partial class FieldMenu : PanelContainer
                 var stack = _view.BagEntry(new() { ["kind"] = "item", ["id"] = id, ["count"] = _view.Items[id] });
                 rows.Add(new(stack.Name, stack.Count, -1, stack.Help));
             }
-        else if (_category == 0) foreach (var weapon in _view.Weapons()) { var row = WeaponRow(weapon); row.Badge = _view.Holds(weapon) ? 2 : 0; rows.Add(row); }
+        else if (_category == 0) foreach (var weapon in _view.Weapons()) { var row = WeaponRow(weapon); row = row with { Badge = _view.Holds(weapon) ? 2 : 0 }; rows.Add(row); }
         else foreach (var record in CategoryEntries())
         {
             // Plural kinds such as "grips" are trimmed to the singular that BagEntry takes.
@@ -309,7 +309,7 @@ public sealed partial class FieldMenu : PanelContainer
         var strings = _view.Content.Has("item_menu") ? _view.Content.Data("item_menu")["strings"].AsGodotArray() : new Godot.Collections.Array();
         if (slot == 0) { foreach (var weapon in _view.Weapons()) if (_view.Holds(weapon)) return WeaponRow(weapon); }
         else if (_view.EquippedArmour.TryGetValue(SlotLimbs[slot], out var piece) && piece.Count > 0) return ArmourRow(piece);
-        return new(SystemBox.Entry(strings, 20), description: SystemBox.Entry(strings, 21));
+        return new(SystemBox.Entry(strings, 20), -1, -1, SystemBox.Entry(strings, 21));
     }
     private List<Godot.Collections.Dictionary> SlotCandidates(int slot)
     {

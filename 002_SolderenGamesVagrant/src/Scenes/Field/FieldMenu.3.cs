@@ -154,7 +154,7 @@ public sealed partial class FieldMenu : PanelContainer
                             }
                             : row with { Help = SetupString(59 + 2 * _setupKind), Greyed = true, Caution = true };
                     }
-                    else row.Help = SetupString(_setupCommand == 3 ? 23 : 26 + _setupKind);
+                    else row = row with { Help = SetupString(_setupCommand == 3 ? 23 : 26 + _setupKind) };
                     rows.Add(row);
                 }
                 break;
