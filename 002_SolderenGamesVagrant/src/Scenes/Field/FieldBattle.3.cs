@@ -416,7 +416,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 
         void Apply(Outcome t,int action=-1,bool flinch=true,bool front=true)
         {
-            var c=t.Who;
+            var c=(Combatant)t.Who;
             if(t.Void)return;
             var field=_view.Content.Field;
             if(c.Cube)

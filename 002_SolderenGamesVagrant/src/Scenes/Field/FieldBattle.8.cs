@@ -302,7 +302,7 @@ public sealed partial class FieldBattle
     {
         if (_view.Field == null) return;
         var objects = new Dictionary<string, (int Kind, int GridX, int GridZ, float Height)>();
-        foreach (var o in _view.CrateObjects) objects[o.Id] = (o.Kind, o.GridX, o.GridZ, o.Height);
+        foreach (var o in _view.CrateObjects) objects[o.Id] = (o.Kind, o.X, o.Z, o.Bottom);
         // Retire what the floor no longer carries.
         for (int i = _objects.Count - 1; i >= 0; i--)
             if (!objects.ContainsKey(_objects[i].Actor.Id)) { var slot = Array.IndexOf(_breakables, _objects[i]); if (slot >= 0) _breakables[slot] = null; _objects.RemoveAt(i); }
@@ -377,7 +377,7 @@ public sealed partial class FieldBattle
         if (e.Action is < 22 or > 53) c.Recovery += ((action.Recovery == 0xFF ? 0 : action.Recovery) + c.RecoveryBonus) * 256;
         if (_walking.Remove(c)) c.Mover?.Halt();                     // A swing replaces the walk.
         _acted = new Acted(c, e.Action, e.Target);
-        c.Actor.Facing = c.Actor.FacingToward(e.Target.Actor.Position);
+        c.Actor.Facing = c.Actor.FacingToward(((Combatant)e.Target).Actor.Position);
         _links = 0;
         _exchanges = 1;
         var resolution = Resolve(e.Action, c, Targets(action, c, (Combatant)e.Target, e.Limb), perform: true);
