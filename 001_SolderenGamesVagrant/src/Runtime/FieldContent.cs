@@ -278,12 +278,12 @@ public sealed class FieldContent : IBattlePlannerRules, IBattleRules {
     return _images.GetValueOrDefault(name);
   }
   private JsonObject MapMenu() {
-    _images["map_backdrop"] = AreaMapConversion.Backdrop(Read("MENU/MAPBG.BIN"));
+    _images["map_backdrop"] = AreaMapConversion.Backdrop(Read("MENU/MAPBG.BIN")).ToRaster();
     return AreaMapConversion.Menu(Read("MENU/MENU5.PRG"));
   }
 
   private JsonObject ItemMenu() {
-    _images["item_menu_backdrop"] = InventoryConversion.Backdrop(Read("MENU/MENUBG.BIN"));
+    _images["item_menu_backdrop"] = InventoryConversion.Backdrop(Read("MENU/MENUBG.BIN")).ToRaster();
     return new JsonObject { ["strings"] = InventoryConversion.MenuStrings(Read("MENU/MENU3.PRG"), 0x6BB8),
       ["backdrop"] = "item_menu_backdrop" };
   }
@@ -340,7 +340,7 @@ public sealed class FieldContent : IBattlePlannerRules, IBattleRules {
   private JsonObject Manual() {
     var topics = new JsonArray();
     for (var topic = 1; topic <= 14; topic++)
-      topics.Add(ManualConversion.Export(Read($"SMALL/HELP{topic:d2}.HF0"), Read($"SMALL/HELP{topic:d2}.HF1"), $"manual_{topic:d2}", _images));
+      topics.Add(_images.Into(images => ManualConversion.Export(Read($"SMALL/HELP{topic:d2}.HF0"), Read($"SMALL/HELP{topic:d2}.HF1"), $"manual_{topic:d2}", images)));
     return new JsonObject { ["topics"] = topics };
   }
 
@@ -450,7 +450,7 @@ public sealed class FieldContent : IBattlePlannerRules, IBattleRules {
     var record = @$"BG/{Path.GetFileNameWithoutExtension(path)[3..]}OP01A";
     if (Exists(record + ".TIM")) room.AddSky(Read(record + ".TIM"), Read(record + ".FAR"));
     // Export adds this room's images to _images, and they are written to disk below.
-    var document = room.Export(_images);
+    var document = _images.Into(room.Export);
     _rooms[name] = room;
     _roomBanks[$"{zone:d3}{map:d2}"] = room.SoundBank;
     foreach (JsonNode actor in document["room_actors"].AsArray()) {
@@ -544,7 +544,7 @@ public sealed class FieldContent : IBattlePlannerRules, IBattleRules {
   /// Ids run from 0 to 319. Missing effect files reach the converter as null.
   /// </summary>
   private JsonObject Effect(int id)
-    => id is < 0 or >= 320 ? null : EffectConversion.Export(id, path => Exists(path) ? Read(path) : null, $"effect_{id:d3}", _images);
+    => id is < 0 or >= 320 ? null : _images.Into(images => EffectConversion.Export(id, path => Exists(path) ? Read(path) : null, $"effect_{id:d3}", images));
 
   /// <summary>
   /// Cached in _data like Data, but without the copy step.
