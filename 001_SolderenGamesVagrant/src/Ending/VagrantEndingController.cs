@@ -95,7 +95,7 @@ public sealed class VagrantEndingController : IDisposable
         _stopMusic();
         Results = new(_screenHost, _overlay, VisibleLines, PixelAspect) { Sound = _sound };
         Results.Configure(_content.Read("SMALL/END.DIS"),
-            _content.Data("ending")?["results"] as JsonObject);
+            _content.Data("ending")?["results"] as JsonObject, null);
         var score = _score?.Invoke(Results) ?? 0;
         // The rank picks which ENDSCR screen file is shown.
         var rank = Results.Rank(score, _titles);
@@ -109,9 +109,9 @@ public sealed class VagrantEndingController : IDisposable
         _resultsTime += delta;
         // Fixed step, as in the credits. Each press goes to exactly one step, and Step returning
         // false ends the results and calls onFinished once.
-        while (_resultsTime >= ResultsPresenter.FrameTime && !Finished)
+        while (_resultsTime >= EndingPlayer.FrameTime && !Finished)
         {
-            _resultsTime -= ResultsPresenter.FrameTime;
+            _resultsTime -= EndingPlayer.FrameTime;
             var press = _pressed;
             _pressed = false;
             if (Results!.Step(press)) continue;

@@ -6,7 +6,7 @@ namespace Solderen.Games.Vagrant.Field;
 /// </summary>
 public abstract record EventAudioCommand : CalnoDex.Data.FieldCommand;
 
-public sealed record MusicStart(string Asset, int Volume, int? FadeInFrames) : EventAudioCommand;
+public sealed record MusicStart(string Asset, int Volume, int? FadeInFrames = null) : EventAudioCommand;
 
 public sealed record MusicVolume(int Volume, int Frames) : EventAudioCommand;
 

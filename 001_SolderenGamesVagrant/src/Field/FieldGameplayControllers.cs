@@ -304,7 +304,7 @@ namespace Solderen.Games.Vagrant.Field
         /// <summary>
         /// Music start.
         /// </summary>
-        void StartMusic(string asset, int volume, int? fadeInFrames);
+        void StartMusic(string asset, int volume, int? fadeInFrames = null);
 
         /// <summary>
         /// Current music bar, or zero when unavailable.

@@ -1330,11 +1330,11 @@ public sealed class FieldInventory
     public static bool CanTeleport(IReadOnlyList<int> flags, int savePoint, int destination,
         BattleFighter? ashley, int cost)
     {
-        // The chosen destination's flag must also be neither 0 nor 2. Mute, or MP below the cost,
+        // The chosen destination's flag must also be neither 0 nor 2. Silence, or MP below the cost,
         // refuses.
         return destination is >= 0 and < 48 && TeleportAvailable(flags, savePoint)
                && flags[342 + destination] is not 0 and not 2
-               && ashley != null && !ashley.Has(BattleStatus.Mute) && ashley.Mp >= cost;
+               && ashley != null && !ashley.Has(BattleStatus.Silence) && ashley.Mp >= cost;
     }
 
     public static int TeleportCost(FieldContent content, int zone, int map, int destination)

@@ -561,7 +561,7 @@ public sealed class FieldMenuController
         if (_category == 0)
         {
             foreach (var weapon in Inv.Weapons())
-            { var row = WeaponRow(weapon); row.Badge = Inv.Holds(weapon) ? 2 : 0; rows.Add(row); }
+            { var row = WeaponRow(weapon) with { Badge = Inv.Holds(weapon) ? 2 : 0 }; rows.Add(row); }
             return rows;
         }
         foreach (var entry in CategoryEntries())

@@ -373,8 +373,8 @@ public static class FieldMenuPages {
         string title = menu != null && menu.Count > 6
             ? (menu[6] as JsonObject)?["text"]?.GetValue<string>() ?? "DATA" : "DATA";
         return (title, new ItemMenuRow[] {
-            new(RetailText.Entry(strings, 0), -1),
-            new(RetailText.Entry(strings, 2), -1),
+            new(RetailText.Entry(strings, 0), -1, -1, ""),
+            new(RetailText.Entry(strings, 2), -1, -1, ""),
         }, data["play_time"]?.GetValue<string>() ?? "", igt);
     }
 

@@ -12,5 +12,5 @@ namespace Solderen.Games.Vagrant.Field
         int Dp, int MaxDp, int Pp, int MaxPp,
         string DpWord, string PpWord,
         int Page, string[] Pages, string[] Labels, int[] Values, string OrgEqp,
-        (string Owner, int Dp, int MaxDp, int WeaponId)[] Rows, bool Ranged);
+        (string Label, int Value, int? Effective, int? WornEffective)[] Rows, bool Ranged);
 }

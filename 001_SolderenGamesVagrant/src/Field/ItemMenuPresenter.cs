@@ -527,7 +527,7 @@ public sealed class ItemMenuPresenter {
             layer.Rect(116, y - 2, 1, 10, GaugeCenter);
         }
     }
-    private static void ComposeOrgEqp(OverlayLayer layer, string word, (string Label, int US, int Them, int Base)[] rows, bool ranged, HudLetteringLayout lettering, bool known = true) {
+    private static void ComposeOrgEqp(OverlayLayer layer, string word, (string Label, int Value, int? Effective, int? WornEffective)[] rows, bool ranged, HudLetteringLayout lettering, bool known = true) {
         if (lettering == null) return;
         layer.Pin(OverlayPin.ItemMenuPane);
         // A ranged block sits 20 higher.

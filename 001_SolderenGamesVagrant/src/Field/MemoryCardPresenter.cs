@@ -67,7 +67,7 @@ public sealed class MemoryCardPresenter
             {
             var element = state.Elements[index];
             // File rows scrolled outside Y 72–152 are skipped. The glow uses the same band.
-            if (element == null || element.Motion == MemoryCardMotion.Offscreen || element.File >= 0 && (element.Y < 72 || element.Y > 152)) continue;
+            if (element == null || element.Motion == MemoryCardMotion.Off || element.File >= 0 && (element.Y < 72 || element.Y > 152)) continue;
             // The unsigned cast makes indices below 3 wrap high, so only elements 3 and 4 use
             // WorldPlate.
             layer.Pin(element.File >= 0 ? OverlayPin.World : (uint)(index - 3) <= 1 ? OverlayPin.WorldPlate : OverlayPin.Plate);

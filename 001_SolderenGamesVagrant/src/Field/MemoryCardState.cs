@@ -110,12 +110,12 @@ public sealed class MemoryCardState
     }
 
     /// <summary>
-    /// Quick motion counts as settled, and so do empty element slots. AlongX, Up and FromLeft all
+    /// An element that is off counts as settled, and so do empty element slots. AlongX, Up and FromLeft all
     /// hold back the stages that wait on this.
     /// </summary>
     public bool Settled() => Array.TrueForAll(
         _elements,
-        e => e is null || e.Motion is MemoryCardMotion.Still or MemoryCardMotion.Quick);
+        e => e is null || e.Motion is MemoryCardMotion.Still or MemoryCardMotion.Off);
 
     private void Slide(int id, int target)
     {

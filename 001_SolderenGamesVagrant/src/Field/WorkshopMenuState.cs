@@ -277,7 +277,7 @@ public sealed class WorkshopMenuState
                 if (Command == 2)
                 {
                     Stage = 4;
-                    // Lands on row 1, away from row 0, which triggers MassDisassemble.
+                    // Lands on row 1, away from row 0, which triggers Disassemble.
                     Cursor = 1;
                     return new(WorkshopEvent.PickTarget, MenuSound.Select, row);
                 }
@@ -298,8 +298,8 @@ public sealed class WorkshopMenuState
                 }
                 Stage = 2;
                 Cursor = 0;
-                // Row 0 is MassDisassemble; every other row is MassRename.
-                return new(row == 0 ? WorkshopEvent.MassDisassemble : WorkshopEvent.MassRename, MenuSound.Select);
+                // Row 0 is Disassemble; every other row is RenameTarget.
+                return new(row == 0 ? WorkshopEvent.Disassemble : WorkshopEvent.RenameTarget, MenuSound.Select);
             default:
                 return new(WorkshopEvent.None, MenuSound.Select);
         }

@@ -207,8 +207,11 @@ public sealed class VagrantApp : IGameApp
         _title?.Dispose(); _title = null;
         _field?.Dispose(); _field = null;
         _ending?.Dispose();
-        _ending = new VagrantEndingController(_host, _content, score, mapPercent, titles, clearSave, sound,
-            cleared => { PendingClearSave = cleared; StartTitle(); });
+        var host = _host;
+        _ending = new VagrantEndingController(host.CreatePs1Screen("Ending", 24), host.CreateScreenOverlay("EndingPrompt", 25), _content,
+            () => host.PlayPs1StrVideo(_content.DiscFile(RetailInstallation.EndingStream)), host.StopVideo, () => host.VideoPlaying,
+            () => host.IsActionJustPressed("ps_start"), () => AppDescriptor.ActionNames.Any(host.IsActionJustPressed),
+            score, mapPercent, titles, clearSave, sound, cleared => { PendingClearSave = cleared; StartTitle(); });
     }
 
     private void LaunchField(int zone, int map, JsonObject? save, bool demo)

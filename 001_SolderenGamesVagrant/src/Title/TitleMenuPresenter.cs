@@ -100,13 +100,13 @@ public sealed class TitleMenuPresenter
             _slices.Clear();
             // Opaque and additive slices share one list: the first opaqueCount entries are opaque,
             // and the rest are appended after them.
-            _state.CollectWordSlices(w, opaque: true, _slices);
+            _state.CollectWordSlices(w, opaqueLayer: true, _slices);
             if (_slices.Count > 0)
             {
                 hasOpaque = true;
             }
             int opaqueCount = _slices.Count;
-            _state.CollectWordSlices(w, opaque: false, _slices);
+            _state.CollectWordSlices(w, opaqueLayer: false, _slices);
             if (_slices.Count > opaqueCount)
             {
                 hasAdditive = true;

@@ -285,7 +285,7 @@ public sealed class VagrantTitleController : ITitleHost, IDisposable
         }
         switch (_flow.Canvas)
         {
-            case TitleCanvas.Movie:
+            case TitleCanvas.Boot:
             {
                 _glowOverlay.ClearLayer("title_glow");
                 _opaqueOverlay.ClearLayer("title_opaque");
@@ -314,7 +314,7 @@ public sealed class VagrantTitleController : ITitleHost, IDisposable
                 }
                 return;
             }
-            case TitleCanvas.Backdrop:
+            case TitleCanvas.Title:
             default:
                 _host.SetStageLayout(false, false, failed, false, false, false);
                 _backdropLayer.Clear();
