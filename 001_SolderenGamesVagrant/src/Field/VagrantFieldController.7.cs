@@ -191,9 +191,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 return;
             // Reaching here means Step returned false; a negative index means the award has no
             // stat to grow.
-            int bonusStat = FieldInventory.BonusStatIndex(_results.Result.Bonus);
+            int bonusStat = FieldInventory.BonusStatIndex(_results.Result.Icon);
             if (bonusStat >= 0)
-                Inventory.Grow(Battle?.Ashley, bonusStat, _results.Result.Growth, true);
+                Inventory.Grow(Battle?.Ashley, bonusStat, _results.Result.Count, true);
         }
         // After the chart closes, the dim falls 0.09 per frame, e.g. 0.45 clears in five frames;
         // only at zero does the results flag drop, which releases the script's wait.

@@ -580,24 +580,11 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         Battle = new(this, BuildBattleHud());
         Battle.ShowHud(HudShown);
         Battle.Assign(Inventory.Abilities, Inventory.ChainButtons, Inventory.DefenseButtons);
-        Battle.Felled += (slot, index) =>
-        {
-            // A negative index skips the array update. A non-zero entry at 3001 + index clears bit
-            // 0 of the entry at 3008 + index.
-            if (index >= 0 && _events.Arrays[3001 + index] != 0) _events.Arrays[3008 + index] &= ~1;
-            (slot.Owner as FieldActor)?.SetTeam(slot.Team);
-            // Every enemy that is on a team gets bit 0 of Signal4d0 set when any slot falls.
-            foreach (var relation in Actors.Values)
-                if (relation.Kind == FieldActorKind.Enemy && relation.Team != null)
-                    relation.Signal4d0 |= 1;
-            if (slot.Owner is FieldActor actor && actor.HasScript("*cr"))
-                _events.Run(actor.ScriptRange("*cr"));
-        };
-        Battle.Defeated += slot => _events.PlayerDefeated(slot.Index);
-        Battle.AshleyActed += () => Battle.ResumeActor();
-        // A fallen enemy is recorded as a kill, and every defeat rolls its drop.
+        // A fallen enemy is recorded as a kill, every defeat rolls its drop, and an act of
+        // Ashley's makes the reclaim check due.
         Battle.Felled += OnEnemyDefeated;
         Battle.Defeated += OnEnemyDefeated;
+        Battle.AshleyActed += OnLevelUp;
         Spawn("slot:0", 0, _arrival.Marker, _arrival.Mode);
 
         if (Player != null)
@@ -628,7 +615,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             Player.Apply();
             var cast = _content.Data("player")
                 ?? new JsonObject();
-            var ashley = Battle.Enlist(Player, cast, false, limbBones: LimbBones(0), limbParts: LimbParts(0), slot: 2) !;
+            var ashley = Battle.Enlist(Player, cast, false, false, false, limbBones: LimbBones(0), limbParts: LimbParts(0), stance: 2) !;
             // An unarmed inventory gives an empty asset, an equipped weapon gives its blade asset,
             // and otherwise the player document's default weapon is used.
             ashley.OwnWeapon = Inventory is { Unarmed: false } ?
