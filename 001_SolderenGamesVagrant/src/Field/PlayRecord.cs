@@ -280,6 +280,29 @@ public sealed class PlayRecord
         HealCount = 0;
     }
 
+    /// <summary>Records a clear: the best clear time and map percentage, and the titles the run
+    /// earned by its time, learned arts and abilities, saves and the event flags.</summary>
+    public void RecordClear(long playFrames, int mapPercent, int[] flags, ICollection<int> arts, ICollection<int> abilities)
+    {
+        long minutes = playFrames / 3600;
+        if (Clears == 1 || minutes < BestClearMinutes) BestClearMinutes = minutes;
+        BestMapPercent = mapPercent;
+        // Clearing in under 600 minutes earns this title.
+        if (BestClearMinutes < 600) Titles |= 0x2;
+        if (Enumerable.Range(184, 40).All(arts.Contains)) Titles |= 0x4000;
+        // Abilities 22 to 53 are needed except 33, 36, 38 and 39.
+        if (Enumerable.Range(22, 32).Where(id => id is not (33 or 36 or 38 or 39)).All(abilities.Contains))
+            Titles |= 0x8000;
+        if (RunSaveCount == 0) Titles |= 0x10000;
+        if (ClearUseTracked)
+            for (int index = 0; index < 3; index++)
+                if (flags[183 + index] == 0) Titles |= 0x20000u << index;
+        for (int index = 0; index < 6; index++)
+            if (flags[204 + index] != 0) Titles |= 0x10u << index;
+        if (flags[899] != 0) Titles |= 0x1000;
+        if (flags[903] != 0) Titles |= 0x2000;
+    }
+
     /// <summary>The session's results score: the best clear time once a mission is cleared, otherwise the play frames divided by 3600.</summary>
     public long Reckon(ResultsState results, long playFrames)
         => results.Reckon(EnemyKills, WeaponAttacks, MaxChain, Clears, TimeTrials.Count, Clears > 0 ? BestClearMinutes : playFrames / 3600L, StreakScore, OtherScore);
