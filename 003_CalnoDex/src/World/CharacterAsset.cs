@@ -297,7 +297,7 @@ public sealed class CharacterAsset : IDisposable
 			frames.AddAnimation(name);
 			frames.SetAnimationSpeed(name, hz);
 			// When loops does not mention an animation, only names beginning with "walk" loop.
-			frames.SetAnimationLoopMode(name, (loops.TryGetValue(source, out object looped) ? Flag(looped) : source.StartsWith("walk", StringComparison.Ordinal)) ? SpriteFrames.LoopMode.Linear : SpriteFrames.LoopMode.None);
+			frames.SetAnimationLoopMode(name, (loops.TryGetValue(source, out object looped) ? Flag(looped) : source.StartsWith("walk", StringComparison.Ordinal)) ? Animation.LoopModeEnum.Linear : Animation.LoopModeEnum.None);
 			IReadOnlyList<object> rawSamples = List(pair.Value);
 			CharacterSample[] samples = new CharacterSample[rawSamples.Count];
 			int[] starts = new int[rawSamples.Count];

@@ -196,7 +196,7 @@ public partial class FieldScene : Node3D
                 if (ModelScreenScales.TryGetValue(actorId, out var scale))
                 {
                     // The screen-scale basis follows the new model basis and keeps its origin.
-                    scale.World = new Transform3D(view.Basis, scale.World.Origin);
+                    scale.Identity = new Transform3D(view.Basis, scale.Identity.Origin);
                     ModelScreenScales[actorId] = scale;
                 }
             }
@@ -207,11 +207,11 @@ public partial class FieldScene : Node3D
         rotation = default; if (!Actors.TryGetValue(actorId, out Node3D actor)) return false;
         _presentation?.RestorePresentationPoses();
         foreach (var view in _modelViews)
-            if (view.Id == actorId && view.Visible)
+            if (view.Actor == actorId && view.Model)
             {
                 // The model's offset from its rest pose is applied on top of the actor basis. The
                 // result is orthonormalized so scale does not distort the YXZ Euler angles.
-                Basis basis = actor.Basis * view.Rest.Inverse() * view.View.Basis;
+                Basis basis = actor.Basis * view.Basis.Inverse() * view.Node.Basis;
                 basis = basis.Orthonormalized();
                 rotation = basis.GetEuler(EulerOrder.Yxz); return true;
             }
@@ -226,9 +226,9 @@ public partial class FieldScene : Node3D
         if (!Actors.TryGetValue(actorId, out Node3D actor)) return false;
         _presentation?.RestorePresentationPoses();
         foreach (var view in _modelViews)
-            if (view.Id == actorId && view.Visible)
+            if (view.Actor == actorId && view.Model)
             {
-                transform = view.View.GlobalTransform;
+                transform = view.Node.GlobalTransform;
                 return true;
             }
         transform = actor.GlobalTransform;
@@ -392,7 +392,7 @@ public partial class FieldScene : Node3D
         // travel job is ended as interrupted.
         _presentationSnaps.Add(actorId); actor.ResetPhysicsInterpolation();
         if (ActorJobs.TryGetValue(actorId, out var job))
-            FinishActorTravel(job, ActorTravelEnd.Interrupted, snap: true);
+            FinishActorTravel(job, ActorTravelEnd.Interrupted, true);
         return Error.Ok;
     }
     public Error SetActorPosition(string actorId, Vector3 anchor, float radius, float epsilon)
@@ -414,7 +414,7 @@ public partial class FieldScene : Node3D
         if (layer < 0 || layer >= WalkmeshLayers.Length) return Error.InvalidData;
         _presentation?.RestorePresentationPoses();
         _presentationDirty = true;
-        var surface = SurfacePosition(actor.Position, surface: WalkmeshLayers[layer]);
+        var surface = SurfacePosition(actor.Position, layer: WalkmeshLayers[layer]);
         if (surface.Ok) actor.Position = surface.Position;
         return Error.Ok;
     }
@@ -425,7 +425,7 @@ public partial class FieldScene : Node3D
         if ((uint)layer >= WalkmeshLayers.Length) return Error.InvalidParameter;
         _presentation?.RestorePresentationPoses();
         WalkSurface resolved = WalkmeshLayers[layer];
-        SurfaceHit surface = SurfacePosition(actor.Position, surface: resolved);
+        SurfaceHit surface = SurfacePosition(actor.Position, layer: resolved);
         // Only the player must land on the new layer. Other actors switch even without a surface.
         if (actorId == PlayerId && !surface.Ok && requireSurface) return Error.InvalidData;
         ActorWalkmeshes[actorId] = layer;
@@ -507,12 +507,12 @@ public partial class FieldScene : Node3D
         // once.
         if (!_filteredCharacterAssets.TryGetValue(key, out CharacterAsset filtered))
         {
-            filtered = existing.Compose(prefix: prefix);
+            filtered = existing.Compose(excludeAnimations: prefix);
             _filteredCharacterAssets.Add(key, filtered);
             CharacterAssets.Add(filtered);
         }
         ReleaseActorAnimation(actorId);
-        return SetCharacter(actorId, filtered, clearAnimation: true);
+        return SetCharacter(actorId, filtered);
     }
     public Error SetActorBody(string actorId, Basis body)
     {

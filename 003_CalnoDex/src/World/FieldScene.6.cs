@@ -150,7 +150,7 @@ public partial class FieldScene
 		waits.Add(wait);
 		// If the animation has already finished, this wait and any others for the actor complete
 		// at once.
-		if (AnimationStates.GetValueOrDefault(actorId).Finished)
+		if (AnimationStates.GetValueOrDefault(actorId).Done)
 		{
 			FinishActorAnimation(actorId, ActorAnimationEnd.Finished);
 			NotifyAnimationCompletions();
@@ -184,7 +184,7 @@ public partial class FieldScene
 		waits.Clear();
 		// A finished animation drops the forced animation and the facing is recomputed, unless the
 		// character holds completion for that animation.
-		if (ending == ActorAnimationEnd.Finished && AnimationStates.TryGetValue(actorId, out var stopped) && !CharacterDefinitions[actorId].HoldCompletion.GetValueOrDefault(stopped.Animation))
+		if (ending == ActorAnimationEnd.Finished && AnimationStates.TryGetValue(actorId, out var stopped) && !CharacterDefinitions[actorId].HoldCompletion.GetValueOrDefault(stopped.Clip))
 		{
 			ActorForcedAnimations.Remove(actorId);
 			UpdateCharacterDirection(actorId, false, null);
@@ -422,13 +422,13 @@ public partial class FieldScene
 	public Error OrbitCameraFromInput(int direction)
 	{
 		if (direction != -1 && direction != 1) return Error.InvalidParameter;
-		if (!CameraOrbitControlEnabled || CameraTracks[(int)CameraPart.Azimuth].Active) return Error.Busy;
+		if (!CameraOrbitControlEnabled || CameraTracks[(int)CameraPart.Orbit].Active) return Error.Busy;
 		// This finds the octant, 0 to 7, of the heading after the step. For example, heading 0
 		// with step π/4 gives 1. The 1e-6 stops an exact multiple from rounding down an octant.
 		int next = (int)Math.Floor(Mathf.PosMod(OrbitHeading + direction * _manualOrbitStep, Mathf.Tau) / (Math.PI / 4) + 1e-6) & 7;
 		// Each set bit of the stop mask blocks the orbit from ending in that octant.
 		if ((CameraOrbitStopMask & (1 << next)) != 0) return Error.Unavailable;
-		return SetCameraScalar(CameraPart.Azimuth, direction * _manualOrbitStep, _manualOrbitTicks, true);
+		return SetCameraScalar(CameraPart.Orbit, direction * _manualOrbitStep, _manualOrbitTicks, true);
 	}
 	public CameraResponse EyeResponse { get; private set; }
 	public CameraResponse TargetResponse { get; private set; }
