@@ -148,7 +148,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         LoadRoom(zone, map, false, false, false);
         EnteredMarker = marker;
         // Opens the fade at 4/255 per frame, so going from 1 to 0 takes 64 frames.
-        _field.SetScreenFade(ScreenFadeMode.FullOpen, 1f, -4f / 255f); // roomin
+        _field.SetScreenFade(ScreenFadeMode.Subtract, 1f, -4f / 255f); // roomin
     }
     void IFieldHost.OpenGameOverLoad()
     {

@@ -378,7 +378,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // The pending door is kept while control is released and the screen fades down from 0.
         _door = door;
         Controlled = false;
-        _field.SetScreenFade(ScreenFadeMode.LinearDown, 0f, 4f / 255f);
+        _field.SetScreenFade(ScreenFadeMode.Subtract, 0f, 4f / 255f);
     }
 
     bool IFieldHost.HasFloorSupportUnderPlayer()
@@ -507,7 +507,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // The destination door takes Ashley's current facing.
         _door = FieldSession.TeleportDoor(_content, destination, ashley.Actor.Facing);
         Controlled = false;
-        _field.SetScreenFade(ScreenFadeMode.LinearDown, 0f, 4f / 255f);
+        _field.SetScreenFade(ScreenFadeMode.Subtract, 0f, 4f / 255f);
         return true;
     }
 

@@ -68,7 +68,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     {
         // Hands the `vibrate` opcode's byte pattern to the engine's own device,
         // which owns the timing and releases the motors when the pattern ends.
-        if (envelope != null) _vibration.Start(envelope);
+        if (envelope != null) _vibration.Start(envelope, 0);
         else _vibration.Stop();
     }
 
