@@ -1,7 +1,7 @@
 // Stand-in for the host's 3D field (Godot's FieldScene behind IPortableFieldPresentation) and the stage that holds
 // it (PortableStageMount): nothing is drawn; the room, the actors and their positions, clips and equipment, the
 // camera, the open dialogues, the screen pictures and the field commands are kept so a run or a test can read them.
-// A command is played out at the next AdvancePresentation.
+// A command is played out at the next AdvancePresentation, which the host calls each frame.
 using System;
 using System.Collections.Generic;
 using System.IO;

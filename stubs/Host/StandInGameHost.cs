@@ -42,10 +42,14 @@ public sealed class StandInGameHost : IGameHost, IInstallHost
     public List<StandInAudioSandbox> AudioSandboxes { get; } = new();
     public List<StandInPcmOutput> PcmOutputs { get; } = new();
 
-    /// <summary>Starts a frame of the script and returns the actions pressed at it.</summary>
+    /// <summary>
+    /// Starts a frame: the live stages step their presentations (commands handed to them are done), and the actions
+    /// the script presses at this frame are returned.
+    /// </summary>
     public IReadOnlyList<string> BeginFrame(int frame)
     {
         _frame = frame;
+        foreach (var stage in Stages.Where(s => !s.Disposed)) stage.Presentation.AdvancePresentation();
         return _script.StartingAt(frame).ToList();
     }
 
