@@ -28,13 +28,20 @@ namespace Solderen.Games.Vagrant.Field
         {
             // A room without a floor has no cells; every lookup then answers as off the grid.
             var floor = room?["floor"] as JsonObject;
-            _columns = floor?["columns"]?.GetValue<int>() ?? 0;
-            _rows = floor?["rows"]?.GetValue<int>() ?? 0;
-            _heights = Read(floor?["heights"] as JsonArray, node => node.GetValue<float>());
-            _marks = Read(floor?["marks"] as JsonArray, node => node.GetValue<int>() != 0);
-            _ceilings = Read(floor?["ceilings"] as JsonArray, node => node.GetValue<int>());
-            _attributes = Read(room?["tile_attributes"] as JsonArray, node => node.GetValue<long>());
-            _zoneLinks = Read(room?["zone_links"] as JsonArray, node => (uint)node.GetValue<long>());
+            Load(floor?["columns"]?.GetValue<int>() ?? 0, floor?["rows"]?.GetValue<int>() ?? 0,
+                Read(floor?["heights"] as JsonArray, node => node.GetValue<float>()),
+                Read(floor?["marks"] as JsonArray, node => node.GetValue<int>() != 0),
+                Read(floor?["ceilings"] as JsonArray, node => node.GetValue<int>()),
+                Read(room?["tile_attributes"] as JsonArray, node => node.GetValue<long>()),
+                Read(room?["zone_links"] as JsonArray, node => (uint)node.GetValue<long>()));
+        }
+
+        /// <summary>Takes a room's tables as they are: the arrays are kept, not copied, so a
+        /// holder that changes them (a tile opened) changes what the rules read.</summary>
+        public void Load(int columns, int rows, float[] heights, bool[] marks, int[] ceilings, long[] attributes, uint[] zoneLinks)
+        {
+            (_columns, _rows, _heights, _marks, _ceilings, _attributes, _zoneLinks) =
+                (columns, rows, heights, marks, ceilings, attributes, zoneLinks);
         }
 
         private static T[] Read<T>(JsonArray values, Func<JsonNode, T> read)
@@ -75,8 +82,11 @@ namespace Solderen.Games.Vagrant.Field
         /// 15 bits, or 0 out of range or where no ceiling table is present.</summary>
         public int CeilingAt(int x, int z)
         {
-            // The unsigned casts make a negative coordinate fail the bound check.
+            // The unsigned casts make a negative coordinate fail the bound check, because its
+            // shifted value becomes a very large uint.
             if (_ceilings.Length == 0 || (uint)(x >> 7) >= (uint)TileColumns || (uint)(z >> 7) >= (uint)TileRows) return 0;
+            // Ceiling values are kept as their low 15 bits sign-extended: shifting left 17 then
+            // arithmetically right 17 turns 0x4000 into -16384 and leaves 0x3fff as 16383.
             return _ceilings[(z >> 5) * _columns + (x >> 5)] << 17 >> 17;
         }
 
@@ -85,8 +95,12 @@ namespace Solderen.Games.Vagrant.Field
         public short Sample(int x, int z)
         {
             if (_heights.Length == 0 || (uint)(x >> 7) >= (uint)TileColumns || (uint)(z >> 7) >= (uint)TileRows) return -0x8000;
-            // Heights are sampled per 32-unit cell, four cells to a 128-unit tile.
+            // Heights are sampled per 32-unit cell (x >> 5), four cells to a 128-unit tile, while
+            // the range check above works in whole tiles; x = 200 gives tile 1 and cell 6.
             var cell = (z >> 5) * _columns + (x >> 5);
+            // The height is truncated to an int before masking, so it wraps into 15 bits; bit 15
+            // is set only when a mark exists for this cell, and a marks table shorter than the
+            // heights table simply leaves the rest unmarked.
             return (short)((int)_heights[cell] & 0x7fff | (cell < _marks.Length && _marks[cell] ? 0x8000 : 0));
         }
 
@@ -101,15 +115,19 @@ namespace Solderen.Games.Vagrant.Field
             int hole = 0;
             for (int corner = 0; corner < 16; corner++)
             {
-                // The high two bits of corner pick the x column and the low two bits the z row.
+                // The 16 samples form a 4x4 grid at 32-unit steps: the high two bits of corner pick
+                // the x column and the low two bits pick the z row.
                 short value = Sample(x0 + (corner >> 2) * 32, z0 + (corner & 3) * 32);
-                if (corner == 10) lift = value;
+                if (corner == 10) lift = value; // the SW cell's NE corner
                 if (value < 0) hole |= 1 << corner;
-                // Heights are compared on their low 15 bits only.
+                // Heights are compared on their low 15 bits only (shift left 17, then arithmetic
+                // shift right 17), so flag bits above bit 14 never decide which sample is highest.
                 if (flat << 17 >> 17 < value << 17 >> 17) flat = value;
             }
             if (hole == 0) return flat;
-            // A clear 2x2 block of samples shows as the mask 0x33 shifted to one of these offsets.
+            // A clear 2x2 block of samples shows up as the mask 0x33 shifted to one of the offsets
+            // below. If any block is free of holes, the highest sample stands; otherwise the tile
+            // falls back to corner 10.
             int bits = ~hole;
             foreach (int at in new[] { 0, 1, 2, 4, 5, 6, 8, 9 })
                 if ((bits & 0x33 << at) == 0x33 << at) return flat;
@@ -131,7 +149,7 @@ namespace Solderen.Games.Vagrant.Field
         public uint ZoneLink(int to, int from)
         {
             int index = to * 16 + from;
-            return index >= 0 && index < _zoneLinks.Length ? _zoneLinks[index] : 0;
+            return index < _zoneLinks.Length ? _zoneLinks[index] : 0;
         }
 
         /// <summary>Whether the tile is one the enemies perceive (attribute bit 29).</summary>
@@ -147,7 +165,8 @@ namespace Solderen.Games.Vagrant.Field
             int x = (int)MathF.Floor(position.X / 128), z = (int)MathF.Floor(position.Z / 128);
             float local = position.X - x * 128, second = position.Z - z * 128;
             // Bits 10 to 12 give the tile's shape: 5 is fully solid, and 1 to 4 block one
-            // triangular half cut along a diagonal.
+            // triangular half cut along a diagonal. For example, with 1, local 100 and second 40
+            // sum to 140, which is over 128, so the point is solid.
             return (TileAttributes(x, z) >> 10 & 7) switch
             {
                 5 => true, 1 => local + second > 128, 2 => local > second,

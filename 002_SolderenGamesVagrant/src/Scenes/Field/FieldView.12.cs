@@ -255,11 +255,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     {
         if (level >= 2)
             return level - 2 < _platforms.Count ? _platforms[level - 2].Attributes : 0;
-        // The attribute grid is a quarter of the column and row counts on each axis.
-        int width = _columns / 4, depth = _rows / 4;
-        if (x < 0 || z < 0 || x >= width || z >= depth || z * width + x >= _attributes.Length)
-            return 0;
-        return _attributes[z * width + x];
+        return _collision.TileAttributes(x, z);
     }
 
     /// <summary>Takes the first door on the tile (or on the platform level) whose flag is

@@ -174,6 +174,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     private long[] _attributes = [];
     private int[] _ceilings = [];
     private bool[] _marks = [];
+    /// <summary>The collision rules over the tables above, shared with the hosted field.</summary>
+    private readonly Solderen.Games.Vagrant.Field.RoomCollision _collision = new();
 
     public readonly Dictionary<int, int> Items = [];
 

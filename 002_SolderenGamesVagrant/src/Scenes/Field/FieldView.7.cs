@@ -263,15 +263,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         Field.PlaceActorShadow(actor.Id, pose, shadow, true);
     }
     public float FloorHeight(Vector3 position)
-    {
-        // Cells are 32 units wide. Outside the grid the actor's own height is returned, so it
-        // never falls.
-        int cx = (int) Mathf.Floor(position.X / 32f), cz = (int) Mathf.Floor(position.Z / 32f);
-        if (cx < 0 || cz < 0 || cx >= _columns || cz >= _rows) return position.Y;
-        if (PlatformTop(position) is {} top) return top;
-        if (CrateTop(position) is {} mound) return mound;
-        return _heights[cz * _columns + cx];
-    }
+        => _collision.FloorHeight(position.ToNumerics(), p => PlatformTop(p.ToGodot()), p => CrateTop(p.ToGodot()));
     void StepGroupScripts()
     {
         foreach (var group in _groupScripts)

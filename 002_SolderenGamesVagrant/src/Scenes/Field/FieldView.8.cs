@@ -496,31 +496,18 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         var ceilings = floor.Count == 0 ? new Godot.Collections.Array() : floor.GetValueOrDefault("ceilings", new Godot.Collections.Array()).AsGodotArray();
         _ceilings = new int[ceilings.Count];
         for (var i = 0; i < ceilings.Count; i++) _ceilings[i] = ceilings[i].AsInt32();
+        var links = Document.GetValueOrDefault("zone_links", new Godot.Collections.Array()).AsGodotArray();
+        var zoneLinks = new uint[links.Count];
+        for (var i = 0; i < links.Count; i++) zoneLinks[i] = (uint)links[i].AsInt64();
+        // The collision rules read these same tables, so a tile opened here is open there too.
+        _collision.Load(_columns, _rows, _heights, _marks, _ceilings, _attributes, zoneLinks);
     }
 
     /// The ceiling over a floor point: the tile's value sign-extended from its low 15 bits,
     /// or 0 out of range or where no ceiling table is present.
-    public int CeilingAt(int x, int z)
-    {
-        // The unsigned casts make a negative coordinate fail the bound check, because its shifted
-        // value becomes a very large uint.
-        if (_ceilings.Length == 0 || (uint)(x >> 7) >= (uint)(_columns / 4) || (uint)(z >> 7) >= (uint)(_rows / 4)) return 0;
-        // Ceiling values are kept as their low 15 bits sign-extended: shifting left 17 then
-        // arithmetically right 17 turns 0x4000 into -16384 and leaves 0x3fff as 16383.
-        return _ceilings[(z >> 5) * _columns + (x >> 5)] << 17 >> 17;
-    }
+    public int CeilingAt(int x, int z) => _collision.CeilingAt(x, z);
 
     /// The floor sample at one field-world point: the low 15 bits carry the height and bit 15
     /// is the tile's mark; out of range gives -0x8000.
-    public short Sample(int x, int z)
-    {
-        if (_heights.Length == 0 || (uint)(x >> 7) >= (uint)(_columns / 4) || (uint)(z >> 7) >= (uint)(_rows / 4)) return -0x8000;
-        // Heights are sampled per 32-unit cell (x >> 5), four cells to a 128-unit tile, while the
-        // range check above works in whole tiles; x = 200 gives tile 1 and cell 6.
-        var tile = (z >> 5) * _columns + (x >> 5);
-        // The height is truncated to an int before masking, so it wraps into 15 bits; bit 15 is
-        // set only when a mark exists for this cell, and a marks table shorter than the heights
-        // table simply leaves the rest unmarked.
-        return (short)((int)_heights[tile] & 0x7fff | (tile < _marks.Length && _marks[tile] ? 0x8000 : 0));
-    }
+    public short Sample(int x, int z) => _collision.Sample(x, z);
 }

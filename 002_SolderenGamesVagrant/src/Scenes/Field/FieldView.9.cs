@@ -8,49 +8,14 @@ using Solderen.Games.Vagrant.Runtime;
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
 public partial class FieldView {
-  public short TileFloor(int x, int z) {
-    int x0 = x * 128, z0 = z * 128;
-    // Before the scan, flat holds the tile's centre sample, so any corner that is higher replaces
-    // it.
-    short flat = Sample(x0 + 64, z0 + 64), lift = 0;
-    int hole = 0;
-    for (int corner = 0; corner < 16; corner++) {
-      // The 16 samples form a 4x4 grid at 32-unit steps: the high two bits of corner pick the x
-      // column and the low two bits pick the z row.
-      short value = Sample(x0 + (corner >> 2) * 32, z0 + (corner & 3) * 32);
-      if (corner == 10) lift = value; // the SW cell's NE corner
-      if (value < 0) hole |= 1 << corner;
-      // Heights are compared on their low 15 bits only (shift left 17, then arithmetic shift right
-      // 17), so flag bits above bit 14 never decide which sample is highest.
-      if (flat << 17 >> 17 < value << 17 >> 17) flat = value;
-    }
-    if (hole == 0) return flat;
-    // A clear 2x2 block of samples shows up as the mask 0x33 shifted to one of the offsets below.
-    // If any block is free of holes, the highest sample stands; otherwise the tile falls back to
-    // corner 10.
-    int bits = ~hole;
-    foreach (int at in new[] { 0, 1, 2, 4, 5, 6, 8, 9 })
-      if ((bits & 0x33 << at) == 0x33 << at) return flat;
-    return lift;
-  }
+  public short TileFloor(int x, int z) => _collision.TileFloor(x, z);
 
-  public bool Perceived(int x, int z) => (TileAttributes(x, z) >> 29 & 1) != 0;
+  public bool Perceived(int x, int z) => _collision.Perceived(x, z);
 
-  public float? FloorAt(Vector3 position) {
-    int x = (int)Mathf.Floor(position.X / 32), z = (int)Mathf.Floor(position.Z / 32);
-    if (x < 0 || z < 0 || x >= _columns || z >= _rows) return null;
-    // A platform under the position wins even over a solid tile; a crate is checked only after the
-    // solidity test.
-    if (PlatformTop(position) is float ride) return ride;
-    if (Solid(position)) return null;
-    if (CrateTop(position) is float heap) return heap;
-    // TileAttributes works on 128-unit tiles, so the 32-unit cell index is divided by 4. Bit 17
-    // forces a floor height of 32.
-    return (TileAttributes(x / 4, z / 4) & 1 << 17) != 0 ? 32 : _heights[z * _columns + x];
-  }
+  public float? FloorAt(Vector3 position)
+    => _collision.FloorAt(position.ToNumerics(), p => PlatformTop(p.ToGodot()), p => CrateTop(p.ToGodot()));
 
-  public bool Stairs(Vector3 position)
-    => (TileAttributes((int)Mathf.Floor(position.X / 128), (int)Mathf.Floor(position.Z / 128)) & 32) != 0;
+  public bool Stairs(Vector3 position) => _collision.Stairs(position.ToNumerics());
 
   // A* over half-tile clearance nodes
   public List<Vector3> Path(Vector3 from, Vector3 to, float maximumRise = 96f) {
@@ -146,25 +111,11 @@ public partial class FieldView {
     return route;
   }
 
-  public bool Solid(Vector3 position) {
-    int x = (int)Mathf.Floor(position.X / 128), z = (int)Mathf.Floor(position.Z / 128);
-    float local = position.X - x * 128, second = position.Z - z * 128;
-    // Bits 10 to 12 give the tile's shape: 5 is fully solid, and 1 to 4 block one triangular half
-    // cut along a diagonal. For example, with 1, local 100 and second 40 sum to 140, which is over
-    // 128, so the point is solid.
-    return (TileAttributes(x, z) >> 10 & 7) switch {
-      5 => true, 1 => local + second > 128, 2 => local > second,
-      3 => local + second < 128, 4 => local < second, _ => false
-    };
-  }
+  public bool Solid(Vector3 position) => _collision.Solid(position.ToNumerics());
 
   public bool Blocked(int x, int z) => (TileAttributes(x, z) >> 10 & 7) == 5;
-  public int TileZone(int x, int z) => (int)(TileAttributes(x, z) >> 23 & 15);
-  public uint ZoneLink(int to, int from) {
-    var links = Document.GetValueOrDefault("zone_links", new Godot.Collections.Array()).AsGodotArray();
-    int index = to * 16 + from;
-    return index < links.Count ? (uint)links[index].AsInt64() : 0;
-  }
+  public int TileZone(int x, int z) => _collision.TileZone(x, z);
+  public uint ZoneLink(int to, int from) => _collision.ZoneLink(to, from);
 
   Vector3 FloorLight(EventActor actor) {
     if (!actor.RoomLit) return new Vector3(128, 128, 128);
