@@ -66,10 +66,11 @@ namespace Solderen.Games.Vagrant.Field
                 case 0x01: { var (x, z) = context.AshleyTile; return x == B(0) && z == B(1); }
                 case 0x02: { var (x, z) = context.AshleyTile; return x >= B(0) && x < B(0) + B(2) && z >= B(1) && z < B(1) + B(3); }
                 // The flag index is 10 bits: the low nibble of byte 0 gives the top four bits and
-                // byte 1 the low six. The high nibble of byte 0 picks the comparison.
+                // byte 1 the low six; e.g. bytes 0x23, 0x48 give index 3 << 6 | 18 = 210. The high
+                // nibble of byte 0 picks the comparison.
                 case 0x03: return Compare(flags[(B(0) & 0x0F) << 6 | B(1) >> 2], B(2), B(0));
                 // The right side is a second flag, indexed by the low two bits of byte 1 and all of
-                // byte 2.
+                // byte 2, so both flags share byte 1.
                 case 0x0F: return Compare(flags[(B(0) & 0x0F) << 6 | B(1) >> 2], flags[(B(1) & 3) << 8 | B(2)], B(0));
                 case 0x04: return context.IsActorVisible(context.ResolveActor(U16(0)));
                 case 0x05:

@@ -5,6 +5,7 @@ using CalnoDex.Flow;
 using Solderen.Games.Vagrant.Runtime;
 using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 using Platform = Solderen.Games.Vagrant.Field.MovingPlatform;
+using IRoomConditionContext = Solderen.Games.Vagrant.Field.IRoomConditionContext;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -12,7 +13,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 /// Renders one loaded field: the player, the carried items and equipment, chests, traps,
 /// doors and the event conditions.
 /// </summary>
-public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<EventCommand>
+public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<EventCommand>, IRoomConditionContext
 {
     /// <summary>The bag category (GadgetBag.Categories index) an equipment kind files under.</summary>
     public static int BagCategory(string kind) => kind switch
@@ -334,83 +335,25 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         // Events start only with player control, no pending chain and the game not over, so one
         // cannot start over another.
         if (!Controlled || _pendingChain.Length > 0 || Battle?.GameOver == true) return;
-        foreach (Godot.Variant raw in Document.GetValueOrDefault("conditions", new Godot.Collections.Array()).AsGodotArray())
-        {
-            Godot.Collections.Dictionary condition = raw.AsGodotDictionary();
-            // Condition types form a bit mask; the event qualifies when any requested bit is set.
-            if (((int)condition["types"] & type) == 0) continue;
-            bool satisfied = true;
-            foreach (Godot.Variant rawTest in condition["tests"].AsGodotArray())
-            {
-                Godot.Collections.Dictionary test = rawTest.AsGodotDictionary();
-                if (Condition((int)test["op"], test["bytes"].AsGodotArray(), interaction,
-                        participants) == (bool)test["negate"]) { satisfied = false; break; }
-            }
-            if (satisfied)
-            {
-                int ev = (int)condition["event"];
-                Play((bool)condition["local"] ? $"event_z{Zone:d3}_m{Map:d2}_l{ev}" : $"event_evt{ev:d4}");
-                return;
-            }
-        }
+        // The conditions and their tests are the hosted field's: this view answers what they ask.
+        if (_conditions.Evaluate(Zone, Map, type, this, interaction, participants) is { } script) Play(script);
     }
 
-    private bool Condition(int op, Godot.Collections.Array bytes, (int X, int Z)? interaction,
-        (string Actor, string Target)? participants)
-    {
-        int B(int u) => bytes[u].AsInt32();
-        int U16(int y) => B(y) | B(y + 1) << 8;
-        System.Func<int, int> FlagAt = index => Flags[index];
-        // A reference with bit 12 set names a party slot; any other is an actor id,
-        // falling back to slot 1.
-        System.Func<int, string> Reference = value => (value & 0x1000) == 0
-            ? FindById(value) ?? "slot:1" : "slot:" + (value & 31);
-        // Only the high nibble of the selector matters; any nibble above 0x50 makes the test fail.
-        System.Func<int, int, int, bool> Compare = (left, right, how) => (how & 0xF0) switch
-        {
-            0x00 => left <= right, 0x10 => left >= right, 0x20 => left == right, 0x30 => left != right,
-            0x40 => left < right, 0x50 => left > right, _ => false,
-        };
-        (int X, int Z) Tile() => Player is { } p ? ((int)Mathf.Floor(p.Position.X / 128f), (int)Mathf.Floor(p.Position.Z / 128f)) : (-1, -1);
-        System.Action<int, int> Store = (flag, value) => Flags[flag] = value & 0xFF;
-        switch (op)
-        {
-            case 0x01: { (int x, int z) = Tile(); return x == B(0) && z == B(1); }
-            case 0x02: { (int x, int z) = Tile(); return x >= B(0) && x < B(0) + B(2) && z >= B(1) && z < B(1) + B(3); }
-            // The flag index is 10 bits: the low nibble of byte 0 gives the top four bits and byte
-            // 1 the low six; e.g. bytes 0x23, 0x48 give index 3 << 6 | 18 = 210. The high nibble
-            // of byte 0 picks the comparison.
-            case 0x03: return Compare(FlagAt((B(0) & 0x0F) << 6 | B(1) >> 2), B(2), B(0));
-            // The right side is a second flag, indexed by the low two bits of byte 1 and all of
-            // byte 2, so both flags share byte 1.
-            case 0x0F: return Compare(FlagAt((B(0) & 0x0F) << 6 | B(1) >> 2),
-                FlagAt((B(1) & 3) << 8 | B(2)), B(0));
-            case 0x04: return Actors.ContainsKey(Reference(U16(0))) && Actors[Reference(U16(0))].Visible;
-            case 0x05:
-            {
-                // Only selector 4 counts hostiles; other selectors count as zero.
-                int living = B(0) == 4 ? Battle?.HostileCount() ?? 0 : 0, output = U16(1);
-                // A nonzero output stores the value into that flag, truncated to 8 bits, and the
-                // test always passes.
-                if (output != 0) { Store(output, living); return true; }
-                return living != 0;
-            }
-            // The actor-target test only applies when there is no tile interaction.
-            case 0x06: return interaction is null && participants is { } pair && pair.Actor == Reference(U16(0)) && pair.Target == Reference(U16(2));
-            case 0x07:
-            {
-                string name = Reference(U16(0));
-                if (!Actors.ContainsKey(name) || Battle is null || !Battle.Combatants.ContainsKey(name)) return false;
-                int percent = Battle.HitPointPercent(name), output = U16(2);
-                if (output != 0) { Store(output, percent); return true; }
-                return percent != 0;
-            }
-            case 0x08: return interaction is { } spot && spot.X == B(0) && spot.Z == B(1);
-            case 0x09: return _control is not null && _control.Moving == false && Battle?.Busy != true;
-            case 0x10: return Battle is not null && Battle.Combatants.TryGetValue(Reference(U16(0)), out Combatant unit) && unit.Marked;
-            default: return false;
-        }
-    }
+    int[] IRoomConditionContext.Flags => Flags;
+    (int TileX, int TileZ) IRoomConditionContext.AshleyTile => Player is { } p
+        ? ((int)Mathf.Floor(p.Position.X / 128f), (int)Mathf.Floor(p.Position.Z / 128f)) : (-1, -1);
+    bool IRoomConditionContext.StandingStill => _control is not null && _control.Moving == false && Battle?.Busy != true;
+    int IRoomConditionContext.HostileCount => Battle?.HostileCount() ?? 0;
+    // A reference with bit 12 set names a party slot; any other is an actor id, falling back to
+    // slot 1.
+    string IRoomConditionContext.ResolveActor(int value) => (value & 0x1000) == 0
+        ? FindById(value) ?? "slot:1" : "slot:" + (value & 31);
+    bool IRoomConditionContext.IsActorVisible(string id) => Actors.ContainsKey(id) && Actors[id].Visible;
+    // Only a present actor that is also a combatant has a percentage.
+    int? IRoomConditionContext.HitPointPercent(string id) =>
+        Actors.ContainsKey(id) && Battle is not null && Battle.Combatants.ContainsKey(id) ? Battle.HitPointPercent(id) : null;
+    bool IRoomConditionContext.IsActorMarked(string id) =>
+        Battle is not null && Battle.Combatants.TryGetValue(id, out Combatant unit) && unit.Marked;
 
     /// <summary>Places a box over its anchor actor: centred above the head, below the feet
     /// when it would leave the top, and clamped inside the 320x240 view.</summary>

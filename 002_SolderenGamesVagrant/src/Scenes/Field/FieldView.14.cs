@@ -176,6 +176,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     private bool[] _marks = [];
     /// <summary>The collision rules over the tables above, shared with the hosted field.</summary>
     private readonly Solderen.Games.Vagrant.Field.RoomCollision _collision = new();
+    /// <summary>The room's event conditions, shared with the hosted field.</summary>
+    private readonly Solderen.Games.Vagrant.Field.RoomConditions _conditions = new();
 
     public readonly Dictionary<int, int> Items = [];
 

@@ -501,6 +501,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         for (var i = 0; i < links.Count; i++) zoneLinks[i] = (uint)links[i].AsInt64();
         // The collision rules read these same tables, so a tile opened here is open there too.
         _collision.Load(_columns, _rows, _heights, _marks, _ceilings, _attributes, zoneLinks);
+        _conditions.LoadFromJson(Document.GetValueOrDefault("conditions", new Godot.Collections.Array()).ToJson()
+            as System.Text.Json.Nodes.JsonArray);
     }
 
     /// The ceiling over a floor point: the tile's value sign-extended from its low 15 bits,
