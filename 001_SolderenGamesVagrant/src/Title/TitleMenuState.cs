@@ -67,9 +67,15 @@ public sealed class TitleMenuState
     public void CollectWordSlices(int index, bool opaqueLayer, ICollection<TitleWordSlice> destination)
     {
         var word = _words[index]; if (!word.Enabled) return;
+        CollectWordSlices(word.State, word.Row, word.Brightness, opaqueLayer, destination);
+    }
+
+    /// <summary>The slices of a word in the given motion, at the given row and brightness.</summary>
+    public static void CollectWordSlices(Motion motion, int wordRow, int brightness, bool opaqueLayer, ICollection<TitleWordSlice> destination)
+    {
         // Row 32 gives a center of 160, clipped to 176 with y0 16 and height 112. Row 96 gives
         // 224, and the 336 limit cuts its height to 112.
-        int center = word.State == Motion.Opened ? 192 : word.Row + 128; int y0 = 0, height = 128;
+        int center = motion == Motion.Opened ? 192 : wordRow + 128; int y0 = 0, height = 128;
         if (center < 176) { y0 = 176 - center; height = center - 48; center = 176; }
         if (center + height > 336) height = 336 - center;
         if (height <= 0) return;
@@ -77,12 +83,12 @@ public sealed class TitleMenuState
         {
             // Bits 5-6 of the row pick a band: 0 is skipped, 1 fades in, 2 is full and 3 fades
             // out.
-            int row = i + word.Row, state = row >> 5 & 3; if (state == 0) continue;
+            int row = i + wordRow, state = row >> 5 & 3; if (state == 0) continue;
             bool opaque; int scale;
             // In bands 1 and 3 the scale is linear in the row. Row 48 at full brightness gives 64,
             // drawn at 0.5.
-            if (word.State == Motion.Opened || state == 2) { opaque = word.Brightness == 128; scale = word.Brightness; }
-            else { opaque = false; scale = state == 1 ? word.Brightness * (row - 32) >> 5 : word.Brightness * (127 - row) >> 5; }
+            if (motion == Motion.Opened || state == 2) { opaque = brightness == 128; scale = brightness; }
+            else { opaque = false; scale = state == 1 ? brightness * (row - 32) >> 5 : brightness * (127 - row) >> 5; }
             // Opaque and translucent slices are collected in separate passes, and only
             // full-brightness slices are opaque.
             if (opaqueLayer != opaque) continue;

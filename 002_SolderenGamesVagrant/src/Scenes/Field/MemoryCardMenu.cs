@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Godot;
 using Solderen.Games.Vagrant.Runtime;
+using MemoryCardPresenter = Solderen.Games.Vagrant.Field.MemoryCardPresenter;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -551,7 +552,7 @@ public sealed partial class MemoryCardMenu : RetailScreen
             FieldView.Band(this, new Vector2(e.X + 2, e.Y + 2), new Vector2(e.X + 2 + e.Width, e.Y + 2 + e.Height),
                 new Color(0, 0, 0, .5f), new Color(0, 0, 0, .5f), Vector2.One, false);
             FieldView.Band(this, new Vector2(e.X, e.Y), new Vector2(e.X + e.Width, e.Y + e.Height),
-                BarColour(8 - e.Outer, e.Inner), BarColour(e.Outer, e.Inner), Vector2.One, false);
+                MemoryCardPresenter.BarColour(8 - e.Outer, e.Inner).ToGodot(), MemoryCardPresenter.BarColour(e.Outer, e.Inner).ToGodot(), Vector2.One, false);
             Print(e.Text, e.X + 6, e.Y);
             if (e.File >= 0) DrawFile(e);
         }

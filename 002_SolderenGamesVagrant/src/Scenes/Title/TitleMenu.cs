@@ -2,6 +2,7 @@ using System;
 using Godot;
 using Solderen.Games.Vagrant.Installation;
 using Solderen.Games.Vagrant.Runtime;
+using Solderen.Games.Vagrant.Title;
 
 namespace Solderen.Games.Vagrant.Scenes.Title;
 
@@ -175,6 +176,45 @@ public partial class TitleMenu : Node2D
         else word.Texture.Update(image);
         word.Recoloured = false;
         return word.Texture;
+    }
+
+    /// <summary>
+    /// Draws one layer: the glows clipped to the panel, or the word rows of full brightness
+    /// (Opaque) or fading (Additive) as the engine-free title menu slices them. Words are drawn
+    /// from the last to the first, so word 0 ends on top.
+    /// </summary>
+    public void DrawLayer(CanvasItem layer, Layer kind)
+    {
+        var slices = new System.Collections.Generic.List<TitleWordSlice>();
+        for (int w = _words.Length - 1; w >= 0; w--)
+        {
+            var word = _words[w];
+            if (word is null || !word.Enabled) continue;
+            if (kind == Layer.Glow)
+            {
+                if (word.Glow <= 0 || w >= _content.TitleGlows.Length || _content.TitleGlows[w] is not { } glow) continue;
+                Vector2I origin = _content.TitleGlowOrigins[w];
+                // An opened word's glow stays 64 right of its origin; otherwise it follows GlowRow
+                // across and 16 above the row.
+                float clipX = word.State == Motion.Opened ? origin.X + 64 : origin.X + word.GlowRow;
+                float clipY = origin.Y + word.GlowRow - 16;
+                float x0 = Math.Max(clipX, Panel.Position.X), y0 = Math.Max(clipY, Panel.Position.Y);
+                float x1 = Math.Min(clipX + glow.GetWidth(), Panel.End.X), y1 = Math.Min(clipY + glow.GetHeight(), Panel.End.Y);
+                if (x1 <= x0 || y1 <= y0) continue;
+                float intensity = word.Glow / (float)Panel.Size.Y;
+                layer.DrawTextureRectRegion(glow, new Rect2(x0, y0, x1 - x0, y1 - y0),
+                    new Rect2(x0 - clipX, y0 - clipY, x1 - x0, y1 - y0), new Color(intensity, intensity, intensity));
+                continue;
+            }
+            slices.Clear();
+            TitleMenuState.CollectWordSlices((TitleMenuState.Motion)word.State, word.Row, word.Brightness, kind == Layer.Opaque, slices);
+            if (slices.Count == 0) continue;
+            var texture = Texture(w);
+            // Each slice is one row high, copied at its own width.
+            foreach (var slice in slices)
+                layer.DrawTextureRectRegion(texture, new Rect2(slice.DestX, slice.DestY, slice.Width, 1),
+                    new Rect2(slice.SrcX, slice.SrcY, slice.Width, 1), new Color(slice.Scale, slice.Scale, slice.Scale));
+        }
     }
 
     public enum Motion { Resting, Rising, Falling, Opened }
