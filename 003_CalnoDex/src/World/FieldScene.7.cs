@@ -75,6 +75,17 @@ public partial class FieldScene : Node3D {
         return writer;
     }
 
+    /// <summary>
+    /// Starts one scripted camera motion: the eye and target glide in a line to the given points
+    /// and the view rolls to the given angle, all over the same ticks.
+    /// </summary>
+    public Error StartHwCamera(Vector3 eye, Vector3 target, float angle, int ticks) {
+        SetCameraScriptMode(true);
+        var error = GuideCamera(CameraPart.Eye, eye, ticks, default, default);
+        if (error == Error.Ok) error = GuideCamera(CameraPart.Target, target, ticks, default, default);
+        return error == Error.Ok ? SetCameraScalar(CameraPart.Roll, angle, ticks) : error;
+    }
+
     public void SetCameraMomentum(bool eye, bool target) {
         CameraMomentum[0] = (eye, false, Vector3.Zero, Vector3.Zero);
         CameraMomentum[1] = (target, false, Vector3.Zero, Vector3.Zero);

@@ -289,11 +289,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                     player.QueueFree();
                 }
             },
-            Camera = () => (Field.Cx, Field.Cz, Field.Yaw),
-            Sequence = id => _ = _events.Send(
-                $"room.{SafeKey(_world.Room)}.{SafeKey(_flows[_world.FlowSlot ?? 0])}#sections",
-                "room.sequence",
-                ("args", new Godot.Collections.Array { id })),
+            Camera = () => (EventEye, EventLookAt, Gameplay.Projection),
+            Sequence = id => _driver.PlaySequence(_content.Field.EffectSequence(id)),
             SequenceEnded = () =>
             {
                 // Each queued camera motion starts only when the previous sequence ends.
@@ -304,7 +301,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                     Field?.StartHwCamera(motion.Camera, motion.Focus, motion.Angle, ticks);
                 }
             },
-            SkyShift = (background, colour, alpha) => Field.TintBackground(background, colour, alpha),
+            SkyShift = (background, colour, alpha) => TransformPalette("sky", background, colour, alpha),
             // Trails ride the source actor's moving bone.
             Trail = (actor, part, strip, on) =>
             {
@@ -321,7 +318,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
             },
             RevealTrap = TrapSeen,
             WeaponGlow = static (actor, posture) => actor.WeaponGlow(posture),
-            HoldPlatforms = mask => Field.RuntimePlatformsHeld = (mask & 0x7ff) == 0x7ff,
+            HoldPlatforms = frames => _platformHold = frames,
             ActorSound = static (actor, mask) => actor.PostureSounds(mask),
             Rumble = envelope => Vibration.Start(envelope, 1)
         };
