@@ -41,6 +41,12 @@ public partial class FieldScene
         }
         // The tint rewrites the materials' albedo, which the vertex-lit copies take over.
         SyncVertexLitMaterials();
+        // A rig's clip has ended once its player stops outside a pose blend: the sequence starts
+        // its next clip, or ends and releases its waits and any queued request.
+        foreach (var id in RigSequences.Keys.ToArray())
+            if (Rigs.TryGetValue(id, out var rig) && !rig.Player.IsPlaying() && !RigPoseTransitions.ContainsKey(id))
+                AdvanceRigSequence(id);
+        NotifyRigCompletions();
         // Walk phases start once the turn or glide before them has ended, and the command waits
         // complete against the state the jobs above left.
         AdvanceCommands();
