@@ -207,8 +207,8 @@ public sealed partial class EventActor
     {
         // While the body is moving, its live shape position is read instead of the last value set,
         // so the reading follows the walk frame by frame.
-        get => Activity.HasFlag(ActorActivity.Walking) && Scene is not null && Scene.TryGetActorShape(Id,
-            out var shape) ? shape.Position : _position;
+        get => Activity.HasFlag(ActorActivity.Walking) && Scene is not null && Scene.Actors.TryGetValue(Id,
+            out var node) ? RetailSpace.AffineInverse() * node.Position : _position;
         set
         {
             // With a live scene the value goes straight to the scene in engine space and the
