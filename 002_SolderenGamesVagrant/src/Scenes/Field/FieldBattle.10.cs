@@ -564,7 +564,7 @@ public sealed partial class FieldBattle
     {
         FinalFormBlock block = _finalForm;
         // The boss pitches for the first 14 steps of the swoop.
-        c.Pitched = block.Step < 14;
+        c.Pitched = block.StepIndex < 14;
         c.Plans.Clear();
         int x = (int)c.Actor.Position.X;
         int y = (int)c.Actor.Position.Y;
@@ -573,10 +573,10 @@ public sealed partial class FieldBattle
         {
             block.Unhurt = true;
             block.Heading = (3072 - (Angle(x - RoomCentre, z - RoomCentre) & 4095)) & 4095;
-            block.Step = 0;
+            block.StepIndex = 0;
             block.Swooping = true;
         }
-        else if (block.Step >= block.Path.Length)
+        else if (block.StepIndex >= block.Path.Length)
         {
             // The swoop waits at its last step until the player is idle and no enemy cast or
             // release is pending.
@@ -590,12 +590,12 @@ public sealed partial class FieldBattle
             block.Angle = (3072 - (Angle(RoomCentre - x, RoomCentre - z) & 4095)) & 4095;
             return true;
         }
-        (int forward, int rise) = block.Path[block.Step];
+        (int forward, int rise) = block.Path[block.StepIndex];
         // Each step moves forward along the fixed heading and rises by the path's amount, in
         // 12-bit fixed point.
         FlyFor(c, (x << 12) + Cos(block.Heading) * forward, (y + rise) << 12, (z << 12) + Sin(block.Heading) * forward);
         block.Measured = false;
-        block.Step++;
+        block.StepIndex++;
         return false;
     }
 

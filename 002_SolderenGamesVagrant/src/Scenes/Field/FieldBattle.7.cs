@@ -338,7 +338,7 @@ public sealed partial class FieldBattle
         {
             mind.Behaviour = Behaviour.FinalForm;
             mind.NeverRemembers = true;
-            _finalForm = new FinalFormBlock { Owner = c, Path = _view.Content.Field.SwoopPath() };
+            _finalForm = new FinalFormBlock(c, _view.Content.Field.SwoopPath());
         }
         Relate(c);
         // Links any follower still carrying the Poison placeholder as its leader to the first mind

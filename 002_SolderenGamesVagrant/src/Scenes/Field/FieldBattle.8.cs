@@ -58,7 +58,7 @@ public sealed partial class FieldBattle
         if (m.LastCommand != m.Command) Voice(c, 1, FlinchFront);
         m.LastCommand = m.Command;
         m.Tile = tile;
-        if (m.Order is Order.Advance or Order.CloseUnbounded)
+        if (m.Order is Order.Path or Order.Away)
         {
             // When all eight ring slots are filled and the last four positions repeat the first
             // four, the advance is going round in a loop. The fighter then stops for 0x1E ticks.

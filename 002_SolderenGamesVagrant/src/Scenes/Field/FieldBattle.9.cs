@@ -690,7 +690,7 @@ public sealed partial class FieldBattle
         m.Goal = tile;
         SetMode(c, 2);
         var target = Centre(tile, _view.FloorAt(Centre(tile, 0f)) ?? c.Actor.Position.Y);
-        m.Order = (target - c.Actor.Position).LengthSquared() < radius * radius ? Order.None : Order.Path;
+        m.Order = (target - c.Actor.Position).LengthSquared() < radius * radius ? Order.Stand : Order.Path;
     }
 
     private void Wander(Combatant c)
@@ -799,7 +799,7 @@ public sealed partial class FieldBattle
                 return;
             case 2:
                 m.Goal = m.WalkTile;
-                m.Order = m.Goal == m.Tile ? Order.None : Order.Path;
+                m.Order = m.Goal == m.Tile ? Order.Stand : Order.Path;
                 Stalled(m);
                 if (m.Goal == m.Tile || m.Stall == 0) m.WanderState = 0;
                 return;
