@@ -332,8 +332,8 @@ public sealed partial class FieldBattle {
             var status = _view.Content.Field.Status(bit);
             // A status applies only if the fighter is not immune and no blocking bit is already
             // set.
-            return (status.Immunity & fighter.Immunity) == 0
-                && (status.BitsOff & fighter.Status) == 0;
+            return (status.Delays & fighter.Immunity) == 0
+                && (status.AnyFlags & fighter.Status) == 0;
         }
         bool HasBlade() => fighter.Blade.Id != 0;
         bool HasArmour() {
@@ -513,11 +513,11 @@ public sealed partial class FieldBattle {
     private bool Afflict(Outcome target, int bit) {
         var who = target.Who;
         var bits = _view.Content.Field.Status(bit);
-        if (who.Object || (who.Status & bits.BitsOff) != 0) return false;
+        if (who.Object || (who.Status & bits.AnyFlags) != 0) return false;
         // Only bits the status allows and the fighter lacks, or bits it toggles, are set; toggled
         // bits already present are cleared.
-        var set = bits.Immunity & ~who.Immunity & (~who.Status | bits.Bits);
-        var clear = bits.Bits & who.Status;
+        var set = bits.Delays & ~who.Immunity & (~who.Status | bits.AllFlags);
+        var clear = bits.AllFlags & who.Status;
         target.Set |= set;
         target.Clear |= clear;
         return (set | clear) != 0;
@@ -525,7 +525,7 @@ public sealed partial class FieldBattle {
 
     private bool Cure(Outcome target, int bit) {
         if (target.Who.Object) return false;
-        var status = _view.Content.Field.Status(bit).Immunity & target.Who.Status;
+        var status = _view.Content.Field.Status(bit).Delays & target.Who.Status;
         target.Clear |= status;
         return status != 0;
     }

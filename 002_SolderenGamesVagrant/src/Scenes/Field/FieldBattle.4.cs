@@ -110,7 +110,7 @@ public sealed partial class FieldBattle
     /// The chosen limb is only kept when the target kind is limb-wise and a limb was chosen (limb
     /// &gt;= 0); otherwise the default struck limb is used.
     /// </summary>
-    List<(Combatant, int)> Request(ActionRecord record, Combatant target, int limb) => [(target, _view.Content.Field.TargetKind(record.TargetKind).Limbwise && limb >= 0 ? limb : target.Struck)];
+    List<(Combatant, int)> Request(ActionRecord record, Combatant target, int limb) => [(target, _view.Content.Field.TargetKind(record.TargetKind).Targetability && limb >= 0 ? limb : target.Struck)];
 
     bool StepAbilities()
     {
@@ -457,7 +457,7 @@ public sealed partial class FieldBattle
         var magical = MostMagic(c) != 0;
         for (var effect = 0; effect < 32; effect++)
             if ((s.Statuses >> effect & 1) != 0 && (effect != 12 || magical))
-                affliction += _view.Content.Field.Status(effect).Coefficient;
+                affliction += _view.Content.Field.Status(effect).AILevel;
         if (s.Hp == 0) affliction -= 128;
         // Below about 34% HP (44/128) a further -84 applies.
         if (s.Hp * 128 < s.MaxHp * 44) affliction -= 84;

@@ -228,9 +228,9 @@ public sealed partial class FieldBattle
             if (frames / 120 > 0) fighter.Hp = Math.Min(fighter.Hp - 1 + frames / 120, fighter.MaxHp);
             if (frames / 180 > 0) fighter.Mp = Math.Min(fighter.Mp - 1 + frames / 180, fighter.MaxMp);
             if (fighter.Has(Poison))
-                fighter.Hp = Math.Max(0, fighter.Hp - twelfths / _view.Content.Field.Status(StatusBits[Poison]).Step * (fighter.MaxHp * 5) / 100);
+                fighter.Hp = Math.Max(0, fighter.Hp - twelfths / _view.Content.Field.Status(StatusBits[Poison]).Pulse * (fighter.MaxHp * 5) / 100);
             if (fighter.Has(Regen))
-                fighter.Hp = Math.Max(0, fighter.Hp + twelfths / _view.Content.Field.Status(StatusBits[Regen]).Step * (fighter.MaxHp * 5) / 100);
+                fighter.Hp = Math.Max(0, fighter.Hp + twelfths / _view.Content.Field.Status(StatusBits[Regen]).Pulse * (fighter.MaxHp * 5) / 100);
             for (int group = 0; group < 5; group++)
             {
                 uint bit = _view.Content.Field.StatusGroup(group);
@@ -500,7 +500,7 @@ public sealed partial class FieldBattle
         {
             // Ashley is never a target of her own sphere.
             if (ReferenceEquals(c, Ashley)) continue;
-            if (!Takes(c, _view.Content.Field.TargetKind(_view.Content.Field.Action(1).TargetKind).Arrangement)) continue;
+            if (!Takes(c, _view.Content.Field.TargetKind(_view.Content.Field.Action(1).TargetKind).Effect)) continue;
             var limbs = new List<int>();
             bool seen = false;
             for (int i = 0; i < c.Limbs.Count; i++)

@@ -169,7 +169,7 @@ public sealed partial class FieldBattle
         {
             if ((c.Status & (1u << 14)) != 0)
             {
-                c.Timers[5] = content.Status(14).OneSecond;
+                c.Timers[5] = content.Status(14).Pulse;
                 // Poison deals 5% of current HP plus a random amount, at least 1, and never drops
                 // HP below zero. Example: 100 HP and a roll of 3 gives 8.
                 int poison = c.Hp / 20 + Random(6);
@@ -179,7 +179,7 @@ public sealed partial class FieldBattle
             }
             else if ((c.Status & (1u << Numbness)) != 0)
             {
-                c.Timers[5] = content.Status(Numbness).OneSecond;
+                c.Timers[5] = content.Status(Numbness).Pulse;
                 // Numbness changes HP by 5% of max minus 2 plus a bell-shaped roll, clamped to
                 // 0..MaxHp; limbs get one eighth of that.
                 int delta = c.MaxHp / 20 - 2 + Bell(5);
