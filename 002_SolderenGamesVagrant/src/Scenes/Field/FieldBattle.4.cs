@@ -448,7 +448,7 @@ public sealed partial class FieldBattle
         var mind = from.Mind;
         // Relations are two-bit values taken from bits 6 and 7, and only for indexes 0 to 15; any
         // other index, or a missing mind, counts as 0.
-        return mind is not null && (uint)to.Index < 16 ? (mind.Relations[to.Index] >> 6) & 3 : 0;
+        return mind is not null && (uint)to.Index < 16 ? (int)((mind.Relations[to.Index] >> 6) & 3) : 0;
     }
 
     int WellBeing(Combatant c, Standing s)

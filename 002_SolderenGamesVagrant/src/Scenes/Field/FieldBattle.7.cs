@@ -190,7 +190,7 @@ public sealed partial class FieldBattle
         if ((c.Status & (1u << 4)) != 0 && c.SlowingLimbs is (var first, var second))
             if (LimbLevel(c, first) >= 2 || LimbLevel(c, second) >= 2)
                 c.ClearStatus(4, content);
-        if (c == Ashley && c.SlowingLimbs is { } slowing && slowing.First != 0)
+        if (c == Ashley && c.SlowingLimbs is { } slowing && slowing.Left != 0)
         {
             for (int limb = 0; limb < 4; limb++)
                 if (LimbLevel(c, limb) >= 2) c.ClearStatus(content.CrippledBit(limb), content);
