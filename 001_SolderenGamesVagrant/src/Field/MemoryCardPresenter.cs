@@ -34,7 +34,7 @@ public sealed class MemoryCardPresenter
     /// inner/8 moves from blue to teal and outer/8 from the bright pair to the dark pair. Inner 0
     /// with outer 8 gives BlueDark.
     /// </summary>
-    static Rgba32 BarColour(int outer, int inner)
+    internal static Rgba32 BarColour(int outer, int inner)
         => Lerp(Lerp(BlueBright, TealBright, inner / 8f), Lerp(BlueDark, TealDark, inner / 8f), outer / 8f);
 
     /// <summary>

@@ -269,7 +269,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         return new Vector2(unit * PixelAspect, unit);
     }
 
-    public static (Vector2 Unit, Vector2 Edge) Pin(Vector2 size, int side)
+    public static (Vector2 Unit, Vector2 Offset) Pin(Vector2 size, int side)
     {
         var unit = Unit(size);
         // Leftover window space after scaling. side picks the horizontal placement: 0 pins to the

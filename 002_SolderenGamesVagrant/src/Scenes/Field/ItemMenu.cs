@@ -970,7 +970,7 @@ public sealed partial class ItemMenu : RetailScreen
     void Side(int side)
     {
         // This sets the pin for the given screen side; later drawing is placed relative to it.
-        _pin = FieldView.Pin(Size, side).Pin;
+        _pin = FieldView.Pin(Size, side).Offset;
         DrawSetTransform(_pin);
     }
 

@@ -766,7 +766,7 @@ public sealed partial class MapCanvas : RetailScreen
 				new Godot.Vector2(source.Position.X, source.End.Y) / size,
 			];
 			var colour = tint ?? Godot.Colors.White;
-			DrawPrimitive(corners.Select(p => p * unit).ToArray(), [colour, colour, colour, colour], uvs, texture);
+			DrawPrimitive(corners.Select(p => p * unit).ToArray(), new[] { colour, colour, colour, colour }, uvs, texture);
 		}
 
 		float turn = _yaw * Godot.Mathf.Tau / 4096f;

@@ -504,6 +504,9 @@ public sealed partial class MemoryCardMenu : RetailScreen
         item.DrawSetTransform(position, 0, scale);
     }
 
+    /// <summary>A plate's bar colour, as 001's card presenter blends it.</summary>
+    private static Color BarColour(int outer, int inner) => Solderen.Games.Vagrant.Field.MemoryCardPresenter.BarColour(outer, inner).ToGodot();
+
     private void Print(string text, float x, float y, Color? colour = null)
     {
         if (_font is null || text.Length == 0) return;

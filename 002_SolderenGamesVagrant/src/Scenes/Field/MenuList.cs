@@ -119,7 +119,7 @@ public sealed partial class MenuList : RetailScreen
                     // size in screen units; the scale is undone straight after so bars and
                     // sprites, which scale their own rectangles, are not scaled twice.
                     DrawSetTransform(offset, 0, unit);
-                    DrawString(_system, new(p.X + 6, y + 1 + 12), _entries[i], size: 12);
+                    DrawString(_system, new(p.X + 6, y + 1 + 12), _entries[i], fontSize: 12);
                     DrawSetTransform(offset, 0, Vector2.One);
                 }
             }
@@ -231,7 +231,7 @@ public sealed partial class MenuList : RetailScreen
                 var lines = _help.Split('\n');
                 // Only the first four lines of help are printed; later ones are dropped.
                 for (var i = 0; i < lines.Length && i < 4; i++)
-                    DrawString(_system, new(16, 190 + 13 * i + 12), lines[i], size: 12);
+                    DrawString(_system, new(16, 190 + 13 * i + 12), lines[i], fontSize: 12);
             }
         }
 
@@ -254,7 +254,7 @@ public sealed partial class MenuList : RetailScreen
         DrawSetTransform(offset, 0, unit);
         // The baseline is 13 below the bar's top: one unit of margin plus the 12-point font
         // height.
-        DrawString(_system, new(x, 18 + 16 * row + 1 + 12), text, size: 12, modulate: colour ?? Colors.White);
+        DrawString(_system, new(x, 18 + 16 * row + 1 + 12), text, fontSize: 12, modulate: colour ?? Colors.White);
         DrawSetTransform(offset, 0, Vector2.One);
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class Minimap:RetailScreen
 		Resized+=Place;
 		Place();
 	}
-	Vector2 Unit=>FieldView.Pin(Size,2).Pixel;
+	Vector2 Unit=>FieldView.Pin(Size,2).Unit;
 	/// <param name="rooms">The rooms of the current zone; the first is always drawn, with its layers.</param>
 	/// <param name="visited">The (zone,map) pairs of the rooms that have been seen; only these of the
 	/// other rooms are drawn.</param>
@@ -111,7 +111,7 @@ public sealed partial class Minimap:RetailScreen
 		[
 			new(215,155),new(313,155),new(313,220),new(215,220),new(215,155)
 		];
-		Vector2 Origin=FieldView.Pin(Size,2).Origin;
+		Vector2 Origin=FieldView.Pin(Size,2).Offset;
 		// The half-pixel offset centres each one-pixel-wide line on its pixel instead of on a
 		// pixel edge.
 		for(int i=0;i<points.Length;i++) points[i]=Origin+(points[i]+new Vector2(0.5f,0.5f))*pixel;
@@ -155,15 +155,15 @@ public sealed partial class Minimap:RetailScreen
 				// Quads that reference a vertex past the room's vertex list are skipped, not drawn
 				// partly.
 				if(Math.Max(Math.Max(x0,x1),Math.Max(x2,x3))>=m.points.Length) continue;
-				_area.DrawPrimitive([m.points[x0],m.points[x1],m.points[x2]],[opaque,opaque,opaque],null,null);
-				_area.DrawPrimitive([m.points[x0],m.points[x2],m.points[x3]],[opaque,opaque,opaque],null,null);
+				_area.DrawPrimitive([m.points[x0],m.points[x1],m.points[x2]],[opaque,opaque,opaque],[],null);
+				_area.DrawPrimitive([m.points[x0],m.points[x2],m.points[x3]],[opaque,opaque,opaque],[],null);
 			}
 			foreach(Godot.Variant t in poly["triangles"].AsGodotArray())
 			{
 				Godot.Collections.Array c=t.AsGodotArray();
 				if(c[0].AsInt32()<m.points.Length&&c[1].AsInt32()<m.points.Length&&c[2].AsInt32()<m.points.Length)
 					_area.DrawPrimitive(
-					[m.points[c[0].AsInt32()],m.points[c[1].AsInt32()],m.points[c[2].AsInt32()]],[opaque,opaque,opaque],null,null);
+					[m.points[c[0].AsInt32()],m.points[c[1].AsInt32()],m.points[c[2].AsInt32()]],[opaque,opaque,opaque],[],null);
 			}
 			Godot.Collections.Array marks=poly["markers"].AsGodotArray();
 			for(int i2=0;i2<marks.Count;i2++)
