@@ -1,7 +1,9 @@
 using System.Numerics;
 using System.Text.Json;
+using CalnoDex.Data;
 using CalnoDex.Flow;
 using CalnoDex.World;
+using Solderen.Games.Vagrant.Runtime;
 using FlowCommand = CalnoDex.Data.FieldCommand;
 
 namespace Solderen.Games.Vagrant.Field;
@@ -346,7 +348,7 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
     /// missing thread therefore finishes at the next Step.
     /// </summary>
     private bool Active(int slot) => _runtime is not null && (uint)slot < _flows.Length && _runtime.Status(slot) is
-        not (FlowStatus.Completed or FlowStatus.Cancelled or FlowStatus.Failed or FlowStatus.BudgetExceeded);
+        not (FlowStatus.Complete or FlowStatus.Cancelled or FlowStatus.Faulted or FlowStatus.BudgetExceeded);
 
     void IFlowPresentation<EventCommand>.Present(in PresentationReceipt receipt, in EventCommand command)
     {
@@ -559,19 +561,19 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
             case "actor.turn":
                 return new ActorTurn(actor, Frames(args, "heading"), Int(args, "direction"), Single(args, "frames"), Frames(args, "frames_per_turn"));
             case "actor.glide":
-                return new ActorGlide(actor, V(args.GetProperty("destination")), Flag(args, "relative"), Frames(args, "frames_per_unit"));
+                return new ActorGlide(actor, V(args.GetProperty("destination")).ToGodot(), Flag(args, "relative"), Frames(args, "frames_per_unit"));
             case "actor.walk":
-                return new ActorWalkTo(actor, V(args.GetProperty("destination")), Flag(args, "relative"), Single(args, "heading"), Frames(args, "frames_per_unit"), Frames(args, "frames_per_turn"));
+                return new ActorWalkTo(actor, V(args.GetProperty("destination")).ToGodot(), Flag(args, "relative"), Single(args, "heading"), Frames(args, "frames_per_unit"), Frames(args, "frames_per_turn"));
             case "actor.play": case "actor.queue":
                 return new ActorClip(actor, Name(args, "clip"), type == "actor.queue", Bool(args, "loop"), Frames(args, "blend_seconds"), Frames(args, "start_seconds"));
             case "actor.shape":
-                return new ActorReshape(actor, Point(args, "angles"), Flag(args, "relative"), Frames(args, "frames_per_turn"), Point(args, "scale"), Frames(args, "frames"));
+                return new ActorReshape(actor, Point(args, "angles")?.ToGodot(), Flag(args, "relative"), Frames(args, "frames_per_turn"), Point(args, "scale")?.ToGodot(), Frames(args, "frames"));
             case "actor.sway": return new ActorSway(actor, Int(args, "period"));
             case "actor.rim":
             {
                 var tint = Point(args, "tint");
                 // An authored tint gets an alpha of 1; with no tint the rim keeps none.
-                return new ActorRimCommand(actor, Point(args, "offset") ?? Vector3.Zero, Frames(args, "push"), tint is { } t ? new Vector4(t, 1) : null);
+                return new ActorRimCommand(actor, (Point(args, "offset") ?? Vector3.Zero).ToGodot(), Frames(args, "push"), tint is { } t ? new Vector4(t, 1).ToGodotColor() : null);
             }
             case "actor.wait": return new ActorWait(actor, (ActorActivity)(byte)Int(args, "activity"));
             case "actor.spawn":
@@ -670,7 +672,7 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
         var part = Name(args, "part") == "eye" ? CameraPart.Eye : CameraPart.Target;
         FlowCommand? bound = type switch
         {
-            "camera.stage" => new CameraStage(part, Point(args.GetProperty("position"))),
+            "camera.stage" => new CameraStage(part, Point(args.GetProperty("position")).ToGodot()),
             "camera.snap" => new CameraSnap(part),
             "camera.guide" => new CameraGuide(part, Name(args, "path") switch { "radius" => CameraPathKind.Radius,
                 "orbit" => CameraPathKind.Orbit, "turn" => CameraPathKind.Turn, "follow" => CameraPathKind.Follow, "actor" => CameraPathKind.Actor, _ => CameraPathKind.Line },
@@ -680,12 +682,12 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
                 Direction = I(args, "direction"), Turn = V(args, "turn"), DistanceScale = V(args, "distance_scale", 1), EndHeight = V(args, "end_height"),
                 Actor = Name(args, "actor"),
                 Bone = args.TryGetProperty("bone", out var bone) ? Coord(bone) : null,
-                Offset = args.TryGetProperty("offset", out var offset) ? Point(offset) : Vector3.Zero
+                Offset = (args.TryGetProperty("offset", out var offset) ? Point(offset) : Vector3.Zero).ToGodot()
             },
             "camera.wait" => new CameraStillWait(I(args, "mask")),
             "camera.roll" => new CameraRollTo(V(args, "angle"), I(args, "direction"), I(args, "ease"), V(args, "frames")),
             "camera.projection" => new CameraProjectionTo(V(args, "value"), I(args, "ease"), V(args, "frames")),
-            "camera.shake" => new CameraShake(I(args, "cycles"), V(args, "amplitude"), Point(args.GetProperty("eye_axes")), Point(args.GetProperty("target_axes")), (CameraShakeEnvelope)(byte)(I(args, "envelope") & 3), V(args, "frames")),
+            "camera.shake" => new CameraShake(I(args, "cycles"), V(args, "amplitude"), Point(args.GetProperty("eye_axes")).ToGodot(), Point(args.GetProperty("target_axes")).ToGodot(), (CameraShakeEnvelope)(byte)(I(args, "envelope") & 3), V(args, "frames")),
             "camera.anchor" => new CameraAnchorTo(Name(args, "actor")),
             "camera.momentum" => new CameraMomentumOf(Flag(args, "eye"), Flag(args, "target")),
             "camera.stop" => new CameraStop(),
@@ -1007,16 +1009,16 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
         static string? S(JsonElement a, string key) => a.TryGetProperty(key, out var v) ? v.GetString() : null;
         return type switch
         {
-            "screen.fade" => new ScreenFade((S(args, "mode")) switch { "subtract" => ScreenFadeMode.Subtract, "add" => ScreenFadeMode.Add, _ => ScreenFadeMode.Replace }, B(args, "out", true), F(args, "rate")),
+            "screen.fade" => new ScreenFade((S(args, "mode")) switch { "subtract" => ScreenFadeMode.Subtract, "add" => ScreenFadeMode.Add, _ => ScreenFadeMode.Mix }, B(args, "out", true), F(args, "rate")),
             "screen.blank" => new ScreenBlank(B(args, "blank")),
             "screen.wait" => new ScreenFadeWait(),
             "screen.echo" => new ScreenEchoCommand
             {
                 Reset = B(args, "reset"), Preset = B(args, "preset"), Enabled = BN(args, "enabled"), StopFrames = F(args, "stop_frames"),
-                Blend = (S(args, "blend")) switch { null => null, "add" => ScreenEchoBlend.Add, "subtract" => ScreenEchoBlend.Subtract, "quarter_add" => ScreenEchoBlend.QuarterAdd, _ => ScreenEchoBlend.Normal },
-                Scale = args.TryGetProperty("scale", out var sc) ? V(sc) : null,
-                Tint = args.TryGetProperty("tint", out var tn) ? new Vector3(tn[0].GetSingle(), tn[1].GetSingle(), tn[2].GetSingle()) : null,
-                Offset = args.TryGetProperty("offset", out var ov) ? V(ov) : null, Trail = BN(args, "trail"), Depth = FN(args, "depth"), Turn = FN(args, "turn"), Ease = I(args, "ease"), Frames = F(args, "frames")
+                Blend = (S(args, "blend")) switch { null => null, "add" => ScreenEchoBlend.Add, "subtract" => ScreenEchoBlend.Subtract, "quarter_add" => ScreenEchoBlend.QuarterAdd, _ => ScreenEchoBlend.Half },
+                Scale = args.TryGetProperty("scale", out var sc) ? V(sc).ToGodot() : null,
+                Tint = args.TryGetProperty("tint", out var tn) ? new Vector3(tn[0].GetSingle(), tn[1].GetSingle(), tn[2].GetSingle()).ToGodot() : null,
+                Offset = args.TryGetProperty("offset", out var ov) ? V(ov).ToGodot() : null, Trail = BN(args, "trail"), Depth = FN(args, "depth"), Turn = FN(args, "turn"), Ease = I(args, "ease"), Frames = F(args, "frames")
             },
             "screen.warp" => new ScreenWarp(F(args, "scale"), F(args, "falloff"), I(args, "ease"), F(args, "frames"), B(args, "unless_busy")),
             "screen.scanlines" => new ScreenScanlines(F(args, "amount"), F(args, "period_frames")),
@@ -1024,9 +1026,9 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
             "screen.filters_off" => new ScreenFiltersOff(),
             "screen.transition" => new ScreenTransition(I(args, "effect"), I(args, "speed")),
             "screen.frame" => new ScreenFrame(B(args, "on")),
-            "picture.set" => new PictureSet(I(args, "layer"), (S(args, "blend")) switch { "add_until_full" => ScreenPictureBlend.AddUntilFull, "quarter_add" => ScreenPictureBlend.QuarterAdd, "wipe" => ScreenPictureBlend.Wipe, _ => ScreenPictureBlend.Normal }
-                , V(args.GetProperty("position")), F(args, "scale"), F(args, "brightness"), B(args, "behind"), args.TryGetProperty("rows", out var rows) ? [.. rows.EnumerateArray().Select(row => row.GetInt32())] : []),
-            "picture.ease" => new PictureEase(I(args, "layer"), V(args.GetProperty("position")), F(args, "scale"), F(args, "brightness"), I(args, "ease"), F(args, "frames")),
+            "picture.set" => new PictureSet(I(args, "layer"), (S(args, "blend")) switch { "add_until_full" => ScreenPictureBlend.AddUntilFull, "quarter_add" => ScreenPictureBlend.QuarterAdd, "wipe" => ScreenPictureBlend.Wipe, _ => ScreenPictureBlend.Over }
+                , V(args.GetProperty("position")).ToGodot(), F(args, "scale"), F(args, "brightness"), B(args, "behind"), args.TryGetProperty("rows", out var rows) ? [.. rows.EnumerateArray().Select(row => row.GetInt32())] : []),
+            "picture.ease" => new PictureEase(I(args, "layer"), V(args.GetProperty("position")).ToGodot(), F(args, "scale"), F(args, "brightness"), I(args, "ease"), F(args, "frames")),
             "picture.wait" => new PictureWait(),
             "picture.clear" => new PictureClear(),
             _ => null,

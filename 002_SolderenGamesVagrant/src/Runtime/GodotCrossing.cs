@@ -15,6 +15,10 @@ public static class GodotCrossing
 
     public static Godot.Vector3 ToGodot(this System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
 
+    public static Godot.Vector2 ToGodot(this System.Numerics.Vector2 v) => new(v.X, v.Y);
+
+    public static Godot.Color ToGodotColor(this System.Numerics.Vector4 v) => new(v.X, v.Y, v.Z, v.W);
+
     public static JsonObject ToJson(this Godot.Collections.Dictionary record)
     {
         var json = new JsonObject();

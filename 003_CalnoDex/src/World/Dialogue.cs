@@ -21,6 +21,7 @@ namespace CalnoDex.World
         AutoClose,
         ConfirmPause,
         Rate,
-        CharacterDelay
+        CharacterDelay,
+        Text
     }
 }

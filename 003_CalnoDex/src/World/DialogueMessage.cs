@@ -14,7 +14,30 @@ public readonly record struct DialogueToken(
 	int Offset,
 	int Ticks = 0,
 	int ConfirmedTicks = 0,
-	int TimeoutChoice = 0);
+	int TimeoutChoice = 0)
+{
+	/// <summary>One authored control, read as <see cref="DialogueMessage.Load(JsonElement)"/> reads each of its tokens.</summary>
+	public static DialogueToken Load(JsonElement control)
+	{
+		string type = control.GetProperty("type").GetString()!;
+		DialogueTokenKind kind = type switch {
+			"page" => DialogueTokenKind.Page,
+			"pause" => DialogueTokenKind.Pause,
+			"confirm_window" => DialogueTokenKind.ConfirmWindow,
+			"auto_close" => DialogueTokenKind.AutoClose,
+			"confirm_pause" => DialogueTokenKind.ConfirmPause,
+			"rate" => DialogueTokenKind.Rate,
+			"character_delay" => DialogueTokenKind.CharacterDelay,
+			_ => throw new ArgumentException($"Unbound dialogue control: {type}"),
+		};
+		return new(
+			kind,
+			control.GetProperty("offset").GetInt32(),
+			control.TryGetProperty(kind is DialogueTokenKind.Rate or DialogueTokenKind.CharacterDelay ? "value" : "ticks", out JsonElement ticks) ? ticks.GetInt32() : 0,
+			control.TryGetProperty("confirmed_ticks", out JsonElement confirmed) ? confirmed.GetInt32() : 0,
+			control.TryGetProperty("timeout_choice", out JsonElement timeout) ? timeout.GetInt32() : 0);
+	}
+}
 
 /// <summary>
 /// Dialogue text with its timed controls and cached page layouts.
@@ -89,23 +112,7 @@ public sealed class DialogueMessage
 		int index = 0;
 		if (controls.ValueKind != JsonValueKind.Undefined) {
 			foreach (JsonElement control in controls.EnumerateArray()) {
-				string type = control.GetProperty("type").GetString()!;
-				DialogueTokenKind kind = type switch {
-					"page" => DialogueTokenKind.Page,
-					"pause" => DialogueTokenKind.Pause,
-					"confirm_window" => DialogueTokenKind.ConfirmWindow,
-					"auto_close" => DialogueTokenKind.AutoClose,
-					"confirm_pause" => DialogueTokenKind.ConfirmPause,
-					"rate" => DialogueTokenKind.Rate,
-					"character_delay" => DialogueTokenKind.CharacterDelay,
-					_ => throw new ArgumentException($"Unbound dialogue control: {type}"),
-				};
-				tokens[index++] = new(
-					kind,
-					control.GetProperty("offset").GetInt32(),
-					control.TryGetProperty(kind is DialogueTokenKind.Rate or DialogueTokenKind.CharacterDelay ? "value" : "ticks", out JsonElement ticks) ? ticks.GetInt32() : 0,
-					control.TryGetProperty("confirmed_ticks", out JsonElement confirmed) ? confirmed.GetInt32() : 0,
-					control.TryGetProperty("timeout_choice", out JsonElement timeout) ? timeout.GetInt32() : 0);
+				tokens[index++] = DialogueToken.Load(control);
 			}
 		}
 		bool hasDimensions = source.TryGetProperty("dimensions", out JsonElement dimensions);

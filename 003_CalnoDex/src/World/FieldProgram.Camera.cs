@@ -35,6 +35,7 @@ public sealed record CameraGuide(
     /// </summary>
     public string Actor { get; init; } = "";
     public Node3D? Anchor { get; init; }
+    public int? Bone { get; init; }
     public Vector3 Offset { get; init; }
 }
 
