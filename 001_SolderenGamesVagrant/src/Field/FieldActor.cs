@@ -5,6 +5,7 @@ using CalnoDex.Data;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Battle;
 using Solderen.Games.Vagrant.Installation;
+using Solderen.Games.Vagrant.Runtime;
 
 namespace Solderen.Games.Vagrant.Field;
 
@@ -474,7 +475,7 @@ public class FieldActor(string id, int character)
         float step = turnSpeed < 0 ? DefaultTurnSpeed : turnSpeed;
         if (speed == 0 && turnSpeed == 0)
             dist = step = 0f;
-        PresentCommand(new ActorWalkTo(Id, Vector3.Transform(target, RetailSpaceMatrix), false,
+        PresentCommand(new ActorWalkTo(Id, Vector3.Transform(target, RetailSpaceMatrix).ToGodot(), false,
             heading >= 0f ? EventConversion.Heading(heading) : null, dist, step));
     }
     public void Glide(Vector3 target, int speed)
@@ -482,7 +483,7 @@ public class FieldActor(string id, int character)
         // Without a presented actor, the move is instant.
         if (Presentation is null || !Presentation.HasActor(Id)) { MapPosition = target; return; }
         var world = Vector3.Transform(target, RetailSpaceMatrix);
-        PresentCommand(new ActorGlide(Id, world, false, (speed < 0 ? DefaultMoveSpeed : speed) * 128f / 128f));
+        PresentCommand(new ActorGlide(Id, world.ToGodot(), false, (speed < 0 ? DefaultMoveSpeed : speed) * 128f / 128f));
     }
     public void TurnOver(float heading, int frames)
         => PresentCommand(new ActorTurn(Id, EventConversion.Heading(heading), 0, frames, 0f));
@@ -508,13 +509,13 @@ public class FieldActor(string id, int character)
         var toRadians = MathF.PI / 2f / 1024f;
         // Uses the same 1024-per-quarter-turn scale as MapAngles, with y and z negated. Negative
         // speeds clamp to 0.
-        PresentCommand(new ActorReshape(Id, new Vector3(angles.X * toRadians, -angles.Y * toRadians, -angles.Z * toRadians),
+        PresentCommand(new ActorReshape(Id, new Vector3(angles.X * toRadians, -angles.Y * toRadians, -angles.Z * toRadians).ToGodot(),
             relative, Math.Max(0, speed), null, 0f));
     }
 
     /// <summary>Scales over the given frames.</summary>
     public void ScaleTo(Vector3 scale, int frames)
-        => PresentCommand(new ActorReshape(Id, null, false, 0f, scale, frames));
+        => PresentCommand(new ActorReshape(Id, null, false, 0f, scale.ToGodot(), frames));
     public void Sway(int period) => PresentCommand(new ActorSway(Id, period));
 
     /// <summary>Assign an animation directly by clip name.</summary>

@@ -604,7 +604,7 @@ public sealed class ItemMenuPresenter {
             layer.Rect(217, y + 3, 5, 5, highlight);
             if (limb.Condition < status.Conditions.Length) lettering.DrawTo(layer, "labels", status.Conditions[limb.Condition], 224, y, tint);
         }
-        var orgEqp = new (string, int, int, int)[status.Stats.Length];
+        var orgEqp = new (string, int, int?, int?)[status.Stats.Length];
         // Base gets the same value as Them, so status rows are never tinted higher or lower.
         for (int i = 0; i < orgEqp.Length; i++) orgEqp[i] = (status.Stats[i].Item1, status.Stats[i].Item2, status.Stats[i].Item3, status.Stats[i].Item3);
         ComposeOrgEqp(layer, status.OrgEqp, orgEqp, false, lettering, status.Known);
