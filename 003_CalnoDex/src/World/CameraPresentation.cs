@@ -8,7 +8,7 @@ using CalnoDex.Flow;
 
 namespace CalnoDex.World
 {
-    public enum CameraCurve : byte { Linear, Approach }
+    public enum CameraCurve : byte { Linear, Approach, Smoothstep }
 
     public enum CameraEaseShape : byte { Linear, Out, InOut, In }
 
@@ -16,6 +16,9 @@ namespace CalnoDex.World
     /// Byte-backed; the declared order fixes the numeric values.
     /// </summary>
     public enum CameraPart : byte { Eye, Target, Scale, Orbit, Pitch, Focal, Projection, Roll }
+
+    /// <summary>The position tracks read as the camera's yaw: the eye's and the target's.</summary>
+    public enum CameraAxis : byte { Yaw = CameraPart.Eye, YawTarget = CameraPart.Target }
 
     public enum CameraShakeEnvelope : byte { Steady, Fall, Swell, Rise }
 

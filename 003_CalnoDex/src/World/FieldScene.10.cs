@@ -305,7 +305,7 @@ public partial class FieldScene
 			{
 				ScreenEcho screen = Echo();
 				CameraEase ease = ScriptCurve(echo.Ease);
-				int frames = Ticks(echo.Frames, ticksPerFrame);
+				int ticks = Ticks(echo.Frames, ticksPerFrame);
 				// The order matters: Reset clears first, a preset is applied before Enabled, and
 				// the timed ease applies only without a preset.
 				if (echo.Reset)
@@ -313,8 +313,8 @@ public partial class FieldScene
 				if (echo.Preset)
 				{
 					screen.Enable(true, false);
-					screen.Ease(tint: echo.Tint, offset: echo.Offset,
-						ease: ease);
+					screen.Ease(scale: null, tint: echo.Tint, offset: echo.Offset,
+						ease: ease, ticks: 0);
 				}
 				if (echo.Enabled is bool enable)
 					screen.Enable(enable, true,
@@ -323,13 +323,13 @@ public partial class FieldScene
 					screen.Blend(blend);
 				if (!echo.Preset)
 					screen.Ease(scale: echo.Scale, tint: echo.Tint,
-						offset: echo.Offset, ease: ease, frames: frames);
+						offset: echo.Offset, ease: ease, ticks: ticks);
 				if (echo.Trail is bool trail)
 					screen.Source(trail);
 				if (echo.Depth is float depth)
 					screen.Depth(depth);
 				if (echo.Turn is float turn)
-					screen.Turn(turn, ease, frames);
+					screen.Turn(turn, ease, ticks);
 				return Error.Ok;
 			}
 			case ScreenWarp warp:
@@ -387,7 +387,7 @@ public partial class FieldScene
 		if (direction < 0 || (direction == 0 && delta > Mathf.Pi))
 			delta -= Mathf.Tau;
 		return TurnActor(actor, heading,
-			FrameTicks(Math.Abs(delta) / Mathf.Tau * framesPerTurn,
+			Ticks(Math.Abs(delta) / Mathf.Tau * framesPerTurn,
 				ticksPerFrame), Math.Sign(delta));
 	}
 
@@ -400,15 +400,22 @@ public partial class FieldScene
 	{
 		if (!Actors.TryGetValue(actor, out Node3D node))
 			return Error.DoesNotExist;
-		int ticks = FrameTicks(
+		int ticks = Ticks(
 			node.Position.DistanceTo(destination) * framesPerUnit,
 			ticksPerFrame);
 		if (ticks <= 0)
 			return SetActorPosition(actor, destination);
 		PrepareActorTravel(actor);
 		return TravelActor(actor, new ActorTravelOptions(destination,
-			Animate: true, Ticks: ticks));
+			Ticks: ticks));
 	}
+
+	/// <summary>
+	/// A relative destination is an offset from where the actor stands when the command runs; an
+	/// absolute one is used as given. The frame rate only times the move that follows.
+	/// </summary>
+	private Vector3 Destination(string actor, Vector3 destination, bool relative, float ticksPerFrame) =>
+		relative && Actors.TryGetValue(actor, out Node3D node) ? node.Position + destination : destination;
 
 	private void AdvanceCommands()
 	{

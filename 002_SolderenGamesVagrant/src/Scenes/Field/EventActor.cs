@@ -168,28 +168,13 @@ public sealed partial class EventActor
     // and back to the view-space point that screen spot stands for at the nearest depth.
     public static (Vector2 Screen, Vector3) GteProjection(Vector3 local, float projection, float least, float nearest)
     {
-        // Depth is the distance in front of the camera, so view-space Z is negated; a point behind
-        // the camera has negative depth before the clamps below.
-        float depth = -local.Z;
-        // Dividing by a depth below the floor would blow the screen point up, so the projection
-        // uses at least the least depth.
-        float clamped = Math.Max(depth, least);
-        // Horizontal gets a 9/8 stretch before clamping; the clamp bounds are not symmetric about
-        // zero, so a far-left point can reach -1184 but a far-right one only 863.
-        var screen = new Vector2(Math.Clamp(projection * local.X * 9f / 8f / clamped, -1184f, 863f),
-            Math.Clamp(projection * -local.Y / clamped, -1136f, 911f));
-        // The back-projection uses its own floor, so the returned view point can sit at a
-        // different depth from the one the screen point was computed with.
-        float near = Math.Max(depth, nearest);
-        // This inverts the 9/8 stretch and the Y flip, so for a point already past both floors and
-        // inside the screen clamps the result is the input point again.
-        return (screen, new Vector3(screen.X * 8f / 9f / projection * near, -screen.Y / projection * near, -near));
+        var (screen, near) = CalnoDex.PS1.Ps1GteProjection.Project(Runtime.GodotCrossing.ToNumerics(local), projection, least, nearest);
+        return (new Vector2(screen.X, screen.Y), Runtime.GodotCrossing.ToGodot(near));
     }
 
     // A triangle spanning more than the console's drawing limits is dropped.
     public static bool GpuDrops(Vector2 a, Vector2 b, Vector2 c) =>
-        Math.Max(a.X, Math.Max(b.X, c.X)) - Math.Min(a.X, Math.Min(b.X, c.X)) > 1023f
-        || Math.Max(a.Y, Math.Max(b.Y, c.Y)) - Math.Min(a.Y, Math.Min(b.Y, c.Y)) > 511f;
+        CalnoDex.PS1.Ps1GteProjection.GpuDrops(new(a.X, a.Y), new(b.X, b.Y), new(c.X, c.Y));
 
     private bool Inside(Vector3 point)
     {
@@ -222,7 +207,7 @@ public sealed partial class EventActor
     {
         // While the body is moving, its live shape position is read instead of the last value set,
         // so the reading follows the walk frame by frame.
-        get => Activity.HasFlag(ActorActivity.Moving) && Scene is not null && Scene.TryGetActorShape(Id,
+        get => Activity.HasFlag(ActorActivity.Walking) && Scene is not null && Scene.TryGetActorShape(Id,
             out var shape) ? shape.Position : _position;
         set
         {
@@ -288,12 +273,12 @@ public sealed partial class EventActor
 
     // Why a step asked to wait cannot run, as the flags a wait shares.
     public int Waiting => ((Activity & ActorActivity.Turning) != 0 ? 1 : 0)
-                          | ((Activity & ActorActivity.WhilePoseMoves) != 0 ? 32 : 0)
-                          | ((Activity & (ActorActivity.Moving | ActorActivity.Gliding)) != 0 ? 8 : 0)
-                          | ((Activity & (ActorActivity.Heading | ActorActivity.Sway)) != 0
+                          | ((Activity & ActorActivity.Scaling) != 0 ? 32 : 0)
+                          | ((Activity & (ActorActivity.Walking | ActorActivity.Travelling)) != 0 ? 8 : 0)
+                          | ((Activity & (ActorActivity.Turning | ActorActivity.Arriving)) != 0
                               ? Turning
                               : 0)
-                          | ((Activity & ActorActivity.Posture) != 0 ? Animating : 0);
+                          | ((Activity & ActorActivity.Animating) != 0 ? Animating : 0);
 
     // The facing that points from the actor toward the spot.
     public float FacingToward(Vector3 point)
@@ -419,7 +404,7 @@ public sealed partial class EventActor
     {
         if (Player is null) return 0;
         // Idle reports the clip's full length, so a finished clip reads as its last frame.
-        bool idle = Player.CurrentAnimation.IsEmpty;
+        bool idle = string.IsNullOrEmpty(Player.CurrentAnimation);
         double frames = (idle
             ? (Player.HasAnimation(clip) ? Player.GetAnimation(clip).Length : 0.0)
             : Player.CurrentAnimationPosition) * 30.0;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Solderen.Games.Vagrant.Runtime;
 using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.Games.Vagrant.Scenes.Field.EventActor>.Combatant;
 using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
 using PlanEntry = Solderen.Games.Vagrant.Battle.EnemyPlanEntry;
@@ -31,7 +32,7 @@ public sealed partial class FieldBattle
                 // In phase 0 the keep-distance stop is the reach, capped at 256. Other phases
                 // always use 256.
                 var keep = m.Phase == 0 ? Math.Min(256, Reach(c, entry)) : 256;
-                return Chase(c, entry.Target, keep, false) || HoldRange(c, entry.Target);
+                return Chase(c, (Combatant)entry.Target, keep, false) || HoldRange(c, (Combatant)entry.Target);
             case Behaviour.FollowsAlly:
                 if (Pursue(c, fighters)) return true;
                 var ally = FirstWith(c, 2, fighters);
@@ -196,10 +197,10 @@ public sealed partial class FieldBattle
                 var first = c.Plans[0].Target;
                 int hunting;
                 bool backsOff;
-                if (Relation(c, first) == 3) { hunting = 640; backsOff = true; }
+                if (Relation(c, (Combatant)first) == 3) { hunting = 640; backsOff = true; }
                 else if (c.Plans.Count < 2) return false;
                 else { hunting = Reach(c, c.Plans[1]); backsOff = false; }
-                return Chase(c, first, hunting, backsOff) || HoldRange(c, first) || Nearest(c, fighters);
+                return Chase(c, (Combatant)first, hunting, backsOff) || HoldRange(c, (Combatant)first) || Nearest(c, fighters);
             case 2:
                 ReleaseToken(c);
                 return Relation(c, Ashley) == 3 && (Chase(c, Ashley, 640, backsOff: true) || HoldRange(c, Ashley)) || Nearest(c, fighters);
@@ -232,7 +233,7 @@ public sealed partial class FieldBattle
                 spot.Y = FloorOf(m.Spot);
                 // Gives up the held spot when range is required (flag 2) and the spot sits closer
                 // to the target than reach minus slack, comparing roots of squared distances.
-                if ((flags & 2) != 0 && Root(Distance(spot, m.Height, target.Origin, target.Mind.Height)) < Root(reach) - slack) goto case 1;
+                if ((flags & 2) != 0 && Root(Distance(spot, m.Height, target.Origin.ToGodot(), target.Mind.Height)) < Root(reach) - slack) goto case 1;
                 var goal = Centre(m.Goal, 0f);
                 goal.Y = FloorOf(m.Goal);
                 // 65535 is about 256², so the fighter counts as arrived within roughly 256 units
@@ -255,7 +256,7 @@ public sealed partial class FieldBattle
                 int stop41;
                 bool backsOff41;
                 var engages = true;
-                if (Relation(c, target) == 2) { stop41 = reach41; backsOff41 = false; }
+                if (Relation(c, (Combatant)target) == 2) { stop41 = reach41; backsOff41 = false; }
                 else if (MayEngage(c, e)) { stop41 = reach41; backsOff41 = true; }
                 else { stop41 = Root(Math.Max(windowX41 * windowX41, 409600L)); backsOff41 = true; engages = false; }
                 if (engages)
@@ -264,7 +265,7 @@ public sealed partial class FieldBattle
                     if (m.Distances[target.Index] < windowX41 * windowX41 && (m.Relations[target.Index] & 1u) != 0)
                         AcquireToken(c);
                 }
-                return Chase(c, target, stop41, backsOff41) || HoldRange(c, target);
+                return Chase(c, (Combatant)target, stop41, backsOff41) || HoldRange(c, (Combatant)target);
             case 7:
                 ReleaseToken(c);
                 return Relation(c, Ashley) == 3 && (Chase(c, Ashley, 640, backsOff: true) || HoldRange(c, Ashley));
@@ -282,7 +283,7 @@ public sealed partial class FieldBattle
         _engagers++;
         if (m.Distances[e.Target.Index] < windowX * windowX && (m.Relations[e.Target.Index] & 1u) != 0)
             AcquireToken(c);
-        return Chase(c, e.Target, reach, backsOff: true) || HoldRange(c, e.Target);
+        return Chase(c, (Combatant)e.Target, reach, backsOff: true) || HoldRange(c, (Combatant)e.Target);
     }
 
     private static void SetMode(Combatant c, int mode)
@@ -435,7 +436,7 @@ public sealed partial class FieldBattle
                 if (m.KeepsFacing)
                 {
                     m.Run = true;
-                    m.FacePoint = pos;
+                    m.FacePoint = pos.ToNumerics();
                 }
                 else
                 {
@@ -569,7 +570,7 @@ public sealed partial class FieldBattle
         }
         if (m.FacePoint is { } point)
         {
-            m.TurnTo = Toward(c, point);
+            m.TurnTo = Toward(c, point.ToGodot());
             m.BodyTurn = true;
             m.Order = Order.Turn;
             m.Command = Body.Turn;
@@ -673,7 +674,7 @@ public sealed partial class FieldBattle
         var point = Centre(m.Threat, c.Actor.Position.Y);
         m.Goal = m.Threat;
         m.Run = run;
-        m.FacePoint = point;
+        m.FacePoint = point.ToNumerics();
         m.GoalPoint = (m.Threat.Item1 * 128 + 64, m.Threat.Item2 * 128 + 64);
         // Adding 2048 (half a turn) heads straight away from the threat point.
         m.Heading = Toward(c, point) + 2048;

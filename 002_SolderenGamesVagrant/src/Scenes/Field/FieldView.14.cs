@@ -71,7 +71,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// Keyed by string; each entry pairs a flow array with a name array.
     /// </summary>
-    private readonly Dictionary<string, (FlowProgram<EventWorld, EventCommand>[] Flows, string[] Names)> _programs = [];
+    private readonly Dictionary<string, (FlowProgram<EventWorld, EventCommand>[] Programs, string[] Names)> _programs = [];
     private string[] _flows = [];
     private string _mainEvent = "";
     private (long Word, int Script)[] _sections = [];
@@ -89,8 +89,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// Alpha starts at 1 and the step is negative, so at 4/255 per step a full fade out takes about
     /// 64 steps (255 / 4 = 63.75).
     /// </summary>
-    private (ScreenFadeMode Mode, float Alpha, float Step, bool Paused) _carriedFade =
-        (ScreenFadeMode.FadeToBlack, 1f, -4f / 255f, false);
+    private (ScreenFadeMode Mode, float Level, float Rate, bool Blanked) _carriedFade =
+        (ScreenFadeMode.Subtract, 1f, -4f / 255f, false);
 
     public readonly VibrationDriver Vibration = new((small, large) =>
     {
@@ -129,7 +129,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// Frame starts at 0; the other three values are read as they stand.
     /// </summary>
-    private (int A, int B, float Distance, int Frame) _arrival = (4, 2, 2048f, 0);
+    private (int X, int Z, float Facing, int Level) _arrival = (4, 2, 2048f, 0);
     private readonly List<FieldEffect> _effects = [];
 
     private readonly List<Trail> _trails = [];
@@ -160,7 +160,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
 
     private readonly Dictionary<EventActor, (int Step, Vector3 Colour)> _fading = [];
 
-    private readonly Dictionary<EventActor, (int Stage, int Tick, bool Light, Vector3 Rest)> _materialising = [];
+    private readonly Dictionary<EventActor, (int Stage, int Tick, bool Light, Vector3 Resting)> _materialising = [];
 
     private readonly List<GroupScript> _groupScripts = [];
 
@@ -174,6 +174,10 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     private long[] _attributes = [];
     private int[] _ceilings = [];
     private bool[] _marks = [];
+    /// <summary>The collision rules over the tables above, shared with the hosted field.</summary>
+    private readonly Solderen.Games.Vagrant.Field.RoomCollision _collision = new();
+    /// <summary>The room's event conditions, shared with the hosted field.</summary>
+    private readonly Solderen.Games.Vagrant.Field.RoomConditions _conditions = new();
 
     public readonly Dictionary<int, int> Items = [];
 
