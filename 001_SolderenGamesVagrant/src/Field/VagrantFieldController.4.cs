@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Text.Json.Nodes;
+using CalnoDex.Data;
 using CalnoDex.Flow;
 using CalnoDex.Imaging;
 using CalnoDex.World;
