@@ -334,7 +334,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 // A lock matches on its own tile or its second tile.
                 if ((tx != x || tz != z) && (second.X != x || second.Z != z)) continue;
                 if (!FieldSession.TryUnlock(lk["lock"]?.GetValue<int>() ?? 0, lk["key"]?.GetValue<int>() ?? 0, true,
-                    Inventory, Flag, (f, value) => _events.Flags[f] = value,
+                    Inventory, Flag, _events.SetFlag,
                     k => FieldInventory.ItemName(_content, k),
                     (i, names) => FieldSession.RetailMessage(_content, i, names), out var text))
                 {
@@ -374,7 +374,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 if ((chest["lock"]?.GetValue<int>() ?? 0) != 0)
                 {
                     if (!FieldSession.TryUnlock(chest["lock"]?.GetValue<int>() ?? 0, chest["key"]?.GetValue<int>() ?? 0, false,
-                        Inventory, Flag, (f, value) => _events.Flags[f] = value,
+                        Inventory, Flag, _events.SetFlag,
                         k => FieldInventory.ItemName(_content, k),
                         (i, names) => FieldSession.RetailMessage(_content, i, names), out var text))
                     { if (text.Length > 0) { _systemBox.Open(4, 0, centred: true); _systemBox.Text = text; _messageFrames = 90; } return; }
