@@ -426,8 +426,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 			if (command.PlaceActorOnFloor)
 				command2 = command2 switch
 				{
-					ActorWalkTo walk => walk with { Destination = Grounded(walk.Destination) },
-					ActorGlide glide => glide with { Destination = Grounded(glide.Destination) },
+					ActorWalkTo walk => walk with { Destination = Grounded(walk.Destination.ToNumerics()).ToGodot() },
+					ActorGlide glide => glide with { Destination = Grounded(glide.Destination.ToNumerics()).ToGodot() },
 					_ => command2,
 				};
 			// A missing zone clip is feedback only — never a fault: an awaited receipt
