@@ -84,4 +84,18 @@ public class RoomCollisionTests
         Assert.False(room.Stairs(new Vector3(50, 0, 50)));
         Assert.False(room.Stairs(new Vector3(-50, 0, 50)));
     }
+
+    [Fact]
+    public void TileWithoutAClearBlockFallsBackToItsInnerCorner()
+    {
+        // One tile of 4x4 cells; marked cells read as holes. A checkerboard leaves no clear 2x2
+        // block, so the tile's height is the sample at corner 10 (cell 2,2), not the highest one.
+        var heights = Enumerable.Range(0, 16).Select(i => i == 2 * 4 + 2 ? -16 : i == 0 ? -48 : 0);
+        var marks = Enumerable.Range(0, 16).Select(i => (i % 4 + i / 4) % 2);
+        var room = new RoomCollision();
+        room.LoadFromJson(JsonNode.Parse($$$"""
+            {"floor":{"columns":4,"rows":4,"heights":[{{{string.Join(",", heights)}}}],"marks":[{{{string.Join(",", marks)}}}]}}
+            """) as JsonObject);
+        Assert.Equal(-16, room.TileFloor(0, 0) << 17 >> 17);
+    }
 }
