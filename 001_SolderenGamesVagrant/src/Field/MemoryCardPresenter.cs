@@ -34,7 +34,7 @@ public sealed class MemoryCardPresenter
     /// inner/8 moves from blue to teal and outer/8 from the bright pair to the dark pair. Inner 0
     /// with outer 8 gives BlueDark.
     /// </summary>
-    static Rgba32 BarColour(int outer, int inner)
+    internal static Rgba32 BarColour(int outer, int inner)
         => Lerp(Lerp(BlueBright, TealBright, inner / 8f), Lerp(BlueDark, TealDark, inner / 8f), outer / 8f);
 
     /// <summary>
@@ -67,7 +67,7 @@ public sealed class MemoryCardPresenter
             {
             var element = state.Elements[index];
             // File rows scrolled outside Y 72–152 are skipped. The glow uses the same band.
-            if (element == null || element.Motion == MemoryCardMotion.Offscreen || element.File >= 0 && (element.Y < 72 || element.Y > 152)) continue;
+            if (element == null || element.Motion == MemoryCardMotion.Off || element.File >= 0 && (element.Y < 72 || element.Y > 152)) continue;
             // The unsigned cast makes indices below 3 wrap high, so only elements 3 and 4 use
             // WorldPlate.
             layer.Pin(element.File >= 0 ? OverlayPin.World : (uint)(index - 3) <= 1 ? OverlayPin.WorldPlate : OverlayPin.Plate);

@@ -71,7 +71,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// Keyed by string; each entry pairs a flow array with a name array.
     /// </summary>
-    private readonly Dictionary<string, (FlowProgram<EventWorld, EventCommand>[] Flows, string[] Names)> _programs = [];
+    private readonly Dictionary<string, (FlowProgram<EventWorld, EventCommand>[] Programs, string[] Names)> _programs = [];
     private string[] _flows = [];
     private string _mainEvent = "";
     private (long Word, int Script)[] _sections = [];
@@ -90,7 +90,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// 64 steps (255 / 4 = 63.75).
     /// </summary>
     private (ScreenFadeMode Mode, float Level, float Rate, bool Blanked) _carriedFade =
-        (ScreenFadeMode.FadeToBlack, 1f, -4f / 255f, false);
+        (ScreenFadeMode.Subtract, 1f, -4f / 255f, false);
 
     public readonly VibrationDriver Vibration = new((small, large) =>
     {
@@ -174,6 +174,10 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     private long[] _attributes = [];
     private int[] _ceilings = [];
     private bool[] _marks = [];
+    /// <summary>The collision rules over the tables above, shared with the hosted field.</summary>
+    private readonly Solderen.Games.Vagrant.Field.RoomCollision _collision = new();
+    /// <summary>The room's event conditions, shared with the hosted field.</summary>
+    private readonly Solderen.Games.Vagrant.Field.RoomConditions _conditions = new();
 
     public readonly Dictionary<int, int> Items = [];
 
