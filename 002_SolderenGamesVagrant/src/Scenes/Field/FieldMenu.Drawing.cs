@@ -31,7 +31,7 @@ public sealed partial class FieldMenu
         // Leaving the equipment, container and status pages clears the portrait from the item
         // panel so it does not linger over other pages.
         if (_items.Visible && !equip && _page != 3 && _page != Container && _page != 4)
-            _items.ShowAshley(null);
+            _items.ShowAshley(null, "");
         // The field dim is only touched on entering the chest page or when it was dimmed before,
         // so it is cleared exactly once after leaving the chest page instead of being reset every
         // refresh.
@@ -54,7 +54,7 @@ public sealed partial class FieldMenu
             // reopen it or overwrite a message already shown.
             if (_view.SystemBox.Text.Length == 0)
             {
-                _view.SystemBox.Open(4, 1, multi: false);
+                _view.SystemBox.Open(4, 1, centred: false);
                 _view.SystemBox.Text = CheckString(0);
             }
         }
@@ -68,7 +68,7 @@ public sealed partial class FieldMenu
                 var strs = _view.Content.Has("item_menu")
                     ? _view.Content.Data("item_menu")["strings"].AsGodotArray() : new();
                 if (_statusEquip == 1) ShowSlots(strs, StatusWho?.Name ?? Entry(strs, Reclaim + _slot), false);
-                else _items.SetList(Entry(strs, Reclaim + _slot), new() { SlotRow(_slot) }, 0, SlotStats(_slot, Worn(_slot)));
+                else _items.SetList(Entry(strs, Reclaim + _slot), [SlotRow(_slot)], 0, SlotStats(_slot, Worn(_slot)));
             }
         }
         if (Visible && _page == 6 && !_cards.Open && _view.Content.Has("memory_card"))
@@ -444,10 +444,10 @@ public sealed partial class FieldMenu
             string[] slots = { "Circle", "Triangle", "Square" };
             shown.Add("Chain Abilities");
             for (int i = 0; i < 3; i++)
-                shown.Add($"  {slots[i],-9} {nr(fieldBattle.ChainSlots[i])}");
+                shown.Add($"  {slots[i],-9} {AbilityName(fieldBattle.ChainSlots[i])}");
             shown.Add("Defense Abilities");
             for (int i = 0; i < 3; i++)
-                shown.Add($"  {slots[i],-9} {nr(fieldBattle.DefenseSlots[i])}");
+                shown.Add($"  {slots[i],-9} {AbilityName(fieldBattle.DefenseSlots[i])}");
         }
         else if (_page == 5)
         {

@@ -219,7 +219,7 @@ public sealed partial class FieldMenu : PanelContainer
         _items.Enter();
         _items.MenuWordShown = false;
         _items.ShowAshley(null, "");
-        _cards.OpenLoad(showForm: true);
+        _cards.OpenLoad(fadeOut: true);
         RefreshPage();
     }
 

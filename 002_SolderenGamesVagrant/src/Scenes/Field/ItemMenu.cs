@@ -100,8 +100,12 @@ public sealed partial class ItemMenu : RetailScreen
     public sealed record Naming(string Value, int Caret, string[] Grid, string[] Commands,
         int Column, int Row, int Command, string Question, string[] Answers, int Answer);
 
-    public readonly record struct Row(string Name, int Count, int Icon, string Help, int Material = 0,
-        bool Greyed = false, bool Caution = false, int Badge = 0);
+    public record struct Row(string Name, int Count, int Icon, string Help, int Material = 0,
+        bool Greyed = false, bool Caution = false, int Badge = 0)
+    {
+        /// <summary>A plain row of a name and its help, with no count and no icon.</summary>
+        public Row(string name, string description = "") : this(name, -1, -1, description) { }
+    }
     Stats? _stats; IReadOnlyList<Row>? _actions;
     enum Mode { Items, Slots, List, ContainerTop, ContainerList, Header, Data, Setup, Status, Naming }
     Mode _mode = Mode.Items, _previous = Mode.Items;

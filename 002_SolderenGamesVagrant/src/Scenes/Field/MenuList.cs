@@ -65,24 +65,24 @@ public sealed partial class MenuList : RetailScreen
     /// <summary>
     /// Reprint the list: its strings and the highlighted row.
     /// <paramref name="help"/> is the read-out of up to four lines at (16,190).
-    /// <paramref name="buttons"/> are the controller button marks beside each row,
-    /// tinted to the key, and <paramref name="icons"/> each entry's atlas icon; an
+    /// <paramref name="markList"/> are the controller button marks beside each row,
+    /// tinted to the key, and <paramref name="descriptions"/> each entry's atlas icon; an
     /// icon pushes the word right. <paramref name="note"/> is a label and value pair
     /// printed below the rows.
     /// </summary>
     public void Set(IReadOnlyList<string> entries, int chosen, string? header = null,
                     string help = "", (string, string)? note = null, (float X, float Baseline)? prompt = null,
-                    bool titled = true, (string Name, int Icon)? sub = null, IReadOnlyList<int>? kinds = null,
-                    (string Label, string Value)? cost = null, IReadOnlyList<int>? icons = null,
-                    bool? headerDimmed = null, IReadOnlyList<int>? buttons = null)
+                    bool titled = true, (string Name, int Icon)? statusBar = null, IReadOnlyList<int>? unusable = null,
+                    (string Label, string Value)? cost = null, IReadOnlyList<int>? descriptions = null,
+                    bool? purple = null, IReadOnlyList<int>? markList = null)
     {
         _titled = titled;
-        _icons = icons;
-        _buttons = buttons;
+        _icons = descriptions;
+        _buttons = markList;
         // Left unset, the header is dimmed exactly when a sub-menu is shown.
-        _headerDimmed = headerDimmed ?? sub.HasValue;
-        _sub = sub;
-        _kinds = kinds;
+        _headerDimmed = purple ?? statusBar.HasValue;
+        _sub = statusBar;
+        _kinds = unusable;
         _cost = cost;
         _prompt = prompt;
         _entries = entries;
