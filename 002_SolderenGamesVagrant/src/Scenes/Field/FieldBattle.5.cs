@@ -50,7 +50,7 @@ public sealed partial class FieldBattle
             var request = Targeting(move).Kind == 3 ? Reckoned(move, enemy, target, limb) : Request(move, target, limb);
             // Resolved without discount, so the projected cost matches what the action would
             // really take.
-            Resolution r = Resolve(action, enemy, request, discount: false);
+            Resolution r = Resolve(action, enemy, request, live: false);
             Standing spender = after[enemy];
             // Only these cost kinds are charged. Any other kind leaves the spender's standing as
             // it was.

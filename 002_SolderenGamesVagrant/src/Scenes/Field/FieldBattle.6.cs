@@ -62,7 +62,7 @@ public sealed partial class FieldBattle
             _acted = new Acted(Ashley, 1, who);
             _links = 0;
             _exchanges = 1;
-            _blow = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), has: true);
+            _blow = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), live: true);
             Strike(Ashley, who, limb);
         }
     }
@@ -160,7 +160,7 @@ public sealed partial class FieldBattle
         // The caption is the battle text's target line with the readings
         // laid into its holes: the part, the damage and chance, the kind,
         // the damage type, the element and the class.
-        var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), has: false).Targets[0];
+        var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), live: false).Targets[0];
         string damage = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { def.Hp, def.Chance });
         _view.SystemBox.Open(4, fast: true);
         _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
@@ -319,7 +319,7 @@ public sealed partial class FieldBattle
         ShowRange(false);
         _view.SystemBox.Text = "";
         _hud?.Targets(null, 0);
-        _hud?.AimedAt(null);
+        _hud?.AimedAt(null, null);
         Highlight(null, 0);
         if (Ashley != null) _view.Glow(Ashley.Actor, 0f, FieldView.AshleyGlow);
         _phase = Phase.Free;
@@ -445,8 +445,8 @@ public sealed partial class FieldBattle
         float pitch = Mathf.Atan2(-aim.Y, new Vector2(aim.X, aim.Z).Length()) * 4096f / Mathf.Tau;
         int motion = pitch < -228f ? AttackLow : pitch >= 172f ? AttackHigh : Attack;
         // A clip without that motion falls back to the level one.
-        string? clip = Play(attacker, motion, 6, prop: true);
-        if (clip == null) { motion = Attack; clip = Play(attacker, Attack, 6, prop: true); }
+        string? clip = Play(attacker, motion, 6, once: true);
+        if (clip == null) { motion = Attack; clip = Play(attacker, Attack, 6, once: true); }
         // The clip length in seconds at 30 frames a second, at least 2 frames so that half of it
         // leaves a landing frame before the end.
         _frames = Math.Max(2, (int)Math.Ceiling((attacker.Actor.Player?.CurrentAnimationLength ?? 1) * 30));
@@ -556,7 +556,7 @@ public sealed partial class FieldBattle
         var self = resolution.Self;
         // The attacker's own part of the outcome applies before the target's.
         if (self != null && !self.Nothing) Apply(self, -1, true, true);
-        Apply(outcome, attacker == Ashley ? resolution.Record.Id : -1, landed: true, fromBehind);
+        Apply(outcome, attacker == Ashley ? resolution.Record.Id : -1, flinch: true, fromBehind);
         if (target.Hp == 0) return;
         // A blow to the minister halts him and staggers him.
         if (target == Ashley) { _player?.Halt(); _stagger = Paralysis; }

@@ -380,7 +380,7 @@ public sealed partial class FieldBattle
         c.Actor.Facing = c.Actor.FacingToward(((Combatant)e.Target).Actor.Position);
         _links = 0;
         _exchanges = 1;
-        var resolution = Resolve(e.Action, c, Targets(action, c, (Combatant)e.Target, e.Limb), perform: true);
+        var resolution = Resolve(e.Action, c, Targets(action, c, (Combatant)e.Target, e.Limb), live: true);
         if (EnemySpell(c, e.Action, (Combatant)e.Target, resolution)) return;  // A cast and its release: the pose contract, not a punch.
         _blow = resolution;
         Strike(c, (Combatant)e.Target, resolution.Targets.Count > 0 ? resolution.Targets[0].Limb : e.Limb);
