@@ -189,7 +189,7 @@ public sealed partial class BattleHud : RetailScreen
     }
 
     /// <summary>The point the chosen row's pointer line runs to.</summary>
-    public void AimedAt(Vector3? point, Func<Vector3, Vector2?> project)
+    public void AimedAt(Vector3? point, Func<Vector3, Vector2?> project = null)
     {
         _aimedAt = point;
         _aimProject = project;

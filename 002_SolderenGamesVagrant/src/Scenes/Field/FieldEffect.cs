@@ -59,6 +59,12 @@ public sealed partial class FieldEffect : Node3D
 
     public int Mode;
 
+    /// <summary>Modes 1 to 3 pick a flank emitter (43 to 45) for the script; None picks none, and ends a held mode such as a chant's.</summary>
+    public static class Flank
+    {
+        public const int None = 0;
+    }
+
     public float NearLimit;
 
     public float Projection;

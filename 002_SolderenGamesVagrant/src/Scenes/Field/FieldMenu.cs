@@ -232,7 +232,7 @@ public sealed partial class FieldMenu : PanelContainer
     {
         Show(true);
         // The chest dialog's MAIN frame is forced open over the banner frame.
-        _view.Battle?.CoverHud(true, hearts: true);
+        _view.Battle?.CoverHud(true, window: true);
         _page = Chest;
         _chestHeld.Clear();
         // A button held since the encounter — the one that opened the chest —
@@ -251,7 +251,7 @@ public sealed partial class FieldMenu : PanelContainer
     {
         Show(true);
         // The reclaim covers the whole HUD, the MAIN frame too.
-        _view.Battle?.CoverHud(true, hearts: true, waveMainFrame: true);
+        _view.Battle?.CoverHud(true, window: true, banner: true);
         _page = Reclaim;
         _reclaimArt = art;
         _reclaimAbility = ability;
@@ -478,7 +478,7 @@ public sealed partial class FieldMenu : PanelContainer
                 // Page -1 leaves the command page, and CoverHud re-covers the HUD without the
                 // hearts.
                 _page = -1;
-                _view.Battle?.CoverHud(true, hearts: false);
+                _view.Battle?.CoverHud(true, window: false);
             }
             RefreshPage();
             return true;
@@ -644,7 +644,7 @@ public sealed partial class FieldMenu : PanelContainer
         {
             _view.MenuSound(6);
             _page = -1;
-            _view.Battle?.CoverHud(true, hearts: false);
+            _view.Battle?.CoverHud(true, window: false);
         }
         RefreshPage();
         return true;
