@@ -410,9 +410,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 					_events.Complete(receipt);
 				return;
 			}
-			// A wait that holds until the battle finishes keeps waiting while the actor
-			// is still scripted in battle.
-			if (script is ActorWait wait && (wait.Activity & ActorActivity.HoldUntilBattleFinished) != 0
+			// A wait on routing keeps waiting while the battle still walks the actor along the
+			// path the script gave it (actor.path).
+			if (script is ActorWait wait && (wait.Activity & ActorActivity.Routing) != 0
 					&& this.Battle?.Scripted(actor.Id) == true)
 			{
 				// The wait is polled until the battle no longer scripts this actor.
