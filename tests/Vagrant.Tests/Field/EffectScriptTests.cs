@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Numerics;
+using Solderen.Games.Vagrant.Field;
+using Xunit;
+
+namespace Solderen.Games.Vagrant.Tests;
+
+public class EffectScriptTests
+{
+    // Records what the effect script asks of its instance.
+    sealed class Host : IEffectScriptHost
+    {
+        public readonly List<string> Calls = [];
+        public int Mode { get; set; }
+        public int ParticleCount { get; set; }
+        public int RendererCount { get; set; }
+        public bool TimelineDone { get; set; }
+        public int PendingCount { get; set; }
+        public void SpawnSibling(int pc) => Calls.Add($"spawn {pc}");
+        public void LoadTimeline(int index) => Calls.Add($"timeline {index}");
+        public void ClearTimeline() => Calls.Add("clear");
+        public void RunTimeline(int childAt) => Calls.Add($"run {childAt}");
+        public void InitAnchors() => Calls.Add("init");
+        public void UpdateAnchors() => Calls.Add("anchors");
+        public void TickRenderers() => Calls.Add("renderers");
+        public void FireEmitter(int emitter) => Calls.Add($"fire {emitter}");
+        public void TickParticles() => Calls.Add("particles");
+        public void UpdateForces() => Calls.Add("forces");
+        public void SetEmitterAnchors(int emitter, int a, int b, int c) => Calls.Add($"emitter {emitter} {a} {b} {c}");
+        public void OnReleased() => Calls.Add("released");
+        public void DecrementParentChildren() => Calls.Add("parent");
+    }
+
+    static (int Pc, bool Ended) Run(byte[] script, Host host, bool isRoot = true, int[] remap = null, int pc = 0)
+    {
+        bool ended = false;
+        EffectScriptVm.Run(script, ref pc, ref ended, new int[4], isRoot, remap ?? new int[4], host);
+        return (pc, ended);
+    }
+
+    [Fact]
+    public void AJumpWithYieldEndsThePassAtItsTargetWhileAPlainJumpRunsOn()
+    {
+        var host = new Host();
+        // 0x01 jumps to 4 and runs on: 0x21 ticks particles, then 0x00 jumps to 9 and yields.
+        Assert.Equal((9, false), Run([0x01, 0x04, 0x00, 0x03, 0x21, 0x00, 0x09, 0x00, 0x03, 0x0b, 0x03], host));
+        Assert.Equal(["particles"], host.Calls);
+        // The next pass resumes at the target.
+        Assert.Equal((10, true), Run([0x01, 0x04, 0x00, 0x03, 0x21, 0x00, 0x09, 0x00, 0x03, 0x0b, 0x03], host, pc: 9));
+        Assert.Equal(["particles", "renderers"], host.Calls);
+    }
+
+    [Fact]
+    public void AnUnknownOpcodeOrTheScriptsEndStopsTheScript()
+    {
+        Assert.True(Run([0x21, 0xff, 0x21], new Host()).Ended);
+        // Reading past the last byte reads as the end instruction.
+        var host = new Host();
+        Assert.True(Run([0x21], host).Ended);
+        Assert.Equal(["particles"], host.Calls);
+    }
+
+    [Fact]
+    public void OnlyTheRootScriptRemapsItsFirstFourTimelines()
+    {
+        // Variable 0 is set to 2, then timeline (variable 0) is loaded; remap[2] = 5 names timeline 4.
+        byte[] script = [0x10, 0x00, 0x02, 0x00, 0x29, 0x00, 0x03];
+        var root = new Host();
+        Run(script, root, remap: [0, 0, 5, 0]);
+        var child = new Host();
+        Run(script, child, isRoot: false, remap: [0, 0, 5, 0]);
+        Assert.Equal(["timeline 4"], root.Calls);
+        Assert.Equal(["timeline 2"], child.Calls);
+    }
+
+    [Fact]
+    public void EmitterAnchorsAreFourSixBitFieldsOfThreeBytes()
+    {
+        var host = new Host();
+        Run([0x2d, 0x41, 0x20, 0x08, 0x03], host);
+        Assert.Equal(["emitter 1 1 2 2"], host.Calls);
+    }
+
+    [Fact]
+    public void ARandomActorSoundNeverRepeatsTheLastSlot()
+    {
+        int last = -1;
+        // Fixed picks take slots 4 to 7 and are remembered.
+        Assert.Equal(6, EffectScriptVm.PickActorSound(2, ref last, _ => 0));
+        // A random roll of slot 6 right after moves on within 4 to 6.
+        Assert.Equal(5, EffectScriptVm.PickActorSound(4, ref last, n => n == 3 ? 2 : 1));
+        Assert.Equal(5, last);
+    }
+
+    [Fact]
+    public void AnEventsFrameIsReadByItsTracksType()
+    {
+        int[] e = [0x34, 0xff, 0, 0, 0, 0, 0, 7];
+        Assert.Equal(0x34, EffectScriptVm.EventFrame(1, e));
+        Assert.Equal(7, EffectScriptVm.EventFrame(3, e));
+        // Nine bits for renderer, emitter and spawn tracks; signed sixteen bits otherwise.
+        Assert.Equal(0x134, EffectScriptVm.EventFrame(4, e));
+        Assert.Equal(unchecked((short)0xff34), EffectScriptVm.EventFrame(10, e));
+    }
+
+    [Fact]
+    public void ACameraMoveLandsOnItsEndAndAMoveHomeLetsGoOfTheView()
+    {
+        // A cosine table where 4096 is one, 4096 steps to the circle.
+        static int Cos(int angle) => (int)MathF.Round(4096 * MathF.Cos(angle * MathF.Tau / 4096));
+        var move = new EffectCameraMove();
+        move.Start(Vector3.Zero, Vector3.Zero, new Vector3(100, 0, 0), new Vector3(0, 0, 50), 10, returningHome: false);
+        // The sixth step (tick 5 of 10) is half way along in time and in place.
+        for (int i = 0; i < 6; i++) move.Step(Cos);
+        Assert.Equal(new Vector3(50, 0, 0), move.Current!.Value.Eye);
+        for (int i = 0; i < 5; i++) move.Step(Cos);
+        Assert.Equal((new Vector3(100, 0, 0), new Vector3(0, 0, 50)), move.Current!.Value);
+        move.Start(new Vector3(100, 0, 0), Vector3.Zero, Vector3.Zero, Vector3.Zero, 2, returningHome: true);
+        for (int i = 0; i < 3; i++) move.Step(Cos);
+        Assert.Null(move.Current);
+    }
+
+    [Fact]
+    public void AnEffectEntityWithoutAnActorStaysAtItsPointAndOneWithAnActorFollowsItsBone()
+    {
+        var fixedPoint = new EffectEntity { Point = new Vector3(1, 2, 3), Bone = 5 };
+        Assert.Equal(new Vector3(1, 2, 3), fixedPoint.Position(7));
+        var actor = new BoneActor();
+        var held = new EffectEntity { Actor = actor, Point = new Vector3(1, 2, 3), Bone = 5 };
+        // A negative bone takes the entity's own bone.
+        Assert.Equal(new Vector3(5, 0, 0), held.Position());
+        Assert.Equal(new Vector3(9, 0, 0), held.Position(9));
+    }
+
+    sealed class BoneActor : IEffectActor
+    {
+        public string Id => "a";
+        public float Facing => 0;
+        public Vector3 Position(int bone = -1) => new(bone, 0, 0);
+        public Matrix4x4 BoneBasis(int bone) => Matrix4x4.Identity;
+        public Vector3 BonePoint(int bone, Vector3 offset) => Position(bone) + offset;
+    }
+}
