@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Numerics;
 using Solderen.Games.Vagrant.Field;
 using Xunit;
@@ -119,6 +120,29 @@ public class EffectScriptTests
         move.Start(new Vector3(100, 0, 0), Vector3.Zero, Vector3.Zero, Vector3.Zero, 2, returningHome: true);
         for (int i = 0; i < 3; i++) move.Step(Cos);
         Assert.Null(move.Current);
+    }
+
+    [Fact]
+    public void ACurveIsOneBasedAndWrapsBothWays()
+    {
+        List<int[]> curves = [[10, 20, 30, 40]];
+        Assert.Equal(0, EffectCurves.Sample(curves, 0, 2));
+        Assert.Equal(30, EffectCurves.Sample(curves, 1, 6));
+        Assert.Equal(40, EffectCurves.Sample(curves, 1, -1));
+    }
+
+    [Fact]
+    public void AnEnvelopeRunsItsSegmentsThenEnds()
+    {
+        List<int[]> envelopes = [[10, 0, 20, 100, 0, 50]];
+        Assert.Equal([50, 88, 50, -1], new[] { 5, 15, 30, 31 }.Select(t => EffectCurves.Envelope(envelopes, 0, t)));
+    }
+
+    [Fact]
+    public void ACubicPassesThroughItsInnerPoints()
+    {
+        Assert.Equal(200, EffectCurves.Cubic(100, 200, 300, 400, 0));
+        Assert.Equal(300, EffectCurves.Cubic(100, 200, 300, 400, 4096));
     }
 
     [Fact]
