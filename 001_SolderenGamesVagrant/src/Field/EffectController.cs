@@ -41,14 +41,14 @@ public sealed class EffectController
     public int Mode;
     private int _ticks;
     /// <summary>The scene's camera; timeline cues 13 and 14 move it away and back.</summary>
-    public Func<(Vector3 Position, Vector3 Direction, float Distance)>? Camera
+    public Func<(Vector3 Eye, Vector3 Target, float Projection)>? Camera
     {
         get => _camera;
         // The home pose is read once, at initialisation.
         init { _camera = value; if (value is not null) _home = value(); }
     }
-    private Func<(Vector3 Position, Vector3 Direction, float Distance)>? _camera;
-    private (Vector3 Position, Vector3 Direction, float Distance) _home;
+    private Func<(Vector3 Eye, Vector3 Target, float Projection)>? _camera;
+    private (Vector3 Eye, Vector3 Target, float Projection) _home;
 
     /// <summary>How close to the eye a quad corner may come before it is re-projected
     /// (0 = no limit, the default).</summary>
@@ -436,10 +436,10 @@ public sealed class EffectController
                             EffectScriptVm.PickActorSound(evt[2], ref _lastActorSound, n => _randomRange(0, n - 1)));
                     if ((mode is 13 or 14) && _camera is not null)
                     {
-                        (Vector3 Position, Vector3 Direction) from = _cameraMove.Current ?? (_camera().Position, _camera().Direction);
-                        var aimedTo = mode == 13 ? from.Position : _home.Position;
-                        var lookTo = mode == 13 ? AnchorAt(instance, evt[2]) : _home.Direction;
-                        _cameraMove.Start(from.Position, from.Direction,
+                        (Vector3 Eye, Vector3 Target) from = _cameraMove.Current ?? (_camera().Eye, _camera().Target);
+                        var aimedTo = mode == 13 ? from.Eye : _home.Eye;
+                        var lookTo = mode == 13 ? AnchorAt(instance, evt[2]) : _home.Target;
+                        _cameraMove.Start(from.Eye, from.Target,
                             aimedTo, lookTo, evt[3], mode == 14);
                         continue;
                     }
@@ -807,8 +807,8 @@ public sealed class EffectController
     public Vector4 Shake => _shake.Current;
 
     /// <summary>The camera a cutscene's moved-camera beat leaves behind (see EffectCameraMove).</summary>
-    public (Vector3 Position, Vector3 Direction, float Distance)? View
-        => _cameraMove.Current is { } moved && !Finished ? (moved.Item1, moved.Item2, _home.Distance) : null;
+    public (Vector3 Eye, Vector3 Target, float Projection)? View
+        => _cameraMove.Current is { } moved && !Finished ? (moved.Item1, moved.Item2, _home.Projection) : null;
 
     private readonly struct ScriptHost(EffectController owner, Instance instance, EffectCamera? rendererCamera) : IEffectScriptHost
     {

@@ -37,7 +37,7 @@ public sealed class FieldEffect : IDisposable
     public required FieldContent Content { get; init; }
     public Func<int, IEffectActor>? Slot { get; init; }
     public Func<IEnumerable<IEffectActor>>? Bystanders { get; init; }
-    public Func<(Vector3 Eye, Vector3 Target, float Angle)>? Camera { get; init; }
+    public Func<(Vector3 Eye, Vector3 Target, float Projection)>? Camera { get; init; }
     public Action? Released;
     public Action<IEffectActor, int, Vector3, int>? ColourShift;
     public Action<byte[]>? Rumble;
@@ -193,6 +193,6 @@ public sealed class FieldEffect : IDisposable
     public float NearLimit { get => _controller?.NearLimit ?? _nearLimit; set { _nearLimit = value; if (_controller != null) _controller.NearLimit = value; } }
     public float Projection { get => _controller?.Projection ?? _projection; set { _projection = value; if (_controller != null) _controller.Projection = value; } }
     /// <summary>The camera frame the effect places against; null without a controller.</summary>
-    public (Vector3 Eye, Vector3 Target, float Angle)? View => _controller?.View;
+    public (Vector3 Eye, Vector3 Target, float Projection)? View => _controller?.View;
     public Vector4 Shake => _controller?.Shake ?? Vector4.Zero;
 }
