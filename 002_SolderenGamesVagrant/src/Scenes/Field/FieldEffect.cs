@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Threading;
 using CalnoDex.World;
 using Solderen.Games.Vagrant.Runtime;
+using EffectCurves = Solderen.Games.Vagrant.Field.EffectCurves;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -338,24 +339,13 @@ public sealed partial class FieldEffect : Node3D
     /// Curve ids are 1-based. Id 0, an out-of-range id or an empty curve all read as 0, and callers
     /// rely on that to mean "no curve".
     /// </summary>
-    private int Curve(int id, int t)
-    {
-        if (id > 0 && id <= _curves.Count && _curves[id - 1].Length != 0)
-        {
-            var curve = _curves[id - 1];
-            // Wraps t into range even when t is negative, so any frame counter can index a looping
-            // curve.
-            return curve[(t % curve.Length + curve.Length) % curve.Length];
-        }
-
-        return 0;
-    }
+    private int Curve(int id, int t) => EffectCurves.Sample(_curves, id, t);
 
     /// <summary>
     /// value is a 0..128 fraction in 128ths. For example, Lerp(10, 20, 64) = 15. A value above 128
     /// extrapolates past end.
     /// </summary>
-    private static int Lerp(int start, int end, int value) => start + ((end - start) * value >> 7);
+    private static int Lerp(int start, int end, int value) => EffectCurves.Lerp(start, end, value);
 
     public void Tick()
     {
@@ -960,33 +950,7 @@ public sealed partial class FieldEffect : Node3D
     /// inside the current one. It returns -1 once time runs past the end, which switches the shake
     /// channel off. A zero duration marks a terminal level held only at time 0.
     /// </summary>
-    private int Envelope(int index, int time)
-    {
-        if (index >= _envelopes.Count)
-        {
-            return 0;
-        }
-
-        var points = _envelopes[index];
-        var at = 0;
-        while (at + 1 < points.Length && points[at] != 0 && time - points[at] >= 0)
-        {
-            time -= points[at];
-            at += 2;
-        }
-
-        if (at + 1 >= points.Length)
-        {
-            return -1;
-        }
-
-        if (points[at] != 0)
-        {
-            return at + 3 >= points.Length ? points[at + 1] : (points[at + 3] - points[at + 1]) * time / points[at] + points[at + 1];
-        }
-
-        return time != 0 ? -1 : points[at + 1];
-    }
+    private int Envelope(int index, int time) => EffectCurves.Envelope(_envelopes, index, time);
 
     private void StepShake()
     {
@@ -1054,7 +1018,7 @@ public sealed partial class FieldEffect : Node3D
     /// w is in 8192ths. For example, from 0 to 100 with w 4096 gives 50. Coordinates are truncated
     /// to int first, so sub-unit camera positions are lost.
     /// </summary>
-    private static int Ease(int from, int to, int w) => from + (to - from) * w / 8192;
+    private static int Ease(int from, int to, int w) => EffectCurves.Ease(from, to, w);
 
     private static Vector3 Ease(Vector3 from, Vector3 to, int w) =>
         new(Ease((int)from.X, (int)to.X, w), Ease((int)from.Y, (int)to.Y, w), Ease((int)from.Z, (int)to.Z, w));
@@ -1246,18 +1210,7 @@ public sealed partial class FieldEffect : Node3D
     /// 4096 and 8192. 2730 / 16384 is about 1/6, so w0 and w3 are the sixth-scaled outer weights.
     /// Inputs are cast to short, so coordinates must stay within ±32767.
     /// </summary>
-    private static int Cubic(int p0, int p1, int p2, int p3, int u)
-    {
-        var minus = -u;
-        var below = u - 4096;
-        var above = u + 4096;
-        var far = u - 8192;
-        var w0 = ((minus * below >> 12) * far >> 12) * 2730 >> 14;
-        var w1 = (above * below >> 12) * far >> 13;
-        var w2 = (above * minus >> 12) * far >> 13;
-        var w3 = ((above * u >> 12) * below >> 12) * 2730 >> 14;
-        return (short)p0 * w0 + (short)p1 * w1 + (short)p2 * w2 + (short)p3 * w3 >> 12;
-    }
+    private static int Cubic(int p0, int p1, int p2, int p3, int u) => EffectCurves.Cubic(p0, p1, p2, p3, u);
 
     private void UpdateAnchors(Instance instance)
     {
