@@ -416,174 +416,52 @@ public sealed partial class FieldEffect : Node3D
         _shifted.Clear();
     }
 
-    private void Run(Instance instance)
+    // The effect script is 001's interpreter (EffectScriptVm); this instance answers its calls.
+    private void Run(Instance instance) => Solderen.Games.Vagrant.Field.EffectScriptVm.Run(_script, ref instance.Pc, ref instance.Ended,
+        instance.Vars, instance.Root, _remap, new ScriptHost(this, instance));
+
+    private sealed class ScriptHost(FieldEffect effect, Instance instance) : Solderen.Games.Vagrant.Field.IEffectScriptHost
     {
-        // Reading past the end of the script returns opcode 3, which ends the instance instead of
-        // throwing.
-        int Byte(int at) => at < _script.Length ? _script[at] : 3;
-        int Word(int at) => Byte(at) | Byte(at + 1) << 8;
-
-        // Caps each instance at 256 opcodes per tick, so a script loop with no yielding opcode
-        // cannot hang the frame.
-        for (var step = 0; step < 256; step++)
+        public int Mode { get => effect.Mode; set => effect.Mode = value; }
+        public int ParticleCount => instance.Particles.Count;
+        public int RendererCount => instance.Renderers.Count;
+        // No timeline loaded counts as done.
+        public bool TimelineDone => instance.Timeline is null || instance.Timeline.TrueForAll(t => t.Done);
+        // Pending spawns run only while a timeline is loaded, so with none loaded none is waited for.
+        public int PendingCount => instance.Timeline is null ? 0 : instance.Pending.Count;
+        public void SpawnSibling(int pc) => effect._instances.Add(new() { Pc = pc, Source = instance.Source, Secondary = instance.Secondary, Target = instance.Target });
+        public void LoadTimeline(int index) => effect.LoadTimeline(instance, index);
+        public void ClearTimeline() => instance.Timeline = null;
+        public void RunTimeline(int childAt)
         {
-            var pc = instance.Pc;
-            switch (Byte(pc))
-            {
-                // Opcode 0 jumps and yields until the next tick. Opcode 1 jumps and keeps running
-                // in the same tick.
-                case 0:
-                    instance.Pc = Word(pc + 1);
-                    return;
-                case 1:
-                    instance.Pc = Word(pc + 1);
-                    break;
-                case 2:
-                    _instances.Add(new() { Pc = Word(pc + 1), Source = instance.Source, Secondary = instance.Secondary, Target = instance.Target });
-                    instance.Pc += 3;
-                    break;
-                case 3:
-                    instance.Ended = true;
-                    return;
-                case 4:
-                    instance.Pc += 2;
-                    break;
-                case 5:
-                    instance.Pc += 6;
-                    break;
-                case 6:
-                    instance.Pc = instance.Renderers.Count == 0 ? Word(pc + 1) : pc + 3;
-                    break;
-                case 7:
-                    LoadTimeline(instance, Byte(pc + 1));
-                    // Hard-coded resume address after loading a timeline. This depends on the
-                    // layout of the compiled script.
-                    instance.Pc = 183;
-                    break;
-                case 8:
-                    instance.Pc = Mode == 0 ? Word(pc + 1) : pc + 3;
-                    break;
-                case 15:
-                    if (Mode < 4)
-                    {
-                        instance.Vars[3] = ModeEmitters[Mode];
-                    }
-
-                    instance.Pc++;
-                    break;
-                case 35:
-                    Released?.Invoke();
-                    instance.Pc++;
-                    break;
-                case 36:
-                    Mode = 0;
-                    instance.Pc++;
-                    break;
-                case 11:
-                    TickRenderers(instance);
-                    instance.Pc++;
-                    break;
-                case 13:
-                case 40:
-                case 46:
-                case 48:
-                    instance.Pc++;
-                    break;
-                case 12:
-                    UpdateAnchors(instance);
-                    instance.Pc++;
-                    break;
-                case 14:
-                    InitAnchors(instance);
-                    instance.Pc++;
-                    break;
-                case 16:
-                    // The variable index is masked to 0..3 to match Vars' length, so malformed
-                    // bytes cannot index out of range.
-                    instance.Vars[Byte(pc + 1) & 3] = Byte(pc + 2);
-                    instance.Pc += 4;
-                    break;
-                case 17:
-                    instance.Pc = instance.Vars[Byte(pc + 1) & 3] == Word(pc + 2) ? Word(pc + 4) : pc + 6;
-                    break;
-                case 22:
-                    instance.Pc = instance.Particles.Count == Byte(pc + 1) ? Word(pc + 2) : pc + 4;
-                    break;
-                case 32:
-                    Fire(instance, instance.Vars[Byte(pc + 1) & 3], 0, null, 0);
-                    instance.Pc += 2;
-                    break;
-                case 33:
-                    TickParticles(instance);
-                    instance.Pc++;
-                    break;
-                case 34:
-                {
-                    var gravity = _curveTable[Math.Min(32, _gravityCurve)];
-                    _gravityNow = new Vector3(Lerp(_gravity[0], _gravity[1], gravity), Lerp(_gravity[2], _gravity[3], gravity), Lerp(_gravity[4], _gravity[5], gravity));
-                    _dragNow = Lerp(_drag[0], _drag[1], _curveTable[Math.Min(32, _dragCurve)]);
-                    instance.Pc++;
-                    break;
-                }
-                case 41:
-                {
-                    var timeline = instance.Vars[Byte(pc + 1) & 3];
-                    // Only root instances apply the header remap. Stored values are 1-based, and 0
-                    // means keep the original timeline.
-                    if (instance.Root && timeline < 4 && _remap[timeline] != 0)
-                    {
-                        timeline = _remap[timeline] - 1;
-                    }
-
-                    LoadTimeline(instance, timeline);
-                    instance.Pc += 2;
-                    break;
-                }
-                case 42:
-                    instance.ChildAt = Word(pc + 1);
-                    RunTimeline(instance);
-                    instance.Pc += 3;
-                    break;
-                case 43:
-                    // Stays in place, falling through 3 bytes, while any track is still firing or
-                    // child spawns are pending. It jumps once everything is done or no timeline is
-                    // loaded.
-                    instance.Pc = instance.Timeline is not null && (!instance.Timeline.TrueForAll(t => t.Done) || instance.Pending.Count != 0) ? pc + 3 : Word(pc + 1);
-                    break;
-                case 44:
-                    instance.Timeline = null;
-                    instance.Pc++;
-                    break;
-                case 45:
-                {
-                    // Three 6-bit colour curve selectors and a 6-bit emitter index packed into 24
-                    // bits. Changing them overwrites the shared emitter data, which affects every
-                    // later Fire from that emitter.
-                    var packed = Byte(pc + 1) | Byte(pc + 2) << 8 | Byte(pc + 3) << 16;
-                    var emitter = packed & 63;
-                    if (emitter < _emitters.Count)
-                    {
-                        _emitters[emitter][196] = packed >> 6 & 63;
-                        _emitters[emitter][197] = packed >> 12 & 63;
-                        _emitters[emitter][198] = packed >> 18 & 63;
-                    }
-
-                    instance.Pc += 4;
-                    break;
-                }
-                case 47:
-                    if (instance.Parent is not null)
-                    {
-                        // Clamped at 0 so an extra release cannot push the count negative.
-                        instance.Parent.Children = Math.Max(0, instance.Parent.Children - 1);
-                    }
-
-                    instance.Pc++;
-                    break;
-                default:
-                    instance.Ended = true;
-                    return;
-            }
+            instance.ChildAt = childAt;
+            effect.RunTimeline(instance);
+        }
+        public void InitAnchors() => effect.InitAnchors(instance);
+        public void UpdateAnchors() => effect.UpdateAnchors(instance);
+        public void TickRenderers() => effect.TickRenderers(instance);
+        public void FireEmitter(int emitter) => effect.Fire(instance, emitter, 0, null, 0);
+        public void TickParticles() => effect.TickParticles(instance);
+        public void UpdateForces()
+        {
+            var gravity = effect._curveTable[Math.Min(32, effect._gravityCurve)];
+            effect._gravityNow = new Vector3(Lerp(effect._gravity[0], effect._gravity[1], gravity), Lerp(effect._gravity[2], effect._gravity[3], gravity), Lerp(effect._gravity[4], effect._gravity[5], gravity));
+            effect._dragNow = Lerp(effect._drag[0], effect._drag[1], effect._curveTable[Math.Min(32, effect._dragCurve)]);
+        }
+        // Three 6-bit colour curve selectors for an emitter. Changing them overwrites the shared
+        // emitter data, which affects every later Fire from that emitter.
+        public void SetEmitterAnchors(int emitter, int a, int b, int c)
+        {
+            if (emitter >= effect._emitters.Count) return;
+            effect._emitters[emitter][196] = a;
+            effect._emitters[emitter][197] = b;
+            effect._emitters[emitter][198] = c;
+        }
+        public void OnReleased() => effect.Released?.Invoke();
+        // Clamped at 0 so an extra release cannot push the count negative.
+        public void DecrementParentChildren()
+        {
+            if (instance.Parent is not null) instance.Parent.Children = Math.Max(0, instance.Parent.Children - 1);
         }
     }
 
