@@ -74,11 +74,8 @@ public sealed partial class FieldEffect : Node3D
 
     private readonly Func<(Vector3 Eye, Vector3 Target, float Zoom)> _camera;
     private (Vector3 Eye, Vector3 Target, float Zoom) _home;
-    private (Vector3 Eye, Vector3 Target) _moveFrom;
-    private (Vector3 Eye, Vector3 Target) _moveTo;
-    private (Vector3 Eye, Vector3 Target)? _view;
-    private int _moveTick, _moveLength;
-    private bool _moveHome;
+    // The camera move of timeline cues 13 and 14 is 001's EffectCameraMove.
+    private readonly Solderen.Games.Vagrant.Field.EffectCameraMove _cameraMove = new();
 
     public Action<byte[]> Rumble;
 
@@ -129,7 +126,7 @@ public sealed partial class FieldEffect : Node3D
         }
     }
 
-    public (Vector3 Eye, Vector3 Target, float Zoom)? View => _view is (var eye, var target) && !Finished ? (eye, target, _home.Zoom) : null;
+    public (Vector3 Eye, Vector3 Target, float Zoom)? View => _cameraMove.Current is { } view && !Finished ? (view.Eye.ToGodot(), view.Target.ToGodot(), _home.Zoom) : null;
     public bool SequenceStarted
     {
         get;
@@ -764,26 +761,16 @@ public sealed partial class FieldEffect : Node3D
                         // Selectors 0-3 pick sounds 4-7 directly. Higher selectors pick randomly
                         // among 4-6, rerolling to a different one of the three when the last sound
                         // would repeat.
-                        var sound = e[2] < 4 ? e[2] + 4 : 4 + _random.RandiRange(0, 2);
-                        if (e[2] >= 4 && sound == _lastActorSound)
-                        {
-                            sound = 4 + (sound - 4 + 1 + _random.RandiRange(0, 1)) % 3;
-                        }
-
-                        _lastActorSound = sound;
-                        ActorSound(instance.Secondary.Actor, sound);
+                        ActorSound(instance.Secondary.Actor, Solderen.Games.Vagrant.Field.EffectScriptVm.PickActorSound(e[2], ref _lastActorSound, n => _random.RandiRange(0, n - 1)));
                     }
 
                     if ((verb is 13 or 14) && _camera is not null)
                     {
                         // A new move starts from the current eased view, if any, so back-to-back
                         // moves do not jump.
-                        var (eye, target) = _view ?? (_camera().Eye, _camera().Target);
-                        _moveFrom = (Whole(eye), Whole(target));
-                        _moveTo = verb == 13 ? (_moveFrom.Eye, Whole(AnchorAt(instance, e[2]))) : (Whole(_home.Eye), Whole(_home.Target));
-                        _moveLength = Math.Max(1, e[3]);
-                        _moveTick = 0;
-                        _moveHome = verb == 14;
+                        var (eye, target) = _cameraMove.Current is { } view ? (view.Eye.ToGodot(), view.Target.ToGodot()) : (_camera().Eye, _camera().Target);
+                        var to = verb == 13 ? (Eye: eye, Target: AnchorAt(instance, e[2])) : (_home.Eye, _home.Target);
+                        _cameraMove.Start(eye.ToNumerics(), target.ToNumerics(), to.Eye.ToNumerics(), to.Target.ToNumerics(), e[3], verb == 14);
                     }
                 }
             }
@@ -868,29 +855,7 @@ public sealed partial class FieldEffect : Node3D
         MostShake = Math.Max(MostShake, Math.Max(Math.Abs(shake.X), Math.Abs(shake.Y)));
     }
 
-    private void StepCamera()
-    {
-        if (_moveLength == 0)
-        {
-            return;
-        }
-
-        // Cosine ease in fixed point. (tick << 11) / length covers half of a 4096-unit turn, so
-        // weight rises from 0 to 8192. Ease divides by 8192, so the view lands exactly on _moveTo
-        // on the final tick.
-        var weight = 4096 - Content.Cos((_moveTick << 11) / _moveLength);
-        _view = (Ease(_moveFrom.Eye, _moveTo.Eye, weight), Ease(_moveFrom.Target, _moveTo.Target, weight));
-        if (++_moveTick <= _moveLength)
-        {
-            return;
-        }
-
-        _moveLength = _moveTick = 0;
-        if (_moveHome)
-        {
-            _view = null;
-        }
-    }
+    private void StepCamera() => _cameraMove.Step(Content.Cos);
 
     /// <summary>
     /// w is in 8192ths. For example, from 0 to 100 with w 4096 gives 50. Coordinates are truncated
