@@ -19,6 +19,8 @@ public static class GodotCrossing
 
     public static Godot.Color ToGodotColor(this System.Numerics.Vector4 v) => new(v.X, v.Y, v.Z, v.W);
 
+    public static Godot.Vector4 ToGodot(this System.Numerics.Vector4 v) => new(v.X, v.Y, v.Z, v.W);
+
     public static JsonObject ToJson(this Godot.Collections.Dictionary record)
     {
         var json = new JsonObject();

@@ -45,19 +45,6 @@ public sealed partial class FieldEffect : Node3D
     private Vector3 _gravityNow;
     private int _dragNow;
 
-    private sealed class ShakeChannel
-    {
-        public bool On;
-        public bool SpeedCurve;
-        public bool JitterCurve;
-        public int Envelope;
-        public int Gain;
-        public int Speed;
-        public int Jitter;
-        public int Time;
-        public int Phase;
-    }
-
     public int Mode;
 
     /// <summary>Modes 1 to 3 pick a flank emitter (43 to 45) for the script; None picks none, and ends a held mode such as a chant's.</summary>
@@ -95,11 +82,11 @@ public sealed partial class FieldEffect : Node3D
     private int _lastActorSound = -1;
 
     private readonly Entity _source;
-    private readonly int[] _shakeValues = new int[4];
     private readonly List<Triangle> _triangles = [];
     private OmniLight3D _light;
     private Image _atlasImage;
-    private readonly ShakeChannel[] _shake = [new(), new(), new(), new()];
+    // The screen shake of timeline type 13 is 001's EffectShake.
+    private readonly Solderen.Games.Vagrant.Field.EffectShake _shake = new();
 
     public bool Finished { get; private set; }
 
@@ -595,23 +582,7 @@ public sealed partial class FieldEffect : Node3D
                 {
                     // Bits 0-3 select the channels. The rest packs the envelope (5 bits), gain
                     // (7), speed (1+7 with a curve flag) and jitter (1+7 with a curve flag).
-                    var bits = (uint)(e[4] | e[5] << 8 | e[6] << 16 | e[7] << 24);
-                    for (var q = 0; q < 4; q++)
-                    {
-                        if ((bits >> q & 1) != 0)
-                        {
-                            var channel = _shake[q];
-                            channel.On = true;
-                            channel.Envelope = (int)(bits >> 4 & 31);
-                            channel.Gain = (int)(bits >> 9 & 127);
-                            channel.SpeedCurve = (bits >> 16 & 1) != 0;
-                            channel.Speed = (int)(bits >> 17 & 127);
-                            channel.JitterCurve = (bits >> 24 & 1) != 0;
-                            channel.Jitter = (int)(bits >> 25 & 127);
-                            channel.Time = 0;
-                            channel.Phase = JitterOf(channel);
-                        }
-                    }
+                    _shake.Trigger((uint)(e[4] | e[5] << 8 | e[6] << 16 | e[7] << 24), _curves, Jitter);
                 }
 
                 if (track.Type == 2)
@@ -804,11 +775,7 @@ public sealed partial class FieldEffect : Node3D
         }
     }
 
-    private int JitterOf(ShakeChannel channel)
-    {
-        var jitter = channel.JitterCurve ? Curve(channel.Jitter, channel.Time) : channel.Jitter;
-        return jitter != 0 ? _random.RandiRange(0, jitter - 1) : 0;
-    }
+    private int Jitter(int jitter) => _random.RandiRange(0, jitter - 1);
 
     /// <summary>
     /// The envelope is pairs of (duration, level). It walks whole segments, then interpolates
@@ -819,40 +786,9 @@ public sealed partial class FieldEffect : Node3D
 
     private void StepShake()
     {
-        for (var i = 0; i < 4; i++)
-        {
-            var channel = _shake[i];
-            if (!channel.On)
-            {
-                continue;
-            }
-
-            var level = Envelope(channel.Envelope, channel.Time);
-            if (level < 0)
-            {
-                channel.On = false;
-                continue;
-            }
-
-            // Phase is 8-bit, scaled to the 4096-unit sine table by << 5. The W channel is shifted
-            // 20 instead of 8 and is not later divided by 4096, so it ends up in different units
-            // from X-Z.
-            var value = Content.Sin((channel.Phase & 255) << 5) * level * channel.Gain;
-            _shakeValues[i] = i == 3 ? value >> 20 : value >> 8;
-            // Phase and Time wrap at 256. Addition binds tighter than &, so the whole sum is
-            // masked.
-            channel.Phase = channel.Phase + (channel.SpeedCurve ? Curve(channel.Speed, channel.Time) : channel.Speed) + JitterOf(channel) & 255;
-            channel.Time = channel.Time + 1 & 255;
-        }
-
-        if (!Array.Exists(_shake, c => c.On))
-        {
-            Array.Clear(_shakeValues);
-        }
-
-        var shake = new Vector4(_shakeValues[0] / 4096f, _shakeValues[1] / 4096f, _shakeValues[2] / 4096f, _shakeValues[3]);
-        Shake = shake;
-        MostShake = Math.Max(MostShake, Math.Max(Math.Abs(shake.X), Math.Abs(shake.Y)));
+        _shake.Step(_envelopes, _curves, Content.Sin, Jitter);
+        Shake = _shake.Current.ToGodot();
+        MostShake = _shake.MostShake;
     }
 
     private void StepCamera() => _cameraMove.Step(Content.Cos);
