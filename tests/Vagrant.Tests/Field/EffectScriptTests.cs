@@ -146,6 +146,22 @@ public class EffectScriptTests
     }
 
     [Fact]
+    public void AShakeChannelRunsUntilItsEnvelopeEndsAndKeepsItsPeak()
+    {
+        var shake = new EffectShake();
+        List<int[]> envelopes = [[0, 64]], curves = [];
+        // Channel 0, envelope 0, gain 64, no speed or jitter.
+        shake.Trigger(1u | 64u << 9, curves, _ => 0);
+        // Sine 4096, envelope 64 and gain 64 give 16.
+        shake.Step(envelopes, curves, _ => 4096, _ => 0);
+        Assert.Equal(new Vector4(16, 0, 0, 0), shake.Current);
+        // A zero-length envelope holds only at time 0: the channel stops and the offsets return to zero.
+        shake.Step(envelopes, curves, _ => 4096, _ => 0);
+        Assert.Equal(Vector4.Zero, shake.Current);
+        Assert.Equal(16f, shake.MostShake);
+    }
+
+    [Fact]
     public void AnEffectEntityWithoutAnActorStaysAtItsPointAndOneWithAnActorFollowsItsBone()
     {
         var fixedPoint = new EffectEntity { Point = new Vector3(1, 2, 3), Bone = 5 };
