@@ -279,18 +279,12 @@ public sealed class EffectController
             while (track.Cursor < track.Events.Count)
             {
                 var evt = track.Events[track.Cursor];
-                // The time field depends on the track type. Type 1 uses byte 0 and type 3 uses
-                // byte 7. Types 2, 4, 5 and 12 use the low 9 bits of the little-endian word in
-                // bytes 0–1, because the upper 7 bits carry other fields. For example, bytes 0x2C,
-                // 0x0B give 0x0B2C, which is time 300, and for type 12 that word is mode 5. Other
-                // types read a signed 16-bit time, so a negative time fires on the first frame.
-                int time = track.Type switch
-                {
-                    1 => evt[0],
-                    3 => evt[7],
-                    2 or 4 or 5 or 12 => ((evt[0] | (evt[1] << 8)) & 0x1ff),
-                    _ => unchecked((short)(evt[0] | (evt[1] << 8))),
-                };
+                // The time field depends on the track type. Types 2, 4, 5 and 12 use the low 9
+                // bits of the little-endian word in bytes 0–1, because the upper 7 bits carry other
+                // fields: bytes 0x2C, 0x0B give 0x0B2C, which is time 300, and for type 12 that word
+                // is mode 5. Other types read a signed 16-bit time, so a negative time fires on the
+                // first frame.
+                int time = EffectScriptVm.EventFrame(track.Type, evt);
                 // Events are consumed in list order, and the first event later than the current
                 // frame stops the scan, so a track relies on its events being sorted by time.
                 if (time > frame) break;

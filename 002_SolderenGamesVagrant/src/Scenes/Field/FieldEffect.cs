@@ -510,13 +510,7 @@ public sealed partial class FieldEffect : Node3D
                 // Event time layout depends on the track type. Types 2, 4, 5 and 12 keep a 9-bit
                 // frame, with the upper bits of the same word used as payload. Other types use a
                 // signed 16-bit frame.
-                var time = track.Type switch
-                {
-                    1 => e[0],
-                    3 => e[7],
-                    12 or 2 or 4 or 5 => (e[0] | e[1] << 8) & 511,
-                    _ => (short)(e[0] | e[1] << 8)
-                };
+                var time = Solderen.Games.Vagrant.Field.EffectScriptVm.EventFrame(track.Type, e);
                 if (time > frame)
                 {
                     break;
@@ -804,7 +798,7 @@ public sealed partial class FieldEffect : Node3D
 
     private static Vector3 Whole(Vector3 point) => new(Mathf.Floor(point.X), Mathf.Floor(point.Y), Mathf.Floor(point.Z));
 
-    private static uint Word(int[] e) => (uint)(e[0] | e[1] << 8 | e[2] << 16 | e[3] << 24);
+    private static uint Word(int[] e) => Solderen.Games.Vagrant.Field.EffectScriptVm.PackWord(e);
 
     private void InitAnchors(Instance instance)
     {
