@@ -298,8 +298,9 @@ public sealed class WorkshopMenuState
                 }
                 Stage = 2;
                 Cursor = 0;
-                // Row 0 is Disassemble; every other row is RenameTarget.
-                return new(row == 0 ? WorkshopEvent.Disassemble : WorkshopEvent.RenameTarget, MenuSound.Select);
+                // Row 0 disassembles the picked target; every other row renames it.
+                return row == 0 ? new(WorkshopEvent.Disassemble, MenuSound.Select)
+                    : new(WorkshopEvent.RenameTarget, MenuSound.Select, targetHolderIndex());
             default:
                 return new(WorkshopEvent.None, MenuSound.Select);
         }
