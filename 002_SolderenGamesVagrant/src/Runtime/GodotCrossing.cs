@@ -53,6 +53,22 @@ public static class GodotCrossing
         new(image.GetWidth(), image.GetHeight(), CalnoDex.Imaging.RasterFormat.Rgba32, image.GetData());
 
     /// <summary>
+    /// A raster image as a Godot image: four-byte pixels as RGBA8 (blue-first ones swapped into
+    /// order), one-byte pixels as R8.
+    /// </summary>
+    public static Godot.Image ToGodot(this CalnoDex.Imaging.RasterImage image)
+    {
+        var pixels = image.Pixels;
+        if (image.Format == CalnoDex.Imaging.RasterFormat.Bgra)
+        {
+            pixels = (byte[])pixels.Clone();
+            for (int at = 0; at + 3 < pixels.Length; at += 4) (pixels[at], pixels[at + 2]) = (pixels[at + 2], pixels[at]);
+        }
+        return Godot.Image.CreateFromData(image.Width, image.Height, false,
+            CalnoDex.Imaging.RasterImage.BytesPerPixel(image.Format) == 1 ? Godot.Image.Format.R8 : Godot.Image.Format.Rgba8, pixels);
+    }
+
+    /// <summary>
     /// Runs an export that adds Godot images to a dictionary, and adds them to
     /// <paramref name="images"/> as raster images.
     /// </summary>

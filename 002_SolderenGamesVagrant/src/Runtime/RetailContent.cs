@@ -91,7 +91,7 @@ public partial class RetailContent : Godot.Node {
     public string GlobalRoot => ProjectSettings.GlobalizePath(Root);
 
     /// <summary>A copy of an installed image; an error when the disc has none.</summary>
-    public Godot.Image LoadImage(string name) => Field.Image(name)?.Duplicate() as Godot.Image ?? throw new InvalidDataException($"The disc has no image {name}.");
+    public Godot.Image LoadImage(string name) => Field.Image(name)?.ToGodot() ?? throw new InvalidDataException($"The disc has no image {name}.");
 
     private Godot.Texture2D LoadTexture(string name) => Godot.ImageTexture.CreateFromImage(LoadImage(name));
 
@@ -334,7 +334,7 @@ public partial class RetailContent : Godot.Node {
         foreach (var rig in _rigs.Values) rig.Free();
         _rigs.Clear();
         try {
-            _field = new FieldContent(GlobalRoot);
+            _field = new FieldContent(GlobalRoot, new GodotAssetBackend());
             var layout = Field.Data("title_layout");
             Publisher = LoadTexture("publisher");
             Developer = LoadTexture("developer");
