@@ -472,6 +472,12 @@ public class BattleFighter
 	}
 
 	/// <summary>Whether the status is set.</summary>
+	/// <summary>A limb's HP; a limb outside Limbs counts as 0.</summary>
+	public int LimbHp(int limb) => limb >= 0 && limb < Limbs.Count ? Limbs[limb].Hp : 0;
+
+	/// <summary>Whether a limb is there, alive in its record and armoured, so its armour can drift.</summary>
+	public bool Piece(int limb) => limb >= 0 && limb < Limbs.Count && Limbs[limb].MaxHp != 0 && Limbs[limb].Armour.Id != 0;
+
 	public bool Has(int status) => status > 0 && status < BattleStatus.Bits.Length && BattleStatus.Bits[status] >= 0 && ((Status >> BattleStatus.Bits[status]) & 1) != 0;
 
 	/// <summary>The icons of the active statuses.</summary>
@@ -689,7 +695,6 @@ public class BattleFighter
 	/// <summary>Runs the status timers down: the group timers, the pulse timer, then the limb checks.</summary>
 	public int TickStatus(bool isAshley, IBattleRules rules, Func<int, int> random, Func<int, int> bell)
 	{
-		int LimbHp(int limb) => limb >= 0 && limb < Limbs.Count ? Limbs[limb].Hp : 0;
 		int damage = 0;
 		for (int track = 0; track < 5; track++)
 			if (Timers[track] != 0 && --Timers[track] == 0)

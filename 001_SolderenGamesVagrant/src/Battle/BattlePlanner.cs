@@ -779,8 +779,6 @@ public sealed class BattlePlanner
         BattleFighter ashley)
     {
         EnemyMind m = s.Mind!;
-        bool Mutual(BattleFighter x)
-            => x.Mind is { } o && (m.Relations[x.Index] >> 6 & 3) == 2 && (o.Relations[s.Index] >> 6 & 3) == 2;
         if (m.Converted)
         {
             foreach (BattleFighter other in fighters)
@@ -802,7 +800,7 @@ public sealed class BattlePlanner
         // fighter, or has parked a friendly relation during a heard period.
         foreach (BattleFighter a in fighters)
         {
-            if (!Mutual(a)) continue;
+            if (!Guards(s, a)) continue;
             foreach (BattleFighter c in fighters)
             {
                 if (c.Index >= 16) continue;
@@ -810,14 +808,24 @@ public sealed class BattlePlanner
                 if ((a.Mind!.Relations[c.Index] >> 6 & 3) != 3) continue;
                 bool taken = false;
                 foreach (BattleFighter b in fighters)
-                    if (Mutual(b) && ((b.Mind!.Relations[c.Index] >> 6 & 3) == 2
-                        || (b.Mind.Relations[c.Index] >> 20 & 0x7F) != 0
-                        && (b.Mind.Relations[c.Index] >> 28 & 3) == 2))
-                    { taken = true; break; }
+                    if (Shields(s, c, b)) { taken = true; break; }
                 if (!taken) Antagonise(s, c);
             }
         }
     }
+
+    /// <summary>Whether s and x are friends both ways (stance 2 each toward the other).</summary>
+    public static bool Guards(BattleFighter s, BattleFighter x)
+        => x.Mind is { } o && (s.Mind!.Relations[x.Index] >> 6 & 3) == 2 && (o.Relations[s.Index] >> 6 & 3) == 2;
+
+    /// <summary>
+    /// Whether b, a mutual friend of s, is friendly to c, or has parked a friendly relation to c
+    /// during a heard period.
+    /// </summary>
+    public static bool Shields(BattleFighter s, BattleFighter c, BattleFighter b)
+        => Guards(s, b) && ((b.Mind!.Relations[c.Index] >> 6 & 3) == 2
+            || (b.Mind.Relations[c.Index] >> 20 & 0x7F) != 0
+            && (b.Mind.Relations[c.Index] >> 28 & 3) == 2);
 
     /// <summary>`_833E0`: react to the deal just applied.</summary>
     public void Heed(

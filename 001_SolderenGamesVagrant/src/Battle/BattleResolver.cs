@@ -455,13 +455,12 @@ public sealed class BattleResolver {
     private void GuardDrift(ActionRecord record, BattleFighter c, int classArg, int affinityArg, int limb) {
         var candidates = new List<BattleGear>();
         var hasShield = c.Drawn && c.Shield.Id != 0;
-        bool sameLimb(int l) => l >= 0 && l < c.Limbs.Count && c.Limbs[l].MaxHp != 0 && c.Limbs[l].Armour.Id != 0;
         switch (record.TargetKind) {
             // Spread attacks can drift the shield or any living armoured limb. Focused kinds limit
             // the pool to the struck limb, plus the shield for split kinds.
-            case 1: case 2: case 3: case 4: if (hasShield) candidates.Add(c.Shield); for (int l = 0; l < 6; l++) if (sameLimb(l)) candidates.Add(c.Limbs[l].Armour); break;
-            case 5: case 7: case 14: if (hasShield) candidates.Add(c.Shield); if (sameLimb(limb)) candidates.Add(c.Limbs[limb].Armour); break;
-            case 6: case 8: case 11: case 12: if (sameLimb(limb)) candidates.Add(c.Limbs[limb].Armour); break;
+            case 1: case 2: case 3: case 4: if (hasShield) candidates.Add(c.Shield); for (int l = 0; l < 6; l++) if (c.Piece(l)) candidates.Add(c.Limbs[l].Armour); break;
+            case 5: case 7: case 14: if (hasShield) candidates.Add(c.Shield); if (c.Piece(limb)) candidates.Add(c.Limbs[limb].Armour); break;
+            case 6: case 8: case 11: case 12: if (c.Piece(limb)) candidates.Add(c.Limbs[limb].Armour); break;
         }
         if (candidates.Count == 0) return;
         BattleGear piece = candidates[Random(candidates.Count)];

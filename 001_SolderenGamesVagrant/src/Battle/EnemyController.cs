@@ -1038,7 +1038,7 @@ namespace Solderen.Games.Vagrant.Battle
 
         /// <summary>The destination heading: through the waypoint rule, then
         /// a walk step toward it.</summary>
-        private void Head(BattleFighter c, Vector3 point)
+        internal void Head(BattleFighter c, Vector3 point)
         {
             var m = c.Mind!;
             m.Away = false;
@@ -1053,7 +1053,7 @@ namespace Solderen.Games.Vagrant.Battle
             Issue(c, 7);
         }
 
-        private void WalkAlong(BattleFighter c, int h)
+        internal void WalkAlong(BattleFighter c, int h)
         {
             var m = c.Mind!;
             if (m.Raised) { RaisedEdges(c); return; }
@@ -1126,7 +1126,7 @@ namespace Solderen.Games.Vagrant.Battle
             m.Raised = false;
         }
 
-        private void FlyAlong(BattleFighter c, int h)
+        internal void FlyAlong(BattleFighter c, int h)
         {
             var m = c.Mind!;
             if (OnFoot(c, h, toGoal: false)) { return; }
@@ -1146,7 +1146,7 @@ namespace Solderen.Games.Vagrant.Battle
             Issue(c, exclude.Value.z);
         }
 
-        private void FlyTo(BattleFighter c)
+        internal void FlyTo(BattleFighter c)
         {
             var m = c.Mind!;
             if (OnFoot(c, 0, toGoal: true)) { return; }
@@ -1234,7 +1234,7 @@ namespace Solderen.Games.Vagrant.Battle
 
         /// <summary>An airborne actor with a free floor under it and no
         /// close hostile lands at once.</summary>
-        private bool Hover(BattleFighter c)
+        internal bool Hover(BattleFighter c)
         {
             if (!c.Mind!.ShouldLandHover(TileFree(c, c.Mind.Tile) > 0)) { return false; }
             Unclaim(c);
@@ -1244,14 +1244,14 @@ namespace Solderen.Games.Vagrant.Battle
 
         // ----- The hop controller -----
 
-        private void HopAlong(BattleFighter c, int h)
+        internal void HopAlong(BattleFighter c, int h)
         {
             var m = c.Mind!;
             m.AimHopAlong(h, _nav, _host.Content, t => TileFree(c, t));
             Hop(c);
         }
 
-        private void Hop(BattleFighter c)
+        internal void Hop(BattleFighter c)
         {
             var p = c.Body.Position;
             int table = c.Mind!.StepHop(c, (int)p.X, (int)p.Z, _nav, _host.Content,
@@ -1263,7 +1263,7 @@ namespace Solderen.Games.Vagrant.Battle
 
         // ----- Riding -----
 
-        private void Ride(BattleFighter c)
+        internal void Ride(BattleFighter c)
         {
             var m = c.Mind!;
             // Standing on a platform: the ride is over.
@@ -1310,7 +1310,7 @@ namespace Solderen.Games.Vagrant.Battle
         /// <summary>The tile a chasing actor paces toward: for a target on a
         /// platform, the access tile of the dock the platform stands at, else
         /// the target's tile.</summary>
-        private (int X, int Z) Aim(BattleFighter c, BattleFighter t)
+        internal (int X, int Z) Aim(BattleFighter c, BattleFighter t)
         {
             var m = c.Mind!;
             int index = _host.PlatformUnder(t.Body.Position);
@@ -1363,7 +1363,7 @@ namespace Solderen.Games.Vagrant.Battle
 
         /// <summary>One actor's turn: turns the order into a body command,
         /// yielding while a move plays.</summary>
-        private void Drive(BattleFighter enemy)
+        internal void Drive(BattleFighter enemy)
         {
             var m = enemy.Mind!;
             // A busy body yields before anything is reset, so its order and probe carry over to

@@ -404,7 +404,7 @@ public sealed partial class FieldBattle
             96);
         _enemyChant = _view.PlayResident(56, enemy.Actor, enemy.Actor, -1,
             action <= 140 ? 2 : 3);
-        HoldCamera(enemy, target, spell);
+        HoldCamera(enemy, target, spell, null);
         _view.Announce(action <= 140 ? 23 : 24, spell["name"].AsString());
         return true;
     }
@@ -527,7 +527,7 @@ public sealed partial class FieldBattle
         if (_targets.Count == 0)
         {
             // Nothing in reach: say so and show the range.
-            _view.Message(_view.RetailMessage(0), bold: true, sound: 4, frames: 60);
+            _view.Message(_view.RetailMessage(0), 1, 4, 60, true);
             ShowRange(true);
             // Held for 30 frames before the sphere closes.
             _emptySphere = 30;   // hold the reticle for a heartbeat before closing

@@ -109,7 +109,7 @@ public sealed partial class FieldBattle
             int kind = 0;
             if (_aimSpell != null)
                 foreach (var v in _aimSpell["effects"].AsGodotArray()) { kind = Math.Max(0, v.AsGodotDictionary()["affinity"].AsInt32() - 1); break; }
-            _view.SystemBox.Open(4, fast: true);
+            _view.SystemBox.Open(4, 0, true);
             _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[] { who.Name, third,
                 Loop(text, "kinds", 1), "", _aimSpell != null ? Loop(text, "affinities", kind) : "",
                 _aimSpell != null ? Loop(text, "classes", who.Class & 7) : "" }).Trim(' ');
@@ -126,7 +126,7 @@ public sealed partial class FieldBattle
         // the crates listed by the side of the minister they stand on.
         if (who.Cube)
         {
-            _view.SystemBox.Open(4, fast: true);
+            _view.SystemBox.Open(4, 0, true);
             _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
             {
                 who.Name, "",
@@ -162,7 +162,7 @@ public sealed partial class FieldBattle
         // the damage type, the element and the class.
         var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), live: false).Targets[0];
         string damage = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { def.Hp, def.Chance });
-        _view.SystemBox.Open(4, fast: true);
+        _view.SystemBox.Open(4, 0, true);
         _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
         {
             PartName(who, limb), damage, Loop(text, "kinds", 1), Loop(text, "damage", Ashley.DamageType - 1),

@@ -232,7 +232,7 @@ public sealed partial class FieldBattle
                 if (d.Speed > 0f) break;
             }
 
-            d.Mover = new FieldPlayer(actor, _view.FloorAt, _view.Stairs)
+            d.Mover = new(actor, FloorAt, Stairs)
             {
                 Crowded = Crowded, Climbs = false, Animates = false, Turns = false,
                 WalkSpeed = d.Gait == Gait.Walk ? d.Speed : 0f

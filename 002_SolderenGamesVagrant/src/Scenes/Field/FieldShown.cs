@@ -23,10 +23,18 @@ public static class FieldShown
     {
         public Node3D Weapon;
         public Node3D ShieldModel;
+        public Vector3? Aim;
+        public int Limb;
+    }
+
+    private sealed class Limb
+    {
+        public float Centre;
     }
 
     private static readonly ConditionalWeakTable<RoomCrate, Crate> _crates = new();
     private static readonly ConditionalWeakTable<BattleFighter, Fighter> _fighters = new();
+    private static readonly ConditionalWeakTable<BattleLimb, Limb> _limbs = new();
 
     extension(RoomCrate crate)
     {
@@ -57,8 +65,31 @@ public static class FieldShown
             set => _fighters.GetOrCreateValue(fighter).ShieldModel = value;
         }
 
+        /// <summary>A held aim point, and the limb it is held for.</summary>
+        public Vector3? Aim
+        {
+            get => _fighters.GetOrCreateValue(fighter).Aim;
+            set => _fighters.GetOrCreateValue(fighter).Aim = value;
+        }
+
+        public int Limb
+        {
+            get => _fighters.GetOrCreateValue(fighter).Limb;
+            set => _fighters.GetOrCreateValue(fighter).Limb = value;
+        }
+
         /// <summary>The weapon's reach from a record's range list: three axes and an optional angle.</summary>
         public void Reaching(Godot.Collections.Array range)
             => fighter.SetWeaponRange(range[0].AsInt32(), range[1].AsInt32(), range[2].AsInt32(), range.Count > 3 ? range[3].AsInt32() : 0);
+    }
+
+    extension(BattleLimb limb)
+    {
+        /// <summary>The limb's own centre height, which an aim at the limb is lowered by half of.</summary>
+        public float Centre
+        {
+            get => _limbs.GetOrCreateValue(limb).Centre;
+            set => _limbs.GetOrCreateValue(limb).Centre = value;
+        }
     }
 }
