@@ -756,6 +756,7 @@ public sealed partial class FieldBattle
             if (crate.Item6 && (uint)x < 32u && (uint)z < 32u)
                 _floors[z * 32 + x] = (ushort)(_floors[z * 32 + x] + 1024);
         }
+        CountEnemyCrates();
     }
 
     private int Cell((int, int) t)

@@ -71,10 +71,14 @@ public sealed partial class FieldBattle : IEnemyBattleHost
     static int LimbLevel(Combatant c, int limb) => c.LimbHp(limb);
     static bool Piece(Combatant c, int limb) => c.Piece(limb);
 
-    public void MarkTrap(int x, int z)
+    public void MarkTrap(int x, int z) => Enemies.Nav.MarkTrap(x, z);
+
+    /// <summary>The controller's grid carries the same resting crates as the battle's own.</summary>
+    void CountEnemyCrates()
     {
-        if (!Enemies.Nav.IsSurveyed) SurveyEnemies();
-        Enemies.Nav.MarkTrap(x, z);
+        var crates = new List<(int, int, bool)>();
+        foreach (var (_, _, x, z, _, resting) in _view.CrateObjects) crates.Add((x, z, resting));
+        _enemies?.Nav.CountCrates(crates);
     }
 
     public bool Scripted(string id) => Enemies.Scripted(id);
@@ -118,10 +122,7 @@ public sealed partial class FieldBattle : IEnemyBattleHost
     int IEnemyBattleHost.CeilingAt(int x, int z) => _view.CeilingAt(x, z);
     int IEnemyBattleHost.TileZone(int x, int z) => _view.TileZone(x, z);
     uint IEnemyBattleHost.ZoneLink(int fromZone, int toZone) => _view.ZoneLink(fromZone, toZone);
-    IEnumerable<(string Name, int X, int Y, int Z, float Rotation, bool Collidable)> IEnemyBattleHost.CrateObjects
-    {
-        get { foreach (var crate in _view.CrateObjects) yield return crate; }
-    }
+    IEnumerable<(string Name, int X, int Y, int Z, float Rotation, bool Collidable)> IEnemyBattleHost.CrateObjects => _view.CrateObjects;
     bool IEnemyBattleHost.RestingCrate(BattleFighter crate)
     {
         string id = ((Combatant)crate).Actor.Id;
