@@ -471,13 +471,13 @@ public class BattleFighter
 		return gained;
 	}
 
-	/// <summary>Whether the status is set.</summary>
 	/// <summary>A limb's HP; a limb outside Limbs counts as 0.</summary>
 	public int LimbHp(int limb) => limb >= 0 && limb < Limbs.Count ? Limbs[limb].Hp : 0;
 
 	/// <summary>Whether a limb is there, alive in its record and armoured, so its armour can drift.</summary>
 	public bool Piece(int limb) => limb >= 0 && limb < Limbs.Count && Limbs[limb].MaxHp != 0 && Limbs[limb].Armour.Id != 0;
 
+	/// <summary>Whether the status is set.</summary>
 	public bool Has(int status) => status > 0 && status < BattleStatus.Bits.Length && BattleStatus.Bits[status] >= 0 && ((Status >> BattleStatus.Bits[status]) & 1) != 0;
 
 	/// <summary>The icons of the active statuses.</summary>
