@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Godot;
@@ -28,15 +29,16 @@ public static class GodotCrossing
 
     /// <summary>
     /// Godot's JSON reads every number as a float; whole ones cross as integers, as the content
-    /// files wrote them, so readers asking for an int get one.
+    /// files wrote them. A number crosses as its JSON text read back, as a file's number is, so a
+    /// reader asking for an int, a long or a double gets one.
     /// </summary>
     public static JsonNode ToJson(this Variant value) => value.VariantType switch
     {
         Variant.Type.Nil => null,
         Variant.Type.Bool => JsonValue.Create(value.AsBool()),
-        Variant.Type.Int => JsonValue.Create(value.AsInt64()),
+        Variant.Type.Int => JsonNode.Parse(value.AsInt64().ToString(CultureInfo.InvariantCulture)),
         Variant.Type.Float => value.AsDouble() is var number && number == Math.Truncate(number) && Math.Abs(number) < 1e15
-            ? JsonValue.Create((long)number) : JsonValue.Create(value.AsDouble()),
+            ? JsonNode.Parse(((long)number).ToString(CultureInfo.InvariantCulture)) : JsonValue.Create(value.AsDouble()),
         Variant.Type.Dictionary => value.AsGodotDictionary().ToJson(),
         Variant.Type.Array or Variant.Type.PackedByteArray or Variant.Type.PackedInt32Array or Variant.Type.PackedInt64Array
             or Variant.Type.PackedFloat32Array or Variant.Type.PackedFloat64Array or Variant.Type.PackedStringArray
