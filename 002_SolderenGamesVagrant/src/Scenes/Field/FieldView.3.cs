@@ -669,6 +669,8 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
             Blend = (style % 10) == 7
                 ? FieldBlend.Add : FieldBlend.Mix,
         });
+        // The actor keeps the look of its last trail, which effect trails on it take over.
+        (actor.TrailBlend, actor.TrailLength, actor.TrailColour) = (_trails[^1].Blend, _trails[^1].Length, _trails[^1].Colour);
     }
 
     /// <summary>

@@ -262,33 +262,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                     }
                 }
             },
-            Sound = (name, origin) =>
-            {
-                AudioStreamPlayer3D player = new()
-                {
-                    Stream = _audio.LoadSound(name),
-                    Position = origin is { } at ? EventActor.RetailSpace * at + new Vector3(-Field.X, 0, -Field.Z) : Vector3.Zero
-                };
-                AddChild(player);
-                player.Play();
-                // The handler unsubscribes itself once the player has stopped or been freed, so
-                // each sound releases its subscription.
-                VoiceEnded += OnVoiceEnded;
-                void OnVoiceEnded()
-                {
-                    if (!Godot.GodotObject.IsInstanceValid(player))
-                    {
-                        VoiceEnded -= OnVoiceEnded;
-                        return;
-                    }
-                    if (player.Playing)
-                    {
-                        return;
-                    }
-                    VoiceEnded -= OnVoiceEnded;
-                    player.QueueFree();
-                }
-            },
+            Sound = (name, origin) => PlaySound(name, 127,
+                origin is { } at ? PlacedPan(Field.Geometry.ToGlobal(EventActor.RetailSpace * at)) : -1),
             Camera = () => (EventEye, EventLookAt, Gameplay.Projection),
             Sequence = id => _driver.PlaySequence(_content.Field.EffectSequence(id)),
             SequenceEnded = () =>
@@ -317,9 +292,9 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                     });
             },
             RevealTrap = TrapSeen,
-            WeaponGlow = static (actor, posture) => actor.WeaponGlow(posture),
+            WeaponGlow = static (actor, grey) => actor.GlowWeapon(grey),
             HoldPlatforms = frames => _platformHold = frames,
-            ActorSound = static (actor, mask) => actor.PostureSounds(mask),
+            ActorSound = (actor, sound) => PlayActorSound(actor, $"c{actor.Character:X2}_{sound}_p128"),
             Rumble = envelope => Vibration.Start(envelope, 1)
         };
         effect.Scene = Field;

@@ -284,11 +284,11 @@ public partial class FieldView
             // most 90 degrees; the nearest one is the one talked to.
             if (distance <= bestDistance && Math.Abs(Mathf.Wrap(ashley.FacingToward(other.Position) - ashley.Facing, -2048f, 2048f)) <= 1024f) { best = other; bestDistance = distance; }
         }
-        if (best != null) CheckConditions(4, actors: (ashley.Id, best.Id));
+        if (best != null) CheckConditions(4, participants: (ashley.Id, best.Id));
         // A conversation that takes control or queues a chain ends the interaction, and the tile
         // check and the crate, lock and chest handling are skipped.
         if (!Controlled || _pendingChain.Length != 0) return;
-        CheckConditions(4, tile: (x, y));
+        CheckConditions(4, interaction: (x, y));
         if (!Controlled || _pendingChain.Length != 0) return;
         if (MoveCrate(ashley, (x, y, facing))) return;
         // Locks are tested first in object order, then chests in record order.

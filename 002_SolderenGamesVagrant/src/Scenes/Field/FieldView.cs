@@ -313,7 +313,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         {
             foreach (var directory in Directory.GetDirectories(path))
             {
-                if (!int.TryParse(Path.GetFileName(directory), out var processId) || processId == OS.GetProcessId()) continue;
+                if (!int.TryParse(System.IO.Path.GetFileName(directory), out var processId) || processId == OS.GetProcessId()) continue;
 
                 bool running;
 

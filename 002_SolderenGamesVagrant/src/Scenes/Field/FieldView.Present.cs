@@ -1,0 +1,278 @@
+using System;
+using System.Linq;
+using Godot;
+using CalnoDex.Flow;
+using CalnoDex.World;
+
+namespace Solderen.Games.Vagrant.Scenes.Field;
+
+public partial class FieldView
+{
+    /// <summary>
+    /// Presents one event command by its type: flow bookkeeping (threads, skips, chains, the room
+    /// transition) and the field's own state are handled here, as 001's event presenter maps them;
+    /// the motion, camera, screen and picture commands go to the field scene as engine commands.
+    /// An awaited command completes through <see cref="_completions"/>, or through a wait polled
+    /// each tick. A type the field does not present gives Unavailable.
+    /// </summary>
+    Error Present(PresentationReceipt receipt, string type, Godot.Collections.Dictionary args, bool awaited = false)
+    {
+        // Completes the receipt now when the command is awaited.
+        void Done() { if (awaited) _completions.Add(receipt); }
+        void WaitFor(Func<bool> done) => _waits.Add((receipt, done));
+        int Slot() => Array.IndexOf(_flows, args["event"].AsString());
+        EventActor actor = args.ContainsKey("actor") ? Actor(args) : null;
+        switch (type)
+        {
+            case "thread.start":
+            {
+                int slot = Slot();
+                if (slot < 0) return Error.DoesNotExist;
+                // A thread starting itself restarts after the current tick; any other is cancelled
+                // and started at once, so a running thread begins again from the start.
+                if (slot == receipt.Slot) { _events.Suspend(slot); _restarts.Add(slot); }
+                else { _events.Cancel(slot); _events.Start(slot); }
+                return Error.Ok;
+            }
+            case "thread.join":
+            {
+                int slot = Slot();
+                WaitFor(() => !Active(slot));
+                return Error.Ok;
+            }
+            case "thread.stop":
+            {
+                int slot = Slot();
+                if (slot < 0) return Error.DoesNotExist;
+                // Stopping drops a pending self-restart too.
+                _restarts.Remove(slot);
+                _events.Cancel(slot);
+                return Error.Ok;
+            }
+            case "skip.section":
+                // Closing a section also clears a skip request, so it cannot carry into the next.
+                if (!(_skippable = PartFlag(args, "open"))) _skipRequested = false;
+                return Error.Ok;
+            case "skip.request":
+                _skipRequested = true;
+                return Error.Ok;
+            case "event.chain":
+                _pendingChain = "event_" + args["event"].AsString();
+                return Error.Ok;
+            case "event.section" or "event.complete":
+                Done();
+                return Error.Ok;
+            case "field.transition":
+                // The receipt is kept only for an awaited transition.
+                _pendingTransition = args;
+                _transitionReceipt = awaited ? receipt : null;
+                return Error.Ok;
+            case "wait":
+            {
+                int ticks = PartOr(args, "ticks", 1);
+                WaitFor(() => --ticks <= 0);
+                return Error.Ok;
+            }
+            case "wait.button":
+            {
+                // Presses made before the wait are discarded; with ticks 0 only a button ends it.
+                _pressedButtons = 0;
+                int ticks = PartOr(args, "ticks", 0);
+                PressWait wait = new() { mask = PartOr(args, "mask", 0), timed = ticks > 0, remaining = ticks, view = this };
+                WaitFor(wait.Done);
+                return Error.Ok;
+            }
+            case "text.choose":
+                if (awaited) BeginChoice(receipt, PartOr(args, "mask", 0));
+                return Error.Ok;
+            case "text.integer":
+                _integers[PartOr(args, "slot", 0)] = FlagValue(PartOr(args, "flag", 0));
+                Done();
+                return Error.Ok;
+            case "flag.set":
+                SetFlag(PartOr(args, "flag", 0), PartOr(args, "value", 0));
+                Done();
+                return Error.Ok;
+            case "flag.item":
+                SetFlag(PartOr(args, "flag", 0), Items.GetValueOrDefault(PartOr(args, "item", 0)));
+                Done();
+                return Error.Ok;
+            case "frame.step":
+                FrameStep = PartOr(args, "blanks", 0);
+                Done();
+                return Error.Ok;
+            case "hud.show":
+                HudShown = PartFlag(args, "visible");
+                Done();
+                return Error.Ok;
+            case "battle.count":
+                // The count goes to flag 177, the flag the ability command answers in.
+                SetFlag(177, Battle?.HostileCount() ?? 0);
+                return Error.Ok;
+            case "enemies.forget":
+                ForgetEnemies(PartOr(args, "zone", 0), PartOr(args, "map", 0));
+                return Error.Ok;
+            case "map.entered":
+                EnteredMarker = PartOr(args, "marker", 0);
+                return Error.Ok;
+            case "map.unvisited":
+                _unmapped = true;
+                Visited.Remove((Zone, Map));
+                return Error.Ok;
+            case "menu.results":
+            {
+                int op = PartOr(args, "op", 0);
+                ResultsWait wait = new() { results = op is not (13 or 15) && OpenResults(), op = op, view = this };
+                if (awaited) WaitFor(wait.Done);
+                return Error.Ok;
+            }
+            case "camera.gameplay":
+                // Switching the gameplay camera on suppresses automatic returns and swallows the
+                // next explicit one.
+                _gameplayInEvent = PartFlag(args, "on");
+                if (_gameplayInEvent) _returnSuppressed = _skipReturn = true;
+                return Error.Ok;
+            case "camera.return":
+                if (PartFlag(args, "automatic"))
+                {
+                    if (_returnSuppressed || _pendingChain.Length > 0) return Error.Ok;
+                }
+                else if (_skipReturn) { _skipReturn = false; return Error.Ok; }
+                else _returnSuppressed = true;
+                ReturnCamera(PartFlag(args, "immediate"));
+                return Error.Ok;
+            case "actor.spawn":
+                return Spawn(args);
+            case "actor.delete":
+                return actor is null ? Error.DoesNotExist : DeleteActor(actor);
+            case "actor.flags":
+                if (actor is not null) actor.Flags = PartOr(args, "flags", 0);
+                return Error.Ok;
+            case "actor.look":
+                if (actor is null) return Error.Ok;
+                // An absent or zero speed turns the head in one step.
+                actor.LookSpeed = PartOr(args, "speed", 0) is var speed && speed != 0 ? speed : 4096;
+                actor.LookTarget = args.ContainsKey("target") ? Actor(args, "target") : null;
+                actor.LookPoint = args.ContainsKey("point") ? Retail(args["point"].AsGodotArray()) : null;
+                return Error.Ok;
+            case "actor.attach":
+                if (actor is null) return Error.Ok;
+                actor.Parent = Actor(args, "target");
+                actor.ParentBone = PartOr(args, "bone", 0);
+                actor.Apply();
+                return Error.Ok;
+            case "actor.tint":
+                if (actor is not null) Tint(actor, Retail(args["color"].AsGodotArray()));
+                return Error.Ok;
+            case "actor.trail":
+                SetTrail(actor, PartOr(args, "part", 0), PartOr(args, "style", 0), PartFlag(args, "on"));
+                return Error.Ok;
+            case "actor.materialise":
+                // Only states 1 and 2 act; state 2 appears.
+                if (actor is not null && PartOr(args, "state", 0) is 1 or 2) Materialise(actor, PartOr(args, "state", 0) == 2);
+                return Error.Ok;
+            case "actor.mix":
+                if (actor is null) return Error.Ok;
+                (int pan, int depth) = Placement(actor.Node.GlobalPosition);
+                actor.MixSounds(PartOr(args, "mode", 0), PartOr(args, "pan", 0), PartOr(args, "volume", 0),
+                    PartOr(args, "frames", 0), pan, depth);
+                return Error.Ok;
+            case "room.group":
+                if (PartFlag(args, "hidden")) _hiddenGroups.Add(PartOr(args, "group", 0));
+                else _hiddenGroups.Remove(PartOr(args, "group", 0));
+                return Error.Ok;
+            case "room.platforms":
+                // An absent value leaves the state untouched.
+                if (args.ContainsKey("frozen")) _platformsFrozen = PartOr(args, "frozen", 0) != 0;
+                if (args.ContainsKey("hold")) _platformHold = PartOr(args, "hold", 0);
+                return Error.Ok;
+            case "room.cutaway":
+                _cutaway = PartFlag(args, "enabled");
+                return Error.Ok;
+            case "room.first_person":
+                _hideFirstPerson = PartFlag(args, "enabled");
+                return Error.Ok;
+            case "palette.transform":
+            {
+                // Colour deltas are divided by unit, 31 by default, so a delta of 31 gives 1.0.
+                Vector3 delta = Retail(args["delta"].AsGodotArray()) / PartOr(args, "unit", 31f);
+                string scope = args.GetValueOrDefault("scope", "").AsString();
+                TransformPalette(scope == "actor" ? actor?.Id ?? "" : scope, PartOr(args, "op", 0), delta, PartOr(args, "fade", 0));
+                return Error.Ok;
+            }
+            case "sky.show":
+                _skyVisible = PartFlag(args, "visible");
+                return Error.Ok;
+            case "sky.offset":
+                _skyOffset = new Vector2(PartOr(args, "x", 0f), PartOr(args, "y", 0f));
+                return Error.Ok;
+            case "sky.parallax":
+                _skyParallax = new Vector2(PartOr(args, "x", 0f), PartOr(args, "y", 0f));
+                return Error.Ok;
+            case "effect.play":
+                _eventEffect = PlayEffect(PartOr(args, "effect", 0), actor ?? Player, null);
+                return Error.Ok;
+            case "effect.part":
+                _eventEffect?.StartPart(PartOr(args, "part", 0));
+                return Error.Ok;
+            case "effect.wait":
+                // The receipt stays open until every effect is idle.
+                WaitFor(() => _effects.All(effect => effect.Idle));
+                return Error.Ok;
+            case "music.load":
+                _musicSlots[PartOr(args, "slot", 0).ToString()] = args["music"].AsString();
+                return Error.Ok;
+            case "music.release":
+                _musicSlots.Remove(PartOr(args, "slot", 0).ToString());
+                return Error.Ok;
+            case "music.play" or "music.crossfade":
+            {
+                // The same track is not restarted while it plays.
+                if (_musicSlots.GetValueOrDefault(PartOr(args, "slot", 0).ToString()) is not { } asset) return Error.Ok;
+                if (asset != _musicAsset || !MusicPlaying) PlayMusic(asset, PartOr(args, "volume", 127) / 127f);
+                return Error.Ok;
+            }
+            case "music.volume":
+                // A volume change is ignored while no music plays.
+                if (MusicPlaying) MusicLevel(PartOr(args, "volume", 0) / 127f);
+                return Error.Ok;
+            case "music.stop":
+            {
+                MusicStop stop = new() { asset = _musicSlots.GetValueOrDefault(PartOr(args, "slot", 0).ToString()), view = this };
+                WaitFor(stop.Done);
+                return Error.Ok;
+            }
+            case "music.bar":
+            {
+                BarWait wait = new() { bar = PartOr(args, "bar", 0), view = this };
+                WaitFor(wait.Reached);
+                return Error.Ok;
+            }
+            case "sound.play":
+                PlaySound(args["sound"].AsString(), PartOr(args, "volume", 127), PartOr(args, "pan", -1), PartOr(args, "group", -1));
+                return Error.Ok;
+            case "sound.stop":
+                if (PartFlag(args, "all")) _driver.StopSounds(-1);
+                else if (args.ContainsKey("group")) _driver.StopSounds(PartOr(args, "group", 0));
+                else if (args.ContainsKey("sound")) StopSound(args["sound"].AsString());
+                return Error.Ok;
+            case "pad.vibrate":
+                if (PartOr(args, "pattern", 0) < 0) Vibration.Stop();
+                else Vibration.Start(args["envelope"].AsGodotArray().Select(value => (byte)value.AsInt32()).ToArray(), 1);
+                return Error.Ok;
+        }
+        // The rest are the engine's own commands, built from the same arguments.
+        CalnoDex.Data.FieldCommand command;
+        try
+        {
+            command = EngineCommand(type, args, actor?.Id ?? args.GetValueOrDefault("actor", "").AsString(), actor?.Node);
+        }
+        catch (ArgumentException)
+        {
+            return Error.Unavailable;
+        }
+        // Authored frame counts are at the event rate, 30 a second unless the command says.
+        command = command with { Awaited = awaited, FrameRate = PartOr(args, "frame_rate", 30f) };
+        return Field.Present(in receipt, command, done => { if (awaited) _completions.Add(done); });
+    }
+}
