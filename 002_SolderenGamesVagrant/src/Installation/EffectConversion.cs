@@ -383,4 +383,8 @@ public static partial class EffectConversion
 		// U4 reads a signed 32-bit value, so very large counts turn negative and skip their loops.
 		int S2(int at)=>BitConverter.ToInt16(p,at);int U2(int at)=>BitConverter.ToUInt16(p,at);int U4(int at)=>BitConverter.ToInt32(p,at);
 	}
+	// The plugin's standard colour factors (three channels, picked by an emitter's low three flag
+	// bits). No file fixes where a plugin keeps that table, so none is read: the definition then
+	// carries no "colours", and the emitters draw with neutral factors.
+	static JsonArray StandardColours(byte[] plg)=>null;
 }
