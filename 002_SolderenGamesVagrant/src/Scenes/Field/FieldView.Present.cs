@@ -82,6 +82,82 @@ public partial class FieldView
                 WaitFor(wait.Done);
                 return Error.Ok;
             }
+            case "text.box":
+                // The box's geometry is kept until the next text.show opens it.
+                _boxes[PartOr(args, "box", 0)] = args;
+                return Error.Ok;
+            case "text.duration":
+            {
+                // The open time a balloon of this box takes instead of the flags' speed.
+                if (_boxes.TryGetValue(PartOr(args, "box", 0), out Godot.Collections.Dictionary geometry))
+                    geometry["open_frames"] = PartOr(args, "frames", 0);
+                Done();
+                return Error.Ok;
+            }
+            case "text.show":
+            {
+                int box = PartOr(args, "box", 0);
+                Godot.Collections.Dictionary message = WithNumbers(args["message"].AsGodotDictionary());
+                // An undefined box is the default 288 by 56 box at (16, 136).
+                Godot.Collections.Dictionary geometry = _boxes.GetValueOrDefault(box) ?? new Godot.Collections.Dictionary
+                    { ["x"] = 16, ["y"] = 136, ["width"] = 288, ["height"] = 56, ["flags"] = 0 };
+                int flags = PartOr(geometry, "flags", 0);
+                if ((flags & 0x0F) == 4)
+                {
+                    // Header type 4 is the system message box: 13 pixels a line after 4 of frame,
+                    // and the header in flag bits 8 to 11.
+                    _messageFrames = 0;
+                    SystemBox.Open(Math.Max(1, (PartOr(geometry, "height", 56) - 4) / 13), flags >> 8 & 0x0F, true);
+                    SystemBox.Text = message["text"].AsString();
+                }
+                else
+                {
+                    Error loaded = DialogueMessage.Load(message, out DialogueMessage text);
+                    if (loaded != Error.Ok) return loaded;
+                    // Header types 1, 5 and 7 are drawn as balloons; any other layout, or a
+                    // balloon that cannot be built, is the plain rectangle.
+                    (DialogueShape shape, int openFrames) = (flags & 0x0F) is 1 or 5 or 7 ? Balloon(geometry, flags) : (null, 0);
+                    DialogueStyle style = DialogueStyle.Default with
+                    {
+                        Position = new Vector2(PartOr(geometry, "x", 16), PartOr(geometry, "y", 136)),
+                        Size = new Vector2(PartOr(geometry, "width", 288), PartOr(geometry, "height", 56)),
+                        Shape = shape,
+                        ShapeTicks = Math.Max(1, openFrames)
+                    };
+                    Field.CloseDialogue("box" + box);
+                    Error opened = Field.OpenDialogue("box" + box, text, style);
+                    if (opened != Error.Ok) return opened;
+                }
+                _scriptBox = box;
+                if (awaited)
+                {
+                    // Presses made before are discarded; a confirm press, or another box taking
+                    // over, ends the wait.
+                    _pressedButtons = 0;
+                    BoxWait wait = new() { box = box, view = this };
+                    WaitFor(wait.Done);
+                }
+                return Error.Ok;
+            }
+            case "text.close":
+            {
+                // The system box is cleared whichever box closes; a negative box closes all eight.
+                int box = PartOr(args, "box", -1);
+                SystemBox.Text = "";
+                for (int each = 0; each < 8; each++)
+                    if (box < 0 || box == each) Field.CloseDialogue("box" + each);
+                if (box < 0 || box == _scriptBox) _scriptBox = -1;
+                Done();
+                return Error.Ok;
+            }
+            case "event.skipped":
+                // A skip clears every message at once and stops the music when asked.
+                SystemBox.Text = "";
+                for (int each = 0; each < 8; each++) Field.CloseDialogue("box" + each);
+                _scriptBox = -1;
+                if (PartFlag(args, "stop_music") && MusicPlaying) _driver.Stop();
+                Done();
+                return Error.Ok;
             case "text.choose":
                 if (awaited) BeginChoice(receipt, PartOr(args, "mask", 0));
                 return Error.Ok;
@@ -256,6 +332,46 @@ public partial class FieldView
                 else if (args.ContainsKey("group")) _driver.StopSounds(PartOr(args, "group", 0));
                 else if (args.ContainsKey("sound")) StopSound(args["sound"].AsString());
                 return Error.Ok;
+            case "sound.reverb":
+                _driver.Reverb(PartOr(args, "value", 0));
+                return Error.Ok;
+            case "tile.block":
+            {
+                Godot.Collections.Array tile = args["tile"].AsGodotArray();
+                _collision.BlockTile(tile[0].AsInt32(), tile[1].AsInt32(), PartFlag(args, "blocked"));
+                return Error.Ok;
+            }
+            case "weather.drift":
+                _rain.Drifting = PartFlag(args, "on");
+                return Error.Ok;
+            case "weather.set":
+                _rain.Set(PartOr(args, "type", 0), PartOr(args, "intensity", 0), PartOr(args, "direction", 0),
+                    PartOr(args, "strength", 1024), PartOr(args, "frames", 0));
+                return Error.Ok;
+            case "camera.lens":
+            {
+                // A zero near plane falls back to 64, and a zero far plane to 4096; the far value
+                // is in steps of 128.
+                int value = PartOr(args, "value", 0);
+                if (args.GetValueOrDefault("property", "").AsString() == "near") _eventNear = value != 0 ? value : 64;
+                else _eventFar = value != 0 ? value * 128 : 4096;
+                return Error.Ok;
+            }
+            case "ability.learn":
+            {
+                // Learning sets flag 177 to 1 only when the ability was new; forgetting removes
+                // nothing and only reports whether it was held.
+                int ability = PartOr(args, "action", 0);
+                bool had = Abilities.Contains(ability);
+                if (PartFlag(args, "learn"))
+                {
+                    if (!had) { Abilities.Add(ability); Battle?.Assign(Abilities, ChainButtons, DefenseButtons); }
+                    SetFlag(177, had ? 0 : 1);
+                }
+                else SetFlag(177, had ? 1 : 0);
+                Done();
+                return Error.Ok;
+            }
             case "pad.vibrate":
                 if (PartOr(args, "pattern", 0) < 0) Vibration.Stop();
                 else Vibration.Start(args["envelope"].AsGodotArray().Select(value => (byte)value.AsInt32()).ToArray(), 1);
