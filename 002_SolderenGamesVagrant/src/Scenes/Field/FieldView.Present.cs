@@ -237,6 +237,37 @@ public partial class FieldView
                 actor.ParentBone = PartOr(args, "bone", 0);
                 actor.Apply();
                 return Error.Ok;
+            case "actors.shown":
+                foreach (EventActor other in Actors.Values)
+                {
+                    if (other == Player) continue;
+                    other.Visible = PartFlag(args, "shown");
+                    other.Apply();
+                }
+                return Error.Ok;
+            case "actor.face_actor":
+                if (actor is not null && Actor(args, "target") is { } facing)
+                    actor.TurnTo(actor.FacingToward(facing.Position), 0, PartOr(args, "speed", -1f));
+                return Error.Ok;
+            case "actor.face_tile":
+            {
+                // A tile's spot is its centre, 64 units in from its corner.
+                Godot.Collections.Array tile = args["tile"].AsGodotArray();
+                actor?.TurnTo(actor.FacingToward(new Vector3(tile[0].AsInt32() * 128 + 64, 0, tile[1].AsInt32() * 128 + 64)),
+                    0, PartOr(args, "speed", -1f));
+                return Error.Ok;
+            }
+            case "actor.tile_flags":
+            {
+                // With an actor, flags Flag, Flag+1 and Flag+2 get its tile X, 0 and tile Z;
+                // without one, only Flag gets 255.
+                int flag = PartOr(args, "flag", 0);
+                int[] values = actor is null ? [255]
+                    : [(int)Mathf.Floor(actor.Position.X / 128f), 0, (int)Mathf.Floor(actor.Position.Z / 128f)];
+                for (int i = 0; i < values.Length; i++) SetFlag(flag + i, values[i]);
+                Done();
+                return Error.Ok;
+            }
             case "actor.tint":
                 if (actor is not null) Tint(actor, Retail(args["color"].AsGodotArray()));
                 return Error.Ok;
