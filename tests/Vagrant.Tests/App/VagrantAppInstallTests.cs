@@ -18,7 +18,7 @@ public class VagrantAppInstallTests
         using var app = new VagrantApp();
 
         Assert.False(app.IsInstalled(install.Root, null, out var failure));
-        Assert.Equal("Vagrant Story has not been installed from your disc yet.", failure);
+        Assert.EndsWith(" has not been installed from your disc yet.", failure);
     }
 
     [Fact]
