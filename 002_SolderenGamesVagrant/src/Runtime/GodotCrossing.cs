@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Godot;
@@ -30,15 +31,16 @@ public static class GodotCrossing
 
     /// <summary>
     /// Godot's JSON reads every number as a float; whole ones cross as integers, as the content
-    /// files wrote them, so readers asking for an int get one.
+    /// files wrote them. A number crosses as its JSON text read back, as a file's number is, so a
+    /// reader asking for an int, a long or a double gets one.
     /// </summary>
     public static JsonNode ToJson(this Variant value) => value.VariantType switch
     {
         Variant.Type.Nil => null,
         Variant.Type.Bool => JsonValue.Create(value.AsBool()),
-        Variant.Type.Int => JsonValue.Create(value.AsInt64()),
+        Variant.Type.Int => JsonNode.Parse(value.AsInt64().ToString(CultureInfo.InvariantCulture)),
         Variant.Type.Float => value.AsDouble() is var number && number == Math.Truncate(number) && Math.Abs(number) < 1e15
-            ? JsonValue.Create((long)number) : JsonValue.Create(value.AsDouble()),
+            ? JsonNode.Parse(((long)number).ToString(CultureInfo.InvariantCulture)) : JsonValue.Create(value.AsDouble()),
         Variant.Type.Dictionary => value.AsGodotDictionary().ToJson(),
         Variant.Type.Array or Variant.Type.PackedByteArray or Variant.Type.PackedInt32Array or Variant.Type.PackedInt64Array
             or Variant.Type.PackedFloat32Array or Variant.Type.PackedFloat64Array or Variant.Type.PackedStringArray
@@ -57,6 +59,22 @@ public static class GodotCrossing
     /// <summary>An RGBA8 Godot image as a raster image of the same bytes.</summary>
     public static CalnoDex.Imaging.RasterImage ToRaster(this Godot.Image image) =>
         new(image.GetWidth(), image.GetHeight(), CalnoDex.Imaging.RasterFormat.Rgba32, image.GetData());
+
+    /// <summary>
+    /// A raster image as a Godot image: four-byte pixels as RGBA8 (blue-first ones swapped into
+    /// order), one-byte pixels as R8.
+    /// </summary>
+    public static Godot.Image ToGodot(this CalnoDex.Imaging.RasterImage image)
+    {
+        var pixels = image.Pixels;
+        if (image.Format == CalnoDex.Imaging.RasterFormat.Bgra)
+        {
+            pixels = (byte[])pixels.Clone();
+            for (int at = 0; at + 3 < pixels.Length; at += 4) (pixels[at], pixels[at + 2]) = (pixels[at + 2], pixels[at]);
+        }
+        return Godot.Image.CreateFromData(image.Width, image.Height, false,
+            CalnoDex.Imaging.RasterImage.BytesPerPixel(image.Format) == 1 ? Godot.Image.Format.R8 : Godot.Image.Format.Rgba8, pixels);
+    }
 
     /// <summary>
     /// Runs an export that adds Godot images to a dictionary, and adds them to
