@@ -1149,58 +1149,11 @@ public sealed partial class FieldEffect : Node3D
     private Vector3 Random3Symmetric(Vector3 jitter) =>
         new(Rand(-jitter.X, jitter.X), Rand(-jitter.Y, jitter.Y), Rand(-jitter.Z, jitter.Z));
 
-    private static Vector3 Rotate(Vector3 v, Vector3 angles)
-    {
-        static float Unit(float a) => a * Mathf.Tau / 4096f;
-        return new Basis(Vector3.Right, Unit(angles.X)) * (new Basis(Vector3.Up, Unit(angles.Y)) * (new Basis(Vector3.Back, Unit(angles.Z)) * v));
-    }
+    private static Vector3 Rotate(Vector3 v, Vector3 angles) => EffectCurves.Rotate(v.ToNumerics(), angles.ToNumerics()).ToGodot();
 
-    private Vector3 Shape(int shape, Vector3 extent, float inner, bool surface, int sides, int points)
-    {
-        float Radius() => surface ? 1f : Rand(inner, 1f);
-
-        switch (shape)
-        {
-            case 0:
-            {
-                var direction = new Vector3(_random.Randfn(0f, 1f), _random.Randfn(0f, 1f), _random.Randfn(0f, 1f));
-                direction = direction.LengthSquared() > 0 ? direction.Normalized() : Vector3.Up;
-                return direction * extent * Radius();
-            }
-            case 1:
-            {
-                var point = new Vector3(Rand(-1f, 1f), Rand(-1f, 1f), Rand(-1f, 1f));
-                if (surface)
-                {
-                    var axis = _random.RandiRange(0, 2);
-                    point[axis] = _random.Randf() < 0.5f ? -1 : 1;
-                }
-
-                return point * extent;
-            }
-            case 2:
-            {
-                var height = Mathf.Sqrt(_random.Randf());
-                var angle = _random.Randf() * Mathf.Tau;
-                var radius = height * Radius();
-                return new Vector3(Mathf.Cos(angle) * radius * extent.X, height * extent.Y, Mathf.Sin(angle) * radius * extent.Z);
-            }
-            case 3:
-            {
-                var angle = _random.Randf() * Mathf.Tau;
-                var radius = Radius();
-                return new Vector3(Mathf.Cos(angle) * radius * extent.X, _random.Randf() * extent.Y, Mathf.Sin(angle) * radius * extent.Z);
-            }
-            case 5:
-                return new Vector3(Rand(-extent.X, extent.X), 0, Rand(-extent.Z, extent.Z));
-            default:
-            {
-                var angle = shape == 6 && sides > 0 ? _random.RandiRange(0, sides - 1) * Mathf.Tau / sides : _random.Randf() * Mathf.Tau;
-                var radius = Radius();
-                return new Vector3(Mathf.Cos(angle) * radius * extent.X, 0, Mathf.Sin(angle) * radius * extent.Z);
-            }
-        }
-    }
+    private Vector3 Shape(int shape, Vector3 extent, float inner, bool surface, int sides, int points) =>
+        EffectCurves.SampleSpawnShape(shape, extent.ToNumerics(), inner, surface, sides, _random.Randf, () => _random.Randfn(0f, 1f),
+            (low, high) => _random.RandiRange(low, high)).ToGodot();
 
     private void TickParticles(Instance instance)
     {
