@@ -40,7 +40,6 @@ public sealed partial class FieldEffect : Node3D
     private static int _effectCount;
     public FieldScene Scene;
 
-    private static readonly int[] ModeEmitters = [0, 43, 44, 45];
     private readonly Godot.Texture2D _atlas;
     private Vector3 _gravityNow;
     private int _dragNow;
@@ -771,12 +770,6 @@ public sealed partial class FieldEffect : Node3D
 
     private int Jitter(int jitter) => _random.RandiRange(0, jitter - 1);
 
-    /// <summary>
-    /// The envelope is pairs of (duration, level). It walks whole segments, then interpolates
-    /// inside the current one. It returns -1 once time runs past the end, which switches the shake
-    /// channel off. A zero duration marks a terminal level held only at time 0.
-    /// </summary>
-    private int Envelope(int index, int time) => EffectCurves.Envelope(_envelopes, index, time);
 
     private void StepShake()
     {
@@ -786,17 +779,6 @@ public sealed partial class FieldEffect : Node3D
     }
 
     private void StepCamera() => _cameraMove.Step(Content.Cos);
-
-    /// <summary>
-    /// w is in 8192ths. For example, from 0 to 100 with w 4096 gives 50. Coordinates are truncated
-    /// to int first, so sub-unit camera positions are lost.
-    /// </summary>
-    private static int Ease(int from, int to, int w) => EffectCurves.Ease(from, to, w);
-
-    private static Vector3 Ease(Vector3 from, Vector3 to, int w) =>
-        new(Ease((int)from.X, (int)to.X, w), Ease((int)from.Y, (int)to.Y, w), Ease((int)from.Z, (int)to.Z, w));
-
-    private static Vector3 Whole(Vector3 point) => new(Mathf.Floor(point.X), Mathf.Floor(point.Y), Mathf.Floor(point.Z));
 
     private static uint Word(int[] e) => Solderen.Games.Vagrant.Field.EffectScriptVm.PackWord(e);
 
@@ -894,96 +876,17 @@ public sealed partial class FieldEffect : Node3D
 
     private void Shape(Anchor anchor, int packed, int shape)
     {
-        var start = Truncated(anchor.Reversed ? anchor.To : anchor.From);
-        var span = Truncated(anchor.Reversed ? anchor.From : anchor.To) - start;
-        var length = (int)Math.Sqrt((double)span.X * span.X + (double)span.Y * span.Y + (double)span.Z * span.Z);
-        // Control points sit along the span at (nibble - 8)/8 of its length. For example, nibble
-        // 12 on length 800 gives 400. Far is measured from the end.
-        int near = (short)(((shape >> 8 & 15) - 8) * length / 8);
-        int far = (short)((length & 65535) + ((shape >> 12 & 15) - 8) * length / 8);
-        var radius1 = packed >> 3 & 480;
-        var radius2 = radius1;
-        var radiusSpread = packed >> 12 << 5;
-        // Random spread applies only when the upper bits of packed are set, so radiusSpread is
-        // never zero inside the modulo.
-        if ((packed & 0xF000) != 0)
-        {
-            radius1 += Rand() % radiusSpread;
-            radius2 += Rand() % radiusSpread;
-        }
-
-        var angle1 = (shape & 15) << 8;
-        var angle2 = angle1;
-        var angleSpread = shape << 4 & 3840;
-        if ((shape & 240) != 0)
-        {
-            angle1 += Rand() % angleSpread;
-            angle2 += Rand() % angleSpread;
-        }
-
-        // Frame around the span. A vertical or zero span collapses x and y to zero, so the control
-        // points fall on the line.
-        var z = span.LengthSquared() > 0 ? span.Normalized() : Vector3.Zero;
-        var x = z.Cross(new Vector3(0, -1, 0));
-        x = x.LengthSquared() > 0 ? x.Normalized() : Vector3.Zero;
-        var y = x.Cross(z);
-        y = y.LengthSquared() > 0 ? y.Normalized() : Vector3.Zero;
-
-        Vector3 Placed(int angle, int radius, int along)
-        {
-            int across = (short)(Content.Cos(angle) * radius >> 12);
-            int up = (short)(Content.Sin(angle) * radius >> 12);
-            return Whole(start + x * across + y * up + z * along);
-        }
-
-        anchor.Control1 = Placed(angle1, radius1, near);
-        anchor.Control2 = Placed(angle2, radius2, far);
+        var (control1, control2) = EffectCurves.BuildSplineControls(anchor.From.ToNumerics(), anchor.To.ToNumerics(), anchor.Reversed,
+            packed, shape, Content.Cos, Content.Sin, Rand);
+        anchor.Control1 = control1.ToGodot();
+        anchor.Control2 = control2.ToGodot();
     }
 
     private int Rand() => _random.RandiRange(0, 32767);
 
-    private static Vector3 Truncated(Vector3 point) => new((int)point.X, (int)point.Y, (int)point.Z);
-
-    private Vector3 PathPoint(Anchor anchor)
-    {
-        var from = Truncated(anchor.Reversed ? anchor.To : anchor.From);
-        var to = Truncated(anchor.Reversed ? anchor.From : anchor.To);
-        if (anchor.Spline)
-        {
-            // The spline parameter spans -4096..8192, matching Cubic's knots. Linear easing gives
-            // Tick 0 → -4096 and Tick = Limit → 8192. Cosine easing gives 2048 ∓ 6144 across the
-            // same range.
-            var u = anchor.Ease switch
-            {
-                1 => -Content.Cos((anchor.Tick << 11) / anchor.Limit) * 3 / 2 + 2048,
-                2 => Curve(anchor.Curve + 1, anchor.Tick) * 96 - 4096,
-                _ => (3 * anchor.Tick << 12) / anchor.Limit - 4096
-            };
-            return new Vector3(
-                Cubic((int)from.X, (int)anchor.Control1.X, (int)anchor.Control2.X, (int)to.X, u),
-                Cubic((int)from.Y, (int)anchor.Control1.Y, (int)anchor.Control2.Y, (int)to.Y, u),
-                Cubic((int)from.Z, (int)anchor.Control1.Z, (int)anchor.Control2.Z, (int)to.Z, u));
-        }
-
-        // Ease() divides by 8192, so each weight must run 0..8192. Linear gives Tick/Limit * 8192.
-        // Cosine gives 4096 - cos, which spans 0..8192 over half a turn. Ease mode 3 pins the
-        // anchor at its start.
-        var weight = anchor.Ease switch
-        {
-            1 => 4096 - Content.Cos((anchor.Tick << 11) / anchor.Limit),
-            2 => Curve(anchor.Curve + 1, anchor.Tick) << 6,
-            3 => 0,
-            _ => (anchor.Tick << 13) / anchor.Limit
-        };
-        return Ease(from, to, weight);
-    }
-
-    /// <summary>
-    /// Fixed-point form of the same Lagrange cubic, with u in 4096ths and the knots at -4096, 0,
-    /// 4096 and 8192. 2730 / 16384 is about 1/6, so w0 and w3 are the sixth-scaled outer weights.
-    /// Inputs are cast to short, so coordinates must stay within ±32767.
-    /// </summary>
-    private static int Cubic(int p0, int p1, int p2, int p3, int u) => EffectCurves.Cubic(p0, p1, p2, p3, u);
+    private Vector3 PathPoint(Anchor anchor) => EffectCurves.EvaluatePath(anchor.From.ToNumerics(), anchor.To.ToNumerics(), anchor.Reversed,
+        anchor.Spline, anchor.Ease, anchor.Curve, anchor.Tick, anchor.Limit, anchor.Control1.ToNumerics(), anchor.Control2.ToNumerics(),
+        _curves, Content.Cos).ToGodot();
 
     private void UpdateAnchors(Instance instance)
     {
