@@ -461,7 +461,7 @@ public sealed partial class FieldEffect : Node3D
         foreach (var entry in _timelines[index].AsGodotArray())
         {
             var track = entry.AsGodotDictionary();
-            var loaded = new Track { Type = track["type"].AsInt32() };
+            var loaded = new Solderen.Games.Vagrant.Field.EffectTrack { Type = track["type"].AsInt32() };
             foreach (var e in track["events"].AsGodotArray())
             {
                 loaded.Events.Add(Ints(e.AsGodotArray()));
@@ -2224,19 +2224,11 @@ public sealed partial class FieldEffect : Node3D
         public FieldEffect.Entity Source, Secondary, Target;
         public readonly List<FieldEffect.Particle> Particles = [];
         public readonly FieldEffect.Anchor[] Anchors = new FieldEffect.Anchor[16];
-        public List<Track> Timeline;
+        public List<Solderen.Games.Vagrant.Field.EffectTrack> Timeline;
         public readonly List<(int Frames, FieldEffect.Entity Target, int Table)> Pending = [];
         public int TimelineFrame, ChildAt;
         public bool Paused;
         public readonly List<Renderer> Renderers = [];
-    }
-
-    private sealed class Track
-    {
-        public int Type, Cursor, Fired;
-        public int Firing = -1;
-        public List<int[]> Events = [];
-        public bool Done => Cursor >= Events.Count && Firing < 0;
     }
 
     private sealed class Particle
