@@ -162,6 +162,21 @@ public class EffectScriptTests
     }
 
     [Fact]
+    public void ASplinePathPassesItsControlsAtAThirdAndTwoThirdsAndAStraightOneBlendsItsEnds()
+    {
+        Vector3 from = new(0, 0, 0), to = new(300, 0, 0), c1 = new(100, 50, 0), c2 = new(200, -50, 0);
+        Vector3 At(bool spline, int ease, int tick) =>
+            EffectCurves.EvaluatePath(from, to, false, spline, ease, 0, tick, 30, c1, c2, [], _ => 4096);
+        Assert.Equal(c1, At(true, 0, 10));
+        Assert.Equal(c2, At(true, 0, 20));
+        // The end is an outer knot, weighted by 2730/16384 for a sixth, so it falls a hair short.
+        Assert.Equal(new Vector3(299, 0, 0), At(true, 0, 30));
+        Assert.Equal(new Vector3(150, 0, 0), At(false, 0, 15));
+        // Ease mode 3 holds a straight path at its start.
+        Assert.Equal(from, At(false, 3, 15));
+    }
+
+    [Fact]
     public void AnEffectEntityWithoutAnActorStaysAtItsPointAndOneWithAnActorFollowsItsBone()
     {
         var fixedPoint = new EffectEntity { Point = new Vector3(1, 2, 3), Bone = 5 };
