@@ -109,34 +109,7 @@ public sealed class GodotAssetBackend : IAssetBackend
         var library = new AnimationLibrary();
         foreach (var (name, clip) in model.Animations)
         {
-            var animation = new Animation
-            {
-                Length = clip.Length,
-                LoopMode = clip.Loop ? Animation.LoopModeEnum.Linear : Animation.LoopModeEnum.None,
-            };
-            foreach (var track in clip.Tracks)
-            {
-                string path = $"Space/Skeleton:b{track.Bone}";
-                if (track.Positions.Count > 0)
-                {
-                    int at = animation.AddTrack(Animation.TrackType.Position3D);
-                    animation.TrackSetPath(at, path);
-                    foreach (var key in track.Positions) animation.PositionTrackInsertKey(at, key.Time, key.Value.ToGodot());
-                }
-                if (track.Rotations.Count > 0)
-                {
-                    int at = animation.AddTrack(Animation.TrackType.Rotation3D);
-                    animation.TrackSetPath(at, path);
-                    foreach (var key in track.Rotations)
-                        animation.RotationTrackInsertKey(at, key.Time, new Quaternion(key.Value.X, key.Value.Y, key.Value.Z, key.Value.W));
-                }
-                if (track.Scales.Count > 0)
-                {
-                    int at = animation.AddTrack(Animation.TrackType.Scale3D);
-                    animation.TrackSetPath(at, path);
-                    foreach (var key in track.Scales) animation.ScaleTrackInsertKey(at, key.Time, key.Value.ToGodot());
-                }
-            }
+            var animation = ToAnimation(clip);
             library.AddAnimation(name, animation);
         }
         player.AddAnimationLibrary("", library);
@@ -149,5 +122,39 @@ public sealed class GodotAssetBackend : IAssetBackend
         root.Free();
         if (compiled.Length == 0) throw new InvalidDataException($"A model could not be compiled ({error}).");
         return compiled;
+    }
+
+    /// <summary>A rig clip as a Godot animation over the skeleton's bones ("Space/Skeleton:bN").</summary>
+    public static Animation ToAnimation(RigClip clip)
+    {
+        var animation = new Animation
+        {
+            Length = clip.Length,
+            LoopMode = clip.Loop ? Animation.LoopModeEnum.Linear : Animation.LoopModeEnum.None,
+        };
+        foreach (var track in clip.Tracks)
+        {
+            string path = $"Space/Skeleton:b{track.Bone}";
+            if (track.Positions.Count > 0)
+            {
+                int at = animation.AddTrack(Animation.TrackType.Position3D);
+                animation.TrackSetPath(at, path);
+                foreach (var key in track.Positions) animation.PositionTrackInsertKey(at, key.Time, key.Value.ToGodot());
+            }
+            if (track.Rotations.Count > 0)
+            {
+                int at = animation.AddTrack(Animation.TrackType.Rotation3D);
+                animation.TrackSetPath(at, path);
+                foreach (var key in track.Rotations)
+                    animation.RotationTrackInsertKey(at, key.Time, new Quaternion(key.Value.X, key.Value.Y, key.Value.Z, key.Value.W));
+            }
+            if (track.Scales.Count > 0)
+            {
+                int at = animation.AddTrack(Animation.TrackType.Scale3D);
+                animation.TrackSetPath(at, path);
+                foreach (var key in track.Scales) animation.ScaleTrackInsertKey(at, key.Time, key.Value.ToGodot());
+            }
+        }
+        return animation;
     }
 }

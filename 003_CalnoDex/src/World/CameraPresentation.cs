@@ -20,7 +20,7 @@ namespace CalnoDex.World
     /// <summary>The position tracks read as the camera's yaw: the eye's and the target's.</summary>
     public enum CameraAxis : byte { Yaw = CameraPart.Eye, YawTarget = CameraPart.Target }
 
-    public enum CameraShakeEnvelope : byte { Steady, Fall, Swell, Rise }
+    public enum CameraShakeEnvelope : byte { Steady, Fall, Swell, Rise, HorizontalTilt }
 
     public enum CameraShakePattern : byte { Random, Alternate }
 

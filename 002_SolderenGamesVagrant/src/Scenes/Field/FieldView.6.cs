@@ -252,7 +252,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 // Clips already in the library win, and a set never overwrites them.
                 if (library.HasAnimation(name)) continue;
                 // Do not mutate the cached clip: another character may load the same named record later.
-                var clip = (Animation)sourceClip.Duplicate();
+                var clip = GodotAssetBackend.ToAnimation(sourceClip);
                 for (int track = 0; track < clip.GetTrackCount(); track++)
                 {
                     string path = clip.TrackGetPath(track).ToString();
