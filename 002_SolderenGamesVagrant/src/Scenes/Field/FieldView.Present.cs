@@ -59,7 +59,7 @@ public partial class FieldView
             case "event.chain":
                 _pendingChain = "event_" + args["event"].AsString();
                 return Error.Ok;
-            case "event.section" or "event.complete":
+            case "event.section":
                 Done();
                 return Error.Ok;
             case "field.transition":
@@ -197,9 +197,23 @@ public partial class FieldView
                 return Error.Ok;
             case "menu.results":
             {
+                // Ops 10 to 12 set flag 182 to 6, 4 and 5, op 13 to 1; op 14 records a time trial
+                // (at most 8, as zone*256 + map) only when it was 1.
                 int op = PartOr(args, "op", 0);
-                ResultsWait wait = new() { results = op is not (13 or 15) && OpenResults(), op = op, view = this };
-                if (awaited) WaitFor(wait.Done);
+                if (op is >= 10 and <= 12) SetFlag(182, new[] { 6, 4, 5 }[op - 10]);
+                else if (op == 13) SetFlag(182, 1);
+                else if (op == 14 && Flags[182] == 1)
+                {
+                    SetFlag(182, 2);
+                    if (TimeTrials.Count < 8) TimeTrials.Add(Zone * 256 + Map);
+                }
+                _pressedButtons &= ~32;
+                // The results show only while flag 182 is 0 and flag 171 is at least 3; the wait
+                // then resets flag 182, except for ops 13 and 15.
+                bool show = op is not (13 or 15) && Flags[171] >= 3 && Flags[182] == 0;
+                ResultsWait wait = new() { results = show && OpenResults(), op = op, view = this };
+                if (awaited || wait.results) WaitFor(wait.Done);
+                else if (op is not (13 or 15)) SetFlag(182, 0);
                 return Error.Ok;
             }
             case "camera.gameplay":
