@@ -45,19 +45,6 @@ public sealed partial class FieldEffect : Node3D
     private Vector3 _gravityNow;
     private int _dragNow;
 
-    private sealed class ShakeChannel
-    {
-        public bool On;
-        public bool SpeedCurve;
-        public bool JitterCurve;
-        public int Envelope;
-        public int Gain;
-        public int Speed;
-        public int Jitter;
-        public int Time;
-        public int Phase;
-    }
-
     public int Mode;
 
     /// <summary>Modes 1 to 3 pick a flank emitter (43 to 45) for the script; None picks none, and ends a held mode such as a chant's.</summary>
@@ -74,11 +61,8 @@ public sealed partial class FieldEffect : Node3D
 
     private readonly Func<(Vector3 Eye, Vector3 Target, float Zoom)> _camera;
     private (Vector3 Eye, Vector3 Target, float Zoom) _home;
-    private (Vector3 Eye, Vector3 Target) _moveFrom;
-    private (Vector3 Eye, Vector3 Target) _moveTo;
-    private (Vector3 Eye, Vector3 Target)? _view;
-    private int _moveTick, _moveLength;
-    private bool _moveHome;
+    // The camera move of timeline cues 13 and 14 is 001's EffectCameraMove.
+    private readonly Solderen.Games.Vagrant.Field.EffectCameraMove _cameraMove = new();
 
     public Action<byte[]> Rumble;
 
@@ -98,11 +82,11 @@ public sealed partial class FieldEffect : Node3D
     private int _lastActorSound = -1;
 
     private readonly Entity _source;
-    private readonly int[] _shakeValues = new int[4];
     private readonly List<Triangle> _triangles = [];
     private OmniLight3D _light;
     private Image _atlasImage;
-    private readonly ShakeChannel[] _shake = [new(), new(), new(), new()];
+    // The screen shake of timeline type 13 is 001's EffectShake.
+    private readonly Solderen.Games.Vagrant.Field.EffectShake _shake = new();
 
     public bool Finished { get; private set; }
 
@@ -129,7 +113,7 @@ public sealed partial class FieldEffect : Node3D
         }
     }
 
-    public (Vector3 Eye, Vector3 Target, float Zoom)? View => _view is (var eye, var target) && !Finished ? (eye, target, _home.Zoom) : null;
+    public (Vector3 Eye, Vector3 Target, float Zoom)? View => _cameraMove.Current is { } view && !Finished ? (view.Eye.ToGodot(), view.Target.ToGodot(), _home.Zoom) : null;
     public bool SequenceStarted
     {
         get;
@@ -416,174 +400,52 @@ public sealed partial class FieldEffect : Node3D
         _shifted.Clear();
     }
 
-    private void Run(Instance instance)
+    // The effect script is 001's interpreter (EffectScriptVm); this instance answers its calls.
+    private void Run(Instance instance) => Solderen.Games.Vagrant.Field.EffectScriptVm.Run(_script, ref instance.Pc, ref instance.Ended,
+        instance.Vars, instance.Root, _remap, new ScriptHost(this, instance));
+
+    private sealed class ScriptHost(FieldEffect effect, Instance instance) : Solderen.Games.Vagrant.Field.IEffectScriptHost
     {
-        // Reading past the end of the script returns opcode 3, which ends the instance instead of
-        // throwing.
-        int Byte(int at) => at < _script.Length ? _script[at] : 3;
-        int Word(int at) => Byte(at) | Byte(at + 1) << 8;
-
-        // Caps each instance at 256 opcodes per tick, so a script loop with no yielding opcode
-        // cannot hang the frame.
-        for (var step = 0; step < 256; step++)
+        public int Mode { get => effect.Mode; set => effect.Mode = value; }
+        public int ParticleCount => instance.Particles.Count;
+        public int RendererCount => instance.Renderers.Count;
+        // No timeline loaded counts as done.
+        public bool TimelineDone => instance.Timeline is null || instance.Timeline.TrueForAll(t => t.Done);
+        // Pending spawns run only while a timeline is loaded, so with none loaded none is waited for.
+        public int PendingCount => instance.Timeline is null ? 0 : instance.Pending.Count;
+        public void SpawnSibling(int pc) => effect._instances.Add(new() { Pc = pc, Source = instance.Source, Secondary = instance.Secondary, Target = instance.Target });
+        public void LoadTimeline(int index) => effect.LoadTimeline(instance, index);
+        public void ClearTimeline() => instance.Timeline = null;
+        public void RunTimeline(int childAt)
         {
-            var pc = instance.Pc;
-            switch (Byte(pc))
-            {
-                // Opcode 0 jumps and yields until the next tick. Opcode 1 jumps and keeps running
-                // in the same tick.
-                case 0:
-                    instance.Pc = Word(pc + 1);
-                    return;
-                case 1:
-                    instance.Pc = Word(pc + 1);
-                    break;
-                case 2:
-                    _instances.Add(new() { Pc = Word(pc + 1), Source = instance.Source, Secondary = instance.Secondary, Target = instance.Target });
-                    instance.Pc += 3;
-                    break;
-                case 3:
-                    instance.Ended = true;
-                    return;
-                case 4:
-                    instance.Pc += 2;
-                    break;
-                case 5:
-                    instance.Pc += 6;
-                    break;
-                case 6:
-                    instance.Pc = instance.Renderers.Count == 0 ? Word(pc + 1) : pc + 3;
-                    break;
-                case 7:
-                    LoadTimeline(instance, Byte(pc + 1));
-                    // Hard-coded resume address after loading a timeline. This depends on the
-                    // layout of the compiled script.
-                    instance.Pc = 183;
-                    break;
-                case 8:
-                    instance.Pc = Mode == 0 ? Word(pc + 1) : pc + 3;
-                    break;
-                case 15:
-                    if (Mode < 4)
-                    {
-                        instance.Vars[3] = ModeEmitters[Mode];
-                    }
-
-                    instance.Pc++;
-                    break;
-                case 35:
-                    Released?.Invoke();
-                    instance.Pc++;
-                    break;
-                case 36:
-                    Mode = 0;
-                    instance.Pc++;
-                    break;
-                case 11:
-                    TickRenderers(instance);
-                    instance.Pc++;
-                    break;
-                case 13:
-                case 40:
-                case 46:
-                case 48:
-                    instance.Pc++;
-                    break;
-                case 12:
-                    UpdateAnchors(instance);
-                    instance.Pc++;
-                    break;
-                case 14:
-                    InitAnchors(instance);
-                    instance.Pc++;
-                    break;
-                case 16:
-                    // The variable index is masked to 0..3 to match Vars' length, so malformed
-                    // bytes cannot index out of range.
-                    instance.Vars[Byte(pc + 1) & 3] = Byte(pc + 2);
-                    instance.Pc += 4;
-                    break;
-                case 17:
-                    instance.Pc = instance.Vars[Byte(pc + 1) & 3] == Word(pc + 2) ? Word(pc + 4) : pc + 6;
-                    break;
-                case 22:
-                    instance.Pc = instance.Particles.Count == Byte(pc + 1) ? Word(pc + 2) : pc + 4;
-                    break;
-                case 32:
-                    Fire(instance, instance.Vars[Byte(pc + 1) & 3], 0, null, 0);
-                    instance.Pc += 2;
-                    break;
-                case 33:
-                    TickParticles(instance);
-                    instance.Pc++;
-                    break;
-                case 34:
-                {
-                    var gravity = _curveTable[Math.Min(32, _gravityCurve)];
-                    _gravityNow = new Vector3(Lerp(_gravity[0], _gravity[1], gravity), Lerp(_gravity[2], _gravity[3], gravity), Lerp(_gravity[4], _gravity[5], gravity));
-                    _dragNow = Lerp(_drag[0], _drag[1], _curveTable[Math.Min(32, _dragCurve)]);
-                    instance.Pc++;
-                    break;
-                }
-                case 41:
-                {
-                    var timeline = instance.Vars[Byte(pc + 1) & 3];
-                    // Only root instances apply the header remap. Stored values are 1-based, and 0
-                    // means keep the original timeline.
-                    if (instance.Root && timeline < 4 && _remap[timeline] != 0)
-                    {
-                        timeline = _remap[timeline] - 1;
-                    }
-
-                    LoadTimeline(instance, timeline);
-                    instance.Pc += 2;
-                    break;
-                }
-                case 42:
-                    instance.ChildAt = Word(pc + 1);
-                    RunTimeline(instance);
-                    instance.Pc += 3;
-                    break;
-                case 43:
-                    // Stays in place, falling through 3 bytes, while any track is still firing or
-                    // child spawns are pending. It jumps once everything is done or no timeline is
-                    // loaded.
-                    instance.Pc = instance.Timeline is not null && (!instance.Timeline.TrueForAll(t => t.Done) || instance.Pending.Count != 0) ? pc + 3 : Word(pc + 1);
-                    break;
-                case 44:
-                    instance.Timeline = null;
-                    instance.Pc++;
-                    break;
-                case 45:
-                {
-                    // Three 6-bit colour curve selectors and a 6-bit emitter index packed into 24
-                    // bits. Changing them overwrites the shared emitter data, which affects every
-                    // later Fire from that emitter.
-                    var packed = Byte(pc + 1) | Byte(pc + 2) << 8 | Byte(pc + 3) << 16;
-                    var emitter = packed & 63;
-                    if (emitter < _emitters.Count)
-                    {
-                        _emitters[emitter][196] = packed >> 6 & 63;
-                        _emitters[emitter][197] = packed >> 12 & 63;
-                        _emitters[emitter][198] = packed >> 18 & 63;
-                    }
-
-                    instance.Pc += 4;
-                    break;
-                }
-                case 47:
-                    if (instance.Parent is not null)
-                    {
-                        // Clamped at 0 so an extra release cannot push the count negative.
-                        instance.Parent.Children = Math.Max(0, instance.Parent.Children - 1);
-                    }
-
-                    instance.Pc++;
-                    break;
-                default:
-                    instance.Ended = true;
-                    return;
-            }
+            instance.ChildAt = childAt;
+            effect.RunTimeline(instance);
+        }
+        public void InitAnchors() => effect.InitAnchors(instance);
+        public void UpdateAnchors() => effect.UpdateAnchors(instance);
+        public void TickRenderers() => effect.TickRenderers(instance);
+        public void FireEmitter(int emitter) => effect.Fire(instance, emitter, 0, null, 0);
+        public void TickParticles() => effect.TickParticles(instance);
+        public void UpdateForces()
+        {
+            var gravity = effect._curveTable[Math.Min(32, effect._gravityCurve)];
+            effect._gravityNow = new Vector3(Lerp(effect._gravity[0], effect._gravity[1], gravity), Lerp(effect._gravity[2], effect._gravity[3], gravity), Lerp(effect._gravity[4], effect._gravity[5], gravity));
+            effect._dragNow = Lerp(effect._drag[0], effect._drag[1], effect._curveTable[Math.Min(32, effect._dragCurve)]);
+        }
+        // Three 6-bit colour curve selectors for an emitter. Changing them overwrites the shared
+        // emitter data, which affects every later Fire from that emitter.
+        public void SetEmitterAnchors(int emitter, int a, int b, int c)
+        {
+            if (emitter >= effect._emitters.Count) return;
+            effect._emitters[emitter][196] = a;
+            effect._emitters[emitter][197] = b;
+            effect._emitters[emitter][198] = c;
+        }
+        public void OnReleased() => effect.Released?.Invoke();
+        // Clamped at 0 so an extra release cannot push the count negative.
+        public void DecrementParentChildren()
+        {
+            if (instance.Parent is not null) instance.Parent.Children = Math.Max(0, instance.Parent.Children - 1);
         }
     }
 
@@ -648,13 +510,7 @@ public sealed partial class FieldEffect : Node3D
                 // Event time layout depends on the track type. Types 2, 4, 5 and 12 keep a 9-bit
                 // frame, with the upper bits of the same word used as payload. Other types use a
                 // signed 16-bit frame.
-                var time = track.Type switch
-                {
-                    1 => e[0],
-                    3 => e[7],
-                    12 or 2 or 4 or 5 => (e[0] | e[1] << 8) & 511,
-                    _ => (short)(e[0] | e[1] << 8)
-                };
+                var time = Solderen.Games.Vagrant.Field.EffectScriptVm.EventFrame(track.Type, e);
                 if (time > frame)
                 {
                     break;
@@ -720,23 +576,7 @@ public sealed partial class FieldEffect : Node3D
                 {
                     // Bits 0-3 select the channels. The rest packs the envelope (5 bits), gain
                     // (7), speed (1+7 with a curve flag) and jitter (1+7 with a curve flag).
-                    var bits = (uint)(e[4] | e[5] << 8 | e[6] << 16 | e[7] << 24);
-                    for (var q = 0; q < 4; q++)
-                    {
-                        if ((bits >> q & 1) != 0)
-                        {
-                            var channel = _shake[q];
-                            channel.On = true;
-                            channel.Envelope = (int)(bits >> 4 & 31);
-                            channel.Gain = (int)(bits >> 9 & 127);
-                            channel.SpeedCurve = (bits >> 16 & 1) != 0;
-                            channel.Speed = (int)(bits >> 17 & 127);
-                            channel.JitterCurve = (bits >> 24 & 1) != 0;
-                            channel.Jitter = (int)(bits >> 25 & 127);
-                            channel.Time = 0;
-                            channel.Phase = JitterOf(channel);
-                        }
-                    }
+                    _shake.Trigger((uint)(e[4] | e[5] << 8 | e[6] << 16 | e[7] << 24), _curves, Jitter);
                 }
 
                 if (track.Type == 2)
@@ -886,26 +726,16 @@ public sealed partial class FieldEffect : Node3D
                         // Selectors 0-3 pick sounds 4-7 directly. Higher selectors pick randomly
                         // among 4-6, rerolling to a different one of the three when the last sound
                         // would repeat.
-                        var sound = e[2] < 4 ? e[2] + 4 : 4 + _random.RandiRange(0, 2);
-                        if (e[2] >= 4 && sound == _lastActorSound)
-                        {
-                            sound = 4 + (sound - 4 + 1 + _random.RandiRange(0, 1)) % 3;
-                        }
-
-                        _lastActorSound = sound;
-                        ActorSound(instance.Secondary.Actor, sound);
+                        ActorSound(instance.Secondary.Actor, Solderen.Games.Vagrant.Field.EffectScriptVm.PickActorSound(e[2], ref _lastActorSound, n => _random.RandiRange(0, n - 1)));
                     }
 
                     if ((verb is 13 or 14) && _camera is not null)
                     {
                         // A new move starts from the current eased view, if any, so back-to-back
                         // moves do not jump.
-                        var (eye, target) = _view ?? (_camera().Eye, _camera().Target);
-                        _moveFrom = (Whole(eye), Whole(target));
-                        _moveTo = verb == 13 ? (_moveFrom.Eye, Whole(AnchorAt(instance, e[2]))) : (Whole(_home.Eye), Whole(_home.Target));
-                        _moveLength = Math.Max(1, e[3]);
-                        _moveTick = 0;
-                        _moveHome = verb == 14;
+                        var (eye, target) = _cameraMove.Current is { } view ? (view.Eye.ToGodot(), view.Target.ToGodot()) : (_camera().Eye, _camera().Target);
+                        var to = verb == 13 ? (Eye: eye, Target: AnchorAt(instance, e[2])) : (_home.Eye, _home.Target);
+                        _cameraMove.Start(eye.ToNumerics(), target.ToNumerics(), to.Eye.ToNumerics(), to.Target.ToNumerics(), e[3], verb == 14);
                     }
                 }
             }
@@ -939,11 +769,7 @@ public sealed partial class FieldEffect : Node3D
         }
     }
 
-    private int JitterOf(ShakeChannel channel)
-    {
-        var jitter = channel.JitterCurve ? Curve(channel.Jitter, channel.Time) : channel.Jitter;
-        return jitter != 0 ? _random.RandiRange(0, jitter - 1) : 0;
-    }
+    private int Jitter(int jitter) => _random.RandiRange(0, jitter - 1);
 
     /// <summary>
     /// The envelope is pairs of (duration, level). It walks whole segments, then interpolates
@@ -954,65 +780,12 @@ public sealed partial class FieldEffect : Node3D
 
     private void StepShake()
     {
-        for (var i = 0; i < 4; i++)
-        {
-            var channel = _shake[i];
-            if (!channel.On)
-            {
-                continue;
-            }
-
-            var level = Envelope(channel.Envelope, channel.Time);
-            if (level < 0)
-            {
-                channel.On = false;
-                continue;
-            }
-
-            // Phase is 8-bit, scaled to the 4096-unit sine table by << 5. The W channel is shifted
-            // 20 instead of 8 and is not later divided by 4096, so it ends up in different units
-            // from X-Z.
-            var value = Content.Sin((channel.Phase & 255) << 5) * level * channel.Gain;
-            _shakeValues[i] = i == 3 ? value >> 20 : value >> 8;
-            // Phase and Time wrap at 256. Addition binds tighter than &, so the whole sum is
-            // masked.
-            channel.Phase = channel.Phase + (channel.SpeedCurve ? Curve(channel.Speed, channel.Time) : channel.Speed) + JitterOf(channel) & 255;
-            channel.Time = channel.Time + 1 & 255;
-        }
-
-        if (!Array.Exists(_shake, c => c.On))
-        {
-            Array.Clear(_shakeValues);
-        }
-
-        var shake = new Vector4(_shakeValues[0] / 4096f, _shakeValues[1] / 4096f, _shakeValues[2] / 4096f, _shakeValues[3]);
-        Shake = shake;
-        MostShake = Math.Max(MostShake, Math.Max(Math.Abs(shake.X), Math.Abs(shake.Y)));
+        _shake.Step(_envelopes, _curves, Content.Sin, Jitter);
+        Shake = _shake.Current.ToGodot();
+        MostShake = _shake.MostShake;
     }
 
-    private void StepCamera()
-    {
-        if (_moveLength == 0)
-        {
-            return;
-        }
-
-        // Cosine ease in fixed point. (tick << 11) / length covers half of a 4096-unit turn, so
-        // weight rises from 0 to 8192. Ease divides by 8192, so the view lands exactly on _moveTo
-        // on the final tick.
-        var weight = 4096 - Content.Cos((_moveTick << 11) / _moveLength);
-        _view = (Ease(_moveFrom.Eye, _moveTo.Eye, weight), Ease(_moveFrom.Target, _moveTo.Target, weight));
-        if (++_moveTick <= _moveLength)
-        {
-            return;
-        }
-
-        _moveLength = _moveTick = 0;
-        if (_moveHome)
-        {
-            _view = null;
-        }
-    }
+    private void StepCamera() => _cameraMove.Step(Content.Cos);
 
     /// <summary>
     /// w is in 8192ths. For example, from 0 to 100 with w 4096 gives 50. Coordinates are truncated
@@ -1025,7 +798,7 @@ public sealed partial class FieldEffect : Node3D
 
     private static Vector3 Whole(Vector3 point) => new(Mathf.Floor(point.X), Mathf.Floor(point.Y), Mathf.Floor(point.Z));
 
-    private static uint Word(int[] e) => (uint)(e[0] | e[1] << 8 | e[2] << 16 | e[3] << 24);
+    private static uint Word(int[] e) => Solderen.Games.Vagrant.Field.EffectScriptVm.PackWord(e);
 
     private void InitAnchors(Instance instance)
     {
