@@ -10,7 +10,7 @@ public class RetailTextTests
     public void Fill_InsertsStringAndNumberTokensFromLastToFirst()
     {
         var entry = JsonNode.Parse("""{"text":"Found  x.","tokens":[{"offset":6,"slot":0,"kind":"string"},{"offset":8,"slot":0,"type":"number"}]}""") as JsonObject;
-        Assert.Equal("Found Cure Root x3.", RetailText.Fill(entry, ["Cure Root"], [3]));
+        Assert.Equal("Found Item x3.", RetailText.Fill(entry, ["Item"], [3]));
     }
 
     [Fact]

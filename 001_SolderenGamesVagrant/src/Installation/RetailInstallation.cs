@@ -6,7 +6,7 @@ using CalnoDex.Install;
 namespace Solderen.Games.Vagrant.Installation;
 
 /// <summary>Installs the files copied from the disc and records their sectors in <c>install.json</c>.</summary>
-public sealed class RetailInstallation
+public sealed partial class RetailInstallation
 {
     public const string RecordName = "install.json";
     public const string EndingStream = "ENDING/ENDING.XA";

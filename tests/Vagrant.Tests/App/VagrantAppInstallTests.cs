@@ -27,7 +27,7 @@ public class VagrantAppInstallTests
         using var install = new TestInstallation();
         using var app = new VagrantApp();
 
-        install.Record(volume: "SLES-02754");
+        install.Record(volume: "SLPS-00000");
         Assert.False(app.IsInstalled(install.Root, null, out var failure));
         Assert.Equal("The installation record is incomplete. Install again from your US disc.", failure);
 
