@@ -19,6 +19,8 @@ public sealed class EventWorld : FlowStateSchema<EventWorld, EventCommand>, IFlo
 	public int Switch;
 	public readonly int[] Loops;
 	public int Skip = -1;
+	// Camera motions queued to start one by one as each effect sound sequence ends.
+	public readonly System.Collections.Generic.Queue<((Vector3 Camera, Vector3 Focus, float Angle) Motion, int Ticks)> Sequences = new();
 
 	public EventWorld()
 	{

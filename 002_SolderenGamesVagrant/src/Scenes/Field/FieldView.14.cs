@@ -171,6 +171,9 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     private readonly List<Crate> _crates = [];
 
     private float[] _heights = [];
+    // Path's per-tile sub-height indices, then their table of four heights. The map conversion
+    // writes none, so ReadFloor leaves every entry 0 and each node reads its tile's height.
+    private long[] TileMap = [];
     private long[] _attributes = [];
     private int[] _ceilings = [];
     private bool[] _marks = [];

@@ -257,7 +257,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                     actor.ColourAbsolute = mode < 0;
                     if (actor.ReturningTint && mode >= 0)
                     {
-                        actor.Brightening = !actor.Facing.HasAttack;
+                        // No attack state of an event actor exists to hold the brightening back.
+                        actor.Brightening = true;
                         actor.BrightenTarget = colour;
                     }
                 }

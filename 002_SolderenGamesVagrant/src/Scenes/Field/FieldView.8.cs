@@ -487,6 +487,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         var heights = floor.Count == 0 ? new Godot.Collections.Array() : floor["heights"].AsGodotArray();
         _heights = new float[heights.Count];
         for (var i = 0; i < heights.Count; i++) _heights[i] = heights[i].AsSingle();
+        TileMap = new long[_columns * _rows * 2];
         var attributes = Document.GetValueOrDefault("tile_attributes", new Godot.Collections.Array()).AsGodotArray();
         _attributes = new long[attributes.Count];
         for (var i = 0; i < attributes.Count; i++) _attributes[i] = attributes[i].AsInt64();
