@@ -177,6 +177,30 @@ public class EffectScriptTests
     }
 
     [Fact]
+    public void AFrameProgramShowsEachFrameForHalfItsTimeInTicksThenLoopsOrStops()
+    {
+        // Frame 5 for time 6, frame 7 for time 0, then back to the start.
+        var particle = new EffectParticle();
+        uint[][] programs = [[0x00060005, 0x00000007, 0x20000000], [0x30000000]];
+        var frames = new List<int>();
+        for (int i = 0; i < 5; i++) { particle.StepProgram(programs); frames.Add(particle.Frame); }
+        Assert.Equal([5, 5, 5, 7, 5], frames);
+        var stopping = new EffectParticle { Program = 1 };
+        stopping.StepProgram(programs);
+        Assert.True(stopping.Stopped);
+    }
+
+    [Fact]
+    public void DragKeepsMassLessDragOverMassOfAParticlesVelocity()
+    {
+        // Mass 4096 and drag 512 keep seven eighths; gravity is weighted by the particle's share.
+        var particle = new EffectParticle { Velocity = new Vector3(8, 0, 0), GravityScale = 2048 };
+        particle.StepPhysics(new Vector3(0, 4, 0), 512);
+        Assert.Equal(new Vector3(7, 2, 0), particle.Velocity);
+        Assert.Equal(new Vector3(7, 2, 0), particle.Position);
+    }
+
+    [Fact]
     public void AnEffectEntityWithoutAnActorStaysAtItsPointAndOneWithAnActorFollowsItsBone()
     {
         var fixedPoint = new EffectEntity { Point = new Vector3(1, 2, 3), Bone = 5 };
