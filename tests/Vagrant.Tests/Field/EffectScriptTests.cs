@@ -201,6 +201,20 @@ public class EffectScriptTests
     }
 
     [Fact]
+    public void ASurfaceRendererReadsItsTablesFromTheEmittersEndAndSamplesItsFactorCurveEvenly()
+    {
+        var emitter = new int[204];
+        emitter[0] = 9; emitter[1] = 9; emitter[199] = 1; emitter[202] = 3; emitter[203] = 4;
+        List<int[]> curves = [Enumerable.Range(0, 17).Select(i => i * 8).ToArray()];
+        var state = EffectGeometry.Create("surface:4", emitter, 256, 0, curves);
+        Assert.Equal((3, 4), (state.Table, state.Program));
+        // Five rows read entries 0, 4, 8, 12 and 16, doubled; a doubled 256 becomes 255.
+        Assert.Equal([0, 64, 128, 192, 255], state.Factors);
+        // Only the low byte of the lifetime is kept.
+        Assert.Equal(0, state.Lifetime);
+    }
+
+    [Fact]
     public void AnEffectEntityWithoutAnActorStaysAtItsPointAndOneWithAnActorFollowsItsBone()
     {
         var fixedPoint = new EffectEntity { Point = new Vector3(1, 2, 3), Bone = 5 };
