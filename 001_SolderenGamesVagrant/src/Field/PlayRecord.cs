@@ -283,24 +283,31 @@ public sealed class PlayRecord
     /// <summary>Records a clear: the best clear time and map percentage, and the titles the run
     /// earned by its time, learned arts and abilities, saves and the event flags.</summary>
     public void RecordClear(long playFrames, int mapPercent, int[] flags, ICollection<int> arts, ICollection<int> abilities)
+        => RecordClear(ref BestClearMinutes, ref BestMapPercent, ref Titles, Clears, RunSaveCount, ClearUseTracked,
+            playFrames, mapPercent, flags, arts, abilities);
+
+    /// <summary>The clear's rule over the given record fields; the Godot field records its clear through it too.</summary>
+    internal static void RecordClear(ref long bestClearMinutes, ref int bestMapPercent, ref uint titles, int clears,
+        int runSaveCount, bool clearUseTracked, long playFrames, int mapPercent, int[] flags, ICollection<int> arts,
+        ICollection<int> abilities)
     {
         long minutes = playFrames / 3600;
-        if (Clears == 1 || minutes < BestClearMinutes) BestClearMinutes = minutes;
-        BestMapPercent = mapPercent;
+        if (clears == 1 || minutes < bestClearMinutes) bestClearMinutes = minutes;
+        bestMapPercent = mapPercent;
         // Clearing in under 600 minutes earns this title.
-        if (BestClearMinutes < 600) Titles |= 0x2;
-        if (Enumerable.Range(184, 40).All(arts.Contains)) Titles |= 0x4000;
+        if (bestClearMinutes < 600) titles |= 0x2;
+        if (Enumerable.Range(184, 40).All(arts.Contains)) titles |= 0x4000;
         // Abilities 22 to 53 are needed except 33, 36, 38 and 39.
         if (Enumerable.Range(22, 32).Where(id => id is not (33 or 36 or 38 or 39)).All(abilities.Contains))
-            Titles |= 0x8000;
-        if (RunSaveCount == 0) Titles |= 0x10000;
-        if (ClearUseTracked)
+            titles |= 0x8000;
+        if (runSaveCount == 0) titles |= 0x10000;
+        if (clearUseTracked)
             for (int index = 0; index < 3; index++)
-                if (flags[183 + index] == 0) Titles |= 0x20000u << index;
+                if (flags[183 + index] == 0) titles |= 0x20000u << index;
         for (int index = 0; index < 6; index++)
-            if (flags[204 + index] != 0) Titles |= 0x10u << index;
-        if (flags[899] != 0) Titles |= 0x1000;
-        if (flags[903] != 0) Titles |= 0x2000;
+            if (flags[204 + index] != 0) titles |= 0x10u << index;
+        if (flags[899] != 0) titles |= 0x1000;
+        if (flags[903] != 0) titles |= 0x2000;
     }
 
     /// <summary>The session's results score: the best clear time once a mission is cleared, otherwise the play frames divided by 3600.</summary>

@@ -406,26 +406,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     public int TitleCount => System.Numerics.BitOperations.PopCount(Titles & 0xFFFF);
 
     private void RecordClear()
-    {
-        long minutes = PlayFrames / 3600;
-        if (Clears == 1 || minutes < BestClearMinutes) BestClearMinutes = minutes;
-        BestMapPercent = MapPercent();
-        // Clearing in under 600 minutes earns this title.
-        if (BestClearMinutes < 600) Titles |= 0x2;
-        if (Enumerable.Range(184, 40).All(Arts.Contains)) Titles |= 0x4000;
-        // Abilities 22 to 53 are needed except 33, 36, 38 and 39.
-        if (Enumerable.Range(22, 32).Where(id => id is not (33 or 36 or 38 or 39))
-            .All(Abilities.Contains))
-            Titles |= 0x8000;
-        if (RunSaveCount == 0) Titles |= 0x10000;
-        if (_clearUseTracked)
-            for (int index = 0; index < 3; index++)
-                if (Flags[183 + index] == 0) Titles |= 0x20000u << index;
-        for (int index = 0; index < 6; index++)
-            if (Flags[204 + index] != 0) Titles |= 0x10u << index;
-        if (Flags[899] != 0) Titles |= 0x1000;
-        if (Flags[903] != 0) Titles |= 0x2000;
-    }
+        => Solderen.Games.Vagrant.Field.PlayRecord.RecordClear(ref BestClearMinutes, ref BestMapPercent, ref Titles, Clears, RunSaveCount,
+            _clearUseTracked, PlayFrames, MapPercent(), Flags, Arts, Abilities);
     public void Attacked()
     {
         var ashley = Battle?.Ashley;
