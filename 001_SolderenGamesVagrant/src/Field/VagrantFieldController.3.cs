@@ -17,10 +17,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // The octant is taken in retail space, so the camera forward is brought back through the
         // inverse matrix first.
         var forward = Vector3.TransformNormal(camera.Forward, FieldActor.InverseRetailSpaceMatrix);
-        // Rounds the view heading to one of eight octants. C# `%` keeps the sign, so the `+ 8`
-        // folds negatives back into 0..7. Forward (0,0,-1) gives 0, (1,0,0) gives 2, (0,0,1) gives
-        // 4, and (-1,0,0) gives -2, which becomes 6.
-        int direction = ((int)MathF.Round(MathF.Atan2(forward.X, -forward.Z) / (MathF.PI / 4f)) % 8 + 8) % 8;
+        int direction = ViewOctant(forward);
         // The group table is built from the room document only while it is null, and is then
         // reused on every call.
         if (_roomGroups is null && RoomDocument?["room_groups"] is JsonArray roomGroups)
@@ -37,14 +34,23 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         for (int i = 0; i < _roomGroups.Length; i++)
         {
             var (model, firstPerson, mask) = _roomGroups[i];
-            // A group shows unless it is listed as hidden, or it is first-person while
-            // first-person groups are hidden, or cutaway is on and its mask lacks the current
-            // octant's bit.
             if (_field.HasActor(model))
-                _field.SetActorVisible(model, !_hiddenGroups.Contains(i) && !(_hideFirstPerson & firstPerson)
-                    && (!_cutaway || (mask & (1 << direction)) != 0));
+                _field.SetActorVisible(model, RoomGroupShown(_hiddenGroups.Contains(i), _hideFirstPerson, firstPerson, _cutaway, mask, direction));
         }
     }
+
+    // Rounds the view heading to one of eight octants. C# `%` keeps the sign, so the `+ 8`
+    // folds negatives back into 0..7. Forward (0,0,-1) gives 0, (1,0,0) gives 2, (0,0,1) gives
+    // 4, and (-1,0,0) gives -2, which becomes 6.
+    /// <summary>The view heading's octant, 0..7, from a retail-space forward; the Godot field uses it too.</summary>
+    internal static int ViewOctant(Vector3 forward)
+        => ((int)MathF.Round(MathF.Atan2(forward.X, -forward.Z) / (MathF.PI / 4f)) % 8 + 8) % 8;
+
+    // A group shows unless it is listed as hidden, or it is first-person while
+    // first-person groups are hidden, or cutaway is on and its mask lacks the current
+    // octant's bit. The Godot field shows its room groups by this rule too.
+    internal static bool RoomGroupShown(bool hidden, bool hideFirstPerson, bool firstPerson, bool cutaway, int mask, int direction)
+        => !hidden && !(hideFirstPerson & firstPerson) && (!cutaway || (mask & (1 << direction)) != 0);
 
     private void StepMessage()
     {

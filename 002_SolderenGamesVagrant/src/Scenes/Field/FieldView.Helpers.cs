@@ -50,10 +50,9 @@ public partial class FieldView
     void ShowRoomGroups()
     {
         if (Field?.Camera is not { } camera || Document is null) return;
-        // The octant is taken in retail space: forward (0,0,-1) gives 0, (1,0,0) gives 2, (0,0,1)
-        // gives 4 and (-1,0,0) gives 6.
+        // The octant is taken in retail space, by 001's field rule.
         Vector3 forward = EventActor.RetailSpace.AffineInverse().Basis * -camera.GlobalTransform.Basis.Z;
-        int direction = ((int)MathF.Round(MathF.Atan2(forward.X, -forward.Z) / (MathF.PI / 4f)) % 8 + 8) % 8;
+        int direction = VagrantFieldController.ViewOctant(forward.ToNumerics());
         var groups = Document.GetValueOrDefault("room_groups", new Godot.Collections.Array()).AsGodotArray();
         for (int i = 0; i < groups.Count; i++)
         {
@@ -61,8 +60,8 @@ public partial class FieldView
             var group = groups[i].AsGodotDictionary();
             bool firstPerson = group.GetValueOrDefault("first_person", false).AsBool();
             int mask = group.GetValueOrDefault("mask", 255).AsInt32();
-            Field.SetActorVisible(i.ToString(), !_hiddenGroups.Contains(i) && !(_hideFirstPerson && firstPerson)
-                && (!_cutaway || (mask & (1 << direction)) != 0));
+            Field.SetActorVisible(i.ToString(), VagrantFieldController.RoomGroupShown(_hiddenGroups.Contains(i),
+                _hideFirstPerson, firstPerson, _cutaway, mask, direction));
         }
     }
 
