@@ -763,7 +763,9 @@ public sealed partial class FieldBattle
     {
         if ((uint)t.Item1 >= 32u || (uint)t.Item2 >= 32u)
             return 0x8000;
-        return _cells[t.Item2 * 32 + t.Item1];
+        // The reserved bit (0x80) is kept on the enemy controller's grid, whose moves reserve and
+        // free the tiles.
+        return _cells[t.Item2 * 32 + t.Item1] | Enemies.Nav.Cell(t) & 0x80;
     }
 
     private int RawFloor((int, int) t)
