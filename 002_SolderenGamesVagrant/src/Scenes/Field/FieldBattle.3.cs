@@ -10,6 +10,7 @@ using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
 using Shape = Solderen.Games.Vagrant.Battle.BattleShape;
 using Gear = Solderen.Games.Vagrant.Battle.BattleGear;
 using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
+using BattleSession = Solderen.Games.Vagrant.Battle.BattleSession;
 
 namespace Solderen.Games.Vagrant.Scenes.Field
 {
@@ -415,68 +416,9 @@ namespace Solderen.Games.Vagrant.Scenes.Field
         }
 
         void Apply(Outcome t,int action=-1,bool flinch=true,bool front=true)
-        {
-            var c=(Combatant)t.Who;
-            if(t.Void)return;
-            var field=_view.Content.Field;
-            if(c.Cube)
-            {
-                // A cube takes no numbers: any hurt breaks it outright and healing is ignored.
-                if(t.HpMode is 1 or 3){c.Hp=0;_view.BreakCrate(c.Actor.Id);}
-                return;
-            }
-            if(t.Kind==4)
-            {
-                if(!c.Cube)Number((Combatant)c,"Miss",null);
-                return;
-            }
-            switch(t.HpMode)
-            {
-                case 2:
-                    // The shown heal is capped at what is actually missing.
-                    if(!c.Cube)Number((Combatant)c,"+"+Math.Min(t.Hp,c.MaxHp-c.Hp),null);
-                    c.Hp=Math.Min(c.MaxHp,c.Hp+t.Hp);
-                    for(int i=0;i<6&&i<c.Limbs.Count;i++)
-                        c.Limbs[i].Hp=Math.Clamp(c.Limbs[i].Hp+t.LimbHp[i],0,c.Limbs[i].MaxHp);
-                    break;
-                case 1:
-                case 3:
-                    // each limb's own hurt and its armour's wear
-                    for(int i=0;i<6&&i<c.Limbs.Count;i++)
-                    {
-                        c.Limbs[i].Hp=Math.Max(0,c.Limbs[i].Hp-t.LimbHp[i]);
-                        c.Limbs[i].Armour.Wear(t.LimbWear[i]);
-                    }
-                    // FelledBy is recorded only when this blow takes a living body to zero or
-                    // below.
-                    if(c.Hp>0&&c.Hp<=t.Hp)c.FelledBy=action;
-                    Strike((Combatant)c,t.Hp,flinch,front);
-                    break;
-            }
-            switch(t.MpMode){case 1:c.Mp=Math.Max(0,c.Mp-t.Mp);break;case 2:c.Mp=Math.Min(c.MaxMp,c.Mp+t.Mp);break;}
-            if(t.RiskMode==2)c.Risk=Math.Max(0,c.Risk-t.Risk);
-            foreach(var(which,value,mode)in(ReadOnlySpan<(int,int,int)>)[
-                (0,t.Strength,t.StrengthMode),(1,t.Intelligence,t.IntelligenceMode),
-                (2,t.Agility,t.AgilityMode),(3,t.MaxHp,t.MaxHpMode),(4,t.MaxMp,t.MaxMpMode)])
-                if(mode!=0&&(which<3||mode==2))
-                {
-                    int k=mode==2?value:-value;
-                    if(c==Ashley)_view.Grow(which,k,false);else switch(which){
-                        case 0:c.Strength=Math.Clamp(c.Strength+k,0,999);break;
-                        case 1:c.Intelligence=Math.Clamp(c.Intelligence+k,0,999);break;
-                        case 2:c.Agility=Math.Clamp(c.Agility+k,0,999);break;
-                        case 3:c.MaxHp=Math.Min(999,c.MaxHp+k);break;
-                        case 4:c.MaxMp=Math.Min(999,c.MaxMp+k);break;}
-                }
-            if(t.BladeDpMode==2)c.Blade.Mend(t.BladeDp);
-            if(t.BladePpMode==2)c.Blade.Gain(t.BladePp);else if(t.BladePpMode==1)c.Blade.Lose(t.BladePp);
-            if(t.WearMode==1){c.Shield.Wear(t.Wear);
-                if(t.Limb>=0&&t.Limb<c.Limbs.Count)c.Limbs[t.Limb].Armour.Wear(t.Wear);}
-            if(t.ShieldPpMode==1)c.Shield.Lose(t.ShieldPp);
-            // the popup flags retire before they set on the same body
-            for(int b=0;b<PopupFrames;b++)if((t.Clear>>b&1)!=0)c.ClearStatus(b,field);
-            for(int b=0;b<PopupFrames;b++)if((t.Set>>b&1)!=0)c.SetStatus(b,field);
-        }
+            =>BattleSession.ApplyOutcome(t,_view.Content.Field,Ashley,action,flinch,front,
+                (c,hp,f,fr)=>Strike((Combatant)c,hp,f,fr),(c,text)=>Number((Combatant)c,text,null),
+                c=>_view.BreakCrate(((Combatant)c).Actor.Id),(which,k)=>_view.Grow(which,k,false));
 
         static Godot.Vector3 Middle(Combatant c)=>c.Actor.Position+new Godot.Vector3(0,c.Centre,0);
 
