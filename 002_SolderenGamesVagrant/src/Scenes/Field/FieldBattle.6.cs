@@ -8,6 +8,7 @@ using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.G
 using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
 using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
 using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using BattleSession = Solderen.Games.Vagrant.Battle.BattleSession;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -512,56 +513,12 @@ public sealed partial class FieldBattle
     {
         var resolution = _blow;
         _blow = null;
-        if (resolution == null || resolution.Targets.Count == 0) return;
-        var outcome = resolution.Targets[0];
-        target = (Combatant)outcome.Who;
-        target.Engaged = true;
-        if (outcome.Void)
-        {
-            _view.PlayResident(39, attacker.Actor, target.Actor, -1, 0);
-            return;
-        }
-        if (target.Cube)
-        {
-            _view.PlayResident(1, attacker.Actor, target.Actor, -1, 0);
-            // Any blow but a miss breaks the crate.
-            if (outcome.Kind != 4) { target.Hp = 0; _view.BreakCrate(target.Actor.Id); }
-            return;
-        }
-        int limb = outcome.Limb;
-        var record = resolution.Record.Effects[0];
-        _blowAction = resolution.Record.Id;
-        _blowAffinity = record.Affinity != 0 ? record.Affinity - 1 : attacker.Affinity;
-        _landed = false;
-        int bone = limb >= 0 && limb < target.Limbs.Count ? target.Limbs[limb].Bone : -1;
-        if (outcome.Kind == 4)
-        {
-            Number(target, "Miss");
-            _view.PlayResident(39, attacker.Actor, target.Actor, bone, 0);
-            return;
-        }
-        _view.PlayResident(1, attacker.Actor, target.Actor, bone, 0);
-        int mode = outcome.HpMode;
-        // Only HP modes 1 and 3 count as damage dealt.
-        _lastDamage = mode is 1 or 3 ? outcome.Hp : 0;
-        _lastStruck = target;
-        _landed = true;
-        var offset = attacker.Actor.Position - target.Actor.Position;
-        offset.Y = 0;
-        float radians = target.Actor.Facing * Mathf.Tau / 4096f;
-        var behind = new Vector3(-Mathf.Sin(radians), 0f, -Mathf.Cos(radians));
-        // Behind means the attacker lies in the half-plane opposite the target's facing. Side-on
-        // counts as behind.
-        bool fromBehind = behind.Dot(offset) >= 0f;
-        var self = resolution.Self;
-        // The attacker's own part of the outcome applies before the target's.
-        if (self != null && !self.Nothing) Apply(self, -1, true, true);
-        Apply(outcome, attacker == Ashley ? resolution.Record.Id : -1, flinch: true, fromBehind);
-        if (target.Hp == 0) return;
-        // A blow to the minister halts him and staggers him.
-        if (target == Ashley) { _player?.Halt(); _stagger = Paralysis; }
-        // This only lengthens the target's timer, to at least 30, and never shortens it.
-        target.Timer = Math.Max(target.Timer, 30);
+        BattleSession.LandBlow(resolution, _resolver, attacker, Ashley, c => ((Combatant)c).Actor.Position.ToNumerics(), c => ((Combatant)c).Actor.Facing,
+            (kind, from, to, bone) => _view.PlayResident(kind, ((Combatant)from).Actor, ((Combatant)to).Actor, bone, 0),
+            c => _view.BreakCrate(((Combatant)c).Actor.Id), (c, text) => Number((Combatant)c, text),
+            (outcome, action, front) => Apply(outcome, action, true, front), c => _lastStruck = (Combatant)c,
+            // A blow to the minister halts him and staggers him.
+            () => { _player?.Halt(); _stagger = Paralysis; });
     }
     /// <summary>
     /// The balloon's height above a figure's origin, from its character record.

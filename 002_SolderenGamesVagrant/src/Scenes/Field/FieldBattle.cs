@@ -50,7 +50,7 @@ public sealed partial class FieldBattle
     public event Action<Combatant> Defeated;
     public event Action<Combatant, int> Felled;
     public event Action AshleyActed;
-    int _blowAction = 1;
+    int _blowAction { get => _resolver.BlowAction; set => _resolver.BlowAction = value; }
     Func<string, bool> _pressed = _ => false;
 
     public int? AshleyStrikeFrame { get { return _phase == Phase.Striking && _attacker is not null && ReferenceEquals(_attacker, Ashley) ? (int?)(_landAt - _frames) : null; } }
@@ -63,8 +63,8 @@ public sealed partial class FieldBattle
     int _victimLimb;
     long _tick;
     bool _struck;
-    bool _landed;
-    int _blowAffinity;
+    bool _landed { get => _resolver.Landed; set => _resolver.Landed = value; }
+    int _blowAffinity { get => _resolver.BlowAffinity; set => _resolver.BlowAffinity = value; }
     Resolution _blow;
     int _landAt;
     FieldPlayer _player;
@@ -77,7 +77,9 @@ public sealed partial class FieldBattle
     public BattleHud Hud { get { return _hud; } }
     public int LastGrade { get; private set; } = -1;
     public int Grades { get; private set; }
-    int _lastDamage;
+    int _lastDamage { get => _resolver.LastDamage; set => _resolver.LastDamage = value; }
+    // What a landing leaves for the abilities that follow, kept where 001's battle rules keep it.
+    readonly Solderen.Games.Vagrant.Battle.BattleResolver _resolver;
     int _chain;
     bool _attempted;
     int _lastButton = -1;
@@ -147,6 +149,7 @@ public sealed partial class FieldBattle
     public FieldBattle(FieldView view, Node hud)
     {
         _view = view;
+        _resolver = new Solderen.Games.Vagrant.Battle.BattleResolver(view.Content.Field, n => n <= 0 ? 0 : _random.RandiRange(0, n - 1));
         if (view.Content.Has("hud"))
         {
             try
