@@ -11,6 +11,7 @@ using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
 using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
 using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
 using Shape = Solderen.Games.Vagrant.Battle.BattleShape;
+using BattleSession = Solderen.Games.Vagrant.Battle.BattleSession;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -332,11 +333,7 @@ public sealed partial class FieldBattle
             _released = true;
             if (_artNumber >= 0)
             {
-                var aim = Aim(_spellTarget, _victimLimb) - (Ashley.Actor.Position + new Vector3(0, -150, 0));
-                var pitch = Mathf.Atan2(-aim.Y, new Vector2(aim.X, aim.Z).Length()) * 4096 / Mathf.Tau;
-                // Pitch, in 4096 units per turn, picks the low (0), level (1) or high (2)
-                // animation variant.
-                Ashley.Actor.Animate($"art{Ashley.Category:X}{_artNumber}_{(pitch < -228 ? 0 : pitch >= 172 ? 2 : 1)}", 4, 0);
+                Ashley.Actor.Animate(BattleSession.ArtClipName(Ashley.Category, _artNumber, Aim(_spellTarget, _victimLimb).ToNumerics(), Ashley.Actor.Position.ToNumerics()), 4, 0);
             }
             else
             {
@@ -358,20 +355,13 @@ public sealed partial class FieldBattle
         Play(Ashley, 1, 6, false); _phase = Phase.Free;
     }
 
-    void Release(Resolution r)
-    {
-        // Only Ashley's actions with cost kinds 2, 3 or 6 credit the kill to the action id.
-        var killer = r.Caster == Ashley && r.Record.CostKind is 2 or 3 or 6 ? r.Record.Id : -1;
-        if (r.Self is { Nothing: false } own) Apply(own, killer, true, true);
-        // Application stops as soon as Ashley dies, so later targets are left unresolved.
-        foreach (var entry in r.Targets) { Apply(entry, killer, true, true); if (Ashley is { Dead: true }) return; }
-    }
+    void Release(Resolution r) => BattleSession.ApplyRelease(r, Ashley, (outcome, killer) => Apply(outcome, killer, true, true));
 
     (int Hp, int Chance) SpellReadout(int action, Combatant target, int limb)
     {
         var record = _view.Content.Field.Action(action);
-        var preview = Resolve(action, Ashley, Request(record, target, limb), false).Targets[0];
-        return (preview.HpMode is 1 or 2 or 3 ? preview.Hp : target.Hp, preview.Chance);
+        var (chance, hp) = BattleSession.SpellReadout(Resolve(action, Ashley, Request(record, target, limb), false), target.Hp);
+        return (hp, chance);
     }
 
     public int TrapDamage(Combatant target, ActionEffect effect, int level, int limb, bool vary)

@@ -439,45 +439,15 @@ public sealed partial class FieldBattle
         if (_chain == 0) _lastButton = -1;
         attacker.Actor.Facing = attacker.Actor.FacingToward(target.Actor.Position);
         // The swing goes low, level or high with the aimed limb's pitch.
-        var aim = Aim(target, limb) - (attacker.Actor.Position + new Vector3(0f, -150f, 0f));
-        // Pitch is in 4096ths of a turn, with Y negated so that a target above the swing's origin
-        // gives a positive pitch. Below -228 swings low and 172 or more swings high; the band
-        // between is level.
-        float pitch = Mathf.Atan2(-aim.Y, new Vector2(aim.X, aim.Z).Length()) * 4096f / Mathf.Tau;
-        int motion = pitch < -228f ? AttackLow : pitch >= 172f ? AttackHigh : Attack;
+        int motion = BattleSession.StrikePitchAnimation(Aim(target, limb).ToNumerics(), attacker.Actor.Position.ToNumerics(), AttackLow, Attack, AttackHigh);
         // A clip without that motion falls back to the level one.
         string? clip = Play(attacker, motion, 6, once: true);
         if (clip == null) { motion = Attack; clip = Play(attacker, Attack, 6, once: true); }
         // The clip length in seconds at 30 frames a second, at least 2 frames so that half of it
         // leaves a landing frame before the end.
         _frames = Math.Max(2, (int)Math.Ceiling((attacker.Actor.Player?.CurrentAnimationLength ?? 1) * 30));
-        _landAt = _frames / 2;
-        _cues.Clear();
-        foreach (var entry in Events(attacker, $"{clip}_{motion}"))
-        {
-            var record = entry.AsGodotArray();
-            int frame = record[0].AsInt32();
-            int sound = record[1].AsInt32();
-            // The land cue's frame is counted back from the end of the clip. For example, with 40
-            // frames and a cue at 10, the blow lands when 10 frames remain. The clamp keeps the
-            // landing within the countdown even where the record's frame is past the clip.
-            if (sound == 2) _landAt = Math.Clamp(_frames - frame, 0, _frames - 1);
-            if (sound is 4 or 5 && record.Count > 2)
-            {
-                int id = record[2].AsInt32();
-                // A swing cue takes the sound of the drawn weapon's category,
-                // the first one's when nothing is drawn.
-                if (id == 88)
-                {
-                    var swings = _view.Content.SwingSounds;
-                    // A sheathed weapon swings with category 0's sound, and a category past the
-                    // table plays nothing.
-                    int category = attacker.Drawn ? attacker.Category : 0;
-                    id = category < swings.Length ? swings[category] : 0;
-                }
-                if (id > 0) _cues.Add((_frames - frame, $"effect_{id}_p128"));
-            }
-        }
+        _landAt = BattleSession.ParseStrikeCues(Variant.From(Events(attacker, $"{clip}_{motion}")).ToJson() as System.Text.Json.Nodes.JsonArray,
+            _frames, 1, attacker, _view.Content.SwingSounds, _cues);
         _phase = Phase.Striking;
     }
     private void StepStrike()
