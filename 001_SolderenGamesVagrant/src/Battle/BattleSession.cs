@@ -603,14 +603,17 @@ public sealed class BattleSession
 
     /// <summary>
     /// Left and right step through the targets, down and up through the parts; moving to another
-    /// target starts at its first part. True when the choice changed.
+    /// target starts at its first part. An aimed shot with a single target keeps its part. True
+    /// when the choice changed.
     /// </summary>
-    public static bool StepSphereNavigation(Func<string, bool> pressed, int count, Func<int, int> parts, ref int target, ref int part)
+    public static bool StepSphereNavigation(Func<string, bool> pressed, int count, Func<int, int> parts, ref int target, ref int part,
+        bool aimed = false)
     {
         if (count == 0) return false;
         int before = target, partBefore = part;
-        if (pressed("ps_right")) { target = (target + 1) % count; part = 0; }
-        if (pressed("ps_left")) { target = (target + count - 1) % count; part = 0; }
+        bool across = !aimed || count > 1;
+        if (across && pressed("ps_right")) { target = (target + 1) % count; part = 0; }
+        if (across && pressed("ps_left")) { target = (target + count - 1) % count; part = 0; }
         int n = parts(target);
         if (n > 0 && pressed("ps_down")) part = (part + 1) % n;
         if (n > 0 && pressed("ps_up")) part = (part + n - 1) % n;

@@ -928,7 +928,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
     {
         // Cross cancels and drops the pending spell callback before closing.
         if (_pressed("ps_cross")) { _aimed = null; CloseSphere(); return; }
-        if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].limbs.Count, ref _target, ref _part)) ShowTarget();
+        if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].limbs.Count, ref _target, ref _part, _aimed != null)) ShowTarget();
         if (!_pressed("ps_circle")) return;
         var (t, boxes) = _targets[_target];
         // The part index is clamped to the target's last limb, in case it outgrew a shorter list.

@@ -441,6 +441,9 @@ public class BattleSessionTests
         BattleSession.StepSphereNavigation(b => b == "ps_up", 3, i => 2, ref target, ref part);
         Assert.Equal(1, part);
         Assert.False(BattleSession.StepSphereNavigation(_ => false, 3, i => 2, ref target, ref part));
+        // An aimed shot with one target keeps its part on left and right.
+        Assert.False(BattleSession.StepSphereNavigation(b => b == "ps_right", 1, i => 2, ref target, ref part, true));
+        Assert.Equal(1, part);
 
         var pick = BattleSession.FindNearestArtTarget(ashley, Vector3.Zero, 4, [ashley, far, hidden, near], c => c != hidden,
             c => true, c => at[c]);

@@ -27,11 +27,7 @@ public sealed partial class FieldBattle
         // and up and down between the parts. Circle picks it.
         if (_aimed != null)
         {
-            if (_targets.Count > 1 && _pressed("ps_right")) { _target = (_target + 1) % _targets.Count; _part = 0; ShowTarget(); }
-            if (_targets.Count > 1 && _pressed("ps_left")) { _target = (_target + _targets.Count - 1) % _targets.Count; _part = 0; ShowTarget(); }
-            int n = _targets[_target].Parts.Count;
-            if (n > 1 && _pressed("ps_down")) { _part = (_part + 1) % n; ShowTarget(); }
-            if (n > 1 && _pressed("ps_up")) { _part = (_part + n - 1) % n; ShowTarget(); }
+            if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].Parts.Count, ref _target, ref _part, true)) ShowTarget();
             if (!_pressed("ps_circle")) return;
             // The callback and target are taken before CloseSphere clears the state, so the
             // callback runs with the sphere already shut.
@@ -46,13 +42,7 @@ public sealed partial class FieldBattle
         }
         // One target at a time: left and right move through the targets,
         // up and down through the current target's parts.
-        int before = _target * FlinchFront + _part;
-        if (_pressed("ps_right")) { _target = (_target + 1) % _targets.Count; _part = 0; }
-        if (_pressed("ps_left")) { _target = (_target + _targets.Count - 1) % _targets.Count; _part = 0; }
-        int parts = _targets[_target].Parts.Count;
-        if (_pressed("ps_down")) _part = (_part + 1) % parts;
-        if (_pressed("ps_up")) _part = (_part + parts - 1) % parts;
-        if (_target * FlinchFront + _part != before) ShowTarget();
+        if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].Parts.Count, ref _target, ref _part)) ShowTarget();
         if (_pressed("ps_circle"))
         {
             var chosen = _targets[_target];
