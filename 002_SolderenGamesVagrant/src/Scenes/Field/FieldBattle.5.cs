@@ -11,6 +11,7 @@ using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
 using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
 using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
 using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
+using BattleSession = Solderen.Games.Vagrant.Battle.BattleSession;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -466,23 +467,7 @@ public sealed partial class FieldBattle
     {
         if (chain != null) ChainSlots = chain;
         if (defense != null) DefenseSlots = defense;
-        var heli = new List<int>(learned);
-        foreach ((int[] slots, int low, int high) in new[] { (ChainSlots, 22, 39), (DefenseSlots, 40, 53) })
-        {
-            // Slots holding moves no longer learned are emptied first. Each slot list is read as
-            // exactly three entries.
-            for (int i = 0; i < 3; i++) if (!heli.Contains(slots[i])) slots[i] = 0;
-            foreach (int action in heli)
-            {
-                // Only moves in the list's range, from 22..39 for the chain and 40..53 for
-                // defence, and not already slotted, are placed.
-                if (action < low || action > high || Array.IndexOf(slots, action) >= 0) continue;
-                int empty = Array.IndexOf(slots, 0);
-                // Filling stops once all three slots are taken.
-                if (empty < 0) break;
-                slots[empty] = action;
-            }
-        }
+        BattleSession.AssignAbilities(learned, ChainSlots, DefenseSlots);
     }
     /// <summary>The aim point: a nominated limb when there is one, else a fixed point on the body.</summary>
     static Vector3 Aim(Combatant c, int limb)
@@ -559,12 +544,8 @@ public sealed partial class FieldBattle
         _phase = Phase.Sphere;
         SetFrozen(true);
         _view.DimRoom(true);
-        Vector3? limit = null;
-        var range = (action ?? spell)?.GetValueOrDefault<Godot.Variant, Godot.Variant>("range", new Godot.Collections.Array()).AsGodotArray();
-        // The range needs three components and is scaled by 32 into world units. A shorter array
-        // leaves the reach unbounded.
-        if (range != null && range.Count >= 3) limit = new Vector3(range[0].AsInt32(), range[1].AsInt32(), range[2].AsInt32()) * 32f;
-        ShowRange(true, limit);
+        // A range of fewer than three components leaves the reach unbounded.
+        ShowRange(true, BattleSession.RangeRadii((action ?? spell)?.ToJson())?.ToGodot());
         ShowTarget();
         return true;
     }
