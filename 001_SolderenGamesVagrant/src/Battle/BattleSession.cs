@@ -543,16 +543,16 @@ public sealed class BattleSession
 
     /// <summary>
     /// The nearest fighter the art can take inside Ashley's sphere, with its first limb that has
-    /// HP; null when none.
+    /// HP; null when none. Ashley herself is one of the fighters the art's sides may take.
     /// </summary>
-    public static (T, int)? FindNearestArtTarget<T>(T ashley, Vector3 from, int sides, IEnumerable<T> combatants,
+    public static (T, int)? FindNearestArtTarget<T>(Vector3 from, int sides, IEnumerable<T> combatants,
         Func<T, bool> visible, Func<T, bool> inSphere, Func<T, Vector3> position) where T : BattleFighter
     {
         (T who, int limb)? best = null;
         float nearest = float.MaxValue;
         foreach (T c in combatants)
         {
-            if (ReferenceEquals(c, ashley) || !BattleTargeting.Takes(c, sides, visible(c)) || !inSphere(c)) continue;
+            if (!BattleTargeting.Takes(c, sides, visible(c)) || !inSphere(c)) continue;
             float distance = Vector3.Distance(position(c), from);
             if (best != null && distance >= nearest) continue;
             nearest = distance;

@@ -515,7 +515,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         var art = BattleSession.SpellDefinition(_host.Content, id);
         string blocked = BattleSession.ValidateArt(Ashley, EnemyActing, Drawn, _phase, art);
         if (blocked != null) return blocked;
-        var nearest = BattleSession.FindNearestArtTarget(Ashley, Ashley.Actor.Position, _host.Content.TargetKind(_host.Content.Action(id).TargetKind).Item4, Combatants.Values, c => c.Actor.Visible, c => InSphere(Ashley, c), c => c.Actor.Position);
+        var nearest = BattleSession.FindNearestArtTarget(Ashley.Actor.Position, _host.Content.TargetKind(_host.Content.Action(id).TargetKind).Item4, Combatants.Values, c => c.Actor.Visible, c => InSphere(Ashley, c), c => c.Actor.Position);
         if (nearest is not { } pick) return _host.RetailMessage(0);
         // Link and exchange counts are reset before every fresh resolve. Otherwise a previous
         // chain leaks into this one.

@@ -445,10 +445,10 @@ public class BattleSessionTests
         Assert.False(BattleSession.StepSphereNavigation(b => b == "ps_right", 1, i => 2, ref target, ref part, true));
         Assert.Equal(1, part);
 
-        var pick = BattleSession.FindNearestArtTarget(ashley, Vector3.Zero, 4, [ashley, far, hidden, near], c => c != hidden,
+        var pick = BattleSession.FindNearestArtTarget(Vector3.Zero, 4, [far, hidden, near], c => c != hidden,
             c => true, c => at[c]);
         Assert.Equal((near, 0), pick);
-        Assert.Null(BattleSession.FindNearestArtTarget(ashley, Vector3.Zero, 2, [far], c => true, c => true, c => at[c]));
+        Assert.Null(BattleSession.FindNearestArtTarget(Vector3.Zero, 2, [far], c => true, c => true, c => at[c]));
 
         var grouped = BattleSession.GroupCandidates([(near, 0), (far, -1), (near, 1)]);
         Assert.Equal([0, 1], grouped[0].limbs);

@@ -180,19 +180,11 @@ public sealed partial class FieldBattle
     /// "" on success; a message to show otherwise.
     public string Art(int id, FieldPlayer player)
     {
-        if (Ashley == null || _phase != Phase.Free || EnemyActing) return "Not now.";
-        if (!Drawn) return "Draw your weapon first.";
         var definitions = _view.Content.Data("spells");
         var action = definitions["actions"].AsGodotDictionary().GetValueOrDefault(id.ToString(), new Dictionary()).AsGodotDictionary();
-        if (action.Count == 0) return "That art is not known here.";
-        int cost = action["cost"].AsInt32();
-        // An art needs HP strictly above its cost, so paying it can never bring Ashley to zero.
-        if (Ashley.Hp <= cost) return "Not enough HP.";
-        (Combatant who, int limb)? best = null;
-        foreach (var c in Combatants.Values)
-            if (Takes(c, _view.Content.Field.TargetKind(_view.Content.Field.Action(id).TargetKind).Item4) && InSphere(Ashley, c)
-                && (best == null || (c.Actor.Position - Ashley.Actor.Position).Length() < (best.Value.who.Actor.Position - Ashley.Actor.Position).Length()))
-                best = (c, c.Limbs.FindIndex(limb => limb.MaxHp > 0));
+        if (BattleSession.ValidateArt(Ashley, EnemyActing, Drawn, _phase, action.ToJson()) is { } blocked) return blocked;
+        (Combatant who, int limb)? best = BattleSession.FindNearestArtTarget(Ashley.Actor.Position.ToNumerics(), _view.Content.Field.TargetKind(_view.Content.Field.Action(id).TargetKind).Item4,
+            Combatants.Values, c => c.Actor.Visible, c => InSphere(Ashley, c), c => c.Actor.Position.ToNumerics());
         if (best is not { } t) return _view.RetailMessage(0);
         _links = 0; _exchanges = 1;
         _resolution = Resolve(id, Ashley, Request(_view.Content.Field.Action(id), t.who, t.limb), true);
@@ -218,28 +210,16 @@ public sealed partial class FieldBattle
     /// "" on success; a message to show otherwise.
     public string Cast(int id, FieldPlayer player, Action confirmed = null)
     {
-        if (Ashley == null || _phase != Phase.Free || EnemyActing) return "Not now.";
         var spells = _view.Content.Data("spells");
         var spell = spells["actions"].AsGodotDictionary().GetValueOrDefault(id.ToString(), new Dictionary()).AsGodotDictionary();
-        if (spell.Count == 0) return "That spell is not known here.";
-        int cost = spell["cost"].AsInt32();
-        if (Ashley.Mp < cost) return "Not enough MP.";
-        if (Ashley.Has(Silence)) return "Ashley is silenced.";
-        if (Ashley.Has(Paralysis)) return "Ashley is paralysed.";
+        if (BattleSession.ValidateCast(Ashley, EnemyActing, _phase, spell.ToJson()) is { } blocked) return blocked;
         var action = _view.Content.Field.Action(id);
         // A range byte of 255 means the weapon's own range is used instead of the spell's.
         var shape = Shape.Of(action.Range[0] == 255 ? Ashley.WeaponRange : action.Range, Ashley.Actor.Facing, Middle(Ashley).ToNumerics());
         var found = Scan(action, Ashley, shape);
         if (found.Count == 0) return _view.RetailMessage(0);
-        var grouped = new List<(Combatant, List<int>)>();
-        foreach (var (who, slot) in found)
-        {
-            // Hits are grouped by combatant so the aim picker offers one entry per target, each
-            // with its list of limbs.
-            var index = grouped.FindIndex(c => c.Item1 == who);
-            if (index < 0) grouped.Add((who, [slot]));
-            else grouped[index].Item2.Add(slot);
-        }
+        // The aim picker offers one entry per target, each with its list of limbs.
+        var grouped = BattleSession.GroupCandidates(found);
         player.Halt();
         if (!AimAt(grouped, spell, (target, limb) => { confirmed?.Invoke(); BeginCast(id, spell, target, limb, found, player); }, null, id)) return "Not now.";
         return "";
