@@ -412,21 +412,20 @@ public sealed class BattleSession
     }
 
     /// <summary>
-    /// The chain and defense window around a landing. Ashley's chain needs a living victim and a
-    /// blow still in flight or landed; her defense needs her to be the victim. One press a link:
+    /// The chain and defense window around a landing. Ashley's chain needs a living victim; her
+    /// defense needs her to be the victim. One press a link:
     /// graded by BattleResolver.GradeAbilityTiming, only grade 2 fires, and never the button of the
     /// link before. Returns true while the swing must wait for a press.
     /// </summary>
     public static bool StepAbilityWindow(BattleFighter attacker, BattleFighter victim, BattleFighter ashley, bool struck,
-        bool landed, BattleResolution blow, int[] chainSlots, int[] defenseSlots, int frames,
+        int[] chainSlots, int[] defenseSlots, int frames,
         ref int landAt, ref int chain, ref int lastButton, ref bool attempted, ref int lastGrade, ref int grades,
         Func<string, bool> pressed, Func<int> icon, Action<int> cue, Action<int, int> timing,
         Action<int, bool> useAbility, Action<bool> countAbilityPoint, Action<int> chains)
     {
         if (attacker == null || victim == null || ashley == null) return false;
-        // A missed blow closes the chain once it has landed.
         bool chaining = ReferenceEquals(attacker, ashley) && !victim.Dead && victim.Hp > 0
-            && (blow != null || landed) && Array.Exists(chainSlots, slot => slot != 0);
+            && Array.Exists(chainSlots, slot => slot != 0);
         bool defending = ReferenceEquals(victim, ashley) && Array.Exists(defenseSlots, slot => slot != 0);
         if (!chaining && !defending) return false;
         // Half-frames from the landing: the cue shows one frame before it.
@@ -466,18 +465,20 @@ public sealed class BattleSession
 
     /// <summary>
     /// Runs one chain or defense ability: a chain strikes the last struck fighter on the victim's
-    /// limb, a defense answers the attacker. Returns the ability's visual, 0 when it is unknown.
+    /// limb, a defense answers the attacker. The ability's visual plays first. Returns the visual,
+    /// 0 when it is unknown.
     /// </summary>
     public static int ExecuteAbility(FieldContent content, BattleResolver resolver, int id, bool chain, BattleFighter ashley,
         BattleFighter lastStruck, BattleFighter attacker, int victimLimb,
         Func<int, BattleFighter, BattleFighter, int, BattleResolution> resolve,
-        Action<BattleOutcome, int, bool> apply, Action<int> maxChain)
+        Action<BattleOutcome, int, bool> apply, Action<int> maxChain, Action<int> play)
     {
         if (ashley == null || lastStruck == null) return 0;
         if (content.Data("abilities")?[id.ToString()] is not JsonObject ability || ability.Count == 0) return 0;
         BattleFighter source = chain ? lastStruck : attacker;
         if (source == null) return 0;
         int visual = ability["visual"]?.GetValue<int>() ?? 0;
+        if (visual > 0) play(visual);
         if (chain)
         {
             resolver.Links++;

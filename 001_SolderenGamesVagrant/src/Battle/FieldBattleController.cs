@@ -480,7 +480,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         // Copied into locals because properties cannot be passed by ref. They are written back
         // after the step.
         int lastGrade = LastGrade, grades = Grades;
-        bool done = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, _resolver.Landed, _blow, ChainSlots, DefenseSlots, _frames,
+        bool done = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, ChainSlots, DefenseSlots, _frames,
             ref _landAt, ref _chain, ref _lastButton, ref _attempted, ref lastGrade, ref grades, _pressed,
             () => _random.Next(8),
             margin =>
@@ -500,14 +500,12 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
 
     private void UseAbility(int id, bool chain)
     {
-        int effect = BattleSession.ExecuteAbility(_host.Content, _resolver, id, chain, Ashley, _lastStruck, _attacker, _victimLimb,
+        // A chain plays its effect from Ashley to the last struck; otherwise it plays the other way.
+        BattleSession.ExecuteAbility(_host.Content, _resolver, id, chain, Ashley, _lastStruck, _attacker, _victimLimb,
             (actionId, caster, target, limb) => Resolve(actionId, (Combatant)caster, [((Combatant)target, limb)], true),
             (outcome, actionId, flinch) => Apply(outcome, actionId, flinch),
-            links => _host.MaxChain = Math.Max(_host.MaxChain, links));
-        // An effect runs only when both ends exist. A chain plays from Ashley to the last struck;
-        // otherwise it plays the other way.
-        if (effect > 0 && Ashley != null && _lastStruck != null)
-            _host.PlayResident(effect, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor, -1, 0);
+            links => _host.MaxChain = Math.Max(_host.MaxChain, links),
+            effect => _host.PlayResident(effect, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor, -1, 0));
     }
 
     public string Art(int id, FieldPlayer player)

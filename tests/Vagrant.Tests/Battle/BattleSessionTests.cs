@@ -230,32 +230,28 @@ public class BattleSessionTests
         bool attempted = false;
         var used = new List<int>();
         string button = null;
-        bool Window(int frames, bool landed, BattleResolution blow = null) => BattleSession.StepAbilityWindow(ashley, enemy, ashley, true,
-            landed, blow, chain, defense, frames, ref landAt, ref links, ref lastButton, ref attempted, ref lastGrade, ref grades,
+        bool Window(int frames) => BattleSession.StepAbilityWindow(ashley, enemy, ashley, true,
+            chain, defense, frames, ref landAt, ref links, ref lastButton, ref attempted, ref lastGrade, ref grades,
             b => b == button, () => 0, _ => { }, (g, i) => { }, (id, c) => used.Add(id), c => { }, c => { });
 
         // Pressed two frames after the landing: grade 2, the ability fires and the chain moves on.
         button = "ps_circle";
-        Window(8, true);
+        Window(8);
         Assert.Equal(2, lastGrade);
         Assert.Equal([22], used);
         Assert.Equal(1, links);
         Assert.Equal(4, landAt);
         // The same button again is graded but does nothing.
-        Window(3, true);
+        Window(3);
         Assert.Equal([22], used);
         Assert.True(attempted);
 
         // Too early: grade 0, and the press is spent.
         attempted = false; landAt = 10; lastButton = -1;
         button = "ps_triangle";
-        Window(30, true, new BattleResolution());
+        Window(30);
         Assert.Equal(0, lastGrade);
         Assert.Equal([22], used);
-
-        // A blow that landed without hitting opens no window.
-        attempted = false;
-        Assert.False(Window(10, false));
         Assert.Equal(3, grades);
     }
 

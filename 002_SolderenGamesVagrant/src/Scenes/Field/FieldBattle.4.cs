@@ -115,67 +115,24 @@ public sealed partial class FieldBattle
 
     bool StepAbilities()
     {
-        if (_attacker == null || _victim == null || Ashley == null) return false;
-        var attackerIsAshley = _attacker == Ashley && !_victim.Dead && _victim.Hp > 0 && Array.Exists(ChainSlots, slot => slot != 0);
-        var chainIntoAshley = _victim == Ashley && Array.Exists(DefenseSlots, slot => slot != 0);
-        if (!attackerIsAshley && !chainIntoAshley) return false;
-        // The timing window narrows by one frame every three chain links and never drops below 2;
-        // e.g. chain 9 gives 10 - 3 = 7.
-        var window = Math.Max(2, 10 - _chain / 3);
-        // Frames are doubled so that the cue at -2 fires exactly one frame before landing, and the
-        // grade bands below are measured in these half-frames.
-        var frame = (_landAt - _frames) * 2;
-        if (frame == -2) _hud?.Cue(Ashley.Actor.Position - new Vector3(0, Crown(Ashley), 0), window, Project);
-        if (!_attempted)
-        {
-            var ours = attackerIsAshley ? ChainSlots : DefenseSlots;
-            for (var slot = 0; slot < 3; slot++) if (ours[slot] != 0 && _pressed(SlotButtons[slot]))
-            {
-                _attempted = true;
-                // Grades run from 0 (far too early) to 4 (too late); only grade 2, in the window
-                // right after landing, can trigger an ability.
-                var grade = frame <= -window ? 0 : frame <= 0 ? 1 : frame <= window ? 2 : frame <= window * 2 ? 3 : 4;
-                LastGrade = grade; Grades++;
-                _hud?.Timing(grade, _random.RandiRange(0, 7));
-                // Pressing the same button as the last ability is graded but does nothing, so
-                // chains must alternate buttons.
-                if (grade != 2 || slot == _lastButton) break;
-                _lastButton = slot;
-                UseAbility(ours[slot], attackerIsAshley); _view.CountAbilityPoint(attackerIsAshley);
-                // A successful chain re-arms the press, moves landing four frames ahead, and lets
-                // the next link be tried in the same exchange.
-                if (attackerIsAshley) { _chain++; _hud?.Chains(_chain); _attempted = false; _landAt = _frames - 4; }
-                break;
-            }
-        }
-        var remaining = _landAt - _frames;
-        // Play holds while no press has been made, a hit has landed, and the window is not yet
-        // over.
-        return !_attempted && _struck && remaining * 2 <= window * 2;
+        // Copied into locals because properties cannot be passed by ref, and written back after.
+        int lastGrade = LastGrade, grades = Grades;
+        bool hold = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, ChainSlots, DefenseSlots, _frames,
+            ref _landAt, ref _chain, ref _lastButton, ref _attempted, ref lastGrade, ref grades, _pressed,
+            () => _random.RandiRange(0, 7),
+            window => _hud?.Cue(Ashley.Actor.Position - new Vector3(0, Crown(Ashley), 0), window, Project),
+            (grade, icon) => _hud?.Timing(grade, icon),
+            UseAbility, chain => _view.CountAbilityPoint(chain), chain => _hud?.Chains(chain));
+        LastGrade = lastGrade; Grades = grades;
+        return hold;
     }
 
     void UseAbility(int id, bool chain)
-    {
-        if (Ashley == null || _lastStruck == null) return;
-        var ability = _view.Content.Data("abilities").GetValueOrDefault(id.ToString(), new Dictionary()).AsGodotDictionary();
-        if (ability.Count == 0) return;
-        var source = chain ? _lastStruck : _attacker;
-        if (source == null) return;
-        var visual = ability.GetValueOrDefault("visual").AsInt32();
-        if (visual > 0) _view.PlayResident(visual, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor);
-        if (chain) { _links++; _view.MaxChain = Math.Max(_view.MaxChain, _links); }
-        _exchanges++;
-        var resolution = Resolve(id, Ashley, [new(source, chain ? _victimLimb : source.Struck)], true);
-        if (resolution.Self != null) Apply(resolution.Self, -1, true, true);
-        foreach (var entry in resolution.Targets)
-        {
-            // Only positive HP damage from chains is kept in _lastDamage, so healing or
-            // status-only links do not overwrite it.
-            if (chain && entry.HpMode is 1 or 3 && entry.Hp > 0) _lastDamage = entry.Hp;
-            // Entries of kind 4 are resolved but never applied.
-            if (entry.Kind != 4) Apply(entry, chain ? id : -1, false, true);
-        }
-    }
+        => BattleSession.ExecuteAbility(_view.Content.Field, _resolver, id, chain, Ashley, _lastStruck, _attacker, _victimLimb,
+            (action, caster, target, limb) => Resolve(action, (Combatant)caster, [((Combatant)target, limb)], true),
+            (outcome, action, flinch) => Apply(outcome, action, flinch, true),
+            links => _view.MaxChain = Math.Max(_view.MaxChain, links),
+            visual => _view.PlayResident(visual, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor));
 
     /// "" on success; a message to show otherwise.
     public string Art(int id, FieldPlayer player)

@@ -90,7 +90,7 @@ public sealed partial class FieldBattle
     bool _hitRolled;
     bool _critical;
     int _previous;
-    int _links;
+    int _links { get => _resolver.Links; set => _resolver.Links = value; }
     int _trapLevel;
     Resolution _resolution;
     int _spellAction;
@@ -100,7 +100,7 @@ public sealed partial class FieldBattle
     const int Cruise = -0x80, Clearance = -0x100;
     readonly HashSet<Combatant> _walking = new HashSet<Combatant>();
     readonly Godot.RandomNumberGenerator _random = new Godot.RandomNumberGenerator();
-    int _exchanges = 1;
+    int _exchanges { get => _resolver.Exchanges; set => _resolver.Exchanges = value; }
     System.Action _itemApply;
     System.Action _onSettled;
     int _artNumber = -1;
