@@ -219,12 +219,8 @@ public sealed partial class FieldBattle
 
     void HoldCamera(Combatant actor, Combatant target, Dictionary action, Action start)
     {
-        var kind = action.GetValueOrDefault("camera").AsInt32();
-        var caster = actor.Actor.Position + new Vector3(0, -90, 0);
-        var victim = target.Actor.Position + new Vector3(0, -90, 0);
-        // Camera mode 1 falls back to 0 when the two sit 449 or more units apart.
-        if (kind == 1 && (victim - caster).Length() >= 449) kind = 0;
-        _view.Gameplay.Act((caster + victim) / 2, kind);
+        var (focus, kind) = BattleSession.CameraHoldTarget(actor.Actor.Position.ToNumerics(), target.Actor.Position.ToNumerics(), action.ToJson(), 90f);
+        _view.Gameplay.Act(focus.ToGodot(), kind);
         _onSettled = start;
         // _frames is set to 1 so StepCast runs start as soon as the camera settles.
         _frames = 1;
