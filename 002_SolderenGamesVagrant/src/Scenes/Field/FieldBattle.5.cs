@@ -480,35 +480,18 @@ public sealed partial class FieldBattle
     /// </summary>
     void OpenSphere(FieldPlayer player)
     {
-        _targets.Clear();
-        foreach (Combatant c in Combatants.Values)
-        {
-            // Ashley is never a target of her own sphere.
-            if (ReferenceEquals(c, Ashley)) continue;
-            if (!Takes(c, _view.Content.Field.TargetKind(_view.Content.Field.Action(1).TargetKind).Effect)) continue;
-            var limbs = new List<int>();
-            bool seen = false;
-            for (int i = 0; i < c.Limbs.Count; i++)
-            {
-                // Limbs with no maximum are not targetable.
-                if (c.Limbs[i].MaxHp <= 0) continue;
-                seen = true;
-                if (Reaches(Ashley!, Aim(c, i))) limbs.Add(i);
-            }
-            // -1 stands for the body. It is offered only when the combatant has no targetable limb
-            // at all.
-            if (!seen && InSphere(Ashley!, c)) limbs.Add(-1);
-            if (limbs.Count > 0) _targets.Add((c, limbs));
-        }
         PlaceObjects();
+        var crates = new List<(Combatant, System.Numerics.Vector3)>();
         foreach ((string id, int _, int x, int z, float floor, _) in _view.Crates)
         {
             // Crate positions are tile coordinates: the centre is tile * 128 + 64, set 64 above
             // the floor.
             var centre = new Vector3(x * 128 + 64, floor - 64f, z * 128 + 64);
             Combatant? subject = _objects.Find(o => o.Actor.Id == id);
-            if (subject != null && Reaches(Ashley!, centre)) _targets.Add((subject, new List<int> { -1 }));
+            if (subject != null) crates.Add((subject, centre.ToNumerics()));
         }
+        BattleSession.GatherAttackSphereTargets(Ashley!, _view.Content.Field.TargetKind(_view.Content.Field.Action(1).TargetKind).Effect, Combatants.Values,
+            c => c.Actor.Visible, (c, i) => Aim(c, i).ToNumerics(), point => Reaches(Ashley!, point.ToGodot()), c => InSphere(Ashley!, c), crates, _targets);
         if (_targets.Count == 0)
         {
             // Nothing in reach: say so and show the range.
