@@ -62,114 +62,33 @@ public sealed partial class FieldBattle
     /// own part where it carries one, otherwise the by-limb default.
     /// -1 when there is no name at all.
     /// </summary>
-    public static int PartNameIndex(Combatant who, int limb)
-    {
-        if (limb < 0 || limb >= who.Limbs.Count) return -1;
-        int flinch = who.Limbs[limb].Part;
-        // A limb's own Part is stored one-based, with 0 meaning none, so it is shifted to a
-        // zero-based index. Only a limb without one falls back to the default table.
-        return flinch > 0 ? flinch - 1 : limb < PartNames.Length ? PartNames[limb] : -1;
-    }
-    private string PartName(Combatant who, int limb)
-    {
-        var names = _view.Content.Data("battle_text")["parts"].AsGodotArray();
-        int index = PartNameIndex(who, limb);
-        // The unsigned cast makes -1 huge, so a missing name and an index past the list both fall
-        // back to the figure's name.
-        return (uint)index >= names.Count ? who.Name : names[index].AsGodotDictionary()["text"].AsString();
-    }
+    public static int PartNameIndex(Combatant who, int limb) => who.PartNameIndex(limb);
     private void ShowTarget()
     {
         if (!_view.Content.Has("battle_text")) return;
-        var text = _view.Content.Data("battle_text");
         var (who, parts) = _targets[_target];
         int limb = parts[_part];
-        if (_aimed != null)
+        (int, int)? spellReadout = null, oneOnOne = null;
+        if (_aimed != null && _aimSpell != null)
         {
-            // The shot's own caption, with the item chance or the spell's
-            // reading in it, and the whole target named.
-            bool area = _aimAction != 0 && _view.Content.Field.TargetKind(_view.Content.Field.Action(_aimAction).TargetKind).Item3;
-            string third;
-            if (_aimSpell == null)
-                third = SystemBox.Fill(text.GetValueOrDefault("item_chance", new Godot.Collections.Dictionary()).AsGodotDictionary(), null, new[] { 0, 100 });
-            else
-            {
-                var (low, high) = SpellReadout(_aimAction, who, limb);
-                third = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { low, high });
-            }
-            int kind = 0;
-            if (_aimSpell != null)
-                foreach (var v in _aimSpell["effects"].AsGodotArray()) { kind = Math.Max(0, v.AsGodotDictionary()["affinity"].AsInt32() - 1); break; }
-            _view.SystemBox.Open(4, 0, true);
-            _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[] { who.Name, third,
-                Loop(text, "kinds", 1), "", _aimSpell != null ? Loop(text, "affinities", kind) : "",
-                _aimSpell != null ? Loop(text, "classes", who.Class & 7) : "" }).Trim(' ');
-            string label = text.GetValueOrDefault("whole_target", "#TARGET").AsString().TrimStart('#');
-            _hud?.Targets([label], 0, null, -1);
-            // An area shot aims at the whole figure: -1 for aim and -2 for highlight. A
-            // single-target shot aims at the limb.
-            _hud?.AimedAt(Aim(who, area ? limb : -1), Project);
-            Highlight(who, area ? limb : -2);
-            _flash = 0;
-            return;
+            var (hp, chance) = SpellReadout(_aimAction, who, limb);
+            spellReadout = (chance, hp);
         }
-        // A crate: its name and the minister's own kind, damage and element,
-        // the crates listed by the side of the minister they stand on.
-        if (who.Cube)
+        if (_aimed == null && !who.Cube)
         {
-            _view.SystemBox.Open(4, 0, true);
-            _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
-            {
-                who.Name, "",
-                Loop(text, "kinds", 1), Loop(text, "damage", Ashley.DamageType - 1), Loop(text, "affinities", Ashley.Affinity), ""
-            }).Trim(' ');
-            string label = text.GetValueOrDefault("whole_target", "#TARGET").AsString().TrimStart('#');
-            bool crateLeft = LeftOf(who);
-            var same = new List<string>();
-            var across = new List<string>();
-            int at = 0;
-            foreach (var (crate, _) in _targets)
-            {
-                if (!crate.Cube) continue;
-                if (LeftOf(crate) != crateLeft) across.Add(label);
-                else
-                {
-                    if (crate == who) at = same.Count;
-                    same.Add(label);
-                }
-            }
-            // The crate list goes on the side away from the minister's own. Crates across the line
-            // fill the other side, or leave it empty. Only the list holding the aimed crate gets a
-            // selected index.
-            _hud?.Targets(crateLeft ? across.Count > 0 ? across : null : same, crateLeft ? -1 : at,
-                crateLeft ? same : across.Count > 0 ? across : null, crateLeft ? at : -1);
-            _hud?.AimedAt(Aim(who, -1), Project);
-            Highlight(who, -2);
-            _flash = 0;
-            return;
+            // The one-on-one preview resolves without applying.
+            var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), live: false).Targets[0];
+            oneOnOne = (def.Hp, def.Chance);
         }
-        // The caption is the battle text's target line with the readings
-        // laid into its holes: the part, the damage and chance, the kind,
-        // the damage type, the element and the class.
-        var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), live: false).Targets[0];
-        string damage = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { def.Hp, def.Chance });
+        if (BattleSession.BuildTargetReadout(_view.Content.Field, Ashley, who, parts, _part, _targets.ConvertAll(t => ((Solderen.Games.Vagrant.Battle.BattleFighter)t.Combatant, t.Parts)),
+            _aimed != null, _aimAction, _aimed != null ? BattleSession.SpellAffinity(_aimSpell?.ToJson()) : null, spellReadout, oneOnOne,
+            c => LeftOf((Combatant)c)) is not { } readout) return;
         _view.SystemBox.Open(4, 0, true);
-        _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
-        {
-            PartName(who, limb), damage, Loop(text, "kinds", 1), Loop(text, "damage", Ashley.DamageType - 1),
-            Loop(text, "affinities", Ashley.Affinity), Loop(text, "classes", who.Class & 7)
-        }).Trim(' ');
-        // The target's part names on its side of the line, and on the other
-        // side those of the first target standing there.
-        bool left = LeftOf(who);
-        List<string>? others = null;
-        foreach (var (c, otherParts) in _targets)
-            if (c != who && LeftOf(c) != left) { others = otherParts.ConvertAll(l => PartName(c, l)); break; }
-        var self = parts.ConvertAll(limb => PartName(who, limb));
-        _hud?.Targets(left ? others : self, left ? -1 : _part,
-            left ? self : others, left ? _part : -1);
-        _hud?.AimedAt(Aim(who, limb), Project);
-        Highlight(who, limb);
+        _view.SystemBox.Text = readout.SystemBoxText;
+        _hud?.Targets(readout.RightParts, readout.RightChosen, readout.LeftParts, readout.LeftChosen);
+        _hud?.AimedAt(Aim(who, readout.AimLimb), Project);
+        Highlight(who, readout.HighlightLimb);
+        if (readout.ClearFlash) _flash = 0;
     }
     // The crate with the given actor id, once the objects are placed.
     private Combatant? Crate(string id) { PlaceObjects(); return _objects.Find(o => o.Actor.Id == id); }
@@ -397,20 +316,6 @@ public sealed partial class FieldBattle
         foreach (var actor in _view.Actors.Values)
             if (actor.Player != null) actor.Player.SpeedScale = frozen ? 0f : 1f;
     }
-    /// <summary>
-    /// The caption's names for one list: "kinds", "damage", "affinities" or
-    /// "classes" in the battle text, without their braces.
-    /// </summary>
-    private static string Loop(Godot.Collections.Dictionary text, string list, int index)
-    {
-        var entries = text[list].AsGodotArray();
-        // The double modulo wraps negative indices: with 4 entries, -1 gives 3. An empty list
-        // gives "".
-        return entries.Count == 0 ? "" : Strip(entries[((index % entries.Count) + entries.Count) % entries.Count]);
-    }
-    private static string Strip(Godot.Variant entry)
-        => System.Text.RegularExpressions.Regex.Replace(entry.AsGodotDictionary()["text"].AsString(), @"[{}]", "");
-
     // The event records of one of a character's clips, empty where it has none.
     private Godot.Collections.Array Events(Combatant c, string clip)
     {
