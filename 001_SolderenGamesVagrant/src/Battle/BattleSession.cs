@@ -660,7 +660,7 @@ public sealed class BattleSession
     /// chant's end poses and plays the effect (pose returns false when an item took over), and once
     /// the effect is done the cast finishes.
     /// </summary>
-    public void StepCastFrame(bool busy, bool lands, bool ashleyDead, ref bool landing, ref bool released,
+    public void StepCastFrame(bool busy, bool lands, Func<bool> ashleyDead, ref bool landing, ref bool released,
         Action release, Func<bool> pose, Action finish)
     {
         if (landing && lands)
@@ -668,7 +668,7 @@ public sealed class BattleSession
             landing = false;
             release();
             // A landing that killed Ashley leaves the rest to the dying phase.
-            if (ashleyDead) return;
+            if (ashleyDead()) return;
         }
         if (--Frames > 0) return;
         if (!released)

@@ -658,7 +658,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
             _onSettled = null; arrived(); return;
         }
         bool busy = _castEffect != null && !_castEffect.Disposed && !_castEffect.Finished;
-        _session.StepCastFrame(busy, Lands(_castEffect), Ashley.Dead,
+        _session.StepCastFrame(busy, Lands(_castEffect), () => Ashley.Dead,
             ref _landing, ref _released,
             () =>
             {

@@ -397,7 +397,7 @@ public class BattleSessionTests
         var session = new BattleSession { Phase = BattlePhase.Casting, Frames = 2 };
         bool landing = false, released = false, flying = true;
         var log = new List<string>();
-        void Tick(bool lands) => session.StepCastFrame(flying, lands, false, ref landing, ref released,
+        void Tick(bool lands) => session.StepCastFrame(flying, lands, () => false, ref landing, ref released,
             () => log.Add("release"), () => { log.Add("pose"); session.Frames = 3; return true; }, () => log.Add("finish"));
         Tick(false);
         Tick(false);

@@ -133,11 +133,7 @@ public sealed partial class FieldBattle {
             // appears after frame 40 of 45 counting down while drawing, and stays until frame 35
             // while sheathing.
             bool shown = fighter.Actor.WeaponOut ?? (fighter == Ashley
-                ? _phase switch {
-                    Phase.Drawing => _frames < 40,
-                    Phase.Sheathing => _frames > 35,
-                    _ => Drawn
-                } : fighter.Drawn && _view.Controlled);
+                ? _session.AshleyWeaponVisible : fighter.Drawn && _view.Controlled);
             if (fighter.Weapon != null) fighter.Weapon.Visible = shown;
             if (fighter.ShieldModel != null) fighter.ShieldModel.Visible = shown;
         }

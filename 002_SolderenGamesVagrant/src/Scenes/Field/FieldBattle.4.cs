@@ -252,40 +252,37 @@ public sealed partial class FieldBattle
             return;
         }
         var flying = _castEffect is not null && GodotObject.IsInstanceValid(_castEffect) && !_castEffect.Finished;
-        if (_landing && Lands(_castEffect))
-        {
-            _landing = false;
-            if (_resolution is not null) Release(_resolution);
-            _resolution = null;
-            // After a landing kills Ashley, the cast ends here so the dying phase takes over.
-            if (Ashley.Dead) return;
-        }
-        if (--_frames > 0) return;
-        if (!_released)
-        {
-            _released = true;
-            if (_artNumber >= 0)
+        _session.StepCastFrame(flying, Lands(_castEffect), () => Ashley.Dead, ref _landing, ref _released,
+            () =>
             {
-                Ashley.Actor.Animate(BattleSession.ArtClipName(Ashley.Category, _artNumber, Aim(_spellTarget, _victimLimb).ToNumerics(), Ashley.Actor.Position.ToNumerics()), 4, 0);
-            }
-            else
+                if (_resolution is not null) Release(_resolution);
+                _resolution = null;
+            },
+            () =>
             {
-                EndChant();
-                // Items apply at the end of the chant and return to the chant path a frame later
-                // with _released already set, so they play no throw effect of their own.
-                if (_itemApply is { } rest) { _itemApply = null; rest(); _frames = 1; return; }
-                if (Play(Ashley, 88, 4, false) is null) Play(Ashley, 89, 4, false);
-            }
-            _frames = Math.Max(10, (int)Math.Ceiling((Ashley.Actor.Player?.CurrentAnimationLength ?? 0.5) * 30));
-            _castEffect = _view.PlayEffect(_spell.GetValueOrDefault("visual").AsInt32(), Ashley.Actor, _spellTarget.Actor);
-            _landing = true;
-            return;
-        }
-        if (flying || _landing) return;
-        // Only spells, not arts or items, announce the first time they are mastered.
-        if (_artNumber < 0 && _spellAction > 0 && _view.Mastered.Add(_spellAction)) _view.Announce(30, _spell["name"].AsString());
-        _artNumber = -1; _spellAction = 0;
-        Play(Ashley, 1, 6, false); _phase = Phase.Free;
+                if (_artNumber >= 0)
+                {
+                    Ashley.Actor.Animate(BattleSession.ArtClipName(Ashley.Category, _artNumber, Aim(_spellTarget, _victimLimb).ToNumerics(), Ashley.Actor.Position.ToNumerics()), 4, 0);
+                }
+                else
+                {
+                    EndChant();
+                    // Items apply at the end of the chant and return to the chant path a frame later
+                    // with _released already set, so they play no throw effect of their own.
+                    if (_itemApply is { } rest) { _itemApply = null; rest(); _frames = 1; return false; }
+                    if (Play(Ashley, 88, 4, false) is null) Play(Ashley, 89, 4, false);
+                }
+                _frames = Math.Max(10, (int)Math.Ceiling((Ashley.Actor.Player?.CurrentAnimationLength ?? 0.5) * 30));
+                _castEffect = _view.PlayEffect(_spell.GetValueOrDefault("visual").AsInt32(), Ashley.Actor, _spellTarget.Actor);
+                return true;
+            },
+            () =>
+            {
+                // Only spells, not arts or items, announce the first time they are mastered.
+                if (_artNumber < 0 && _spellAction > 0 && _view.Mastered.Add(_spellAction)) _view.Announce(30, _spell["name"].AsString());
+                _artNumber = -1; _spellAction = 0;
+                Play(Ashley, 1, 6, false);
+            });
     }
 
     void Release(Resolution r) => BattleSession.ApplyRelease(r, Ashley, (outcome, killer) => Apply(outcome, killer, true, true));

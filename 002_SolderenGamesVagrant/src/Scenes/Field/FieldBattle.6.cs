@@ -346,33 +346,15 @@ public sealed partial class FieldBattle
         _phase = Phase.Striking;
     }
     private void StepStrike()
-    {
-        if (_attacker == null || _victim == null) { _phase = Phase.Free; return; }
-        _frames--;
-        // The blow's own cues, each at its frame behind the end.
-        for (int i = _cues.Count - 1; i >= 0; i--)
-            if (_frames <= _cues[i].Frame)
+        => _session.StepStrikeFrame(_attacker != null && _victim != null, _cues, ref _struck, _landAt,
+            id => _view.PlayActorSound(_attacker.Actor, id), () => Land(_attacker, _victim), StepAbilities, () =>
             {
-                _view.PlayActorSound(_attacker.Actor, _cues[i].Id);
-                _cues.RemoveAt(i);
-            }
-        if (!_struck && _frames <= _landAt)
-        {
-            _struck = true;
-            Land(_attacker, _victim);
-            // Landing can change the phase, for instance through what the outcome applies.
-            // Carrying on would then finish a strike that is no longer running.
-            if (_phase != Phase.Striking) return;
-        }
-        if (StepAbilities()) return;
-        if (_frames > 0) return;
-        _chain = 0;
-        _lastButton = -1;
-        if (_attacker == Ashley) AshleyActed?.Invoke();
-        Play(_attacker, 1, 6);
-        _attacker = _victim = null;
-        _phase = Phase.Free;
-    }
+                _chain = 0;
+                _lastButton = -1;
+                if (_attacker == Ashley) AshleyActed?.Invoke();
+                Play(_attacker, 1, 6);
+                _attacker = _victim = null;
+            });
     /// <summary>Where the blow lands: the effect plays and the outcome applies.</summary>
     private void Land(Combatant attacker, Combatant target)
     {

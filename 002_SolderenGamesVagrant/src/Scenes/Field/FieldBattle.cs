@@ -32,7 +32,9 @@ public sealed partial class FieldBattle
     int _orbitSpeed;
     int _altitudeOffset;
     public Combatant Ashley { get; private set; }
-    public bool Drawn { get; private set; }
+    public bool Drawn { get => _session.Drawn; private set => _session.Drawn = value; }
+    // The phase, its countdown and whether the weapon is out, kept where 001's battle core keeps them.
+    readonly Solderen.Games.Vagrant.Battle.BattleSession _session = new Solderen.Games.Vagrant.Battle.BattleSession();
     public readonly Dictionary<string, Combatant> Combatants = new Dictionary<string, Combatant>();
     const int SwoopVariable = 0xA6;
     const int RoomCentre = 0x7C0;
@@ -55,8 +57,8 @@ public sealed partial class FieldBattle
 
     public int? AshleyStrikeFrame { get { return _phase == Phase.Striking && _attacker is not null && ReferenceEquals(_attacker, Ashley) ? (int?)(_landAt - _frames) : null; } }
     public int? AshleyDefenseFrame { get { return _phase == Phase.Striking && _victim is not null && ReferenceEquals(_victim, Ashley) && !_attempted ? (int?)(_landAt - _frames) : null; } }
-    Phase _phase;
-    int _frames;
+    Phase _phase { get => _session.Phase; set => _session.Phase = value; }
+    int _frames { get => _session.Frames; set => _session.Frames = value; }
     int _target;
     int _part;
     Combatant _attacker, _victim;
