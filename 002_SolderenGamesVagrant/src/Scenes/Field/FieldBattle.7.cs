@@ -74,127 +74,13 @@ public sealed partial class FieldBattle
     {
         bool acting = _phase is Phase.Striking or Phase.Casting || EnemyActing
             || _castEffect is not null && GodotObject.IsInstanceValid(_castEffect) && !_castEffect.Finished;
-        if (_phase != Phase.Sphere) _tick++;
-        if (_phase == Phase.Sphere)
-        {
-            // The act clock resets on the first frame of the sphere phase, and it only starts
-            // running from the second frame on, so risk is charged when the clock is at zero.
-            if (++_sphereUp == 1) _view.ActClock = 0;
-        }
-        else _sphereUp = 0;
-        // Adds 2 per call and fires once the total reaches the frame step, so the clocks advance
-        // in step-sized chunks; the opening frames still count but skip the effects.
-        _blanks += 2;
-        int step = _view.FrameStep;
-        if (_blanks < step) return;
-        _blanks = 0;
-        if (opening) return;
-
-        if (_phase == Phase.Sphere)
-        {
-            if (_sphereUp >= 2) ActClock(step);
-        }
-        else if (!acting) Recover(step);
-    }
-
-    void ActClock(int step)
-    {
-        if (Ashley is not null && (Ashley.Status & (1u << 3)) != 0 && _view.ActClock == 0
-            && Ashley.Risk < 100) Ashley.Risk++;
-        // Kept in 0..29, so the risk charge in the sphere phase happens once every 30 clock units.
-        _view.ActClock = (_view.ActClock + step) % 30;
-    }
-
-    void Recover(int step)
-    {
-        if (Ashley is null || Ashley.Dead) return;
-        int time = _view.BattleClock;
-        int limb = _view.Mending;
-        // Iterates over a copy because Die and status changes may change the combatant table.
-        foreach (var combatant in new List<Combatant>(Combatants.Values))
-        {
-            if (time % 30 == 0 && !combatant.Dead && !combatant.Cube)
-            {
-                if (combatant.Hp != 0)
-                {
-                    var limbState = limb < combatant.Limbs.Count ? combatant.Limbs[limb] : null;
-                    // Combatants that are drawn recover more slowly: risk every 120, restore every
-                    // 180 with equipment wear, heal every 240. Undrawn ones recover at 60/120, and
-                    // risk drops every tick unless status bit 3 is set.
-                    if (combatant == Ashley ? Drawn : combatant.Drawn)
-                    {
-                        if (time % 120 == 0) combatant.Risk = Math.Max(0, combatant.Risk - 1);
-                        if (time % 180 == 0) { combatant.Restore(1); combatant.Blade.Lose(1); combatant.Shield.Lose(1); }
-                        if (time % 240 == 0)
-                        {
-                            combatant.Heal(1);
-                            if (limbState is not null) limbState.Hp = Math.Min(limbState.MaxHp, limbState.Hp + 1);
-                        }
-                    }
-                    else
-                    {
-                        if ((combatant.Status & (1u << 3)) == 0 || time % 120 == 0) combatant.Risk = Math.Max(0, combatant.Risk - 1);
-                        if (time % 60 == 0) combatant.Restore(1);
-                        if (time % 120 == 0)
-                        {
-                            combatant.Heal(1);
-                            if (limbState is not null) limbState.Hp = Math.Min(limbState.MaxHp, limbState.Hp + 1);
-                        }
-                    }
-                    if (time % 60 == 0) Tick(combatant);
-                }
-                if (time % 60 == 0 && combatant.Hp == 0) Die(combatant);
-            }
-        }
-        // The battle clock wraps at 720, a common multiple of the 30, 60, 120, 180 and 240 periods
-        // tested above, so every schedule stays in phase across the wrap. Example: with step 2,
-        // time 718 becomes 0.
-        time = (time + step) % 720;
-        // Mending rotates through six limb slots each time the clock lands on a multiple of 240,
-        // which happens three times per 720-frame cycle.
-        if (time % 240 == 0) _view.Mending = (limb + 1) % 6;
-        _view.BattleClock = time;
-    }
-
-    void Tick(Combatant c)
-    {
-        var content = _view.Content.Field;
-        for (int group = 0; group < 5; group++) if (c.Timers[group] != 0)
-            if (--c.Timers[group] == 0)
-            {
-                uint bits = content.StatusGroup(group);
-                for (int bit = 0; bit < PopupFrames; bit++) if ((bits & (1u << bit)) != 0) c.ClearStatus(bit, content);
-            }
-        if (c.Timers[5] != 0 && --c.Timers[5] == 0)
-        {
-            if ((c.Status & (1u << 14)) != 0)
-            {
-                c.Timers[5] = content.Status(14).Pulse;
-                // Poison deals 5% of current HP plus a random amount, at least 1, and never drops
-                // HP below zero. Example: 100 HP and a roll of 3 gives 8.
-                int poison = c.Hp / 20 + Random(6);
-                if (poison <= 0) poison = 1;
-                c.Hp = c.Hp < poison ? 0 : c.Hp - poison;
-                Number(c, $"{poison}");
-            }
-            else if ((c.Status & (1u << Numbness)) != 0)
-            {
-                c.Timers[5] = content.Status(Numbness).Pulse;
-                // Numbness changes HP by 5% of max minus 2 plus a bell-shaped roll, clamped to
-                // 0..MaxHp; limbs get one eighth of that.
-                int delta = c.MaxHp / 20 - 2 + Bell(5);
-                c.Hp = Math.Clamp(c.Hp + delta, 0, c.MaxHp);
-                foreach (var limb in c.Limbs) if (limb.MaxHp != 0) limb.Hp = Math.Clamp(limb.Hp + delta / 8, 0, limb.MaxHp);
-            }
-        }
-        if ((c.Status & (1u << 4)) != 0 && c.SlowingLimbs is (var first, var second))
-            if (LimbLevel(c, first) >= 2 || LimbLevel(c, second) >= 2)
-                c.ClearStatus(4, content);
-        if (c == Ashley && c.SlowingLimbs is { } slowing && slowing.Left != 0)
-        {
-            for (int limb = 0; limb < 4; limb++)
-                if (LimbLevel(c, limb) >= 2) c.ClearStatus(content.CrippledBit(limb), content);
-        }
+        // The view owns the clocks; they cross by locals and are written back.
+        int act = _view.ActClock, battle = _view.BattleClock, mend = _view.Mending;
+        _session.StepClocks(opening, acting, _view.FrameStep, ref act, ref battle, ref mend, Ashley, Combatants.Values,
+            _view.Content.Field, Random, Bell, (c, poison) => Number((Combatant)c, $"{poison}"), c => Die((Combatant)c));
+        _view.ActClock = act;
+        _view.BattleClock = battle;
+        _view.Mending = mend;
     }
 
     void ShowStatus()

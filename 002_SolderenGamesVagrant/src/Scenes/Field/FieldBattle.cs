@@ -63,7 +63,7 @@ public sealed partial class FieldBattle
     int _part;
     Combatant _attacker, _victim;
     int _victimLimb;
-    long _tick;
+    long _tick => _session.TickCount;
     bool _struck;
     bool _landed { get => _resolver.Landed; set => _resolver.Landed = value; }
     int _blowAffinity { get => _resolver.BlowAffinity; set => _resolver.BlowAffinity = value; }
@@ -132,8 +132,6 @@ public sealed partial class FieldBattle
     int _emptySphere;
     Vector3 _rangeRadii;
     int _rangeGrow;
-    int _blanks;
-    int _sphereUp;
     bool _launched;
     int _engagers;
     int _rotating;
