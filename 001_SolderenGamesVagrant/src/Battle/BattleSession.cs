@@ -31,8 +31,8 @@ public sealed class BattleSession
     public int EmptySphere;
     /// <summary>Whether an action was running on the last tick.</summary>
     public bool WasActing;
-    /// <summary>Targetable hostiles counted on the last tick nothing acted.</summary>
-    public int HostileCount;
+    /// <summary>Targetable hostiles counted on the last tick nothing acted; none counted yet at first, so the first tick plans.</summary>
+    public int HostileCount = -1;
     // Ticks since the sphere opened, 0 outside it.
     private int _sphereUp;
     // Half-frames gathered toward the next clock step.

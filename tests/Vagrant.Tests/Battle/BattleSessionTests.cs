@@ -285,7 +285,7 @@ public class BattleSessionTests
         public void StepCast() { }
         public void EmbodyEnemies() { }
         public void OnActionEnded() => Calls.Add("ended");
-        public void Replan() { }
+        public void Replan() => Calls.Add("replan");
         public void StepBalloons(bool sphereOpen) { }
         public void StepEnemiesAndCast() { }
         public void StepEnemyRelease() { }
@@ -318,9 +318,10 @@ public class BattleSessionTests
         Assert.True(session.Drawn && ashley.Drawn);
         Assert.Equal("bt2", ashley.Set);
 
-        // Drawn, circle opens the sphere (and the clocks are told it opens); cross sheathes.
+        // Drawn, circle opens the sphere (and the clocks are told it opens); cross sheathes. The
+        // first tick planned, as no count was held before it.
         session.Step(b => b == "ps_circle", host);
-        Assert.Equal(["set bt2", "opening", "sphere"], host.Calls);
+        Assert.Equal(["replan", "set bt2", "opening", "sphere"], host.Calls);
         session.Step(b => b == "ps_cross", host);
         Assert.Equal(BattlePhase.Sheathing, session.Phase);
         session.Step(_ => false, host);

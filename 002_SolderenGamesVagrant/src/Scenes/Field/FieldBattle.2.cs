@@ -10,6 +10,8 @@ using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.G
 using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
 using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
 using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using IBattleHost = Solderen.Games.Vagrant.Battle.IBattleHost;
+using BattleFighter = Solderen.Games.Vagrant.Battle.BattleFighter;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -17,7 +19,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 /// Battle mode of field. Draw/sheath, sphere of influence, and field
 /// actions resolved out of the shared action table.
 /// </summary>
-public sealed partial class FieldBattle {
+public sealed partial class FieldBattle : IBattleHost {
     /// <summary>
     /// Counts only fighters whose Side is 4; other sides are ignored, so an empty table or one with
     /// no such fighters gives 0.
@@ -38,94 +40,54 @@ public sealed partial class FieldBattle {
         _pressed = pressed;
         if (Ashley == null) return;
         _player = player;
-        StepNumbers();
-        // Stagger counts down once per frame and stops at zero.
-        if (_stagger > 0) _stagger--;
-        // The clocks run fast only while Ashley is free, drawn, not paralysed and holding circle.
-        Clocks(_phase == Phase.Free && Drawn && !Ashley.Has(Paralysis)
-            && _pressed("ps_circle"));
-
-        switch (_phase) {
-            case Phase.Free:
-                // The range display is hidden on the frame the countdown reaches zero; a countdown
-                // already at zero is left alone.
-                if (_emptySphere > 0 && --_emptySphere == 0) ShowRange(false, null);
-                if (Ashley.Has(Paralysis)) break;
-                if (_pressed("ps_circle")) {
-                    // Circle draws the weapon when sheathed and opens the sphere when drawn; cross
-                    // only sheathes when drawn.
-                    if (!Drawn) Begin(Phase.Drawing, player, 9);
-                    else OpenSphere(player);
-                } else if (Drawn && _pressed("ps_cross")) {
-                    Begin(Phase.Sheathing, player, 10);
-                }
-                break;
-            case Phase.Drawing:
-            case Phase.Sheathing:
-                // The phase also ends early once the actor reports its animation wait as zero, so
-                // a short clip never leaves the player stuck for the full 45 frames.
-                if (--_frames <= 0 || Ashley.Actor.Waiting == 0) {
-                    // Drawn follows the phase that just finished: Drawing leaves the weapon out,
-                    // Sheathing puts it away.
-                    Drawn = _phase == Phase.Drawing;
-                    Ashley.Drawn = Drawn;
-                    // A sheathed fighter goes back to the "base" animation set, and the field
-                    // player is kept on the same set.
-                    Ashley.Set = Drawn ? Ashley.BattleSet : "base";
-                    player.Set = Ashley.Set;
-                    _phase = Phase.Free;
-                }
-                break;
-            case Phase.Sphere:
-                StepSphere(player);
-                PulseHighlight();
-                break;
-            case Phase.Striking:
-                StepStrike();
-                break;
-            case Phase.Dying:
-                if (--_frames <= 0) _phase = Phase.Over;
-                break;
-            case Phase.Casting:
-                StepCast();
-                break;
-        }
-        // Other fighters with a mind are only moved while the player is free or drawing or
-        // sheathing, and only while Ashley is alive.
-        if (_phase is Phase.Free or Phase.Drawing or Phase.Sheathing) {
-            if (Ashley is { Dead: false })
-                foreach (var fighter in Fighters(false))
-                    if (fighter != Ashley && fighter.Mind != null && !fighter.Dead) Embody(fighter);
-        }
-        // An action counts as running while the player strikes or casts, or while an enemy cast or
-        // release is pending.
-        var acting = _phase is Phase.Striking or Phase.Casting
-            || _enemyCast != null || _enemyRelease != null;
-        var count = 0;
-        foreach (var other in Combatants.Values)
-            if (other != Ashley && other.Targetable) count++;
-        // Plans are rebuilt once when an action ends, or when the number of targetable fighters
-        // changes while nothing is acting.
-        if (!acting && _wasActing) {
-            _view.FrameStep = 2;
-            Ended();
-        } else if (!acting && count != _hostileCount) Replan(null);
-        _wasActing = acting;
-        // The count is frozen during an action, so a fighter that drops mid-action causes a replan
-        // after it ends.
-        if (!acting) _hostileCount = count;
-        if (_phase != Phase.Sphere) StepBalloons();
-        else _hud?.Balloons([], _ => null);
-        if (_phase is Phase.Free or Phase.Drawing or Phase.Sheathing) {
-            StepEnemies();
-            StepEnemyCast();
-        }
-        StepEnemyRelease();
-        StepRange();
-        ShowWeapons();
-        ShowStatus();
-        StepActing();
+        _session.Step(pressed, this);
     }
+
+    // The battle tick's steps, in the order BattleSession.Step runs them.
+    BattleFighter IBattleHost.Ashley => Ashley;
+    bool IBattleHost.AshleyAnimWaiting => Ashley.Actor.Waiting != 0;
+    bool IBattleHost.EnemyCastOrReleaseActive => _enemyCast != null || _enemyRelease != null;
+    int IBattleHost.TargetableHostileCount {
+        get {
+            var count = 0;
+            foreach (var other in Combatants.Values)
+                if (other != Ashley && other.Targetable) count++;
+            return count;
+        }
+    }
+    void IBattleHost.StepNumbers() => StepNumbers();
+    void IBattleHost.StepClocks(bool openingSphere) => Clocks(openingSphere);
+    void IBattleHost.ShowRange(bool shown) => ShowRange(shown, null);
+    void IBattleHost.BeginDrawOrSheathe(Phase phase) => Begin(phase, _player, phase == Phase.Drawing ? Draw : Sheathe);
+    void IBattleHost.OpenSphere() => OpenSphere(_player);
+    // The field player is kept on Ashley's animation set.
+    void IBattleHost.SetAshleyAnimationSet(string set) => _player.Set = set;
+    void IBattleHost.StepSphere() => StepSphere(_player);
+    void IBattleHost.PulseHighlight() => PulseHighlight();
+    void IBattleHost.StepStrike() => StepStrike();
+    void IBattleHost.StepCast() => StepCast();
+    void IBattleHost.EmbodyEnemies() {
+        foreach (var fighter in Fighters(false))
+            if (fighter != Ashley && fighter.Mind != null && !fighter.Dead) Embody(fighter);
+    }
+    void IBattleHost.OnActionEnded() {
+        _view.FrameStep = 2;
+        Ended();
+    }
+    void IBattleHost.Replan() => Replan(null);
+    void IBattleHost.StepBalloons(bool sphereOpen) {
+        if (!sphereOpen) StepBalloons();
+        else _hud?.Balloons([], _ => null);
+    }
+    void IBattleHost.StepEnemiesAndCast() {
+        StepEnemies();
+        StepEnemyCast();
+    }
+    void IBattleHost.StepEnemyRelease() => StepEnemyRelease();
+    void IBattleHost.StepRange() => StepRange();
+    void IBattleHost.ShowWeapons() => ShowWeapons();
+    void IBattleHost.ShowStatus() => ShowStatus();
+    void IBattleHost.StepActing() => StepActing();
 
     public void ShowWeapons() {
         foreach (var fighter in Combatants.Values) {

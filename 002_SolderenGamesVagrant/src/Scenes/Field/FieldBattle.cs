@@ -74,7 +74,7 @@ public sealed partial class FieldBattle
     readonly List<(Label3D, int)> _numbers = new List<(Label3D, int)>();
     readonly List<(Vector3, int, int)> _popups = new List<(Vector3, int, int)>();
     Godot.Label _status;
-    int _stagger;
+    int _stagger { get => _session.Stagger; set => _session.Stagger = value; }
     BattleHud _hud;
     public BattleHud Hud { get { return _hud; } }
     public int LastGrade { get; private set; } = -1;
@@ -110,9 +110,9 @@ public sealed partial class FieldBattle
     int _planClock;
     int _lastResortSlots;
     readonly List<PlanEntry> _lastResorts = new List<PlanEntry>();
-    int _hostileCount = -1;
+    int _hostileCount { get => _session.HostileCount; set => _session.HostileCount = value; }
     int _issued;
-    bool _wasActing;
+    bool _wasActing { get => _session.WasActing; set => _session.WasActing = value; }
     readonly List<(int Frame, string Id)> _cues = new List<(int, string)>();
     readonly List<Combatant> _holders = new List<Combatant>();
     readonly List<Combatant> _objects = new List<Combatant>();
@@ -129,7 +129,7 @@ public sealed partial class FieldBattle
     EventActor _highlighted;
     int _flash;
     MeshInstance3D _range;
-    int _emptySphere;
+    int _emptySphere { get => _session.EmptySphere; set => _session.EmptySphere = value; }
     Vector3 _rangeRadii;
     int _rangeGrow;
     bool _launched;
