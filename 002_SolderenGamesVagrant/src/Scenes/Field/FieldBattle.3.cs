@@ -477,8 +477,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 
         // a body on one of the sides, not held aside, alive, standing, no cube and visible.
         static bool Takes(Combatant c,int sides)
-            =>(c.Side&sides)!=0&&(c.Side&0x8000)==0
-              &&!c.Dead&&c.Hp>0&&!c.Suspended&&!c.Cube&&c.Actor.Visible;
+            =>Solderen.Games.Vagrant.Battle.BattleTargeting.Takes(c,sides,c.Actor.Visible);
 
         // the area kinds scan the caster's range, or its weapon's when the range
         // reads 255; every other kind asks for its targets directly.
