@@ -48,6 +48,35 @@ public sealed class TitleMenuPresenter
         Redraw();
     }
 
+    /// <summary>
+    /// A word's glow at the rectangle (gx, gy, gw, gh), clipped to the transparency panel: the
+    /// source offset, the screen rectangle and the intensity; null when none of it shows. The Godot
+    /// title menu clips its glows by this rule too.
+    /// </summary>
+    public static (float SrcX, float SrcY, float X, float Y, float Width, float Height, float Intensity)? ClipGlow(
+        bool opened, int glowRow, int glow, float gx, float gy, float gw, float gh)
+    {
+        // An opened word's glow stays 64 units right of its rectangle; otherwise it slides
+        // horizontally with GlowRow.
+        float clipX = opened ? gx + 64f : gx + glowRow;
+        // The same GlowRow also moves the glow vertically, 16 units above the row.
+        float clipY = gy + glowRow - 16f;
+        float x0 = MathF.Max(clipX, PanelX);
+        float y0 = MathF.Max(clipY, PanelY);
+        // The glow is clipped to the transparency panel on every side.
+        float x1 = MathF.Min(clipX + gw, PanelX + PanelW);
+        float y1 = MathF.Min(clipY + gh, PanelY + PanelH);
+        // A glow lying wholly outside the panel yields an empty or inverted rectangle and
+        // is skipped.
+        if (x1 <= x0 || y1 <= y0) return null;
+        // Glow is scaled by the panel height, e.g. a Glow of 64 gives 64 / 128 = 0.5
+        // per channel.
+        // The source offset keeps the visible part of the glow image aligned after
+        // clipping. For example, clipX 150 against PanelX 176 samples from source x
+        // 26.
+        return (x0 - clipX, y0 - clipY, x0, y0, x1 - x0, y1 - y0, glow / PanelH);
+    }
+
     /// <summary>Rebuilds the layers from the current state.</summary>
     public void Redraw()
     {
@@ -70,30 +99,10 @@ public sealed class TitleMenuPresenter
             if (word.Glow > 0 && w < _glowRects.Count)
             {
                 (float gx, float gy, float gw, float gh) = _glowRects[w];
-                // An opened word's glow stays 64 units right of its rectangle; otherwise it slides
-                // horizontally with GlowRow.
-                float clipX = word.State == TitleMenuState.Motion.Opened ? gx + 64f : gx + word.GlowRow;
-                // The same GlowRow also moves the glow vertically, 16 units above the row.
-                float clipY = gy + word.GlowRow - 16f;
-                float x0 = MathF.Max(clipX, TitleMenuPresenter.PanelX);
-                float y0 = MathF.Max(clipY, TitleMenuPresenter.PanelY);
-                // The glow is clipped to the transparency panel on every side.
-                float x1 = MathF.Min(clipX + gw, TitleMenuPresenter.PanelX + TitleMenuPresenter.PanelW);
-                float y1 = MathF.Min(clipY + gh, TitleMenuPresenter.PanelY + TitleMenuPresenter.PanelH);
-                // A glow lying wholly outside the panel yields an empty or inverted rectangle and
-                // is skipped.
-                if (x1 > x0 && y1 > y0)
-                {
-                    // Glow is scaled by the panel height, e.g. a Glow of 64 gives 64 / 128 = 0.5
-                    // per channel.
-                    float glowIntensity = word.Glow / TitleMenuPresenter.PanelH;
-                    // The source offset keeps the visible part of the glow image aligned after
-                    // clipping. For example, clipX 150 against PanelX 176 samples from source x
-                    // 26.
-                    _glowLayer.Sprite($"glow_{w}", x0 - clipX, y0 - clipY, x1 - x0, y1 - y0,
-                        x0, y0, x1 - x0, y1 - y0, new Vector4(glowIntensity, glowIntensity, glowIntensity, 1f),
+                if (ClipGlow(word.State == TitleMenuState.Motion.Opened, word.GlowRow, word.Glow, gx, gy, gw, gh) is { } g)
+                    _glowLayer.Sprite($"glow_{w}", g.SrcX, g.SrcY, g.Width, g.Height,
+                        g.X, g.Y, g.Width, g.Height, new Vector4(g.Intensity, g.Intensity, g.Intensity, 1f),
                         OverlayBlend.Opaque);
-                }
             }
             bool hasOpaque = false;
             bool hasAdditive = false;

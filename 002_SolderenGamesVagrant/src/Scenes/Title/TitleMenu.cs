@@ -194,16 +194,11 @@ public partial class TitleMenu : Node2D
             {
                 if (word.Glow <= 0 || w >= _content.TitleGlows.Length || _content.TitleGlows[w] is not { } glow) continue;
                 Vector2I origin = _content.TitleGlowOrigins[w];
-                // An opened word's glow stays 64 right of its origin; otherwise it follows GlowRow
-                // across and 16 above the row.
-                float clipX = word.State == Motion.Opened ? origin.X + 64 : origin.X + word.GlowRow;
-                float clipY = origin.Y + word.GlowRow - 16;
-                float x0 = Math.Max(clipX, Panel.Position.X), y0 = Math.Max(clipY, Panel.Position.Y);
-                float x1 = Math.Min(clipX + glow.GetWidth(), Panel.End.X), y1 = Math.Min(clipY + glow.GetHeight(), Panel.End.Y);
-                if (x1 <= x0 || y1 <= y0) continue;
-                float intensity = word.Glow / (float)Panel.Size.Y;
-                layer.DrawTextureRectRegion(glow, new Rect2(x0, y0, x1 - x0, y1 - y0),
-                    new Rect2(x0 - clipX, y0 - clipY, x1 - x0, y1 - y0), new Color(intensity, intensity, intensity));
+                // Clipped to the panel by the engine-free title menu's rule.
+                if (TitleMenuPresenter.ClipGlow(word.State == Motion.Opened, word.GlowRow, word.Glow, origin.X, origin.Y,
+                        glow.GetWidth(), glow.GetHeight()) is not { } g) continue;
+                layer.DrawTextureRectRegion(glow, new Rect2(g.X, g.Y, g.Width, g.Height),
+                    new Rect2(g.SrcX, g.SrcY, g.Width, g.Height), new Color(g.Intensity, g.Intensity, g.Intensity));
                 continue;
             }
             slices.Clear();
