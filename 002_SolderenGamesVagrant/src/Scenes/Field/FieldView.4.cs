@@ -102,18 +102,9 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         // Retired before incrementing, so a trail whose counter hits zero this step still draws
         // once more.
         _trails.RemoveAll(trail => trail.Ending == 0);
-        Vector3 At(Vector3[] kept, int q)
-        {
-            // Spline window start: for q below 4 it is 0, and each further pair of q advances one
-            // history entry, so q = 10 reads entries 4..7, the oldest kept.
-            int k = Math.Max(0, (q - 2) / 2);
-            // Local parameter r runs 1..2 between the middle two entries; s and t are its offsets
-            // from 2 and 3, giving cubic Lagrange weights over the four entries.
-            float r = q / 2f - k - 1f, s = r - 1f, t = r - 2f;
-            Vector3 a = kept[k], b = kept[k + 1], c = kept[k + 2], d = kept[k + 3];
-            return (-r * s * t / 6f) * a + ((r + 1f) * s * t / 2f) * b
-                - ((r + 1f) * r * t / 2f) * c + ((r + 1f) * r * s / 6f) * d;
-        }
+        // The spline point q over the kept history, by 001's weapon-trail rule.
+        static Vector3 At(System.Numerics.Vector3[] kept, int q)
+            => Solderen.Games.Vagrant.Field.WeaponTrails.CubicAt(kept, q).ToGodot();
         foreach (Trail trail in _trails)
         {
             // A negative Ending never counts down, so such a trail is only removed when switched
@@ -136,6 +127,8 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 // Two spline points per kept step plus one closing ring; with the full 5 kept
                 // entries that is 11 rings reading history 0..7.
                 int rings = 2 * kept + 1;
+                System.Numerics.Vector3[] bases = Array.ConvertAll(trail.Bases, GodotCrossing.ToNumerics),
+                    tips = Array.ConvertAll(trail.Tips, GodotCrossing.ToNumerics);
                 Texture2D texture = trail.Strip < _trailStrips.Length ? _trailAtlas : null;
                 Rect2 strip = texture != null ? _trailStrips[trail.Strip] : default;
                 Vector2 size = texture?.GetSize() ?? Vector2.One;
@@ -145,10 +138,10 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 for (int q = 0; q < rings; q++)
                 {
                     // The colour brightens in eighth-steps with the rank; the tip edge uses the rank below.
-                    Vector3 a = EventActor.RetailSpace * At(trail.Bases, q);
-                    Vector3 tipA = EventActor.RetailSpace * At(trail.Tips, q);
-                    Vector3 c = EventActor.RetailSpace * At(trail.Bases, q + 1);
-                    Vector3 tipC = EventActor.RetailSpace * At(trail.Tips, q + 1);
+                    Vector3 a = EventActor.RetailSpace * At(bases, q);
+                    Vector3 tipA = EventActor.RetailSpace * At(tips, q);
+                    Vector3 c = EventActor.RetailSpace * At(bases, q + 1);
+                    Vector3 tipC = EventActor.RetailSpace * At(tips, q + 1);
                     // Rank falls as q rises: with kept 5, q = 0 has rank 12 and colour 6/8, while
                     // q = 10 has rank 2 and colour 1/8, so older samples darken.
                     int rank = 2 * kept + 2 - q;
