@@ -426,18 +426,24 @@ public sealed class FieldSession
     }
     public (PresentationReceipt Id, List<int> Bits, int Selected)? StepChoice(
         Func<string, bool> justPressed, Action<List<int>, int> showChoice)
+        => StepChoice(ref _choice, justPressed, showChoice);
+
+    /// <summary>The choice cursor's rule over the given choice; the Godot field steps its own choice through it too.</summary>
+    internal static (PresentationReceipt Id, List<int> Bits, int Selected)? StepChoice(
+        ref (PresentationReceipt Id, List<int> Bits, int Row)? choice, Func<string, bool> justPressed,
+        Action<List<int>, int> showChoice)
     {
-        if (_choice is not var (id, bits, index)) return null;
+        if (choice is not var (id, bits, index)) return null;
         // Rows wrap: Up on row 0 goes to the last row. Up and Down together cancel out.
         if (justPressed("ps_up")) index = (index + bits.Count - 1) % bits.Count;
         if (justPressed("ps_down")) index = (index + 1) % bits.Count;
-        _choice = (id, bits, index);
+        choice = (id, bits, index);
         // The row is shown before the commit check, so the committed row is the one on screen.
         showChoice(bits, index);
         foreach (string commit in ChoiceConfirmButtons)
         {
             if (!justPressed(commit)) continue;
-            _choice = null;
+            choice = null;
             // Selected is a row index. bits[Selected] gives the option bit.
             return (id, bits, index);
         }

@@ -92,27 +92,14 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
 
     void StepChoice()
     {
-        var choice = _choice.Value;
-        var (id, indices, selected) = choice;
-        // The count is added before the modulo so moving up from the first entry wraps. With 3
-        // boxes, 0 becomes 2.
-        if (Input.IsActionJustPressed("ps_up")) selected = (selected + indices.Count - 1) % indices.Count;
-        if (Input.IsActionJustPressed("ps_down")) selected = (selected + 1) % indices.Count;
-        _choice = (id, indices, selected);
-        ShowChoice();
-
-        string[] actions = { "ps_circle", "ps_cross", "ps_triangle", "ps_square", "ps_l1", "ps_r1", "ps_l2", "ps_r2" };
-        foreach (string action in actions)
-            if (Input.IsActionJustPressed(action))
-            {
-                // The result is stored 1-based in flag 16, so 0 can stand for no choice made.
-                SetFlag(16, selected + 1);
-                foreach (int index in indices)
-                    Field.SetDialogueShade("box" + index, Colors.White, false);
-                _choice = null;
-                _completions.Add(id);
-                return;
-            }
+        // The cursor moves and commits by 001's choice rule, which shows the row before a commit.
+        if (Solderen.Games.Vagrant.Field.FieldSession.StepChoice(ref _choice, action => Input.IsActionJustPressed(action),
+                (_, _) => ShowChoice()) is not var (id, indices, selected)) return;
+        // The result is stored 1-based in flag 16, so 0 can stand for no choice made.
+        SetFlag(16, selected + 1);
+        foreach (int index in indices)
+            Field.SetDialogueShade("box" + index, Colors.White, false);
+        _completions.Add(id);
     }
 
     void ShowChoice()
