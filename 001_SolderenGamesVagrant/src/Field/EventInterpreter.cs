@@ -119,11 +119,15 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
     /// and suppresses later automatic returns.
     /// </summary>
     private bool AllowsCameraReturn(CameraReturn handoff)
+        => AllowsCameraReturn(handoff.Automatic, ChainPending, ref _returnSuppressed, ref _skipReturn);
+
+    /// <summary>The camera-return gate over the given state; the Godot field's events pass it too.</summary>
+    internal static bool AllowsCameraReturn(bool automatic, bool chainPending, ref bool returnSuppressed, ref bool skipReturn)
     {
-        if (handoff.Automatic)
-            return !_returnSuppressed && !ChainPending;
-        if (_skipReturn) { _skipReturn = false; return false; }
-        _returnSuppressed = true;
+        if (automatic)
+            return !returnSuppressed && !chainPending;
+        if (skipReturn) { skipReturn = false; return false; }
+        returnSuppressed = true;
         return true;
     }
 
@@ -367,8 +371,7 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
                 // A thread starting itself restarts after the current tick, in Step. Any other
                 // thread is cancelled and started at once, so a running thread begins again from
                 // the start.
-                if (slot == receipt.Slot) { runtime.Suspend(slot); _restarts.Add(slot); }
-                else { runtime.Cancel(slot); runtime.Start(slot); }
+                StartThread(runtime!, slot, receipt.Slot, _restarts);
                 return;
             }
             case "thread.join":
@@ -381,7 +384,7 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
             }
             // Stopping also drops a pending self-restart, so a stop issued after a start in the
             // same tick wins.
-            case "thread.stop": { int slot = ThreadSlot(command, true); _restarts.Remove(slot); runtime!.Cancel(slot); return; }
+            case "thread.stop": { int slot = ThreadSlot(command, true); StopThread(runtime!, slot, _restarts); return; }
             case "skip.section":
             {
                 // Closing a skip section also clears any skip request, so the request cannot carry
@@ -495,6 +498,26 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
         if (receipt.Awaited) _hostWaits[receipt] = $"{command.Type}({hostCommand.Field?.GetType().Name ?? "none"})";
         _host.Present(receipt, hostCommand);
     }
+    /// <summary>
+    /// Starts the thread in slot: the presenting thread itself is only suspended and restarted
+    /// after the tick; any other is cancelled and started at once. The Godot field starts its
+    /// threads by this rule too.
+    /// </summary>
+    internal static void StartThread<TWorld, TPresentation>(FlowRuntime<TWorld, TPresentation> runtime, int slot, int presenting,
+        List<int> restarts) where TWorld : class where TPresentation : struct
+    {
+        if (slot == presenting) { runtime.Suspend(slot); restarts.Add(slot); }
+        else { runtime.Cancel(slot); runtime.Start(slot); }
+    }
+
+    /// <summary>Stops the thread in slot, dropping a pending self-restart too.</summary>
+    internal static void StopThread<TWorld, TPresentation>(FlowRuntime<TWorld, TPresentation> runtime, int slot, List<int> restarts)
+        where TWorld : class where TPresentation : struct
+    {
+        restarts.Remove(slot);
+        runtime.Cancel(slot);
+    }
+
     /// <summary>Resolves the thread slot of the event flow named by the command's event argument.</summary>
     private int ThreadSlot(in EventCommand command, bool required)
     {
@@ -915,19 +938,28 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
     private ResultsMenu ResolveResults(ResultsMenuRequest request, PresentationReceipt receipt)
     {
         int op = request.Op;
-        bool victory = false;
-        // Ops 10, 11 and 12 set flag 182 to 6, 4 and 5. Op 13 sets it to 1. Op 14 marks victory
-        // only when it was 1.
-        if (op is >= 10 and <= 12) SetFlag(182, new[] { 6, 4, 5 }[op - 10]);
-        else if (op == 13) SetFlag(182, 1);
-        else if (op == 14 && Flags[182] == 1) { SetFlag(182, 2); victory = true; }
+        (bool showTime, bool victory) = ResultsFlag(op, Flags);
         ClearButtons(EventButtons.Circle);
-        // The time is shown only while flag 182 is 0 and flag 171 is at least 3. Ops 10–13 always
-        // leave flag 182 nonzero, so they never show it.
-        bool showTime = op is not (13 or 15) && Flags[171] >= 3 && Flags[182] == 0;
         // Completing this receipt later resets flag 182 to 0, except for ops 13 and 15.
         if (receipt.Awaited) _pendingResults = (receipt, op is not (13 or 15));
         return new(op, showTime, victory) { Awaited = request.Awaited, FrameRate = request.FrameRate };
+    }
+
+    /// <summary>
+    /// A results request's rule on flag 182: whether the time shows and whether a victory is
+    /// marked. The Godot field's results requests follow it too.
+    /// </summary>
+    internal static (bool ShowTime, bool Victory) ResultsFlag(int op, int[] flags)
+    {
+        bool victory = false;
+        // Ops 10, 11 and 12 set flag 182 to 6, 4 and 5. Op 13 sets it to 1. Op 14 marks victory
+        // only when it was 1.
+        if (op is >= 10 and <= 12) flags[182] = new[] { 6, 4, 5 }[op - 10];
+        else if (op == 13) flags[182] = 1;
+        else if (op == 14 && flags[182] == 1) { flags[182] = 2; victory = true; }
+        // The time is shown only while flag 182 is 0 and flag 171 is at least 3. Ops 10–13 always
+        // leave flag 182 nonzero, so they never show it.
+        return (op is not (13 or 15) && flags[171] >= 3 && flags[182] == 0, victory);
     }
 
     private static FlowCommand? BindState(string type, JsonElement args)

@@ -39,21 +39,7 @@ public sealed class FieldEventPresenter(IFieldEventHost host)
                 return true;
             case AbilityLearn ability:
             {
-                // Learning sets the flag to 1 only when the ability was new, and abilities are
-                // reassigned only then. Forgetting removes nothing and only reports whether the
-                // ability was held.
-                var had = host.Inventory.Abilities.Contains(ability.Action);
-                if (ability.Learn)
-                {
-                    if (!had)
-                    {
-                        host.Inventory.Abilities.Add(ability.Action);
-                        host.AssignAbilities();
-                    }
-                    host.SetFlag(177, had ? 0 : 1);
-                }
-                else
-                    host.SetFlag(177, had ? 1 : 0);
+                host.SetFlag(177, LearnAbility(host.Inventory.Abilities, ability.Action, ability.Learn, host.AssignAbilities));
                 host.Complete(receipt);
                 return true;
             }
@@ -193,9 +179,7 @@ public sealed class FieldEventPresenter(IFieldEventHost host)
             case ActorTileFlags tile:
             {
                 var current = host.ActorTile(tile.Actor);
-                // With a tile, flags Flag, Flag+1 and Flag+2 get tile X, 0 and tile Z. Without
-                // one, only Flag gets 255 and the next two keep their values.
-                var values = current is { } cell ? (int[])[cell.TileX, 0, cell.TileZ] : (int[])[255];
+                var values = TileFlagValues(current);
                 for (var i = 0; i < values.Length; i++)
                     host.SetFlag(tile.Flag + i, values[i]);
                 host.Complete(receipt);
@@ -323,4 +307,29 @@ public sealed class FieldEventPresenter(IFieldEventHost host)
                 return false;
         }
     }
+
+    /// <summary>
+    /// Learns or forgets an ability and gives flag 177's value. Learning gives 1 only when the
+    /// ability was new, and abilities are reassigned only then. Forgetting removes nothing and
+    /// only reports whether the ability was held. The Godot field learns abilities by it too.
+    /// </summary>
+    internal static int LearnAbility(ICollection<int> abilities, int action, bool learn, Action assign)
+    {
+        var had = abilities.Contains(action);
+        if (!learn)
+            return had ? 1 : 0;
+        if (!had)
+        {
+            abilities.Add(action);
+            assign();
+        }
+        return had ? 0 : 1;
+    }
+
+    /// <summary>
+    /// An actor's tile flags: with a tile, flags Flag, Flag+1 and Flag+2 get tile X, 0 and tile Z.
+    /// Without one, only Flag gets 255 and the next two keep their values.
+    /// </summary>
+    internal static int[] TileFlagValues((int TileX, int TileZ)? tile)
+        => tile is { } cell ? [cell.TileX, 0, cell.TileZ] : [255];
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using Godot;
 using CalnoDex.Flow;
 using CalnoDex.World;
+using Solderen.Games.Vagrant.Field;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -29,9 +30,8 @@ public partial class FieldView
                 int slot = Slot();
                 if (slot < 0) return Error.DoesNotExist;
                 // A thread starting itself restarts after the current tick; any other is cancelled
-                // and started at once, so a running thread begins again from the start.
-                if (slot == receipt.Slot) { _events.Suspend(slot); _restarts.Add(slot); }
-                else { _events.Cancel(slot); _events.Start(slot); }
+                // and started at once, by 001's event rule.
+                EventInterpreter.StartThread(_events, slot, receipt.Slot, _restarts);
                 return Error.Ok;
             }
             case "thread.join":
@@ -45,8 +45,7 @@ public partial class FieldView
                 int slot = Slot();
                 if (slot < 0) return Error.DoesNotExist;
                 // Stopping drops a pending self-restart too.
-                _restarts.Remove(slot);
-                _events.Cancel(slot);
+                EventInterpreter.StopThread(_events, slot, _restarts);
                 return Error.Ok;
             }
             case "skip.section":
@@ -197,20 +196,13 @@ public partial class FieldView
                 return Error.Ok;
             case "menu.results":
             {
-                // Ops 10 to 12 set flag 182 to 6, 4 and 5, op 13 to 1; op 14 records a time trial
-                // (at most 8, as zone*256 + map) only when it was 1.
+                // Flag 182 and whether the results show follow 001's event rule; a victory records
+                // a time trial (at most 8, as zone*256 + map).
                 int op = PartOr(args, "op", 0);
-                if (op is >= 10 and <= 12) SetFlag(182, new[] { 6, 4, 5 }[op - 10]);
-                else if (op == 13) SetFlag(182, 1);
-                else if (op == 14 && Flags[182] == 1)
-                {
-                    SetFlag(182, 2);
-                    if (TimeTrials.Count < 8) TimeTrials.Add(Zone * 256 + Map);
-                }
+                (bool show, bool victory) = EventInterpreter.ResultsFlag(op, Flags);
+                if (victory && TimeTrials.Count < 8) TimeTrials.Add(Zone * 256 + Map);
                 _pressedButtons &= ~32;
-                // The results show only while flag 182 is 0 and flag 171 is at least 3; the wait
-                // then resets flag 182, except for ops 13 and 15.
-                bool show = op is not (13 or 15) && Flags[171] >= 3 && Flags[182] == 0;
+                // The wait then resets flag 182, except for ops 13 and 15.
                 ResultsWait wait = new() { results = show && OpenResults(), op = op, view = this };
                 if (awaited || wait.results) WaitFor(wait.Done);
                 else if (op is not (13 or 15)) SetFlag(182, 0);
@@ -223,12 +215,9 @@ public partial class FieldView
                 if (_gameplayInEvent) _returnSuppressed = _skipReturn = true;
                 return Error.Ok;
             case "camera.return":
-                if (PartFlag(args, "automatic"))
-                {
-                    if (_returnSuppressed || _pendingChain.Length > 0) return Error.Ok;
-                }
-                else if (_skipReturn) { _skipReturn = false; return Error.Ok; }
-                else _returnSuppressed = true;
+                if (!EventInterpreter.AllowsCameraReturn(PartFlag(args, "automatic"), _pendingChain.Length > 0,
+                        ref _returnSuppressed, ref _skipReturn))
+                    return Error.Ok;
                 ReturnCamera(PartFlag(args, "immediate"));
                 return Error.Ok;
             case "actor.spawn":
@@ -274,10 +263,10 @@ public partial class FieldView
             case "actor.tile_flags":
             {
                 // With an actor, flags Flag, Flag+1 and Flag+2 get its tile X, 0 and tile Z;
-                // without one, only Flag gets 255.
+                // without one, only Flag gets 255 (001's event rule).
                 int flag = PartOr(args, "flag", 0);
-                int[] values = actor is null ? [255]
-                    : [(int)Mathf.Floor(actor.Position.X / 128f), 0, (int)Mathf.Floor(actor.Position.Z / 128f)];
+                int[] values = FieldEventPresenter.TileFlagValues(actor is null ? null
+                    : ((int)Mathf.Floor(actor.Position.X / 128f), (int)Mathf.Floor(actor.Position.Z / 128f)));
                 for (int i = 0; i < values.Length; i++) SetFlag(flag + i, values[i]);
                 Done();
                 return Error.Ok;
@@ -404,16 +393,9 @@ public partial class FieldView
             }
             case "ability.learn":
             {
-                // Learning sets flag 177 to 1 only when the ability was new; forgetting removes
-                // nothing and only reports whether it was held.
-                int ability = PartOr(args, "action", 0);
-                bool had = Abilities.Contains(ability);
-                if (PartFlag(args, "learn"))
-                {
-                    if (!had) { Abilities.Add(ability); Battle?.Assign(Abilities, ChainButtons, DefenseButtons); }
-                    SetFlag(177, had ? 0 : 1);
-                }
-                else SetFlag(177, had ? 1 : 0);
+                // Flag 177 reports the learning by 001's event rule.
+                SetFlag(177, FieldEventPresenter.LearnAbility(Abilities, PartOr(args, "action", 0), PartFlag(args, "learn"),
+                    () => Battle?.Assign(Abilities, ChainButtons, DefenseButtons)));
                 Done();
                 return Error.Ok;
             }
