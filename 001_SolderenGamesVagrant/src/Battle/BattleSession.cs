@@ -412,21 +412,20 @@ public sealed class BattleSession
     }
 
     /// <summary>
-    /// The chain and defense window around a landing. Ashley's chain needs a living victim and a
-    /// blow still in flight or landed; her defense needs her to be the victim. One press a link:
+    /// The chain and defense window around a landing. Ashley's chain needs a living victim; her
+    /// defense needs her to be the victim. One press a link:
     /// graded by BattleResolver.GradeAbilityTiming, only grade 2 fires, and never the button of the
     /// link before. Returns true while the swing must wait for a press.
     /// </summary>
     public static bool StepAbilityWindow(BattleFighter attacker, BattleFighter victim, BattleFighter ashley, bool struck,
-        bool landed, BattleResolution blow, int[] chainSlots, int[] defenseSlots, int frames,
+        int[] chainSlots, int[] defenseSlots, int frames,
         ref int landAt, ref int chain, ref int lastButton, ref bool attempted, ref int lastGrade, ref int grades,
         Func<string, bool> pressed, Func<int> icon, Action<int> cue, Action<int, int> timing,
         Action<int, bool> useAbility, Action<bool> countAbilityPoint, Action<int> chains)
     {
         if (attacker == null || victim == null || ashley == null) return false;
-        // A missed blow closes the chain once it has landed.
         bool chaining = ReferenceEquals(attacker, ashley) && !victim.Dead && victim.Hp > 0
-            && (blow != null || landed) && Array.Exists(chainSlots, slot => slot != 0);
+            && Array.Exists(chainSlots, slot => slot != 0);
         bool defending = ReferenceEquals(victim, ashley) && Array.Exists(defenseSlots, slot => slot != 0);
         if (!chaining && !defending) return false;
         // Half-frames from the landing: the cue shows one frame before it.
@@ -466,18 +465,20 @@ public sealed class BattleSession
 
     /// <summary>
     /// Runs one chain or defense ability: a chain strikes the last struck fighter on the victim's
-    /// limb, a defense answers the attacker. Returns the ability's visual, 0 when it is unknown.
+    /// limb, a defense answers the attacker. The ability's visual plays first. Returns the visual,
+    /// 0 when it is unknown.
     /// </summary>
     public static int ExecuteAbility(FieldContent content, BattleResolver resolver, int id, bool chain, BattleFighter ashley,
         BattleFighter lastStruck, BattleFighter attacker, int victimLimb,
         Func<int, BattleFighter, BattleFighter, int, BattleResolution> resolve,
-        Action<BattleOutcome, int, bool> apply, Action<int> maxChain)
+        Action<BattleOutcome, int, bool> apply, Action<int> maxChain, Action<int> play)
     {
         if (ashley == null || lastStruck == null) return 0;
         if (content.Data("abilities")?[id.ToString()] is not JsonObject ability || ability.Count == 0) return 0;
         BattleFighter source = chain ? lastStruck : attacker;
         if (source == null) return 0;
         int visual = ability["visual"]?.GetValue<int>() ?? 0;
+        if (visual > 0) play(visual);
         if (chain)
         {
             resolver.Links++;
@@ -543,16 +544,16 @@ public sealed class BattleSession
 
     /// <summary>
     /// The nearest fighter the art can take inside Ashley's sphere, with its first limb that has
-    /// HP; null when none.
+    /// HP; null when none. Ashley herself is one of the fighters the art's sides may take.
     /// </summary>
-    public static (T, int)? FindNearestArtTarget<T>(T ashley, Vector3 from, int sides, IEnumerable<T> combatants,
+    public static (T, int)? FindNearestArtTarget<T>(Vector3 from, int sides, IEnumerable<T> combatants,
         Func<T, bool> visible, Func<T, bool> inSphere, Func<T, Vector3> position) where T : BattleFighter
     {
         (T who, int limb)? best = null;
         float nearest = float.MaxValue;
         foreach (T c in combatants)
         {
-            if (ReferenceEquals(c, ashley) || !BattleTargeting.Takes(c, sides, visible(c)) || !inSphere(c)) continue;
+            if (!BattleTargeting.Takes(c, sides, visible(c)) || !inSphere(c)) continue;
             float distance = Vector3.Distance(position(c), from);
             if (best != null && distance >= nearest) continue;
             nearest = distance;
@@ -603,14 +604,17 @@ public sealed class BattleSession
 
     /// <summary>
     /// Left and right step through the targets, down and up through the parts; moving to another
-    /// target starts at its first part. True when the choice changed.
+    /// target starts at its first part. An aimed shot with a single target keeps its part. True
+    /// when the choice changed.
     /// </summary>
-    public static bool StepSphereNavigation(Func<string, bool> pressed, int count, Func<int, int> parts, ref int target, ref int part)
+    public static bool StepSphereNavigation(Func<string, bool> pressed, int count, Func<int, int> parts, ref int target, ref int part,
+        bool aimed = false)
     {
         if (count == 0) return false;
         int before = target, partBefore = part;
-        if (pressed("ps_right")) { target = (target + 1) % count; part = 0; }
-        if (pressed("ps_left")) { target = (target + count - 1) % count; part = 0; }
+        bool across = !aimed || count > 1;
+        if (across && pressed("ps_right")) { target = (target + 1) % count; part = 0; }
+        if (across && pressed("ps_left")) { target = (target + count - 1) % count; part = 0; }
         int n = parts(target);
         if (n > 0 && pressed("ps_down")) part = (part + 1) % n;
         if (n > 0 && pressed("ps_up")) part = (part + n - 1) % n;
@@ -656,7 +660,7 @@ public sealed class BattleSession
     /// chant's end poses and plays the effect (pose returns false when an item took over), and once
     /// the effect is done the cast finishes.
     /// </summary>
-    public void StepCastFrame(bool busy, bool lands, bool ashleyDead, ref bool landing, ref bool released,
+    public void StepCastFrame(bool busy, bool lands, Func<bool> ashleyDead, ref bool landing, ref bool released,
         Action release, Func<bool> pose, Action finish)
     {
         if (landing && lands)
@@ -664,7 +668,7 @@ public sealed class BattleSession
             landing = false;
             release();
             // A landing that killed Ashley leaves the rest to the dying phase.
-            if (ashleyDead) return;
+            if (ashleyDead()) return;
         }
         if (--Frames > 0) return;
         if (!released)

@@ -480,7 +480,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         // Copied into locals because properties cannot be passed by ref. They are written back
         // after the step.
         int lastGrade = LastGrade, grades = Grades;
-        bool done = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, _resolver.Landed, _blow, ChainSlots, DefenseSlots, _frames,
+        bool done = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, ChainSlots, DefenseSlots, _frames,
             ref _landAt, ref _chain, ref _lastButton, ref _attempted, ref lastGrade, ref grades, _pressed,
             () => _random.Next(8),
             margin =>
@@ -500,14 +500,12 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
 
     private void UseAbility(int id, bool chain)
     {
-        int effect = BattleSession.ExecuteAbility(_host.Content, _resolver, id, chain, Ashley, _lastStruck, _attacker, _victimLimb,
+        // A chain plays its effect from Ashley to the last struck; otherwise it plays the other way.
+        BattleSession.ExecuteAbility(_host.Content, _resolver, id, chain, Ashley, _lastStruck, _attacker, _victimLimb,
             (actionId, caster, target, limb) => Resolve(actionId, (Combatant)caster, [((Combatant)target, limb)], true),
             (outcome, actionId, flinch) => Apply(outcome, actionId, flinch),
-            links => _host.MaxChain = Math.Max(_host.MaxChain, links));
-        // An effect runs only when both ends exist. A chain plays from Ashley to the last struck;
-        // otherwise it plays the other way.
-        if (effect > 0 && Ashley != null && _lastStruck != null)
-            _host.PlayResident(effect, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor, -1, 0);
+            links => _host.MaxChain = Math.Max(_host.MaxChain, links),
+            effect => _host.PlayResident(effect, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor, -1, 0));
     }
 
     public string Art(int id, FieldPlayer player)
@@ -515,7 +513,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         var art = BattleSession.SpellDefinition(_host.Content, id);
         string blocked = BattleSession.ValidateArt(Ashley, EnemyActing, Drawn, _phase, art);
         if (blocked != null) return blocked;
-        var nearest = BattleSession.FindNearestArtTarget(Ashley, Ashley.Actor.Position, _host.Content.TargetKind(_host.Content.Action(id).TargetKind).Item4, Combatants.Values, c => c.Actor.Visible, c => InSphere(Ashley, c), c => c.Actor.Position);
+        var nearest = BattleSession.FindNearestArtTarget(Ashley.Actor.Position, _host.Content.TargetKind(_host.Content.Action(id).TargetKind).Item4, Combatants.Values, c => c.Actor.Visible, c => InSphere(Ashley, c), c => c.Actor.Position);
         if (nearest is not { } pick) return _host.RetailMessage(0);
         // Link and exchange counts are reset before every fresh resolve. Otherwise a previous
         // chain leaks into this one.
@@ -660,7 +658,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
             _onSettled = null; arrived(); return;
         }
         bool busy = _castEffect != null && !_castEffect.Disposed && !_castEffect.Finished;
-        _session.StepCastFrame(busy, Lands(_castEffect), Ashley.Dead,
+        _session.StepCastFrame(busy, Lands(_castEffect), () => Ashley.Dead,
             ref _landing, ref _released,
             () =>
             {
@@ -928,7 +926,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
     {
         // Cross cancels and drops the pending spell callback before closing.
         if (_pressed("ps_cross")) { _aimed = null; CloseSphere(); return; }
-        if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].limbs.Count, ref _target, ref _part)) ShowTarget();
+        if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].limbs.Count, ref _target, ref _part, _aimed != null)) ShowTarget();
         if (!_pressed("ps_circle")) return;
         var (t, boxes) = _targets[_target];
         // The part index is clamped to the target's last limb, in case it outgrew a shorter list.

@@ -230,32 +230,28 @@ public class BattleSessionTests
         bool attempted = false;
         var used = new List<int>();
         string button = null;
-        bool Window(int frames, bool landed, BattleResolution blow = null) => BattleSession.StepAbilityWindow(ashley, enemy, ashley, true,
-            landed, blow, chain, defense, frames, ref landAt, ref links, ref lastButton, ref attempted, ref lastGrade, ref grades,
+        bool Window(int frames) => BattleSession.StepAbilityWindow(ashley, enemy, ashley, true,
+            chain, defense, frames, ref landAt, ref links, ref lastButton, ref attempted, ref lastGrade, ref grades,
             b => b == button, () => 0, _ => { }, (g, i) => { }, (id, c) => used.Add(id), c => { }, c => { });
 
         // Pressed two frames after the landing: grade 2, the ability fires and the chain moves on.
         button = "ps_circle";
-        Window(8, true);
+        Window(8);
         Assert.Equal(2, lastGrade);
         Assert.Equal([22], used);
         Assert.Equal(1, links);
         Assert.Equal(4, landAt);
         // The same button again is graded but does nothing.
-        Window(3, true);
+        Window(3);
         Assert.Equal([22], used);
         Assert.True(attempted);
 
         // Too early: grade 0, and the press is spent.
         attempted = false; landAt = 10; lastButton = -1;
         button = "ps_triangle";
-        Window(30, true, new BattleResolution());
+        Window(30);
         Assert.Equal(0, lastGrade);
         Assert.Equal([22], used);
-
-        // A blow that landed without hitting opens no window.
-        attempted = false;
-        Assert.False(Window(10, false));
         Assert.Equal(3, grades);
     }
 
@@ -401,7 +397,7 @@ public class BattleSessionTests
         var session = new BattleSession { Phase = BattlePhase.Casting, Frames = 2 };
         bool landing = false, released = false, flying = true;
         var log = new List<string>();
-        void Tick(bool lands) => session.StepCastFrame(flying, lands, false, ref landing, ref released,
+        void Tick(bool lands) => session.StepCastFrame(flying, lands, () => false, ref landing, ref released,
             () => log.Add("release"), () => { log.Add("pose"); session.Frames = 3; return true; }, () => log.Add("finish"));
         Tick(false);
         Tick(false);
@@ -441,11 +437,14 @@ public class BattleSessionTests
         BattleSession.StepSphereNavigation(b => b == "ps_up", 3, i => 2, ref target, ref part);
         Assert.Equal(1, part);
         Assert.False(BattleSession.StepSphereNavigation(_ => false, 3, i => 2, ref target, ref part));
+        // An aimed shot with one target keeps its part on left and right.
+        Assert.False(BattleSession.StepSphereNavigation(b => b == "ps_right", 1, i => 2, ref target, ref part, true));
+        Assert.Equal(1, part);
 
-        var pick = BattleSession.FindNearestArtTarget(ashley, Vector3.Zero, 4, [ashley, far, hidden, near], c => c != hidden,
+        var pick = BattleSession.FindNearestArtTarget(Vector3.Zero, 4, [far, hidden, near], c => c != hidden,
             c => true, c => at[c]);
         Assert.Equal((near, 0), pick);
-        Assert.Null(BattleSession.FindNearestArtTarget(ashley, Vector3.Zero, 2, [far], c => true, c => true, c => at[c]));
+        Assert.Null(BattleSession.FindNearestArtTarget(Vector3.Zero, 2, [far], c => true, c => true, c => at[c]));
 
         var grouped = BattleSession.GroupCandidates([(near, 0), (far, -1), (near, 1)]);
         Assert.Equal([0, 1], grouped[0].limbs);

@@ -11,6 +11,7 @@ using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
 using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
 using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
 using Shape = Solderen.Games.Vagrant.Battle.BattleShape;
+using BattleSession = Solderen.Games.Vagrant.Battle.BattleSession;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -114,84 +115,33 @@ public sealed partial class FieldBattle
 
     bool StepAbilities()
     {
-        if (_attacker == null || _victim == null || Ashley == null) return false;
-        var attackerIsAshley = _attacker == Ashley && !_victim.Dead && _victim.Hp > 0 && Array.Exists(ChainSlots, slot => slot != 0);
-        var chainIntoAshley = _victim == Ashley && Array.Exists(DefenseSlots, slot => slot != 0);
-        if (!attackerIsAshley && !chainIntoAshley) return false;
-        // The timing window narrows by one frame every three chain links and never drops below 2;
-        // e.g. chain 9 gives 10 - 3 = 7.
-        var window = Math.Max(2, 10 - _chain / 3);
-        // Frames are doubled so that the cue at -2 fires exactly one frame before landing, and the
-        // grade bands below are measured in these half-frames.
-        var frame = (_landAt - _frames) * 2;
-        if (frame == -2) _hud?.Cue(Ashley.Actor.Position - new Vector3(0, Crown(Ashley), 0), window, Project);
-        if (!_attempted)
-        {
-            var ours = attackerIsAshley ? ChainSlots : DefenseSlots;
-            for (var slot = 0; slot < 3; slot++) if (ours[slot] != 0 && _pressed(SlotButtons[slot]))
-            {
-                _attempted = true;
-                // Grades run from 0 (far too early) to 4 (too late); only grade 2, in the window
-                // right after landing, can trigger an ability.
-                var grade = frame <= -window ? 0 : frame <= 0 ? 1 : frame <= window ? 2 : frame <= window * 2 ? 3 : 4;
-                LastGrade = grade; Grades++;
-                _hud?.Timing(grade, _random.RandiRange(0, 7));
-                // Pressing the same button as the last ability is graded but does nothing, so
-                // chains must alternate buttons.
-                if (grade != 2 || slot == _lastButton) break;
-                _lastButton = slot;
-                UseAbility(ours[slot], attackerIsAshley); _view.CountAbilityPoint(attackerIsAshley);
-                // A successful chain re-arms the press, moves landing four frames ahead, and lets
-                // the next link be tried in the same exchange.
-                if (attackerIsAshley) { _chain++; _hud?.Chains(_chain); _attempted = false; _landAt = _frames - 4; }
-                break;
-            }
-        }
-        var remaining = _landAt - _frames;
-        // Play holds while no press has been made, a hit has landed, and the window is not yet
-        // over.
-        return !_attempted && _struck && remaining * 2 <= window * 2;
+        // Copied into locals because properties cannot be passed by ref, and written back after.
+        int lastGrade = LastGrade, grades = Grades;
+        bool hold = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, ChainSlots, DefenseSlots, _frames,
+            ref _landAt, ref _chain, ref _lastButton, ref _attempted, ref lastGrade, ref grades, _pressed,
+            () => _random.RandiRange(0, 7),
+            window => _hud?.Cue(Ashley.Actor.Position - new Vector3(0, Crown(Ashley), 0), window, Project),
+            (grade, icon) => _hud?.Timing(grade, icon),
+            UseAbility, chain => _view.CountAbilityPoint(chain), chain => _hud?.Chains(chain));
+        LastGrade = lastGrade; Grades = grades;
+        return hold;
     }
 
     void UseAbility(int id, bool chain)
-    {
-        if (Ashley == null || _lastStruck == null) return;
-        var ability = _view.Content.Data("abilities").GetValueOrDefault(id.ToString(), new Dictionary()).AsGodotDictionary();
-        if (ability.Count == 0) return;
-        var source = chain ? _lastStruck : _attacker;
-        if (source == null) return;
-        var visual = ability.GetValueOrDefault("visual").AsInt32();
-        if (visual > 0) _view.PlayResident(visual, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor);
-        if (chain) { _links++; _view.MaxChain = Math.Max(_view.MaxChain, _links); }
-        _exchanges++;
-        var resolution = Resolve(id, Ashley, [new(source, chain ? _victimLimb : source.Struck)], true);
-        if (resolution.Self != null) Apply(resolution.Self, -1, true, true);
-        foreach (var entry in resolution.Targets)
-        {
-            // Only positive HP damage from chains is kept in _lastDamage, so healing or
-            // status-only links do not overwrite it.
-            if (chain && entry.HpMode is 1 or 3 && entry.Hp > 0) _lastDamage = entry.Hp;
-            // Entries of kind 4 are resolved but never applied.
-            if (entry.Kind != 4) Apply(entry, chain ? id : -1, false, true);
-        }
-    }
+        => BattleSession.ExecuteAbility(_view.Content.Field, _resolver, id, chain, Ashley, _lastStruck, _attacker, _victimLimb,
+            (action, caster, target, limb) => Resolve(action, (Combatant)caster, [((Combatant)target, limb)], true),
+            (outcome, action, flinch) => Apply(outcome, action, flinch, true),
+            links => _view.MaxChain = Math.Max(_view.MaxChain, links),
+            visual => _view.PlayResident(visual, chain ? Ashley.Actor : _lastStruck.Actor, chain ? _lastStruck.Actor : Ashley.Actor));
 
     /// "" on success; a message to show otherwise.
     public string Art(int id, FieldPlayer player)
     {
-        if (Ashley == null || _phase != Phase.Free || EnemyActing) return "Not now.";
-        if (!Drawn) return "Draw your weapon first.";
         var definitions = _view.Content.Data("spells");
         var action = definitions["actions"].AsGodotDictionary().GetValueOrDefault(id.ToString(), new Dictionary()).AsGodotDictionary();
-        if (action.Count == 0) return "That art is not known here.";
-        int cost = action["cost"].AsInt32();
-        // An art needs HP strictly above its cost, so paying it can never bring Ashley to zero.
-        if (Ashley.Hp <= cost) return "Not enough HP.";
-        (Combatant who, int limb)? best = null;
-        foreach (var c in Combatants.Values)
-            if (Takes(c, _view.Content.Field.TargetKind(_view.Content.Field.Action(id).TargetKind).Item4) && InSphere(Ashley, c)
-                && (best == null || (c.Actor.Position - Ashley.Actor.Position).Length() < (best.Value.who.Actor.Position - Ashley.Actor.Position).Length()))
-                best = (c, c.Limbs.FindIndex(limb => limb.MaxHp > 0));
+        if (BattleSession.ValidateArt(Ashley, EnemyActing, Drawn, _phase, action.ToJson()) is { } blocked) return blocked;
+        (Combatant who, int limb)? best = BattleSession.FindNearestArtTarget(Ashley.Actor.Position.ToNumerics(), _view.Content.Field.TargetKind(_view.Content.Field.Action(id).TargetKind).Item4,
+            Combatants.Values, c => c.Actor.Visible, c => InSphere(Ashley, c), c => c.Actor.Position.ToNumerics());
         if (best is not { } t) return _view.RetailMessage(0);
         _links = 0; _exchanges = 1;
         _resolution = Resolve(id, Ashley, Request(_view.Content.Field.Action(id), t.who, t.limb), true);
@@ -217,28 +167,16 @@ public sealed partial class FieldBattle
     /// "" on success; a message to show otherwise.
     public string Cast(int id, FieldPlayer player, Action confirmed = null)
     {
-        if (Ashley == null || _phase != Phase.Free || EnemyActing) return "Not now.";
         var spells = _view.Content.Data("spells");
         var spell = spells["actions"].AsGodotDictionary().GetValueOrDefault(id.ToString(), new Dictionary()).AsGodotDictionary();
-        if (spell.Count == 0) return "That spell is not known here.";
-        int cost = spell["cost"].AsInt32();
-        if (Ashley.Mp < cost) return "Not enough MP.";
-        if (Ashley.Has(Silence)) return "Ashley is silenced.";
-        if (Ashley.Has(Paralysis)) return "Ashley is paralysed.";
+        if (BattleSession.ValidateCast(Ashley, EnemyActing, _phase, spell.ToJson()) is { } blocked) return blocked;
         var action = _view.Content.Field.Action(id);
         // A range byte of 255 means the weapon's own range is used instead of the spell's.
         var shape = Shape.Of(action.Range[0] == 255 ? Ashley.WeaponRange : action.Range, Ashley.Actor.Facing, Middle(Ashley).ToNumerics());
         var found = Scan(action, Ashley, shape);
         if (found.Count == 0) return _view.RetailMessage(0);
-        var grouped = new List<(Combatant, List<int>)>();
-        foreach (var (who, slot) in found)
-        {
-            // Hits are grouped by combatant so the aim picker offers one entry per target, each
-            // with its list of limbs.
-            var index = grouped.FindIndex(c => c.Item1 == who);
-            if (index < 0) grouped.Add((who, [slot]));
-            else grouped[index].Item2.Add(slot);
-        }
+        // The aim picker offers one entry per target, each with its list of limbs.
+        var grouped = BattleSession.GroupCandidates(found);
         player.Halt();
         if (!AimAt(grouped, spell, (target, limb) => { confirmed?.Invoke(); BeginCast(id, spell, target, limb, found, player); }, null, id)) return "Not now.";
         return "";
@@ -281,12 +219,8 @@ public sealed partial class FieldBattle
 
     void HoldCamera(Combatant actor, Combatant target, Dictionary action, Action start)
     {
-        var kind = action.GetValueOrDefault("camera").AsInt32();
-        var caster = actor.Actor.Position + new Vector3(0, -90, 0);
-        var victim = target.Actor.Position + new Vector3(0, -90, 0);
-        // Camera mode 1 falls back to 0 when the two sit 449 or more units apart.
-        if (kind == 1 && (victim - caster).Length() >= 449) kind = 0;
-        _view.Gameplay.Act((caster + victim) / 2, kind);
+        var (focus, kind) = BattleSession.CameraHoldTarget(actor.Actor.Position.ToNumerics(), target.Actor.Position.ToNumerics(), action.ToJson(), 90f);
+        _view.Gameplay.Act(focus.ToGodot(), kind);
         _onSettled = start;
         // _frames is set to 1 so StepCast runs start as soon as the camera settles.
         _frames = 1;
@@ -318,60 +252,46 @@ public sealed partial class FieldBattle
             return;
         }
         var flying = _castEffect is not null && GodotObject.IsInstanceValid(_castEffect) && !_castEffect.Finished;
-        if (_landing && Lands(_castEffect))
-        {
-            _landing = false;
-            if (_resolution is not null) Release(_resolution);
-            _resolution = null;
-            // After a landing kills Ashley, the cast ends here so the dying phase takes over.
-            if (Ashley.Dead) return;
-        }
-        if (--_frames > 0) return;
-        if (!_released)
-        {
-            _released = true;
-            if (_artNumber >= 0)
+        _session.StepCastFrame(flying, Lands(_castEffect), () => Ashley.Dead, ref _landing, ref _released,
+            () =>
             {
-                var aim = Aim(_spellTarget, _victimLimb) - (Ashley.Actor.Position + new Vector3(0, -150, 0));
-                var pitch = Mathf.Atan2(-aim.Y, new Vector2(aim.X, aim.Z).Length()) * 4096 / Mathf.Tau;
-                // Pitch, in 4096 units per turn, picks the low (0), level (1) or high (2)
-                // animation variant.
-                Ashley.Actor.Animate($"art{Ashley.Category:X}{_artNumber}_{(pitch < -228 ? 0 : pitch >= 172 ? 2 : 1)}", 4, 0);
-            }
-            else
+                if (_resolution is not null) Release(_resolution);
+                _resolution = null;
+            },
+            () =>
             {
-                EndChant();
-                // Items apply at the end of the chant and return to the chant path a frame later
-                // with _released already set, so they play no throw effect of their own.
-                if (_itemApply is { } rest) { _itemApply = null; rest(); _frames = 1; return; }
-                if (Play(Ashley, 88, 4, false) is null) Play(Ashley, 89, 4, false);
-            }
-            _frames = Math.Max(10, (int)Math.Ceiling((Ashley.Actor.Player?.CurrentAnimationLength ?? 0.5) * 30));
-            _castEffect = _view.PlayEffect(_spell.GetValueOrDefault("visual").AsInt32(), Ashley.Actor, _spellTarget.Actor);
-            _landing = true;
-            return;
-        }
-        if (flying || _landing) return;
-        // Only spells, not arts or items, announce the first time they are mastered.
-        if (_artNumber < 0 && _spellAction > 0 && _view.Mastered.Add(_spellAction)) _view.Announce(30, _spell["name"].AsString());
-        _artNumber = -1; _spellAction = 0;
-        Play(Ashley, 1, 6, false); _phase = Phase.Free;
+                if (_artNumber >= 0)
+                {
+                    Ashley.Actor.Animate(BattleSession.ArtClipName(Ashley.Category, _artNumber, Aim(_spellTarget, _victimLimb).ToNumerics(), Ashley.Actor.Position.ToNumerics()), 4, 0);
+                }
+                else
+                {
+                    EndChant();
+                    // Items apply at the end of the chant and return to the chant path a frame later
+                    // with _released already set, so they play no throw effect of their own.
+                    if (_itemApply is { } rest) { _itemApply = null; rest(); _frames = 1; return false; }
+                    if (Play(Ashley, 88, 4, false) is null) Play(Ashley, 89, 4, false);
+                }
+                _frames = Math.Max(10, (int)Math.Ceiling((Ashley.Actor.Player?.CurrentAnimationLength ?? 0.5) * 30));
+                _castEffect = _view.PlayEffect(_spell.GetValueOrDefault("visual").AsInt32(), Ashley.Actor, _spellTarget.Actor);
+                return true;
+            },
+            () =>
+            {
+                // Only spells, not arts or items, announce the first time they are mastered.
+                if (_artNumber < 0 && _spellAction > 0 && _view.Mastered.Add(_spellAction)) _view.Announce(30, _spell["name"].AsString());
+                _artNumber = -1; _spellAction = 0;
+                Play(Ashley, 1, 6, false);
+            });
     }
 
-    void Release(Resolution r)
-    {
-        // Only Ashley's actions with cost kinds 2, 3 or 6 credit the kill to the action id.
-        var killer = r.Caster == Ashley && r.Record.CostKind is 2 or 3 or 6 ? r.Record.Id : -1;
-        if (r.Self is { Nothing: false } own) Apply(own, killer, true, true);
-        // Application stops as soon as Ashley dies, so later targets are left unresolved.
-        foreach (var entry in r.Targets) { Apply(entry, killer, true, true); if (Ashley is { Dead: true }) return; }
-    }
+    void Release(Resolution r) => BattleSession.ApplyRelease(r, Ashley, (outcome, killer) => Apply(outcome, killer, true, true));
 
     (int Hp, int Chance) SpellReadout(int action, Combatant target, int limb)
     {
         var record = _view.Content.Field.Action(action);
-        var preview = Resolve(action, Ashley, Request(record, target, limb), false).Targets[0];
-        return (preview.HpMode is 1 or 2 or 3 ? preview.Hp : target.Hp, preview.Chance);
+        var (chance, hp) = BattleSession.SpellReadout(Resolve(action, Ashley, Request(record, target, limb), false), target.Hp);
+        return (hp, chance);
     }
 
     public int TrapDamage(Combatant target, ActionEffect effect, int level, int limb, bool vary)

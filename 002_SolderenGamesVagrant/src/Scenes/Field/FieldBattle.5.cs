@@ -11,6 +11,7 @@ using Resolution = Solderen.Games.Vagrant.Battle.BattleResolution;
 using Outcome = Solderen.Games.Vagrant.Battle.BattleOutcome;
 using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
 using Limb = Solderen.Games.Vagrant.Battle.BattleLimb;
+using BattleSession = Solderen.Games.Vagrant.Battle.BattleSession;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -466,23 +467,7 @@ public sealed partial class FieldBattle
     {
         if (chain != null) ChainSlots = chain;
         if (defense != null) DefenseSlots = defense;
-        var heli = new List<int>(learned);
-        foreach ((int[] slots, int low, int high) in new[] { (ChainSlots, 22, 39), (DefenseSlots, 40, 53) })
-        {
-            // Slots holding moves no longer learned are emptied first. Each slot list is read as
-            // exactly three entries.
-            for (int i = 0; i < 3; i++) if (!heli.Contains(slots[i])) slots[i] = 0;
-            foreach (int action in heli)
-            {
-                // Only moves in the list's range, from 22..39 for the chain and 40..53 for
-                // defence, and not already slotted, are placed.
-                if (action < low || action > high || Array.IndexOf(slots, action) >= 0) continue;
-                int empty = Array.IndexOf(slots, 0);
-                // Filling stops once all three slots are taken.
-                if (empty < 0) break;
-                slots[empty] = action;
-            }
-        }
+        BattleSession.AssignAbilities(learned, ChainSlots, DefenseSlots);
     }
     /// <summary>The aim point: a nominated limb when there is one, else a fixed point on the body.</summary>
     static Vector3 Aim(Combatant c, int limb)
@@ -495,35 +480,18 @@ public sealed partial class FieldBattle
     /// </summary>
     void OpenSphere(FieldPlayer player)
     {
-        _targets.Clear();
-        foreach (Combatant c in Combatants.Values)
-        {
-            // Ashley is never a target of her own sphere.
-            if (ReferenceEquals(c, Ashley)) continue;
-            if (!Takes(c, _view.Content.Field.TargetKind(_view.Content.Field.Action(1).TargetKind).Effect)) continue;
-            var limbs = new List<int>();
-            bool seen = false;
-            for (int i = 0; i < c.Limbs.Count; i++)
-            {
-                // Limbs with no maximum are not targetable.
-                if (c.Limbs[i].MaxHp <= 0) continue;
-                seen = true;
-                if (Reaches(Ashley!, Aim(c, i))) limbs.Add(i);
-            }
-            // -1 stands for the body. It is offered only when the combatant has no targetable limb
-            // at all.
-            if (!seen && InSphere(Ashley!, c)) limbs.Add(-1);
-            if (limbs.Count > 0) _targets.Add((c, limbs));
-        }
         PlaceObjects();
+        var crates = new List<(Combatant, System.Numerics.Vector3)>();
         foreach ((string id, int _, int x, int z, float floor, _) in _view.Crates)
         {
             // Crate positions are tile coordinates: the centre is tile * 128 + 64, set 64 above
             // the floor.
             var centre = new Vector3(x * 128 + 64, floor - 64f, z * 128 + 64);
             Combatant? subject = _objects.Find(o => o.Actor.Id == id);
-            if (subject != null && Reaches(Ashley!, centre)) _targets.Add((subject, new List<int> { -1 }));
+            if (subject != null) crates.Add((subject, centre.ToNumerics()));
         }
+        BattleSession.GatherAttackSphereTargets(Ashley!, _view.Content.Field.TargetKind(_view.Content.Field.Action(1).TargetKind).Effect, Combatants.Values,
+            c => c.Actor.Visible, (c, i) => Aim(c, i).ToNumerics(), point => Reaches(Ashley!, point.ToGodot()), c => InSphere(Ashley!, c), crates, _targets);
         if (_targets.Count == 0)
         {
             // Nothing in reach: say so and show the range.
@@ -559,12 +527,8 @@ public sealed partial class FieldBattle
         _phase = Phase.Sphere;
         SetFrozen(true);
         _view.DimRoom(true);
-        Vector3? limit = null;
-        var range = (action ?? spell)?.GetValueOrDefault<Godot.Variant, Godot.Variant>("range", new Godot.Collections.Array()).AsGodotArray();
-        // The range needs three components and is scaled by 32 into world units. A shorter array
-        // leaves the reach unbounded.
-        if (range != null && range.Count >= 3) limit = new Vector3(range[0].AsInt32(), range[1].AsInt32(), range[2].AsInt32()) * 32f;
-        ShowRange(true, limit);
+        // A range of fewer than three components leaves the reach unbounded.
+        ShowRange(true, BattleSession.RangeRadii((action ?? spell)?.ToJson())?.ToGodot());
         ShowTarget();
         return true;
     }

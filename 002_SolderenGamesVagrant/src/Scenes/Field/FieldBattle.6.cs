@@ -8,6 +8,7 @@ using Combatant = Solderen.Games.Vagrant.Battle.FieldBattleController<Solderen.G
 using Mind = Solderen.Games.Vagrant.Battle.EnemyMind;
 using Acted = Solderen.Games.Vagrant.Runtime.ActedMove;
 using Phase = Solderen.Games.Vagrant.Battle.BattlePhase;
+using BattleSession = Solderen.Games.Vagrant.Battle.BattleSession;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -26,11 +27,7 @@ public sealed partial class FieldBattle
         // and up and down between the parts. Circle picks it.
         if (_aimed != null)
         {
-            if (_targets.Count > 1 && _pressed("ps_right")) { _target = (_target + 1) % _targets.Count; _part = 0; ShowTarget(); }
-            if (_targets.Count > 1 && _pressed("ps_left")) { _target = (_target + _targets.Count - 1) % _targets.Count; _part = 0; ShowTarget(); }
-            int n = _targets[_target].Parts.Count;
-            if (n > 1 && _pressed("ps_down")) { _part = (_part + 1) % n; ShowTarget(); }
-            if (n > 1 && _pressed("ps_up")) { _part = (_part + n - 1) % n; ShowTarget(); }
+            if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].Parts.Count, ref _target, ref _part, true)) ShowTarget();
             if (!_pressed("ps_circle")) return;
             // The callback and target are taken before CloseSphere clears the state, so the
             // callback runs with the sphere already shut.
@@ -45,13 +42,7 @@ public sealed partial class FieldBattle
         }
         // One target at a time: left and right move through the targets,
         // up and down through the current target's parts.
-        int before = _target * FlinchFront + _part;
-        if (_pressed("ps_right")) { _target = (_target + 1) % _targets.Count; _part = 0; }
-        if (_pressed("ps_left")) { _target = (_target + _targets.Count - 1) % _targets.Count; _part = 0; }
-        int parts = _targets[_target].Parts.Count;
-        if (_pressed("ps_down")) _part = (_part + 1) % parts;
-        if (_pressed("ps_up")) _part = (_part + parts - 1) % parts;
-        if (_target * FlinchFront + _part != before) ShowTarget();
+        if (BattleSession.StepSphereNavigation(_pressed, _targets.Count, i => _targets[i].Parts.Count, ref _target, ref _part)) ShowTarget();
         if (_pressed("ps_circle"))
         {
             var chosen = _targets[_target];
@@ -71,114 +62,33 @@ public sealed partial class FieldBattle
     /// own part where it carries one, otherwise the by-limb default.
     /// -1 when there is no name at all.
     /// </summary>
-    public static int PartNameIndex(Combatant who, int limb)
-    {
-        if (limb < 0 || limb >= who.Limbs.Count) return -1;
-        int flinch = who.Limbs[limb].Part;
-        // A limb's own Part is stored one-based, with 0 meaning none, so it is shifted to a
-        // zero-based index. Only a limb without one falls back to the default table.
-        return flinch > 0 ? flinch - 1 : limb < PartNames.Length ? PartNames[limb] : -1;
-    }
-    private string PartName(Combatant who, int limb)
-    {
-        var names = _view.Content.Data("battle_text")["parts"].AsGodotArray();
-        int index = PartNameIndex(who, limb);
-        // The unsigned cast makes -1 huge, so a missing name and an index past the list both fall
-        // back to the figure's name.
-        return (uint)index >= names.Count ? who.Name : names[index].AsGodotDictionary()["text"].AsString();
-    }
+    public static int PartNameIndex(Combatant who, int limb) => who.PartNameIndex(limb);
     private void ShowTarget()
     {
         if (!_view.Content.Has("battle_text")) return;
-        var text = _view.Content.Data("battle_text");
         var (who, parts) = _targets[_target];
         int limb = parts[_part];
-        if (_aimed != null)
+        (int, int)? spellReadout = null, oneOnOne = null;
+        if (_aimed != null && _aimSpell != null)
         {
-            // The shot's own caption, with the item chance or the spell's
-            // reading in it, and the whole target named.
-            bool area = _aimAction != 0 && _view.Content.Field.TargetKind(_view.Content.Field.Action(_aimAction).TargetKind).Item3;
-            string third;
-            if (_aimSpell == null)
-                third = SystemBox.Fill(text.GetValueOrDefault("item_chance", new Godot.Collections.Dictionary()).AsGodotDictionary(), null, new[] { 0, 100 });
-            else
-            {
-                var (low, high) = SpellReadout(_aimAction, who, limb);
-                third = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { low, high });
-            }
-            int kind = 0;
-            if (_aimSpell != null)
-                foreach (var v in _aimSpell["effects"].AsGodotArray()) { kind = Math.Max(0, v.AsGodotDictionary()["affinity"].AsInt32() - 1); break; }
-            _view.SystemBox.Open(4, 0, true);
-            _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[] { who.Name, third,
-                Loop(text, "kinds", 1), "", _aimSpell != null ? Loop(text, "affinities", kind) : "",
-                _aimSpell != null ? Loop(text, "classes", who.Class & 7) : "" }).Trim(' ');
-            string label = text.GetValueOrDefault("whole_target", "#TARGET").AsString().TrimStart('#');
-            _hud?.Targets([label], 0, null, -1);
-            // An area shot aims at the whole figure: -1 for aim and -2 for highlight. A
-            // single-target shot aims at the limb.
-            _hud?.AimedAt(Aim(who, area ? limb : -1), Project);
-            Highlight(who, area ? limb : -2);
-            _flash = 0;
-            return;
+            var (hp, chance) = SpellReadout(_aimAction, who, limb);
+            spellReadout = (chance, hp);
         }
-        // A crate: its name and the minister's own kind, damage and element,
-        // the crates listed by the side of the minister they stand on.
-        if (who.Cube)
+        if (_aimed == null && !who.Cube)
         {
-            _view.SystemBox.Open(4, 0, true);
-            _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
-            {
-                who.Name, "",
-                Loop(text, "kinds", 1), Loop(text, "damage", Ashley.DamageType - 1), Loop(text, "affinities", Ashley.Affinity), ""
-            }).Trim(' ');
-            string label = text.GetValueOrDefault("whole_target", "#TARGET").AsString().TrimStart('#');
-            bool crateLeft = LeftOf(who);
-            var same = new List<string>();
-            var across = new List<string>();
-            int at = 0;
-            foreach (var (crate, _) in _targets)
-            {
-                if (!crate.Cube) continue;
-                if (LeftOf(crate) != crateLeft) across.Add(label);
-                else
-                {
-                    if (crate == who) at = same.Count;
-                    same.Add(label);
-                }
-            }
-            // The crate list goes on the side away from the minister's own. Crates across the line
-            // fill the other side, or leave it empty. Only the list holding the aimed crate gets a
-            // selected index.
-            _hud?.Targets(crateLeft ? across.Count > 0 ? across : null : same, crateLeft ? -1 : at,
-                crateLeft ? same : across.Count > 0 ? across : null, crateLeft ? at : -1);
-            _hud?.AimedAt(Aim(who, -1), Project);
-            Highlight(who, -2);
-            _flash = 0;
-            return;
+            // The one-on-one preview resolves without applying.
+            var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), live: false).Targets[0];
+            oneOnOne = (def.Hp, def.Chance);
         }
-        // The caption is the battle text's target line with the readings
-        // laid into its holes: the part, the damage and chance, the kind,
-        // the damage type, the element and the class.
-        var def = Resolve(1, Ashley, Request(_view.Content.Field.Action(1), who, limb), live: false).Targets[0];
-        string damage = SystemBox.Fill(text["hit_points"].AsGodotDictionary(), null, new[] { def.Hp, def.Chance });
+        if (BattleSession.BuildTargetReadout(_view.Content.Field, Ashley, who, parts, _part, _targets.ConvertAll(t => ((Solderen.Games.Vagrant.Battle.BattleFighter)t.Combatant, t.Parts)),
+            _aimed != null, _aimAction, _aimed != null ? BattleSession.SpellAffinity(_aimSpell?.ToJson()) : null, spellReadout, oneOnOne,
+            c => LeftOf((Combatant)c)) is not { } readout) return;
         _view.SystemBox.Open(4, 0, true);
-        _view.SystemBox.Text = SystemBox.Fill(text["target"].AsGodotDictionary(), new string[]
-        {
-            PartName(who, limb), damage, Loop(text, "kinds", 1), Loop(text, "damage", Ashley.DamageType - 1),
-            Loop(text, "affinities", Ashley.Affinity), Loop(text, "classes", who.Class & 7)
-        }).Trim(' ');
-        // The target's part names on its side of the line, and on the other
-        // side those of the first target standing there.
-        bool left = LeftOf(who);
-        List<string>? others = null;
-        foreach (var (c, otherParts) in _targets)
-            if (c != who && LeftOf(c) != left) { others = otherParts.ConvertAll(l => PartName(c, l)); break; }
-        var self = parts.ConvertAll(limb => PartName(who, limb));
-        _hud?.Targets(left ? others : self, left ? -1 : _part,
-            left ? self : others, left ? _part : -1);
-        _hud?.AimedAt(Aim(who, limb), Project);
-        Highlight(who, limb);
+        _view.SystemBox.Text = readout.SystemBoxText;
+        _hud?.Targets(readout.RightParts, readout.RightChosen, readout.LeftParts, readout.LeftChosen);
+        _hud?.AimedAt(Aim(who, readout.AimLimb), Project);
+        Highlight(who, readout.HighlightLimb);
+        if (readout.ClearFlash) _flash = 0;
     }
     // The crate with the given actor id, once the objects are placed.
     private Combatant? Crate(string id) { PlaceObjects(); return _objects.Find(o => o.Actor.Id == id); }
@@ -406,20 +316,6 @@ public sealed partial class FieldBattle
         foreach (var actor in _view.Actors.Values)
             if (actor.Player != null) actor.Player.SpeedScale = frozen ? 0f : 1f;
     }
-    /// <summary>
-    /// The caption's names for one list: "kinds", "damage", "affinities" or
-    /// "classes" in the battle text, without their braces.
-    /// </summary>
-    private static string Loop(Godot.Collections.Dictionary text, string list, int index)
-    {
-        var entries = text[list].AsGodotArray();
-        // The double modulo wraps negative indices: with 4 entries, -1 gives 3. An empty list
-        // gives "".
-        return entries.Count == 0 ? "" : Strip(entries[((index % entries.Count) + entries.Count) % entries.Count]);
-    }
-    private static string Strip(Godot.Variant entry)
-        => System.Text.RegularExpressions.Regex.Replace(entry.AsGodotDictionary()["text"].AsString(), @"[{}]", "");
-
     // The event records of one of a character's clips, empty where it has none.
     private Godot.Collections.Array Events(Combatant c, string clip)
     {
@@ -438,130 +334,38 @@ public sealed partial class FieldBattle
         if (_chain == 0) _lastButton = -1;
         attacker.Actor.Facing = attacker.Actor.FacingToward(target.Actor.Position);
         // The swing goes low, level or high with the aimed limb's pitch.
-        var aim = Aim(target, limb) - (attacker.Actor.Position + new Vector3(0f, -150f, 0f));
-        // Pitch is in 4096ths of a turn, with Y negated so that a target above the swing's origin
-        // gives a positive pitch. Below -228 swings low and 172 or more swings high; the band
-        // between is level.
-        float pitch = Mathf.Atan2(-aim.Y, new Vector2(aim.X, aim.Z).Length()) * 4096f / Mathf.Tau;
-        int motion = pitch < -228f ? AttackLow : pitch >= 172f ? AttackHigh : Attack;
+        int motion = BattleSession.StrikePitchAnimation(Aim(target, limb).ToNumerics(), attacker.Actor.Position.ToNumerics(), AttackLow, Attack, AttackHigh);
         // A clip without that motion falls back to the level one.
         string? clip = Play(attacker, motion, 6, once: true);
         if (clip == null) { motion = Attack; clip = Play(attacker, Attack, 6, once: true); }
         // The clip length in seconds at 30 frames a second, at least 2 frames so that half of it
         // leaves a landing frame before the end.
         _frames = Math.Max(2, (int)Math.Ceiling((attacker.Actor.Player?.CurrentAnimationLength ?? 1) * 30));
-        _landAt = _frames / 2;
-        _cues.Clear();
-        foreach (var entry in Events(attacker, $"{clip}_{motion}"))
-        {
-            var record = entry.AsGodotArray();
-            int frame = record[0].AsInt32();
-            int sound = record[1].AsInt32();
-            // The land cue's frame is counted back from the end of the clip. For example, with 40
-            // frames and a cue at 10, the blow lands when 10 frames remain. The clamp keeps the
-            // landing within the countdown even where the record's frame is past the clip.
-            if (sound == 2) _landAt = Math.Clamp(_frames - frame, 0, _frames - 1);
-            if (sound is 4 or 5 && record.Count > 2)
-            {
-                int id = record[2].AsInt32();
-                // A swing cue takes the sound of the drawn weapon's category,
-                // the first one's when nothing is drawn.
-                if (id == 88)
-                {
-                    var swings = _view.Content.SwingSounds;
-                    // A sheathed weapon swings with category 0's sound, and a category past the
-                    // table plays nothing.
-                    int category = attacker.Drawn ? attacker.Category : 0;
-                    id = category < swings.Length ? swings[category] : 0;
-                }
-                if (id > 0) _cues.Add((_frames - frame, $"effect_{id}_p128"));
-            }
-        }
+        _landAt = BattleSession.ParseStrikeCues(Variant.From(Events(attacker, $"{clip}_{motion}")).ToJson() as System.Text.Json.Nodes.JsonArray,
+            _frames, 1, attacker, _view.Content.SwingSounds, _cues);
         _phase = Phase.Striking;
     }
     private void StepStrike()
-    {
-        if (_attacker == null || _victim == null) { _phase = Phase.Free; return; }
-        _frames--;
-        // The blow's own cues, each at its frame behind the end.
-        for (int i = _cues.Count - 1; i >= 0; i--)
-            if (_frames <= _cues[i].Frame)
+        => _session.StepStrikeFrame(_attacker != null && _victim != null, _cues, ref _struck, _landAt,
+            id => _view.PlayActorSound(_attacker.Actor, id), () => Land(_attacker, _victim), StepAbilities, () =>
             {
-                _view.PlayActorSound(_attacker.Actor, _cues[i].Id);
-                _cues.RemoveAt(i);
-            }
-        if (!_struck && _frames <= _landAt)
-        {
-            _struck = true;
-            Land(_attacker, _victim);
-            // Landing can change the phase, for instance through what the outcome applies.
-            // Carrying on would then finish a strike that is no longer running.
-            if (_phase != Phase.Striking) return;
-        }
-        if (StepAbilities()) return;
-        if (_frames > 0) return;
-        _chain = 0;
-        _lastButton = -1;
-        if (_attacker == Ashley) AshleyActed?.Invoke();
-        Play(_attacker, 1, 6);
-        _attacker = _victim = null;
-        _phase = Phase.Free;
-    }
+                _chain = 0;
+                _lastButton = -1;
+                if (_attacker == Ashley) AshleyActed?.Invoke();
+                Play(_attacker, 1, 6);
+                _attacker = _victim = null;
+            });
     /// <summary>Where the blow lands: the effect plays and the outcome applies.</summary>
     private void Land(Combatant attacker, Combatant target)
     {
         var resolution = _blow;
         _blow = null;
-        if (resolution == null || resolution.Targets.Count == 0) return;
-        var outcome = resolution.Targets[0];
-        target = (Combatant)outcome.Who;
-        target.Engaged = true;
-        if (outcome.Void)
-        {
-            _view.PlayResident(39, attacker.Actor, target.Actor, -1, 0);
-            return;
-        }
-        if (target.Cube)
-        {
-            _view.PlayResident(1, attacker.Actor, target.Actor, -1, 0);
-            // Any blow but a miss breaks the crate.
-            if (outcome.Kind != 4) { target.Hp = 0; _view.BreakCrate(target.Actor.Id); }
-            return;
-        }
-        int limb = outcome.Limb;
-        var record = resolution.Record.Effects[0];
-        _blowAction = resolution.Record.Id;
-        _blowAffinity = record.Affinity != 0 ? record.Affinity - 1 : attacker.Affinity;
-        _landed = false;
-        int bone = limb >= 0 && limb < target.Limbs.Count ? target.Limbs[limb].Bone : -1;
-        if (outcome.Kind == 4)
-        {
-            Number(target, "Miss");
-            _view.PlayResident(39, attacker.Actor, target.Actor, bone, 0);
-            return;
-        }
-        _view.PlayResident(1, attacker.Actor, target.Actor, bone, 0);
-        int mode = outcome.HpMode;
-        // Only HP modes 1 and 3 count as damage dealt.
-        _lastDamage = mode is 1 or 3 ? outcome.Hp : 0;
-        _lastStruck = target;
-        _landed = true;
-        var offset = attacker.Actor.Position - target.Actor.Position;
-        offset.Y = 0;
-        float radians = target.Actor.Facing * Mathf.Tau / 4096f;
-        var behind = new Vector3(-Mathf.Sin(radians), 0f, -Mathf.Cos(radians));
-        // Behind means the attacker lies in the half-plane opposite the target's facing. Side-on
-        // counts as behind.
-        bool fromBehind = behind.Dot(offset) >= 0f;
-        var self = resolution.Self;
-        // The attacker's own part of the outcome applies before the target's.
-        if (self != null && !self.Nothing) Apply(self, -1, true, true);
-        Apply(outcome, attacker == Ashley ? resolution.Record.Id : -1, flinch: true, fromBehind);
-        if (target.Hp == 0) return;
-        // A blow to the minister halts him and staggers him.
-        if (target == Ashley) { _player?.Halt(); _stagger = Paralysis; }
-        // This only lengthens the target's timer, to at least 30, and never shortens it.
-        target.Timer = Math.Max(target.Timer, 30);
+        BattleSession.LandBlow(resolution, _resolver, attacker, Ashley, c => ((Combatant)c).Actor.Position.ToNumerics(), c => ((Combatant)c).Actor.Facing,
+            (kind, from, to, bone) => _view.PlayResident(kind, ((Combatant)from).Actor, ((Combatant)to).Actor, bone, 0),
+            c => _view.BreakCrate(((Combatant)c).Actor.Id), (c, text) => Number((Combatant)c, text),
+            (outcome, action, front) => Apply(outcome, action, true, front), c => _lastStruck = (Combatant)c,
+            // A blow to the minister halts him and staggers him.
+            () => { _player?.Halt(); _stagger = Paralysis; });
     }
     /// <summary>
     /// The balloon's height above a figure's origin, from its character record.

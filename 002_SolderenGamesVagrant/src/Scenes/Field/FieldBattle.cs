@@ -32,7 +32,9 @@ public sealed partial class FieldBattle
     int _orbitSpeed;
     int _altitudeOffset;
     public Combatant Ashley { get; private set; }
-    public bool Drawn { get; private set; }
+    public bool Drawn { get => _session.Drawn; private set => _session.Drawn = value; }
+    // The phase, its countdown and whether the weapon is out, kept where 001's battle core keeps them.
+    readonly Solderen.Games.Vagrant.Battle.BattleSession _session = new Solderen.Games.Vagrant.Battle.BattleSession();
     public readonly Dictionary<string, Combatant> Combatants = new Dictionary<string, Combatant>();
     const int SwoopVariable = 0xA6;
     const int RoomCentre = 0x7C0;
@@ -50,21 +52,21 @@ public sealed partial class FieldBattle
     public event Action<Combatant> Defeated;
     public event Action<Combatant, int> Felled;
     public event Action AshleyActed;
-    int _blowAction = 1;
+    int _blowAction { get => _resolver.BlowAction; set => _resolver.BlowAction = value; }
     Func<string, bool> _pressed = _ => false;
 
     public int? AshleyStrikeFrame { get { return _phase == Phase.Striking && _attacker is not null && ReferenceEquals(_attacker, Ashley) ? (int?)(_landAt - _frames) : null; } }
     public int? AshleyDefenseFrame { get { return _phase == Phase.Striking && _victim is not null && ReferenceEquals(_victim, Ashley) && !_attempted ? (int?)(_landAt - _frames) : null; } }
-    Phase _phase;
-    int _frames;
+    Phase _phase { get => _session.Phase; set => _session.Phase = value; }
+    int _frames { get => _session.Frames; set => _session.Frames = value; }
     int _target;
     int _part;
     Combatant _attacker, _victim;
     int _victimLimb;
-    long _tick;
+    long _tick => _session.TickCount;
     bool _struck;
-    bool _landed;
-    int _blowAffinity;
+    bool _landed { get => _resolver.Landed; set => _resolver.Landed = value; }
+    int _blowAffinity { get => _resolver.BlowAffinity; set => _resolver.BlowAffinity = value; }
     Resolution _blow;
     int _landAt;
     FieldPlayer _player;
@@ -77,7 +79,9 @@ public sealed partial class FieldBattle
     public BattleHud Hud { get { return _hud; } }
     public int LastGrade { get; private set; } = -1;
     public int Grades { get; private set; }
-    int _lastDamage;
+    int _lastDamage { get => _resolver.LastDamage; set => _resolver.LastDamage = value; }
+    // What a landing leaves for the abilities that follow, kept where 001's battle rules keep it.
+    readonly Solderen.Games.Vagrant.Battle.BattleResolver _resolver;
     int _chain;
     bool _attempted;
     int _lastButton = -1;
@@ -88,7 +92,7 @@ public sealed partial class FieldBattle
     bool _hitRolled;
     bool _critical;
     int _previous;
-    int _links;
+    int _links { get => _resolver.Links; set => _resolver.Links = value; }
     int _trapLevel;
     Resolution _resolution;
     int _spellAction;
@@ -98,7 +102,7 @@ public sealed partial class FieldBattle
     const int Cruise = -0x80, Clearance = -0x100;
     readonly HashSet<Combatant> _walking = new HashSet<Combatant>();
     readonly Godot.RandomNumberGenerator _random = new Godot.RandomNumberGenerator();
-    int _exchanges = 1;
+    int _exchanges { get => _resolver.Exchanges; set => _resolver.Exchanges = value; }
     System.Action _itemApply;
     System.Action _onSettled;
     int _artNumber = -1;
@@ -128,8 +132,6 @@ public sealed partial class FieldBattle
     int _emptySphere;
     Vector3 _rangeRadii;
     int _rangeGrow;
-    int _blanks;
-    int _sphereUp;
     bool _launched;
     int _engagers;
     int _rotating;
@@ -147,6 +149,7 @@ public sealed partial class FieldBattle
     public FieldBattle(FieldView view, Node hud)
     {
         _view = view;
+        _resolver = new Solderen.Games.Vagrant.Battle.BattleResolver(view.Content.Field, n => n <= 0 ? 0 : _random.RandiRange(0, n - 1));
         if (view.Content.Has("hud"))
         {
             try
