@@ -387,33 +387,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
             }
         }
 
-        public bool Pay(ActionRecord record,Combatant c,bool apply)
-        {
-            int pool=record.CostKind;int cost=record.Cost;
-            // the item variant pays from the caster's own measures
-            if(pool==(int)ActionCost.Item)(pool,cost)=(c.CostKind,c.Cost);
-            // the cost climbs with turns run
-            if(record.Id is >=22 and <=39&&pool==(int)ActionCost.Class&&_exchanges>=10)
-                cost+=_exchanges*_exchanges/10;
-            int have;
-            switch(pool)
-            {
-                // Health costs one more than listed for the check, so paying with life can never
-                // drop it to zero. Unknown pools always pay.
-                case (int)ActionCost.Magic:have=c.Mp;break;case (int)ActionCost.Class:have=100-c.Risk;break;case (int)ActionCost.Health:have=c.Hp;cost++;break;case (int)ActionCost.Quest:have=c.Blade.Pp;break;default:return true;
-            }
-            if(have<cost)
-            {
-                if(pool!=(int)ActionCost.Class)return false;          // a role pays what it has
-                // Running short on the class pool still acts, but fills risk to 100.
-                if(apply)c.Risk=100;
-                return true;
-            }
-            // With apply false this is only a check of affordability.
-            if(!apply)return true;
-            switch(pool){case(int)ActionCost.Magic:c.Mp=have-cost;break;case(int)ActionCost.Class:c.Risk=100-(have-cost);break;case(int)ActionCost.Health:c.Hp=have-(cost-1);break;case(int)ActionCost.Quest:c.Blade.Lose(cost);break;}
-            return true;
-        }
+        public bool Pay(ActionRecord record,Combatant c,bool apply)=>_resolver.Pay(record,c,apply);
 
         void Apply(Outcome t,int action=-1,bool flinch=true,bool front=true)
             =>BattleSession.ApplyOutcome(t,_view.Content.Field,Ashley,action,flinch,front,
