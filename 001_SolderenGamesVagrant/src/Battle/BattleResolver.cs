@@ -11,6 +11,10 @@ public sealed class BattleResolver {
     private bool _hitRolled;
     private bool _critical;
     private int _previous;
+    /// <summary>The last effect amount, read back by reckonings 1 and 24.</summary>
+    public int Previous { get => _previous; set => _previous = value; }
+    /// <summary>Whether the last physical amount was a critical hit.</summary>
+    public bool Critical { get => _critical; set => _critical = value; }
     /// <summary>Present chain links for follow-up and damage arithmetic.</summary>
     public int Links;
     /// <summary>Whether the strike landed, for landing-only drains.</summary>
@@ -358,7 +362,7 @@ public sealed class BattleResolver {
         for (int l = 0; l < 6 && l < target.Limbs.Count; l++) target.Limbs[l].Armour.Wear(shares[l]);
     }
     /// <summary>Computes an effect amount by its reckoning kind.</summary>
-    private int Amount(BattleResolution r, ActionEffect effect, int index, BattleOutcome t, bool live) {
+    public int Amount(BattleResolution r, ActionEffect effect, int index, BattleOutcome t, bool live) {
         BattleFighter? caster = r.Caster;
         BattleFighter target = t.Who;
         int factor = effect.Factor;

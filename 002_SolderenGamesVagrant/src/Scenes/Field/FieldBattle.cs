@@ -90,10 +90,10 @@ public sealed partial class FieldBattle
     Combatant _lastStruck;
     bool _prerequisite;
     bool _hitRolled;
-    bool _critical;
-    int _previous;
+    bool _critical { get => _resolver.Critical; set => _resolver.Critical = value; }
+    int _previous { get => _resolver.Previous; set => _resolver.Previous = value; }
     int _links { get => _resolver.Links; set => _resolver.Links = value; }
-    int _trapLevel;
+    int _trapLevel { get => _resolver.TrapLevel; set => _resolver.TrapLevel = value; }
     Resolution _resolution;
     int _spellAction;
     bool _released;
@@ -150,6 +150,7 @@ public sealed partial class FieldBattle
     {
         _view = view;
         _resolver = new Solderen.Games.Vagrant.Battle.BattleResolver(view.Content.Field, n => n <= 0 ? 0 : _random.RandiRange(0, n - 1));
+        _resolver.OnGearNotice = (c, piece) => c is Combatant a ? Told(a, piece) : null;
         if (view.Content.Has("hud"))
         {
             try
