@@ -134,28 +134,8 @@ namespace Solderen.Games.Vagrant.Scenes.Field
         // the bodies, or their limbs when the kind reads whole bodies by limb, that
         // the shape holds.
         List<(Combatant,int)> Scan(ActionRecord record,Combatant caster,Shape shape)
-        {
-            var(_,self,whole,sides)=_view.Content.Field.TargetKind(record.TargetKind);
-            var found=new List<(Combatant,int)>();
-            // A kind that names none of the three sides finds nobody.
-            if((sides&7)==0)return found;
-            foreach(var c in Combatants.Values)
-            {
-                if(c==caster&&!self)continue;
-                if(!Takes(c,sides))continue;
-                if(!whole)
-                {
-                    // A body counted whole is tested at its middle and tagged with the limb it
-                    // last took a hit on.
-                    if(shape.Holds(Middle(c).ToNumerics()))found.Add((c,c.Struck));
-                    continue;
-                }
-                // Limbs with no max life are never targets.
-                for(int i=0;i<c.Limbs.Count;i++)
-                    if(c.Limbs[i].MaxHp>0&&shape.Holds(Aim(c,i).ToNumerics()))found.Add((c,i));
-            }
-            return found;
-        }
+            =>Solderen.Games.Vagrant.Battle.BattleTargeting.Scan(caster,shape,_view.Content.Field.TargetKind(record.TargetKind),Combatants.Values,
+                c=>c.Actor.Visible,c=>Middle(c).ToNumerics(),(c,i)=>Aim(c,i).ToNumerics());
 
         // the action's area around the impact point: the area kinds keep the
         // candidates inside it, the aimed kinds scan again along the line from the
