@@ -523,7 +523,7 @@ public class BattleFighter
 		return Limbs[limb].Part > 0 ? Limbs[limb].Part - 1 : limb < DefaultPartNames.Length ? DefaultPartNames[limb] : -1;
 	}
 
-	internal static readonly int[] DefaultPartNames = [1, 2, 0, 5, 3, 5];
+	private static readonly int[] DefaultPartNames = [1, 2, 0, 5, 3, 5];
 
 	/// <summary>The limb record for a shown slot.</summary>
 	public int IndexOfLimb(int shown)

@@ -12,9 +12,6 @@ public sealed partial class FieldBattle
     /// <summary>Status mask bit by effect id.</summary>
     static int[] StatusBits => BattleStatus.Bits;
 
-    /// <summary>Part name index by limb, for limbs without a part of their own.</summary>
-    static int[] PartNames => BattleFighter.DefaultPartNames;
-
     /// <summary>The buttons of the three chain and defense ability slots.</summary>
     static string[] SlotButtons => AbilitiesMenuState.SlotButtons;
 }
