@@ -64,33 +64,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
         // trap damage: a tenth of the target's full life per factor unit plus ten per
         // trap level, against the same guards as physical damage; when capped it
         // never kills.
-        public int Trapped(ActionEffect effect,Combatant target,int limbIndex,bool live,bool cap)
-        {
-            // For example, 400 max life, factor 2 and trap level 1 gives 40*2+20 = 100 before
-            // guards.
-            int span=(short)(target.MaxHp/10)*(int)effect.Factor+(_trapLevel+1)*10;
-            int type=(int)effect.Type;
-            int affinity=(int)effect.Affinity-1;
-            // Affinity 0 counts as none for limb, armour and shield, but the accessory below still
-            // reads it.
-            bool affine=affinity>0&&affinity<8;
-            var limb=limbIndex>=0&&limbIndex<target.Limbs.Count?target.Limbs[limbIndex]:new Limb();
-            var armour=limb.Armour;
-            int defenceNature=100+(type!=0?limb.Types[type]:0)+(affine?(int)limb.Affinities[affinity]:0);
-            int defencePiece=100+(type!=0?armour.Types[type]:0)+(affine?(int)armour.Affinities[affinity]:0)-armour.Worn/4;
-            int shS=0;int shOut=100;
-            if(target.Drawn)
-            {var sh=target.Shield;shS=sh.Strength;
-             shOut=100+(type!=0?sh.Types[type]&0xff:0)+(affine?sh.Affinities[affinity]:0)-sh.Worn/4
-                   +(sh.MaxPp==0?0:sh.Pp*100/sh.MaxPp/4);}
-            defenceNature+=target.Accessory.Types[type]+(affinity>=0&&affinity<8?target.Accessory.Affinities[affinity]:0);
-            int defence=(((short)(target.EffectiveStrength+target.Accessory.Strength)-20)*defenceNature+shS*shOut+armour.Strength*defencePiece)/(target.Risk/2+100);
-            int dealt=Math.Max(0,span-defence);
-            if(live)dealt=Math.Max(0,dealt+Bell(Silence)-5);
-            // When capped, a target at 1 life takes 0, and a target already at 0 would take -1.
-            if(cap&&dealt>=target.Hp)dealt=target.Hp-1;
-            return dealt;
-        }
+        public int Trapped(ActionEffect effect,Combatant target,int limbIndex,bool live,bool cap)=>_resolver.Trapped(effect,target,limbIndex,live,cap);
 
         // the status a body's limbs imply once the outcome is counted in: the slowing
         // pair, and Ashley's crippled limbs.
