@@ -340,9 +340,9 @@ public sealed class VagrantTitleController : ITitleHost, IDisposable
                 // the scene.
                 if (_flow.Darkening > 0f)
                 {
-                    // Values are clamped to a byte, e.g. Darkening 0.5 gives round(127.5) = 128
-                    // per channel.
-                    byte dim = (byte)Math.Clamp((int)MathF.Round(_flow.Darkening * 255f), 0, 255);
+                    // The scene is multiplied by what is left of the light, clamped to a byte,
+                    // e.g. Darkening 0.5 gives round(127.5) = 128 per channel.
+                    byte dim = (byte)Math.Clamp((int)MathF.Round((1f - _flow.Darkening) * 255f), 0, 255);
                     _darkenLayer.Pin(OverlayPin.TopLeft);
                     _darkenLayer.Rect(0f, 0f, 512f, 448f, new Rgba32(dim, dim, dim, 255), OverlayBlend.Opaque);
                 }
