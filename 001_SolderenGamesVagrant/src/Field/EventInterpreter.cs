@@ -795,8 +795,8 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
                 case DialogueMark.Control:
                     if (!fitted)
                     {
-                        // Text-kind tokens split the message into segments.
-                        if (control.Token.Kind is DialogueTokenKind.Text) textMarks.Add(offset);
+                        // Page tokens split the message into segments.
+                        if (control.Token.Kind is DialogueTokenKind.Page) textMarks.Add(offset);
                         tokens.Add(control.Token with { Offset = offset });
                     }
                     break;
