@@ -243,7 +243,7 @@ public sealed class FieldPlayer
 		_state = State.Ground;
 		_push = 0;
 		if (Animates)
-			_actor.Animate($"{_set}_{Idle}", 8, once: true);
+			_actor.Animate($"{_set}_{Idle}", 8, once: false);
 		_animation = Idle;
 	}
 
@@ -361,7 +361,7 @@ public sealed class FieldPlayer
 		int wanted = Moving ? (walk ? Walk : Run) : _animation == Walk ? Stop : _animation is Idle or Stop ? _animation : Idle;
 		if (wanted == _animation) return;
 		if (Animates)
-			_actor.Animate($"{_set}_{wanted}", wanted == Idle ? 10 : 4, once: true);
+			_actor.Animate($"{_set}_{wanted}", wanted == Idle ? 10 : 4, once: false);
 		if (wanted == Stop && Animates)
 			_actor.Queue($"{_set}_{Idle}", 10);
 		_animation = wanted;
