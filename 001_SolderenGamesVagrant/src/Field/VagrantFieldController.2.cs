@@ -520,17 +520,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     #region PSX Reference
 
     /// <summary>
-    /// Returns visited rooms as a percentage of the listed rooms, capped at 100. For example, 37
-    /// visited of 150 gives 3700 / 150 = 24. A missing or empty room list divides by 1.
+    /// The visited rooms the memory card's tables count, as a percentage of 361, never below the
+    /// best percent of an earlier clear (the "area_names" document holds no room list).
     /// </summary>
-    private int MapPercent()
-    {
-        int cells = 100;
-        int visited = Inventory.Visited.Count * 100;
-        int total = 1;
-        int? rooms = _content.Data("area_names")?["rooms"]?.AsArray().Count;
-        return Math.Min(cells, visited / Math.Max(total, rooms ?? 1));
-    }
+    private int MapPercent() => PlayRecord.MapPercentFromJson(_content.Data("memory_card"), Inventory.Visited, Record.BestMapPercent);
 
     #endregion
 
