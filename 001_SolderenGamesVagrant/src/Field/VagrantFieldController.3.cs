@@ -353,7 +353,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 if (text.Length > 0) { _systemBox.Open(4, 0, centred: true); _systemBox.Text = text; _messageFrames = 90; }
                 // Writing back into the room document makes later searches skip this lock.
                 lk["lock"] = 0; lk["opened"] = true;
-                if (lk["animation"]?.GetValue<int>() is { } animation and >= 0) _mechanics.TriggerAnimation(animation, true);
+                if (lk["object"]?.GetValue<int>() is { } animation and >= 0) _mechanics.TriggerAnimation(animation, true);
                 // Kinds 4 to 7 block two tiles. Kind 4 adds z-1, 6 adds z+1, 5 adds x+1 and 7 adds
                 // x-1, and each tile is toggled once.
                 for (int half = 0; half < (kind is 4 or 5 or 6 or 7 ? 2 : 1); half++)
@@ -376,7 +376,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 if ((t[0]?.GetValue<int>() ?? -1) != x || (t[1]?.GetValue<int>() ?? -1) != z || index < 64 && _events.Flags[960 + index] != 0 || (chest["facing"]?.GetValue<int>() ?? 0) / 1024 != dir) continue;
                 // Index 64 and above is a container with no emptied flag. Its menu waits for the
                 // lid when there is one.
-                if (index >= 64) { ContainerLocation = index; if (chest["lid"]?.GetValue<int>() is { } lid and >= 0) { _mechanics.OpenLid(lid, false); _afterLid = (lid, () => _menu.OpenContainer()); } else _menu.OpenContainer(); return; }
+                if (index >= 64) { ContainerLocation = index; if (chest["object"]?.GetValue<int>() is { } lid and >= 0) { _mechanics.OpenLid(lid, false); _afterLid = (lid, () => _menu.OpenContainer()); } else _menu.OpenContainer(); return; }
                 if ((chest["lock"]?.GetValue<int>() ?? 0) != 0)
                 {
                     if (!FieldSession.TryUnlock(chest["lock"]?.GetValue<int>() ?? 0, chest["key"]?.GetValue<int>() ?? 0, false,
@@ -389,8 +389,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 chest["lock"] = 0;
                 // An empty chest only sets its flag and opens its lid, with no menu.
                 if (FieldInventory.ChestContents(chest).Count == 0) // empties flag here, open next interaction (loc 44D804)
-                { _events.Flags[960 + index] = 1; if (chest["lid"]?.GetValue<int>() is { } lid and >= 0) _mechanics.OpenLid(lid, false); return; }
-                if (chest["lid"]?.GetValue<int>() is { } afterLid and >= 0) { _mechanics.OpenLid(afterLid, false); _afterLid = (afterLid, () => { _menuChest = chest; _menu.OpenChest(); }); }
+                { _events.Flags[960 + index] = 1; if (chest["object"]?.GetValue<int>() is { } lid and >= 0) _mechanics.OpenLid(lid, false); return; }
+                if (chest["object"]?.GetValue<int>() is { } afterLid and >= 0) { _mechanics.OpenLid(afterLid, false); _afterLid = (afterLid, () => { _menuChest = chest; _menu.OpenChest(); }); }
                 else { _menuChest = chest; _menu.OpenChest(); }
                 return;
             }
