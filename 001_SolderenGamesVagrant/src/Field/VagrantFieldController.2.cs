@@ -500,6 +500,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     private void Resume(JsonObject save)
     {
         _inventoryLoaded = true;
+        // A load from the field's menus replaces the live inventory and record; restored onto them it would add to them.
+        Inventory = new FieldInventory(); Record = new PlayRecord();
         var state = SaveCardStore.RestoreSave(save, _events.Flags, Inventory, Record);
         PlayFrames = Record.PlayFrames;
         _playerHp = state.PlayerHp;

@@ -78,8 +78,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     private readonly WeatherState _rain;
     private readonly RoomTraps _traps;
     private readonly WeaponTrails _trails;
-    public readonly PlayRecord Record;
-    public readonly FieldInventory Inventory;
+    public PlayRecord Record;
+    public FieldInventory Inventory;
 
     /// <summary>Live actors by name.</summary>
     public readonly Dictionary<string, FieldActor> Actors;
