@@ -150,7 +150,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     public bool Workshop => FieldSession.IsWorkshopRoom(_content, RoomDocument, Zone, Map);
     public int EnteredMarker { get; private set; }
     public uint Options { get; set; }
-    public int FrameStep { get; set; }
+    public int FrameStep { get => _events.FrameStep; set => _events.FrameStep = value; }
     public int ActClock { get; set; }
     public int BattleClock { get; set; }
     public int Mending { get; set; }
