@@ -241,7 +241,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // SAVE.md §6.1: thr = gp+0x678 = the Break Arts01 table's first record (DATA01.md §12.2) bumped by
         // the same 4/18/40-at-kills-1/5/9 setter as lv and str; retail compares n against that 8-byte bump
         // only in four contiguous categories — a guard or undescribed category is "level too low"
-        var thresholds = _content.Data("break_arts")?["thresholds"] as JsonArray;
+        var thresholds = _content.Data("spells")?["art_kills"] as JsonArray;
         // A missing table, or a category or rank outside it, yields int.MaxValue, which no count
         // can reach. A negative result means nothing is due.
         int due = Record.ArtDue(category, Inventory.Arts, (cat, rank) =>
