@@ -241,12 +241,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // SAVE.md §6.1: thr = gp+0x678 = the Break Arts01 table's first record (DATA01.md §12.2) bumped by
         // the same 4/18/40-at-kills-1/5/9 setter as lv and str; retail compares n against that 8-byte bump
         // only in four contiguous categories — a guard or undescribed category is "level too low"
-        var thresholds = _content.Data("spells")?["art_kills"] as JsonArray;
-        // A missing table, or a category or rank outside it, yields int.MaxValue, which no count
-        // can reach. A negative result means nothing is due.
-        int due = Record.ArtDue(category, Inventory.Arts, (cat, rank) =>
-            thresholds is not null && cat >= 0 && cat < thresholds.Count
-            && thresholds[cat] is JsonArray arr && rank >= 0 && rank < arr.Count ? arr[rank]?.GetValue<int>() ?? int.MaxValue : int.MaxValue);
+        // A negative result means nothing is due.
+        int due = Record.ArtDue(category, Inventory.Arts, ArtThreshold);
         // SAVE.md §6.2, AND rule: all four counters AND the art afresh holds Rose's 0x01478000 or Shane's
         // 0x00180000 — both decided at initialize and never released, even after a later leave; one way
         // out, the advance clearing the art word before the re-walk
@@ -255,6 +251,12 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         bool ability = needs.Length != 0 && Record.AbilityDue(needs);
         if (due >= 0 | ability) _menu.OpenReclaim(due, ability);
     }
+
+    /// <summary>The kills a category's next art needs. A missing table, or a category or rank
+    /// outside it, yields int.MaxValue, which no count can reach.</summary>
+    private int ArtThreshold(int cat, int rank)
+        => _content.Data("spells")?["art_kills"] is JsonArray thresholds && cat >= 0 && cat < thresholds.Count
+            && thresholds[cat] is JsonArray arr && rank >= 0 && rank < arr.Count ? arr[rank]?.GetValue<int>() ?? int.MaxValue : int.MaxValue;
 
     /// <summary>Field mode only: retail's originally-compiled L2 gate (loc 46806C) — a battle whose
     /// hook is open and its countdown at a real value, a punch settled (gp+982, set at 0F2ED5C0),

@@ -442,9 +442,14 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     }
 
     /// <summary>
-    /// A kill only marks the reclaim check; the check runs elsewhere.
+    /// A kill counts toward Ashley's weapon category's next art and marks the reclaim check; the
+    /// check runs elsewhere.
     /// </summary>
-    void Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.CountKill() => _reclaimCheck = true;
+    void Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.CountKill()
+    {
+        if (Battle?.Ashley is { } ashley) Record.CountArtKill(ashley.Category, _events.Flags[130], Inventory.Arts, ArtThreshold);
+        _reclaimCheck = true;
+    }
 
     void Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.CountAbilityPoint(bool chain)
     {
