@@ -60,7 +60,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     }
 
     /// <summary>Menu click pip: the engine pass-through loaded resident tr_se.snd at boot (VOICE.md).</summary>
-    public void MenuSound(int id) => _driver.PlayResident(id, -1, 64, 127);
+    public void MenuSound(int id) => _driver.PlayResident(id, 1, 128, 127);
 
     public float? FloorAt(Vector3 point) => _collision.FloorAt(point, _mechanics.PlatformTop, _crates.CrateTop);
     public float FloorHeight(Vector3 point) => _collision.FloorHeight(point, _mechanics.PlatformTop, _crates.CrateTop);

@@ -336,7 +336,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 				? (Gameplay.Eye, Gameplay.LookAt, Gameplay.Projection)
 				: (Vector3.Transform(_field.CameraEye, FieldActor.InverseRetailSpaceMatrix),
 					Vector3.Transform(_field.CameraTarget, FieldActor.InverseRetailSpaceMatrix), Gameplay.Projection),
-			Sound = (key, _) => ((IFieldEventHost)this).PlaySound(key, 127, 128),
+			Sound = (key, _) => ((IFieldEventHost)this).PlaySound(key, 127, -1),
 			// An actor sound names the character's own clip: c{character:X2}_{number}_p128.
 			ActorSound = (actor, number) => { if (actor is FieldActor fieldActor) PlayActorSound(fieldActor, $"c{fieldActor.Character:X2}_{number}_p128"); },
 			Sequence = seqId => { if (_content.EffectSequence(seqId) is { } bytes) _driver.PlaySequence(bytes); },

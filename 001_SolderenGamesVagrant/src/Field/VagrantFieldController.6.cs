@@ -79,8 +79,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // This writes into the live room document, so later lookups of this lock or chest see it
         // as open.
         target["lock"] = 0;
-        ((IFieldEventHost)this).PlaySound("effect_63_p128", 127, 0);
-        ((IFieldEventHost)this).PlaySound("effect_64_p128", 127, 0);
+        ((IFieldEventHost)this).PlaySound("effect_63_p128", 127, -1);
+        ((IFieldEventHost)this).PlaySound("effect_64_p128", 127, -1);
         return "";
     }
 

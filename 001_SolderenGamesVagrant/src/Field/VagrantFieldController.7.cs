@@ -139,7 +139,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 if (_resultsScreen != null) _resultsScreen.Visible = visible;
                 if (!visible) _resultsOverlay?.ClearLayer("results_prompt");
             })
-            { Sound = MenuSound, StopSound = group => _driver.StopSounds(group) };
+            { Sound = MenuSound, StopSound = id => _driver.StopSound("", null, id) };
             _results.Configure(_content.Read("SMALL/RANK.DIS"), data, _lettering);
         }
         // Runs before the tally so whatever it adds to the record counts in the score.
@@ -151,7 +151,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             Record.StreakScore, Record.OtherScore);
         var postCue = FieldInventory.ResultsMusicAsset(_musicAsset);
         _events.SetMusicSlot(2, postCue);
-        ((IFieldEventHost)this).StartMusic(postCue, 1);
+        ((IFieldEventHost)this).StartMusic(postCue, (int)MathF.Round(_musicLevel * 127));
         _results.Open((int)score, MapPercent(), Record.TitleCount, Battle.Ashley.Strength, Battle.Ashley.Intelligence,
             Battle.Ashley.Agility);
         return true;
@@ -525,7 +525,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             point => _mechanics.PlatformTop(point),
             point => _crates.CrateTop(point)),
         (group, hidden) => { if (hidden) _hiddenGroups.Add(group); else _hiddenGroups.Remove(group); },
-        sound => ((IFieldEventHost)this).PlaySound($"room{Zone:d3}{Map:d2}_{sound}_p128", 127, 0),
+        sound => ((IFieldEventHost)this).PlaySound($"room{Zone:d3}{Map:d2}_{sound}_p128", 127, -1),
         sound => ((IFieldEventHost)this).StopSound($"room{Zone:d3}{Map:d2}_{sound}"),
         (group, position, rotation) =>
         {

@@ -42,9 +42,11 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             if (sound is not (var name, var bank, var resident, var mode, var defaultGroup)) return;
             // A negative group means the asset's own default group.
             int target = group >= 0 ? group : defaultGroup;
-            // Keyed by asset name so StopSound and SlideSound can find it later. The entry is
-            // written before playback, so it stays even if the driver call throws.
-            _sounds[asset] = asset;
+            // Keyed by the name up to its last "_p" (the stem the event's sound.stop and
+            // sound.volume/pan name, e.g. "effect_5" for "effect_5_p64") so StopSound and
+            // SlideSound can find it later. The entry is written before playback, so it stays even
+            // if the driver call throws.
+            _sounds[asset[..asset.LastIndexOf("_p", StringComparison.Ordinal)]] = asset;
             if (bank is not null)
                 _driver.PlaySound(name, bank, resident, target, mode, volume);
             else
@@ -116,7 +118,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         int volume = speaker.SoundVolume != 0 ? speaker.SoundVolume : 0x7F;
         // Zero likewise means unset and falls back to the on-screen placement.
         int pan = speaker.SoundPan != 0 ? speaker.SoundPan : PlacedPan(speaker);
-        ((IFieldEventHost)this).PlaySound(sound, volume, pan);
+        // The pan goes in the name's "_p" part, which FieldContent.Sound reads as the pan; the
+        // third argument is the group, left to the sound's own.
+        ((IFieldEventHost)this).PlaySound($"{sound[..sound.LastIndexOf("_p", StringComparison.Ordinal)]}_p{pan}", volume, -1);
     }
 
     /// <summary>
@@ -140,7 +144,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         }
         else
         {
-            foreach (var asset in _heldAmbience) ((IFieldEventHost)this).PlaySound(asset, 0x7F, 128);
+            foreach (var asset in _heldAmbience) ((IFieldEventHost)this).PlaySound(asset, 0x7F, -1);
             // Clearing ensures a second restore does not replay the same loops.
             _heldAmbience.Clear();
         }
