@@ -11,11 +11,11 @@ public sealed class MemoryCardState
     public const int LoadFrames = 120;
     public const int AccessFrames = 246;
 
-    public const int SoundSelect = 1;
-    public const int SoundLeave = 2;
-    public const int SoundChange = 3;
-    public const int SoundInvalid = 4;
-    public const int SoundFileDone = 7;
+    public const int SoundSelect = 5;
+    public const int SoundLeave = 6;
+    public const int SoundChange = 4;
+    public const int SoundInvalid = 7;
+    public const int SoundFileDone = 8;
     public bool Open { get; private set; }
     public MemoryCardStage Stage { get; private set; }
     public int Slot { get; private set; }
