@@ -109,9 +109,9 @@ public sealed class VagrantEndingController : IDisposable
         _resultsTime += delta;
         // Fixed step, as in the credits. Each press goes to exactly one step, and Step returning
         // false ends the results and calls onFinished once.
-        while (_resultsTime >= EndingPlayer.FrameTime && !Finished)
+        while (_resultsTime >= ResultsPresenter.FrameTime && !Finished)
         {
-            _resultsTime -= EndingPlayer.FrameTime;
+            _resultsTime -= ResultsPresenter.FrameTime;
             var press = _pressed;
             _pressed = false;
             if (Results!.Step(press)) continue;

@@ -29,6 +29,7 @@ public sealed class VagrantApp : IGameApp
 
     private IGameHost? _host;
     private FieldContent? _content;
+    private string? _installRoot;
     private VagrantTitleController? _title;
     private VagrantFieldController? _field;
     private VagrantEndingController? _ending;
@@ -152,6 +153,7 @@ public sealed class VagrantApp : IGameApp
     public void Start(IGameHost host, string installRoot, string? cliDiscPath)
     {
         _host = host;
+        _installRoot = installRoot;
         _content = new FieldContent(installRoot, host.AssetBackend, null);
 
         // Arguments for local tests and screenshots.
@@ -209,7 +211,7 @@ public sealed class VagrantApp : IGameApp
         _ending?.Dispose();
         var host = _host;
         _ending = new VagrantEndingController(host.CreatePs1Screen("Ending", 24), host.CreateScreenOverlay("EndingPrompt", 25), _content,
-            () => host.PlayPs1StrVideo(_content.DiscFile(RetailInstallation.EndingStream)), host.StopVideo, () => host.VideoPlaying,
+            () => host.PlayPs1StrVideo(new RetailInstallation(_installRoot!).EndingMusic()), host.StopVideo, () => host.VideoPlaying,
             () => host.IsActionJustPressed("ps_start"), () => AppDescriptor.ActionNames.Any(host.IsActionJustPressed),
             score, mapPercent, titles, clearSave, sound, cleared => { PendingClearSave = cleared; StartTitle(); });
     }
