@@ -249,7 +249,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         var needs = ReadIntArray(_content.Data("battle_abilities")?["requirements"] as JsonArray);
         // An empty requirement list never makes an ability due.
         bool ability = needs.Length != 0 && Record.AbilityDue(needs);
-        if (due >= 0 | ability) _menu.OpenReclaim(due, ability);
+        // The offer plays effect 20 on Ashley as the reclaim screen opens.
+        if (due >= 0 | ability) { SpawnEffect(20, Player, Player); _menu.OpenReclaim(due, ability); }
     }
 
     /// <summary>The kills a category's next art needs. A missing table, or a category or rank

@@ -336,13 +336,16 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 				? (Gameplay.Eye, Gameplay.LookAt, Gameplay.Projection)
 				: (Vector3.Transform(_field.CameraEye, FieldActor.InverseRetailSpaceMatrix),
 					Vector3.Transform(_field.CameraTarget, FieldActor.InverseRetailSpaceMatrix), Gameplay.Projection),
-			Sound = (key, _) => ((IFieldEventHost)this).PlaySound(key, 127, 128),
+			// The third argument is the voice group; -1 takes the sound's own (the pan rides in the name's _p128).
+			Sound = (key, _) => ((IFieldEventHost)this).PlaySound(key, 127, -1),
 			// An actor sound names the character's own clip: c{character:X2}_{number}_p128.
 			ActorSound = (actor, number) => { if (actor is FieldActor fieldActor) PlayActorSound(fieldActor, $"c{fieldActor.Character:X2}_{number}_p128"); },
 			Sequence = seqId => { if (_content.EffectSequence(seqId) is { } bytes) _driver.PlaySequence(bytes); },
 			SequenceEnded = _driver.StopSequence,
 			// The light trail on one of the actor's parts, in the given style.
 			Trail = (actor, part, style, on) => SetTrail(actor as FieldActor, part, style, on),
+			// A timeline cue greys or restores the weapon of the effect's second actor.
+			WeaponGlow = (actor, grey) => (actor as FieldActor)?.GlowWeapon(grey),
 			// A revealed hidden trap is marked seen and, in battle, on the battle map.
 			RevealTrap = position =>
 			{

@@ -417,6 +417,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             if (actor.ParentActor != null) actor.Apply();
             actor.ProjectAsRetail(projection, far);
         }
+        // Effects place their near corners with the same projection, under a near limit scaled to
+        // the far plane: 256 over a far plane of 4096 gives 128.
+        foreach (var effect in _effects) { effect.Projection = projection; effect.NearLimit = projection / 2 * 4096f / far; }
     }
 
     private void RunClipMovement(FieldActor actor)
