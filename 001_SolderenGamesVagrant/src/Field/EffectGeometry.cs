@@ -47,9 +47,9 @@ public static class EffectGeometry
             state.Factors = new int[rows];
             // Samples the curve at evenly spaced entries and doubles them. For example, a 17-entry
             // curve with 5 rows reads entries 0, 4, 8, 12 and 16. Only a doubled value of exactly
-            // 256 becomes 255, and without a curve each row gets 255.
+            // 256 becomes 255, and without a curve (or with an empty one) each row gets 255.
             for (int row = 0; row < rows; row++)
-                state.Factors[row] = curve > 0 && curve <= curves.Count
+                state.Factors[row] = curve > 0 && curve <= curves.Count && curves[curve - 1].Length != 0
                     ? (curves[curve - 1][Math.Min(curves[curve - 1].Length - 1, (curves[curve - 1].Length - 1) * row / (rows - 1))] * 2) switch { 256 => 255, var value => value }
                     : 255;
         }
