@@ -343,6 +343,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 			SequenceEnded = _driver.StopSequence,
 			// The light trail on one of the actor's parts, in the given style.
 			Trail = (actor, part, style, on) => SetTrail(actor as FieldActor, part, style, on),
+			// A timeline cue greys or restores the weapon of the effect's second actor.
+			WeaponGlow = (actor, grey) => (actor as FieldActor)?.GlowWeapon(grey),
 			// A revealed hidden trap is marked seen and, in battle, on the battle map.
 			RevealTrap = position =>
 			{
