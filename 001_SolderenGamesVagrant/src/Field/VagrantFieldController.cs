@@ -169,7 +169,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         string savesRoot = VagrantApp.SavesRootOverride ?? Path.Combine(host.UserDataRoot, "saves");
         Actors = new(); _hiddenGroups = new(); _effects = new(); _manualAtlases = new(); _dropped = new();
         _fading = new(); _materialising = new(); _roomActorIndex = new(); _textureFrames = new();
-        _sounds = new(); _heldAmbience = new();
+        _sounds = new(); _heldAmbience = new(); _musicAsset = "";
         Gameplay = new GameplayCamera();
         Record = new PlayRecord();
         Inventory = new FieldInventory();
