@@ -430,6 +430,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // sit sub8_80011b08 raises at 00b36cc4/938a4); Ready = IsMapEvent() != 0 &&
         // not MenuOnscreen() — retail's battle-start script raises Ready with the march subset
         if (_events.StepTimer()) (this as IFieldHost).CheckConditions(16);
+        // The battle HUD shows the countdown's clock, as the Godot field's ShowTimer sets it each step.
+        if (Battle?.Hud is { } hud) hud.Timer = _events.CountdownDisplay;
     }
 
     public bool StartEvent(string eventName)

@@ -439,7 +439,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     void IFieldMenuHost.OpenSettings()
     {
         var options = FieldSession.BuildOptionsMenuToggles(_content, () => Options, value => Options = value)
-            ?.ConvertAll(t => new PortableToggleOption(t.Label, t.On, t.Off, t.State, t.OnName, t.OffName, t.Checked, t.Set));
+            // The strings run name, description, then each choice with its help (set bit first), as the Godot settings read them.
+            ?.ConvertAll(t => new PortableToggleOption(t.Label, t.Off, t.OnName, t.On, t.State, t.OffName, t.Checked, t.Set));
         _host.OpenSettings(options!);
     }
 

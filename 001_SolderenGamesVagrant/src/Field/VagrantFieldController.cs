@@ -212,7 +212,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             (_itemOverlay, "chosen_icons", "hud_page_976"), (_itemOverlay, "icons", "hud_page_992"),
             (_itemOverlay, "button", "hud_page_944"), (_itemOverlay, "elements", "hud_page_1008"),
             (_itemOverlay, "labels", "hud_labels"), (_itemOverlay, "cursor", "hud_cursor"),
-            (_mapOverlay, "backdrop", "map_backdrop"), (_mapOverlay, "buttons", "hud_page_944"),
+            (_mapOverlay, "labels", "hud_labels"), (_mapOverlay, "buttons", "hud_page_944"),
+            (_mapOverlay, "compass_rim", "hud_second_960_222"), (_mapOverlay, "compass_north", "hud_second_960_221"),
+            (_mapOverlay, "compass_mark", "hud_second_1008_220"), (_mapOverlay, "compass_mark_lit", "hud_second_976_222"),
+            (_mapOverlay, "compass_needle", "hud_second_992_222"),
             (_mapOverlay, "cursor", "hud_cursor"), (_mapOverlay, "icons", "hud_page_848"),
             (_mapOverlay, "ashley_icon", "hud_page_976"), (_cardOverlay, "pictures", "memory_card_pictures"),
             (_cardOverlay, "digits", "hud_digits"), (_cardOverlay, "words", "hud_page_848"),
@@ -221,6 +224,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             BindOverlayAtlas(overlay, id, asset);
         bool itemDigits = BindOverlayAtlas(_itemOverlay, "digits", "hud_digits");
         bool cardBackdrop = BindOverlayAtlas(_cardOverlay, "backdrop", "item_menu_backdrop");
+        bool mapBackdrop = BindOverlayAtlas(_mapOverlay, "backdrop", "map_backdrop");
         // Each font sheet is built only when its data and its image both exist; the overlays'
         // own text stands in otherwise.
         JsonObject? systemFontData = content.Data("system_font");
@@ -252,8 +256,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _vibration = new VibrationDriver(VibrateJoypad);
         _systemBox = new SystemBoxPresenter(_systemOverlay, VisibleLines, PixelAspect, fontSheet: systemFont);
         _minimap = new MinimapPresenter(_minimapOverlay, _hudOverlay, VisibleLines, PixelAspect);
-        _menu = new FieldMenuController(this, _menuOverlay,
-            new MapCanvasController(_mapOverlay, VisibleLines, PixelAspect, HudOverlay),
+        // The map screen reads its legend, door and area names from the content, as the Godot map's Configure does.
+        var mapCanvas = new MapCanvasController(_mapOverlay, VisibleLines, PixelAspect, HudOverlay);
+        mapCanvas.Configure(content, mapBackdrop, _lettering, systemFont);
+        _menu = new FieldMenuController(this, _menuOverlay, mapCanvas,
             _lettering, VisibleLines, PixelAspect, systemFont);
         _menuItems = new ItemMenuController(_itemOverlay, _previewStage, _lettering, itemDigits,
             text => systemFont?.Measure(text) ?? text.Length * 6f, systemFont);

@@ -298,9 +298,8 @@ public sealed class WorkshopMenuState
                 }
                 Stage = 2;
                 Cursor = 0;
-                // Row 0 disassembles the picked target; every other row renames it.
-                return row == 0 ? new(WorkshopEvent.Disassemble, MenuSound.Select)
-                    : new(WorkshopEvent.RenameTarget, MenuSound.Select, targetHolderIndex());
+                // Row 0 disassembles the picked target; every other row (No) lets it go.
+                return new(row == 0 ? WorkshopEvent.Disassemble : WorkshopEvent.ClearTarget, MenuSound.Select);
             default:
                 return new(WorkshopEvent.None, MenuSound.Select);
         }
