@@ -17,8 +17,8 @@ namespace Solderen.Games.Vagrant.Field;
 /// and comes in through <see cref="IFieldMenuHost"/>; names, descriptions and layouts are read from the content data.</summary>
 public sealed class FieldMenuController
 {
-    // Menu sounds by sound number.
-    public const int MenuChange = 1, MenuSelect = 2, MenuLeave = 3, MenuInvalid = 4;
+    // Menu sounds by resident sound number (the title's cursor, select and cancel are 4, 5 and 6 on the same driver).
+    public const int MenuChange = 4, MenuSelect = 5, MenuLeave = 6, MenuInvalid = 7;
 
     /// <summary>
     /// Pages 0 to 9 are also the indices of Rows, so choosing a command row opens the page of the
@@ -1573,7 +1573,7 @@ public sealed class FieldMenuController
                 && !(_artsRefused && _host.SystemBoxText.Length > 0);
             if (pressed("ps_circle") && !artsRefused)
                 _host.MenuSound(MenuSelect);
-            else if (pressed("ps_triangle") || pressed("ps_cross")) _host.MenuSound(3);
+            else if (pressed("ps_triangle") || pressed("ps_cross")) _host.MenuSound(MenuLeave);
             if (artsRefused)
             {
                 _host.MenuSound(MenuInvalid);
@@ -1637,7 +1637,7 @@ public sealed class FieldMenuController
                 {
                     // The two sounds for the weapon and shield slots depend on NONE or a piece.
                     // Other slots use MenuSelect.
-                    _host.MenuSound(_slot <= 1 ? _cursor == 0 ? 34 : 33 : 2);
+                    _host.MenuSound(_slot <= 1 ? _cursor == 0 ? 34 : 33 : MenuSelect);
                     // NONE changes nothing. The limb is passed only for slots 2 and 3.
                     if (_cursor > 0) { var piece = candidates[_cursor - 1]; if (_slot == 0) _host.Equip((WeaponAssembly)piece); else _host.Wear((JsonObject)piece, _slot >= 2 && _slot <= 3 ? SlotLimbs[_slot] : null); }
                     _equip = 1;
@@ -1781,7 +1781,7 @@ public sealed class FieldMenuController
             int count = _host.ChestCount();
             if (count > 1 && step != 0) { _cursor = (_cursor + step + count) % count; _host.MenuSound(MenuChange); }
             // One entry is taken: sound 13 on success, MenuInvalid otherwise.
-            if (pressed("ps_circle") && count > 0) _host.MenuSound(_host.TakeFromChest(Math.Min(_cursor, count - 1)) ? 13 : 4);
+            if (pressed("ps_circle") && count > 0) _host.MenuSound(_host.TakeFromChest(Math.Min(_cursor, count - 1)) ? 13 : MenuInvalid);
             else if (pressed("ps_square")) // Square: the whole chest at once
             {
                 int before = count;
@@ -1790,7 +1790,7 @@ public sealed class FieldMenuController
                 for (int i = 0; i < _host.ChestCount();)
                     if (!_host.TakeFromChest(i)) i++; // what cannot be taken stays and is skipped
                 // The success sound plays when anything at all was taken.
-                _host.MenuSound(_host.ChestCount() < before ? 13 : 4);
+                _host.MenuSound(_host.ChestCount() < before ? 13 : MenuInvalid);
             }
             else if (pressed("ps_triangle") || pressed("ps_cross")) { _host.MenuSound(MenuLeave); _hasChest = false; Show(false); return false; }
             count = _host.ChestCount();

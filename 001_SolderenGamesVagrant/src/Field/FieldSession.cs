@@ -143,11 +143,11 @@ public sealed class FieldSession
         {
             // Slot i answers to ShortcutButtons[i]. Slots with an empty name ignore their button.
             if (!Presses.Contains(ShortcutButtons[slot]) || names[slot].Length == 0) continue;
-            // Pressing an unusable slot plays sound 4, leaves the menu open and stops the scan.
+            // Pressing an unusable slot plays sound 7, leaves the menu open and stops the scan.
             // Only the first pressed slot is ever acted on.
             if (!usable[slot])
             {
-                menuSound(4);
+                menuSound(7);
                 break;
             }
             // The menu is closed before the shortcut opens, so openShortcut runs with the field
@@ -155,7 +155,7 @@ public sealed class FieldSession
             _shortcutFrames = -1;
             dimField(0f);
             showShortcuts(null, Array.Empty<bool>(), 0);
-            menuSound(2);
+            menuSound(5);
             openShortcut(slot);
             break;
         }

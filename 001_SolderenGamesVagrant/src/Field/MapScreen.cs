@@ -127,13 +127,13 @@ public sealed class MapScreenState
                 // Adding Count keeps the index non-negative. For example, Pick 0, up, 3 areas: (0
                 // - 1 + 3) % 3 = 2.
                 Pick = (Pick + d + visitedAreas.Count) % visitedAreas.Count;
-                sound?.Invoke(3);
+                sound?.Invoke(4);
             }
             // The visited list is rebuilt each frame and can be empty, so Pick is range-checked
             // before it is used as an index.
             if (pressed("ps_circle") && Pick < visitedAreas.Count)
             {
-                sound?.Invoke(1);
+                sound?.Invoke(5);
                 Picking = false; // the pick leaves the same frame the area switches
                 // Picking the current area only closes the picker. Nothing is reloaded.
                 if (visitedAreas[Pick] != Scene)
@@ -144,7 +144,7 @@ public sealed class MapScreenState
             }
             else if (pressed("ps_cross") || pressed("ps_triangle"))
             {
-                sound?.Invoke(2);
+                sound?.Invoke(6);
                 Picking = false;
             }
             // While the picker is open it uses the whole frame: no camera, cursor or centre easing
