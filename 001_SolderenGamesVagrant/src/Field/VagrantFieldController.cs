@@ -212,6 +212,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             (_itemOverlay, "chosen_icons", "hud_page_976"), (_itemOverlay, "icons", "hud_page_992"),
             (_itemOverlay, "button", "hud_page_944"), (_itemOverlay, "elements", "hud_page_1008"),
             (_itemOverlay, "labels", "hud_labels"), (_itemOverlay, "cursor", "hud_cursor"),
+            (_itemOverlay, "arrows_live", "hud_page_896"), (_itemOverlay, "arrows_idle", "hud_page_912"),
+            (_itemOverlay, "grey_cursor", "hud_page_928"),
             (_mapOverlay, "labels", "hud_labels"), (_mapOverlay, "buttons", "hud_page_944"),
             (_mapOverlay, "compass_rim", "hud_second_960_222"), (_mapOverlay, "compass_north", "hud_second_960_221"),
             (_mapOverlay, "compass_mark", "hud_second_1008_220"), (_mapOverlay, "compass_mark_lit", "hud_second_976_222"),
