@@ -17,7 +17,7 @@ namespace Solderen.Games.Vagrant.Field;
 /// and comes in through <see cref="IFieldMenuHost"/>; names, descriptions and layouts are read from the content data.</summary>
 public sealed class FieldMenuController
 {
-    // Menu sounds by sound number.
+    // Menu sounds by resident sound number (the title's cursor, select and cancel are 4, 5 and 6 on the same driver).
     public const int MenuChange = 4, MenuSelect = 5, MenuLeave = 6, MenuInvalid = 7;
 
     /// <summary>
