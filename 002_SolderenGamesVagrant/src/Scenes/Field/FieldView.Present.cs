@@ -399,6 +399,17 @@ public partial class FieldView
                 Done();
                 return Error.Ok;
             }
+            case "game.ending":
+                // As 001's event presenter and field: the game has ended and flag 0 plus one (at most
+                // 99) counts the clears; the clear is recorded and the sound stopped before the ending
+                // scene takes over. A kept (demonstration) field leaves the scene to its owner.
+                GameEnded = true;
+                Clears = Math.Min(99, FlagValue(0) + 1);
+                if (KeepScene) return Error.Ok;
+                RecordClear();
+                _driver.Stop(); _driver.StopAllSounds();
+                RunEnding(MapPercent(), TitleCount, ClearedSave(), GetTree());
+                return Error.Ok;
             case "pad.vibrate":
                 if (PartOr(args, "pattern", 0) < 0) Vibration.Stop();
                 else Vibration.Start(args["envelope"].AsGodotArray().Select(value => (byte)value.AsInt32()).ToArray(), 1);
@@ -417,5 +428,20 @@ public partial class FieldView
         // Authored frame counts are at the event rate, 30 a second unless the command says.
         command = command with { Awaited = awaited, FrameRate = PartOr(args, "frame_rate", 30f) };
         return Field.Present(in receipt, command, done => { if (awaited) _completions.Add(done); });
+    }
+
+    /// <summary>
+    /// Changes to the ending scene, then hands it the tally, the maps, the titles and the cleared
+    /// save. The save is made before the change, while the field's actors still stand; the tally
+    /// reads the record when the ending reaches its results. The field's sound driver goes with
+    /// the field, so the ending plays no menu sounds.
+    /// </summary>
+    async void RunEnding(int mapPercent, int titles, Godot.Collections.Dictionary cleared, SceneTree tree)
+    {
+        await GetNode<CalnoDex.SceneManager>("/root/SceneManager").ChangeScene(Ending.Ending.Scene, 0.4);
+        if (tree.CurrentScene is not Ending.Ending ending) return;
+        ending.Score = screen => screen.Reckon(EnemyKills, WeaponAttacks, MaxChain, Clears, TimeTrials.Count,
+            Clears > 0 ? BestClearMinutes : PlayFrames / 3600, StreakScore, OtherScore);
+        ending.MapPercent = mapPercent; ending.Titles = titles; ending.ClearSave = () => cleared;
     }
 }
