@@ -674,11 +674,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 
     void IFieldEventHost.StopMusic(string asset, bool waitForFade, in PresentationReceipt receipt)
     {
-        // fade_music_volume finishes the fade by stopping the same loop.
-        _musicAsset = "";
-        // The asset argument is not consulted; whatever is playing stops and the receipt completes
-        // at once.
-        _driver.Stop();
+        // fade_music_volume finishes the fade by stopping the same loop. Only the slot's own track
+        // stops (as the Godot field's stop does): another track, or none, plays on. The receipt
+        // completes at once.
+        if (asset == _musicAsset) { _musicAsset = ""; _driver.Stop(); }
         _events.Complete(receipt);
     }
 }
