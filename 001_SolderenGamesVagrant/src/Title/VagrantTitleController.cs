@@ -392,8 +392,8 @@ public sealed class VagrantTitleController : ITitleHost, IDisposable
     /// <summary>Collapses an RGBA title rectangle's colour channels to one index plane.</summary>
     private static RasterImage ToLuminancePlane(RasterImage src)
     {
-        // Indexed images are passed through unchanged.
-        if (src.Format == RasterFormat.Indexed8)
+        // One-byte images (indexed, or the conversion's R8 index planes) are passed through unchanged.
+        if (src.Format is RasterFormat.Indexed8 or RasterFormat.R8)
         {
             return src;
         }
