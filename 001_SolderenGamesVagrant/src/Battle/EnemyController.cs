@@ -1779,9 +1779,10 @@ namespace Solderen.Games.Vagrant.Battle
                 (nx, ny, nz) =>
                 {
                     int index = 0;
-                    // This counts the active platforms. They are searched from last to first,
+                    // This counts the platforms, switched off ones too, since PlatformState
+                    // and PlatformUnder index them all. They are searched from last to first,
                     // skipping the one the jump started on.
-                    foreach (var p in _host.ActivePlatforms) { index++; }
+                    while (_host.PlatformState(index) != null) { index++; }
                     for (int pi = index - 1; pi >= 0; pi--)
                     {
                         if (pi == under) { continue; }
@@ -1925,8 +1926,9 @@ namespace Solderen.Games.Vagrant.Battle
             }
             else
             {
-                // A walk command mid-script resets the lane setters and the
-                // detour bias.
+                // A walk command mid-script resets the walker's lane setters
+                // and detour bias, and gives it the new point.
+                m = m.Script;
                 m.StepHeight = 320;
                 m.StepReach = 3;
                 m.Routes = true;
