@@ -1122,7 +1122,7 @@ namespace Solderen.Games.Vagrant.Battle
             var m = c.Mind!;
             // The leap tile's reservation is dropped only when the tile is on the grid.
             if (_nav.InBounds(m.LeapTile)) { _nav.Reserve(m.LeapTile, on: false); }
-            if (m.Riding != 0) { _claimed &= -(1 << (_claimed & 31)); }
+            if (m.Riding != 0) { _claimed &= ~(1 << m.Riding); }
             m.Raised = false;
         }
 

@@ -17,15 +17,22 @@ public class EnemyPathTests
     {
         public BattleFighter Fighter;
         public List<(Vector3 Position, bool Off)> Platforms = [];
+        public List<((int, int), (int, int))> Docks = [];
+        public uint Link;
 
         protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
         {
-            "Fighters" => new List<BattleFighter> { Fighter },
+            "Fighters" or "get_AllCombatants" => new List<BattleFighter> { Fighter },
             "CombatantById" => Fighter,
             "PlatformUnder" => -1,
+            // Every platform stands waiting (elapsed 0) at its position.
             "PlatformState" => (int)args[0] < Platforms.Count
-                ? (Platforms[(int)args[0]].Position, Platforms[(int)args[0]].Position, -1, Platforms[(int)args[0]].Off)
+                ? (Platforms[(int)args[0]].Position, Platforms[(int)args[0]].Position, 0, Platforms[(int)args[0]].Off)
                 : null,
+            "get_Docks" => Docks,
+            // Zone 0 west of tile 8, zone 1 east of it, joined by one junction.
+            "TileZone" => (int)args[0] < 8 ? 0 : 1,
+            "ZoneLink" => Link,
             // As both hosts give it: the positions of the platforms not switched off.
             "get_ActivePlatforms" => Platforms.Where(p => !p.Off).Select(p => p.Position).ToList(),
             _ => method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null,
@@ -68,5 +75,33 @@ public class EnemyPathTests
 
         Assert.True(mind.Raised);
         Assert.Equal(2f, c.Body.Position.Y);
+    }
+
+    // A walker that claimed the platform waiting at its junction and then lands gives the claim
+    // up, so the next walker there boards the same platform, here the fourth (claim bit 5).
+    [Fact]
+    public void LandingRiderFreesItsPlatformForTheNextWalker()
+    {
+        var junction = new Vector3(2 * 128 + 64, 0, 2 * 128 + 64);
+        // Lands at once: aloft for 121 frames, walking and flying.
+        var (enemies, room, first) = Battle(new EnemyMind { Airborne = true, Aground = 121, Moves = 2 | 16 }, junction);
+        enemies.Nav.Survey(32, 32, (x, z) => 0L, (x, z) => 0, (x, z) => 0, [], false, null, null, 0);
+        for (int i = 0; i < 3; i++) room.Platforms.Add((new Vector3(4000, 0, 4000), true));
+        room.Platforms.Add((new Vector3(3 * 128 + 64, 0, 2 * 128 + 64), false));
+        for (int i = 0; i < 6; i++) room.Docks.Add(((31, 31), (31, 31)));
+        room.Docks.Add(((2, 2), (3, 2)));
+        room.Docks.Add(((6, 2), (5, 2)));
+        // The junction at tile (2, 2) boards a platform: x in bits 5-9, z in bits 0-4, bit 10.
+        room.Link = 2 << 5 | 2 | 1 << 10;
+
+        enemies.ScriptedWalk("enemy", 2000, 320);
+        enemies.StepScripted();
+        var next = new BattleFighter { Index = 2, Mind = new EnemyMind(), Body = new FieldActor("next", 1) { MapPosition = junction } };
+        room.Fighter = next;
+        enemies.ScriptedWalk("next", 2000, 320);
+        enemies.StepScripted();
+
+        Assert.Equal(5, first.Mind.Script.Riding);
+        Assert.Equal(5, next.Mind.Script.Riding);
     }
 }
