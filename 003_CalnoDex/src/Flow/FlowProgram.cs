@@ -120,8 +120,7 @@ public sealed class FlowProgram<TWorld, TPresentation>
         if (authored.TryGetProperty("when", out _) || authored.TryGetProperty("sustain", out _) ||
             authored.TryGetProperty("pause_when", out _) || authored.TryGetProperty("auto_start", out _) ||
             authored.TryGetProperty("repeatable", out _) || authored.TryGetProperty("enter", out _) ||
-            authored.TryGetProperty("on_end", out _) || authored.TryGetProperty("end_when", out _) ||
-            authored.TryGetProperty("interrupts", out _) || authored.TryGetProperty("start_action", out _))
+            authored.TryGetProperty("on_end", out _) || authored.TryGetProperty("end_when", out _))
         {
             Action<TWorld>? enter = null;
             Action<TWorld, FlowEndReason>? end = null;

@@ -91,6 +91,29 @@ public class FlowRuntimeTests
     }
 
     [Fact]
+    public void AuthoredThreads_WithAStartActionOrSkipInterrupts_StartAgainAfterTheyEnd()
+    {
+        using var thread = JsonDocument.Parse("""
+            {"id":"thread","start_action":"start_thread","entry":"a","nodes":{
+              "a":{"transitions":[{"automatic":true,"effects":[{"log":"thread"}],"end":"complete"}]}}}
+            """);
+        using var skippable = JsonDocument.Parse("""
+            {"id":"skippable","entry":"a","interrupts":[{"when":{"flag":"skip"},"to":"a"}],"nodes":{
+              "a":{"transitions":[{"automatic":true,"effects":[{"log":"skippable"}],"end":"complete"}]}}}
+            """);
+        var (runtime, world, _) = Run(FlowProgram<World, Cue>.Compile(thread.RootElement, new Bindings()),
+            FlowProgram<World, Cue>.Compile(skippable.RootElement, new Bindings()));
+
+        for (int pass = 0; pass < 2; pass++)
+        {
+            Assert.Equal(1, runtime.StartAction("start_thread"));
+            Assert.True(runtime.Start(1));
+            runtime.Drain();
+        }
+        Assert.Equal(["thread", "skippable", "thread", "skippable"], world.Log);
+    }
+
+    [Fact]
     public void AwaitedPresentation_HoldsTheFlowUntilItsReceiptCompletes()
     {
         var batch = new FlowPresentationBatch<World, Cue>([new(w => new Cue("walk"), true), new(w => new Cue("music"), false)]);
