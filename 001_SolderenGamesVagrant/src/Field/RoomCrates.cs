@@ -256,7 +256,7 @@ namespace Solderen.Games.Vagrant.Field
 
         /// <summary>Handles the action button at the front cell: puts a carried crate down
         /// there, lifts a crate of kind 4 or above, or pushes a lighter crate one cell onward
-        /// where <paramref name="floorAt"/> finds a floor above the crate's bottom, rolling it
+        /// where <paramref name="floorAt"/> finds a floor no higher than the crate's bottom, rolling it
         /// per <paramref name="nextRoll"/> when given. Kind 3 keeps sliding over equal floor,
         /// and a kind-1 crate is removed once its pushes run out.</summary>
         public CrateInteraction Interact(
@@ -334,9 +334,9 @@ namespace Solderen.Games.Vagrant.Field
 
             Vector3 ahead = new((frontX + stepX) * 128f + 64f, 0f, (frontZ + stepZ) * 128f + 64f);
             float? floorAhead = floorAt(ahead);
-            // A push needs a floor ahead whose Y is strictly smaller than the crate's Bottom,
-            // otherwise it is blocked. The crate takes that floor as its new Bottom.
-            if (floorAhead == null || floorAhead.Value >= target2.Bottom)
+            // A push needs a floor ahead whose Y is not smaller (not higher) than the crate's
+            // Bottom, otherwise it is blocked. The crate takes that floor as its new Bottom.
+            if (floorAhead == null || floorAhead.Value < target2.Bottom)
                 return new CrateInteraction(CrateAction.Blocked);
             float to = floorAhead.Value;
             target2.X += stepX;
