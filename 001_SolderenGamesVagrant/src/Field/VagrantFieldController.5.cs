@@ -381,8 +381,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _field.SetScreenFade(ScreenFadeMode.Subtract, 0f, 4f / 255f);
     }
 
+    // Only a platform deck or a crate top holds the player over a pit: FloorAt answers 32 on every
+    // pit tile, so it would always find support there.
     bool IFieldHost.HasFloorSupportUnderPlayer()
-        => Player is { } player && FloorAt(player.MapPosition) is not null;
+        => Player is { } player && (_mechanics.PlatformTop(player.MapPosition) ?? _crates.CrateTop(player.MapPosition)) is not null;
 
     void IFieldHost.FallInPit()
     {
@@ -502,8 +504,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     // release control and fade the screen out.
     bool IFieldMenuHost.Teleport(int destination)
     {
-        // Refused without control or without Ashley; nothing is spent then.
-        if (!Controlled || Battle?.Ashley is not { } ashley) return false;
+        // Refused without control, without Ashley or for a destination CanTeleport refuses (locked,
+        // silenced, too little MP); nothing is spent then.
+        if (!Controlled || !((IFieldMenuHost)this).CanTeleport(destination) || Battle?.Ashley is not { } ashley) return false;
         ashley.Mp -= FieldInventory.TeleportCost(_content, Zone, Map, destination);
         // The destination door takes Ashley's current facing.
         _door = FieldSession.TeleportDoor(_content, destination, ashley.Actor.Facing);
