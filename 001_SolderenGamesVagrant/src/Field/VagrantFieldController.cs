@@ -386,7 +386,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             _rain.PresentTo(_field, 128f, EffectLayer);
             _vibration.Step();
             // Platform group positions are converted to retail space before the field places them.
-            _mechanics.StepPlatforms(Player, null, (group, position) =>
+            // Living combatants standing on a platform ride it along with the player.
+            _mechanics.StepPlatforms(Player, index => Battle?.Combatants.Values.Where(c => c.Actor != Player && !c.Dead
+                && _mechanics.PlatformUnder(c.Actor.MapPosition) == index).Select(c => (IFieldActorBody)c.Actor) ?? [], (group, position) =>
                 _field.SetActorPosition(group.ToString(), Vector3.Transform(position, FieldActor.RetailSpaceMatrix), false));
             StepSwings();
             StepGroupScripts();
