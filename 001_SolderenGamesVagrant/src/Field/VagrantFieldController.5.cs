@@ -529,7 +529,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 if (SpawnEffect(visual, ashley, null, point: point) is { } shown)
                     Battle.HideHudFor(shown);
             }
-        }, () => [.. _mechanics.Platforms.Select(p => p.Position + new Vector3(0, p.Top, 0))],
+        }, _mechanics.PlatformPoints,
         (visual, point) =>
         {
             // Both interfaces stay hidden while the effect is shown.
