@@ -661,10 +661,12 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         var eventId = $"event_z{zone:d3}_m{map:d2}";
         // Resuming drops the room event and hands control to the player. Continuing leaves the
         // running event in charge. Otherwise the player gets control only when no event starts.
-        if (resume) { _events.Unload(); Controlled = true; return; }
+        // With no event to settle, FieldSession never hands control over, so the hand-over (the
+        // player shown again, the minimap's rooms) is made here.
+        if (resume) { _events.Unload(); Controlled = true; ((IFieldHost)this).EnterPlayerControl(); return; }
         if (continueEvent) { Controlled = false; return; }
         if (StartEvent(eventId)) Controlled = false;
-        else Controlled = true;
+        else { Controlled = true; ((IFieldHost)this).EnterPlayerControl(); }
     }
 
     private BattleHudController? BuildBattleHud()
