@@ -486,7 +486,7 @@ public sealed class BattleSession
         }
         resolver.Exchanges++;
         BattleResolution resolution = resolve(id, ashley, source, chain ? victimLimb : source.Struck);
-        if (resolution.Self != null) apply(resolution.Self, -1, true);
+        if (resolution.Self is { Nothing: false } self) apply(self, -1, true);
         foreach (BattleOutcome entry in resolution.Targets)
         {
             // Only a chain's damage is kept for the links that reckon from it.

@@ -186,8 +186,9 @@ public sealed partial class FieldBattle
     {
         if (Ashley == null) return;
         var record = _view.Content.Field.Action(id);
-        // Cost is paid only once the aim is confirmed, so cancelling the picker costs nothing.
-        if (!Pay(record, Ashley, true)) return;
+        // Cost is checked only once the aim is confirmed (Resolve pays it), so cancelling the
+        // picker costs nothing.
+        if (!Pay(record, Ashley, false)) return;
         _links = 0; _exchanges = 1;
         _resolution = Resolve(id, Ashley, Area(record, Ashley, target, limb, found), true);
         _view.Acted(id);
