@@ -412,20 +412,21 @@ public sealed class BattleSession
     }
 
     /// <summary>
-    /// The chain and defense window around a landing. Ashley's chain needs a living victim; her
-    /// defense needs her to be the victim. One press a link:
+    /// The chain and defense window around a landing. Ashley's chain needs a living victim and a
+    /// blow still in flight or landed; her defense needs her to be the victim. One press a link:
     /// graded by BattleResolver.GradeAbilityTiming, only grade 2 fires, and never the button of the
     /// link before. Returns true while the swing must wait for a press.
     /// </summary>
     public static bool StepAbilityWindow(BattleFighter attacker, BattleFighter victim, BattleFighter ashley, bool struck,
-        int[] chainSlots, int[] defenseSlots, int frames,
+        bool landed, BattleResolution blow, int[] chainSlots, int[] defenseSlots, int frames,
         ref int landAt, ref int chain, ref int lastButton, ref bool attempted, ref int lastGrade, ref int grades,
         Func<string, bool> pressed, Func<int> icon, Action<int> cue, Action<int, int> timing,
         Action<int, bool> useAbility, Action<bool> countAbilityPoint, Action<int> chains)
     {
         if (attacker == null || victim == null || ashley == null) return false;
+        // A missed blow closes the chain once it has landed.
         bool chaining = ReferenceEquals(attacker, ashley) && !victim.Dead && victim.Hp > 0
-            && Array.Exists(chainSlots, slot => slot != 0);
+            && (blow != null || landed) && Array.Exists(chainSlots, slot => slot != 0);
         bool defending = ReferenceEquals(victim, ashley) && Array.Exists(defenseSlots, slot => slot != 0);
         if (!chaining && !defending) return false;
         // Half-frames from the landing: the cue shows one frame before it.

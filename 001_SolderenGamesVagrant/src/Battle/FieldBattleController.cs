@@ -480,7 +480,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         // Copied into locals because properties cannot be passed by ref. They are written back
         // after the step.
         int lastGrade = LastGrade, grades = Grades;
-        bool done = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, ChainSlots, DefenseSlots, _frames,
+        bool done = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, _resolver.Landed, _blow, ChainSlots, DefenseSlots, _frames,
             ref _landAt, ref _chain, ref _lastButton, ref _attempted, ref lastGrade, ref grades, _pressed,
             () => _random.Next(8),
             margin =>

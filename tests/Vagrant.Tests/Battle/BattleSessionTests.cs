@@ -230,7 +230,7 @@ public class BattleSessionTests
         bool attempted = false;
         var used = new List<int>();
         string button = null;
-        bool Window(int frames) => BattleSession.StepAbilityWindow(ashley, enemy, ashley, true,
+        bool Window(int frames) => BattleSession.StepAbilityWindow(ashley, enemy, ashley, true, true, null,
             chain, defense, frames, ref landAt, ref links, ref lastButton, ref attempted, ref lastGrade, ref grades,
             b => b == button, () => 0, _ => { }, (g, i) => { }, (id, c) => used.Add(id), c => { }, c => { });
 

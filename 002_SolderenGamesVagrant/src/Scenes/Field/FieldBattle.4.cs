@@ -117,7 +117,7 @@ public sealed partial class FieldBattle
     {
         // Copied into locals because properties cannot be passed by ref, and written back after.
         int lastGrade = LastGrade, grades = Grades;
-        bool hold = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, ChainSlots, DefenseSlots, _frames,
+        bool hold = BattleSession.StepAbilityWindow(_attacker, _victim, Ashley, _struck, _landed, _blow, ChainSlots, DefenseSlots, _frames,
             ref _landAt, ref _chain, ref _lastButton, ref _attempted, ref lastGrade, ref grades, _pressed,
             () => _random.RandiRange(0, 7),
             window => _hud?.Cue(Ashley.Actor.Position - new Vector3(0, Crown(Ashley), 0), window, Project),
