@@ -113,9 +113,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         var ashley = Battle?.Ashley;
         if (ashley == null) return;
         Battle.EquipWeapon(ashley, weapon.Blade, weapon.Grip, weapon.Entry.Count > 0 ? FieldInventory.GemsOf(weapon) : null);
-        // This runs after EquipWeapon so Category reflects the new weapon. Categories 4 and 6 to 9
-        // drop the shield, the same set Wear refuses a shield with.
-        if (ashley.Category == 4 || (ashley.Category >= 6 && ashley.Category <= 9)) ((IFieldMenuHost)this).TakeOff(-3);
+        // This runs after EquipWeapon so Category reflects the new weapon. The two-handed
+        // categories 3 and 5 to 9 drop the shield, the same set Wear refuses a shield with.
+        if (WorkshopRules.IsTwoHanded(ashley.Category)) ((IFieldMenuHost)this).TakeOff(-3);
         if (_control != null && Battle.Drawn) _control.Set = ashley.BattleSet;
         ashley.OwnWeapon = weapon.Blade["asset"]?.GetValue<string>() ?? "";
         Arm(ashley, ashley.OwnWeapon, false);
@@ -146,7 +146,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         // model.
         if (limb == -2) return "The " + name + " cannot be worn.";
         // A shield cannot go over a two-handed weapon.
-        if (limb == -3 && Battle?.Ashley?.Category is 4 or >= 6 and <= 9)
+        if (limb == -3 && Battle?.Ashley?.Category is 3 or >= 5 and <= 9)
             return "A shield cannot be used with a two-handed weapon.";
         // This replaces whatever was on that limb without taking it off first.
         Inventory.EquippedArmour[limb] = record;
@@ -178,6 +178,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     void IFieldMenuHost.Refit(WeaponAssembly holder, bool inUse)
     {
         if (!inUse || Battle?.Ashley is not { } ashley) return;
+        // A worn shield is put on again with its gems; it is no weapon.
+        if (holder.IsShield) { FieldBattleController<FieldActor>.EquipArmour(ashley, -3, Inventory.EquippedArmour[-3]); return; }
         Battle.EquipWeapon(ashley, holder.Blade, holder.Grip, holder.Entry.Count > 0 ? FieldInventory.GemsOf(holder) : null);
         ashley.OwnWeapon = holder.Blade["asset"]?.GetValue<string>() ?? "";
         Arm(ashley, ashley.OwnWeapon, false);

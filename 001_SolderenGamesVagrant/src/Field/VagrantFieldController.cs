@@ -645,7 +645,12 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             if (Inventory.EquippedWeapon is { } equippedWeapon)
                 Battle.EquipWeapon(ashley, equippedWeapon.Blade, equippedWeapon.Grip,
                     equippedWeapon.Entry.Count > 0 ? FieldInventory.GemsOf(equippedWeapon) : null);
+            // Bare hands, as Unequip gives them, rather than the player record's weapon.
+            else if (Inventory.Unarmed) Battle.EquipWeapon(ashley, new JsonObject { ["category"] = 10, ["damage_type"] = 1 }, new JsonObject());
             foreach (var (slot, item) in Inventory.EquippedArmour) FieldBattleController<FieldActor>.EquipArmour(ashley, slot, item);
+            // The growth Grow recorded rides on the body the player record gives.
+            ashley.Strength += Inventory.Gains[0]; ashley.Intelligence += Inventory.Gains[1]; ashley.Agility += Inventory.Gains[2];
+            ashley.MaxHp += Inventory.Gains[3]; ashley.MaxMp += Inventory.Gains[4];
             if (_playerHp < 0) { ashley.Hp = ashley.MaxHp; ashley.Mp = ashley.MaxMp; }
             _control = new FieldPlayer(Player, FloorAt, Stairs) { Crowded = Battle.Crowded,
                 Ceiling = _collision.CeilingAt };
