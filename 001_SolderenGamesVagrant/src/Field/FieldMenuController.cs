@@ -1053,7 +1053,7 @@ public sealed class FieldMenuController
         // The bag-full flag compares the weapon count with the weapon tab's limit.
         var result = _workshop.Step(pressed, step, rows.Count, i => rows[i].Greyed, _blade != null, _grip != null,
             _assemblyGems.Count, Inv.BagCounts()[0] >= WorkshopRules.BagLimits[0],
-            SetupString(51), () => SetupHolders().IndexOf(_setupTarget!));
+            SetupString(51), () => SetupHolders().FindIndex(holder => holder.Entry == _setupTarget?.Entry));
         PlaySound(result.Sound);
         if (result.RepairSound) _host.MenuSound(13);
         // The stat page cycles 0, 1, 2.
