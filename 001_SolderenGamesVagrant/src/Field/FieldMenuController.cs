@@ -635,7 +635,9 @@ public sealed class FieldMenuController
     private static EquipStatPiece ReadPiece(JsonObject? record)
     {
         // Missing keys read as 0. Arrays are cut or zero-padded to fixed lengths (6 classes, 7
-        // affinities, 3 types), and only the first range value is used.
+        // affinities, 3 types), and only the first range value is used. The damage types are
+        // types 1 to 3, as battle indexes them by damage type and the status page shows them;
+        // type 0 is none.
         int Val(string key) => record?[key]?.GetValue<int>() ?? 0;
         int[] ReadArr(string key, int count)
         {
@@ -649,7 +651,7 @@ public sealed class FieldMenuController
         var range = record["range"] as JsonArray;
         return new EquipStatPiece(Val("dp"), Val("max_dp"), Val("pp"), Val("max_pp"), Val("strength"),
             Val("intelligence"), Val("agility"), range is { Count: > 0 } ? range[0]?.GetValue<int>() ?? 0 : 0,
-            Val("cost"), ReadArr("classes", 6), ReadArr("affinities", 7), ReadArr("types", 3));
+            Val("cost"), ReadArr("classes", 6), ReadArr("affinities", 7), ReadArr("types", 4)[1..]);
     }
     private ItemMenuStats SlotStats(int slot, object? thing)
     {
