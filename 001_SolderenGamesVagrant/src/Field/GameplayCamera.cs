@@ -229,7 +229,7 @@ public (float NearScale, float HideNear, Vector3 Eye, Vector3 Target, float Hori
     // With visibleLines 240 and projection 512 this is about 26.4 degrees, and about 17.8 at
     // projection 768.
     float horizontal = 2 * MathF.Atan(visibleLines / 2 / projection) * 180 / MathF.PI;
-    return (near, 64f / unitsPerMetre, eye, target, horizontal, 64f / unitsPerMetre, spriteLimit);
+    return (near, hiddenFirstPerson, eye, target, horizontal, 64f / unitsPerMetre, spriteLimit);
 }
     }
 }

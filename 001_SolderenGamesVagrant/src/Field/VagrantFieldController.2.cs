@@ -488,7 +488,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             HudShown,
             Options,
             Gameplay.Yaw,
-            Gameplay.Distance,
+            Gameplay.TargetDistance,
             MapPercent());
         // If the write fails, the save counters are left untouched.
         if (SaveCardStore.WriteCard(savesRoot, card, slot, location, save) <= 0) return false;

@@ -153,6 +153,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _arrivalHalf = half;
         LoadRoom(zone, map, false, false, false);
         EnteredMarker = marker;
+        // A room with no event handed control over inside LoadRoom, before the marker was known.
+        if (Controlled) _minimap.SetRooms(RoomDocument?["minimap"] as JsonArray, Inventory.Visited, f => _events.Flags[f] != 0, EnteredMarker);
         // Opens the fade at 4/255 per frame, so going from 1 to 0 takes 64 frames.
         _field.SetScreenFade(ScreenFadeMode.Subtract, 1f, -4f / 255f); // roomin
     }

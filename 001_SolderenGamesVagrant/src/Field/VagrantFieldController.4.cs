@@ -520,7 +520,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 				ash.Visible = true;
 			}
 			// With Controlled set, spawned effects read the gameplay camera instead of the display
-			// camera.
+			// camera. Control is handed over as FieldSession hands it (the minimap's rooms, a fresh
+			// player), which it no longer does once Controlled is set.
+			if (!Controlled) ((IFieldHost)this).EnterPlayerControl();
 			Controlled = true;
 			return;
 		}

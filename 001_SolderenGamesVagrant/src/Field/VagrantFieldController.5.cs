@@ -482,13 +482,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _systemBox.Text = text;
         _messageFrames = frames;
     }
-    void IFieldMenuHost.Announce(int index, string arg)
-    {
-        // Retail: a three-line box, text centred, at 120 field frames.
-        _systemBox.Open(3, 3, true);
-        _systemBox.Text = arg;
-        _messageFrames = AnnounceFrames;
-    }
+    // The menu's announcements (a spell learned, an item used) read the same announcement table
+    // as the battle's.
+    void IFieldMenuHost.Announce(int index, string arg) => ((IFieldBattleHost<FieldActor>)this).Announce(index, arg);
     string? IFieldMenuHost.ItemName(int id) => FieldInventory.ItemName(_content, id);
     private bool HasAsset(string name) =>
         (name.StartsWith("character_", StringComparison.Ordinal) || name.StartsWith("weapon_", StringComparison.Ordinal))

@@ -173,7 +173,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         int tileZ = (int)System.MathF.Floor(point.Z / 128f);
         return SaveCardStore.ToClearedSave(SaveCardStore.BuildSave(Zone, Map, tileX, tileZ, mover.Facing,
             i => i >= 0 && i < _events.Flags.Length ? _events.Flags[i] : 0, Inventory, Record, ashley,
-            Battle.Drawn, HudShown, Options, Gameplay.Yaw, Gameplay.Distance, MapPercent()));
+            Battle.Drawn, HudShown, Options, Gameplay.Yaw, Gameplay.TargetDistance, MapPercent()));
     }
 
     /// Steps the results and award screens, and lets the scene's pad-held
