@@ -210,7 +210,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     {
         if (Player is not { } ashley) return;
         Gameplay.Step(ashley.MapPosition, 0, false);
-        // World.EventCamera streams Gameplay's shared gp buffer — one view for event and controller alike.
+        // ApplyCamera hands the gameplay view over only under control, so the event's view is set here.
+        _field.CameraEye = Vector3.Transform(Gameplay.Eye, FieldActor.RetailSpaceMatrix);
+        _field.CameraTarget = Vector3.Transform(Gameplay.LookAt, FieldActor.RetailSpaceMatrix);
     }
 
     void IFieldHost.StepMessage() => StepMessage();
