@@ -604,9 +604,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             : subject.ParentActor != null ? subject.ParentActor.Light : FloorLight(subject);
         // A reappearing actor is made visible before the blend starts.
         if (reappear) { subject.Visible = true; subject.Apply(); }
-        // Mode 2 reappears and 1 vanishes; the tint and source colour are captured now, at the
-        // start.
-        _materialising[subject] = (reappear ? 2 : 1, 0, subject.Tinted, source);
+        // Stage 9 begins a reappearance and stage 6 a vanish (the stages StepMaterialise steps);
+        // the tint and source colour are captured now, at the start.
+        _materialising[subject] = (reappear ? 9 : 6, 0, subject.Tinted, source);
     }
 
     void IFieldEventHost.RedrawPlayerWeapon(in PresentationReceipt receipt, bool drawn, int set)
