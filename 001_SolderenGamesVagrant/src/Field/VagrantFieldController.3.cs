@@ -208,7 +208,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     {
         if (Player is not { } ashley) return;
         Gameplay.Step(ashley.MapPosition, 0, false);
-        // World.EventCamera streams Gameplay's shared gp buffer — one view for event and controller alike.
+        // One view for event and controller alike: the display camera is put on the gameplay
+        // camera each frame (as the Godot field snaps it), in the renderer's space.
+        _field.CameraEye = Vector3.Transform(Gameplay.Eye, FieldActor.RetailSpaceMatrix);
+        _field.CameraTarget = Vector3.Transform(Gameplay.LookAt, FieldActor.RetailSpaceMatrix);
     }
 
     void IFieldHost.StepMessage() => StepMessage();
