@@ -521,9 +521,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 			}
 			// With Controlled set, spawned effects read the gameplay camera instead of the display
 			// camera. Control is taken here, before the event settles, so FieldSession never makes
-			// the hand-over (the minimap's rooms, a fresh player controller): it is made here.
-			Controlled = true;
-			((IFieldHost)this).EnterPlayerControl();
+			// the hand-over (the minimap's rooms, a fresh player controller): it is made here, once.
+			if (!Controlled) { Controlled = true; ((IFieldHost)this).EnterPlayerControl(); }
 			return;
 		}
 		if (command.Field is CameraGuide guide)
