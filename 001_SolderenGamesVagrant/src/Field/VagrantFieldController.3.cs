@@ -153,6 +153,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _arrivalHalf = half;
         LoadRoom(zone, map, false, false, false);
         EnteredMarker = marker;
+        // A room with no event handed control over inside LoadRoom, before the marker was known.
+        if (Controlled) _minimap.SetRooms(RoomDocument?["minimap"] as JsonArray, Inventory.Visited, f => _events.Flags[f] != 0, EnteredMarker);
         // Opens the fade at 4/255 per frame, so going from 1 to 0 takes 64 frames.
         _field.SetScreenFade(ScreenFadeMode.Subtract, 1f, -4f / 255f); // roomin
     }
@@ -208,7 +210,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     {
         if (Player is not { } ashley) return;
         Gameplay.Step(ashley.MapPosition, 0, false);
-        // World.EventCamera streams Gameplay's shared gp buffer — one view for event and controller alike.
+        // One view for event and controller alike: the display camera is put on the gameplay
+        // camera each frame (as the Godot field snaps it), in the renderer's space.
+        _field.CameraEye = Vector3.Transform(Gameplay.Eye, FieldActor.RetailSpaceMatrix);
+        _field.CameraTarget = Vector3.Transform(Gameplay.LookAt, FieldActor.RetailSpaceMatrix);
     }
 
     void IFieldHost.StepMessage() => StepMessage();

@@ -173,7 +173,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         int tileZ = (int)System.MathF.Floor(point.Z / 128f);
         return SaveCardStore.ToClearedSave(SaveCardStore.BuildSave(Zone, Map, tileX, tileZ, mover.Facing,
             i => i >= 0 && i < _events.Flags.Length ? _events.Flags[i] : 0, Inventory, Record, ashley,
-            Battle.Drawn, HudShown, Options, Gameplay.Yaw, Gameplay.Distance, MapPercent()));
+            Battle.Drawn, HudShown, Options, Gameplay.Yaw, Gameplay.TargetDistance, MapPercent()));
     }
 
     /// Steps the results and award screens, and lets the scene's pad-held
@@ -604,9 +604,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             : subject.ParentActor != null ? subject.ParentActor.Light : FloorLight(subject);
         // A reappearing actor is made visible before the blend starts.
         if (reappear) { subject.Visible = true; subject.Apply(); }
-        // Mode 2 reappears and 1 vanishes; the tint and source colour are captured now, at the
-        // start.
-        _materialising[subject] = (reappear ? 2 : 1, 0, subject.Tinted, source);
+        // Stage 9 begins a reappearance and stage 6 a vanish (the stages StepMaterialise steps);
+        // the tint and source colour are captured now, at the start.
+        _materialising[subject] = (reappear ? 9 : 6, 0, subject.Tinted, source);
     }
 
     void IFieldEventHost.RedrawPlayerWeapon(in PresentationReceipt receipt, bool drawn, int set)
