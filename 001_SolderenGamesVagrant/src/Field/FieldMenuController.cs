@@ -39,8 +39,7 @@ public sealed class FieldMenuController
     /// </summary>
     private const int ItemOptionsCategory = 7;
     /// <summary>
-    /// Frames the container access waits. The same value is the display time of several system-box
-    /// messages.
+    /// The display time of several system-box messages.
     /// </summary>
     private const int CardAccessFrames = 90;
     private const int Assemble = 0;
@@ -636,7 +635,9 @@ public sealed class FieldMenuController
     private static EquipStatPiece ReadPiece(JsonObject? record)
     {
         // Missing keys read as 0. Arrays are cut or zero-padded to fixed lengths (6 classes, 7
-        // affinities, 3 types), and only the first range value is used.
+        // affinities, 3 types), and only the first range value is used. The damage types are
+        // types 1 to 3, as battle indexes them by damage type and the status page shows them;
+        // type 0 is none.
         int Val(string key) => record?[key]?.GetValue<int>() ?? 0;
         int[] ReadArr(string key, int count)
         {
@@ -650,7 +651,7 @@ public sealed class FieldMenuController
         var range = record["range"] as JsonArray;
         return new EquipStatPiece(Val("dp"), Val("max_dp"), Val("pp"), Val("max_pp"), Val("strength"),
             Val("intelligence"), Val("agility"), range is { Count: > 0 } ? range[0]?.GetValue<int>() ?? 0 : 0,
-            Val("cost"), ReadArr("classes", 6), ReadArr("affinities", 7), ReadArr("types", 3));
+            Val("cost"), ReadArr("classes", 6), ReadArr("affinities", 7), ReadArr("types", 4)[1..]);
     }
     private ItemMenuStats SlotStats(int slot, object? thing)
     {
@@ -788,7 +789,7 @@ public sealed class FieldMenuController
         // The callback discards one entry. It returns (refusal, false) when refused, or ("",
         // removed), where removed is true once the row left _boxEntries. A stack stays listed
         // until its count reaches 0.
-        var result = _box.Step(pressed, step, CardAccessFrames, BoxCandidates, selected =>
+        var result = _box.Step(pressed, step, MemoryCardState.AccessFrames, BoxCandidates, selected =>
         {
             var thing = _boxEntries[selected];
             string discarded = BoxDiscard(thing);
@@ -1054,7 +1055,7 @@ public sealed class FieldMenuController
         // The bag-full flag compares the weapon count with the weapon tab's limit.
         var result = _workshop.Step(pressed, step, rows.Count, i => rows[i].Greyed, _blade != null, _grip != null,
             _assemblyGems.Count, Inv.BagCounts()[0] >= WorkshopRules.BagLimits[0],
-            SetupString(51), () => SetupHolders().IndexOf(_setupTarget!));
+            SetupString(51), () => SetupHolders().FindIndex(holder => holder.Entry == _setupTarget?.Entry));
         PlaySound(result.Sound);
         if (result.RepairSound) _host.MenuSound(13);
         // The stat page cycles 0, 1, 2.
