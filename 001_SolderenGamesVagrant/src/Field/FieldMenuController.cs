@@ -39,7 +39,8 @@ public sealed class FieldMenuController
     /// </summary>
     private const int ItemOptionsCategory = 7;
     /// <summary>
-    /// The display time of several system-box messages.
+    /// Frames the container access waits. The same value is the display time of several system-box
+    /// messages.
     /// </summary>
     private const int CardAccessFrames = 90;
     private const int Assemble = 0;
@@ -789,7 +790,7 @@ public sealed class FieldMenuController
         // The callback discards one entry. It returns (refusal, false) when refused, or ("",
         // removed), where removed is true once the row left _boxEntries. A stack stays listed
         // until its count reaches 0.
-        var result = _box.Step(pressed, step, MemoryCardState.AccessFrames, BoxCandidates, selected =>
+        var result = _box.Step(pressed, step, CardAccessFrames, BoxCandidates, selected =>
         {
             var thing = _boxEntries[selected];
             string discarded = BoxDiscard(thing);
