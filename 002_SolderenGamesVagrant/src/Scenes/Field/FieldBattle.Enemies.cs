@@ -81,6 +81,7 @@ public sealed partial class FieldBattle : IEnemyBattleHost
         _enemies?.Nav.CountCrates(crates);
     }
 
+    public bool ScriptedWalk(string id, int x, int z) => Enemies.ScriptedWalk(id, x, z);
     public bool Scripted(string id) => Enemies.Scripted(id);
     public void StepScripted() => Enemies.StepScripted();
 

@@ -176,6 +176,25 @@ public partial class FieldView
                 FrameStep = PartOr(args, "blanks", 0);
                 Done();
                 return Error.Ok;
+            case "timer":
+            {
+                // Only a countdown loads the authored hours, minutes and seconds; an up-count or a
+                // stopped timer starts from zero (001's event rule).
+                Godot.Collections.Array time = args["time"].AsGodotArray();
+                _timer = !PartFlag(args, "running") ? 0 : PartFlag(args, "count_up") ? 1 : 2;
+                (_timerHours, _timerMinutes, _timerSeconds, _timerTicks) = _timer == 2
+                    ? (time[0].AsInt32(), time[1].AsInt32(), time[2].AsInt32(), 0) : (0, 0, 0, 0);
+                ShowTimer();
+                Done();
+                return Error.Ok;
+            }
+            case "timer.hold":
+                // A hold keeps the running mode for the release; a second hold keeps the first.
+                if (PartFlag(args, "held") && _timer != 0) (_heldTimer, _timer) = (_timer, 0);
+                else if (!PartFlag(args, "held") && _heldTimer != 0) (_timer, _heldTimer) = (_heldTimer, 0);
+                ShowTimer();
+                Done();
+                return Error.Ok;
             case "hud.show":
                 HudShown = PartFlag(args, "visible");
                 Done();
@@ -183,6 +202,12 @@ public partial class FieldView
             case "battle.count":
                 // The count goes to flag 177, the flag the ability command answers in.
                 SetFlag(177, Battle?.HostileCount() ?? 0);
+                return Error.Ok;
+            case "battle.suspend":
+                // Every fighter but Ashley holds still while suspended.
+                if (Battle is not null)
+                    foreach (var fighter in Battle.Combatants.Values)
+                        if (fighter != Battle.Ashley) fighter.Suspended = PartFlag(args, "suspended");
                 return Error.Ok;
             case "enemies.forget":
                 ForgetEnemies(PartOr(args, "zone", 0), PartOr(args, "map", 0));
@@ -219,6 +244,9 @@ public partial class FieldView
                         ref _returnSuppressed, ref _skipReturn))
                     return Error.Ok;
                 ReturnCamera(PartFlag(args, "immediate"));
+                return Error.Ok;
+            case "camera.pitch":
+                Gameplay.Pitch = PartOr(args, "pitch", GameplayCamera.DefaultPitch);
                 return Error.Ok;
             case "actor.spawn":
                 return Spawn(args);
@@ -287,6 +315,46 @@ public partial class FieldView
                 actor.MixSounds(PartOr(args, "mode", 0), PartOr(args, "pan", 0), PartOr(args, "volume", 0),
                     PartOr(args, "frames", 0), pan, depth);
                 return Error.Ok;
+            case "actor.sound":
+                // One of the listed sounds the actor's character has, picked uniformly.
+                foreach (EventActor speaker in Targets(args))
+                    if (args["sounds"].AsInt32Array().Select(sound => $"c{speaker.Character:X2}_{sound}_p128")
+                            .Where(_content.HasSound).ToArray() is { Length: > 0 } sounds)
+                        PlayActorSound(speaker, sounds[Random.Shared.Next(sounds.Length)]);
+                return Error.Ok;
+            case "actor.weapon":
+                foreach (EventActor each in Targets(args)) Battle?.SetWeapon(each.Id, PartOr(args, "mode", 0));
+                return Error.Ok;
+            case "actor.weapon_model":
+                // The actor's own weapon, or the model the event names.
+                foreach (EventActor each in Targets(args))
+                    if (Battle?.Combatants.GetValueOrDefault(each.Id) is { } armed)
+                        Arm(armed, PartFlag(args, "own") ? armed.OwnWeapon : args.GetValueOrDefault("asset", "").AsString());
+                Battle?.ShowWeapons();
+                Done();
+                return Error.Ok;
+            case "actor.redraw":
+                // Redraws are dropped while flag 172 is zero (001's event rule).
+                if (FlagValue(172) != 0) Battle?.SetWeapon("slot:0", PartFlag(args, "drawn") ? 1 : 0);
+                Done();
+                return Error.Ok;
+            case "actor.restore":
+                if (actor is not null && Battle?.Combatants.GetValueOrDefault(actor.Id) is { } restored) Battle.Restore(restored, -1);
+                return Error.Ok;
+            case "actor.defeated":
+                foreach (EventActor each in Targets(args))
+                    if (Battle?.Combatants.GetValueOrDefault(each.Id) is { } fighter) fighter.Dead = PartFlag(args, "defeated");
+                return Error.Ok;
+            case "actor.path":
+            {
+                // A skipped event drops the walker on the floor at the point instead (001's event rule).
+                if (actor is null) return Error.Ok;
+                Godot.Collections.Array point = args["position"].AsGodotArray();
+                int x = point[0].AsInt32(), z = point[1].AsInt32();
+                if (_skipRequested) actor.Position = new Vector3(x, FloorHeight(new Vector3(x, actor.Position.Y, z)), z);
+                else Battle?.ScriptedWalk(actor.Id, x, z);
+                return Error.Ok;
+            }
             case "room.group":
                 if (PartFlag(args, "hidden")) _hiddenGroups.Add(PartOr(args, "group", 0));
                 else _hiddenGroups.Remove(PartOr(args, "group", 0));
@@ -296,6 +364,25 @@ public partial class FieldView
                 if (args.ContainsKey("frozen")) _platformsFrozen = PartOr(args, "frozen", 0) != 0;
                 if (args.ContainsKey("hold")) _platformHold = PartOr(args, "hold", 0);
                 return Error.Ok;
+            case "room.platform":
+            {
+                // A platform switched off stops and its group hides with it.
+                int index = PartOr(args, "platform", 0);
+                if (index < 0 || index >= _platforms.Count) return Error.Ok;
+                _platforms[index].Off = !PartFlag(args, "on");
+                if (_platforms[index].Off) _hiddenGroups.Add(_platforms[index].Group);
+                else _hiddenGroups.Remove(_platforms[index].Group);
+                return Error.Ok;
+            }
+            case "room.animation":
+            {
+                // 001's room rule starts, or pauses and resumes, the group scripts and swings of the index.
+                RoomMechanics mechanics = new();
+                mechanics.GroupScripts.AddRange(_groupScripts);
+                mechanics.Swings.AddRange(_swings);
+                mechanics.TriggerAnimation(PartOr(args, "index", 0), PartFlag(args, "start"));
+                return Error.Ok;
+            }
             case "room.cutaway":
                 _cutaway = PartFlag(args, "enabled");
                 return Error.Ok;
@@ -319,6 +406,14 @@ public partial class FieldView
             case "sky.parallax":
                 _skyParallax = new Vector2(PartOr(args, "x", 0f), PartOr(args, "y", 0f));
                 return Error.Ok;
+            case "screen.transition":
+                // The fade the next door takes.
+                _transitionFade = (PartOr(args, "effect", 0), PartOr(args, "speed", 8));
+                return Error.Ok;
+            case "overlay.load":
+                try { Field.LoadScreenPictures(_content.Overlay(PartOr(args, "overlay", 0))); }
+                catch (Exception error) when (error is System.IO.IOException or System.IO.InvalidDataException) { Fail(error.Message); }
+                return Error.Ok;
             case "effect.play":
                 _eventEffect = PlayEffect(PartOr(args, "effect", 0), actor ?? Player, null);
                 return Error.Ok;
@@ -328,6 +423,10 @@ public partial class FieldView
             case "effect.wait":
                 // The receipt stays open until every effect is idle.
                 WaitFor(() => _effects.All(effect => effect.Idle));
+                return Error.Ok;
+            case "effect.stop":
+                // Each effect is cleared; one that is not armed finishes and leaves.
+                foreach (FieldEffect effect in _effects) effect.Clear();
                 return Error.Ok;
             case "music.load":
                 _musicSlots[PartOr(args, "slot", 0).ToString()] = args["music"].AsString();
@@ -358,6 +457,13 @@ public partial class FieldView
                 WaitFor(wait.Reached);
                 return Error.Ok;
             }
+            case "music.halt":
+                _musicAsset = "";
+                _driver.Stop();
+                return Error.Ok;
+            case "music.snapshot":
+                _driver.Snapshot();
+                return Error.Ok;
             case "sound.play":
                 PlaySound(args["sound"].AsString(), PartOr(args, "volume", 127), PartOr(args, "pan", -1), PartOr(args, "group", -1));
                 return Error.Ok;
@@ -368,6 +474,20 @@ public partial class FieldView
                 return Error.Ok;
             case "sound.reverb":
                 _driver.Reverb(PartOr(args, "value", 0));
+                return Error.Ok;
+            case "sound.ambient":
+                // A hold stops group 2 and keeps its resident loops to play again on release.
+                if (PartFlag(args, "held"))
+                {
+                    _heldAmbience.AddRange(_sounds.Where(sound => sound.Key.StartsWith("resident_", StringComparison.Ordinal))
+                        .Select(sound => sound.Value));
+                    _driver.StopSounds(2);
+                }
+                else
+                {
+                    foreach (string asset in _heldAmbience) PlaySound(asset, 127);
+                    _heldAmbience.Clear();
+                }
                 return Error.Ok;
             case "tile.block":
             {
