@@ -180,6 +180,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         player.Visible = true;
         // Every actor's weapon state is reset before a fresh FieldPlayer takes over.
         foreach (var actor in Actors.Values) actor.WeaponOut = null;
+        // A battle sphere left open when the event began is closed before the player moves again.
+        Battle?.EndSphere();
         _control = new FieldPlayer(player, FloorAt, Stairs)
         {
             // BTLMAP3.md §4: the sword set from the frame the battle draws it, and base- up- down-sword

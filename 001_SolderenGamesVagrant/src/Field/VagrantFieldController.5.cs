@@ -453,8 +453,10 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 
     void IFieldMenuHost.AfterCardLoaded(bool loaded)
     {
-        // Resume runs only when the load succeeded and produced data.
+        // Resume runs only when the load succeeded and produced data; a load that ends without a
+        // game (cancelled after game over) returns to the title.
         if (loaded && _menuCards.Loaded is not null) Resume(_menuCards.Loaded);
+        else _onReturnToTitle?.Invoke();
     }
 
     void IFieldMenuHost.CoverHud(bool hidden, bool window, bool banner) => Battle?.CoverHud(hidden, window, banner);
