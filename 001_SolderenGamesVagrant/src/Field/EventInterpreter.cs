@@ -889,24 +889,27 @@ public sealed class EventInterpreter : FlowStateSchema<EventInterpreter, EventCo
     private sealed record FrameStepSet(int Blanks) : FlowCommand;
     private sealed record ResultsMenuRequest(int Op) : FlowCommand;
 
-    private void CombineFlag(FlagCombine combine)
+    private void CombineFlag(FlagCombine combine) => CombineFlag(Flags, SetFlag, combine.Flag, combine.Other, combine.Operation);
+
+    /// <summary>The flag arithmetic of a combine over the given flags; the Godot field's events combine by it too.</summary>
+    internal static void CombineFlag(int[] flags, Action<int, int> setFlag, int flag, int other, int operation)
     {
-        // Every result is masked through SetFlag, so 3 - 5 stores 254.
-        int flag = combine.Flag, other = combine.Other, value = Flags[flag], operand = Flags[other];
-        switch (combine.Operation)
+        // Every result is masked through setFlag, so 3 - 5 stores 254.
+        int value = flags[flag], operand = flags[other];
+        switch (operation)
         {
-            case 0: SetFlag(flag, value + operand); break;
-            case 1: SetFlag(flag, value - operand); break;
-            case 2: SetFlag(flag, value * operand); break;
+            case 0: setFlag(flag, value + operand); break;
+            case 1: setFlag(flag, value - operand); break;
+            case 2: setFlag(flag, value * operand); break;
             // Division or remainder by zero leaves the flag unchanged.
-            case 3: if (operand != 0) SetFlag(flag, value / operand); break;
-            case 4: if (operand != 0) SetFlag(flag, value % operand); break;
-            case 5: SetFlag(flag, value & operand); break;
-            case 6: SetFlag(flag, value | operand); break;
-            case 7: SetFlag(flag, operand); break;
-            case 8: SetFlag(flag, Math.Abs(value - operand)); break;
+            case 3: if (operand != 0) setFlag(flag, value / operand); break;
+            case 4: if (operand != 0) setFlag(flag, value % operand); break;
+            case 5: setFlag(flag, value & operand); break;
+            case 6: setFlag(flag, value | operand); break;
+            case 7: setFlag(flag, operand); break;
+            case 8: setFlag(flag, Math.Abs(value - operand)); break;
             // Op 9 swaps the two flags; unknown ops do nothing.
-            case 9: SetFlag(flag, operand); SetFlag(other, value); break;
+            case 9: setFlag(flag, operand); setFlag(other, value); break;
         }
     }
 

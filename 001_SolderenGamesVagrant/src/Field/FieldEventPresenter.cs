@@ -187,17 +187,10 @@ public sealed class FieldEventPresenter(IFieldEventHost host)
             }
             case ActorMeasure measure:
             {
-                if (host.MeasureActors(measure.Actor, measure.Target) is { } distance)
-                {
-                    // The distance is truncated to whole units. With a bearing, the units are
-                    // capped at 255, and the angle is wrapped into 0..4095 and divided by 16. For
-                    // example, -1024 becomes 3072 and then 192. With no measurement, no flag
-                    // changes, but the receipt is still completed.
-                    var units = (int)(distance.Distance / measure.Unit);
-                    host.SetFlag(measure.Flag, measure.Bearing ? Math.Min(255, units) : units);
-                    if (measure.Bearing)
-                        host.SetFlag(measure.Flag + 1, (int)(((distance.Turn % 4096 + 4096) % 4096) / 16));
-                }
+                // With no measurement, no flag changes, but the receipt is still completed.
+                var values = MeasureFlagValues(host.MeasureActors(measure.Actor, measure.Target), measure.Unit, measure.Bearing);
+                for (var i = 0; i < values.Length; i++)
+                    host.SetFlag(measure.Flag + i, values[i]);
                 host.Complete(receipt);
                 return true;
             }
@@ -332,4 +325,16 @@ public sealed class FieldEventPresenter(IFieldEventHost host)
     /// </summary>
     internal static int[] TileFlagValues((int TileX, int TileZ)? tile)
         => tile is { } cell ? [cell.TileX, 0, cell.TileZ] : [255];
+
+    /// <summary>
+    /// An actor measure's flags: the distance is truncated to whole units. With a bearing, the
+    /// units are capped at 255, and the angle is wrapped into 0..4095 and divided by 16 for the
+    /// next flag. For example, -1024 becomes 3072 and then 192. With no measurement, no flag.
+    /// </summary>
+    internal static int[] MeasureFlagValues((float Distance, float Turn)? measured, int unit, bool bearing)
+    {
+        if (measured is not { } distance) return [];
+        var units = (int)(distance.Distance / unit);
+        return bearing ? [Math.Min(255, units), (int)(((distance.Turn % 4096 + 4096) % 4096) / 16)] : [units];
+    }
 }

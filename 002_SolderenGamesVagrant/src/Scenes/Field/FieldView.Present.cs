@@ -172,6 +172,10 @@ public partial class FieldView
                 SetFlag(PartOr(args, "flag", 0), Items.GetValueOrDefault(PartOr(args, "item", 0)));
                 Done();
                 return Error.Ok;
+            case "flag.combine":
+                EventInterpreter.CombineFlag(Flags, SetFlag, PartOr(args, "flag", 0), PartOr(args, "other", 0), PartOr(args, "operation", 0));
+                Done();
+                return Error.Ok;
             case "frame.step":
                 FrameStep = PartOr(args, "blanks", 0);
                 Done();
@@ -295,6 +299,18 @@ public partial class FieldView
                 int flag = PartOr(args, "flag", 0);
                 int[] values = FieldEventPresenter.TileFlagValues(actor is null ? null
                     : ((int)Mathf.Floor(actor.Position.X / 128f), (int)Mathf.Floor(actor.Position.Z / 128f)));
+                for (int i = 0; i < values.Length; i++) SetFlag(flag + i, values[i]);
+                Done();
+                return Error.Ok;
+            }
+            case "actor.measure":
+            {
+                // The distance in units to Flag, and the bearing to Flag+1 when asked (001's event rule).
+                int flag = PartOr(args, "flag", 0);
+                EventActor target = Actor(args, "target");
+                int[] values = FieldEventPresenter.MeasureFlagValues(actor is null || target is null ? null
+                    : (actor.Position.DistanceTo(target.Position), actor.FacingToward(target.Position)),
+                    PartOr(args, "unit", 0), PartFlag(args, "bearing"));
                 for (int i = 0; i < values.Length; i++) SetFlag(flag + i, values[i]);
                 Done();
                 return Error.Ok;
