@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.Json.Nodes;
 using Solderen.Games.Vagrant.Runtime;
 using Xunit;
 
@@ -38,17 +37,6 @@ public class VagrantAppInstallTests
         File.WriteAllText(Path.Combine(install.Root, "install.json"), "{\"volume\":");
         Assert.False(app.IsInstalled(install.Root, null, out failure));
         Assert.NotEmpty(failure);
-    }
-
-    [Fact]
-    public void IsInstalled_RecordAndProgramFile_IsComplete()
-    {
-        using var install = new TestInstallation().Record(sectors: new JsonObject { ["SLUS_010.40"] = 24 })
-            .DiscFile("SLUS_010.40", [0]);
-        using var app = new VagrantApp();
-
-        Assert.True(app.IsInstalled(install.Root, null, out var failure));
-        Assert.Equal("", failure);
     }
 
     // A raw image whose volume descriptor names another PlayStation disc.

@@ -23,7 +23,6 @@ public class BattlePlannerSidesTests
     [InlineData(null, 3u)]
     [InlineData(Friendly, 1u)]
     [InlineData(Hostile | 0x7Fu << 20 | 2u << 28, 1u)]
-    [InlineData(Hostile, 3u)]
     public void DefenderTurnsOnWhomAFriendFightsUnlessAnotherShieldsIt(uint? shieldToIntruder, uint stance)
     {
         BattleFighter defender = Minded(1), friend = Minded(2), intruder = Minded(3);

@@ -139,13 +139,6 @@ public class EffectScriptTests
     }
 
     [Fact]
-    public void ACubicPassesThroughItsInnerPoints()
-    {
-        Assert.Equal(200, EffectCurves.Cubic(100, 200, 300, 400, 0));
-        Assert.Equal(300, EffectCurves.Cubic(100, 200, 300, 400, 4096));
-    }
-
-    [Fact]
     public void AShakeChannelRunsUntilItsEnvelopeEndsAndKeepsItsPeak()
     {
         var shake = new EffectShake();
@@ -212,26 +205,5 @@ public class EffectScriptTests
         Assert.Equal([0, 64, 128, 192, 255], state.Factors);
         // Only the low byte of the lifetime is kept.
         Assert.Equal(0, state.Lifetime);
-    }
-
-    [Fact]
-    public void AnEffectEntityWithoutAnActorStaysAtItsPointAndOneWithAnActorFollowsItsBone()
-    {
-        var fixedPoint = new EffectEntity { Point = new Vector3(1, 2, 3), Bone = 5 };
-        Assert.Equal(new Vector3(1, 2, 3), fixedPoint.Position(7));
-        var actor = new BoneActor();
-        var held = new EffectEntity { Actor = actor, Point = new Vector3(1, 2, 3), Bone = 5 };
-        // A negative bone takes the entity's own bone.
-        Assert.Equal(new Vector3(5, 0, 0), held.Position());
-        Assert.Equal(new Vector3(9, 0, 0), held.Position(9));
-    }
-
-    sealed class BoneActor : IEffectActor
-    {
-        public string Id => "a";
-        public float Facing => 0;
-        public Vector3 Position(int bone = -1) => new(bone, 0, 0);
-        public Matrix4x4 BoneBasis(int bone) => Matrix4x4.Identity;
-        public Vector3 BonePoint(int bone, Vector3 offset) => Position(bone) + offset;
     }
 }

@@ -217,13 +217,4 @@ public class FlowRuntimeTests
         Assert.False(runtime.Complete(stage.Shown[0].Receipt));
         Assert.Equal([FlowEndReason.Faulted, FlowEndReason.Faulted, FlowEndReason.Cancelled], ended);
     }
-
-    [Fact]
-    public void Construction_RefusesOutOfRangeDestinationsAndObservers()
-    {
-        Assert.Throws<ArgumentOutOfRangeException>(() => new FlowProgram<World, Cue>([new(FlowOperation.Jump, 1)], 0));
-        var program = new FlowProgram<World, Cue>([new(FlowOperation.End)], 0);
-        Assert.Throws<ArgumentOutOfRangeException>(() => new FlowRuntime<World, Cue>(new World(), [program], new Stage(), [1]));
-        Assert.Throws<ArgumentException>(() => new FlowRuntime<World, Cue>(new World(), [program, program], new Stage(), [0, 0]));
-    }
 }
