@@ -26,6 +26,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                     _balloons.Remove(open.Box);
                     RedrawBalloons();
                     _field.CloseDialogue("box" + open.Box);
+                    _rectangles.Remove(open.Box);
                     if (receipt.Awaited) _events.Complete(receipt);
                     break;
                 }
@@ -59,6 +60,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                     {
                         // A repeated header/bytes write changes the live blob.
                         _field.CloseDialogue("box" + open.Box);
+                        _rectangles.Remove(open.Box);
                         // Replaces any balloon in this slot. Age 0 restarts its open animation,
                         // and shade 1 is full tone.
                         _balloons[open.Box] = new ActiveBalloon
@@ -77,6 +79,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                         RedrawBalloons();
                         _field.OpenDialogue("box" + open.Box, open.Text.Text, new(
                             new(geometry.X, geometry.Y), new(geometry.Width, geometry.Height), false, false));
+                        _rectangles.Add(open.Box);
                     }
                 }
                 if (open.Awaited)
@@ -97,6 +100,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                     {
                         _balloons.Remove(box);
                         _field.CloseDialogue("box" + box);
+                        _rectangles.Remove(box);
                     }
                 }
                 RedrawBalloons();
@@ -108,9 +112,9 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 break;
             case DialogueChoose choose:
                 // When no choice can begin, the receipt completes with a null choice so the event
-                // does not wait forever.
+                // does not wait forever. Any open box can be an option, balloon or rectangle.
                 if (!_session.BeginChoice(receipt, choose.Mask, choose.InitialIndex,
-                    box => _balloons.ContainsKey(box), _events.DialogueBoxY, ShowChoice))
+                    box => _balloons.ContainsKey(box) || _rectangles.Contains(box), _events.DialogueBoxY, ShowChoice))
                     _events.CompleteDialogueChoice(receipt, null);
                 break;
 
@@ -120,6 +124,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             case DialogueSkipped skipped:
                 _systemBox.Text = "";
                 _balloons.Clear();
+                _rectangles.Clear();
                 RedrawBalloons();
                 for (int box = 0; box < 8; box++)
                     _field.CloseDialogue("box" + box);

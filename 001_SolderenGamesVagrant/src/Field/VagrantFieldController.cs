@@ -31,6 +31,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     private IPortableFieldPresentation _field = null!;
 
     private readonly Dictionary<int, ActiveBalloon> _balloons = new();
+    // Boxes open as plain rectangles on the field presentation.
+    private readonly HashSet<int> _rectangles = new();
     private readonly OverlayLayer _balloonLayer;
     private readonly OverlayLayer _dimLayer;
     private JsonObject? _scriptBalloons;
@@ -392,8 +394,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
                 _field.SetActorPosition(group.ToString(), Vector3.Transform(position, FieldActor.RetailSpaceMatrix), false));
             StepSwings();
             StepGroupScripts();
+            // StepControl steps the message timer itself, once a tick.
             _session.StepControl(this);
-            StepMessage();
             StepCrates();
             StepEffects();
             if (_trails.ActiveCount > 0) StepTrails();
@@ -565,7 +567,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _field.SetScreenBackground(new(0, 0, 0, 255));
         LoadTextureFrames(RoomDocument, textures);
         // When an event continues across rooms, its balloons and pending choice survive the load.
-        if (!continueEvent) { _balloons.Clear(); _dialogueOverlay.ClearLayer("balloons"); _session.ClearChoice(); }
+        if (!continueEvent) { _balloons.Clear(); _rectangles.Clear(); _dialogueOverlay.ClearLayer("balloons"); _session.ClearChoice(); }
         _litCrate = null;
         _field.PrepareEnvironment();
         _field.SetRoomNearFaces(roomNear);
