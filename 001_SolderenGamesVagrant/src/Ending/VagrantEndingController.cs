@@ -127,6 +127,6 @@ public sealed class VagrantEndingController : IDisposable
         _disposed = true;
         _stopMusic();
         _screenHost.Clear();
-        _overlay.ClearLayer("results");
+        _overlay.ClearLayer("results_prompt");
     }
 }

@@ -192,8 +192,9 @@ public sealed class SystemBoxState
             if (fontSheet is not null)
             {
                 // The font sheet path positions each line by its text top less 2, while the
-                // overlay text path below uses the baseline.
-                fontSheet.Draw(layer, fontId, _lines[i], x, TextTop - 2 + (LineHeight * i), null, Centred, false, 1f);
+                // overlay text path below uses the baseline. A centred line starts at LineX,
+                // floored, so an odd width never lands on a half pixel.
+                fontSheet.Draw(layer, fontId, _lines[i], LineX(fontSheet.Measure(_lines[i])), TextTop - 2 + (LineHeight * i), null, false, false, 1f);
             }
             else
             {
