@@ -39,8 +39,8 @@ public sealed partial class FieldMenu : PanelContainer
                 wornBlade = wornWeapon?.GetValueOrDefault("blade", new Godot.Collections.Dictionary()).AsGodotDictionary(),
                 wornGrip = wornWeapon?.GetValueOrDefault("grip", new Godot.Collections.Dictionary()).AsGodotDictionary();
             // Classes and affinities come from the blade, but types come from the grip. The counts
-            // 6, 7 and 3 are the lengths asked for on each page.
-            int[] weaponTypes = _statPage switch { 0 => Numbers(blade, "classes", 6), 1 => Numbers(blade, "affinities", 7), _ => Numbers(grip, "types", 3) };
+            // 6, 7 and 3 are the lengths asked for on each page; the types are damage types 1-3.
+            int[] weaponTypes = _statPage switch { 0 => Numbers(blade, "classes", 6), 1 => Numbers(blade, "affinities", 7), _ => Numbers(grip, "types", 4)[1..] };
             Godot.Collections.Array jumps = blade?.GetValueOrDefault("range", new Godot.Collections.Array()).AsGodotArray(),
                 wornJumps = wornBlade?.GetValueOrDefault("range", new Godot.Collections.Array()).AsGodotArray();
             int reach = ashley?.Reach ?? 0;
@@ -67,7 +67,7 @@ public sealed partial class FieldMenu : PanelContainer
 
         // The armour is compared on the same stat page as the weapon, but all three lists come
         // from the item itself.
-        int[] armourTypes = _statPage switch { 0 => Numbers(thing, "classes", 6), 1 => Numbers(thing, "affinities", 7), _ => Numbers(thing, "types", 3) };
+        int[] armourTypes = _statPage switch { 0 => Numbers(thing, "classes", 6), 1 => Numbers(thing, "affinities", 7), _ => Numbers(thing, "types", 4)[1..] };
         Godot.Collections.Dictionary worn = Worn(slot);
         // Slot 7 takes no bonus from key -1; every other armour slot passes that entry to Bonus on
         // both sides.

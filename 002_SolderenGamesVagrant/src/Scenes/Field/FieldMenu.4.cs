@@ -296,7 +296,7 @@ public sealed partial class FieldMenu : PanelContainer
                     if (_setupCommand == 4) { _setup = 0; _setupCursor = 4; break; }  // back to the menu
                     // Returning to the holder list puts the cursor back on the weapon that was
                     // just used, or on the first row if it is gone.
-                    _setup = 2; _setupCursor = System.Math.Max(0, SetupHolders().IndexOf(_setupTarget)); _setupTarget = null; break;
+                    _setup = 2; _setupCursor = System.Math.Max(0, SetupHolders().FindIndex(holder => holder["entry"].AsGodotDictionary().RecursiveEqual(_setupTarget["entry"].AsGodotDictionary()))); _setupTarget = null; break;
                 case 11:  // canceling a container choice preserves the existing blade as a holder would
                 case 12:
                 case 13:
@@ -424,7 +424,7 @@ public sealed partial class FieldMenu : PanelContainer
                 break;
             case 3:
                 _setupNote = _view.Attach(_setupTarget, _view.Gems()[index]);
-                _setup = 2; _setupCursor = System.Math.Max(0, SetupHolders().IndexOf(_setupTarget)); _setupTarget = null;
+                _setup = 2; _setupCursor = System.Math.Max(0, SetupHolders().FindIndex(holder => holder["entry"].AsGodotDictionary().RecursiveEqual(_setupTarget["entry"].AsGodotDictionary()))); _setupTarget = null;
                 break;
             case 4:
                 if (_setupCommand == 4)  // the maintenance menu
