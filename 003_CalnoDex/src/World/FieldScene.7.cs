@@ -13,14 +13,7 @@ public partial class FieldScene : Node3D {
                 || !float.IsFinite(value))
             return Error.InvalidParameter;
         _presentation?.RestorePresentationPoses();
-        var previous = component switch {
-            CameraPart.Scale => CameraScale,
-            CameraPart.Orbit => OrbitHeading,
-            CameraPart.Pitch => OrbitPitch,
-            CameraPart.Focal => Camera.Fov,
-            CameraPart.Projection => 1f / Mathf.Tan(Mathf.DegToRad(Camera.Fov) / 2f),
-            _ => CameraRoll
-        };
+        var previous = CameraScalar(component);
         var start = previous;
         var destination = relative ? start + value : value;
         // A relative add can overflow. Adding float.MaxValue to a large value gives infinity,
@@ -55,6 +48,16 @@ public partial class FieldScene : Node3D {
         var transition = new CameraTrack(start, destination, PresentationTick, ticks, component == CameraPart.Orbit, ease);
         return ReplaceCameraTrack(component, transition, receipt, completed);
     }
+
+    /// <summary>The camera scalar a part names, as a scalar track reads and writes it.</summary>
+    private float CameraScalar(CameraPart component) => component switch {
+        CameraPart.Scale => CameraScale,
+        CameraPart.Orbit => OrbitHeading,
+        CameraPart.Pitch => OrbitPitch,
+        CameraPart.Focal => Camera.Fov,
+        CameraPart.Projection => 1f / Mathf.Tan(Mathf.DegToRad(Camera.Fov) / 2f),
+        _ => CameraRoll
+    };
 
     public Error GuideCamera(CameraPart component, Vector3 end, int ticks, CameraEase ease, CameraPath path,
             in PresentationReceipt receipt = default, CameraCompletion completed = null, bool followsStaged = false) {

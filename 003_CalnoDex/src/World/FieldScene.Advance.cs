@@ -74,15 +74,7 @@ public partial class FieldScene
             bool done;
             if (track.Kind == CameraTrackKind.Scalar)
             {
-                float value = (CameraPart)part switch
-                {
-                    CameraPart.Scale => CameraScale,
-                    CameraPart.Orbit => OrbitHeading,
-                    CameraPart.Pitch => OrbitPitch,
-                    CameraPart.Focal => Camera.Fov,
-                    CameraPart.Projection => 1f / Mathf.Tan(Mathf.DegToRad(Camera.Fov) / 2f),
-                    _ => CameraRoll
-                };
+                float value = CameraScalar((CameraPart)part);
                 done = track.Advance(ref value, PresentationTick);
                 switch ((CameraPart)part)
                 {
