@@ -129,7 +129,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     bool IFieldHost.BattleBusy => Battle?.Busy ?? false;
     bool IFieldHost.BattleDrawn => Battle?.Drawn ?? false;
     bool IFieldHost.BattleGameOver => Battle?.GameOver ?? false;
-    bool IFieldHost.HasGameOverEvent => _content.Data("event_gameover") is not null;
+    bool IFieldHost.HasGameOverEvent => _content.Data("event_evt0000") is not null;
     bool IFieldHost.HasBattle => Battle is not null;
     BattleFighter IFieldHost.Ashley => Battle?.Ashley;
     Vector3 IFieldHost.PlayerPosition => Player?.MapPosition ?? Vector3.Zero;
@@ -412,7 +412,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
 
     /// <summary>CmdUpdateHP death latch: the death script plays accept + music
     /// silence(200,60) at frame 20, breakLSE at 30, then Jump hands $MINIGAME2:game_over.</summary>
-    void IFieldHost.StartGameOverEvent() => StartEvent("event_gameover");
+    void IFieldHost.StartGameOverEvent() => StartEvent("event_evt0000");
     void IFieldHost.ShowGameOverNotice() => _systemBox.Text = "GAME OVER";
     void IFieldHost.StepPlayerLocomotion(float pace, Vector2 stick, bool walk, bool jump)
     {

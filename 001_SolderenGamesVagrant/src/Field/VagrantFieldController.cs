@@ -489,12 +489,12 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         if (reloadZone || zone != Zone) _events.BeginZone(resume);
         _events.BeginRoom(resume, continueEvent);
         // HP, MP and the drawn state must be captured here, before Battle is cleared below, so the
-        // player carries them into the new room.
+        // player carries them into the new room. A resume keeps the save's, which Resume set.
         var ashley0 = Battle?.Ashley;
         if (ashley0 != null)
         {
             RememberEnemies();
-            _playerHp = ashley0.Hp; _playerMp = ashley0.Mp; _playerDrawn = Battle!.Drawn;
+            if (!resume) { _playerHp = ashley0.Hp; _playerMp = ashley0.Mp; _playerDrawn = Battle!.Drawn; }
         }
         Zone = zone; Map = map;
         var documentId = $"field_z{zone:d3}_m{map:d2}";
