@@ -312,7 +312,7 @@ public sealed partial class FieldBattle
             if (existing == null)
             {
                 if (!_view.Field.Actors.TryGetValue(id, out var node)) continue;     // The object never rose this visit.
-                existing = new Combatant { Actor = new EventActor(id, -1, node), Name = _view.Content.Data("battle_text").GetValueOrDefault("cube", "").AsString(),
+                existing = new Combatant { Actor = new EventActor(id, -1, node), Name = _view.Content.Has("battle_text") ? _view.Content.Data("battle_text").GetValueOrDefault("cube", "").AsString() : "",
                     Hp = 1, MaxHp = 1, Cube = true, CubeKind = kind };
                 // The lowest free index from 2 upward: the target scans only indices below 16.
                 var taken = new HashSet<int>();

@@ -118,8 +118,8 @@ public sealed partial class FieldMenu : PanelContainer
             if (refused)
             {
                 _view.MenuSound(7);
-                var text = _view.Content.Data("battle_text");
-                _view.Message(SystemBox.Fill(
+                var text = _view.Content.Has("battle_text") ? _view.Content.Data("battle_text") : null;
+                _view.Message(text == null ? "" : SystemBox.Fill(
                     text["menu_refusal"].AsGodotDictionary(), new[] { text["menu_reasons"].AsGodotArray()[2].AsGodotDictionary()["text"].AsString() }, null), 1, 4, 90, false);
                 _artsRefused = true;
                 RefreshPage();

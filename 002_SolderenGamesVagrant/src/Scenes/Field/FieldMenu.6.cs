@@ -279,7 +279,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 			string above = "";
 			if (_statusChosen < 6 && _statusChosen < limbs.Count)
 			{
-				var partNames = _view.Content.Data("battle_text")["parts"].AsGodotArray();
+				var partNames = _view.Content.Has("battle_text") ? _view.Content.Data("battle_text")["parts"].AsGodotArray() : new Array();
 				int part = FieldBattle.PartNameIndex(who, IndexOfLimb(who, _statusChosen));
 				string partName = part < 0 || part >= partNames.Count
 						? ""

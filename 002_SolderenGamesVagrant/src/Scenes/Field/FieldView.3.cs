@@ -247,7 +247,7 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
                 return;
             }
             ReadRoomFaces(document);
-            Field.DialogueFont = _content.BitmapFont("dialogue_font");
+            if (_content.Has("dialogue_font")) Field.DialogueFont = _content.BitmapFont("dialogue_font");
             Field.DialoguePixelAspect = PixelAspect;
             // Command-driven shots run at the engine's projection;
             // the rotation module's idle ones at 50 degrees.

@@ -65,7 +65,7 @@ public partial class FieldView:Node3D,IScenePresentation,IFlowPresentation<Event
    int[] Indices(Godot.Collections.Array polygon){List<int> values=new(){polygon[0].AsInt32(),polygon[1].AsInt32(),polygon[2].AsInt32()};if(polygon[3].AsInt32()!=255)values.Add(polygon[3].AsInt32());return values.ToArray();}
    // Balloon data and paper texture are loaded once and cached; on a read or data error the fields
    // stay null, so the next call tries again and this one yields no balloon.
-   try{_balloonShapes??=_content.Data("dialogue_balloons");_paper??=_content.ScreenTexture(_balloonShapes["paper"].AsString(),false);}catch(Exception error) when(error is IOException or InvalidDataException){Fail(error.Message);return (null,0);}
+   try{if(!_content.Has("dialogue_balloons"))return (null,0);_balloonShapes??=_content.Data("dialogue_balloons");_paper??=_content.ScreenTexture(_balloonShapes["paper"].AsString(),false);}catch(Exception error) when(error is IOException or InvalidDataException){Fail(error.Message);return (null,0);}
    // Size 1 always uses shape 0 and size 5 shape 2; other sizes take the shape index from bits 8
    // to 11.
    int size=flags&15;int index=size==1?0:size==5?2:flags>>8&15;Godot.Collections.Array shapes=_balloonShapes["shapes"].AsGodotArray();
