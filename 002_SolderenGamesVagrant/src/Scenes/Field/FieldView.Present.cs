@@ -100,6 +100,8 @@ public partial class FieldView
                 // An undefined box is the default 288 by 56 box at (16, 136).
                 Godot.Collections.Dictionary geometry = _boxes.GetValueOrDefault(box) ?? new Godot.Collections.Dictionary
                     { ["x"] = 16, ["y"] = 136, ["width"] = 288, ["height"] = 56, ["flags"] = 0 };
+                // A box anchored to a speaker is placed over it before it opens, as 001's field does.
+                Anchor(geometry);
                 int flags = PartOr(geometry, "flags", 0);
                 if ((flags & 0x0F) == 4)
                 {
@@ -488,6 +490,20 @@ public partial class FieldView
                 else if (args.ContainsKey("group")) _driver.StopSounds(PartOr(args, "group", 0));
                 else if (args.ContainsKey("sound")) StopSound(args["sound"].AsString());
                 return Error.Ok;
+            case "sound.volume" or "sound.pan":
+            {
+                // A group slide comes before a single sound's, which slides only a sound started by
+                // name (001's event presenter).
+                bool panning = type == "sound.pan";
+                int value = PartOr(args, panning ? "pan" : "volume", 0), frames = PartOr(args, "frames", 0);
+                if (args.ContainsKey("group")) _driver.SlideGroup(PartOr(args, "group", 0), panning, value, frames);
+                else if (_sounds.TryGetValue(args.GetValueOrDefault("sound", "").AsString(), out string sound))
+                {
+                    var (bank, data, vag, _, _) = _content.Sound(sound);
+                    _driver.SlideSound(bank, data, vag, panning, value, frames);
+                }
+                return Error.Ok;
+            }
             case "sound.reverb":
                 _driver.Reverb(PartOr(args, "value", 0));
                 return Error.Ok;
