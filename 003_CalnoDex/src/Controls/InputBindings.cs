@@ -9,6 +9,7 @@ namespace CalnoDex.Controls;
 ///     Rebindable input actions for keyboard and controller, saved to the preferences
 ///     file and reset to their built-in bindings on request.
 /// </summary>
+[ScriptPath("res://addons/calnodex/runtime/controls/InputBindings.cs")]
 public partial class InputBindings : Node
 {
     /// <summary>

@@ -5,6 +5,7 @@ using Godot;
 namespace CalnoDex.Display;
 
 /// Window presentation and rendering preferences.
+[ScriptPath("res://addons/calnodex/runtime/display/DisplaySettings.cs")]
 public partial class DisplaySettings : Node
 {
     /// Preferences written to the launcher's `settings.cfg`.

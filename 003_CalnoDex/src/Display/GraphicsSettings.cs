@@ -7,6 +7,7 @@ namespace CalnoDex.Display;
 /// Scene-static Graphics tab adapter. It never mutates presentation scenes or
 /// active rooms; all controls edit and publish DisplaySettings.
 /// </summary>
+[ScriptPath("res://addons/calnodex/runtime/display/GraphicsSettings.cs")]
 public partial class GraphicsSettings : GridContainer
 {
     private DisplaySettings _settings;
