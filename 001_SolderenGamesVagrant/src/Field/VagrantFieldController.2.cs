@@ -502,6 +502,8 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _inventoryLoaded = true;
         // A load from the field's menus replaces the live inventory and record; restored onto them it would add to them.
         Inventory = new FieldInventory(); Record = new PlayRecord();
+        // The field session starts afresh too, so the replaced game's game over and enemy memory are not kept.
+        _session = new FieldSession();
         var state = SaveCardStore.RestoreSave(save, _events.Flags, Inventory, Record);
         PlayFrames = Record.PlayFrames;
         _playerHp = state.PlayerHp;

@@ -58,7 +58,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     private readonly IScreenOverlay _battleHudOverlay;
     private readonly IScreenOverlay _dialogueOverlay;
     private readonly IModelPreviewStage? _previewStage;
-    private readonly FieldSession _session;
+    private FieldSession _session;
     private readonly EventInterpreter _events;
     private readonly FieldEventPresenter _eventPresenter;
     private readonly FieldMenuController _menu;
