@@ -559,6 +559,7 @@ public class BattleFighter
 			// Seven percent of intelligence, rounded down. For example, intel 150 gives 10,
 			// negated for 19. Armour with Id 0 and the accessory are left unchanged. GearShift is
 			// stored so that ClearStatus removes exactly this amount.
+			ClearStatus(bit == 19 ? 20 : 19, rules);
 			GearShift = Math.Max(0, intel * 7 / 100) * (bit == 19 ? -1 : 1);
 			Blade.Strength += GearShift;
 			Shield.Strength += GearShift;
@@ -762,7 +763,7 @@ public class BattleFighter
 		if (Has(16))
 			Hp = Math.Max(0, Hp - slow / rules.Status(BattleStatus.Bit(16)).Pulse * (MaxHp * 5) / 100);
 		if (Has(13))
-			Hp = Math.Max(0, Hp + slow / rules.Status(BattleStatus.Bit(13)).Pulse * (MaxHp * 5) / 100);
+			Hp = Math.Min(MaxHp, Math.Max(0, Hp + slow / rules.Status(BattleStatus.Bit(13)).Pulse * (MaxHp * 5) / 100));
 		for (int track = 0; track < 5; track++)
 		{
 			uint members = rules.StatusGroup(track);
