@@ -304,7 +304,7 @@ public sealed class EnemyMind
         HopReach = (FlagsA & 8) != 0 ? SpeedA << 7 : ((FlagsB & 8) != 0 ? SpeedB << 7 : 0);
         // long keeps the square from overflowing. Reach plus 64 must stay within sight: a
         // SightSquared of 102400 has root 320, giving 256.
-        if ((long)(HopReach - 64) * (HopReach - 64) > SightSquared)
+        if ((long)(HopReach + 64) * (HopReach + 64) > SightSquared)
             HopReach = field.Root(SightSquared) - 64;
         return (int)(ai >> 21) & 3;
     }
