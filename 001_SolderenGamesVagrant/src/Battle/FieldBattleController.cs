@@ -1356,7 +1356,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
     BattleFighter[] IEnemyBattleHost.Breakables => _breakables;
     BattleFighter IEnemyBattleHost.CombatantById(string id) => Combatants.TryGetValue(id, out var c) ? c : null;
     bool IEnemyBattleHost.CanLaunchAction => _phase == BattlePhase.Free && !_enemyCast.HasValue && !_enemyRelease.HasValue
-        && Ashley.Mover is not { Busy: true };
+        && _player is not { Busy: true };
     bool IEnemyBattleHost.CanDriveBody => _phase is BattlePhase.Free or BattlePhase.Drawing or BattlePhase.Sheathing;
     bool IEnemyBattleHost.SwoopEndBlocked => _player is { Busy: true } || _phase != BattlePhase.Free
         || _enemyCast.HasValue || _enemyRelease.HasValue;
