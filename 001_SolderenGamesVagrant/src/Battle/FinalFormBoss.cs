@@ -246,7 +246,7 @@ public sealed class FinalFormBoss
         }
         int speed = System.Math.Abs(OrbitSpeed);
         // Done in long because speed can reach 8519680 and height 400, which overflows an int.
-        int vertical = (int)((long)speed * height) / angle2;
+        long vertical = (long)speed * height / angle2;
         if (System.Math.Abs(vertical) > 4 * speed)
             vertical = vertical < 0 ? -4 * speed : 0;
         AltitudeOffset = (short)System.Math.Clamp(AltitudeOffset + (vertical >> 16), -100, 500);
