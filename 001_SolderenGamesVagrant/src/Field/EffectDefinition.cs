@@ -130,11 +130,14 @@ public sealed class EffectDefinition
                         anchor["shape"]?.GetValue<int>() ?? 0));
         if (data["header"] is JsonObject header)
         {
-            // Each source array must hold at least the copied count (6, 2, 4) or Array.Copy
-            // throws; extra values are ignored.
-            Array.Copy(Ints(header["gravity"] as JsonArray), effect.Gravity, 6);
-            Array.Copy(Ints(header["drag"] as JsonArray), effect.Drag, 2);
-            Array.Copy(Ints(header["remap"] as JsonArray), effect.Remap, 4);
+            // Up to the copied count (6, 2, 4) is taken from each source array; missing values
+            // keep their defaults and extra values are ignored.
+            var gravity = Ints(header["gravity"] as JsonArray);
+            Array.Copy(gravity, effect.Gravity, Math.Min(6, gravity.Length));
+            var drag = Ints(header["drag"] as JsonArray);
+            Array.Copy(drag, effect.Drag, Math.Min(2, drag.Length));
+            var remap = Ints(header["remap"] as JsonArray);
+            Array.Copy(remap, effect.Remap, Math.Min(4, remap.Length));
             effect.GravityCurve = header["gravity_curve"]?.GetValue<int>() ?? 0;
             effect.DragCurve = header["drag_curve"]?.GetValue<int>() ?? 0;
             // Capped at 16 and read separately from the Anchors list, whose length it need not
