@@ -343,7 +343,7 @@ public sealed class StatusScreenState
                 // the left arm (3) aims at 4 and lands on 6.
                 if (target < 6 && target >= limbCount)
                 {
-                    target = moveMask == 1 ? 6 : limbCount - 1;
+                    target = moveMask == 1 ? 6 : limbCount > 0 ? limbCount - 1 : Chosen;
                 }
 
                 // An empty accessory cube cannot be selected.
