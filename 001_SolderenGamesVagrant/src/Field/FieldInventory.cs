@@ -1477,7 +1477,7 @@ public sealed class FieldInventory
         var armour = new JsonArray();
         var items = new JsonArray();
         var result = new JsonObject { ["armour"] = armour, ["items"] = items };
-        JsonObject? replacingLease = null;
+        var replacingLeases = new List<JsonObject>();
         foreach (var lease in dropped)
         {
             foreach (var (kind, node) in lease)
@@ -1531,16 +1531,22 @@ public sealed class FieldInventory
                 else
                 {
                     // A weapon, shield or other single drop already taken from an earlier lease
-                    // waits in a leftover lease for a later chest. At most one leftover lease is
-                    // built per call.
-                    replacingLease ??= new JsonObject();
+                    // waits in a leftover lease for a later chest. Each leftover lease holds at
+                    // most one drop of each kind.
+                    var replacingLease = replacingLeases.Find(waiting => !waiting.ContainsKey(kind));
+                    if (replacingLease == null)
+                    {
+                        replacingLease = new JsonObject();
+                        replacingLeases.Add(replacingLease);
+                    }
+
                     replacingLease[kind] = node.DeepClone();
                 }
             }
         }
 
         dropped.Clear();
-        if (replacingLease != null)
+        foreach (var replacingLease in replacingLeases)
         {
             // The empty armour and items arrays give the leftover the same shape RollDrop returns.
             // Its stacks were already merged above, so they are not counted twice.
