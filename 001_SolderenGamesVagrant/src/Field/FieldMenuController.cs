@@ -1102,11 +1102,13 @@ public sealed class FieldMenuController
                     => !_assemblyGems.Exists(selected => selected != null && JsonNode.DeepEquals(selected, gem)))[result.Index];
                 break;
             case WorkshopEvent.CommitAssemble:
-                // The blade record is read before Assemble so the new weapon can be found by blade
-                // content afterwards.
+                // The blade record and the existing weapons are read before Assemble so the new
+                // weapon can be found by blade content afterwards.
                 var bladeRecord = (_blade!["record"] as JsonObject) ?? new JsonObject();
+                var earlier = Inv.Weapons().ConvertAll(w => w.Entry);
                 Inv.Assemble(_blade, _grip, _host.ItemName);
-                var assembled = Inv.Weapons().Find(w => JsonNode.DeepEquals(w.Blade, bladeRecord))!;
+                var assembled = Inv.Weapons().Find(w => JsonNode.DeepEquals(w.Blade, bladeRecord)
+                    && !earlier.Any(e => ReferenceEquals(e, w.Entry)))!;
                 foreach (var gem in _assemblyGems)
                     if (gem != null) Inv.Attach(assembled, gem, _host.ItemName, _host.Refit);
                 _blade = _grip = null;
