@@ -588,7 +588,7 @@ public sealed class FieldSession
         // are skipped.
         foreach ((string key, JsonNode? value) in music)
             if (int.TryParse(key, System.Globalization.CultureInfo.InvariantCulture, out int slot) &&
-                value?.GetValue<string>() is { } dataId)
+                value is JsonValue text && text.TryGetValue(out string? dataId) && dataId is not null)
                 events.SetMusicSlot(slot, dataId);
     }
 
