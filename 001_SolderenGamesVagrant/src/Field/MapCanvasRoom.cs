@@ -77,7 +77,7 @@ namespace Solderen.Games.Vagrant.Field
 					var v = jVertices![k] as JsonArray;
 					// Coordinates are scaled by 4, so [10, -2, 3] becomes (40, -8, 12). A missing
 					// component reads as 0.
-					points[k] = new Vector3((int?)v?[0] ?? 0, (int?)v?[1] ?? 0, (int?)v?[2] ?? 0) * 4f;
+					points[k] = new Vector3(At(v, 0), At(v, 1), At(v, 2)) * 4f;
 				}
 
 				var jTriangles = jr["triangles"] as JsonArray;
@@ -85,7 +85,7 @@ namespace Solderen.Games.Vagrant.Field
 				for (var k = 0; k < triangles.Length; k++)
 				{
 					var t = jTriangles![k] as JsonArray;
-					triangles[k] = ((int?)t?[0] ?? 0, (int?)t?[1] ?? 0, (int?)t?[2] ?? 0);
+					triangles[k] = (At(t, 0), At(t, 1), At(t, 2));
 				}
 
 				var jQuads = jr["quads"] as JsonArray;
@@ -93,7 +93,7 @@ namespace Solderen.Games.Vagrant.Field
 				for (var k = 0; k < quads.Length; k++)
 				{
 					var q = jQuads![k] as JsonArray;
-					quads[k] = ((int?)q?[0] ?? 0, (int?)q?[1] ?? 0, (int?)q?[2] ?? 0, (int?)q?[3] ?? 0);
+					quads[k] = (At(q, 0), At(q, 1), At(q, 2), At(q, 3));
 				}
 
 				var jMarkers = jr["markers"] as JsonArray;
@@ -101,7 +101,7 @@ namespace Solderen.Games.Vagrant.Field
 				for (var k = 0; k < markers.Length; k++)
 				{
 					var m = jMarkers![k] as JsonArray;
-					markers[k] = ((int?)m?[0] ?? 0, (int?)m?[1] ?? 0, (int?)m?[2] ?? 0);
+					markers[k] = (At(m, 0), At(m, 1), At(m, 2));
 				}
 
 				rooms.Add(new MapCanvasRoom(jr["name"]?.GetValue<string>() ?? "", rVisited,
@@ -122,9 +122,15 @@ namespace Solderen.Games.Vagrant.Field
 			for (var k = 0; k < edges.Length; k++)
 			{
 				var e = arr![k] as JsonArray;
-				edges[k] = ((int?)e?[0] ?? 0, (int?)e?[1] ?? 0);
+				edges[k] = (At(e, 0), At(e, 1));
 			}
 			return edges;
+		}
+
+		/// <summary>Reads element i of a JSON array as an int, 0 when the array is null, short or the value is null.</summary>
+		private static int At(JsonArray? a, int i)
+		{
+			return a is not null && i < a.Count ? (int?)a[i] ?? 0 : 0;
 		}
 	}
 }
