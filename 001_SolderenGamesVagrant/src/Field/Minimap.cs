@@ -45,7 +45,7 @@ public sealed record MinimapRoomData(bool Current, Vector3[] Vertices,
 				JsonArray p = vertices[j] as JsonArray;
 				// Missing or non-numeric coordinates become 0, so a short vertex still yields a
 				// point.
-				points[j] = new Vector3{ X = (float?)p?[0] ?? 0, Y = (float?)p?[1] ?? 0, Z = (float?)p?[2] ?? 0 };
+				points[j] = new Vector3{ X = Coord(p, 0), Y = Coord(p, 1), Z = Coord(p, 2) };
 			}
 
 			JsonArray quads = o["quads"] as JsonArray;
@@ -90,6 +90,11 @@ public sealed record MinimapRoomData(bool Current, Vector3[] Vertices,
 			p[j] = ((int?)pair?[0] ?? 0, (int?)pair?[1] ?? 0);
 		}
 		return p;
+	}
+
+	private static float Coord(JsonArray p, int i)
+	{
+		return p is not null && i < p.Count && p[i] is JsonValue v && v.TryGetValue(out float f) ? f : 0;
 	}
 }
 
