@@ -79,7 +79,7 @@ public sealed class VibrationDriver
                     int target = (m.At + 1 >= 0 && m.At + 1 < data.Length ? data[m.At + 1] : 0) << 8;
                     m.Left = left;
                     m.Target = m.Level = target;
-                    if (left == 0) { m.Level = 0; m.On = false; }
+                    if (left == 0) { m.Level = m.Target = 0; m.On = false; }
                     else
                     {
                         // The target is the level of the next record. With level 0, next level 100
