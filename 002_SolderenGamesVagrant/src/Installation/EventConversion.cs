@@ -671,8 +671,9 @@ public sealed class EventConversion
             ["transitions"] = transitions
         };
         // If the following node already exists, it will not be translated again, so the block
-        // stops here.
-        if (!_started.Add(next)) _blockDone = true;
+        // stops here. A following leader is queued as its own block, so the block stops there too.
+        if (_leaders.Contains(pc + _lengths[_map[pc]])) { _blocks.Enqueue(pc + _lengths[_map[pc]]); _blockDone = true; }
+        else if (!_started.Add(next)) _blockDone = true;
         _node = next;
     }
 
