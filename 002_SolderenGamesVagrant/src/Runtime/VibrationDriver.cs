@@ -100,7 +100,7 @@ public sealed class VibrationDriver {
                     m.Target = m.Level = target;
                     if (amplitude == 0)
                     {
-                        m.Level = 0; m.On = false;
+                        m.Target = m.Level = 0; m.On = false;
                     }
                     else
                     {
