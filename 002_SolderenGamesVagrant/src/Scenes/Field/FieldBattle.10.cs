@@ -551,7 +551,7 @@ public sealed partial class FieldBattle
         }
         int speed = Math.Abs(_orbitSpeed);
         // The product uses 64 bits, since speed times climb can pass the int range.
-        int lift = (int)((long)speed * climb) / turn;
+        int lift = (int)Math.Clamp((long)speed * climb / turn, -int.MaxValue, int.MaxValue);
         if (Math.Abs(lift) > 4 * speed)
             lift = lift < 0 ? -4 * speed : 0;
         _altitudeOffset = Math.Clamp(_altitudeOffset + (lift >> 16), -100, 500);
