@@ -1979,8 +1979,8 @@ public sealed partial class FieldEffect : Node3D
             var span = spline[3] - spline[0];
             var length = span.Length();
             var (near, far) = Pair(r, 164, 12, time);
-            var (radius1, radius1Spread) = Pair(r, 148, 18, time);
-            var (radius2, radius2Spread) = Pair(r, 152, 19, time);
+            var (radius1, radius2) = Pair(r, 148, 18, time);
+            var (radius1Spread, radius2Spread) = Pair(r, 156, 19, time);
             var angle = Triple(r, 52, 10, time);
             var angleSpread = Triple(r, 64, 11, time);
             var alongSpread = Triple(r, 76, 13, time);
