@@ -55,7 +55,7 @@ public sealed partial class FieldMenu : PanelContainer
                 rangeRows[i] = i switch
                 {
                     0 => (rows[i], MaximumI(jumps), MaximumI(jumps) + reach, MaximumI(wornJumps) + reach),
-                    1 => (rows[i], Number(blade, "cost"), Number(blade, "cost"), Number(blade, "cost")),
+                    1 => (rows[i], Number(blade, "cost"), Number(blade, "cost"), Number(wornBlade, "cost")),
                     2 => (rows[i], Number(blade, "strength", grip), strength + Number(armour, "strength") + Number(blade, "strength", grip), strength + Number(armour, "strength") + Number(wornBlade, "strength", wornGrip)),
                     3 => (rows[i], Number(blade, "intelligence", grip), intelligence + Number(armour, "intelligence") + Number(blade, "intelligence", grip), intelligence + Number(armour, "intelligence") + Number(wornBlade, "intelligence", wornGrip)),
                     _ => (rows[i], Number(blade, "agility", grip), agility + Number(armour, "agility") + Number(blade, "agility", grip), agility + Number(armour, "agility") + Number(wornBlade, "agility", wornGrip))
