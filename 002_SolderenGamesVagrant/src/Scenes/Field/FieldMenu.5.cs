@@ -555,6 +555,10 @@ public sealed partial class FieldMenu : PanelContainer
         {
             return StepArts(pressed, step);
         }
+        else if (_page == 0 && step != 0 && _view.Spells.Count > 1)
+        {
+            _cursor = (_cursor + step + _view.Spells.Count) % _view.Spells.Count;
+        }
         else if (_page == 0 && pressed("ps_circle") && _view.Spells.Count > 0)
         {
             // This is the plain spell list, used when no magic_menu content exists. An empty note
