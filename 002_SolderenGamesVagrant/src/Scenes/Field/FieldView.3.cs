@@ -523,8 +523,10 @@ public partial class FieldView : Node3D, IScenePresentation, FlowPresentation
     /// </summary>
     public void Play(string eventName)
     {
+        bool controlled = Controlled;
         Controlled = false;
         _control?.Halt();
+        Controlled = controlled;
         StartEvent(eventName);
     }
 
