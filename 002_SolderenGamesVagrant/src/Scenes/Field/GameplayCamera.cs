@@ -107,6 +107,7 @@ public sealed class GameplayCamera
       {
         Distance = Math.Min(Far, Distance + 192);
       }
+      if (view != (int)AshleyView.Closeup) Projection = Approach(Projection, DefaultProjection, 64);
       return;
     }
     // The glide back: the projection 64 and the distance 192 a frame, until
