@@ -16,7 +16,11 @@ public partial class HeadTurn : SkeletonModifier3D
     // An unset or out-of-range bone is skipped. Zero yaw is also skipped, since it would leave the
     // pose unchanged.
     if (skeleton == null || Bone < 0 || Bone >= skeleton.GetBoneCount() || Yaw == 0) return;
-    // Composed onto the bone's current pose rotation.
-    skeleton.SetBonePoseRotation(Bone, skeleton.GetBonePoseRotation(Bone) * new Quaternion(Vector3.Up, Yaw * 6.2831855f / 4096));
+    // Retail +Y is the engine's down, the way facing turns; taken into the parent bone's space
+    // and composed onto the bone's current pose rotation.
+    var axis = skeleton.GlobalBasis.Inverse() * Vector3.Down;
+    int parent = skeleton.GetBoneParent(Bone);
+    if (parent >= 0) axis = skeleton.GetBoneGlobalPose(parent).Basis.Inverse() * axis;
+    skeleton.SetBonePoseRotation(Bone, new Quaternion(axis.Normalized(), Yaw * 6.2831855f / 4096) * skeleton.GetBonePoseRotation(Bone));
   }
 }
