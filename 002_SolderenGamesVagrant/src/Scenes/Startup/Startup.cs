@@ -157,7 +157,8 @@ public partial class Startup : Control
         // Polls the task each frame so its result is handled on the main thread.
         if (_worker == null || !_worker.IsCompleted) return;
         // Clearing _worker first makes the result handled exactly once.
-        string failure = _worker.Result; _worker = null;
+        var worker = _worker; _worker = null;
+        string failure = worker.IsFaulted ? worker.Exception.GetBaseException().Message : worker.Result;
         if (failure.Length != 0) { _message.Text = "Installation was not completed.\n\n" + failure; _install.Disabled = false; _choose.Disabled = false; return; }
         // Reload runs here synchronously so Installed reflects the new files before deciding
         // whether to leave the installer.
