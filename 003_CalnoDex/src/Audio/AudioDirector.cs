@@ -224,6 +224,8 @@ public partial class AudioDirector : Node {
 			}
 		}
 		var ch = _channels[channel];
+		// Waits on a sound that is cut off by the new one are reported as interrupted.
+		while (ch.FirstWait >= 0) RetireWait(ch.FirstWait, true);
 		ch.Player.Stop(); ch.Player.Stream = stream;
 		ch.Player.VolumeLinear = Math.Clamp(volume, 0, 1); ch.Pan.Pan = Math.Clamp(pan, -1, 1);
 		ch.Player.Play();
@@ -232,6 +234,7 @@ public partial class AudioDirector : Node {
 		// A finished PCM player is not distinguishable from one never heard, and slot reuse is
 		// gameplay state. Retire exact non-looping sounds from the presentation boundary.
 		ch.End = loop ? -1 : checked(_tick + Math.Max(1, (long)Math.Ceiling(stream.GetLength()*PresentationHz-1e-6)));
+		NotifyCompleted();
 		return Error.Ok;
 	}
 	public Error StopSound(int channel) {
