@@ -255,9 +255,9 @@ public partial class PaintedFrameCharacter3D : Node3D
         _shadowMaterial.SetShaderParameter(ShaderStrength, Math.Clamp(.18 - Math.Min(Joints[_leftToe].Position.Y, Joints[_rightToe].Position.Y) * .5, .04, .17));
         _needed.Clear();
         for (int i = 0; i < 3; i++) { _needed.Add(first.Layers[i].Path); _needed.Add(second.Layers[i].Path); }
-        // Attachment images are only needed when the view changes, since that is the only time
-        // their sprites and fabrics are rebuilt.
-        if (SecondaryView != ViewIndex) foreach (var attachment in direction.Attachments) _needed.Add(attachment.Image);
+        // Attachment images are needed every frame, since their sprites and fabrics keep showing
+        // them between the view changes that rebuild them.
+        foreach (var attachment in direction.Attachments) _needed.Add(attachment.Image);
         foreach (string path in _needed)
         {
             if (TextureCache.ContainsKey(path)) continue;
