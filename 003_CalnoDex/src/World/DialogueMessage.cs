@@ -167,7 +167,7 @@ public sealed class DialogueMessage
 				dimensions.GetValueOrDefault("width", 68).AsInt32(),
 				dimensions.GetValueOrDefault("height", 4).AsInt32());
 			return Error.Ok;
-		} catch (ArgumentException) { return Error.InvalidData; }
+		} catch (Exception e) when (e is ArgumentException or KeyNotFoundException) { return Error.InvalidData; }
 	}
 
 	/// <summary>
