@@ -57,6 +57,7 @@ public partial class FieldScene
 				// Removing the walk keeps AdvanceCommands from starting that walk's later phases
 				// over this glide.
 				_walks.Remove(glide.Actor);
+				_routes.Remove(glide.Actor);
 				return Glide(glide.Actor,
 					Destination(glide.Actor, glide.Destination, glide.Relative,
 						ticksPerFrame),
@@ -65,6 +66,7 @@ public partial class FieldScene
 			{
 				if (!Actors.TryGetValue(walk.Actor, out Node3D actor))
 					return Error.DoesNotExist;
+				_routes.Remove(walk.Actor);
 				var plan = new ActorWalk
 				{
 					Destination = Destination(walk.Actor, walk.Destination,
