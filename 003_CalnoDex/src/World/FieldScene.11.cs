@@ -159,7 +159,7 @@ void fragment(){{
         Vector3 cueNear = new(near.R, near.G, near.B), cueFar = new(far.R, far.G, far.B);
         foreach (var (_, view, _, posed) in _modelViews)
         {
-            if (!posed || view is not MeshInstance3D mesh || mesh.Mesh is not { } meshRes || !GodotObject.IsInstanceValid(mesh)) continue;
+            if (!posed || view is not MeshInstance3D mesh || !GodotObject.IsInstanceValid(mesh) || mesh.Mesh is not { } meshRes) continue;
             int surfaces = meshRes.GetSurfaceCount();
             for (int surface = 0; surface < surfaces; surface++)
             {
