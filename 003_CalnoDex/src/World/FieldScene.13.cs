@@ -212,8 +212,6 @@ public GeometryTint GeometryTint { get; private set; }
 		// Floored so a zero radius still yields a positive range.
 		light.OmniRange = Math.Max(radius, 0.001f);
 		light.Visible = enabled;
-		// The actor's anchor is hidden along with the light.
-		anchor.Visible = enabled;
 		return Error.Ok;
 	}
 
