@@ -59,7 +59,7 @@ public partial class FieldScene
         Vector2 size = GetViewport().GetVisibleRect().Size;
         foreach ((double BaseHeight, Vector2 Resolution, double ViewDepthStep, double VerticalStep, double MagnificationStep, double ScaleStep, Transform3D Transform, Node3D pair) in ModelScreenScales.Values)
         {
-            Transform3D pose = _presentation.PresentationInterpolation
+            Transform3D pose = _presentation?.PresentationInterpolation == true
                 ? _presentation.SamplePresentationPose(pair).Transform
                 : ((Node3D)pair.GetParent()).GlobalTransform * Transform;
             // Pixels per world unit at unit depth, optionally snapped.
@@ -76,7 +76,7 @@ public partial class FieldScene
             {
                 // A presentation frame after the pair disappears has no meaningful perspective scale;
                 // restore the exact pose owned by Solderen Core rather than inventing a visible artifact.
-                _presentation.ApplyPresentationPose(pair, pose);
+                ApplyScreenScalePose(pair, pose);
                 continue;
             }
             // Example: height 540, depth 6 and base height 90 give a magnification of 1 and an
@@ -87,9 +87,9 @@ public partial class FieldScene
             // 0.5 becomes 0.5, giving a scale of 2.
             if (MagnificationStep > 0d) magnification = Math.Max(MagnificationStep, Math.Floor(magnification / MagnificationStep) * MagnificationStep);
             double scale = 1d / magnification;
-            if (ScaleStep > 0d) scale = Math.Floor(scale / ScaleStep) * ScaleStep;
+            if (ScaleStep > 0d) scale = Math.Max(ScaleStep, Math.Floor(scale / ScaleStep) * ScaleStep);
             // Only the basis is scaled. The origin stays exactly at the sampled pose.
-            _presentation.ApplyPresentationPose(pair, new(pose.Basis.Scaled(Vector3.One * (float)scale), pose.Origin));
+            ApplyScreenScalePose(pair, new(pose.Basis.Scaled(Vector3.One * (float)scale), pose.Origin));
         }
         if (ScreenQuads.Count == 0)
         {
@@ -131,6 +131,13 @@ public partial class FieldScene
                     (1f - screen.Y / screen.W) * size.Y / 2f);
             }
         }
+    }
+
+    // Applies a fixed-screen-size pose through presentation when it exists, else directly.
+    private void ApplyScreenScalePose(Node3D pair, Transform3D pose)
+    {
+        if (_presentation != null) _presentation.ApplyPresentationPose(pair, pose);
+        else pair.GlobalTransform = pose;
     }
 
     // --- immediate-mode lines -----------------------------------------------
