@@ -26,7 +26,7 @@ namespace CalnoDex.World
 
         private void UpdateFollowCamera(float step)
         {
-            var subject = Actors.GetValueOrDefault(CameraFollowId, Actors[PlayerId]);
+            var subject = Actors.TryGetValue(CameraFollowId, out var followed) ? followed : Actors[PlayerId];
             // Blends by the share of the remaining ticks, and line 78 counts them down. With 4
             // ticks and a step of 1 the blends are 1/4, 1/3, 1/2 and then 1, so the goal is
             // reached linearly at the last tick. Zero ticks snaps at once.
