@@ -486,7 +486,7 @@ namespace CalnoDex.World;
                     }
                     else
                     {
-                        Godot.Collections.Array pixelSize = background["pixel_size"].AsGodotArray();
+                        Godot.Collections.Array pixelSize = background.GetValueOrDefault("pixel_size", referenceSize).AsGodotArray();
                         material.SetShaderParameter("pixel_size", new Vector2(pixelSize[0].AsSingle(), pixelSize[1].AsSingle()));
                         material.SetShaderParameter("panorama", panorama);
                         material.SetShaderParameter("fill_background", background.GetValueOrDefault("fill_background", false));
@@ -519,8 +519,8 @@ namespace CalnoDex.World;
                     layer.ReferenceSize = new Vector2(size[0].AsSingle(), size[1].AsSingle());
                     layer.Width = pixelSize[0].AsSingle();
                     layer.PixelHeight = pixelSize[1].AsSingle();
-                    layer.Distance = background["distance"].AsSingle();
-                    layer.Height = background["height"].AsSingle();
+                    layer.Distance = background.GetValueOrDefault("distance", 0).AsSingle();
+                    layer.Height = background.GetValueOrDefault("height", 0).AsSingle();
                     layer.Turns = background.GetValueOrDefault("turns", 0).AsSingle();
                     // distance_scale is allowed only on panorama layers. All four keys must be
                     // finite numbers, step and levels must be above zero, and quantum must not be
