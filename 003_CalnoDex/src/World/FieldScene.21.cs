@@ -272,7 +272,7 @@ public partial class FieldScene
 			{
 				// Only front pictures with content count. A wipe counts even at zero brightness.
 				if (layer.Canvas?.GetParent() != _picturesFront) continue;
-				if ((layer.Texture is not null || layer.Fill is not null)
+				if (layer.Texture is not null
 					&& (layer.Brightness > 0 || layer.Blend == ScreenPictureBlend.Wipe)) return true;
 			}
 
@@ -411,7 +411,7 @@ public partial class FieldScene
 				left = Math.Clamp(left, 0, 320);
 				right = Math.Clamp(right, 0, 320);
 				if (right <= left) continue;
-				var reveal = new Rect2(left / 320f * draw.X, offset.Y + row * pixel.Y, right / 320f * draw.X - left / 320f * draw.X, pixel.Y);
+				var reveal = new Rect2(offset.X + left * pixel.X, offset.Y + row * pixel.Y, (right - left) * pixel.X, pixel.Y);
 				if (layer.Fill is { } fillColor) canvas.DrawRect(reveal, fillColor);
 				// Rows past the texture height still get the fill colour.
 				if (row >= textureSize.Y) continue; // No texture row.
@@ -427,7 +427,7 @@ public partial class FieldScene
 		}
 
 		var size = layer.Texture.GetSize() * layer.Scale;
-		var center = new Vector2(160, 120) + layer.Position;
+		var center = new Vector2(160, 112) + layer.Position;
 		// Brightness is capped at 2. QuarterAdd is further scaled by GroundShare.
 		var bright = Math.Min(2f, layer.Brightness) * (layer.Blend == ScreenPictureBlend.QuarterAdd ? GroundShare : 1f);
 		var destination = new Rect2(offset + (center - size / 2) * pixel, size * pixel);
