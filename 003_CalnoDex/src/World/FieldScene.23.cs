@@ -91,7 +91,7 @@ public partial class FieldScene : Node3D
         // The stale job may be this same travel object. It has to finish first, so its old receipt
         // and callback are released and notified as Interrupted before Move and the assignments
         // below overwrite them.
-        if (ActorJobs.TryGetValue(actorId, out var stale))
+        while (ActorJobs.TryGetValue(actorId, out var stale))
             FinishActorTravel(stale, ActorTravelEnd.Interrupted);
         travel.Move(actor.Position, destination, ActorPresentationTick,
             tickCount);
