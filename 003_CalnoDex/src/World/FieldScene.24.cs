@@ -57,7 +57,7 @@ public partial class FieldScene : Node3D
         // Invariant culture keeps the threshold a valid shader literal in cultures that write a
         // decimal comma.
         var alpha = material.AlphaScissorThreshold
-            .ToString(System.Globalization.CultureInfo.InvariantCulture);
+            .ToString("0.0########", System.Globalization.CultureInfo.InvariantCulture);
 
         // Each column of light_directions is one light, so n * light_directions gives the normal's
         // dot with each light, floored at zero. The normal comes from CUSTOM0 and is divided by
