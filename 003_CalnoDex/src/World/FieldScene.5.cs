@@ -389,7 +389,7 @@ public partial class FieldScene : Node3D
         // The delta starts in [0, 2π). Direction 0 takes the shorter way, so going from 0 to -π/2
         // gives 3π/2, which becomes -π/2. Direction -1 always turns negatively and direction 1
         // always turns positively.
-        if (direction < 0 || direction == 0 && delta > MathF.PI) delta -= 2f * MathF.PI;
+        if (direction < 0 && delta > 0f || direction == 0 && delta > MathF.PI) delta -= 2f * MathF.PI;
         // Zero ticks or no change is applied at once, and the stored heading is wrapped into [-π,
         // π].
         if (ticks == 0 || delta == 0f)
