@@ -416,7 +416,7 @@ public static class ModelCurvature
                 // Points are sorted by X then Y, which the monotone hull below requires.
                 ordered.Sort((x, y) => x.P.X == y.P.X ? x.P.Y.CompareTo(y.P.Y) : x.P.X.CompareTo(y.P.X));
                 var vertices = new HashSet<int>(component); var outline = new HashSet<(int, int)>();
-                foreach (var edge in coplanar.Incidence) if (vertices.Contains(edge.Key.Item1)) outline.Add(edge.Key);
+                foreach (var edge in coplanar.Incidence) if (edge.Value == 1 && vertices.Contains(edge.Key.Item1)) outline.Add(edge.Key);
                 // The three-point search is cubic in the vertex count, so it runs only for 48
                 // vertices or fewer.
                 if (ordered.Count <= 48)
