@@ -39,7 +39,7 @@ public partial class ModelInstance : MeshInstance3D
     public int MotionRemaining => _motionRemaining;
     public Error StartMotion(SpriteStyle step, int steps, int period, int actorTick)
     {
-        if (!AppearancePrepared || !step.IsValid || steps < 1 || period < 1)
+        if (!AppearancePrepared || !step.IsValid || step.AlignVelocity || step.FacingFromHeading || steps < 1 || period < 1)
         {
             return Error.InvalidData;
         }
