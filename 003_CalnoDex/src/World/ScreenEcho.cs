@@ -64,7 +64,7 @@ void fragment() {
             // progress.
             if(ticks <= 0)
             {
-                Value = value;
+                Value = End = value;
                 Tick = Ticks = 0;
                 return;
             }
