@@ -260,7 +260,7 @@ public sealed class WalkSurface
             int neighbour = triangle.Neighbours[edge];
             // Stopping keeps the last triangle and leaves the position on the edge, at the
             // destination's height.
-            if ((uint)neighbour >= Triangles.Length || Triangles[neighbour].Walkable == invertWalkable) return new(true, crossing, triangleIndex);
+            if ((uint)neighbour >= Triangles.Length || (invertWalkable ? Triangles[neighbour].Walkable : !Passable(neighbour))) return new(true, crossing, triangleIndex);
             triangleIndex = neighbour;
             position = crossing;
         }
