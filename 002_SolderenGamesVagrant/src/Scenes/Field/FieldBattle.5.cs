@@ -231,7 +231,7 @@ public sealed partial class FieldBattle
             if (fighter.Has(Poison))
                 fighter.Hp = Math.Max(0, fighter.Hp - twelfths / _view.Content.Field.Status(StatusBits[Poison]).Pulse * (fighter.MaxHp * 5) / 100);
             if (fighter.Has(Regen))
-                fighter.Hp = Math.Max(0, fighter.Hp + twelfths / _view.Content.Field.Status(StatusBits[Regen]).Pulse * (fighter.MaxHp * 5) / 100);
+                fighter.Hp = Math.Min(fighter.MaxHp, Math.Max(0, fighter.Hp + twelfths / _view.Content.Field.Status(StatusBits[Regen]).Pulse * (fighter.MaxHp * 5) / 100));
             for (int group = 0; group < 5; group++)
             {
                 uint bit = _view.Content.Field.StatusGroup(group);
