@@ -216,7 +216,7 @@ public sealed partial class FieldBattle
         mind.HopReach = (mind.FlagsA & 8) != 0 ? mind.SpeedA << 7 : (mind.FlagsB & 8) != 0 ? mind.SpeedB << 7 : 0;
         // Compares squared distances in long to avoid overflow, then caps the hop reach to the
         // sight range.
-        if ((long)(mind.HopReach - FlinchFront) * (mind.HopReach - FlinchFront) > mind.SightSquared)
+        if ((long)(mind.HopReach + FlinchFront) * (mind.HopReach + FlinchFront) > mind.SightSquared)
             mind.HopReach = Root(mind.SightSquared) - FlinchFront;
         c.Mind = mind;
         int assetId = stats.GetValueOrDefault("id", 0).AsInt32();
