@@ -93,7 +93,7 @@ public sealed partial class FieldBattle : IEnemyBattleHost
     BattleFighter[] IEnemyBattleHost.Breakables => _breakables;
     BattleFighter IEnemyBattleHost.CombatantById(string id) => Combatants.TryGetValue(id, out var c) ? c : null;
     bool IEnemyBattleHost.CanLaunchAction => _phase == Phase.Free && _enemyCast == null && _enemyRelease == null
-        && Ashley.Mover?.Busy != true;
+        && _player?.Busy != true;
     bool IEnemyBattleHost.CanDriveBody => _phase is Phase.Free or Phase.Drawing or Phase.Sheathing;
     bool IEnemyBattleHost.SwoopEndBlocked => _player is { Busy: true } || _phase != Phase.Free
         || _enemyCast != null || _enemyRelease != null;
