@@ -438,7 +438,7 @@ public sealed partial class FieldBattle
     {
         var m = c.Mind!;
         if (e.Weight == 0 || _planClock < e.Horizon || !Ready(c, e) || e.Target.Dead || e.Target.Index >= 16) return false;
-        if (_phase != Phase.Free || _enemyCast != null || _enemyRelease != null || Ashley.Mover?.Busy == true) return false;
+        if (_phase != Phase.Free || _enemyCast != null || _enemyRelease != null || _player?.Busy == true) return false;
         var (reach, window, kind) = Measure(c, e);
         uint d2 = m.Distances[e.Target.Index];
         uint word = m.Relations[e.Target.Index];
