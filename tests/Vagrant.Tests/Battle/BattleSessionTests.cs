@@ -167,6 +167,26 @@ public class BattleSessionTests
     }
 
     [Fact]
+    public void ApplyOutcome_OpposedGearStatusesLeaveGearStrengthAsItWas()
+    {
+        var ashley = Fighter(100);
+        var enemy = Fighter(100);
+        enemy.Intelligence = 100; enemy.Blade.Strength = 50; enemy.Shield.Strength = 40;
+        void Apply(BattleOutcome o) => BattleSession.ApplyOutcome(o, Table, ashley, -1, true, true, Strike,
+            (c, text) => { }, c => { }, (s, b) => { });
+
+        // Seven percent of intelligence 100 raises the gear by 7 (bit 20), then lowers it by 7 (bit 19).
+        Apply(new BattleOutcome { Who = enemy, Set = 1u << 20 });
+        Assert.Equal(57, enemy.Blade.Strength);
+        Apply(new BattleOutcome { Who = enemy, Set = 1u << 19 });
+        Assert.Equal(43, enemy.Blade.Strength);
+        Apply(new BattleOutcome { Who = enemy, Clear = 1u << 19 | 1u << 20 });
+
+        Assert.Equal(50, enemy.Blade.Strength);
+        Assert.Equal(40, enemy.Shield.Strength);
+    }
+
+    [Fact]
     public void ApplyRelease_CreditsAshleysRiskActionsAndStopsWhenSheFalls()
     {
         var ashley = Fighter(10);
