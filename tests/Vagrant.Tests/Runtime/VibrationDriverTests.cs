@@ -24,6 +24,19 @@ public class VibrationDriverTests
     }
 
     [Fact]
+    public void Step_AnEndedTrackStopsItsMotorWhileTheOtherTrackPlays()
+    {
+        var driver = new VibrationDriver((_, _) => { });
+        // The small motor's track ends on a zero span whose level byte is 50.
+        driver.Start([5, 1, 100, 0, 50, 10, 200, 0, 0], 1);
+
+        driver.Step();
+        Assert.Equal((100, 180), driver.Levels);
+        driver.Step();
+        Assert.Equal((0, 160), driver.Levels);
+    }
+
+    [Fact]
     public void Step_TwoEnvelopesAddUpAndSaturate_AThirdIsDropped()
     {
         var driver = new VibrationDriver((_, _) => { });
