@@ -177,7 +177,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
 					// Rows below 6 are limbs. A move onto a row this combatant lacks goes down to
 					// the pad at 6, or otherwise to the last limb.
 					if (next < 6 && next >= rows)   // an empty limb row borrows a party pad
-						next = step == 1 ? 6 : rows - 1;
+						next = step == 1 ? 6 : rows > 0 ? rows - 1 : _statusChosen;
 					// The icon row is skipped while there are no icons, so the cursor stays put.
 					if (next == 13 && icons.Count == 0)
 						next = _statusChosen;
