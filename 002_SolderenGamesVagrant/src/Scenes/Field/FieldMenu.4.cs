@@ -373,8 +373,9 @@ public sealed partial class FieldMenu : PanelContainer
                     _view.Assemble(_blade, _grip);
                     // The built weapon is found by its blade record, so gems attach to the weapon
                     // just assembled from this blade rather than to the first weapon with that
-                    // grip.
-                    var built = _view.Weapons().Find(w => w["blade"].AsGodotDictionary()
+                    // grip. It was added last, so the last match is it, not an older weapon with
+                    // an identical blade.
+                    var built = _view.Weapons().FindLast(w => w["blade"].AsGodotDictionary()
                         .RecursiveEqual(_blade["record"].AsGodotDictionary()));
                     foreach (var gem in _assemblyGems) if (gem != null) _view.Attach(built, gem);
                     _setup = 0; _setupCursor = 0; _blade = _grip = null; _assemblyGems.Clear();
