@@ -43,7 +43,10 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         // Drops wait until the menu is closed and the battle is idle, and they are then offered
         // together in a single chest.
         if (_dropped.Count == 0 || _menu.Open || Battle is null || Battle.Busy) return;
-        Godot.Collections.Dictionary merged = new(){["armour"] = new Godot.Collections.Array(), ["items"] = new Godot.Collections.Array()}, withheld = new();
+        Godot.Collections.Dictionary merged = new(){["armour"] = new Godot.Collections.Array(), ["items"] = new Godot.Collections.Array()};
+        // A repeated weapon or shield waits for a later chest, each withheld entry holding at most
+        // one of each kind.
+        List<Godot.Collections.Dictionary> withheld = [];
         foreach (var entry in _dropped)
             foreach (var (key, v) in entry)
             {
@@ -63,14 +66,19 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
                 else if (v.VariantType == Variant.Type.Array)
                     foreach (var item in v.AsGodotArray()) merged[key].AsGodotArray().Add(item);
                 else if (!merged.ContainsKey(pile)) merged[key] = v;
-                else withheld[key] = v;
+                else
+                {
+                    var waiting = withheld.Find(held => !held.ContainsKey(key));
+                    if (waiting is null) withheld.Add(waiting = new());
+                    waiting[key] = v;
+                }
             }
         _dropped.Clear();
-        if (withheld.Count > 0)
+        foreach (var waiting in withheld)
         {
-            withheld["armour"] = new Godot.Collections.Array();
-            withheld["items"] = new Godot.Collections.Array();
-            _dropped.Add(withheld);
+            waiting["armour"] = new Godot.Collections.Array();
+            waiting["items"] = new Godot.Collections.Array();
+            _dropped.Add(waiting);
         }
         DropsOffered++;
         FreezeActors(true);
