@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using CalnoDex.Display;
@@ -186,5 +187,18 @@ public class FieldMenuTests
         Assert.Equal(StatusScreenSound.Select, Step("ps_circle", true).Sound);
         Assert.Equal(StatusScreenSound.Deny, Step("ps_circle", true).Sound);
         Assert.Equal(1, state.EquipStage);
+    }
+
+    [Fact]
+    public void DropsChest_EachOfThreeDroppedWeaponsIsOfferedInItsOwnChest()
+    {
+        // Three felled enemies each drop a weapon before the chest is offered (OfferDrops): one chest takes one weapon,
+        // the others wait in the dropped list for the chests after it.
+        JsonObject Lease(string name) => new() { ["weapon"] = new JsonObject { ["name"] = name }, ["armour"] = new JsonArray(), ["items"] = new JsonArray() };
+        var dropped = new List<JsonObject> { Lease("Dagger"), Lease("Spatha"), Lease("Gladius") };
+        var offered = new List<string>();
+        while (dropped.Count > 0)
+            offered.Add(FieldInventory.CollectDrops(dropped)["loot"]!["weapon"]!["name"]!.GetValue<string>());
+        Assert.Equal(["Dagger", "Spatha", "Gladius"], offered);
     }
 }
