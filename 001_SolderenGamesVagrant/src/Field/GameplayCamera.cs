@@ -106,6 +106,7 @@ namespace Solderen.Games.Vagrant.Field
                     if (Distance > Near) Distance = Math.Max(Near, Distance - 192);
                 }
                 else if (view == FarView) Distance = Math.Min(Far, Distance + 192);
+                if (view != CloseView) Projection = Approach(Projection, DefaultProjection, 64);
                 // While acting, turning, zoom and the chase are all skipped.
                 return;
             }
