@@ -490,7 +490,7 @@ public static class FieldMenuPages {
             for (int i = 0; i < comboLabels.Length; i++)
                 combo[i] = i switch {
                     0 => (comboLabels[i], primary.Range, primary.Range + reach, wornPrimary.Range + reach),
-                    1 => (comboLabels[i], primary.Cost, primary.Cost, primary.Cost),
+                    1 => (comboLabels[i], primary.Cost, primary.Cost, wornPrimary.Cost),
                     2 => (comboLabels[i], primary.Strength + piggyback.Strength,
                           baseStrength + accessory.Strength + primary.Strength + piggyback.Strength,
                           baseStrength + accessory.Strength + wornPrimary.Strength + worn.Strength),
