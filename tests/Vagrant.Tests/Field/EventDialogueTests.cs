@@ -138,4 +138,29 @@ public class EventDialogueTests
         field.Frame(EventButtons.Cross);
         Assert.False(events.MainActive);
     }
+
+    [Fact]
+    public void AWaitRightBeforeAJumpTargetGoesOnToTheTargetsCode()
+    {
+        // The script waits on a picture (26), then ends (255); the jump (66) after the end targets
+        // that end, so the end starts a block of its own.
+        var battle = new byte[529456 + 256];
+        battle[529456 + 26] = 1; battle[529456 + 255] = 1; battle[529456 + 66] = 3;
+        var data = new byte[21];
+        data[2] = 21; data[4] = 0xFF; data[5] = 0xFF;
+        data[16] = 26; data[17] = 255; data[18] = 66; data[19] = 0xFF; data[20] = 0xFF;
+        var document = new Installation.EventConversion("event_7", data, 0, battle).Export();
+
+        var field = new Field();
+        var events = field.Events = new EventInterpreter(field);
+        events.BeginZone(false);
+        events.BeginRoom(false);
+        events.Load("event_7", document["events"]!.AsArray());
+        events.Start();
+        field.Frame();
+        field.Frame();
+
+        Assert.Equal("complete", (string?)document["events"]![0]!["nodes"]!["p0011"]!["transitions"]![0]!["end"]);
+        Assert.False(events.MainActive);
+    }
 }
