@@ -23,4 +23,35 @@ public class GameplayCameraTests
         Assert.Equal(projection, camera.Projection);
         Assert.Equal(look, camera.LookAt);
     }
+
+    // A plain act hung while the rig still glides back from a close view brings the projection
+    // back to the default, so the act settles.
+    [Fact]
+    public void APlainActRightAfterACloseViewSettles()
+    {
+        var camera = new GameplayCamera();
+        camera.Act(Vector3.Zero, (int)AshleyView.Closeup);
+        for (int frame = 0; frame < 20 && !camera.Settled; frame++) camera.Step(Vector3.Zero, 0, false);
+        camera.EndAction();
+        camera.Step(Vector3.Zero, 0, false);
+        camera.Act(Vector3.Zero, 0);
+        for (int frame = 0; frame < 20 && !camera.Settled; frame++) camera.Step(Vector3.Zero, 0, false);
+        Assert.True(camera.Settled);
+        Assert.Equal(GameplayCamera.DefaultProjection, camera.Projection);
+    }
+
+    // The same for the engine-free field's rig.
+    [Fact]
+    public void APlainActRightAfterACloseViewSettlesInTheEngineFreeRig()
+    {
+        var camera = new Solderen.Games.Vagrant.Field.GameplayCamera();
+        camera.Act(System.Numerics.Vector3.Zero, 1);
+        for (int frame = 0; frame < 20 && !camera.Settled; frame++) camera.Step(System.Numerics.Vector3.Zero, 0, false);
+        camera.EndAction();
+        camera.Step(System.Numerics.Vector3.Zero, 0, false);
+        camera.Act(System.Numerics.Vector3.Zero, 0);
+        for (int frame = 0; frame < 20 && !camera.Settled; frame++) camera.Step(System.Numerics.Vector3.Zero, 0, false);
+        Assert.True(camera.Settled);
+        Assert.Equal(Solderen.Games.Vagrant.Field.GameplayCamera.DefaultProjection, camera.Projection);
+    }
 }
