@@ -142,7 +142,7 @@ public partial class FieldScene : Node3D
             PrepareActorTravel(actorId);
             travel = _actorTravelStates[actorId];
         }
-        if (ActorJobs.TryGetValue(actorId, out var stale))
+        while (ActorJobs.TryGetValue(actorId, out var stale))
             FinishActorTravel(stale, ActorTravelEnd.Interrupted);
         travel.FollowActor(targetId, ActorPresentationTick, ticks);
         travel.Receipt = completed is null ? null : receipt;
@@ -172,7 +172,7 @@ public partial class FieldScene : Node3D
         if (!_actorTravelStates.TryGetValue(actorId, out var travel))
             return Error.Unavailable;
         _presentation?.RestorePresentationPoses();
-        if (ActorJobs.TryGetValue(actorId, out var stale))
+        while (ActorJobs.TryGetValue(actorId, out var stale))
             FinishActorTravel(stale, ActorTravelEnd.Interrupted);
         travel.Move(actor.Position, destination, ActorPresentationTick, 0);
         travel.Approach = true;
