@@ -595,7 +595,7 @@ public static class EffectGeometry
             float length = span.Length();
             var first = Pair(r, ctx, 164, 12, time);
             var rings = Pair(r, ctx, 148, 18, time);
-            var increments = Pair(r, ctx, 152, 19, time);
+            var increments = Pair(r, ctx, 156, 19, time);
             var angles = Triple(r, ctx, 52, 10, time);
             var angleOffset = Triple(r, ctx, 64, 11, time);
             var controlContinuation = Triple(r, ctx, 76, 13, time);
