@@ -1836,6 +1836,10 @@ public sealed class FieldMenuController
         {
             return StepArts(pressed, step);
         }
+        else if (_page == Magic && step != 0 && Inv.Spells.Count > 1)
+        {
+            _cursor = (_cursor + step + Inv.Spells.Count) % Inv.Spells.Count;
+        }
         else if (_page == Magic && pressed("ps_circle") && Inv.Spells.Count > 0)
         {
             // Plain spell list, used when the magic menu content is absent.
