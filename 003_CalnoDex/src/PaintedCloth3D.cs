@@ -57,7 +57,7 @@ public partial class PaintedCloth3D : MeshInstance3D
 		const int surfaceRows=12;
 		const int atlasRows=13;
 		for(int R=0;R<atlasRows;R++)for(int C=0;C<columns;C++){
-			Vector2 Coordinate=new(C/((float)columns-1f),R/(float)surfaceRows);
+			Vector2 Coordinate=new(C/(columns-1f),R/(float)surfaceRows);
 			TextureCoordinates.Add(Coordinate);
 			// Image Y runs down and world Y runs up. The root pixel maps to the origin; for
 			// example, with pixelSize 0.01, a point 50 pixels right of the root lands at x = 0.5.

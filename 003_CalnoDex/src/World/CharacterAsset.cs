@@ -210,7 +210,7 @@ public sealed class CharacterAsset : IDisposable
 			if (raw is not IReadOnlyDictionary<string, object> item) return Error.InvalidData;
 			string tintMode = Text(Get(item, "tint"), "primary");
 			IReadOnlyList<object> point = item.TryGetValue("depth_anchor", out object anchor)
-					? List(anchor) : (IReadOnlyList<object>)[0L, 0L, 0L];
+					? List(anchor) : [0L, 0L, 0L];
 			float bias = (float)Number(Get(item, "depth_bias"), 0);
 			if (tintMode is not ("primary" or "secondary") || point.Count != 3 || !float.IsFinite(bias))
 				return Error.InvalidData;

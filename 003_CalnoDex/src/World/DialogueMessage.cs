@@ -176,7 +176,7 @@ public sealed class DialogueMessage
 	/// </summary>
 	public DialoguePage[] Layout(Font font, Vector2 size, bool wrap = true)
 	{
-		ulong fontId = ((GodotObject)font).GetInstanceId();
+		ulong fontId = font.GetInstanceId();
 		// The cache is checked before the size is validated, but only a valid size is ever stored.
 		// The key uses the font's instance id, so a different font object with the same settings
 		// lays out again.

@@ -181,7 +181,7 @@ public partial class FieldScene : Node3D
         if (!Actors.TryGetValue(actorId, out Node3D actor)) return Error.DoesNotExist;
         if (!float.IsFinite(light.R) || !float.IsFinite(light.G) || !float.IsFinite(light.B))
             return Error.InvalidParameter;
-        foreach (Node node in ((Node)actor).FindChildren("*", "MeshInstance3D", owned: false)) // Includes hidden parts.
+        foreach (Node node in actor.FindChildren("*", "MeshInstance3D", owned: false)) // Includes hidden parts.
             if (((MeshInstance3D)node).Mesh is { } mesh)
                 for (int surface = 0; surface < mesh.GetSurfaceCount(); surface++)
                     if (mesh.SurfaceGetMaterial(surface) is StandardMaterial3D material)
@@ -223,7 +223,7 @@ public partial class FieldScene : Node3D
         if (keepLit != null)
             foreach (string id in keepLit)
                 if (Actors.TryGetValue(id, out Node3D root))
-                    foreach (Node node in ((Node)root).FindChildren(
+                    foreach (Node node in root.FindChildren(
                         "*", "MeshInstance3D", recursive: true, owned: false))
                         if (((MeshInstance3D)node).Mesh is { } mesh)
                             for (int surface = 0; surface < mesh.GetSurfaceCount(); surface++)

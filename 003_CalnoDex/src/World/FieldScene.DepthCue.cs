@@ -72,7 +72,7 @@ public partial class FieldScene
             // The saved override is restored only while the view still shows our cue on the same
             // mesh resource. In every other case the binding is just forgotten.
             if (GodotObject.IsInstanceValid(m) && m.Mesh == b.Mesh
-                && s < m.GetSurfaceOverrideMaterialCount() && m.GetSurfaceOverrideMaterial(s) == (Material)b.Cue)
+                && s < m.GetSurfaceOverrideMaterialCount() && m.GetSurfaceOverrideMaterial(s) == b.Cue)
                 m.SetSurfaceOverrideMaterial(s, b.Override);
             (released ??= []).Add((m, s));
         }
@@ -168,7 +168,7 @@ void fragment(){{
                 // A changed mesh resource, or an override that is no longer our cue, makes the
                 // binding stale. It is dropped without restoring anything and rebound below from
                 // the surface's current material.
-                if (supported && (existing.Mesh != meshRes || mesh.GetSurfaceOverrideMaterial(surface) != (Material)existing.Cue))
+                if (supported && (existing.Mesh != meshRes || mesh.GetSurfaceOverrideMaterial(surface) != existing.Cue))
                 {
                     _depthCueBindings.Remove(key);
                     existing = null;

@@ -379,7 +379,7 @@ namespace CalnoDex.World
         {
             if (!_texturePatches.TryGetValue(id, out var bindings)) return Error.FileMissingDependencies;
             foreach (var binding in bindings)
-                ((BaseMaterial3D)binding.Material).AlbedoTexture = binding.Texture;
+                binding.Material.AlbedoTexture = binding.Texture;
             return Error.Ok;
         }
         Error LoadFlipbooks(Godot.Collections.Dictionary document, Godot.Collections.Dictionary textures)
