@@ -15,12 +15,12 @@ PrepareActorPresentation(id);_presentation?.RestorePresentationPoses();_presenta
 // Walks backwards so RemoveAt does not shift unvisited entries; views this scene does not own are
 // left in place.
 for(int index=_modelViews.Count-1;index>=0;index--){var view=_modelViews[index];if(view.Actor==id&&view.Model){view.Node.GetParent().RemoveChild(view.Node);view.Node.QueueFree();_modelViews.RemoveAt(index);}}
-var mesh=new ModelInstance{Name="Model",Mesh=_roundedModels.TryGetValue(model,out var rule)?rule.Mesh:ModelMeshes[model]};holder.AddChild(mesh);
+var mesh=new ModelInstance{Name="Model",Mesh=_roundedModels.TryGetValue(model,out var rounded)?rounded.Mesh:ModelMeshes[model]};holder.AddChild(mesh);
 // The entry is a value tuple, so the modified copy has to be written back or the new transform and
 // mesh are lost.
 if(ModelScreenScales.TryGetValue(id,out var screenScale)){screenScale.Item7=mesh.Transform;screenScale.Item8=mesh;ModelScreenScales[id]=screenScale;}
 _modelViews.Add((id,mesh,mesh.Basis,true));_presentation?.PreparePresentationPose(mesh,true);
-if(_actorDeformations.TryGetValue(id,out var tissue))tissue.Bind(mesh);
+if(_actorDeformations.TryGetValue(id,out var deformation))deformation.Bind(mesh);
 // Without the reset, physics interpolation would blend the actor from its stale previous
 // transform.
 _presentationSnaps.Add(id);holder.ResetPhysicsInterpolation();return Error.Ok;}

@@ -62,7 +62,7 @@ public GeometryTint GeometryTint { get; private set; }
 		if (GeometryTint == null) return Error.Unconfigured;
 		// Weight runs 0..32 and zero ticks is accepted. A packed borrow needs a power-of-two level
 		// count: 8 & 7 is 0 and passes, while 6 & 5 is 4 and is rejected.
-		if (weight < 0 || weight > 32 || ticks < 0 || levels < 2 || levels > ScreenPolygonSurfaces
+		if (weight < 0 || weight > GeometryTint.MaximumWeight || ticks < 0 || levels < 2 || levels > GeometryTint.MaximumLevel
 			|| (packedBorrow && (levels & (levels - 1)) != 0)
 			|| !Enum.IsDefined(target)) return Error.InvalidParameter;
 		// Timed on the actor clock.
