@@ -279,27 +279,27 @@ public class BattleFighter
 		string actorId, bool hostile, bool marked, bool drawn, IReadOnlyList<int>? limbBones, IReadOnlyList<int>? limbParts, int stance, float modelScale)
 	{
 		JsonObject weapon = stats["weapon"] as JsonObject ?? new();
-		Name = asj(stats, "name");
-		MaxHp = Hp = ash(stats, "hp");
-		MaxMp = Mp = ash(stats, "mp");
-		Strength = ash(stats, "strength");
-		Intelligence = ash(stats, "intelligence");
-		Agility = ash(stats, "agility");
-		Class = ash(stats, "class");
-		WeaponStrength = ash(weapon, "strength");
-		WeaponAgility = ash(weapon, "agility");
-		DamageType = Math.Clamp(ash(weapon, "damage_type", 1), 1, 3);
-		Cost = ash(weapon, "cost");
-		CostKind = ash(weapon, "cost_kind");
+		Name = GetString(stats, "name");
+		MaxHp = Hp = GetInt(stats, "hp");
+		MaxMp = Mp = GetInt(stats, "mp");
+		Strength = GetInt(stats, "strength");
+		Intelligence = GetInt(stats, "intelligence");
+		Agility = GetInt(stats, "agility");
+		Class = GetInt(stats, "class");
+		WeaponStrength = GetInt(weapon, "strength");
+		WeaponAgility = GetInt(weapon, "agility");
+		DamageType = Math.Clamp(GetInt(weapon, "damage_type", 1), 1, 3);
+		Cost = GetInt(weapon, "cost");
+		CostKind = GetInt(weapon, "cost_kind");
 		Blade = BattleGear.FromJson(weapon);
 		Shield = BattleGear.FromJson(stats["shield"] as JsonObject);
 		Accessory = BattleGear.FromJson(stats["accessory"] as JsonObject);
-		Reach = ash(stats, "reach");
+		Reach = GetInt(stats, "reach");
 		Hostile = hostile;
 		Marked = marked;
 		Drawn = drawn;
-		Category = ash(weapon, "category");
-		DefaultLimb = ash(stats, "default_limb", -1);
+		Category = GetInt(weapon, "category");
+		DefaultLimb = GetInt(stats, "default_limb", -1);
 	// Without a three-entry range, the previous weapon range and AttackRange stay in place.
 	// Missing entries read as 0 here, but as 3, 2, 3 in EquipWeapon.
 	if (weapon["range"] is JsonArray range && range.Count >= 3)
@@ -336,19 +336,19 @@ public class BattleFighter
 			}
 		}
 
-		Centre = ash(characterDef, "centre", -200) * modelScale;
-		Girth = ash(characterDef, "girth", 63);
-		Height = ash(characterDef, "height", 128);
-		CollisionRadius = ash(characterDef, "collision_radius");
-		CollisionHeight = ash(characterDef, "collision_height");
-		Immunity = (uint)asi(stats, "immunity");
+		Centre = GetInt(characterDef, "centre", -200) * modelScale;
+		Girth = GetInt(characterDef, "girth", 63);
+		Height = GetInt(characterDef, "height", 128);
+		CollisionRadius = GetInt(characterDef, "collision_radius");
+		CollisionHeight = GetInt(characterDef, "collision_height");
+		Immunity = (uint)GetLong(stats, "immunity");
 	// A set top immunity bit replaces every status with that one bit.
 	if ((Immunity & 0x80000000u) != 0)
 		Status = 0x80000000u;
-		long ai = asi(stats, "ai");
-		LastResorts = ask(stats, "last_resorts");
-		WeighsLightly = ask(stats, "weighs_lightly");
-		RecoveryBonus = ash(stats, "recovery");
+		long ai = GetLong(stats, "ai");
+		LastResorts = GetBool(stats, "last_resorts");
+		WeighsLightly = GetBool(stats, "weighs_lightly");
+		RecoveryBonus = GetInt(stats, "recovery");
 		if (stats["slowing_limbs"] is JsonArray slow && slow.Count == 2)
 			SlowingLimbs = (slow[0]?.GetValue<int>() ?? 0, slow[1]?.GetValue<int>() ?? 0);
 
@@ -360,7 +360,7 @@ public class BattleFighter
 			for (int i = 0; i < limbs.Count; i++)
 				if (limbs[i] is JsonObject raw)
 				{
-					int limbHp = ash(raw, "hp");
+					int limbHp = GetInt(raw, "hp");
 					// A later real limb pads Limbs with empty limbs, so a limb's list index
 					// matches its record index. The padding has MaxHp 0, so ShownLimb, IndexOfLimb
 					// and Struck skip it. Zero-hp entries at the end add no padding.
@@ -370,9 +370,9 @@ public class BattleFighter
 						{
 							Hp = limbHp,
 							MaxHp = limbHp,
-							Agility = ash(raw, "agility"),
+							Agility = GetInt(raw, "agility"),
 							Armour = BattleGear.FromJson(raw["armour"] as JsonObject),
-							ChainEvasion = ash(raw, "chain_evasion"),
+							ChainEvasion = GetInt(raw, "chain_evasion"),
 							Bone = limbBones != null && i < limbBones.Count ? limbBones[i] : -1,
 							Part = limbParts != null && i < limbParts.Count ? limbParts[i] : 0
 						};
@@ -777,11 +777,11 @@ public class BattleFighter
 	/// <summary>
 	/// A missing key or a JSON null gives the fallback. A value of the wrong JSON kind throws.
 	/// </summary>
-	internal static int ash(JsonObject? o, string k, int fallback = 0) => o?[k]?.GetValue<int>() ?? fallback;
+	internal static int GetInt(JsonObject? o, string k, int fallback = 0) => o?[k]?.GetValue<int>() ?? fallback;
 
-	internal static long asi(JsonObject? o, string k, long fallback = 0L) => o?[k]?.GetValue<long>() ?? fallback;
+	internal static long GetLong(JsonObject? o, string k, long fallback = 0L) => o?[k]?.GetValue<long>() ?? fallback;
 
-	internal static string asj(JsonObject? o, string k, string fallback = "") => o?[k]?.GetValue<string>() ?? fallback;
+	internal static string GetString(JsonObject? o, string k, string fallback = "") => o?[k]?.GetValue<string>() ?? fallback;
 
-	internal static bool ask(JsonObject? o, string k, bool fallback = false) => o?[k]?.GetValue<bool>() ?? fallback;
+	internal static bool GetBool(JsonObject? o, string k, bool fallback = false) => o?[k]?.GetValue<bool>() ?? fallback;
 }
