@@ -518,10 +518,10 @@ public static class EffectGeometry
         }
         // Reads 16-bit curve numbers at 76, 80 and 84, where zero means unscaled.
         float Middling(int at) => (S16(r.Emitter, at) == 0 ? 128 : Math.Min(255, EffectCurves.Sample(ctx.Curves, S16(r.Emitter, at), r.Age) * 2)) / 128f;
-        var texutre = new Vector4(Doubled(r, ctx, 0) / 128f, Doubled(r, ctx, 1) / 128f, Doubled(r, ctx, 2) / 128f, 1);
+        var texture = new Vector4(Doubled(r, ctx, 0) / 128f, Doubled(r, ctx, 1) / 128f, Doubled(r, ctx, 2) / 128f, 1);
         var surface = new Vector4(Middling(76), Middling(80), Middling(84), 1);
         int blend = ctx.RecordBlend(r.Record);
-        var shade = Tint(blend, texutre);
+        var shade = Tint(blend, texture);
         var edge = Tint(blend, surface);
         var fractions = Fractions(ctx, r.Record, new[] { new Vector2(0.5f, 0), new Vector2(0.25f, 0.5f),
             new Vector2(0.75f, 0.5f), new Vector2(0, 1), new Vector2(0.5f, 1), new Vector2(1, 1) });
