@@ -227,7 +227,7 @@ public sealed class VagrantSoundDriver : IDisposable
             {
                 if (!DriverReady
                     || !_music) return false;
-                uint config = (uint)_sandbox!.ReadWord(ActiveMusicConfig);
+                uint config = _sandbox!.ReadWord(ActiveMusicConfig);
                 return config != 0 && _sandbox.ReadWord(config + 4) != 0;
             }
         }
@@ -241,7 +241,7 @@ public sealed class VagrantSoundDriver : IDisposable
             {
                 if (!DriverReady
                     || !_music) return -1;
-                uint config = (uint)_sandbox!.ReadWord(ActiveMusicConfig);
+                uint config = _sandbox!.ReadWord(ActiveMusicConfig);
                 // The bar is read as a signed 16-bit value. -1 means nothing is playing.
                 return config == 0 ? -1 : (short)(_sandbox.ReadWord(config + 124) & 0xffff);
             }

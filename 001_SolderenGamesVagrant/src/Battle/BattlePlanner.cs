@@ -143,7 +143,7 @@ public sealed class BattlePlanner
     public static bool AcquireToken<T>(T c, List<T> holders, int tokenLimit, bool launched)
         where T : BattleFighter
     {
-        EnemyMind e = (EnemyMind)c.Mind!;
+        EnemyMind e = c.Mind!;
         if (e.Token != 0) return true;
         if ((tokenLimit < holders.Count || e.Refractory != 0) | launched) return false;
         // Starting at 32 instead of 1 shortens the hold before the release at 121 from 120 frames
@@ -157,7 +157,7 @@ public sealed class BattlePlanner
     public static void ReleaseToken<T>(T c, List<T> holders, int fighterCount) where T : BattleFighter
     {
         if (!holders.Remove(c)) return;
-        EnemyMind e = (EnemyMind)c.Mind!;
+        EnemyMind e = c.Mind!;
         e.Token = 0;
         // With exactly two fighters there is no refractory wait, so the one opponent can take the
         // token again at once.
@@ -176,7 +176,7 @@ public sealed class BattlePlanner
     public static void StepToken<T>(T c, List<T> holders, int fighterCount, Action<T> onRemember)
         where T : BattleFighter
     {
-        EnemyMind e = (EnemyMind)c.Mind!;
+        EnemyMind e = c.Mind!;
         if (e.Token != 0)
         {
             e.Token = e.Token + 1 & 0xFFFF;
@@ -202,7 +202,7 @@ public sealed class BattlePlanner
     public static bool MayEngage<T>(T c, EnemyPlanEntry e, List<T> holders, int tokenLimit, int engagers)
         where T : BattleFighter
     {
-        EnemyMind m = (EnemyMind)c.Mind!;
+        EnemyMind m = c.Mind!;
         // A holder may always engage. Anyone else must be off refractory, have the target in sight
         // (bit 0), and fit within the limits.
         return m.Token != 0
@@ -669,7 +669,7 @@ public sealed class BattlePlanner
         BattleFighter ashley,
         Action<BattleFighter>? onFirstDropped = null)
     {
-        EnemyMind mind = (EnemyMind)enemy.Mind!;
+        EnemyMind mind = enemy.Mind!;
         bool firstDropped = false;
         // Only matured plans with weight are rechecked. A refused plan is demoted to weight 0, not
         // removed.
@@ -1085,7 +1085,7 @@ public sealed class BattlePlanner
     /// </summary>
     public bool Behave(BattleFighter c, IReadOnlyList<BattleFighter> fighters, IBehaviourHost host)
     {
-        EnemyMind m = (EnemyMind)c.Mind!;
+        EnemyMind m = c.Mind!;
         EnemyPlanEntry? plan = c.Plans.Count > 0 ? c.Plans[0] : null;
         switch (m.Behaviour)
         {
@@ -1159,7 +1159,7 @@ public sealed class BattlePlanner
 
     private bool Escort(BattleFighter c, int distance, bool backsOff, IBehaviourHost host)
     {
-        EnemyMind m = (EnemyMind)c.Mind!;
+        EnemyMind m = c.Mind!;
         if (m.Phase == 0 && c.Plans.Count > 0 && Engage(c, c.Plans[0], host)) return true;
         // A leader index of 16 or more means no leader.
         if (m.Leader >= 16 || host.FighterAt(m.Leader) is not { } leader) return false;
@@ -1178,7 +1178,7 @@ public sealed class BattlePlanner
 
     private bool Guard(BattleFighter c, IReadOnlyList<BattleFighter> fighters, IBehaviourHost host)
     {
-        EnemyMind m = (EnemyMind)c.Mind!;
+        EnemyMind m = c.Mind!;
         BattleFighter? ashley = FirstWith(c, 3, fighters);
         BattleFighter? ward = m.Leader < 16 && m.Leader != c.Index ? host.FighterAt(m.Leader) : null;
         bool covering = ward?.Mind != null && (m.Relations[ward.Index] >> 6 & 3) == 2;
@@ -1233,7 +1233,7 @@ public sealed class BattlePlanner
 
     private bool Pursue(BattleFighter c, IReadOnlyList<BattleFighter> fighters, IBehaviourHost host)
     {
-        switch (((EnemyMind)c.Mind!).Phase)
+        switch (c.Mind!.Phase)
         {
             case 0:
                 if (c.Plans.Count == 0) return false;
@@ -1271,7 +1271,7 @@ public sealed class BattlePlanner
 
     private static bool Nearest(BattleFighter c, IReadOnlyList<BattleFighter> fighters, IBehaviourHost host)
     {
-        EnemyMind m = (EnemyMind)c.Mind!;
+        EnemyMind m = c.Mind!;
         BattleFighter? nearest = null;
         for (int i = 0; i < fighters.Count; i++)
         {
@@ -1285,7 +1285,7 @@ public sealed class BattlePlanner
     /// <summary>`_87252`: RunState (first half).</summary>
     private bool RunState(BattleFighter c, EnemyPlanEntry e, IBehaviourHost host)
     {
-        EnemyMind m = (EnemyMind)c.Mind!;
+        EnemyMind m = c.Mind!;
         if (c.Plans.Count == 0 || e.Target.Mind == null) return false;
         BattleFighter t = e.Target;
         switch (m.State)
@@ -1324,7 +1324,7 @@ public sealed class BattlePlanner
                     host.CountEngager();
                     // The token is requested only inside the stop distance and with the target in
                     // sight.
-                    if ((long)m.Distances[t.Index] < stop * stop && (m.Relations[t.Index] & 1) != 0) host.AcquireToken(c);
+                    if (m.Distances[t.Index] < stop * stop && (m.Relations[t.Index] & 1) != 0) host.AcquireToken(c);
                 }
                 return host.Chase(c, t, distance, runs) || host.HoldRange(c, t);
             case 7:
@@ -1338,12 +1338,12 @@ public sealed class BattlePlanner
 
     private bool Engage(BattleFighter c, EnemyPlanEntry e, IBehaviourHost host)
     {
-        EnemyMind m = (EnemyMind)c.Mind!;
+        EnemyMind m = c.Mind!;
         if (!host.MayEngage(c, e)) return false;
         int reach = Reach(c, e);
         long stop = reach + (32 * m.ReachBonus);
         host.CountEngager();
-        if ((long)m.Distances[e.Target.Index] < stop * stop && (m.Relations[e.Target.Index] & 1) != 0) host.AcquireToken(c);
+        if (m.Distances[e.Target.Index] < stop * stop && (m.Relations[e.Target.Index] & 1) != 0) host.AcquireToken(c);
         return host.Chase(c, e.Target, reach, true) || host.HoldRange(c, e.Target);
     }
 

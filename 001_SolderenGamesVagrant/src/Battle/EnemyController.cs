@@ -109,8 +109,8 @@ namespace Solderen.Games.Vagrant.Battle
                 ? (pc[0]?.GetValue<int>() ?? 0, pc[1]?.GetValue<int>() ?? 0)
                 : (0, 0);
             // A missing girth defaults to 63 and a missing height to 0.
-            Awaken(c, ai, (int)(definition?["girth"]?.GetValue<int>() ?? 63),
-                (int)(definition?["height"]?.GetValue<int>() ?? 0),
+            Awaken(c, ai, definition?["girth"]?.GetValue<int>() ?? 63,
+                definition?["height"]?.GetValue<int>() ?? 0,
                 definition?["twists"]?.GetValue<bool>() ?? false,
                 stats["behaviour"]?.GetValue<int>() ?? 0, stats["group"]?.GetValue<int>() ?? 0,
                 stats["leader"]?.GetValue<int>() ?? 0,

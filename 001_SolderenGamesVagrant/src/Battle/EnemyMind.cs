@@ -543,7 +543,7 @@ public sealed class EnemyMind
         int rate = TwistRate;
         Twist += Math.Clamp(twist - Twist, -rate, rate);
         Pitch += Math.Clamp(pitch - Pitch, -rate, rate);
-        return (true, Twist != 0 ? Twist : (int?)null);
+        return (true, Twist != 0 ? Twist : null);
     }
 
     /// <summary>Starts a turn by the given amount over the given frames, or over as many as the rate needs when frames is -1;
@@ -1498,7 +1498,7 @@ public sealed class EnemyMind
         long nu = ((long)d << 12) / (ratio + 4096);
                 if (nu <= 0) return -1;
                 long half = spd - nu;
-        int height = (int)((long)Math.Abs(y - tCeil) * half * half / (nu * nu)) + tCeil;
+        int height = (int)(Math.Abs(y - tCeil) * half * half / (nu * nu)) + tCeil;
         int ta = (3072 - toward) & 4095;
         int sx = (x << 12) + spd * rules.Cos(ta), sz = (z << 12) + spd * rules.Sin(ta);
         if (height < tCeil) height = tCeil;
@@ -1541,7 +1541,7 @@ public sealed class EnemyMind
         // State 2 comes down and state 5 is bound up. Both need SettleFrames above zero, so
         // StepSettle never divides by zero.
         Settling = landing ? 2 : 5;
-        return (position, false, landing ? 9 : 7, landing ? (int?)null : 37, false);
+        return (position, false, landing ? 9 : 7, landing ? null : 37, false);
     }
 
     /// <summary>One frame of settling: each vector divides itself down by the frames still owed, a figure coming down lands on
@@ -1567,18 +1567,18 @@ public sealed class EnemyMind
                         // A platform counts when within 64 either way on x and z, and its Y lies
                         // in the 128 below the figure's.
                         if (cx - 64 <= ax && ax < cx + 64 && cz - 64 <= az && az < cz + 64 && ay - 128 <= cap2 && cap2 < ay)
-                        { Airborne = true; Settling = 0; Settled = true; return (true, at, (int?)8, false); }
+                        { Airborne = true; Settling = 0; Settled = true; return (true, at, 8, false); }
                     }
                     // A finished landing posts 10, then waits in state 3 for that animation before
                     // posting 1.
-                    if (SettleFrames == 0) { Airborne = false; Settling = 3; return (true, at, (int?)10, false); }
+                    if (SettleFrames == 0) { Airborne = false; Settling = 3; return (true, at, 10, false); }
                 }
-                else if (SettleFrames == 0) { Settling = 0; Settled = true; return (true, at, (int?)1, false); }
+                else if (SettleFrames == 0) { Settling = 0; Settled = true; return (true, at, 1, false); }
                 return (true, at, null, false);
             case 3:
                 if (!anim10Ended) return (true, position, null, false);
                 Airborne = false; Settling = 0; Settled = true;
-                return (true, position, (int?)1, true);
+                return (true, position, 1, true);
             default:
                 return (false, position, null, false);
         }

@@ -180,7 +180,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         // Only non-Ashley fighters get a Mover. Ashley is moved by the FieldPlayer handed to Step.
         if (actor.Id != "slot:0")
         {
-            c.Mover = new FieldPlayer((IFieldActorBody)actor, _host.FloorAt, _host.Stairs)
+            c.Mover = new FieldPlayer(actor, _host.FloorAt, _host.Stairs)
             {
                 Crowded = Crowded, Climbs = false, Animates = false, Turns = false,
                 WalkSpeed = c.Gait == default ? c.Speed : 0f,
@@ -362,7 +362,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         // Tries the current set first, then falls back to "base". Returns the set that played, or
         // null if neither has the clip.
         foreach (string set in c.Set != "base" ? new[] { c.Set, "base" } : new[] { "base" })
-            if (((IFieldActorBody)c.Actor).Animate($"{set}_{number}", blend, 0, once)) return set;
+            if (c.Actor.Animate($"{set}_{number}", blend, 0, once)) return set;
         return null;
     }
 
@@ -372,14 +372,14 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         _phase = phase;
         // Draw and sheathe each hold 45 frames.
         _frames = 45;
-        ((IFieldActorBody)Ashley.Actor).Animate($"{Ashley.BattleSet}_{animation}", 5, 0, false);
+        Ashley.Actor.Animate($"{Ashley.BattleSet}_{animation}", 5, 0, false);
     }
 
     private static bool Reaches(Combatant attacker, Vector3 point)
     {
         Vector3 d = point - Middle(attacker);
         // Facing is in 4096 units per turn; e.g. 1024 is a quarter turn, Tau/4.
-        float yaw = ((IEnemyActorBody)attacker.Actor).Facing * MathF.Tau / 4096f;
+        float yaw = attacker.Actor.Facing * MathF.Tau / 4096f;
         float cos = MathF.Cos(-yaw), sin = MathF.Sin(-yaw);
         // The offset is turned into the attacker's frame: x sideways, z ahead.
         float x = d.X * cos + d.Z * sin;
@@ -459,7 +459,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
     }
     private List<(Combatant, int)> Targets(ActionRecord record, Combatant caster, Combatant target, int limb)
     {
-        return BattleTargeting.Targets(record, caster, target, limb, ((IEnemyActorBody)caster.Actor).Facing, _host.Content.TargetKind(record.TargetKind), Combatants.Values, c => c.Actor.Visible, Middle, Aim, (c, p) => c.Actor.FacingToward(p));
+        return BattleTargeting.Targets(record, caster, target, limb, caster.Actor.Facing, _host.Content.TargetKind(record.TargetKind), Combatants.Values, c => c.Actor.Visible, Middle, Aim, (c, p) => c.Actor.FacingToward(p));
     }
     private List<(Combatant, int)> Reckoned(ActionRecord record, Combatant caster, Combatant target, int limb)
     {
@@ -525,7 +525,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         // more marks the cast as an art in StepCast.
         _artNumber = (id - 184) % 4; _released = false;
         _host.Attacked();
-        ((IEnemyActorBody)Ashley.Actor).Facing = Ashley.Actor.FacingToward(pick.Item1.Actor.Position);
+        Ashley.Actor.Facing = Ashley.Actor.FacingToward(pick.Item1.Actor.Position);
         _phase = BattlePhase.Casting;
         // The pose, timing and announcement wait until the camera settles; HoldCamera stores them
         // in _onSettled.
@@ -548,7 +548,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         var action = _host.Content.Action(id);
         // A first range value of 255 means the spell uses Ashley's weapon range.
         var found = Scan(action, Ashley, BattleShape.Of(action.Range[0] == 255 ? Ashley.WeaponRange : action.Range,
-            ((IEnemyActorBody)Ashley.Actor).Facing, Middle(Ashley)));
+            Ashley.Actor.Facing, Middle(Ashley)));
         if (found.Count == 0) return _host.RetailMessage(0);
         var byActor = BattleSession.GroupCandidates(found);
         player.Halt();
@@ -573,7 +573,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         _host.Acted(id);
         player.Halt();
         _spell = spell; _spellAction = id; _spellTarget = target; _enemies.Acted = new(Ashley, id, target); _released = false;
-        if (!ReferenceEquals(target, Ashley)) ((IEnemyActorBody)Ashley.Actor).Facing = Ashley.Actor.FacingToward(target.Actor.Position);
+        if (!ReferenceEquals(target, Ashley)) Ashley.Actor.Facing = Ashley.Actor.FacingToward(target.Actor.Position);
         _phase = BattlePhase.Casting;
         HoldCamera(Ashley, target, spell, () =>
         {
@@ -671,7 +671,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
             {
                 if (_artNumber >= 0)
                 {
-                    ((IFieldActorBody)Ashley.Actor).Animate(BattleSession.ArtClipName(Ashley.Category, _artNumber, Aim(_spellTarget, _victimLimb), Ashley.Actor.Position), 4, 0, true);
+                    Ashley.Actor.Animate(BattleSession.ArtClipName(Ashley.Category, _artNumber, Aim(_spellTarget, _victimLimb), Ashley.Actor.Position), 4, 0, true);
                 }
                 else
                 {
@@ -802,7 +802,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         if (action < 54 || action > 183) return false;
         var spell = BattleSession.SpellDefinition(_host.Content, action);
         if (spell == null || spell.Count == 0) return false;
-        ((IEnemyActorBody)enemy.Actor).Facing = enemy.Actor.FacingToward(target.Actor.Position);
+        enemy.Actor.Facing = enemy.Actor.FacingToward(target.Actor.Position);
         if (Play(enemy, 85, 6) == null) Play(enemy, 87, 6);
         _enemyCast = (enemy, spell, target, result, _host.AnnounceFrames + 9);
         // Actions up to 140 chant in mode 2 and announce with 23. Higher ones use mode 3 and 24.
@@ -889,7 +889,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
             return;
         }
         player.Halt();
-        ((IFieldActorBody)Ashley.Actor).Animate(Ashley.BattleSet + "_1", 4, 0, false);
+        Ashley.Actor.Animate(Ashley.BattleSet + "_1", 4, 0, false);
         _target = 0;
         _part = 0;
         _phase = BattlePhase.Sphere;
@@ -1087,7 +1087,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         Vector3 radii = _rangeRadii * MathF.Cos(_rangeGrow * 64 * MathF.Tau / 4096f);
         // Centred 90 units above Ashley's feet and turned with her facing.
         _host.Presentation?.ShowRangeEllipsoid("battle_range", _host.RetailSpaceMatrix, Ashley.Actor.Position + new Vector3(0, -90, 0),
-            ((IEnemyActorBody)Ashley.Actor).Facing * MathF.Tau / 4096f, radii, new Rgba32(48, 152, 56, 255), 4, 32);
+            Ashley.Actor.Facing * MathF.Tau / 4096f, radii, new Rgba32(48, 152, 56, 255), 4, 32);
     }
 
     private void Strike(Combatant attacker, Combatant target, int limb)
@@ -1098,7 +1098,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         _struck = false; _attempted = false;
         // A new chain clears the last button pressed.
         if (_chain == 0) _lastButton = -1;
-        ((IEnemyActorBody)attacker.Actor).Facing = attacker.Actor.FacingToward(target.Actor.Position);
+        attacker.Actor.Facing = attacker.Actor.FacingToward(target.Actor.Position);
         int action = BattleSession.StrikePitchAnimation(Aim(target, limb), attacker.Actor.Position, AttackLow, Attack, AttackHigh);
         string set = Play(attacker, action, 6, true);
         // If the pitched clip is missing, the level attack is used, so the event lookup below
@@ -1138,7 +1138,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         _blow = null;
         BattleSession.LandBlow(blow, _resolver, attacker, Ashley,
             c => ((Combatant)c).Actor.Position,
-            c => ((IEnemyActorBody)((Combatant)c).Actor).Facing,
+            c => ((Combatant)c).Actor.Facing,
             (id, a, t, bone) => _host.PlayResident(id, ((Combatant)a).Actor, ((Combatant)t).Actor, bone, 0),
             c => _host.BreakCrate(((Combatant)c).Actor.Id),
             (c, text) => Number((Combatant)c, text),
@@ -1418,7 +1418,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
         if (_walking.Remove(enemy)) enemy.Mover?.Halt();
         var target = (Combatant)entry.Target;
         _enemies.Acted = new(enemy, entry.Action, target);
-        ((IEnemyActorBody)enemy.Actor).Facing = enemy.Actor.FacingToward(target.Actor.Position);
+        enemy.Actor.Facing = enemy.Actor.FacingToward(target.Actor.Position);
         _resolver.Links = 0; _resolver.Exchanges = 1;
         var result = Resolve(entry.Action, enemy, Targets(record, enemy, target, entry.Limb), true);
         // A spell takes the cast path and leaves _blow untouched.
@@ -1432,7 +1432,7 @@ public class FieldBattleController<TActor> : IBattleHost, IEnemyBattleHost where
     BattleResolution IEnemyBattleHost.ResolvePlanPreview(int action, BattleFighter caster, List<(BattleFighter, int)> targets)
         => ResolvePlanPreview(action, caster, targets);
     FieldPlayer IEnemyBattleHost.CreateMover(BattleFighter fighter)
-        => new FieldPlayer((IFieldActorBody)((Combatant)fighter).Actor, _host.FloorAt, _host.Stairs)
+        => new FieldPlayer(((Combatant)fighter).Actor, _host.FloorAt, _host.Stairs)
         {
             Crowded = Crowded, Climbs = false, Animates = false, Turns = false,
         };

@@ -48,7 +48,7 @@ public sealed record ActorAttach : EventActorCommand {
     public bool Equals(ActorAttach? other) {
         // Strings compare ordinally and case-sensitively. A null Actor equals only another null
         // Actor.
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<String>.Default.Equals(Target, other.Target) && 
         EqualityComparer<Int32>.Default.Equals(Bone, other.Bone));

@@ -46,7 +46,7 @@ public sealed record ActorFaceActor : EventActorCommand {
     public bool Equals(ActorFaceActor? other) {
         // Speed compares with Single.Equals rather than ==. NaN therefore equals NaN and a record
         // with NaN speed still equals its own copy, while 0.0f and -0.0f also compare equal.
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<String>.Default.Equals(Target, other.Target) && 
         EqualityComparer<Single>.Default.Equals(Speed, other.Speed));

@@ -53,7 +53,7 @@ public sealed record ActorFaceTile : EventActorCommand {
     public bool Equals(ActorFaceTile? other) {
         // Speed uses Single.Equals, so NaN speeds compare equal to each other. The tile
         // coordinates must match exactly.
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<Int32>.Default.Equals(TileX, other.TileX) && 
         EqualityComparer<Int32>.Default.Equals(TileZ, other.TileZ) && 

@@ -47,7 +47,7 @@ public sealed record ActorFlags : EventActorCommand {
         EqualityComparer<Int32>.Default.GetHashCode(Weapon);
     }
     public bool Equals(ActorFlags? other) {
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<Int32>.Default.Equals(Flags, other.Flags) && 
         EqualityComparer<Int32>.Default.Equals(Weapon, other.Weapon));

@@ -40,7 +40,7 @@ public sealed record ActorLook : EventActorCommand {
         builder.Append(", Point = ");
         // A null Point boxes to null and appends nothing, giving "Point = " followed directly by
         // ", Speed".
-        builder.Append((object?)Point);
+        builder.Append(Point);
         builder.Append(", Speed = ");
         builder.Append((object?)Speed);
         return true;
@@ -57,7 +57,7 @@ public sealed record ActorLook : EventActorCommand {
     /// ordinally, so a case difference makes commands unequal.
     /// </summary>
     public bool Equals(ActorLook? other) {
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<String>.Default.Equals(Target, other.Target) && 
         EqualityComparer<Vector3?>.Default.Equals(Point, other.Point) && 

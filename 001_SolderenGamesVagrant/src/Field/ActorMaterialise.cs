@@ -41,7 +41,7 @@ public sealed record ActorMaterialise : EventActorCommand {
         EqualityComparer<Int32>.Default.GetHashCode(State);
     }
     public bool Equals(ActorMaterialise? other) {
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<Int32>.Default.Equals(State, other.State));
     }

@@ -45,7 +45,7 @@ public sealed record ActorTint : EventActorCommand {
     /// itself without reaching the member compares.
     /// </summary>
     public bool Equals(ActorTint? other) {
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<Vector3>.Default.Equals(Color, other.Color));
     }

@@ -46,7 +46,7 @@ public sealed record ActorTrail : EventActorCommand {
         EqualityComparer<Boolean>.Default.GetHashCode(On);
     }
     public bool Equals(ActorTrail? other) {
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<String>.Default.Equals(Actor, other.Actor) && 
         EqualityComparer<Int32>.Default.Equals(Part, other.Part) && 
         EqualityComparer<Boolean>.Default.Equals(On, other.On));

@@ -37,7 +37,7 @@ public sealed record ActorsShown : EventActorCommand {
         EqualityComparer<Boolean>.Default.GetHashCode(Shown);
     }
     public bool Equals(ActorsShown? other) {
-        return (object)this == other || (base.Equals((EventActorCommand?)other) && 
+        return (object)this == other || (base.Equals(other) && 
         EqualityComparer<Boolean>.Default.Equals(Shown, other.Shown));
     }
     /// <summary>

@@ -843,15 +843,15 @@ public sealed class EffectController
         public void UpdateForces()
         {
             owner._gravityNow = new Vector3(
-                (float)EffectCurves.Lerp(
+                EffectCurves.Lerp(
                     owner._def.Gravity[0],
                     owner._def.Gravity[1],
                     owner._curveTable[Math.Min(32, owner._def.GravityCurve)]),
-                (float)EffectCurves.Lerp(
+                EffectCurves.Lerp(
                     owner._def.Gravity[2],
                     owner._def.Gravity[3],
                     owner._curveTable[Math.Min(32, owner._def.GravityCurve)]),
-                (float)EffectCurves.Lerp(
+                EffectCurves.Lerp(
                     owner._def.Gravity[4],
                     owner._def.Gravity[5],
                     owner._curveTable[Math.Min(32, owner._def.GravityCurve)]));

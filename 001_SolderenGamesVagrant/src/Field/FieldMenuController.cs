@@ -260,7 +260,7 @@ public sealed class FieldMenuController
 
     private void SetListPrompt(string[] rows, int cursor, (int X, int Y) prompt)
     {
-        _listPresenter.Set(rows, cursor, null, "", null, ((float)prompt.X, (float)prompt.Y), true);
+        _listPresenter.Set(rows, cursor, null, "", null, (prompt.X, prompt.Y), true);
         if (!_listVisible) return;
         _listPresenter.Compose(_listLayer, "labels", "cursor",
             _systemFont != null ? "system_font" : "system", _systemFont);

@@ -459,7 +459,7 @@ public sealed class ItemMenuPresenter {
             }
             if (row.Badge == 1) layer.Sprite("chosen_icons", 80, 129, 16, 13, x - 21, y - 4, 16, 13);
             else if (row.Badge == 2) layer.Sprite("chosen_icons", 96, 128, 16, 16, x - 21, y - 5, 16, 16);
-            Bracketed(layer, row.Name, x + (row.Icon >= 0 ? 22 : 6), y, held ? ChosenName : row.Greyed ? MenuListPresenter.Greyed : (Rgba32?)null);
+            Bracketed(layer, row.Name, x + (row.Icon >= 0 ? 22 : 6), y, held ? ChosenName : row.Greyed ? MenuListPresenter.Greyed : null);
             if (row.Count >= 0 && hasDigits) {
                 string text = row.Count.ToString();
                 // Digits advance 5 but are 6 wide, and they are right-aligned to 309 whatever x
@@ -614,7 +614,7 @@ public sealed class ItemMenuPresenter {
             : status.Chosen is >= 0 and < 6 ? new Vector2(160, 28 + 16 * status.Chosen)
             : status.Chosen is >= 6 and < 9 ? new Vector2(152, 146 + 10 * (status.Chosen - 6))
             : status.Chosen switch { 9 => new Vector2(-4, 4), 10 => new Vector2(66, 4), 11 => new Vector2(-4, 12),
-              13 => new Vector2((status.Icon & 7) * 16, 144 + (status.Icon >> 3) * 16 - 8), _ => (Vector2?)null };
+              13 => new Vector2((status.Icon & 7) * 16, 144 + (status.Icon >> 3) * 16 - 8), _ => null };
         if (chosenPoint is Vector2 at) {
             layer.Pin(shown != null ? OverlayPin.MenuInformationPlate : status.Chosen < 6 ? OverlayPin.ItemMenuBackdrop
                 : status.Chosen < 9 ? OverlayPin.ItemMenuPane : OverlayPin.MenuInformationPlate);

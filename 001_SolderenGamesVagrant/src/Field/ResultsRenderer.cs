@@ -57,7 +57,7 @@ public sealed class ResultsRenderer
     public void LoadEndingPicture(byte[] picture)
     {
         var tim = Ps1Tim.Parse(picture, 0);
-        _canvas.LoadImage(0, 256, (int)tim.VramWidth, (int)tim.Height, picture, tim.PixelDataOffset);
+        _canvas.LoadImage(0, 256, tim.VramWidth, tim.Height, picture, tim.PixelDataOffset);
     }
 
     /// <summary>Orders the primitives of one frame of the results pages.</summary>

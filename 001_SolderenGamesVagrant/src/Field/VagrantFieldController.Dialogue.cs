@@ -475,7 +475,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
         _dimLayer.Pin(OverlayPin.Stretch);
         // Example: alpha 0.5 gives 127.
         _dimLayer.Rect(0, 0, 320, VisibleLines,
-            new((byte)0, (byte)0, (byte)0, (byte)Math.Clamp(alpha * 255f, 0f, 255f)));
+            new(0, 0, 0, (byte)Math.Clamp(alpha * 255f, 0f, 255f)));
         _menuOverlay.SetLayer("dim", _dimLayer);
     }
 

@@ -496,7 +496,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             : System.Numerics.Vector2.One;
         _traps.PresentPanelsTo(_field, TrapPanelKey,
             _trapPanelImage != null ? "trap_panel" : null, size, _trapPanelTiles,
-            TrapsCleared, point => (float?)FloorAt(point), 128f, TrapPanelPull, EffectLayer);
+            TrapsCleared, point => FloorAt(point), 128f, TrapPanelPull, EffectLayer);
     }
 
     private void StepSwings()

@@ -354,7 +354,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
     int Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.MaxChain { get => Record.MaxChain; set => Record.MaxChain = value; }
     (int Columns, int Rows) Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.Tiles => (_collision.TileColumns, _collision.TileRows);
     bool Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.TrapsCleared => TrapsCleared;
-    float Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.ViewportHeight => (float)_host.ViewportSize.Y;
+    float Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.ViewportHeight => _host.ViewportSize.Y;
     float Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.VisibleLines => VisibleLines;
     int Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.AnnounceFrames => AnnounceFrames;
     Matrix4x4 Solderen.Games.Vagrant.Battle.IFieldBattleHost<FieldActor>.RetailSpaceMatrix => FieldActor.RetailSpaceMatrix;

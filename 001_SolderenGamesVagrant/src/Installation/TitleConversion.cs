@@ -198,7 +198,7 @@ public sealed class TitleConversion
                     {
                         // The weight is the overlap area. Samples past End or below row 31 are
                         // skipped, so the average only counts pixels actually read.
-                        double w = (Math.Min(x + 1.0, x1) - Math.Max((double)x, x0)) * (Math.Min(y + 1.0, y1) - Math.Max((double)y, y0));
+                        double w = (Math.Min(x + 1.0, x1) - Math.Max(x, x0)) * (Math.Min(y + 1.0, y1) - Math.Max(y, y0));
                         if (w <= 0 || x >= glyph.End || y >= MenuWordHeight) continue;
                         ink += glyph.Item1.Pixel(x, y).Red * w; weight += w;
                     }

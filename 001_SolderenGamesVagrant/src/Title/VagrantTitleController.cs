@@ -27,7 +27,7 @@ public sealed class VagrantTitleController : ITitleHost, IDisposable
     };
     /// <summary>Reads a two-number origin.</summary>
     internal static (float X, float Y) Read(JsonNode node)
-        => ((float)(int)node[0]!, (float)(int)node[1]!);
+        => ((int)node[0]!, (int)node[1]!);
 
     private readonly IGameHost _host;
     private readonly FieldContent _content;
