@@ -23,7 +23,7 @@ public sealed class BattleHudController
     private readonly BattleHudPresenter _presenter = new();
     private readonly CalnoDex.Display.OverlayLayer _layer = new()
     {
-        VirtualWidth = 320, VirtualHeight = 224, PixelAspect = PixelAspect,
+        VirtualWidth = 320, VirtualHeight = VisibleLines, PixelAspect = PixelAspect,
     };
     private readonly List<HudDamageNumber> _projectedNumbers = new();
     private readonly List<(Vector2 At, int Page, int Tail)> _projectedBalloons = new();

@@ -158,7 +158,7 @@ public sealed partial class VagrantFieldController : IFieldHost, IFieldEventHost
             float vertical = Vector3.Dot(vector, cam.Up) / (depth * tangent);
             // The horizontal axis is divided by the 320/224 aspect, then -1..1 maps to 0..320 and
             // the vertical axis to 0..VisibleLines, top down.
-            return new((Vector3.Dot(vector, cam.Right) / (depth * tangent * (320f / 224f)) + 1f) * 160f,
+            return new((Vector3.Dot(vector, cam.Right) / (depth * tangent * (320f / VisibleLines)) + 1f) * 160f,
                 (1f - vertical) * VisibleLines * .5f);
         }
         // The speaker is the message dock: x is kept inside the 320px plane
