@@ -79,7 +79,7 @@ public partial class CharacterQuality : Node
         {
             var surface = mesh.SurfaceGetArrays(s);
             var material = mesh.SurfaceGetMaterial(s);
-            bool weighted = (long)surface[(int)Mesh.ArrayType.Bones].VariantType != 0;
+            bool weighted = surface[(int)Mesh.ArrayType.Bones].VariantType != 0;
             var vertices = new List<Vector3>(surface[(int)Mesh.ArrayType.Vertex].AsVector3Array());
             var uvs = surface[(int)Mesh.ArrayType.TexUV].VariantType == Variant.Type.Nil
                 ? new List<Vector2>(new Vector2[vertices.Count])

@@ -111,7 +111,7 @@ public sealed partial class EventActor
                 if (kept.Count == 0) continue;
                 // The source surface keeps its colours and UVs; only positions, normals and the
                 // kept triangles change.
-                var arrays = (Godot.Collections.Array)surface.Arrays[s].Duplicate();
+                var arrays = surface.Arrays[s].Duplicate();
                 arrays[(int)Mesh.ArrayType.Vertex] = placed;
                 if (turnedNormals.Length > 0) arrays[(int)Mesh.ArrayType.Normal] = turnedNormals;
                 arrays[(int)Mesh.ArrayType.Index] = kept.ToArray();

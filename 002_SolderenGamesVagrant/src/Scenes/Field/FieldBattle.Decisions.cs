@@ -571,7 +571,7 @@ public sealed partial class FieldBattle
             // enabled.
             int x = (spot & 31) * 0x80 + 0x40;
             int z = (spot >> 5 & 31) * 0x80 + 0x40;
-            uint d2 = Distance(c.Actor.Position, 0, new Vector3(x, (float)FloorOf((x >> 7, z >> 7)), z), 0);
+            uint d2 = Distance(c.Actor.Position, 0, new Vector3(x, FloorOf((x >> 7, z >> 7)), z), 0);
             if (d2 < best) { best = d2; m.Spot = (spot & 31, spot >> 5 & 31); }
         }
     }

@@ -271,7 +271,7 @@ public sealed partial class FieldBattle
             {
                 // Clears the packed fields and the low four bits, then writes back the saved
                 // layout; a negative Saved means nothing was stored.
-                mind.Relations[0] = (mind.Relations[0] & unchecked((uint)~((3u << 28) | (3u << 6) | (127u << 20) | 15u)))
+                mind.Relations[0] = (mind.Relations[0] & unchecked(~((3u << 28) | (3u << 6) | (127u << 20) | 15u)))
                     | ((uint)((saved >> 3 & 3) << 28) | (uint)((saved >> 1 & 3) << 6) | (uint)((saved >> 6 & 127) << 20));
                 if ((saved & 1) != 0) Convert(enemy, true);
             }

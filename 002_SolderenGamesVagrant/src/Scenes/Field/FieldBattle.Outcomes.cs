@@ -74,7 +74,7 @@ namespace Solderen.Games.Vagrant.Scenes.Field
             // The after value is the limb's life after the outcome: a heal adds to it, hurt modes
             // subtract, and anything outside the first six limbs reads 0.
             int After(int limb)=>limb>=0&&limb<c.Limbs.Count&&limb<6
-                ?(int)c.Limbs[limb].Hp+(t.HpMode==2?t.LimbHp[limb]:t.HpMode==1||t.HpMode==3?-t.LimbHp[limb]:0):0;
+                ?c.Limbs[limb].Hp+(t.HpMode==2?t.LimbHp[limb]:t.HpMode==1||t.HpMode==3?-t.LimbHp[limb]:0):0;
             if(t.Void||c.Object)return;
             if(c.SlowingLimbs is (int a,int b)&&(a|b)!=0)
             {

@@ -55,8 +55,8 @@ public sealed partial class FieldBattle
     int _blowAction { get => _resolver.BlowAction; set => _resolver.BlowAction = value; }
     Func<string, bool> _pressed = _ => false;
 
-    public int? AshleyStrikeFrame { get { return _phase == Phase.Striking && _attacker is not null && ReferenceEquals(_attacker, Ashley) ? (int?)(_landAt - _frames) : null; } }
-    public int? AshleyDefenseFrame { get { return _phase == Phase.Striking && _victim is not null && ReferenceEquals(_victim, Ashley) && !_attempted ? (int?)(_landAt - _frames) : null; } }
+    public int? AshleyStrikeFrame { get { return _phase == Phase.Striking && _attacker is not null && ReferenceEquals(_attacker, Ashley) ? _landAt - _frames : null; } }
+    public int? AshleyDefenseFrame { get { return _phase == Phase.Striking && _victim is not null && ReferenceEquals(_victim, Ashley) && !_attempted ? _landAt - _frames : null; } }
     Phase _phase { get => _session.Phase; set => _session.Phase = value; }
     int _frames { get => _session.Frames; set => _session.Frames = value; }
     int _target;

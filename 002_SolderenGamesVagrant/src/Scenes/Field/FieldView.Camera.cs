@@ -82,7 +82,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         }
         // Boxes are ordered by their y position, with a missing entry counting as 0, so up and
         // down follow on-screen order rather than the bit order of the mask.
-        indices.Sort((a, b) => ((Godot.Collections.Dictionary)_boxes.GetValueOrDefault(a, new Godot.Collections.Dictionary())).GetValueOrDefault("y", 0).AsInt32().CompareTo(((Godot.Collections.Dictionary)_boxes.GetValueOrDefault(b, new Godot.Collections.Dictionary())).GetValueOrDefault("y", 0).AsInt32()));
+        indices.Sort((a, b) => _boxes.GetValueOrDefault(a, new Godot.Collections.Dictionary()).GetValueOrDefault("y", 0).AsInt32().CompareTo(_boxes.GetValueOrDefault(b, new Godot.Collections.Dictionary()).GetValueOrDefault("y", 0).AsInt32()));
         // Flag 17 holds a 1-based default. Zero, or a value beyond the box count, falls back to
         // the first box.
         int prior = FlagValue(17) - 1;

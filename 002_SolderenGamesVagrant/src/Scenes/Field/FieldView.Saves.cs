@@ -182,8 +182,8 @@ public partial class FieldView
         _inventoryLoaded = true;
         foreach (System.Collections.Generic.KeyValuePair<Variant, Variant> idAndCount
             in save["items"].AsGodotDictionary())
-            Items[int.Parse(((Variant)idAndCount.Key).AsString())] =
-                ((Variant)idAndCount.Value).AsInt32();
+            Items[int.Parse(idAndCount.Key.AsString())] =
+                idAndCount.Value.AsInt32();
         // Equipment must be filled before the weapon and armour below, because Carried searches it
         // for matching instances.
         foreach (Variant equipment in save["equipment"].AsGodotArray())
@@ -192,8 +192,8 @@ public partial class FieldView
             Stored.Add(stored);
         foreach (System.Collections.Generic.KeyValuePair<Variant, Variant> idAndCount
             in save.GetValueOrDefault("stored_items", new Dictionary()).AsGodotDictionary())
-            StoredItems[int.Parse(((Variant)idAndCount.Key).AsString())] =
-                ((Variant)idAndCount.Value).AsInt32();
+            StoredItems[int.Parse(idAndCount.Key.AsString())] =
+                idAndCount.Value.AsInt32();
         foreach (Variant ability in save.GetValueOrDefault("abilities", new Array()).AsGodotArray())
             Abilities.Add(ability.AsInt32());
         Array buttons = save.GetValueOrDefault("chain_buttons", new Array()).AsGodotArray();

@@ -70,7 +70,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
     /// <summary>
     /// Converts 30 Hz frame counts to presentation ticks, rounded. At 60 Hz, 3 frames give 6 ticks.
     /// </summary>
-    int EventTicks(int frames) => (int)Math.Round((double)frames * Field.PresentationHz / 30);
+    int EventTicks(int frames) => (int)Math.Round(frames * Field.PresentationHz / 30);
 
     bool _hideFirstPerson;
 
