@@ -1,13 +1,10 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using SolderenGodot = Godot.Color;
-using ArrayReference = Godot.Collections.Array;
-using DictionaryReference = Godot.Collections.Dictionary;
-using SolderenVector = Godot.Vector3;
-using WolysRect = Godot.Rect2I;
+using GodotArray = Godot.Collections.Array;
+using GodotDictionary = Godot.Collections.Dictionary;
 using GodotNode = Godot.Node;
-using SolderenGameScene = CalnoDex.World.FieldScene;
+using FieldScene = CalnoDex.World.FieldScene;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
@@ -18,20 +15,20 @@ namespace Solderen.Games.Vagrant.Scenes.Field;
 public sealed class EventRain
 {
 	private const int MaximumDrops = 128;
-	private readonly SolderenVector[] _drops = new SolderenVector[MaximumDrops];
-	private readonly SolderenVector[] _speeds = new SolderenVector[MaximumDrops];
+	private readonly Vector3[] _drops = new Vector3[MaximumDrops];
+	private readonly Vector3[] _speeds = new Vector3[MaximumDrops];
 	private readonly RandomNumberGenerator _random = new() { Seed = 23063 };
 	private readonly List<CalnoDex.World.FieldLine> _lines = new();
 	private int[] _steps = { 1, 1, 1 };
 	private int _type, _capacity, _tick, _frames, _time;
 	private float _intensity, _yaw, _pitch;
 	private (float Intensity, float Yaw, float Pitch) _from, _to;
-	private WolysRect _area;
-	private DictionaryReference _room;
-	public SolderenGameScene Scene;
+	private Rect2I _area;
+	private GodotDictionary _room;
+	public FieldScene Scene;
 	public bool Drifting = true;
 
-	public void Room(DictionaryReference weather)
+	public void Room(GodotDictionary weather)
 	{
 		_room = weather;
 		_area = new();
@@ -45,7 +42,7 @@ public sealed class EventRain
 		// The area array is read as x, z, width, depth; the second pair becomes Rect2I size, so a
 		// non-positive size yields zero capacity.
 		var area = weather["area"].AsGodotArray();
-		_area = new WolysRect(area[0].AsInt32(), area[1].AsInt32(), area[2].AsInt32(), area[3].AsInt32());
+		_area = new Rect2I(area[0].AsInt32(), area[1].AsInt32(), area[2].AsInt32(), area[3].AsInt32());
 		int kind = weather["type"].AsInt32();
 		// Only the low end of each configured range is used as the starting value; the high end
 		// matters only while drifting.
@@ -99,8 +96,8 @@ public sealed class EventRain
 		// Initial spawns spread over the whole height range so drops don't arrive in one wave;
 		// later respawns start near the top band.
 		float y = _type == 4 ? _random.RandfRange(512, 1024) : anywhere ? _random.RandfRange(-2560, 0) : _random.RandfRange(-2560, -2048);
-		_drops[i] = new SolderenVector(x, y, z);
-		_speeds[i] = new SolderenVector(0, (_random.RandiRange(0, 15) + 8) * 2, 0);
+		_drops[i] = new Vector3(x, y, z);
+		_speeds[i] = new Vector3(0, (_random.RandiRange(0, 15) + 8) * 2, 0);
 	}
 
 	public void Step()
@@ -122,7 +119,7 @@ public sealed class EventRain
 		// Strength is clamped before scaling, so intensities of 2 or below still give 12 * 1.75 =
 		// 21 per step.
 		float strength = Math.Clamp(_intensity * 6, 12, 90) * WIND_SCALE;
-		SolderenVector wind = new(
+		Vector3 wind = new(
 			Mathf.Sin(Unit(_yaw)) * Mathf.Cos(Unit(_pitch)) * strength,
 			Mathf.Sin(Unit(_pitch)) * strength,
 			-Mathf.Cos(Unit(_yaw)) * Mathf.Cos(Unit(_pitch)) * strength);
@@ -149,7 +146,7 @@ public sealed class EventRain
 	private void Drift()
 	{
 		int[] masks = { 15, 31, 63, 127 };
-		var rates = _room.GetValueOrDefault("rates", new ArrayReference()).AsGodotArray();
+		var rates = _room.GetValueOrDefault("rates", new GodotArray()).AsGodotArray();
 
 		int Mask(int i) => i < rates.Count ? masks[Math.Clamp(rates[i].AsInt32(), 0, 3)] : 127;
 
@@ -172,15 +169,15 @@ public sealed class EventRain
 		Step(ref _intensity, "intensity", 1, 60);
 	}
 
-	private void Draw(int active = 0, SolderenVector wind = default)
+	private void Draw(int active = 0, Vector3 wind = default)
 	{
 		_lines.Clear();
 		for (int i = 0; i < active; i++)
 		{
 			var head = _drops[i];
-			var tail = _type == 4 ? head + new SolderenVector(0, 192, 0) : head - wind;
-			SolderenGodot first = _type == 4 ? SolderenGodot.Color8(192, 64, 64) : SolderenGodot.Color8(96, 96, 128);
-			SolderenGodot second = _type == 4 ? SolderenGodot.Color8(32, 8, 32) : SolderenGodot.Color8(32, 32, 100);
+			var tail = _type == 4 ? head + new Vector3(0, 192, 0) : head - wind;
+			Color first = _type == 4 ? Color.Color8(192, 64, 64) : Color.Color8(96, 96, 128);
+			Color second = _type == 4 ? Color.Color8(32, 8, 32) : Color.Color8(32, 32, 100);
 			float brightness = _type == 4 ? 1f : 0.5f;
 			_lines.Add(new(EventActor.RetailSpace * head, EventActor.RetailSpace * tail, first * brightness, second * brightness));
 		}

@@ -4,13 +4,13 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CalnoDex.Flow;
-using ArrayReference = Godot.Collections.Array;
-using DictionaryReference = Godot.Collections.Dictionary;
+using GodotArray = Godot.Collections.Array;
+using GodotDictionary = Godot.Collections.Dictionary;
 using GodotNode = Godot.Node;
 
 namespace Solderen.Games.Vagrant.Scenes.Field;
 
-public readonly record struct EventCommand(string Type, DictionaryReference Args, bool Awaited);
+public readonly record struct EventCommand(string Type, GodotDictionary Args, bool Awaited);
 
 public sealed class EventWorld : FlowStateSchema<EventWorld, EventCommand>, IFlowPresentationBindings<EventWorld, EventCommand>
 {
