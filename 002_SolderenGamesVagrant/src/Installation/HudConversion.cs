@@ -42,12 +42,12 @@ public sealed class HudConversion
     /// </summary>
     private ushort Clut(int x, int index)
     {
-        var haut = (int)BitConverter.ToUInt32(_system, 28);
+        var palettes = (int)BitConverter.ToUInt32(_system, 28);
         var band = (x - 832) / 64;
         var column = x - 832 - band * 64 + index;
-        var seaux = band < 2 ? 223 : 157;
+        var row = band < 2 ? 223 : 157;
 
-        return BitConverter.ToUInt16(_system, haut + band * 64 * 224 * 2 + (seaux * 64 + column) * 2);
+        return BitConverter.ToUInt16(_system, palettes + band * 64 * 224 * 2 + (row * 64 + column) * 2);
     }
 
     /// <param name="clut">the palette's x, from 832 to 1008.</param>
@@ -108,20 +108,20 @@ public sealed class HudConversion
 
     public JsonObject Export(IDictionary<string, Image> images)
     {
-        var objet = new JsonObject();
+        var root = new JsonObject();
 
         foreach (var (name, x) in new[] { ("digits", 832), ("labels", 864), ("cursor", 896) })
         {
             images["hud_" + name] = Page(x);
-            objet[name] = "hud_" + name;
+            root[name] = "hud_" + name;
         }
 
         images["hud_battle_mode"] = SecondPage(976, 220).GetRegion(new Rect2I(64, 0, 73, 10));
         images["hud_chain_cue"] = SecondPage(960, 221).GetRegion(new Rect2I(192, 0, 22, 32));
         images["hud_emotes"] = SecondPage(992, 220).GetRegion(new Rect2I(0, 0, 256, 64));
-        objet["emotes"] = "hud_emotes";
-        objet["battle_mode"] = "hud_battle_mode";
-        objet["chain_cue"] = "hud_chain_cue";
+        root["emotes"] = "hud_emotes";
+        root["battle_mode"] = "hud_battle_mode";
+        root["chain_cue"] = "hud_chain_cue";
 
         var widths = new JsonArray();
         var columns = new JsonArray();
@@ -141,13 +141,13 @@ public sealed class HudConversion
         for (var i = 0; i < 26 * 26; i++)
             kerning.Add(_battle[Kerning + i / 4] >> i % 4 * 2 & 3);
 
-        objet["font"] = new JsonObject
+        root["font"] = new JsonObject
         {
             ["widths"] = widths,
             ["columns"] = columns,
             ["kerning"] = kerning,
         };
 
-        return objet;
+        return root;
     }
 }

@@ -85,15 +85,15 @@ public sealed class MapConversion
     int pixels = 8 + stride;
     // The pixel block stores its width in 16-bit words. With 8-bit indices each word holds two
     // pixels, so the width is doubled.
-    int width1 = BinaryPrimitives.ReadUInt16LittleEndian(tim[(pixels + 8)..]) * 2;
-    int height1 = BinaryPrimitives.ReadUInt16LittleEndian(tim[(pixels + 10)..]);
-    int hatches = (int)BinaryPrimitives.ReadUInt32LittleEndian(layout), rows = (int)BinaryPrimitives.ReadUInt32LittleEndian(layout[4..]);
-    if (12 + hatches * rows * 24 > layout.Length)
+    int imageWidth = BinaryPrimitives.ReadUInt16LittleEndian(tim[(pixels + 8)..]) * 2;
+    int imageHeight = BinaryPrimitives.ReadUInt16LittleEndian(tim[(pixels + 10)..]);
+    int columns = (int)BinaryPrimitives.ReadUInt32LittleEndian(layout), rows = (int)BinaryPrimitives.ReadUInt32LittleEndian(layout[4..]);
+    if (12 + columns * rows * 24 > layout.Length)
       throw new InvalidDataException("The sky layout is truncated.");
-    width = Math.Max(1, hatches * TriangleSize);
+    width = Math.Max(1, columns * TriangleSize);
     height = Math.Max(1, rows * TriangleSize);
     var pixel = new byte[width * height * 4];
-    for (int quad = 0; quad < hatches * rows; quad++)
+    for (int quad = 0; quad < columns * rows; quad++)
     {
       int at = 12 + quad * 24;
       int x = BinaryPrimitives.ReadUInt16LittleEndian(layout[at..]);
@@ -104,7 +104,7 @@ public sealed class MapConversion
       // zeroed.
       if (du == 0 && dv == 0)
         continue;
-      int column = quad % hatches, row = quad / hatches;
+      int column = quad % columns, row = quad / columns;
       var depth = new float[4];
       for (int k = 0; k < 4; k++) depth[k] = layout[at + 8 + k * 4] / UnitsPerMetre;
       for (int v = 0; v < TriangleSize; v++)
@@ -114,9 +114,9 @@ public sealed class MapConversion
           // The sky layout's per-quad deltas stretch a source area over a 32×32 output tile. The
           // sample is clamped to the TIM's pixel area so a negative or too-large delta never reads
           // past it.
-          int sample_u = Math.Clamp(x + (int)Math.Floor(u * du / (float)TriangleSize), 0, width1 - 1);
-          int sample_v = Math.Clamp(y + (int)Math.Floor(v * dv / (float)TriangleSize), 0, height1 - 1);
-          int index = tim[pixels + 12 + sample_v * width1 + sample_u];
+          int sample_u = Math.Clamp(x + (int)Math.Floor(u * du / (float)TriangleSize), 0, imageWidth - 1);
+          int sample_v = Math.Clamp(y + (int)Math.Floor(v * dv / (float)TriangleSize), 0, imageHeight - 1);
+          int index = tim[pixels + 12 + sample_v * imageWidth + sample_u];
           ushort colour = index < colours ? BinaryPrimitives.ReadUInt16LittleEndian(tim[(20 + index * 2)..]) : (ushort)0;
           float along = u / 31f, across = v / 31f;
           // The brightness is blended between the four corner depth bytes divided by 128, so a
@@ -1345,7 +1345,7 @@ public sealed class MapConversion
     string blend_state = semi ? blend == 0 ? "mix" : blend == 2 ? "subtract" : "add" : "opaque";
     const float UnitsPerTexel = 1 / 256f;
     // PlayStation semi-transparency 3: add a quarter of the source colour.
-    float colur = semi && blend == 3 ? .25f : 1;
+    float colourScale = semi && blend == 3 ? .25f : 1;
 
     var parts = new List<(string blend, int mask, float scale)>();
     // Additive and subtractive faces are emitted twice. First an opaque pass draws the texels
@@ -1355,9 +1355,9 @@ public sealed class MapConversion
     {
       // Rasterize on top of an opaque pass using the transparent pixels' mask.
       parts.Add(("opaque", 2, 1));
-      parts.Add((blend_state, 3, colur));
+      parts.Add((blend_state, 3, colourScale));
     }
-    else parts.Add((blend_state, blend_state == "mix" ? 1 : 0, colur));
+    else parts.Add((blend_state, blend_state == "mix" ? 1 : 0, colourScale));
 
     var faces = new List<(JsonObject output, float shade)>();
     foreach (var (blend_name, mask, shade) in parts)

@@ -104,10 +104,10 @@ public sealed partial class FieldBattle
         if (hunted != null && ally && (m.Relations[beside!.Index] & 32u) != 0)
         {
             var a = beside.Actor.Position;
-            var tk = Centre(TileOf(hunted), 0f);
+            var huntedTile = Centre(TileOf(hunted), 0f);
             // The 64 offset moves the leader's position to the corner matching Centre's
             // tile-centre convention. Keep the two consistent.
-            var fromLeader = Angle(tk.X - (a.X - 64f), tk.Z - (a.Z - 64f));
+            var fromLeader = Angle(huntedTile.X - (a.X - 64f), huntedTile.Z - (a.Z - 64f));
             var tome = Angle(c.Actor.Position.X - a.X, c.Actor.Position.Z - a.Z);
             // Dot product of the two angles in the 12-bit fixed-point trig scale, shifted back to
             // that scale. Values below -1200 mean the guard is well on the far side from the
@@ -116,12 +116,12 @@ public sealed partial class FieldBattle
             if (m.Intercept != 0) m.Intercept--;
             if (side >= -1200 || m.Intercept != 0)
             {
-                var tkpos = Centre(TileOf(beside), a.Y);
-                var direction = tk - tkpos;
+                var leaderTile = Centre(TileOf(beside), a.Y);
+                var direction = huntedTile - leaderTile;
                 direction.Y = 0;
                 // The intercept point lies 320 units from the leader's tile toward the hunted
                 // fighter. If the two coincide, the guard goes to the leader's tile.
-                var aim = tkpos + (direction.LengthSquared() > 0 ? direction.Normalized() * 320f : Godot.Vector3.Zero);
+                var aim = leaderTile + (direction.LengthSquared() > 0 ? direction.Normalized() * 320f : Godot.Vector3.Zero);
                 m.Goal = ((int)Math.Floor(aim.X / 128), (int)Math.Floor(aim.Z / 128));
                 m.Run = true;
                 m.Order = Order.Path;

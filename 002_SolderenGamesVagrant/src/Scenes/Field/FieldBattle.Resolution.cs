@@ -193,15 +193,15 @@ public sealed partial class FieldBattle : IBattleHost {
     }
 
     internal static bool InSphere(Combatant attacker, Combatant target) {
-        var meshed = false;
+        var hasLimbs = false;
         for (var index = 0; index < target.Limbs.Count; index++) {
             // Limbs with no MaxHp are skipped; a target with no such limbs is tested at its middle
             // instead.
             if (target.Limbs[index].MaxHp <= 0) continue;
-            meshed = true;
+            hasLimbs = true;
             if (Reaches(attacker, Aim(target, index))) return true;
         }
-        return !meshed && Reaches(attacker, Aim(target, -1));
+        return !hasLimbs && Reaches(attacker, Aim(target, -1));
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ public sealed partial class FieldMenu
         => labels.TryGetValue(key, out Variant value) ? value.AsGodotArray().Select(entry => entry.AsString()).ToArray() : [];
 
     /// <summary>The largest number in a list, 0 for an empty or missing one.</summary>
-    static int MaximumI(Godot.Collections.Array values)
+    static int Largest(Godot.Collections.Array values)
     {
         int largest = 0;
         if (values != null)

@@ -458,7 +458,7 @@ public sealed partial class FieldMenu : PanelContainer
                         // Targeting Ashley alone hands control to the battle. The item is used
                         // only in its callback. A false result means the item could not be aimed
                         // and is refused.
-                        if (battle?.Ashley is { } singer && battle.AimAt(new List<System.ValueTuple<Combatant, List<int>>> { new(singer, new List<int> { -1 }) }, null, (singer, damage) =>
+                        if (battle?.Ashley is { } ashley && battle.AimAt(new List<System.ValueTuple<Combatant, List<int>>> { new(ashley, new List<int> { -1 }) }, null, (ashley, damage) =>
                         {
                             _learned = "";
                             Use(id);

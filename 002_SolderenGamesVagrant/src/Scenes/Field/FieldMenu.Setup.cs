@@ -54,7 +54,7 @@ public sealed partial class FieldMenu : PanelContainer
             for (int i = 0; i < rows.Length; i++)
                 rangeRows[i] = i switch
                 {
-                    0 => (rows[i], MaximumI(jumps), MaximumI(jumps) + reach, MaximumI(wornJumps) + reach),
+                    0 => (rows[i], Largest(jumps), Largest(jumps) + reach, Largest(wornJumps) + reach),
                     1 => (rows[i], Number(blade, "cost"), Number(blade, "cost"), Number(wornBlade, "cost")),
                     2 => (rows[i], Number(blade, "strength", grip), strength + Number(armour, "strength") + Number(blade, "strength", grip), strength + Number(armour, "strength") + Number(wornBlade, "strength", wornGrip)),
                     3 => (rows[i], Number(blade, "intelligence", grip), intelligence + Number(armour, "intelligence") + Number(blade, "intelligence", grip), intelligence + Number(armour, "intelligence") + Number(wornBlade, "intelligence", wornGrip)),
@@ -222,14 +222,14 @@ public sealed partial class FieldMenu : PanelContainer
                 break;
             case 10:
                 cells = [SetupString(62)];
-                foreach ((Godot.Collections.Dictionary part, int header, int wishing) in new (Godot.Collections.Dictionary, int, int)[]
+                foreach ((Godot.Collections.Dictionary part, int header, int helpEntry) in new (Godot.Collections.Dictionary, int, int)[]
                          { (_blade, 14, 54), (_grip, 15, 55) })
                 {
                     // An empty blade or grip slot shows its header text and icon -1 instead of a
                     // bag entry.
                     GadgetBag.Entry? entry = part != null ? _view.BagEntry(part) : null;
                     rows.Add(new(entry?.Name ?? SetupString(header), -1,
-                        entry?.Icon ?? -1, SetupString(wishing), entry?.Material ?? -1, false, false, 0));
+                        entry?.Icon ?? -1, SetupString(helpEntry), entry?.Material ?? -1, false, false, 0));
                 }
                 foreach (Godot.Collections.Dictionary assembled in _assemblyGems)
                 {
