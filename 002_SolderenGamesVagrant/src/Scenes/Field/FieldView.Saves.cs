@@ -177,7 +177,7 @@ public partial class FieldView
         RunSaveCount = save.GetValueOrDefault("run_save_count", SaveCount).AsInt32();
         Godot.Collections.Array flags = save["flags"].AsGodotArray();
         // At most 1024 flags are restored; extra entries are ignored.
-        for (int i = 0; i < flags.Count && i < 1024; i++)
+        for (int i = 0; i < flags.Count && i < EventWorld.FlagCount; i++)
             Flags[i] = flags[i].AsInt32();
         _inventoryLoaded = true;
         foreach (System.Collections.Generic.KeyValuePair<Variant, Variant> idAndCount

@@ -492,7 +492,7 @@ public partial class FieldView : Node3D, IScenePresentation, IFlowPresentation<E
         var flags = new Array();
 
         // Always writes exactly 1024 flags, whatever the flag store holds.
-        for (var index = 0; index < 1024; index++) flags.Add(FlagValue(index));
+        for (var index = 0; index < EventWorld.FlagCount; index++) flags.Add(FlagValue(index));
 
         var items = new Dictionary();
 
