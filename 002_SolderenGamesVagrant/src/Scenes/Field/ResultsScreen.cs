@@ -265,8 +265,7 @@ public sealed partial class ResultsScreen : RetailScreen
         // A missing reel table falls back to sprite 13 with a bonus of 0.
         if (reels.Count <= _reel) return new Godot.Collections.Array { 13, 0 };
         // The index is masked to 16 stops, so the row above stop 0 (index -1) wraps to stop 15.
-        var reel = reels[_reel].AsGodotArray()[index & 15].AsGodotArray();
-        return reel;
+        return reels[_reel].AsGodotArray()[index & 15].AsGodotArray();
     }
 
     private (int U, int V, int W, int H, int Page, int Clut) Sprite(int index)
