@@ -72,7 +72,7 @@ public sealed class MemoryCardPresenter
             // WorldPlate.
             layer.Pin(element.File >= 0 ? OverlayPin.World : (uint)(index - 3) <= 1 ? OverlayPin.WorldPlate : OverlayPin.Plate);
             layer.Rect(element.X + 2, element.Y + 2, element.Width, element.Height, Shadow);
-            // Outer 8 gives a bright-to-dark vertical gradient, while Outer 4 gives a flat bar.
+            // Outer 8 gives a bright-to-dark left-to-right gradient, while Outer 4 gives a flat bar.
             layer.Gradient(element.X, element.Y, element.Width, element.Height, BarColour(8 - element.Outer, element.Inner), BarColour(element.Outer, element.Inner));
             Print(layer, element.Text, element.X + 6, element.Y, White, systemFont);
             if (element.File >= 0) ComposeFile(layer, state, element, files[element.File], emptyLabel, newSaveLabel, systemFont);

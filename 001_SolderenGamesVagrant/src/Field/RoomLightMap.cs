@@ -89,7 +89,7 @@ public sealed class RoomLightMap {
         if (_hasLightMapKey || _floorLight is null)
             return new(128, 128, 128);
 
-        // Floor-light grid: 128-unit cells, picking the entry nearest in height; a miss is mid-grey.
+        // Floor-light grid: 128-unit cells, picking the entry nearest in height; a miss falls back to half.
         var cell = ((int)MathF.Floor(position.X / 128), (int)MathF.Floor(position.Z / 128));
         // Cells use Floor rather than truncation, so x = -1 falls in cell -1.
         if (!_floorLight.TryGetValue(cell, out var lights) || lights.Count == 0)
