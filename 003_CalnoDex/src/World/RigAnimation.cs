@@ -169,21 +169,6 @@ public sealed class RigAnimation
 	}
 
 	/// <summary>
-	/// Reads an [x, y, z] array of numbers, returning false for anything else.
-	/// </summary>
-	private static bool ReadVariantTriple(Variant value, out Vector3 triple)
-	{
-		triple = default;
-		if (value.VariantType != Variant.Type.Array) return false;
-		using var array = value.AsGodotArray();
-		if (array.Count != 3) return false;
-		foreach (var component in array)
-			if (component.VariantType is not (Variant.Type.Int or Variant.Type.Float)) return false;
-		triple = new Vector3(array[0].AsSingle(), array[1].AsSingle(), array[2].AsSingle());
-		return true;
-	}
-
-	/// <summary>
 	/// Reads the same request from an engine dictionary, reporting bad input as Error.InvalidData
 	/// instead of throwing; unknown keys are ignored here.
 	/// </summary>
@@ -227,43 +212,20 @@ public sealed class RigAnimation
 		if (args.TryGetValue("node_tracks", out var nodeTracks))
 		{
 			if (nodeTracks.VariantType != Variant.Type.Array) return Error.InvalidData;
-			using var tracks = nodeTracks.AsGodotArray();
-			request.NodeTracks = new RigNodeTrackRequest[tracks.Count];
-			for (int i = 0; i < tracks.Count; i++)
+			// Round-tripped through JSON text, as SpriteContract does, so both entry points share
+			// LoadNodeTrack and its rules.
+			try
 			{
-				if (tracks[i].VariantType != Variant.Type.Dictionary) return Error.InvalidData;
-				using var track = tracks[i].AsGodotDictionary();
-				var node = track.GetValueOrDefault("node");
-				var trackSteps = track.GetValueOrDefault("steps");
-				var period = track.GetValueOrDefault("period", 1);
-				var quantum = track.GetValueOrDefault("quantum", 0.0);
-				var trackOrder = track.GetValueOrDefault("rotation_order", "xyz").AsString();
-				RigNodeChannel? channel = track.GetValueOrDefault("channel", "").AsString() switch
-				{
-					"rotation" => RigNodeChannel.Rotation,
-					"position" => RigNodeChannel.Position,
-					"scale" => RigNodeChannel.Scale,
-					_ => null
-				};
-				RigNodeCurve? curve = track.GetValueOrDefault("curve", "").AsString() switch
-				{
-					"linear" => RigNodeCurve.Linear,
-					"approach" => RigNodeCurve.Approach,
-					"accelerate" => RigNodeCurve.Accelerate,
-					"decelerate" => RigNodeCurve.Decelerate,
-					_ => null
-				};
-				if (node.VariantType is not (Variant.Type.String or Variant.Type.StringName) || channel == null || curve == null || trackOrder is not ("xyz" or "yxz") ||
-					trackSteps.VariantType is not (Variant.Type.Int or Variant.Type.Float) || period.VariantType is not (Variant.Type.Int or Variant.Type.Float) ||
-					quantum.VariantType is not (Variant.Type.Int or Variant.Type.Float) ||
-					!ReadVariantTriple(track.GetValueOrDefault("start"), out var start) || !ReadVariantTriple(track.GetValueOrDefault("end"), out var end))
-					return Error.InvalidData;
-				var nodeTrack = new RigNodeTrackRequest(node.AsString(), (RigNodeChannel)channel, (RigNodeCurve)curve, start, end, trackSteps.AsInt32(), period.AsInt32(),
-					track.GetValueOrDefault("relative_start", false).AsBool(), track.GetValueOrDefault("relative_end", false).AsBool(),
-					track.GetValueOrDefault("continue", false).AsBool(), trackOrder == "xyz" ? EulerOrder.Xyz : EulerOrder.Yxz, quantum.AsSingle());
-				if (nodeTrack.Steps < 1 || nodeTrack.Period < 1 || !nodeTrack.Start.IsFinite() || !nodeTrack.End.IsFinite() || !float.IsFinite(nodeTrack.Quantum) || nodeTrack.Quantum < 0f)
-					return Error.InvalidData;
-				request.NodeTracks[i] = nodeTrack;
+				using var tracks = JsonDocument.Parse(Json.Stringify(nodeTracks, "", true, true));
+				request.NodeTracks = new RigNodeTrackRequest[tracks.RootElement.GetArrayLength()];
+				int t = 0;
+				foreach (var track in tracks.RootElement.EnumerateArray()) request.NodeTracks[t++] = LoadNodeTrack(track);
+			}
+			catch (Exception exception) when (
+				exception is JsonException or ArgumentException or InvalidOperationException
+				or FormatException or OverflowException or KeyNotFoundException)
+			{
+				return Error.InvalidData;
 			}
 		}
 		if (args.TryGetValue("root_motion", out var rootValue))
