@@ -272,7 +272,7 @@ public sealed partial class EventActor
         ? Scene.Activity(Id) : 0;
 
     // Why a step asked to wait cannot run, as the flags a wait shares.
-    public int Waiting => ((Activity & ActorActivity.Turning) != 0 ? 1 : 0)
+    public int Waiting => ((Activity & ActorActivity.Routing) != 0 ? 1 : 0)
                           | ((Activity & ActorActivity.Scaling) != 0 ? 32 : 0)
                           | ((Activity & (ActorActivity.Walking | ActorActivity.Travelling)) != 0 ? 8 : 0)
                           | ((Activity & (ActorActivity.Turning | ActorActivity.Arriving)) != 0
