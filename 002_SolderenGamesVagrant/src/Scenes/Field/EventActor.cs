@@ -275,7 +275,7 @@ public sealed partial class EventActor
     public int Waiting => ((Activity & ActorActivity.Routing) != 0 ? 1 : 0)
                           | ((Activity & ActorActivity.Scaling) != 0 ? 32 : 0)
                           | ((Activity & (ActorActivity.Walking | ActorActivity.Travelling)) != 0 ? 8 : 0)
-                          | ((Activity & (ActorActivity.Turning | ActorActivity.Arriving)) != 0
+                          | ((Activity & (ActorActivity.Turning | ActorActivity.Walking | ActorActivity.Arriving)) != 0
                               ? Turning
                               : 0)
                           | ((Activity & ActorActivity.Animating) != 0 ? Animating : 0);
