@@ -50,7 +50,7 @@ public partial class FieldView {
       int at = y * columns + x;
       // clearance caches the result: 0 means not yet computed, 4 means blocked and 5 means clear.
       // Values 1 to 3 map to states 3 to 5, which count as passable.
-      var states = clearance[at] switch { 0 => 2, 1 => 3, 2 => 4, 3 => 5, _ => 6 };
+      var states = clearance[at] switch { 1 => 3, 2 => 4, 3 => 5, 4 => 1, 5 => 2, _ => 6 };
       if (states < 6) return states > 1;
       float center = Height(x, y);
       for (int direction = 0; direction < offsets.Length; direction++)
