@@ -23,7 +23,7 @@ public partial class FieldView {
     if (_heights.Length == 0) return route;
     int nativeColumns = _columns;
     // Nodes are 16 units wide, so each height cell (32 units) splits into 2x2 nodes. That is why
-    // cell / 2 turns a node index back into a height index.
+    // halving a node index turns it back into a height index.
     int columns = _columns * 2, rows = _rows * 2, cell = 16;
     var heights = _heights;
     var offsets = new Vector3[8];
@@ -40,7 +40,7 @@ public partial class FieldView {
       // child picks one of the four sub-heights (0 to 3) from the low bits of x and y. A nonzero
       // TileMap entry after the first nativeColumns * rows slots is a 1-based index into a table
       // of four shorts, each scaled by -1/8.
-      int native = y / (cell / 2) * nativeColumns + x / (cell / 2), child = (y & 1) << 1 | x & 1;
+      int native = y / 2 * nativeColumns + x / 2, child = (y & 1) << 1 | x & 1;
       return TileMap[nativeColumns * rows + native] is not 0 and var index
         ? (short)TileMap[(index - 1L) * 4 + child] * -0.125f
         : heights[native];
