@@ -78,7 +78,7 @@ public partial class FieldView {
       for (int dy = -1; dy <= 1; dy++) for (int dx = -1; dx <= 1; dx++) {
         if (dx == 0 && dy == 0) continue;
         var (nx, ny) = (x + dx, y + dy);
-        if (!Area(nx, ny) || Height(x, y) - Height(nx, ny) > maximumRise) continue;
+        if (nx < 0 || ny < 0 || nx >= columns || ny >= rows || Height(x, y) - Height(nx, ny) > maximumRise) continue;
         // Any node inside a fully solid tile is skipped, unless it lies in the same 8-node tile as
         // the goal, so that a target inside such a tile can still be reached.
         if (Blocked(nx / 8, ny / 8) && !(nx / 8 == Node(to).Item1 / 8 && ny / 8 == Node(to).Item2 / 8)) continue;
