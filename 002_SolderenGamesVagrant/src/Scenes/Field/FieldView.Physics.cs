@@ -38,10 +38,10 @@ public partial class FieldView {
     float Height(int x, int y) {
       if ((TileAttributes(x / (cell / 2), y / (cell / 2)) & 131072) != 0) return 8;
       // child picks one of the four sub-heights (0 to 3) from the low bits of x and y. A nonzero
-      // TileMap entry after the first nativeColumns * rows slots is a 1-based index into a table
+      // TileMap entry after the first nativeColumns * _rows slots is a 1-based index into a table
       // of four shorts, each scaled by -1/8.
       int native = y / 2 * nativeColumns + x / 2, child = (y & 1) << 1 | x & 1;
-      return TileMap[nativeColumns * rows + native] is not 0 and var index
+      return TileMap[nativeColumns * _rows + native] is not 0 and var index
         ? (short)TileMap[(index - 1L) * 4 + child] * -0.125f
         : heights[native];
     }
