@@ -117,9 +117,9 @@ public partial class AudioDirector : Node {
 	public Error PlayMusic(AudioStream stream, string key = "", float volume = 1) {
 		if (stream == null) return Error.FileMissingDependencies;
 		if (!float.IsFinite(volume)) return Error.InvalidParameter;
-		// Asking again for the same key while it is playing neither restarts the music nor changes
-		// its volume.
-		if (key != _musicKey || !_music.Playing) {
+		// Asking again for the same non-empty key while it is playing neither restarts the music nor
+		// changes its volume; an empty key names no track, so it always starts the given stream.
+		if (key == "" || key != _musicKey || !_music.Playing) {
 			_transpose = _tempo = new(); _musicSemitones = 0; _musicGain = new();
 			// A new piece replaces both tempo and transposition in its established state.
 			_music.PitchScale = _musicPitch.PitchScale = 1;
