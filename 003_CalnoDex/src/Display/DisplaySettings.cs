@@ -126,11 +126,13 @@ public partial class DisplaySettings : Node
             DisplayScreen = configuration.GetValue("display", "screen", -1).AsInt32();
             HdrEnabled = configuration.GetValue("graphics", "hdr_enabled", true).AsBool();
         }
-        ApplyGraphics();
         // Explicit command-line display arguments take precedence, so the saved screen, size and
         // fullscreen choice are not applied over them.
         if (Array.IndexOf(OS.GetCmdlineArgs(), "--resolution") < 0 && Array.IndexOf(OS.GetCmdlineArgs(), "--fullscreen") < 0)
             ApplyDisplay();
+        // Graphics come after the saved screen, so the saved frame cap and size are checked
+        // against that screen's modes rather than reset by the start screen's.
+        ApplyGraphics();
     }
 
     /// Accepts a preference only when it names a real enlargement step.
