@@ -38,9 +38,9 @@ public sealed class ActorDeformationState
         // The unsigned cast also rejects negative channels. NaN and infinities are refused before
         // clamping.
         if ((uint)channel >= _weights.Length || !float.IsFinite(value)) return Error.InvalidParameter;
-        if (_visibleChannels == 0) return Error.Ok;
         var clamped = Math.Clamp(value, 0f, 1f);
         _weights[channel] = clamped;
+        if (_visibleChannels == 0) return Error.Ok;
         if (channel < _visibleChannels) _view!.SetBlendShapeValue(channel, clamped);
         return Error.Ok;
     }
