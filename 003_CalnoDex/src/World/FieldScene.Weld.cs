@@ -82,7 +82,7 @@ public partial class FieldScene : Node3D
                 if (v % 3 == 2)
                 {
                     triangles.Add(new ModelTriangle(corners[0],
-                        corners[1], corners[2], s, true, -1, false));
+                        corners[1], corners[2], s, smooth, -1, false));
                     // Kept parallel to triangles: eligible[i] holds the smooth flag of
                     // triangles[i]'s surface.
                     eligible.Add(smooth);
